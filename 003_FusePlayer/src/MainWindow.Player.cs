@@ -1,0 +1,50 @@
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Animation;
+using FusePlayer.Models;
+using FusePlayer.Playback;
+using FusePlayer.Services;
+
+namespace FusePlayer;
+
+public partial class MainWindow
+{
+    private sealed partial class aaf
+    {
+        /// <summary>
+        /// Polls at most five times, 400 ms apart. A null expectFallback accepts either device;
+        /// otherwise the fallback state must match it.
+        /// </summary>
+        internal async Task<bool> VerifyAudioOutputAsync(bool? expectFallback)
+        {
+            for (var attempt = 0; attempt < 5; attempt++)
+            {
+                await Task.Delay(400, token).ConfigureAwait(false);
+                // A different file, audio generation or audio choice, or media without audio,
+                // would make the result stale, so the check gives up.
+                if (!MediaLocationsMatch(mbp.location, mbp.mbn._mediaPlayer.LoadedLocation)
+                    || mbp.generation != mbp.mbn._mediaPlayer.AudioPlaybackGeneration
+                    || choice != mbp.mbn._mediaPlayer.AudioChoiceRevision
+                    || !mbp.mbn._mediaPlayer.AudioExpectedForCurrentMedia)
+                {
+                    return false;
+                }
+
+                health = mbp.mbn._mediaPlayer.ReadAudioOutputHealth();
+                if (health.Ready
+                    && (!expectFallback.HasValue || health.UsingDefaultFallback == expectFallback.Value))
+                {
+                    windows = mbp.mbn._audioEndpointMonitor.Capture(true);
+                    if (mbp.mbn.AudioOutputIsReady(health, windows, out reason))
+                    {
+                        return true;
+                    }
+                }
+            }
+
+            return false;
+        }
+    }
+}

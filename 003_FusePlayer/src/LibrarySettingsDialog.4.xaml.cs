@@ -6,10 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using FusePlayer.Controls;
 using FusePlayer.Models;
-using FusePlayer.Presentation;
 using FusePlayer.Services;
-using FusePlayer.Themes;
-using FusePlayer.Views;
 
 namespace FusePlayer
 {

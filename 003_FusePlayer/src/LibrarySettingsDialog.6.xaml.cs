@@ -1,4 +1,3 @@
-using Quabenor.Contracts;
 using FusePlayer.Models;
 using FusePlayer.Services;
 using System.ComponentModel;

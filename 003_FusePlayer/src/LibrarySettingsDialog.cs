@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using FusePlayer.Commands;
 using FusePlayer.Controls;
 using FusePlayer.Models;
 using FusePlayer.Services;

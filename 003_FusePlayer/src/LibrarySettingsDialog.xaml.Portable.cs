@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using FusePlayer.Services;
-using FusePlayer.Services.LibraryIndex;
 
 namespace FusePlayer;
 

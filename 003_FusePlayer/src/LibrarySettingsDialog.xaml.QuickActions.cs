@@ -4,9 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using FusePlayer.Controls;
 using FusePlayer.Models;
-using FusePlayer.Mobile;
 using FusePlayer.Services;
-using FusePlayer.Services.LibraryIndex;
 
 namespace FusePlayer;
 

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using FusePlayer.Mobile;
 using FusePlayer.Services;
 
 namespace FusePlayer;

@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Windows;
 using FusePlayer.Models;
 using FusePlayer.Services;
-using FusePlayer.Services.LibraryIndex;
 
 namespace FusePlayer;
 

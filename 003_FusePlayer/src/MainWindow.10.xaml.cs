@@ -12,13 +12,10 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using FusePlayer.Models;
 using FusePlayer.Services;
-using LibVLCSharp.Shared;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.StaticFiles;
-using MediaPlayer_CS;
-using MediaPlayer_CS.Services;
 
 namespace FusePlayer;
 

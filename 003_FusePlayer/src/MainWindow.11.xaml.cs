@@ -31,7 +31,6 @@ using FusePlayer.Controls;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using FusePlayer.Services.LocalPlayerApi;
 using ThemeColor = System.Windows.Media.Color;
 
 namespace FusePlayer;

@@ -21,14 +21,11 @@ using System.Windows.Threading;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using Drawing = System.Drawing;
-using WinForms = System.Windows.Forms;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using FusePlayer.Controls.MediaPlayerControl;
 using FusePlayer.Controls;
 using TmdbMediaMetadata = FusePlayer.Models.TmdbMediaMetadata;
-using FusePlayer.Formatting;
 
 
 namespace FusePlayer;

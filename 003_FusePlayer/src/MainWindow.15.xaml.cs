@@ -25,7 +25,6 @@ using System.Windows.Threading;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using FusePlayer.ViewModels;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 

@@ -3,7 +3,7 @@ using System.Linq;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using FusePlayer.Services.LocalAccounts;
+using static FusePlayer.Services.LocalAccounts;
 
 namespace FusePlayer;
 

@@ -1,8 +1,6 @@
 using FusePlayer.Dialogs;
 using FusePlayer.Models;
-using FusePlayer.Resources;
 using FusePlayer.Services;
-using FusePlayer.Utilities;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;

@@ -22,7 +22,6 @@ using System.Windows.Threading;
 using FusePlayer.Models;
 using FusePlayer.Services;
 using Microsoft.Win32;
-using Forms = System.Windows.Forms;
 using WpfApplication = System.Windows.Application;
 using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
 using WpfKeyEventHandler = System.Windows.Input.KeyEventHandler;

@@ -7,9 +7,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using FusePlayer.Localization;
 using FusePlayer.Models;
-using FusePlayer.Os;
 using FusePlayer.Services;
 
 namespace FusePlayer

@@ -22,11 +22,8 @@ using System.Text.Json.Nodes;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
-using Forms = System.Windows.Forms;
-using FusePlayer.Commands;
 using FusePlayer.Controls;
 using FusePlayer.Models;
-using FusePlayer.Network;
 using FusePlayer.Services;
 using FusePlayer.Windows;
 

@@ -16,8 +16,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shell;
 using System.Windows.Threading;
-using FusePlayer.ApiServer;
-using FusePlayer.Configuration;
 using FusePlayer.Models;
 using FusePlayer.Services;
 using Microsoft.Data.Sqlite;

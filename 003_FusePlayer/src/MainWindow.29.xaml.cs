@@ -1,5 +1,4 @@
 using FusePlayer.Controls;
-using FusePlayer.Extensions;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;

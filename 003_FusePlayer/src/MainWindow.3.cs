@@ -50,7 +50,6 @@ using Size = System.Windows.Size;
 using TextBox = System.Windows.Controls.TextBox;
 using VerticalAlignment = System.Windows.VerticalAlignment;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
-using Encoder = System.Windows.Media.Imaging.Encoder;
 using Bitmap = System.Drawing.Bitmap;
 using ImageFormat = System.Drawing.Imaging.ImageFormat;
 

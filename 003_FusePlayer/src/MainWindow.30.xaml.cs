@@ -1,6 +1,5 @@
 using FusePlayer.Models;
 using FusePlayer.Services;
-using FusePlayer.Views;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using System;

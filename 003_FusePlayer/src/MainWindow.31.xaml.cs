@@ -1,7 +1,5 @@
-using FusePlayer.Components;
 using FusePlayer.Controls;
 using FusePlayer.Models;
-using FusePlayer.Resources;
 using FusePlayer.Services;
 using Microsoft.Win32;
 using System;

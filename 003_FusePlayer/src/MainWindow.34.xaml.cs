@@ -27,7 +27,6 @@ using Microsoft.Data.Sqlite;
 using System.Threading.Tasks;
 using FusePlayer.Models;
 using FusePlayer.Services;
-using WebRtcVadSharp;
 using SWinputMethod = System.Windows.Input.InputMethod;
 using SWbrush = System.Windows.Media.Brush;
 using SWSetter = System.Windows.Setter;

@@ -18,7 +18,6 @@ using System.Windows.Media;
 using System.Windows.Shell;
 using System.Windows.Threading;
 using FusePlayer.Models;
-using FusePlayer.Native;
 using FusePlayer.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;

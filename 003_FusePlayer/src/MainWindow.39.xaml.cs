@@ -1,6 +1,5 @@
 using FusePlayer.Controls;
 using FusePlayer.Services;
-using FusePlayer.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,6 +1,5 @@
 using FusePlayer.Services;
 using FusePlayer.Models;
-using FusePlayer.Properties;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using QRCoder;

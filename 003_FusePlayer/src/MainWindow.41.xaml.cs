@@ -27,7 +27,7 @@ using System.Xml.Linq;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using FusePlayer.Services.LocalAccounts;
+using static FusePlayer.Services.LocalAccounts;
 using Image = System.Windows.Controls.Image;
 using MediaColor = System.Windows.Media.Color;
 using MediaBrush = System.Windows.Media.Brush;

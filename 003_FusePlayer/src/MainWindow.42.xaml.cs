@@ -11,11 +11,8 @@ using System.Windows.Threading;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using FusePlayer.Services.LocalAccounts;
-using FusePlayer.Services.Updates;
-using FusePlayer.Services.Integrations.Spotify;
+using static FusePlayer.Services.LocalAccounts;
 using WindowInput = System.Windows.Input;
-using FusePlayer.Services.PlexServices;
 using QRCoder;
 
 namespace FusePlayer;

@@ -48,11 +48,9 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using FusePlayer.Automation;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using FusePlayer.Utilities;
 using Sqlite = Microsoft.Data.Sqlite;
 
 namespace FusePlayer;

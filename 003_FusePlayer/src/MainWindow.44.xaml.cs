@@ -19,15 +19,10 @@ using System.Windows.Interop;
 using System.Drawing.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using FusePlayer.Foundation;
 using FusePlayer.Models;
 using FusePlayer.Playback;
-using FusePlayer.Properties;
 using FusePlayer.Services;
-using FusePlayer.Setup;
-using FusePlayer.Sync;
 using Microsoft.Win32;
-using WebRtcVadSharp;
 
 namespace FusePlayer;
 

@@ -12,9 +12,6 @@ using System.Windows.Media;
 using FusePlayer.Models;
 using FusePlayer.Services;
 using MessageBox = System.Windows.MessageBox;
-using WinForms = System.Windows.Forms;
-using FusePlayer.Subtitles;
-using FusePlayer.Converters;
 using FusePlayer.Windows;
 using Brushes = System.Windows.Media.Brushes;
 using Brush = System.Windows.Media.Brush;
@@ -34,12 +31,6 @@ using Size = System.Windows.Size;
 using Point = System.Windows.Point;
 using Rect = System.Windows.Rect;
 using Image = System.Windows.Controls.Image;
-using SubtitlesSettings = FusePlayer.Models.SubtitlesSettings;
-using SubtitleStyleSettings = FusePlayer.Models.SubtitleStyleSettings;
-using PgsBitmapSubtitleParser = FusePlayer.Services.PgsBitmapSubtitleParser;
-using PlayerSubtitleParser = FusePlayer.Services.PlayerSubtitleParser;
-using SubtitleOcrQueue = FusePlayer.Services.SubtitleOcrQueue;
-using SubtitleOcrService = FusePlayer.Services.SubtitleOcrService;
 
 namespace FusePlayer;
 

@@ -28,7 +28,6 @@ using FuseShapes = System.Windows.Shapes;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using FusePlayer.Web;
 
 namespace FusePlayer;
 

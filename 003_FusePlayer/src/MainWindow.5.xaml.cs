@@ -13,9 +13,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using FusePlayer.Models;
-using FusePlayer.Native;
 using FusePlayer.Services;
-using FusePlayer.ViewModels;
 using System.Threading;
 
 namespace FusePlayer

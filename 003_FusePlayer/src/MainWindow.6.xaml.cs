@@ -11,7 +11,7 @@ using System.Windows.Threading;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using FusePlayer.Services.QuabenorMobileApi;
+using static FusePlayer.Services.QuabenorMobileApi;
 using static FusePlayer.Services.LocalAccounts;
 using Path = System.IO.Path;
 

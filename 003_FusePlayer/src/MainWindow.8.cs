@@ -32,7 +32,6 @@ using FusePlayer.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using QRCoder;
-using WebRtcVadSharp;
 
 namespace FusePlayer
 {

@@ -8,7 +8,6 @@ using FusePlayer.Dialogs;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using FusePlayer.Services.KdenliveCli;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;

@@ -19,7 +19,6 @@ using System.Windows;
 using System.Windows.Input;
 using FusePlayer.Controls;
 using FusePlayer.Models;
-using FusePlayer.Native;
 using FusePlayer.Services;
 using Microsoft.Data.Sqlite;
 using Point = System.Windows.Point;

@@ -10,9 +10,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using FusePlayer.Localization;
 using FusePlayer.Models;
-using FusePlayer.Nexus;
 using FusePlayer.Services;
 
 namespace FusePlayer;

@@ -1,6 +1,5 @@
 using FusePlayer.Models;
 using FusePlayer.Services;
-using FusePlayer.ViewModels;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;

@@ -5,7 +5,7 @@ using System.Windows.Input;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using FusePlayer.Services.LocalAccounts;
+using static FusePlayer.Services.LocalAccounts;
 using DataGrid = System.Windows.Controls.DataGrid;
 using DataGridCell = System.Windows.Controls.DataGridCell;
 using DataGridCheckBoxColumn = System.Windows.Controls.DataGridCheckBoxColumn;

@@ -13,7 +13,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using FusePlayer.Models;
 using FusePlayer.Services;
-using FusePlayer.Services.LocalAccounts;
+using static FusePlayer.Services.LocalAccounts;
 using Application = System.Windows.Application;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;

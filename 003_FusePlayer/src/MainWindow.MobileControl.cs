@@ -7,7 +7,7 @@ using System.Windows;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using FusePlayer.Services.LocalAccounts;
+using static FusePlayer.Services.LocalAccounts;
 
 namespace FusePlayer;
 

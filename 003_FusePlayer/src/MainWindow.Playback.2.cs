@@ -1,5 +1,4 @@
 using FusePlayer.Models;
-using FusePlayer.Players;
 using FusePlayer.Services;
 using System.Runtime;
 using System.Runtime.InteropServices;

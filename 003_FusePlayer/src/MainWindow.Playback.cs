@@ -13,9 +13,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using FusePlayer.Helpers;
 using FusePlayer.Models;
-using FusePlayer.Plugins;
 using FusePlayer.Services;
 
 namespace FusePlayer;

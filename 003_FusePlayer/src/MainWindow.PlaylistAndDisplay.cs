@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using FusePlayer.Services;
 using FusePlayer.Models;
-using FusePlayer.Views;
 using Microsoft.Win32;
 using WpfApplication = System.Windows.Application;
 using WpfButton = System.Windows.Controls.Button;

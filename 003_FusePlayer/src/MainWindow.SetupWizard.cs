@@ -1,4 +1,3 @@
-using FusePlayer.Diagnostics;
 using FusePlayer.Models;
 using FusePlayer.Services;
 using System;

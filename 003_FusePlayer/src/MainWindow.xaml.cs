@@ -33,8 +33,6 @@ using System.Windows.Shapes;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using FusePlayer.Storage;
-using FusePlayer.Utilities;
 using FlowDirection = System.Windows.FlowDirection;
 using IOPath = System.IO.Path;
 using WinColor = System.Windows.Media.Color;

@@ -1,5 +1,4 @@
 using FusePlayer.Services;
-using FusePlayer.Theming;
 using System.Globalization;
 using System.IO;
 using System.Windows;

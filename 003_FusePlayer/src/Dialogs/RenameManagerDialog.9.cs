@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using FusePlayer.Localization;
 using FusePlayer.Services;
 
 namespace FusePlayer.Dialogs;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using FuseEngine.Data;
 using FusePlayer.Models;
 using FusePlayer.Services;
 using Microsoft.Data.Sqlite;

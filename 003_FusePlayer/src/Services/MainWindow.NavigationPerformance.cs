@@ -7,7 +7,6 @@ using System.Windows.Media;
 using Brush = System.Windows.Media.Brush;
 using Color = System.Windows.Media.Color;
 using Timer = System.Threading.Timer;
-using FuseEngine.Services;
 using FusePlayer.Models;
 using FusePlayer.Services;
 

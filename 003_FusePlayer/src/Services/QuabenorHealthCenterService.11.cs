@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using FusePlayer.Data;
 using FusePlayer.Models;
 using System.Text.Json;
 using System.Windows;

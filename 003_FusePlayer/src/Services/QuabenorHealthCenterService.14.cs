@@ -3,8 +3,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using FusePlayer.Models;
-using FusePlayer.Security;
-using FusePlayer.Utilities;
 
 namespace FusePlayer.Services;
 

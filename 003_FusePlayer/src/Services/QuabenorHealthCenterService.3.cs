@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using FusePlayer.Models;
-using FusePlayer.UI;
-using FusePlayer.ViewModels;
 
 namespace FusePlayer.Services;
 

@@ -1,8 +1,6 @@
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;
-using FusePlayer.App;
-using FusePlayer.Data;
 using FusePlayer.Models;
 
 namespace FusePlayer.Services;

@@ -12,6 +12,18 @@ using var displayElementScope = workerTaskElement is null ? null : BackgroundTas
 
 // Flags are matched anywhere in args, ignoring case, and the first mode tested wins when several
 // are given.
+if (Enumerable.Any(args, argument => string.Equals(argument, "--background", StringComparison.OrdinalIgnoreCase)))
+{
+    Environment.ExitCode = await QuabenorLibrary.LibraryHost.RunAsync();
+    return;
+}
+
+if (Enumerable.Any(args, argument => string.Equals(argument, "--shutdown", StringComparison.OrdinalIgnoreCase)))
+{
+    Environment.ExitCode = await QuabenorLibrary.LibraryHost.RequestShutdownAsync();
+    return;
+}
+
 if (Enumerable.Any(args, argument => string.Equals(argument, "--prepare-catalog", StringComparison.OrdinalIgnoreCase)))
 {
     Environment.ExitCode = await RunPrepareCatalogAsync();
@@ -110,7 +122,7 @@ static async Task<int> SyncTmdbMetadataAsync(string[] args)
         null,
         null,
         false,
-        element: BackgroundTaskElementResolver.FromArguments(args) ?? BackgroundTaskElementResolver.Library(GetOptionValue(args, "--sync-key") ?? string.Empty));
+        element: BackgroundTaskElementResolver.FromArguments(args) ?? BackgroundTaskElementResolver.Library(GetOptionValue(args, "--sync-key") ?? string.Empty, null));
     using var taskScope = task.EnterScope();
 
     // Publishes the task list every second, starting one second in. DisposeAsync in the outer

@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Threading;
 using Microsoft.Data.Sqlite;
 using FusePlayer.Models;
 

@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Data;
 using Microsoft.Data.Sqlite;
 using FusePlayer.Models;
-using SysCanvas = System.Windows.Controls.Canvas;
 
 namespace FusePlayer.Services;
 

@@ -4,7 +4,7 @@ using System.Text;
 
 namespace FusePlayer.Services;
 
-internal static class UiPerformanceTrace
+internal static partial class UiPerformanceTrace
 {
     internal static class Thresholds
     {
@@ -194,29 +194,6 @@ internal static class UiPerformanceTrace
     }
     internal static void Reaction(NavigationInteraction? interaction)
     { if (interaction is not null) Event("FIRST_REACTION", $"id={interaction.Id} elapsed_ms={Elapsed(interaction.Started):F1}"); }
-    internal static void RenderAndInteractive(NavigationInteraction? interaction, System.Windows.Threading.Dispatcher dispatcher)
-    {
-        if (interaction is null) return;
-        // The Render-priority callback marks the first frame. The nested ApplicationIdle callback
-        // runs only after the dispatcher has drained higher-priority work, and counts as fully
-        // interactive.
-        dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, () =>
-        {
-            // Stored on the interaction so the idle callback can report it in NAVIGATION_PERF.
-            interaction.FirstRenderMs = Elapsed(interaction.Started);
-            Event("FIRST_RENDER", $"id={interaction.Id} elapsed_ms={interaction.FirstRenderMs:F1} action={Clean(interaction.Action)}");
-            dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, () =>
-            {
-                var elapsed = Elapsed(interaction.Started);
-                Event("FULLY_INTERACTIVE", $"id={interaction.Id} elapsed_ms={elapsed:F1} action={Clean(interaction.Action)}");
-                Event("NAVIGATION_PERF", $"id={interaction.Id} action={Clean(interaction.Action)} screen={Clean(interaction.Screen)} " +
-                    $"first_render_ms={interaction.FirstRenderMs:F1} interactive_ms={elapsed:F1} duration_ms={elapsed:F1}");
-                Event("INTERACTIVE", $"id={interaction.Id} elapsed_ms={elapsed:F1} " +
-                    $"gc0={GC.CollectionCount(0)} gc1={GC.CollectionCount(1)} gc2={GC.CollectionCount(2)}");
-            });
-        });
-    }
-
     internal static double Elapsed(long started)
         => Stopwatch.GetElapsedTime(started).TotalMilliseconds;
 

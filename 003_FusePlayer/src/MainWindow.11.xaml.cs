@@ -38,22 +38,6 @@ namespace FusePlayer;
 public partial class MainWindow : Window, INotifyPropertyChanged
 {
     /// <summary>
-    /// Records a seek target with the tick at which it was issued. While one is set,
-    /// TryGetSkipperPosition reports no usable position.
-    /// </summary>
-    private sealed class InFlightSeek
-    {
-        public InFlightSeek(long target, long issuedAt)
-        {
-            Target = target;
-            IssuedAt = issuedAt;
-        }
-
-        public long Target { get; }
-        public long IssuedAt { get; }
-    }
-
-    /// <summary>
     /// True only while the startup screen is still a child of StartupRoot. It turns false once
     /// FinishStartupAsync or ShowStartupRecovery removes it.
     /// </summary>

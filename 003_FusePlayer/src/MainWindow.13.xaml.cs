@@ -181,8 +181,6 @@ public partial class MainWindow
     private MenuOptionPreferences _displayFilterOptions = new();
     private MenuOptionPreferences _librarySortOptions = new();
     private MenuOptionPreferences _playlistSortOptions = new();
-    private MediaRepository _mediaRepository;
-    private BackgroundTaskScheduler _backgroundTaskScheduler;
 
     /// <summary>
     /// Rebuilds saved menu preferences against the current option list. Stored keys are renamed

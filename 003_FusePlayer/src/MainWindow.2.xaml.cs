@@ -34,22 +34,11 @@ namespace FusePlayer;
 public partial class MainWindow : Window
 {
     private readonly List<string> _recentMedia;
-    private IReadOnlyList<CustomPlaylistData> _customPlaylists { get; }
-    private CustomPlaylistData? _selectedCustomPlaylist;
     private readonly List<MediaLibraryData> _mediaLibraries;
-    private MediaLibraryData? _selectedMediaLibrary { get; set; }
     private List<HomeSectionSettings> _homeSections = HomeSectionSettingsCatalog.Normalize(null);
     private SmartPlaylistService _smartPlaylistService = new();
-    private Dictionary<string, TmdbMediaMetadata> _libraryStableDetailMetadataByPath { get; } = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<MediaLibraryData, string[]> _libraryFileCache = new();
     private readonly Dictionary<MediaLibraryData, LibraryRecentBaselineEntry[]> _libraryRecentBaselineCache = new();
-    private HashSet<string> _libraryWatchedMedia { get; } = new(StringComparer.OrdinalIgnoreCase);
-    private Dictionary<string, MediaWatchProgressData> _libraryMediaProgress { get; } = new(StringComparer.OrdinalIgnoreCase);
-    private string[] _libraryAllFiles { get; set; } = Array.Empty<string>();
-    private Dictionary<string, TmdbMediaMetadata> _libraryFullMetadataByFile { get; } = new(StringComparer.OrdinalIgnoreCase);
-    private MediaRepository? _mediaRepository;
-
-    public ObservableCollection<PlaylistItem> Playlist { get; }
 
     private void ApplyCatalogueFileChange(MediaRepositoryChange change)
     {

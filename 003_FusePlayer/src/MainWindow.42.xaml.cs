@@ -72,14 +72,5 @@ public partial class MainWindow : Window
     internal sealed record MobileDetailPresentation(string Title, string Rating, string Type);
     internal sealed record MobileMediaLaunch(MediaLibraryData Library, string Path);
 
-    /// <summary>
-    /// Every member is a bool, so record equality compares the whole state by value.
-    /// </summary>
-    internal sealed record MobileDiagnosticState(
-        bool Ready,
-        bool Closing,
-        bool Available,
-        bool Paused,
-        bool Stopped);
 
 }

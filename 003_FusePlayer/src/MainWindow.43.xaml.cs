@@ -57,14 +57,6 @@ namespace FusePlayer;
 
 public partial class MainWindow
 {
-    internal sealed record MobileVideoConsole(
-        MobileResumePreview? Preview,
-        string PreviousPath,
-        string NextPath,
-        int RewindSeconds,
-        int ForwardSeconds,
-        long ProgressRevision);
-
     /// <summary>
     /// A class with plain fields, so every holder of the same instance sees each update to these
     /// values.
@@ -109,6 +101,10 @@ public partial class MainWindow
         double Height,
         TmdbMediaMetadata? Metadata = null);
 
+    /// <summary>
+    /// Records a seek target with the tick at which it was issued. While one is set,
+    /// TryGetSkipperPosition reports no usable position.
+    /// </summary>
     private sealed record InFlightSeek(
         MpvMedia Media,
         long Target,

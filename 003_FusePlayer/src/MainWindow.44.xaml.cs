@@ -66,7 +66,6 @@ public partial class MainWindow : Window
         internal Task Work { get; set; } = Task.CompletedTask;
     }
 
-    private sealed record SkipperBinding(MpvMedia Media, SkipperFile File, long Length);
     private sealed record StartupHomeGeometry(
         Rect Client,
         uint Dpi,

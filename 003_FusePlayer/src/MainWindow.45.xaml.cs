@@ -153,40 +153,5 @@ namespace FusePlayer
             string Title,
             string Subtitle,
             int? FileMatchRank = null);
-
-        private sealed partial record LibraryHomeMediaEntry
-        {
-            /// <summary>
-            /// Callers that pass only the first four arguments get a Media entry with SeriesTmdbId
-            /// 0 and a null SourcePath, SeasonNumber and CardState.
-            /// </summary>
-            public LibraryHomeMediaEntry(
-                MediaLibraryData Library,
-                string Path,
-                TmdbMediaMetadata Metadata,
-                DateTime ActivityUtc,
-                string SourcePath = null,
-                LibrarySelectionKind SelectionKind = LibrarySelectionKind.Media,
-                int SeriesTmdbId = 0,
-                int? SeasonNumber = null,
-                LibraryHomeCardState CardState = null)
-            {
-                this.Library = Library;
-                this.Path = Path;
-                this.Metadata = Metadata;
-                this.ActivityUtc = ActivityUtc;
-                this.SourcePath = SourcePath;
-                this.SelectionKind = SelectionKind;
-                this.SeriesTmdbId = SeriesTmdbId;
-                this.SeasonNumber = SeasonNumber;
-                this.CardState = CardState;
-            }
-
-            public MediaLibraryData Library { get; init; }
-
-            public string Path { get; init; }
-
-            public TmdbMediaMetadata Metadata { get; init; }
-        }
     }
 }

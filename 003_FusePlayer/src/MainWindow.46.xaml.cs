@@ -38,18 +38,19 @@ public partial class MainWindow : Window
 {
     /// <summary>
     /// Record equality compares every component, so entries with the same path still differ if any
-    /// other field differs, including CardState.
+    /// other field differs, including CardState. Callers that pass only the first four arguments
+    /// get a Media entry with SeriesTmdbId 0 and a null SourcePath, SeasonNumber and CardState.
     /// </summary>
     private sealed record LibraryHomeMediaEntry(
         MediaLibraryData Library,
         string Path,
         TmdbMediaMetadata? Metadata,
         DateTime ActivityUtc,
-        string SourcePath,
-        LibrarySelectionKind SelectionKind,
-        int SeriesTmdbId,
-        int? SeasonNumber,
-        LibraryHomeCardState CardState);
+        string SourcePath = null,
+        LibrarySelectionKind SelectionKind = LibrarySelectionKind.Media,
+        int SeriesTmdbId = 0,
+        int? SeasonNumber = null,
+        LibraryHomeCardState CardState = null);
     /// <summary>
     /// The four element references are fixed at construction; only the contents of RenderedCards
     /// can change afterwards.

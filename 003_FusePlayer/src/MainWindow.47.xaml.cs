@@ -745,7 +745,7 @@ namespace FusePlayer
             }
         }
 
-        private sealed class RenameCatalogueScope
+        private sealed partial class RenameCatalogueScope
         {
             public MainWindow.RenameCataloguePlan snapshot;
 

@@ -26,10 +26,7 @@ public partial class MainWindow : Window
     private volatile bool _mediaRenameRecoveryPending;
     private IReadOnlyList<PhysicalRenameOperation> _activeRenamePaths = Array.Empty<PhysicalRenameOperation>();
     private FileSystemWatcher? _seasonArtworkWatcher;
-    private readonly Dictionary<MediaLibraryData, string[]> _libraryFileCache;
     private readonly Dictionary<int, IReadOnlyList<TmdbSeriesEpisodeMetadata>> _libraryDetailEpisodesBySeason;
-    private MediaLibraryData? _selectedMediaLibrary { get; set; }
-    private IReadOnlyList<TmdbSeriesSeasonMetadata> _libraryDetailSeasons { get; set; } = [];
     private MediaRepository _mediaRepository;
     private readonly QuabenorOperationJournal _operationJournal;
     private string? _lastPreOperationBackupId;

@@ -1,3 +1,6 @@
+using System.Data;
+using System.IO;
+using FusePlayer.Models;
 using FusePlayer.Services;
 
 namespace FusePlayer;
@@ -331,9 +334,9 @@ public partial class MainWindow {
     /// </summary>
     private static bool IsCustomSeriesPlaybackPath(string path, FusePlayer.Models.TmdbMediaMetadata? metadata,
                                                           FusePlayer.Models.MediaLibraryData library) {
-        if (HasSeriesOrganization(path, metadata, library) ||
-            LocalEpisodeStructure.TrySeason(path, out _)) return false;
-        return GetCustomLocalSeasonFolder(path, library, GetLibrarySeriesDisplayGroupKey(path, metadata, true, library)) != null;
+        if (HasSeriesOrganization(path, metadata, library)) return false;
+        return LocalEpisodeStructure.TrySeason(path, out _) is false &&
+               GetCustomLocalSeasonFolder(path, library, GetLibrarySeriesDisplayGroupKey(path, metadata, true, library)) != null;
     }
 
     /// <summary>
@@ -360,8 +363,7 @@ public partial class MainWindow {
     /// before indexing Playlist.
     /// </summary>
     private bool HasSeriesAutomaticPlaybackPolicy =>
-        _catalogSeriesQueue ||
-        _currentIndex >= 0 && _currentIndex < Playlist.Count &&
+        _catalogSeriesQueue || _currentIndex >= 0 && _currentIndex < Playlist.Count &&
         _currentPlaybackContext is { IsEpisode: true } &&
         MediaLocationsMatch(_currentPlaybackContext.FilePath, Playlist[_currentIndex].Location);
 }

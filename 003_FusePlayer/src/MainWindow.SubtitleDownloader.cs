@@ -14,7 +14,7 @@ namespace FusePlayer;
 
 public partial class MainWindow
 {
-    private sealed class RenameCatalogueScope
+    private sealed partial class RenameCatalogueScope
     {
         public MainWindow owner;
         public MediaLibraryData[] owners;

@@ -35,8 +35,6 @@ internal sealed partial class RenameManagerDialog : Window
         public override string ToString() => RenameManagerDialog.L(Name);
     }
 
-    private sealed partial record OptionTab(WpfButton Button, WpfText Label, WpfText Dot, string Caption);
-
     private sealed record PreviewLine(MediaRenameRow Row, FusePlayer.Services.MediaRenameFolderMember? Member = null)
     {
         public bool IsOperation => Member is null;

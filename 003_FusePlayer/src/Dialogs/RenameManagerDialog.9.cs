@@ -12,11 +12,6 @@ namespace FusePlayer.Dialogs;
 
 internal sealed partial class RenameManagerDialog : Window
 {
-    /// <summary>
-    /// An item counts as a series source only if it is in the Videos category and its probed kind
-    /// is Video.
-    /// </summary>
-    private static bool IsSeriesSource(MediaRenameCandidate item) => item.Category == RenameLibraryCategory.Videos && item.Kind == FfprobeService.MediaKind.Video;
     private static MediaRenameEngine.MediaRenameCustomChoices DefaultCustomChoices(IEnumerable<MediaRenameCandidate> items)
     {
         // Only items in the Videos category decide the defaults. Other categories are ignored.
@@ -30,8 +25,6 @@ internal sealed partial class RenameManagerDialog : Window
         TextBlock Label,
         TextBlock? Dot,
         string Caption);
-
-    private sealed record TemplateValueField(Grid Group, TextBox Value, TextBox Digits, Button Reset);
 
     private void OpenModelGuide()
     {
@@ -170,96 +163,5 @@ internal sealed partial class RenameManagerDialog : Window
         selection.SelectedItem = family;
         window.ShowDialog();
         TaskbarFlash.Cancel(this);
-    }
-    private void EditFormatVariable(string key)
-    {
-        // First throws if no variable of the active library has this key.
-        var variable = VariablesForFamily(ActiveLibraryKey).First(item => item.Key == key);
-        var editable = MediaRenameService.CanCustomizeTokenText(key);
-        // Previously stored text takes precedence over the variable's default.
-        var current = _tokenText.TryGetValue(key, out var stored) ? stored : variable.Default;
-        var panel = DialogPanel(12);
-        var window = SecondaryDialogWindow.Create(this, "Variable de nom", "Motif de nom");
-        window.Width = 580;
-        window.ResizeMode = ResizeMode.NoResize;
-        // The box starts checked only when the token can be customized and its stored flag is
-        // true.
-        var useCustom = new CheckBox { IsChecked = editable && _tokenCustom.TryGetValue(key, out var custom) && custom, Content = L("Remplacer par un texte fixe"), IsEnabled = editable, Margin = new Thickness(0, -8, 0, 0) };
-        var text = new TextBox { Text = current, IsEnabled = editable && _tokenCustom.TryGetValue(key, out var customised) && customised, ToolTip = "Dans [ ... ], ce texte apparaît uniquement si toutes les variables requises sont disponibles." };
-        var error = new TextBlock { Text = L("Saisissez un texte non vide, sans caractère réservé, accolade ou point final."), Foreground = System.Windows.Media.Brushes.Firebrick, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
-        var save = CompactButton(L("Enregistrer"));
-        var cancel = CompactButton("Annuler");
-        cancel.Click += (_, _) => window.DialogResult = false;
-        void Validate()
-        {
-            // Even when the box is checked, the text stays disabled unless the token can be
-            // customized.
-            text.IsEnabled = editable && useCustom.IsChecked == true;
-            // A check runs only when the text box is enabled. Whitespace-only text, invalid
-            // file-name characters and braces, which the pattern syntax uses for variables, are
-            // rejected. So is a trailing space or period, which Windows does not keep at the end
-            // of a file name.
-            var invalid = text.IsEnabled && (string.IsNullOrWhiteSpace(text.Text) || text.Text.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || text.Text.IndexOfAny(['{', '}']) >= 0 || text.Text.EndsWith(' ') || text.Text.EndsWith('.'));
-            error.Text = invalid ? L("Saisissez un texte non vide, sans caractère réservé, accolade ou point final.") : ""; save.IsEnabled = !invalid;
-        }
-        useCustom.Checked += (_, _) => Validate(); useCustom.Unchecked += (_, _) => Validate(); text.TextChanged += (_, _) => Validate();
-        save.Click += (_, _) => window.DialogResult = true;
-        panel.Children.Add(Label($"Variable : {variable.Syntax}"));
-        foreach (var value in new[] { variable.Label, variable.Description, "Valeur actuelle : " + current, "Valeur affichée dans l’aperçu ou vide s’il n’y a pas de valeur S01 / non déterminé à partir de Rie + Owari / [Titre] [Date] n’affiche pas Date Inconnue mais [Titre] / {title} - [{episodeTitle} - {rejectedInformation}] {tv3} ↦ Titre - Événement - TV3. Vous pouvez cependant ajouter une partie Provider/WEB. Elle apparaîtra uniquement lorsque la valeur de la variable provider commence par « [Provider ». Astuce : utilisez toujours l’« overloaded equality ». / Texte obligatoire pendant l’exportation." }) panel.Children.Add(Label(value));
-        panel.Children.Add(useCustom); panel.Children.Add(text); panel.Children.Add(error); panel.Children.Add(DialogActions(window, save, cancel));
-        // Runs once before showing the window, so the error text and Save's enabled state match
-        // the initial values.
-        Validate();
-        window.Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 500 };
-        // Cancelling or closing the window stores nothing.
-        if (window.ShowDialog() != true) { TaskbarFlash.Cancel(this); return; }
-        // Only Validate blocks leading spaces, so they can pass it and are removed here by Trim.
-        _tokenCustom[key] = useCustom.IsChecked == true; _tokenText[key] = text.Text.Trim();
-        // The pattern is replaced by this variable alone, and the preset switches to the custom
-        // entry with a null Id. First throws if that entry is missing from _presets.
-        _text["pattern"].Text = variable.Syntax; ((Selector)_preset).SelectedItem = _presets.First(item => item.Value == MediaRenamePreset.Custom && item.Id == null);
-        // Preferences are saved before the preview is invalidated and the summary refreshed.
-        RefreshTokenInput(); SavePreferences(); AlbumRenamePreview.Invalidate(); UpdateSummary();
-        TaskbarFlash.Cancel(this);
-    }
-    private void CloseOptions(bool apply)
-    {
-        if (_activeOption is null) return;
-        var confirmTab = _activeOption;
-        // The tab is copied before _activeOption is cleared because this focus call runs later, at
-        // Input priority, once the overlay has collapsed. By then the field is already null.
-        Dispatcher.BeginInvoke(() => OptionTabButton(confirmTab)?.Focus(), System.Windows.Threading.DispatcherPriority.Input);
-        _optionViews[_activeOption].Visibility = Visibility.Collapsed;
-        _activeOption = null;
-        UpdateOptionTabs();
-        _optionOverlay.Visibility = Visibility.Collapsed;
-        if (apply)
-        {
-            // When validation fails, the method returns before saving or refreshing the preview,
-            // though the panel has already been closed above.
-            if (!ValidateOptions()) return;
-            SavePreferences(); AlbumRenamePreview.Invalidate(); UpdateSummary();
-        }
-        else
-        {
-            // Discarding rewrites the controls from CurrentCustomChoices, which drops unapplied
-            // edits.
-            var current = CurrentCustomChoices();
-            // The finally block guarantees _loading is cleared even if one of the assignments
-            // throws.
-            _loading = true;
-            try
-            {
-                foreach (var pair in _customTypeChecks) pair.Value.IsChecked = current.Types.Contains(pair.Key);
-                foreach (var pair in _customMetadataChecks) pair.Value.IsChecked = current.Metadata.Contains(pair.Key);
-                // Ignored words are joined with ", " to build the text shown in the field.
-                _text["customIgnore"].Text = string.Join(", ", current.IgnoredWords);
-                _text["customGroups"].Text = current.MultiEpisodeGroups;
-                _text["customSingles"].Text = current.SingleEpisodeValues;
-                RefreshNumberRangeEditorFromText();
-                UpdateCustomSelectorState();
-            }
-            finally { _loading = false; }
-        }
     }
 }

@@ -367,6 +367,4 @@ internal static partial class LocalAccounts
             $"owner=false count={committed.Count}");
         return committed.ToArray();
     }
-
-    internal sealed partial record MobileMedia(string Id, string Title, string Year);
 }

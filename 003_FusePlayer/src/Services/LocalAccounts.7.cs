@@ -73,6 +73,9 @@ internal static partial class LocalAccounts
         LibraryHomeSnapshotStore Store,
         string CurrentConfiguration);
 
+    /// <summary>
+    /// Sections is also an array, so page equality depends on array identity rather than contents.
+    /// </summary>
     internal sealed partial record MobileHomePage(
         bool OwnerHome, MobileHomeSection[] Sections, bool Cached = false);
 }

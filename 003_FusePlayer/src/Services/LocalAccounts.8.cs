@@ -15,15 +15,6 @@ namespace FusePlayer.Services;
 
 internal static partial class LocalAccounts
 {
-    internal sealed partial record MobileSearchHit(
-        string Id,
-        string Title,
-        string Year,
-        string LibraryId,
-        string LibraryName,
-        string Cover,
-        MobileWatchBadge WatchBadge);
-
     /// <summary>
     /// NextOffset is nullable, so readers must handle a page without one.
     /// </summary>
@@ -67,10 +58,4 @@ internal static partial class LocalAccounts
         MobileEpisode[] Items,
         int? NextOffset,
         int Offset);
-
-    internal sealed partial record MobileSeries(
-        MobileSeason[] Seasons,
-        MobileWatchBadge WatchBadge,
-        string ContinueLabel,
-        MobileEpisodePage Page);
 }

@@ -15,10 +15,6 @@ internal static partial class LocalAccounts
     /// </summary>
     internal sealed record MobileHomeSection(string Id, string Title, MobileHomeCard[] Items);
     /// <summary>
-    /// Sections is also an array, so page equality depends on array identity rather than contents.
-    /// </summary>
-    internal sealed record MobileHomePage(bool OwnerHome, MobileHomeSection[] Sections, bool Cached);
-    /// <summary>
     /// ProgressPercent is nullable, which keeps an absent value separate from zero.
     /// </summary>
     internal sealed record MobileHomeCard(

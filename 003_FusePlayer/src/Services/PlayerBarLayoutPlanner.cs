@@ -1,10 +1,6 @@
 namespace FusePlayer.Services;
 
-public enum PlayerCommandZone { Left, Center, Right }
-
 public readonly record struct PlayerCommandMeasure(string Id, PlayerCommandZone Zone, double Width, double MinimumWidth, double Height = 34, bool Flexible = false, bool FillAvailableWidth = false, bool AnchorToCenter = false);
-public readonly record struct PlayerCommandPlacement(string Id, PlayerCommandZone Zone, double X, double Y, double Width, double Height);
-public sealed record PlayerBarLayoutPlan(double BarWidth, double BarHeight, string Mode, double Gap, double CenterStripX, double RequiredCenterWidth, IReadOnlyList<PlayerCommandPlacement> Placements);
 
 public static class PlayerBarLayoutPlanner
 {

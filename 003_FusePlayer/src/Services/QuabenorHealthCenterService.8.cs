@@ -8,7 +8,6 @@ namespace FusePlayer.Services;
 
 sealed partial class QuabenorHealthCenterService
 {
-    private sealed partial record ActorSyncCheckpoint;
     /// <summary>
     /// A target starts unsaved, with an empty Outcome and Error, unless values are passed in.
     /// </summary>

@@ -265,8 +265,6 @@ internal static partial class QuabenorMobileApi
     }
 
     internal sealed record ManualProofRequest(string Nonce);
-    internal sealed partial record ManualPairingRequest(
-        string Authorization, string DeviceName);
 
     /// <summary>
     /// After undo the reply shows Before. Before apply there is no After, so it falls back to

@@ -14,14 +14,6 @@ namespace FusePlayer.Services;
 
 internal static partial class QuabenorMobileApi
 {
-    internal sealed record MobileVideoProgressRequest(long PositionMilliseconds, long DurationMilliseconds, bool Completed)
-    {
-        /// <summary>
-        /// Not a positional parameter, so it stays 0 unless an initializer or deserialization sets
-        /// it.
-        /// </summary>
-        public long Sequence { get; init; }
-    }
     private sealed class MobileVideoConversion(string session,string library,(string original,long size,DateTime stamp)original,MobileVideoPresentation presentation,long duration)
     {
         public string Session=>session;

@@ -6,9 +6,10 @@ namespace FusePlayer.Services;
 
 /// <summary>
 /// The local channel of the resident QuabenorLibrary host (--background) and its clients
-/// (--shutdown and the app's LibraryHostStartupClient). There is one host per data root, so one
-/// per user: the lock file lies in the data root and the pipe name is derived from its path. A
-/// request is one line and the answer is one line.
+/// (--shutdown and the app's LibraryHostStartupClient). There is one host per user: the lock file
+/// lies in the user's AppDataRoot and the pipe name is derived from that path. AppDataRoot rather
+/// than Root, because a portable Root is found beside each program and the app and the worker stand
+/// in different folders. A request is one line and the answer is one line.
 /// </summary>
 internal static class LibraryHostChannel
 {
@@ -21,24 +22,24 @@ internal static class LibraryHostChannel
     private static readonly UTF8Encoding Utf8 = new(false);
 
     /// <summary>
-    /// Windows names pipes machine-wide, so the name carries a hash of this user's data root. The
+    /// Windows names pipes machine-wide, so the name carries a hash of this user's AppDataRoot. The
     /// case is folded because Windows paths ignore it.
     /// </summary>
     internal static string PipeName =>
         "Quabenor.LibraryHost." + Convert.ToHexString(SHA256.HashData(Utf8.GetBytes(
-            Path.GetFullPath(StorageRootService.Root).ToUpperInvariant())))[..16];
+            Path.GetFullPath(StorageRootService.AppDataRoot).ToUpperInvariant())))[..16];
 
     /// <summary>
     /// Held open without sharing by the running host for its whole life; the system releases it
     /// when the host ends, even when it is killed.
     /// </summary>
-    internal static string LockPath => Path.Combine(StorageRootService.Root, "library-host.lock");
+    internal static string LockPath => Path.Combine(StorageRootService.AppDataRoot, "library-host.lock");
 
     internal static FileStream? TryAcquireHostLock()
     {
         try
         {
-            Directory.CreateDirectory(StorageRootService.Root);
+            Directory.CreateDirectory(StorageRootService.AppDataRoot);
             return new FileStream(LockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         }
         catch (IOException)

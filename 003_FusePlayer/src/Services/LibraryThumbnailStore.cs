@@ -102,7 +102,8 @@ public static class LibraryThumbnailStore
 	        IEnumerable<TmdbMediaMetadata> metadata,
 	        IProgress<string>? progress = null,
 	        CancellationToken cancellationToken = default,
-	        bool includeProfiles = true)
+	        bool includeProfiles = true,
+	        bool forceRefresh = false)
     {
 	        CachePolicy policy = CacheProfileService.Current;
 	        int[] posterWidths = policy.PrepareMultipleThumbnailSizes ? PosterWidths : [PosterWidths[0]];
@@ -151,6 +152,8 @@ public static class LibraryThumbnailStore
 	                // Reported before and after each variant so the shown path matches the work in
 	                // progress.
 	                BackgroundTaskScheduler.Shared.ReportCurrentWork("Préparation des miniatures", completed, total, "variantes", path);
+	                // A forced refresh drops the existing copy so that it is drawn again.
+	                if (forceRefresh) TryDelete(BuildPath(path, width));
 	                EnsureThumbnail(path, width);
 	                BackgroundTaskScheduler.Shared.ReportCurrentWork("Préparation des miniatures", ++completed, total, "variantes", path);
 	            }

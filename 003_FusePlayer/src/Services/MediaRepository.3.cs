@@ -225,6 +225,14 @@ WHERE playlist_id=$playlist AND COALESCE(media_id,'')=$expectedMedia
             return true;
         }
 
+        /// <summary>SQLite's schema cookie, which changes with every change of the schema.</summary>
+        private static long SchemaVersion(SqliteConnection connection)
+        {
+            using var command = connection.CreateCommand();
+            command.CommandText = "PRAGMA schema_version;";
+            return Convert.ToInt64(command.ExecuteScalar(), System.Globalization.CultureInfo.InvariantCulture);
+        }
+
         private static void BindPlaylistRepair(SqliteCommand command,
             string playlistId, string? expectedMediaId, string expectedLocation,
             string authoritativeMediaId, string authoritativePath)
@@ -271,6 +279,28 @@ WHERE playlist_id=$playlist AND COALESCE(media_id,'')=$expectedMedia
             integrity.CommandText = deep ? "PRAGMA integrity_check(1);" : "PRAGMA quick_check(1);";
             var integrityResult = targeted ? "ok" : integrity.ExecuteScalar()?.ToString()
                 ?? "Aucun résultat de vérification SQLite";
+            // A targeted capture inserts its filter before the statement's closing semicolon; a
+            // full capture reads every row.
+            List<T> Query<T>(SqliteConnection source, string sql, Func<SqliteDataReader, T> read, string? filter)
+            {
+                using var command = source.CreateCommand();
+                command.Transaction = transaction;
+                command.CommandText = targeted && filter is not null
+                    ? sql.TrimEnd().TrimEnd(';') + "\n" + filter + ";"
+                    : sql;
+                if (command.CommandText.Contains("$person", StringComparison.Ordinal))
+                    command.Parameters.AddWithValue("$person", personId ?? 0);
+                if (command.CommandText.Contains("$media", StringComparison.Ordinal))
+                    command.Parameters.AddWithValue("$media", mediaId ?? string.Empty);
+                var rows = new List<T>();
+                using var reader = command.ExecuteReader();
+                while (reader.Read())
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    rows.Add(read(reader));
+                }
+                return rows;
+            }
             var entities = Query(connection, "SELECT media_id,file_path FROM media_entities;",
                 reader => new HealthMediaEntity(reader.GetString(0), reader.GetString(1)),
                 "WHERE " + mediaFilter);
@@ -327,6 +357,10 @@ WHERE c.type='object' AND CAST(json_extract(
                     "AND m." + mediaFilter)
                 .GroupBy(item => (item.Path.ToUpperInvariant(), item.PersonId))
                 .ToDictionary(group => group.Key, group => group.First());
+            // A cast row takes its name, character and portrait from the payload when it has them.
+            HealthCast ReadHealthCast(SqliteDataReader reader) =>
+                castDetails.TryGetValue((reader.GetString(0).ToUpperInvariant(), reader.GetInt32(1)), out var detail)
+                    ? detail : new HealthCast(reader.GetString(0), reader.GetInt32(1));
             var cast = Query(connection,
                 "SELECT file_path,person_id FROM media_cast;",
                 ReadHealthCast, mediaId is null ? "WHERE person_id=$person" : "WHERE 0");

@@ -183,6 +183,13 @@ public sealed partial class MediaRepository
         return contexts;
     }
 
+    /// <summary>A text column, empty when it is NULL.</summary>
+    private static string Text(SqliteDataReader reader, int ordinal) =>
+        reader.IsDBNull(ordinal) ? string.Empty : Convert.ToString(reader.GetValue(ordinal), System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
+
+    private static int? Null(SqliteDataReader reader, int ordinal) =>
+        reader.IsDBNull(ordinal) ? null : reader.GetInt32(ordinal);
+
     private static string FirstPlaybackTitle(string indexedTitle, string payloadTitle)
     {
         // The indexed title wins when it has any non-blank text. The result is empty when both

@@ -20,9 +20,9 @@ public sealed partial class MediaRepository
     private readonly TmdbPersonStore _people;
     private readonly LibraryIndexStore _libraries;
     private IReadOnlyDictionary<string, TmdbMediaMetadata>? _all;
-    private (DateTime Timestamp, long Size) _revision;
+    private (DateTime Modified, long Length) _revision;
     private bool _revisionLoaded;
-    private (DateTime Timestamp, long Size) _observedRevision;
+    private (DateTime Modified, long Length) _observedRevision;
     private bool _observedRevisionLoaded;
     public Dictionary<string, MediaWatchProgressData> LiveProgress { get; } = new(StringComparer.OrdinalIgnoreCase);
     public List<CustomPlaylistData> LivePlaylists { get; } = [];
@@ -52,7 +52,7 @@ public sealed partial class MediaRepository
     public int PrepareCatalogCastIndex() => _store.PrepareCatalogCastIndex();
     public void MarkCatalogThumbnailsReady() => _store.MarkCatalogThumbnailsReady();
     public IReadOnlyList<string> LoadCatalogPaths() => _store.LoadCatalogPaths();
-    public (DateTime Timestamp, long Size) GetMetadataFileStamp() => _store.GetMetadataFileStamp();
+    public (DateTime Timestamp, long Length) GetMetadataFileStamp() => _store.GetMetadataFileStamp();
 
     /// <summary>
     /// The token changes when the metadata revision, the watch history epoch, the newest watch

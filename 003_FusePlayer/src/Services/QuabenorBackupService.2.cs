@@ -61,7 +61,6 @@ public sealed partial class QuabenorBackupService
     };
 
     public static bool RestorationAppliedThisProcess { get; private set; }
-    public static bool RestorationInProgress { get; private set; }
     private static string? _restoringSnapshotPath;
     /// <summary>
     /// True while any backup, restore or import holds the gate, or while an import is applying.

@@ -140,11 +140,6 @@ private async Task<QuabenorHealthIssue[]> RefreshMediaDiagnosticAsync(string med
 }
 
     /// <summary>
-    /// Only the listed rules qualify, and only for fully qualified paths.
-    /// </summary>
-    internal static bool CanRemoveMetadata(QuabenorHealthIssue issue) => Path.IsPathFullyQualified(issue.Path)
-        && issue.Rule is "library-reference-orphan" or "progress-identity-orphan" or "metadata-without-identity" or "media-relocation-possible" or "progress-file-orphan" or "cast-media-orphan" or "media-file-missing" or "media-relocation-incomplete";
-    /// <summary>
     /// The hash is uppercase hex of SHA-256 over the JSON form, so it changes whenever the
     /// serialized shape or property order changes.
     /// </summary>

@@ -39,7 +39,7 @@ public sealed class TmdbMetadataStore
     /// change token rather than a real time. Clamping keeps the DateTime constructor from throwing
     /// on negative or oversized values. Otherwise the stamp of the legacy JSON file is returned.
     /// </summary>
-    public (DateTime UtcTime, long Length) GetMetadataFileStamp()
+    public (DateTime Modified, long Length) GetMetadataFileStamp()
     {
         try
         {

@@ -407,8 +407,7 @@ public sealed class MpvPlayer : IDisposable
     }
 
     /// <summary>
-    /// Draws the video into the given native window (mpv's "wid"). A change while a video plays
-    /// recreates the video output so it moves to the new window.
+    /// Draws the video into the given native window (mpv's "wid").
     /// </summary>
     public void AttachWindow(nint hwnd)
     {
@@ -420,9 +419,11 @@ public sealed class MpvPlayer : IDisposable
         var window = (long)hwnd;
         Check(MpvNative.mpv_set_property_int64(Handle, "wid", MpvNative.FormatInt64, ref window), "wid");
         _window = hwnd;
-        if (VideoTrackCount > 0 && GetString("vo") is { Length: > 0 } vo)
+        // mpv reads "wid" when it creates the video output: a video that plays is turned off and
+        // on again so that its output is created in the new window.
+        if (GetString("vid") is { } video && ParseTrackId(video) >= 0 && SetString("vid", "no"))
         {
-            SetString("vo", vo);
+            SetString("vid", video);
         }
     }
 

@@ -238,8 +238,9 @@ ON CONFLICT(sync_key) DO UPDATE SET
     /// counters.
     /// </summary>
     public void SetStage(string stage, string status, int total = 0,
-        int completed = 0, int errors = 0)
+        int processed = 0, int failed = 0)
     {
+        int completed = processed, errors = failed;
         using SqliteConnection connection = QuabenorCatalogDatabase.OpenConnection();
         EnsureSchema(connection);
         using SqliteTransaction transaction = connection.BeginTransaction();
@@ -372,6 +373,32 @@ ON CONFLICT(sync_key,person_id,language) DO UPDATE SET
             $"key={_key} completed={completed} total={total} batch={successful.Count}");
         BackgroundSchedulerTrace.Event("SYNC_ITEMS_REMAINING",
             $"key={_key} remaining={Math.Max(0, total - completed)}");
+    }
+
+    /// <summary>
+    /// Records one actor as it finishes: Completed when its details were cached whole, else Failed
+    /// with the error (or the note that the details are incomplete). The caller gives no language,
+    /// so the row is kept under the empty language.
+    /// </summary>
+    public void RecordActorResult(int personId, TmdbPersonCacheResult? result, string? error = null)
+    {
+        var completed = result?.Complete == true;
+        using SqliteConnection connection = QuabenorCatalogDatabase.OpenConnection();
+        EnsureSchema(connection);
+        using SqliteCommand command = connection.CreateCommand();
+        command.CommandText = """
+INSERT INTO tmdb_sync_actors(sync_key,person_id,language,status,error,updated_ticks)
+VALUES($key,$person,'',$status,$error,$now)
+ON CONFLICT(sync_key,person_id,language) DO UPDATE SET
+    status=excluded.status,error=excluded.error,updated_ticks=excluded.updated_ticks;
+""";
+        command.Parameters.AddWithValue("$key", _key);
+        command.Parameters.AddWithValue("$person", personId);
+        command.Parameters.AddWithValue("$status", completed ? "Completed" : "Failed");
+        command.Parameters.AddWithValue("$error", completed ? "" : error ?? "Fiche acteur incomplète");
+        command.Parameters.AddWithValue("$now", DateTime.UtcNow.Ticks);
+        command.ExecuteNonQuery();
+        BackgroundSchedulerTrace.Event("SYNC_ACTOR_RESULT", $"key={_key} person={personId} status={(completed ? "Completed" : "Failed")}");
     }
 
     /// <summary>

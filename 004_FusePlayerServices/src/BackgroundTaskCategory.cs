@@ -12,4 +12,9 @@ internal enum BackgroundTaskCategory
     Completed,
     Cancelled,
     Unknown,
+    Queued,
+    Waiting,
+    Preparing,
+    Running,
+    AttentionRequired,
 }

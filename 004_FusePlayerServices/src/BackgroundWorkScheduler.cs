@@ -9,11 +9,13 @@ internal enum BackgroundResource
     Network,
     Playback,
     Coordination,
+    DatabaseRead,
 }
 
 /// <summary>
 /// Values are implicit, Interaction 0 through PlaybackPrefetch 8, so reordering members renumbers
-/// them.
+/// them. Explicit through Warm came later, at the end, so stored values keep their meaning; the
+/// scheduler ranks urgency on its own.
 /// </summary>
 internal enum BackgroundWorkPriority
 {
@@ -26,4 +28,9 @@ internal enum BackgroundWorkPriority
     LocalDataCompletion,
     PlaybackCritical,
     PlaybackPrefetch,
+    Explicit,
+    Active,
+    Library,
+    Normal,
+    Warm,
 }

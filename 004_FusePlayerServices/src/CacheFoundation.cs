@@ -14,6 +14,9 @@ internal enum CacheProfile
     Balanced,
     SpaceSaving,
     Custom,
+    Bypass,
+    Minimum,
+    Standard,
 }
 
 /// <summary>

@@ -247,6 +247,53 @@ VALUES($key, $ordinal, $path, $mediaId, $length, $created, $added);
         }
     }
 
+    /// <summary>
+    /// The stored file list, only while the library's folders still match the stored signature;
+    /// files gone from disk are left out.
+    /// </summary>
+    public bool TryLoad(MediaLibraryData library, out string[] files) =>
+        TryLoadCatalog(library, validateSignature: true, out files);
+
+    /// <summary>
+    /// The stored file list as saved, without touching the library's folders or files.
+    /// </summary>
+    public bool TryLoadFast(MediaLibraryData library, out string[] files) =>
+        TryLoadCatalog(library, validateSignature: false, out files);
+
+    /// <summary>
+    /// The stored file list even when the folders changed since it was saved, less the files gone
+    /// from disk: a usable list while a new scan runs.
+    /// </summary>
+    public bool TryLoadStale(MediaLibraryData library, out string[] files) =>
+        TryLoadCatalog(library, validateSignature: false, out files, dropMissing: true);
+
+    /// <summary>
+    /// Stores the library's file list with the current signature of its folders.
+    /// </summary>
+    public void Save(MediaLibraryData library, IReadOnlyCollection<string> files) =>
+        SaveCatalog(library, files, BuildSourceSignature(library), DateTime.UtcNow);
+
+    /// <summary>
+    /// True when an index row is stored for the library; false too when the database cannot be
+    /// read.
+    /// </summary>
+    public static bool Exists(MediaLibraryData library)
+    {
+        try
+        {
+            using var connection = QuabenorCatalogDatabase.OpenConnection();
+            using var command = connection.CreateCommand();
+            command.CommandText = "SELECT COUNT(*) FROM library_indexes WHERE library_key = $key;";
+            command.Parameters.AddWithValue("$key", GetLibraryKey(library));
+            return Convert.ToInt64(command.ExecuteScalar()) > 0;
+        }
+        catch (Exception exception) when (exception is SqliteException or IOException
+            or UnauthorizedAccessException)
+        {
+            return false;
+        }
+    }
+
     public static LibraryRecentBaselineEntry CreateRecentBaselineEntry(string path)
     {
         return MediaIdentityService.Shared.CreateBaselineEntry(path, default);
@@ -255,12 +302,13 @@ VALUES($key, $ordinal, $path, $mediaId, $length, $created, $added);
     /// <summary>
     /// Returns false when there is no row, when validation is on and the stored signature no longer
     /// matches the folders on disk, or on failure. Validation also drops files that no longer
-    /// exist.
+    /// exist, unless dropMissing says otherwise.
     /// </summary>
     private static bool TryLoadCatalog(
         MediaLibraryData library,
         bool validateSignature,
-        out string[] files)
+        out string[] files,
+        bool? dropMissing = null)
     {
         files = [];
         try
@@ -308,7 +356,7 @@ WHERE library_key = $key ORDER BY ordinal;
             var rawFiles = rows.Count > 0
                 ? rows
                 : JsonSerializer.Deserialize<List<string>>(legacyJson) ?? [];
-            var candidates = validateSignature
+            var candidates = dropMissing ?? validateSignature
                 ? rawFiles.Where(File.Exists)
                 : rawFiles;
             // The result is sorted ignoring case, not in stored ordinal order.

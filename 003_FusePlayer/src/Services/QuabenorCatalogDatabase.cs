@@ -88,15 +88,16 @@ public static class QuabenorCatalogDatabase
 
     /// <summary>
     /// EnsureCreated runs first so a caller never gets an unmigrated file. The shared cache is used
-    /// unless isolatedCache is true.
+    /// unless isolatedCache is true. With create false the file must already exist: nothing is
+    /// created or migrated.
     /// </summary>
-    public static SqliteConnection OpenConnection(bool isolatedCache)
+    public static SqliteConnection OpenConnection(bool isolatedCache = false, bool create = true)
     {
-        EnsureCreated();
+        if (create) EnsureCreated();
         var connection = new SqliteConnection(new SqliteConnectionStringBuilder
         {
             DataSource = DatabasePath,
-            Mode = SqliteOpenMode.ReadWriteCreate,
+            Mode = create ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite,
             Cache = isolatedCache
                 ? SqliteCacheMode.Private
                 : SqliteCacheMode.Shared,

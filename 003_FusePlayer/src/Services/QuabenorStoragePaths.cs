@@ -22,6 +22,41 @@ internal static partial class QuabenorStoragePaths
         }
     }
 
+    /// <summary>
+    /// How long the preferences read from disk are trusted before the file is read again, so a
+    /// change made by another Quabenor process is seen.
+    /// </summary>
+    private static readonly TimeSpan RecheckInterval = TimeSpan.FromSeconds(5);
+
+    /// <summary>
+    /// The normalized preferences. A missing file gives the current defaults; an unreadable one
+    /// keeps the last preferences read.
+    /// </summary>
+    internal static StoragePreferences Current
+    {
+        get
+        {
+            lock (Gate)
+            {
+                if (_preferences is not null && DateTime.UtcNow - _checkedUtc < RecheckInterval) return _preferences;
+                StoragePreferences loaded;
+                try
+                {
+                    loaded = File.Exists(PreferencesPath)
+                        ? JsonSerializer.Deserialize<StoragePreferences>(File.ReadAllText(PreferencesPath)) ?? new() { CachePolicyVersion = 2 }
+                        : new() { CachePolicyVersion = 2 };
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
+                {
+                    loaded = _preferences ?? new() { CachePolicyVersion = 2 };
+                }
+                _preferences = Normalize(loaded);
+                _checkedUtc = DateTime.UtcNow;
+                return _preferences;
+            }
+        }
+    }
+
     internal static string ImagesDirectory => Path.Combine(CacheRoot, "images");
     internal static string ThumbnailsDirectory => Path.Combine(CacheRoot, "thumbnails");
 

@@ -414,9 +414,9 @@ public partial class TmdbAssociationDialog : Window
         try
         {
             MediaDurationProbe.ActualMediaDuration? duration = await BackgroundTaskScheduler.Shared.ScheduleAsync(
-                path: "media.association-duration",
+                kind: "media.association-duration",
                 priority: BackgroundWorkPriority.Visible,
-                resources: BackgroundResource.Disk,
+                resource: BackgroundResource.Disk,
                 work: token => MediaDurationProbe.GetActualDurationAsync(_filePath, token),
                 cancellationToken: deadline.Token
             ).WaitAsync(deadline.Token);
@@ -484,9 +484,9 @@ public partial class TmdbAssociationDialog : Window
             // The file may have changed since it was measured; a stale measurement is re-probed
             // instead of applied.
             bool current = await BackgroundTaskScheduler.Shared.Schedule(
-                path: "media.duration-current",
+                kind: "media.duration-current",
                 priority: BackgroundWorkPriority.Visible,
-                resources: BackgroundResource.Disk,
+                resource: BackgroundResource.Disk,
                 work: _ => MediaDurationProbe.IsCurrent(duration),
                 cancellationToken: token
             ).WaitAsync(token);

@@ -164,10 +164,7 @@ public sealed partial class QuabenorBackupService
             {
                 operation = BackgroundTaskScheduler.Shared.BeginOperation(
                     $"backup:manual:{Guid.NewGuid():N}", "backup.manual",
-                    "Sauvegarde manuelle", BackgroundWorkPriority.UserSynchronization,
-                    cancelRequested: null, resultPath: null, detail: null,
-                    pauseRequested: null, undoable: false, expiresAtUtc: null,
-                    publishToMemory: true);
+                    "Sauvegarde manuelle", BackgroundWorkPriority.UserSynchronization);
                 operation.Report("Création et validation du snapshot");
             }
             var result = await Task.Run(
@@ -755,9 +752,7 @@ UPDATE media_metadata SET payload=$payload, poster_path=$poster,
             operation = BackgroundTaskScheduler.Shared.BeginOperation(
                 $"backup:restore:{Guid.NewGuid():N}", "backup.restore",
                 "Restauration — " + scope,
-                BackgroundWorkPriority.UserSynchronization, cancelRequested: null,
-                resultPath: null, detail: null, pauseRequested: null,
-                undoable: true, expiresAtUtc: null, publishToMemory: true);
+                BackgroundWorkPriority.UserSynchronization);
             operation.Report("Validation et restauration");
             await Task.Run(() => RestoreCore(snapshotPath, scope, mediaId, cancellation), cancellation)
                 .ConfigureAwait(false);

@@ -1,0 +1,14 @@
+using System.Runtime.CompilerServices;
+
+namespace Quabenor.Tests;
+
+/// <summary>
+/// Gives the test run its own data root (LocalApplicationData is XDG_DATA_HOME here), so no test
+/// reads or writes the user's Quabenor folder.
+/// </summary>
+internal static class TestDataRoot
+{
+    [ModuleInitializer]
+    internal static void Initialize() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("quabenor-tests-").FullName);
+}

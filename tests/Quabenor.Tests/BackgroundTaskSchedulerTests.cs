@@ -57,7 +57,7 @@ public class BackgroundTaskSchedulerTests
     }
 
     [Fact]
-    public async Task Operation_lists_its_work_and_answers_the_task_centre()
+    public async Task Operation_lists_its_work_on_the_TASKS_line_and_answers_the_task_centre()
     {
         var scheduler = new BackgroundTaskScheduler();
         var paused = false;
@@ -69,8 +69,10 @@ public class BackgroundTaskSchedulerTests
             work = scheduler.Schedule("worker.sync-thumbnails", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Image, _ => gate.Wait());
         operation.Report("Vérification", 3, 10);
 
-        var view = Assert.Single(scheduler.GetTasksSnapshot());
-        Assert.Equal(("Running", "Vérification", 3L, 10L), (view.State, view.Stage, view.Completed, view.Total));
+        // The worker prints the snapshot on its TASKS lines and the app reads it back.
+        var line = System.Text.Json.JsonSerializer.Serialize(scheduler.GetTasksSnapshot());
+        var view = Assert.Single(System.Text.Json.JsonSerializer.Deserialize<BackgroundTaskView[]>(line)!);
+        Assert.Equal(("sync:1", "Running", "Vérification", 3L, 10L), (view.Id, view.State, view.Stage, view.Completed, view.Total));
         Assert.Equal("worker.sync-thumbnails", Assert.Single(view.Children).Kind);
         Assert.True(scheduler.RequestTaskPause("sync:1"));
         Assert.True(paused);

@@ -108,12 +108,11 @@ internal sealed class BackgroundTaskScheduler
         _ => 32,
     };
 
-    internal static string FriendlyName(string kind)
-    {
-        var element = BackgroundTaskElementResolver.Fallback(kind);
-        var tail = kind.Contains('.') ? kind[(kind.LastIndexOf('.') + 1)..].Replace('-', ' ') : kind;
-        return tail.Length == 0 ? element.Label : element.Label + " — " + char.ToUpperInvariant(tail[0]) + tail[1..];
-    }
+    /// <summary>
+    /// The French name shown for work that has none of its own: the area its kind belongs to,
+    /// e.g. "Miniatures" for "worker.catalog-thumbnails". It is also a translation key.
+    /// </summary>
+    internal static string FriendlyName(string kind) => BackgroundTaskElementResolver.Fallback(kind).Label;
 
     private static void Event(string name, string detail)
     {

@@ -40,7 +40,7 @@ internal sealed class BackgroundTaskScheduler
     private long _lastInteractionTicks = Environment.TickCount64;
     private long _cancelled;
     private long _deduplicated;
-    private bool _safeMode;
+    private readonly HashSet<SafeModeComponent> _suspended = [];
 
     internal event Action? TasksChanged;
 
@@ -456,14 +456,15 @@ internal sealed class BackgroundTaskScheduler
     }
 
     /// <summary>
-    /// Grants an idle window when the user has been quiet for quietPeriod, nothing plays and no
-    /// work more urgent than Maintenance waits or runs. The token is cancelled at the next
+    /// Grants an idle window when the user has been quiet for quietPeriod, nothing plays, safe mode
+    /// does not hold maintenance and no work more urgent than Maintenance waits or runs. The token is cancelled at the next
     /// interaction.
     /// </summary>
     internal bool TryAcquireIdleMaintenance(TimeSpan quietPeriod, out CancellationToken idleCancellation)
     {
         idleCancellation = CancellationToken.None;
-        if (_safeMode || PlaybackMode == PlaybackPriorityMode.Active) return false;
+        lock (_gate) { if (_suspended.Contains(SafeModeComponent.Maintenance)) return false; }
+        if (PlaybackMode == PlaybackPriorityMode.Active) return false;
         if (Environment.TickCount64 - Interlocked.Read(ref _lastInteractionTicks) < quietPeriod.TotalMilliseconds) return false;
         lock (_gate)
         {
@@ -473,14 +474,23 @@ internal sealed class BackgroundTaskScheduler
         return true;
     }
 
+    /// <summary>
+    /// Safe mode suspends every component until the user re-enables it; idle maintenance is
+    /// granted only while the Maintenance component runs.
+    /// </summary>
     internal void SetSafeMode(bool enabled)
     {
-        _safeMode = enabled;
+        lock (_gate)
+        {
+            _suspended.Clear();
+            if (enabled) _suspended.UnionWith(Enum.GetValues<SafeModeComponent>());
+        }
         Event("BACKGROUND_SAFE_MODE", $"enabled={enabled}");
     }
 
     internal void ReenableSafeModeComponent(SafeModeComponent component)
     {
+        lock (_gate) _suspended.Remove(component);
         Event("BACKGROUND_SAFE_MODE_COMPONENT", $"component={component} enabled=true");
         RaiseChanged();
     }

@@ -250,11 +250,10 @@ internal sealed class BackgroundTaskScheduler
         CancellationToken token, bool propagateCancellation)
     {
         token.ThrowIfCancellationRequested();
-        var previous = FlowPriority.Value;
-        if (previous is null || Rank(priority) > Rank(previous.Value)) FlowPriority.Value = priority;
+        // Set inside this async method, the priority flows into the work and not back out.
+        FlowPriority.Value = priority;
         try { return await work(token).ConfigureAwait(false); }
         catch (OperationCanceledException) when (!propagateCancellation) { return default!; }
-        finally { FlowPriority.Value = previous; }
     }
 
     /// <summary>

@@ -38,8 +38,6 @@ internal sealed class BackgroundTaskScheduler
     private readonly Dictionary<object, CancellationTokenSource> _debounced = [];
     private CancellationTokenSource _interaction = new();
     private long _lastInteractionTicks = Environment.TickCount64;
-    private long _cancelled;
-    private long _deduplicated;
     private readonly HashSet<SafeModeComponent> _suspended = [];
 
     internal event Action? TasksChanged;
@@ -183,7 +181,6 @@ internal sealed class BackgroundTaskScheduler
         lock (_gate)
         {
             if (!_byKey.TryGetValue(key, out var existing) || existing.Completion is not Task<T> task) return null;
-            _deduplicated++;
             if (Rank(priority) < Rank(existing.Priority)) existing.Priority = priority;
             return cancellationToken.CanBeCanceled ? task.WaitAsync(cancellationToken) : task;
         }
@@ -216,7 +213,6 @@ internal sealed class BackgroundTaskScheduler
         {
             if (key is not null && _byKey.TryGetValue(key, out var existing) && existing.Completion is Task<T> shared)
             {
-                _deduplicated++;
                 if (Rank(priority) < Rank(existing.Priority)) existing.Priority = priority;
                 Event("BACKGROUND_TASK_DEDUPLICATED", $"kind={kind} key={key}");
                 return callerToken.CanBeCanceled ? shared.WaitAsync(callerToken) : shared;
@@ -298,7 +294,6 @@ internal sealed class BackgroundTaskScheduler
         catch (OperationCanceledException)
         {
             item.Cancel!();
-            Interlocked.Increment(ref _cancelled);
             Event("BACKGROUND_TASK_CANCELLED", $"id={item.Id} kind={item.Kind}");
         }
         catch (Exception exception)
@@ -338,7 +333,6 @@ internal sealed class BackgroundTaskScheduler
         {
             item.CallerRegistration.Dispose();
             item.Cancel!();
-            Interlocked.Increment(ref _cancelled);
             Event("BACKGROUND_TASK_CANCELLED", $"id={item.Id} kind={item.Kind} pending=true");
             RaiseChanged();
             return true;

@@ -7,5 +7,9 @@ internal enum SeriesCollectionState
 {
     Unknown = 0,
     Complete = 1,
-    Incomplete = 2
+    Incomplete = 2,
+    // The completeness check names its results after what it found: every expected episode held
+    // locally, or a gap. They are the same states as Complete and Incomplete.
+    Verified = Complete,
+    Gap = Incomplete
 }

@@ -1,0 +1,12 @@
+namespace FusePlayer;
+
+/// <summary>
+/// Where a playback was started from.
+/// </summary>
+public enum PlaybackLaunchOrigin
+{
+    FuseLibrary,
+    ExistingLibrary,
+    LibraryHome,
+    PersonalFolder
+}

@@ -17,7 +17,7 @@ public static class SourceData
         {
             Version: 1,
             Source: "TMDB",
-            VerifiedUtc: > DateTime.MinValue
+            VerifiedUtc.Ticks: > 0
         } && evidence.VerifiedUtc <= DateTime.UtcNow.AddMinutes(5);
 
     public static bool IsAvailable(
@@ -39,7 +39,7 @@ public static class SourceData
         {
             Version: 1,
             Source: "TMDB",
-            VerifiedUtc: > DateTime.MinValue
+            VerifiedUtc.Ticks: > 0
         } && evidence.VerifiedUtc <= DateTime.UtcNow.AddMinutes(5)
             && evidence.Availability == SourceDataAvailability.Unavailable;
 

@@ -1,4 +1,4 @@
-namespace FusePlayer;
+namespace FusePlayer.Services;
 
 /// <summary>
 /// One file of a library's recent-file baseline. A file that could not be read when it was first

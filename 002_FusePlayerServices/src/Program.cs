@@ -722,7 +722,7 @@ static async Task<int> ReassociateSeriesFolderAsync(string[] args)
             new TmdbMediaSearchResult { TmdbId = selectedId, MediaType = "tv" },
             language,
             cancellationToken: default,
-            libraryData: context);
+            sourceLibrary: context);
         // The lookup must come back as episode S01E01 of the selected series, or nothing is saved.
         if (canonical is null || canonical.SeriesTmdbId != selectedId || !string.Equals(canonical.MediaType, "episode", StringComparison.OrdinalIgnoreCase) ||
             canonical.SeasonNumber != 1 ||

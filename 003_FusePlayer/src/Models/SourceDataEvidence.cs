@@ -4,7 +4,11 @@ public sealed record SourceDataEvidence(
     SourceDataAvailability Availability, DateTime VerifiedUtc, string Source = "TMDB",
     int Version = 1, bool SynchronizationFailed = false,
     SourceFailureKind FailureKind = SourceFailureKind.None, string FailureMessage = "",
-    int? HttpStatus = null, string? Language = null);
+    int? HttpStatus = null, string? Language = null)
+{
+    /// <summary>When the source last answered with data: null for a failed synchronization.</summary>
+    public DateTime? SuccessfulAtUtc => SynchronizationFailed ? null : VerifiedUtc;
+}
 
 public static class SourceData
 {

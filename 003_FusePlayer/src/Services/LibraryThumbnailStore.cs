@@ -53,14 +53,14 @@ public static class LibraryThumbnailStore
     /// missing it is the source path and Expected is 0. Without multiple, only the smallest width
     /// of the kind is expected.
     /// </summary>
-    internal static (int Available, int Expected, string? VerificationPath) CountPreparedVariants(
+    internal static PreparedVariants CountPreparedVariants(
         string sourcePath,
         string kind,
         bool multiple,
         Func<string, bool>? isValid = null)
     {
         if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath))
-            return (0, 0, sourcePath);
+            return new(0, 0, sourcePath);
         int[] widths = kind switch
         {
             "backdrop" when !multiple => [BackdropWidths[0]],
@@ -90,7 +90,7 @@ public static class LibraryThumbnailStore
             }
         }
 
-        return (available, widths.Length, verificationPath);
+        return new(available, widths.Length, verificationPath);
     }
 
 	    /// <summary>
@@ -324,4 +324,17 @@ public static class LibraryThumbnailStore
         try { if (File.Exists(path)) File.Delete(path); }
         catch { }
     }
+}
+
+/// <summary>
+/// The prepared variants of one source. Its callers name the counts in two ways: Available,
+/// Prepared or Ready for the variants present, Expected or Total for those wanted, and
+/// VerificationPath or ProbablePath for the first one missing.
+/// </summary>
+internal readonly record struct PreparedVariants(int Available, int Expected, string? VerificationPath)
+{
+    public int Prepared => Available;
+    public int Ready => Available;
+    public int Total => Expected;
+    public string? ProbablePath => VerificationPath;
 }

@@ -716,6 +716,114 @@ internal sealed partial class LocalAvailabilityService
         }
         }
     }
+    /// <summary>
+    /// A local image counts when the file exists, is not empty and starts like a JPEG, PNG, GIF or
+    /// WebP file. The answer is kept per length and write time, the problem found is kept for the
+    /// availability rows, and the file is recorded as an artifact of the evaluation under way.
+    /// </summary>
+    internal bool ImageValid(string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path)) return false;
+        FileInfo info;
+        try
+        {
+            info = new FileInfo(path);
+        }
+        catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException or UnauthorizedAccessException)
+        {
+            lock (_gate) _imageIssues[path] = LocalDataFileState.InvalidPath;
+            return false;
+        }
+        if (!info.Exists)
+        {
+            lock (_gate) _imageIssues[path] = LocalDataFileState.Missing;
+            return false;
+        }
+        var observed = _artifactObservation.Value;
+        if (observed is not null) lock (observed) observed[info.FullName] = new LocalDataArtifact(info.FullName, info.Length, info.LastWriteTimeUtc.Ticks);
+        lock (_gate)
+            if (_images.TryGetValue(path, out var known) && known.Length == info.Length && known.Written == info.LastWriteTimeUtc)
+                return known.Valid;
+        var state = LocalDataFileState.None;
+        if (info.Length == 0) state = LocalDataFileState.Empty;
+        else
+        {
+            try
+            {
+                using var stream = new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                Span<byte> head = stackalloc byte[12];
+                var read = stream.ReadAtLeast(head, head.Length, throwOnEndOfStream: false);
+                var signature = head[..read];
+                if (!(signature.StartsWith((ReadOnlySpan<byte>)[0xFF, 0xD8, 0xFF])
+                    || signature.StartsWith((ReadOnlySpan<byte>)[0x89, (byte)'P', (byte)'N', (byte)'G'])
+                    || signature.StartsWith("GIF8"u8)
+                    || read == 12 && signature[..4].SequenceEqual("RIFF"u8) && signature[8..].SequenceEqual("WEBP"u8)))
+                    state = LocalDataFileState.Corrupt;
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                state = LocalDataFileState.Unreadable;
+            }
+        }
+        var valid = state == LocalDataFileState.None;
+        lock (_gate)
+        {
+            _images[path] = (info.Length, info.LastWriteTimeUtc, valid);
+            if (valid) _imageIssues.Remove(path);
+            else _imageIssues[path] = state;
+        }
+        return valid;
+    }
+
+    /// <summary>
+    /// The rows of one person: the profile, the portrait (its high resolution copy and thumbnails
+    /// as the cache profile asks), the biography and the filmography. The result is cached like a
+    /// media's, unless a fallback portrait was given.
+    /// </summary>
+    private LocalAvailabilityResult EvaluatePersonCore(int personId, TmdbPersonMetadata? person, bool refresh, string? language, IReadOnlyDictionary<string, SourceDataEvidence>? evidence, string? fallbackPortrait)
+    {
+        EnsureWatchingCurrentCache();
+        long startedRevision;
+        lock (_gate) startedRevision = _revision;
+        var policy = CacheProfileService.Current;
+        var resolvedLanguage = TmdbMetadataService.ResolveLanguage(language);
+        var sources = evidence ?? person?.SourceData;
+        var identity = personId.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        List<LocalAvailabilityItem> items = [];
+        void Add(string name, string field, string key, bool ready, string detail = "", string? resourcePath = null, bool known = false) =>
+            items.Add(DataItem(name, ready, key, sources,
+                personId > 0 ? new LocalAvailabilityTarget(identity, field, resolvedLanguage, PersonId: personId) : null,
+                detail, known, resourcePath: resourcePath));
+        Add("Fiche", "Profile", nameof(PersonProfileField.Profile), person is { DataVersion: > 0 } && !string.IsNullOrWhiteSpace(person.Name), known: person is not null);
+        var portrait = ImageValid(person?.ProfileLocalPath) ? person!.ProfileLocalPath
+            : ImageValid(fallbackPortrait) ? fallbackPortrait : null;
+        Add("Portrait", "Portrait", nameof(PersonProfileField.Portrait), portrait is not null,
+            resourcePath: portrait ?? person?.ProfileLocalPath ?? fallbackPortrait, known: !string.IsNullOrWhiteSpace(person?.ProfilePath));
+        if (portrait is not null && !SourceData.IsUnavailable(sources, nameof(PersonProfileField.Portrait)))
+        {
+            if (policy.KeepOriginalImages)
+                Add("Portrait haute résolution", "PortraitOriginal", nameof(PersonProfileField.Portrait),
+                    TmdbMetadataService.IsPreferredArtworkVariantReady(portrait), resourcePath: portrait, known: true);
+            if (policy.PrepareMultipleThumbnailSizes)
+            {
+                var thumbnails = LibraryThumbnailStore.CountPreparedVariants(portrait, "person", true, ImageValid);
+                Add("Miniatures du portrait", "PortraitThumbnails", nameof(PersonProfileField.Portrait),
+                    thumbnails.Total > 0 && thumbnails.Ready == thumbnails.Total, $"{thumbnails.Ready} / {thumbnails.Total}",
+                    thumbnails.ProbablePath, known: true);
+            }
+        }
+        Add("Biographie", "Biography", "Biography", !string.IsNullOrWhiteSpace(person?.Biography) || person?.HasCachedBiography == true);
+        Add("Filmographie", "Filmography", "Filmography", (person?.Credits?.Count ?? 0) > 0 || person?.HasCachedFilmography == true);
+        var error = "";
+        lock (_gate) _actorErrors.TryGetValue(personId, out error);
+        var result = BuildResult(items, items, error ?? "");
+        var cacheKey = (personId, ValidationLanguage(language));
+        // Like a media's result, it is kept only when nothing was invalidated meanwhile. A
+        // fallback portrait belongs to one caller, so that result is not kept.
+        lock (_gate) if (startedRevision == _revision && fallbackPortrait is null) _people[cacheKey] = (startedRevision, DateTime.UtcNow, result);
+        return result;
+    }
+
     private string[] GetCompletionPathsForUnit(string representative, IReadOnlyList<TmdbMediaMetadata> episodes, LocalAvailabilityResult result)
     {
         HashSet<string> pending = new(StringComparer.OrdinalIgnoreCase);

@@ -12,5 +12,11 @@ internal enum LocalAvailabilityState
     Downloading = 4,
     Error = 5,
     Stale = 6,
-    Incomplete = 7
+    Incomplete = 7,
+    // Names newer code gives the same states.
+    PartialReady = MetadataReady,
+    MissingImages = PartialImages,
+    PersonalDataMissing = IncompleteActors,
+    Synchronizing = Downloading,
+    MissingCoreMetadata = Incomplete
 }

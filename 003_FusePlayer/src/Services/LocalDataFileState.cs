@@ -10,5 +10,7 @@ internal enum LocalDataFileState
     Empty = 2,
     Corrupt = 3,
     Unreadable = 4,
-    InvalidPath = 5
+    InvalidPath = 5,
+    /// <summary>The file is there and readable: no problem, like None.</summary>
+    Ready = None
 }

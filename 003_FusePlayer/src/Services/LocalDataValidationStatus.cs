@@ -10,5 +10,6 @@ internal enum LocalDataValidationStatus
     NeedsRecheck = 2,
     TemporaryError = 3,
     Checking = 4,
-    Obsolete = 5
+    Obsolete = 5,
+    Current = Complete
 }

@@ -8,5 +8,8 @@ internal enum MediaRenameScope
     File = 0,
     Episode = 1,
     Season = 2,
-    Series = 3
+    Series = 3,
+    Movie = 4,
+    /// <summary>The app names a movie entry's scope this way too.</summary>
+    Media = Movie
 }

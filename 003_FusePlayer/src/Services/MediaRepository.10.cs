@@ -23,7 +23,7 @@ public sealed partial class MediaRepository
         if (QuabenorBackupService.RestorationInProgress) throw new OperationCanceledException();
         using var connection = QuabenorCatalogDatabase.OpenConnection(true);
         // Aggregates are brought up to date before the read transaction starts.
-        EnsureWatchAggregates(connection, token, ownsTransaction: false);
+        EnsureWatchAggregates(connection, token, false);
         // The deferred transaction makes every query below read the same database state.
         using var transaction = connection.BeginTransaction(deferred: true);
         string sourceToken = ReadStatisticsSourceToken(connection, transaction);
@@ -289,6 +289,13 @@ public sealed partial class MediaRepository
             + mediaItems.Count(item => !item.Movie && !item.Episode && !item.Watched && item.Position > 0);
         foreach (var item in mediaItems.Where(item => !item.Movie && !item.Episode && !item.Watched && item.Position > 0))
             if (item.Duration > 0) remaining += Math.Max(0, item.Duration - item.Position); else unknownDurations++;
+        // Months and years sum the listed days by the first 7 ("yyyy-MM") or 4 ("yyyy")
+        // characters of their date, in date order.
+        List<StatisticsRow> Buckets(int length) => days
+            .GroupBy(day => day.Name[..Math.Min(length, day.Name.Length)], StringComparer.Ordinal)
+            .OrderBy(group => group.Key, StringComparer.Ordinal)
+            .Select(group => new StatisticsRow(group.Key, group.Sum(day => day.Milliseconds), group.Sum(day => day.Count)))
+            .ToList();
         var snapshot = new WatchStatisticsSnapshot
         {
             CalculatedUtc = DateTime.UtcNow, PeriodKey = period.Key, TotalMilliseconds = total, SourceToken = sourceToken,
@@ -306,7 +313,7 @@ public sealed partial class MediaRepository
             MostRewatched = mediaViewings.OrderByDescending(pair => pair.Value).Select(pair =>
             {
                 media.TryGetValue(pair.Key, out var item);
-                return new StatisticsRow(item?.Title ?? pair.Key, 0, item?.Library ?? "", "", pair.Value);
+                return new StatisticsRow(item?.Title ?? pair.Key, 0, Count: pair.Value, Detail: item?.Library ?? "");
             }).ToList()
         };
         // The read transaction must end before the write transaction begins, because a connection
@@ -343,4 +350,34 @@ public sealed partial class MediaRepository
         UiPerformanceTrace.Event("WATCH_STATS_UPDATED", "local_only=true");
         return snapshot;
     }
+
+    /// <summary>Genres and directors are stored joined with ", ".</summary>
+    private static string[] SplitValues(string? joined) =>
+        string.IsNullOrWhiteSpace(joined) ? [] :
+        joined.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+
+    private static void AddDimension(Dictionary<string, (double Value, HashSet<string> Ids)> dimension,
+        string name, double milliseconds, string mediaId)
+    {
+        var key = name.Trim();
+        if (key.Length == 0) return;
+        var (value, ids) = dimension.TryGetValue(key, out var current) ? current : (0d, new HashSet<string>());
+        ids.Add(mediaId);
+        dimension[key] = (value + milliseconds, ids);
+    }
+
+    /// <summary>
+    /// Largest first; the count is the number of distinct media and the percentage the share of
+    /// the dimension's whole time.
+    /// </summary>
+    private static List<StatisticsRow> Ranks(Dictionary<string, (double Value, HashSet<string> Ids)> dimension)
+    {
+        var whole = dimension.Values.Sum(entry => entry.Value);
+        return dimension.OrderByDescending(pair => pair.Value.Value).ThenBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase)
+            .Select(pair => new StatisticsRow(pair.Key, pair.Value.Value, pair.Value.Ids.Count, "",
+                whole > 0 ? pair.Value.Value * 100 / whole : 0))
+            .ToList();
+    }
+
 }

@@ -31,6 +31,11 @@ public sealed partial class MediaRepository
         /// Falls back to the file name without its extension, e.g. "Films/Heat.mkv" gives "Heat".
         /// </summary>
         public string Title => !string.IsNullOrWhiteSpace(Metadata?.DisplayTitle) ? Metadata.DisplayTitle : System.IO.Path.GetFileNameWithoutExtension(Path);
+        /// <summary>
+        /// An episode by its metadata: typed "episode", or numbered as one.
+        /// </summary>
+        public bool Episode => string.Equals(Metadata?.MediaType, "episode", StringComparison.OrdinalIgnoreCase)
+            || Metadata?.EpisodeNumber is not null;
     }
     private sealed record StatisticalActor(int Id, string Name);
     private static readonly string[] FileTables = ["media_entities", "media_metadata", "media_cast", "catalogue_removed_files", "media_user_state", "media_file_fingerprints", "media_progress", "custom_playlists", "playlist_media", "movie_works", "movie_versions", "library_indexes", "library_files", "library_recent_baseline"];

@@ -6,8 +6,8 @@ namespace FusePlayer.Services;
 
 public sealed record MediaRepositoryChange(
     string Kind,
-    string MediaId,
-    string FilePath,
+    string MediaId = "",
+    string FilePath = "",
     string? PreviousPath = null,
     IReadOnlyList<string>? Paths = null,
     IReadOnlyList<(string OldPath, string NewPath)>? PathMoves = null);

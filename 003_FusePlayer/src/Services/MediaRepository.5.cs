@@ -60,7 +60,7 @@ public sealed partial class MediaRepository {
             $"Regrouper {versionIds.Length} versions de {group.Title}",
             canonical.MediaId, versionIds, group.Id,
             group.Items.Select(item => item.Path).ToArray(),
-            backupId: backupId);
+            undoable: true, backupId: backupId);
         journal.Start(operation.Id);
         // Tells a failure before the commit, which is rolled back when the transaction is disposed
         // and reported with Fail, from one after it, where the catalog already changed and the
@@ -179,7 +179,7 @@ public sealed partial class MediaRepository {
             // The journal completes only after the commit. If the index invalidation, the change
             // event or the trace throws afterwards, the catch marks the operation for recovery
             // instead of failing it.
-            transaction.Commit(); committed = true; journal.Complete(operation.Id);
+            transaction.Commit(); committed = true; journal.Complete(operation.Id, true);
             InvalidateMovieVersionIndex();
             PublishChange(new MediaRepositoryChange("movie_versions",
                 canonical.MediaId, group.Items[0].Path,
@@ -312,7 +312,7 @@ public sealed partial class MediaRepository {
         QuabenorJournalEntry operation = journal.Create("MovieVersionDetach",
             "Détacher " + version.DisplayLabel, version.MediaId, work.WorkId,
             version.VersionId, work.Versions.Select(item => item.Path).ToArray(),
-            backupId: backupId);
+            undoable: true, backupId: backupId);
         journal.Start(operation.Id); bool committed = false;
         try {
             using SqliteConnection connection = QuabenorCatalogDatabase.OpenConnection();
@@ -366,7 +366,7 @@ public sealed partial class MediaRepository {
                 update.Parameters.AddWithValue("$work", work.WorkId);
                 update.ExecuteNonQuery();
             }
-            transaction.Commit(); committed = true; journal.Complete(operation.Id);
+            transaction.Commit(); committed = true; journal.Complete(operation.Id, true);
             InvalidateMovieVersionIndex();
             // Lists the detached file and all its former siblings so each of them refreshes.
             PublishChange(new MediaRepositoryChange("movie_versions",

@@ -425,7 +425,7 @@ FROM watch_intervals WHERE rowid>$water ORDER BY started_ticks,interval_id;", ("
     {
         try
         {
-            using var connection = QuabenorCatalogDatabase.OpenConnection(readOnly: true);
+            using var connection = QuabenorCatalogDatabase.OpenConnection(true);
             EnsureWatchAggregates(connection, token, force: true);
             WatchHistoryChanged?.Invoke();
         }
@@ -442,7 +442,7 @@ FROM watch_intervals WHERE rowid>$water ORDER BY started_ticks,interval_id;", ("
     /// </summary>
     internal WatchStatisticsSnapshot? ReadCachedWatchStatistics(StatisticsPeriod period)
     {
-        using var connection = QuabenorCatalogDatabase.OpenConnection(readOnly: true);
+        using var connection = QuabenorCatalogDatabase.OpenConnection(true);
         if (QuabenorCatalogDatabase.ReadState(connection, "watch_aggregate_version") != "2") return null;
         using var transaction = connection.BeginTransaction(true);
         try

@@ -7,5 +7,6 @@ internal enum QuabenorHealthSeverity
 {
     Critical = 0,
     Warning = 1,
-    Information = 2
+    Information = 2,
+    Orange = Warning
 }

@@ -11,5 +11,8 @@ internal enum SynchronizationDataState
     UnavailableAtSource = 3,
     Stale = 4,
     Unknown = 5,
-    Synchronizing = 6
+    Synchronizing = 6,
+    Searching = 7,
+    Downloading = 8,
+    Unavailable = UnavailableAtSource
 }

@@ -206,7 +206,7 @@ internal sealed class LibraryCatalogMonitor : IDisposable
                 "catalog.index-validate",
                 FusePlayer.Services.BackgroundWorkPriority.Maintenance,
                 FusePlayer.Services.BackgroundResource.Disk,
-                _ => _indexStore.TryLoad(state.Library, out _),
+                _ => _indexStore.TryLoad(state.Library, out string[] _),
                 cancellationToken: cancellationToken) && IsCurrent(state))
         {
             QueueIndexRefresh(state, TimeSpan.Zero);

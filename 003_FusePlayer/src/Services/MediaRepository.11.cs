@@ -10,6 +10,36 @@ public sealed partial class MediaRepository
         // it change mid-use.
         lock (_userStateGate) _userStateByPath = null;
     }
+
+    private bool _userStateLoaded;
+
+    /// <summary>
+    /// The watchlist and hidden flags of a file, read through its media id. The whole map is read
+    /// once and again after each invalidation; a file without a row has neither flag.
+    /// </summary>
+    public MediaUserState GetUserState(string path)
+    {
+        lock (_userStateGate)
+        {
+            if (_userStateByPath is null || !_userStateLoaded)
+            {
+                var loaded = new Dictionary<string, MediaUserState>(StringComparer.OrdinalIgnoreCase);
+                using var connection = QuabenorCatalogDatabase.OpenConnection();
+                using var command = connection.CreateCommand();
+                command.CommandText = """
+                    SELECT e.file_path, s.media_id, s.watchlist, s.hidden
+                    FROM media_user_state s JOIN media_entities e ON e.media_id = s.media_id;
+                    """;
+                using var reader = command.ExecuteReader();
+                while (reader.Read())
+                    loaded[reader.GetString(0)] = new MediaUserState(reader.GetString(1), reader.GetInt64(2) != 0, reader.GetInt64(3) != 0);
+                _userStateByPath = loaded;
+                _userStateLoaded = true;
+            }
+            return !string.IsNullOrWhiteSpace(path) && _userStateByPath.TryGetValue(path, out var state)
+                ? state : new MediaUserState(string.Empty, false, false);
+        }
+    }
     internal bool TryFinalizeOrganizationEpisodes(IReadOnlyList<OrganizationAlignmentEpisode> episodes)
     {
         // A failed store call returns false before any cache invalidation.

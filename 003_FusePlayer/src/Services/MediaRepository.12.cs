@@ -58,4 +58,28 @@ public sealed partial class MediaRepository
             }
         }
     }
+
+    /// <summary>
+    /// Records the audio streams and chapter starts probed for a version, while the version still
+    /// has no technical data and its file is still the probed one.
+    /// </summary>
+    private void UpdateMovieVersionRuntimeMetrics(string mediaId, IReadOnlyList<string> audioStreams, string path, IReadOnlyList<double> chapters)
+    {
+        using var connection = QuabenorCatalogDatabase.OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+            UPDATE movie_versions SET technical_json=$technical, updated_ticks=$ticks
+            WHERE version_id=$id AND technical_json='{}'
+              AND EXISTS(SELECT 1 FROM media_entities WHERE media_id=$id AND file_path=$path);
+            """;
+        command.Parameters.AddWithValue("$technical", JsonSerializer.Serialize(new { AudioStreams = audioStreams, Chapters = chapters }));
+        command.Parameters.AddWithValue("$ticks", DateTime.UtcNow.Ticks);
+        command.Parameters.AddWithValue("$id", mediaId);
+        command.Parameters.AddWithValue("$path", path);
+        if (command.ExecuteNonQuery() > 0)
+        {
+            InvalidateMovieVersionIndex();
+            PublishChange(new MediaRepositoryChange("movie_versions", mediaId, path));
+        }
+    }
 }

@@ -885,6 +885,11 @@ public static class QuabenorCatalogDatabase
     }
 
     /// <summary>
+    /// The JSON form a value is stored in, as the payload columns hold it.
+    /// </summary>
+    public static string SaveJson<T>(T value) => System.Text.Json.JsonSerializer.Serialize(value);
+
+    /// <summary>
     /// Returns null when the key is absent.
     /// </summary>
     public static string? ReadState(SqliteConnection connection, string key) {

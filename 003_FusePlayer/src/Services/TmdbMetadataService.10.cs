@@ -246,10 +246,6 @@ public sealed partial class TmdbMetadataService
             $"profile={SeriesOrganizationDetailsStore.KeyHash(key)} files={targets.Length} resolved={rows.Count} complete={complete}");
         return complete;
     }
-    /// <summary>
-    /// Allows at most two artwork choice downloads at the same time.
-    /// </summary>
-    private static readonly SemaphoreSlim ArtworkChoiceDownloads = new(2, 2);
     private static readonly HttpClient HttpClient = new()
     {
         Timeout = TimeSpan.FromSeconds(20)

@@ -11,7 +11,7 @@ public sealed partial class TmdbMetadataService
 
     private sealed record MovieMatches(RankedMovie[] Ranked, bool Complete);
 
-    private sealed class TmdbMovieAlternativeTitles
+    internal sealed class TmdbMovieAlternativeTitles
     {
         /// <summary>
         /// Stays empty, not null, when the response omits titles.
@@ -19,17 +19,17 @@ public sealed partial class TmdbMetadataService
         public List<TmdbAlternativeTitle> Titles { get; set; } = new();
     }
 
-    private sealed class TmdbAlternativeTitle
+    internal sealed class TmdbAlternativeTitle
     {
         public string Title { get; set; }
     }
 
-    private sealed class TmdbMovieTranslations
+    internal sealed class TmdbMovieTranslations
     {
         public List<TmdbMovieTranslation> Translations { get; set; } = new();
     }
 
-    private sealed class TmdbMovieTranslation
+    internal sealed class TmdbMovieTranslation
     {
         /// <summary>
         /// The JSON key is the ISO 639-1 code, which default naming would not map.

@@ -14,13 +14,13 @@ using FusePlayer.Models;
 namespace FusePlayer.Services;
 public sealed partial class TmdbMetadataService
 {
-private sealed partial class bul
+private sealed partial class PersonProfileClosure
 {
 internal string VerifyRepair(string outcome)
 {
     // The cached availability is invalidated so the re-evaluation below reads the repaired state.
     availability.Invalidate();
-    var availability2 = availability.EvaluatePerson(personId, ymt._repository.LoadPerson(personId, language)?.Item1, true, language, null, null);
+    var availability2 = availability.EvaluatePerson(personId, service._repository.LoadPerson(personId, language)?.Item1, true, language, null, null);
     var item = availability2.Items.FirstOrDefault(item => item.Target?.Field == target.Field);
     if ((item is not null) && !item.Ready) throw new IOException($"Le portrait reste incomplet après réparation : {item.Name} — {item.Detail} ({item.StatusLabel}).");
     // Unless the source reports the resource unavailable, any portrait field that is still not
@@ -184,9 +184,9 @@ internal async Task SearchAsync(string query, string locale, int? year, bool fin
             deadline.CancelAfter(TmdbMetadataService.InteractiveFinalSQueryDeadline);
             // WaitAsync stops waiting at the deadline even if the request itself does not observe
             // the token.
-            response = await yoc<TmdbMetadataService.TmdbSearchResponse>(route, deadline.Token).WaitAsync(deadline.Token).ConfigureAwait(false);
+            response = await GetCachedAsync<TmdbMetadataService.TmdbSearchResponse>(route, deadline.Token).WaitAsync(deadline.Token).ConfigureAwait(false);
         }
-        else response = await yoc<TmdbMetadataService.TmdbSearchResponse>(route, default).ConfigureAwait(false);
+        else response = await GetCachedAsync<TmdbMetadataService.TmdbSearchResponse>(route, default).ConfigureAwait(false);
     }
     catch (Exception searchError) when (receivedSearch && IsPartialFailure(searchError)) { MarkPartial(route, searchError); return; }
     receivedSearch = true;
@@ -235,7 +235,7 @@ internal async Task AddCollectionAsync(int id, string? collectionName)
                 if (position is null || position != input.Number) continue;
                 candidate = new TmdbMetadataService.MovieCandidate(new TmdbMetadataService.TmdbSearchResult { Id = entry.Id, Title = entry.Title ?? entry.Name, OriginalTitle = entry.OriginalTitle ?? entry.OriginalName,
                     ReleaseDate = entry.ReleaseDate, PosterPath = entry.PosterPath, Popularity = entry.Popularity });
-                candidates.Add(entry.Id, candidate); await yny(candidate).ConfigureAwait(false);
+                candidates.Add(entry.Id, candidate); await LoadCandidateDetailAsync(candidate).ConfigureAwait(false);
             }
             // An existing collection name on the candidate is kept.
             candidate.Collection ??= TmdbMetadataService.FirstNonEmpty(collectionName, collection.Name);
@@ -259,9 +259,9 @@ internal void MarkPartial(string route, Exception error) {
 }
 internal async Task<T> FetchOptionalAsync<T>(string route) where T : class
 {
-    if (!interactive) return await yoc<T>(route, default).ConfigureAwait(false);
+    if (!interactive) return await GetCachedAsync<T>(route, default).ConfigureAwait(false);
     using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
     // Interactive fetches get an 8-second deadline. Other fetches run without a local deadline.
-    deadline.CancelAfter(TimeSpan.FromSeconds(8)); return await yoc<T>(route, deadline.Token).WaitAsync(deadline.Token).ConfigureAwait(false);
+    deadline.CancelAfter(TimeSpan.FromSeconds(8)); return await GetCachedAsync<T>(route, deadline.Token).WaitAsync(deadline.Token).ConfigureAwait(false);
 }
 }}

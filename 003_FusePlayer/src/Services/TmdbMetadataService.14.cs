@@ -27,7 +27,7 @@ public sealed partial class TmdbMetadataService
                     detailCancellation.CancelAfter(TimeSpan.FromSeconds(8));
                 }
 
-                var (detail, tmdbRuntime) = await ynp.GetCanonicalAssociationMovieAsync(
+                var (detail, tmdbRuntime) = await owner.GetCanonicalAssociationMovieAsync(
                     candidateId,
                     credentials,
                     priority,
@@ -46,7 +46,7 @@ public sealed partial class TmdbMetadataService
                 candidate.Collection = detail.BelongsToCollection?.Id is > 0
                     ? detail.BelongsToCollection.Name : null;
             }
-            catch (Exception ex) when (yoa(ex))
+            catch (Exception ex) when (IsPartialFailure(ex))
             {
                 // A resolved identity without canonical runtime is a terminal
                 // per-item source answer. It remains eligible for local inference
@@ -57,7 +57,7 @@ public sealed partial class TmdbMetadataService
                         candidate.Result.Id,
                         default,
                         FusePlayer.Models.TmdbMovieRuntimeSource.Unavailable);
-                yob(endpoint, ex);
+                MarkPartial(endpoint, ex);
             }
         }
 
@@ -76,22 +76,22 @@ public sealed partial class TmdbMetadataService
             // Keying by result type, credential key and route keeps responses of different shapes
             // or credentials apart. The cast on a hit relies on that type prefix.
             var cacheKey = $"{typeof(T).Name}:{credentialKey}:{route}";
-            if (ynp._movieAssociationResponses.TryGetValue(cacheKey, out var cached) && cached.Item1 > DateTimeOffset.UtcNow)
+            if (owner._movieAssociationResponses.TryGetValue(cacheKey, out var cached) && cached.Item1 > DateTimeOffset.UtcNow)
             {
                 return (T)cached.Item2;
             }
 
-            var response = await ynp.GetAsync<T>(route, credentials, requestToken, false, priority, progress)
+            var response = await owner.GetAsync<T>(route, credentials, requestToken, false, priority, progress)
                 .ConfigureAwait(false);
             // At 192 entries the whole cache is dropped rather than evicting single entries, so
             // the next lookups all miss and refetch. Expired entries are never removed on their
             // own; they stay until overwritten or cleared.
-            if (ynp._movieAssociationResponses.Count >= 192)
+            if (owner._movieAssociationResponses.Count >= 192)
             {
-                ynp._movieAssociationResponses.Clear();
+                owner._movieAssociationResponses.Clear();
             }
 
-            ynp._movieAssociationResponses[cacheKey] = (DateTimeOffset.UtcNow.AddMinutes(10), response);
+            owner._movieAssociationResponses[cacheKey] = (DateTimeOffset.UtcNow.AddMinutes(10), response);
             return response;
         }
     }

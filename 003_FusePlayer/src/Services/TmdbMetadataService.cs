@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Data;
 using Microsoft.Data.Sqlite;
 using FusePlayer.Models;
-using SysCanvas = System.Windows.Controls.Canvas;
 
 namespace FusePlayer.Services;
 
@@ -28,8 +27,8 @@ public sealed partial class TmdbMetadataService
     private const int CurrentMetadataSchemaVersion = 6;
     private const int CurrentPersonDataVersion = 8;
     private readonly ConcurrentDictionary<string, (DateTimeOffset FetchedUtc, object Response)> _movieAssociationResponses = new();
-    private readonly ConcurrentDictionary<int, (DateTimeOffset FetchedUtc, TmdbMovieDetail Movie)> _canonicalAssociationMovies = new();
-    private readonly ConcurrentDictionary<(int CollectionId, string Language), (DateTime FetchedUtc, TmdbCollectionDetail Collection)> _movieSagaCollectionCache = new();
+    private readonly ConcurrentDictionary<int, (DateTimeOffset Expires, TmdbMovieDetail Detail)> _canonicalAssociationMovies = new();
+    private readonly ConcurrentDictionary<(int CollectionId, string Language), (DateTime Expires, TmdbCollectionDetail Detail)> _movieSagaCollectionCache = new();
     private readonly ConcurrentDictionary<(int CollectionId, string Language), DateTime> _movieSagaCollectionRetryAfter = new();
     private readonly ConcurrentDictionary<int, DateTime> _movieSagaRetryAfter = new();
     private long _movieSagaRetryAllUntilTicks;

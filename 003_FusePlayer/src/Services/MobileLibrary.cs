@@ -295,4 +295,8 @@ internal sealed record LocalAvailabilityTarget(
     /// A full key looks like "person:12:*:Portrait".
     /// </summary>
     internal string Key => ObjectKey + ":" + Field;
+
+    /// <summary>What the row belongs to: a person, a season, a movie collection ("collection:{id}") or a media.</summary>
+    internal string Owner => PersonId > 0 ? "Person" : SeasonNumber.HasValue ? "SeriesSeason"
+        : Identity.StartsWith("collection:", StringComparison.Ordinal) ? "MovieCollection" : "Media";
 }

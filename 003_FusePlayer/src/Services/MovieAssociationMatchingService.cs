@@ -337,6 +337,17 @@ internal static class MovieAssociationMatchingService
         );
     }
 
+    /// <summary>
+    /// Scores one search result against the file: its title and original title, its search
+    /// position, its runtime when known, and its collection, which makes it part of the family.
+    /// </summary>
+    internal static Evidence Evaluate(Input input, string? title, string? originalTitle, int? position,
+        int? runtime, string? collection, string? releaseDate) =>
+        Rank(input, new[] { title, originalTitle }.Where(value => !string.IsNullOrWhiteSpace(value))!,
+            DateTime.TryParse(releaseDate, System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.None, out var date) ? date.Year : null,
+            null, false, runtime, collection, position, collection is not null);
+
     internal sealed record Evidence(
         int BaseScore,
         string? MatchedTitle,

@@ -205,7 +205,7 @@ public sealed partial class TmdbMetadataService
         // item in memory but does not persist it.
         cancellationToken.ThrowIfCancellationRequested();
         // The metadata cache is cleared only when the merge reports a change.
-        if (persist && _repository.Merge(new du<TmdbMediaMetadata>(existing)))
+        if (persist && _repository.Merge(new[] { existing }))
         {
             InvalidateMetadataCache();
         }

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
-using System.Windows;
 using FusePlayer.Models;
 using Microsoft.Data.Sqlite;
 
@@ -104,7 +103,7 @@ public sealed partial class TmdbMetadataService
         }
         if (changes.Count == 0) return 0;
         // Nothing counts unless the whole batch saves; a failed save returns 0.
-        return TrySaveMetadataRange(changes, markDirty: true) ? changes.Count : 0;
+        return TrySaveMetadataRange(changes) ? changes.Count : 0;
     }
 
     private static string GetCachedSeriesBaseTitle(TmdbMediaMetadata metadata)
@@ -151,11 +150,11 @@ public sealed partial class TmdbMetadataService
         if (personId <= 0) return null;
         var value = _repository.LoadPerson(personId, ResolveLanguage(language));
         if (value is null) return null;
-        var person = SanitizeLegacyPersonMetadata(value.Value.Person);
+        var person = SanitizeLegacyPersonMetadata(value.Value.Metadata);
         // Only version 8+ records synced within 30 days count as hits. Older ones are still
         // returned, sanitized, but as misses.
-        var hasCacheHit = value.Value.Person.DataVersion >= 8
-            && DateTime.UtcNow - value.Value.SynchronizedUtc < TimeSpan.FromDays(30);
+        var hasCacheHit = value.Value.Metadata.DataVersion >= 8
+            && DateTime.UtcNow - value.Value.CachedAtUtc < TimeSpan.FromDays(30);
         return (person, hasCacheHit);
     }
 
@@ -175,8 +174,8 @@ public sealed partial class TmdbMetadataService
                 && evidence.Availability == SourceDataAvailability.Unavailable
                 && DateTime.UtcNow - evidence.VerifiedUtc < TimeSpan.FromDays(30)))
             return null;
-        if (value.HasValue && SourceData.IsUnavailable(value.Value.Person.SourceData, "Portrait")
-            && DateTime.UtcNow - value.Value.Person.SourceData["Portrait"].VerifiedUtc < TimeSpan.FromDays(30))
+        if (value.HasValue && SourceData.IsUnavailable(value.Value.Metadata.SourceData, "Portrait")
+            && DateTime.UtcNow - value.Value.Metadata.SourceData["Portrait"].VerifiedUtc < TimeSpan.FromDays(30))
             return null;
 
         // Concurrent requests for the same portrait share one download.

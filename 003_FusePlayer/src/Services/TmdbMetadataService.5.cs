@@ -224,7 +224,7 @@ public sealed partial class TmdbMetadataService
                             + localByEpisode[episode.EpisodeNumber].SeasonNumber!.Value * 1_000
                             + episode.EpisodeNumber;
                     var local = await CacheImageAsync(
-                        episode.StillPath, "episode-still", imageId, token, cancellationToken, commitUsageSynchronously: true);
+                        episode.StillPath, "episode-still", imageId, token, cancellationToken);
                     // An empty path leaves the episode out of both sets.
                     if (string.IsNullOrWhiteSpace(local))
                     {

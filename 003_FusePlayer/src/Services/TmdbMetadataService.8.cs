@@ -366,7 +366,7 @@ namespace FusePlayer.Services
             {
                 await BackgroundTaskScheduler.Shared.Schedule("local-data.persist-failure", BackgroundWorkPriority.UserSynchronization,
                     BackgroundResource.Sql,
-                    _ => _repository.RecordLocalDataFailure(target, original, error),
+                    new FailureEvidence { target = target, error = error, owner = this, original = original }.Persist,
                     cancellationToken: ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -399,11 +399,11 @@ namespace FusePlayer.Services
             var matches = await FindMovieMatchesAsync(path,
                 MovieAssociationMatchingService.Analyze(query, year),
                 ResolveLanguage(language), credentials,
-                preferFilenameQuery: true,
+                interactive: true,
                 durationHint,
                 ranked => interimResults(ranked.Select(ToMovieSearchRow).ToArray()),
                 progress: progress,
-                cancellationToken: token).ConfigureAwait(false);
+                token: token).ConfigureAwait(false);
             return (matches.Ranked.Select(ToMovieSearchRow).ToArray(), matches.Complete);
         }
 

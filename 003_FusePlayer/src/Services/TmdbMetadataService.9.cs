@@ -89,8 +89,46 @@ public sealed partial class TmdbMetadataService
                         current.Collection, current.Result.ReleaseDate).Score)
                 {
                     candidates[result.Id] = new MovieCandidate(result, identity,
-                        evidence);
+                        evidence) { Loader = EnrichCandidateAsync };
                 }
+            }
+        }
+
+        async Task EnrichCandidateAsync(MovieCandidate candidate)
+        {
+            // An unavailable detail makes the pass source-incomplete.
+            if (!await LoadMovieCandidateDetailAsync(candidate, credentials, priority, token)
+                .ConfigureAwait(false))
+                complete = false;
+        }
+
+        // Marks the collection's films among the candidates with their release order, when every
+        // part has its own date, so a numbered title can be matched to its position.
+        async Task MaterializeMovieCollectionAsync(int id, string? collectionName)
+        {
+            try
+            {
+                TmdbCollectionDetail collection = await GetCachedMovieCollectionAsync(id,
+                    language, credentials, token, priority).ConfigureAwait(false);
+                var dated = (collection.Parts ?? []).Where(part => part.Id > 0)
+                    .Select(part => (part, date: DateOnly.TryParseExact(part.ReleaseDate,
+                        "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None,
+                        out DateOnly value) ? value : (DateOnly?)null)).ToArray();
+                bool reliable = dated.Length > 1 && dated.All(item => item.date is not null)
+                    && dated.Select(item => item.date).Distinct().Count() == dated.Length;
+                var ordered = dated.OrderBy(item => item.date).ToArray();
+                for (int index = 0; index < ordered.Length; index++)
+                {
+                    if (!candidates.TryGetValue(ordered[index].part.Id,
+                        out MovieCandidate? candidate)) continue;
+                    candidate.Collection ??= FirstNonEmpty(collectionName, collection.Name);
+                    candidate.CollectionFamily = true;
+                    candidate.ReleasePosition = reliable ? index + 1 : null;
+                }
+            }
+            catch (Exception error) when (IsMovieSagaSourceError(error, token))
+            {
+                complete = false;
             }
         }
 

@@ -156,7 +156,7 @@ public sealed partial class TmdbMetadataService
                 ArtworkListSnapshot fresh = CreateArtworkList(response);
                 RememberArtworkList(route, fresh);
                 TimeSpan network = Stopwatch.GetElapsedTime(started);
-                TraceArtworkList(nameof(LoadArtworkDescriptorListAsync) + " network", route, network.TotalMilliseconds, fresh.Options.Count);
+                TraceArtworkList(nameof(LoadArtworkDescriptorListAsync) + " network", route, network.TotalMilliseconds, fresh.Options.Length);
                 return fresh.Options;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }

@@ -236,7 +236,7 @@ public sealed partial class TmdbMetadataService
         if (current.TmdbId != association.TmdbId || current.SeriesTmdbId != association.SeriesTmdbId || !string.Equals(current.MediaType, association.MediaType)
  || current.SeasonNumber != association.SeasonNumber || current.EpisodeNumber != association.EpisodeNumber)
         {
-            throw new LocalDataRepairVerificationException("L’association a changé; les données reçues n’ont pas été appliquées.");
+            throw new LocalDataRepairVerificationException("L’association a changé; les données reçues n’ont pas été appliquées.", null);
         }
         var merged = current.CreateSynchronizationSnapshot();
         // The evidence map is rebuilt from the stored record, and a null map becomes empty. Only
@@ -303,7 +303,7 @@ public sealed partial class TmdbMetadataService
         // an unsaved record as applied.
         if (!service._repository.Merge(new[] { merged }, false, target.Identity))
         {
-            throw new LocalDataRepairVerificationException("La fiche média n’a pas pu être enregistrée.");
+            throw new LocalDataRepairVerificationException("La fiche média n’a pas pu être enregistrée.", null);
         }
         }
     }

@@ -117,7 +117,7 @@ public sealed partial class TmdbMetadataService : IDisposable
                 if (field == "Cast")
                 {
                     if (m.Credits == null) throw new JsonException("La réponse des crédits du film est incomplète ; aucune absence n’a été déduite.");
-                    metadata.Cast = CastWithoutDownloads(m.Credits, existing: metadata.Cast);
+                    metadata.Cast = CastWithoutDownloads(m.Credits, null, metadata.Cast);
                     // Version 1 marks cast from movie credits, and version 2 below marks series
                     // cast built from credits and aggregate credits.
                     metadata.CastDataVersion = 1;
@@ -132,7 +132,7 @@ public sealed partial class TmdbMetadataService : IDisposable
                 if (field == "Cast")
                 {
                     if (s.Credits == null && s.AggregateCredits == null) throw new JsonException("La réponse des crédits de la série est incomplète ; aucune absence n’a été déduite.");
-                    metadata.Cast = CastWithoutDownloads(s.Credits, s.AggregateCredits, existing: metadata.Cast);
+                    metadata.Cast = CastWithoutDownloads(s.Credits, s.AggregateCredits, previous: metadata.Cast);
                     metadata.CastDataVersion = 2;
                 }
             }
@@ -177,7 +177,7 @@ public sealed partial class TmdbMetadataService : IDisposable
                 }
                 else if (field is "Poster" or "PosterOriginal" or "Backdrop" or "BackdropOriginal" or "EpisodeStill" or "EpisodeStillOriginal")
                 {
-                    var cached = await CacheImageAsync(path_, identityPrefix, id, dataToken, ct, preferOriginal: true).ConfigureAwait(false);
+                    var cached = await CacheImageAsync(path_, identityPrefix, id, dataToken, ct).ConfigureAwait(false);
                     // Availability follows whether the database returned an image path. Failure is
                     // flagged when a path exists but nothing was cached, or when an Original field
                     // lacks its preferred variant.
@@ -209,11 +209,8 @@ public sealed partial class TmdbMetadataService : IDisposable
             await BackgroundTaskScheduler.Shared.Schedule("local-data.commit",
                 BackgroundWorkPriority.UserSynchronization,
                 BackgroundResource.Sql,
-                _ => replace(metadata with
-                {
-                    SourceData = new Dictionary<string, SourceDataEvidence>(metadata.SourceData ?? new Dictionary<string, SourceDataEvidence>()),
-                    UpdatedAt = DateTimeOffset.UtcNow
-                }), ct: ct).ConfigureAwait(false);
+                new MergeClosure { metadata = metadata, service = this, target = target, association = association, key = key, episodeField = episodeField, field = field }.ApplyMerge,
+                ct: ct).ConfigureAwait(false);
             // The artwork failure is thrown only after the commit, so the failure flag is stored
             // with the record.
             if (metadata.SourceData.GetValueOrDefault(key)?.SynchronizationFailed == true)

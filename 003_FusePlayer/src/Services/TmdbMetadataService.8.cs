@@ -154,7 +154,7 @@ namespace FusePlayer.Services
             if (policy.PrepareMultipleThumbnailSizes && !TmdbPersonStore.IsThumbnailPath(image))
             {
                 var count = LibraryThumbnailStore.CountPreparedVariants(image, "person", true, availability.ImageValid);
-                thumbnails = count.Prepared != count.Expected || count.Expected == 0;
+                thumbnails = count.Available != count.Expected || count.Expected == 0;
                 await PrepareLocalVariantsAsync(image, "person", ct).ConfigureAwait(false);
             }
             // Re-read the evidence after the work. This clears a SynchronizationFailed flag left
@@ -313,13 +313,13 @@ namespace FusePlayer.Services
                 // Skip the work when every expected variant already exists. Zero expected variants
                 // is never treated as complete.
                 var before = LibraryThumbnailStore.CountPreparedVariants(image, kind, true, IsUsableLocalImage);
-                if (before.Prepared == before.Expected && before.Expected > 0)
+                if (before.Available == before.Expected && before.Expected > 0)
                     return;
                 LibraryThumbnailStore.PrepareImageVariants(image ?? throw new IOException("L’image source locale est indisponible."), kind, token, IsUsableLocalImage);
                 var after = LibraryThumbnailStore.CountPreparedVariants(image, kind, true, IsUsableLocalImage);
                 // Fail if nothing was expected or some variants are still missing after
                 // preparation.
-                if (after.Expected == 0 || after.Prepared != after.Expected)
+                if (after.Expected == 0 || after.Available != after.Expected)
                     throw new IOException("Certaines miniatures n’ont pas pu être préparées (source, espace ou quota du cache).");
             }, "local-data-thumbnails:" + image + ":" + kind, ct);
 

@@ -165,6 +165,10 @@ public sealed partial class TmdbMetadataService
         return facts;
     }
 
+    /// <summary>A local image that exists, is not empty and decodes.</summary>
+    private static bool IsUsableLocalImage(string path) =>
+        !string.IsNullOrWhiteSpace(path) && ValidCachedPortrait(path) && LibraryThumbnailStore.IsImageReadable(path);
+
     private Task SynchronizeRootAsync(LocalAvailabilityTarget target, CancellationToken ct) =>
         SynchronizeExistingFieldWorkAsync(target, ct);
 

@@ -162,7 +162,7 @@ public sealed partial class TmdbMetadataService
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
-                stale = await BackgroundTaskScheduler.Shared.ScheduleAsync(
+                stale = await BackgroundTaskScheduler.Shared.Schedule(
                     "artwork.gallery-list-read",
                     BackgroundWorkPriority.Offscreen,
                     BackgroundResource.Disk,
@@ -181,7 +181,7 @@ public sealed partial class TmdbMetadataService
         }
         // Reached with stale still null only when there is no token, because the token branch
         // above either returns or leaves a disk copy in stale.
-        stale ??= await BackgroundTaskScheduler.Shared.ScheduleAsync(
+        stale ??= await BackgroundTaskScheduler.Shared.Schedule(
             "artwork.gallery-list-read",
             BackgroundWorkPriority.Offscreen,
             BackgroundResource.Disk,

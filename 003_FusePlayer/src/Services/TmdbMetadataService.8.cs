@@ -73,7 +73,7 @@ namespace FusePlayer.Services
             var language = TmdbPersonStore.NormalizeLanguage(target.Language);
             var policy = CacheProfileService.Current;
             var availability = FusePlayer.Services.LocalAvailabilityService.Shared;
-            var original = _repository.ResolvePersonPortrait(personId, language, image: null, availability.ImageValid);
+            var original = _repository.ResolvePersonPortrait(personId, language, fallback: null, availability.ImageValid);
             var image = original.Path;
             var evidence = _repository.LoadPersonSourceEvidenceSet(personId, language, null);
             var downloaded = false; var reconciled = false; var thumbnails = false;

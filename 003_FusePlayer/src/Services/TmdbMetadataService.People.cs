@@ -33,7 +33,12 @@ public sealed partial class TmdbMetadataService
         if (personId <= 0) return null;
         string resolved = ResolveLanguage(language);
         var cached = LoadCachedPerson(personId, resolved);
-        if (cached is { HasCacheHit: true } && !forceRefresh) return cached.Value.Person;
+        // A cached copy serves only when it holds what is asked: the filmography when credits
+        // are wanted, the known-for works when movies are.
+        if (cached is { HasCacheHit: true } hit && !forceRefresh
+            && (!includeCredits || (hit.Person.CachedDetailFlags & PersonDetailFlags.Credits) != 0)
+            && (!includeMovies || hit.Person.KnownFor.Count > 0))
+            return hit.Person;
         string? token = _credentials.LoadToken();
         if (string.IsNullOrWhiteSpace(token)) return cached?.Person;
         using var elementScope = BackgroundTaskScheduler.EnterElementScope(

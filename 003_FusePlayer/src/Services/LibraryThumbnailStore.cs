@@ -321,4 +321,18 @@ public static class LibraryThumbnailStore
         try { if (File.Exists(path)) File.Delete(path); }
         catch { }
     }
+
+    /// <summary>
+    /// Prepares the thumbnails of a local image at the sizes the cache profile asks, and tells
+    /// whether every one of them is now in the cache.
+    /// </summary>
+    internal static (bool Prepared, int Available, int Expected) EnsureInModernCacheWithResult(
+        string sourcePath, string kind, CancellationToken cancellationToken)
+    {
+        if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath)) return (false, 0, 0);
+        bool multiple = CacheProfileService.Current.PrepareMultipleThumbnailSizes;
+        PrepareImageVariants(sourcePath, kind, cancellationToken);
+        var (available, expected, _) = CountPreparedVariants(sourcePath, kind, multiple);
+        return (expected > 0 && available == expected, available, expected);
+    }
 }

@@ -3,7 +3,7 @@ namespace FusePlayer.Services;
 /// <summary>
 /// Record equality compares all twelve fields, so any changed value makes the records unequal.
 /// </summary>
-internal sealed record OrganizationEpisodeDetails(
+internal sealed partial record OrganizationEpisodeDetails(
     string Path,
     string SourceIdentity,
     int SeriesId,

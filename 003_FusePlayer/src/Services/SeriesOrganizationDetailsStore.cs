@@ -13,7 +13,7 @@ namespace FusePlayer.Services;
 /// Caches episode details per organization profile key. The snapshot map is replaced as a whole and
 /// never mutated after publishing, so readers take no lock; writes and deletions go through Gate.
 /// </summary>
-internal static class SeriesOrganizationDetailsStore
+internal static partial class SeriesOrganizationDetailsStore
 {
     internal static long Revision => Interlocked.Read(ref _revision);
     private static readonly object Gate = new();

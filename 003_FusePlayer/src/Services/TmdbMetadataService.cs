@@ -86,7 +86,7 @@ public sealed partial class TmdbMetadataService
             cancellationToken.ThrowIfCancellationRequested();
             BackgroundTaskScheduler.Shared.YieldToPlayback(cancellationToken);
             IReadOnlyDictionary<string, TmdbMediaMetadata> loaded = _repository.LoadForFiles(chunk);
-            LibraryThumbnailStore.PrepareMetadata(loaded.Values, progress, cancellationToken, persistFiles: true);
+            LibraryThumbnailStore.PrepareMetadata(loaded.Values, progress, cancellationToken);
             prepared += loaded.Count;
         }
         return prepared;

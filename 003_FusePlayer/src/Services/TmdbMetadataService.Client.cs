@@ -200,5 +200,3 @@ public sealed partial class TmdbMetadataService
         _canonicalAssociationMovies.Clear();
     }
 }
-
-public sealed record TmdbCredentialValidationResult(bool Success, int AccountCount, string Message);

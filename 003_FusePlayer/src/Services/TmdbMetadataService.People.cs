@@ -4,9 +4,6 @@ using FusePlayer.Models;
 
 namespace FusePlayer.Services;
 
-/// <summary>Whether a person's details and portrait were all cached by a synchronization.</summary>
-public sealed record TmdbPersonCacheResult(bool Complete, bool DetailsCached, bool PortraitCached);
-
 /// <summary>People: the person page, its filmography and portrait, cached per language.</summary>
 public sealed partial class TmdbMetadataService
 {

@@ -819,7 +819,7 @@ public partial class TmdbAssociationDialog : Window
                 : LocalizationService.Get("Film");
             result.PosterUrl = string.IsNullOrWhiteSpace(result.PosterPath)
                 ? null
-                : "https://image.tmdb.org/t/p/w342" + result.PosterPath;
+                : TmdbMetadataService.ResolvedImageBaseUrl + "w342" + result.PosterPath;
             UpdateMatchExplanation(result);
         }
     }

@@ -133,8 +133,11 @@ public sealed partial class TmdbMetadataService
     private static void KeepUserEdits(TmdbMediaMetadata previous, TmdbMediaMetadata current)
     {
         TmdbMediaEditedFields edited = previous.UserEditedFields;
-        if (edited == TmdbMediaEditedFields.None || GetAssociatedSeriesId(previous) != GetAssociatedSeriesId(current)
-            && previous.TmdbId != current.TmdbId) return;
+        // The same title is the same series for series files, the same film otherwise.
+        bool sameTitle = GetAssociatedSeriesId(previous) > 0
+            ? GetAssociatedSeriesId(previous) == GetAssociatedSeriesId(current)
+            : previous.TmdbId == current.TmdbId;
+        if (edited == TmdbMediaEditedFields.None || !sameTitle) return;
         if (edited.HasFlag(TmdbMediaEditedFields.DisplayTitle)) current.DisplayTitle = previous.DisplayTitle;
         if (edited.HasFlag(TmdbMediaEditedFields.SortTitle)) current.SortTitle = previous.SortTitle;
         if (edited.HasFlag(TmdbMediaEditedFields.Overview)) current.Overview = previous.Overview;

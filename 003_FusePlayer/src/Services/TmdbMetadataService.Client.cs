@@ -41,8 +41,9 @@ public sealed partial class TmdbMetadataService
     /// <summary>
     /// GET {api}{route} with the Bearer token, read as snake_case JSON. A 404 gives null when the
     /// caller allows a missing source (allowMissing) or asks a targeted or cached lookup, which
-    /// records absence; any other failure status throws HttpRequestException with that status.
-    /// Every tv/{id} and tv/{id}/season/{n} response also records the series structure facts.
+    /// records absence, or explicitly captures facts; any other failure status throws
+    /// HttpRequestException with that status. Every tv/{id} and tv/{id}/season/{n} response
+    /// records the series structure facts unless captureFacts is false.
     /// Inside a targeted synchronization scope the same route is fetched once.
     /// </summary>
     private async Task<T?> GetAsync<T>(
@@ -55,7 +56,7 @@ public sealed partial class TmdbMetadataService
         bool useCache = false,
         bool cache = false,
         bool exactLocalization = false,
-        bool captureFacts = true)
+        bool? captureFacts = null)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         if (string.IsNullOrWhiteSpace(token)) throw new TmdbNotConfiguredException();
@@ -67,7 +68,7 @@ public sealed partial class TmdbMetadataService
         if (cached && _responseCache.TryGetValue(key, out var memory) && memory.ExpiresUtc > DateTime.UtcNow)
             return (T?)memory.Value;
 
-        bool missingAllowed = allowMissing || useCache || cache || exactLocalization;
+        bool missingAllowed = allowMissing || useCache || cache || exactLocalization || captureFacts == true;
         long started = Stopwatch.GetTimestamp();
         progress?.Invoke("HttpRequest", route);
         using var request = new HttpRequestMessage(HttpMethod.Get, ResolvedApiBaseUrl + route.TrimStart('/'));
@@ -92,7 +93,7 @@ public sealed partial class TmdbMetadataService
                 ?? throw new JsonException("Réponse TMDB vide pour " + route.Split('?')[0] + ".");
             if (value is ITmdbTaggedResponse tagged)
                 tagged.ETag = response.Headers.ETag?.ToString();
-            if (captureFacts)
+            if (captureFacts ?? true)
                 await CaptureRegularCollectionFactsAsync(route, value, cancellationToken, priority).ConfigureAwait(false);
         }
         if (scope is not null) scope[key] = value!;

@@ -129,6 +129,9 @@ public sealed partial class TmdbMetadataService
         checkpoint.SetStage(TmdbSyncCheckpointStore.Metadata, "Completed", files.Length, processed, errors);
     }
 
+    /// <summary>Every record of the shared catalogue, by file path.</summary>
+    internal static IReadOnlyDictionary<string, TmdbMediaMetadata> LoadAll() => MediaRepository.Shared.Load();
+
     /// <summary>Fields the user edited on the stored record survive a new match of the same title.</summary>
     private static void KeepUserEdits(TmdbMediaMetadata previous, TmdbMediaMetadata current)
     {

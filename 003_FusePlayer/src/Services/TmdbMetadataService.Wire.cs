@@ -16,9 +16,6 @@ public sealed partial class TmdbMetadataService
 
     internal sealed class TmdbSearchResponse
     {
-        public int Page { get; set; }
-        public int TotalPages { get; set; }
-        public int TotalResults { get; set; }
         public List<TmdbSearchResult> Results { get; set; } = [];
     }
 
@@ -54,14 +51,10 @@ public sealed partial class TmdbMetadataService
 
         [JsonPropertyName("iso_639_1")]
         public string? Iso6391 { get; set; }
-
-        public int Width { get; set; }
-        public int Height { get; set; }
     }
 
     internal sealed class TmdbGenre : TmdbNamedValue
     {
-        public int Id { get; set; }
         public string Name { get; set; } = string.Empty;
     }
 
@@ -75,8 +68,6 @@ public sealed partial class TmdbMetadataService
     {
         public int Id { get; set; }
         public string? Name { get; set; }
-        public string? PosterPath { get; set; }
-        public string? BackdropPath { get; set; }
     }
 
     internal sealed class TmdbCredits
@@ -91,15 +82,12 @@ public sealed partial class TmdbMetadataService
         public string? Name { get; set; }
         public string? Character { get; set; }
         public string? ProfilePath { get; set; }
-        public int Order { get; set; }
     }
 
     internal sealed class TmdbCrewEntry
     {
-        public int Id { get; set; }
         public string? Name { get; set; }
         public string? Job { get; set; }
-        public string? Department { get; set; }
     }
 
     internal sealed class TmdbAggregateCredits
@@ -118,7 +106,6 @@ public sealed partial class TmdbMetadataService
     internal sealed class TmdbAggregateRole
     {
         public string? Character { get; set; }
-        public int EpisodeCount { get; set; }
     }
 
     internal sealed class TmdbVideos
@@ -150,8 +137,6 @@ public sealed partial class TmdbMetadataService
     internal sealed class TmdbMovieReleaseDate
     {
         public string Certification { get; set; } = string.Empty;
-        public string? ReleaseDate { get; set; }
-        public int Type { get; set; }
     }
 
     internal sealed class TmdbContentRatings
@@ -179,13 +164,9 @@ public sealed partial class TmdbMetadataService
         public int Id { get; set; }
         public string? Title { get; set; }
         public string OriginalTitle { get; set; } = string.Empty;
-        public string? Name { get; set; }
-        public string OriginalName { get; set; } = string.Empty;
         public string? Overview { get; set; }
         public string? OriginalLanguage { get; set; }
         public string? ReleaseDate { get; set; }
-        public string? FirstAirDate { get; set; }
-        public string Status { get; set; } = string.Empty;
 
         /// <summary>TMDB sends null for an unknown runtime; Runtime reads that as 0.</summary>
         [JsonPropertyName("runtime")]
@@ -194,7 +175,6 @@ public sealed partial class TmdbMetadataService
         [JsonIgnore]
         public int Runtime => RawRuntime ?? 0;
 
-        public List<int> EpisodeRunTime { get; set; } = [];
         public long Budget { get; set; }
         public long Revenue { get; set; }
         public double VoteAverage { get; set; }
@@ -203,18 +183,12 @@ public sealed partial class TmdbMetadataService
         public List<TmdbNamedEntry> ProductionCompanies { get; set; } = [];
         public string? PosterPath { get; set; }
         public string? BackdropPath { get; set; }
-        public string? ProfilePath { get; set; }
         public TmdbCollectionReference? BelongsToCollection { get; set; }
         public TmdbCredits? Credits { get; set; }
-        public TmdbAggregateCredits? AggregateCredits { get; set; }
         public TmdbVideos? Videos { get; set; }
         public TmdbMovieReleaseDates? ReleaseDates { get; set; }
         public TmdbMovieAlternativeTitles? AlternativeTitles { get; set; }
         public TmdbMovieTranslations? Translations { get; set; }
-        public TmdbImagesResponse? Images { get; set; }
-
-        [JsonIgnore]
-        public List<TmdbImageEntry> Posters => Images?.Posters ?? [];
     }
 
     internal sealed class TmdbSeasonSummary
@@ -283,13 +257,11 @@ public sealed partial class TmdbMetadataService
     {
         public int Id { get; set; }
         public int EpisodeNumber { get; set; }
-        public int SeasonNumber { get; set; }
         public string? Name { get; set; }
         public string? Overview { get; set; }
         public string? AirDate { get; set; }
         public string? StillPath { get; set; }
         public int? Runtime { get; set; }
-        public double VoteAverage { get; set; }
     }
 
     internal sealed class TmdbTvSeasonDetail : ITmdbTaggedResponse
@@ -297,7 +269,6 @@ public sealed partial class TmdbMetadataService
         private List<TmdbSeasonEpisode> _episodes = [];
 
         public int Id { get; set; }
-        public int SeasonNumber { get; set; }
         public string? Name { get; set; }
         public string? Overview { get; set; }
         public string AirDate { get; set; } = string.Empty;
@@ -321,8 +292,6 @@ public sealed partial class TmdbMetadataService
     internal sealed class TmdbEpisodeDetail
     {
         public int Id { get; set; }
-        public int EpisodeNumber { get; set; }
-        public int SeasonNumber { get; set; }
         public string? Name { get; set; }
         public string? Overview { get; set; }
         public string? AirDate { get; set; }
@@ -335,7 +304,6 @@ public sealed partial class TmdbMetadataService
     internal sealed class TmdbMediaListEntry
     {
         public int Id { get; set; }
-        public string? MediaType { get; set; }
         public string? Title { get; set; }
         public string? Name { get; set; }
         public string? OriginalTitle { get; set; }
@@ -350,9 +318,7 @@ public sealed partial class TmdbMetadataService
     {
         public int Id { get; set; }
         public string? Name { get; set; }
-        public string? Overview { get; set; }
         public string? PosterPath { get; set; }
-        public string? BackdropPath { get; set; }
         public List<TmdbMediaListEntry> Parts { get; set; } = [];
     }
 
@@ -377,8 +343,6 @@ public sealed partial class TmdbMetadataService
         public string? Job { get; set; }
         public string? Character { get; set; }
         public int? EpisodeCount { get; set; }
-        public double Popularity { get; set; }
-        public string? PosterPath { get; set; }
     }
 
     internal sealed class TmdbCombinedCredits
@@ -427,8 +391,6 @@ public sealed partial class TmdbMetadataService
     internal sealed class TmdbPersonSearchResult
     {
         public int Id { get; set; }
-        public string? Name { get; set; }
-        public string? KnownForDepartment { get; set; }
         public List<TmdbPersonKnownFor> KnownFor { get; set; } = [];
     }
 

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 
@@ -152,6 +153,94 @@ internal sealed partial record QuabenorRelayStatus(QuabenorRelayPhase Phase, str
             System.ComponentModel.Win32Exception or IOException)
         {
             return false;
+        }
+    }
+
+    /// <summary>
+    /// The supervisor's supervisor-state.json; null when it is missing, unreadable or of another
+    /// version, as the supervisor itself treats it.
+    /// </summary>
+    private static SupervisorState? ReadSupervisorState()
+    {
+        try
+        {
+            var state = JsonSerializer.Deserialize<SupervisorState>(File.ReadAllBytes(Path.Combine(RelayData, "supervisor-state.json")));
+            return state is { Version: 1 } ? state : null;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Reads the scheduled task that starts the supervisor, through the Task Scheduler's COM
+    /// interface. The launcher that registers it is not part of this code, so no task name is
+    /// assumed: the task is the one in the root folder whose exec action runs QuabenorRelay.exe.
+    /// Starting means that task is queued or running. Known is false when the scheduler cannot be
+    /// read.
+    /// </summary>
+    private static ScheduledRelay ReadScheduledRelay()
+    {
+        object? service = null, folder = null, tasks = null;
+        try
+        {
+            if (Type.GetTypeFromProgID("Schedule.Service") is not { } type) return new(null, false, false);
+            service = Activator.CreateInstance(type);
+            dynamic scheduler = service!;
+            scheduler.Connect();
+            folder = scheduler.GetFolder("\\");
+            // 1 = TASK_ENUM_HIDDEN, so a hidden task is found too.
+            tasks = ((dynamic)folder).GetTasks(1);
+            dynamic list = tasks!;
+            int count = list.Count;
+            // Task Scheduler collections are indexed from 1.
+            for (int i = 1; i <= count; i++)
+            {
+                object? task = null, definition = null, actions = null;
+                try
+                {
+                    task = list[i];
+                    definition = ((dynamic)task!).Definition;
+                    actions = ((dynamic)definition!).Actions;
+                    dynamic actionList = actions!;
+                    int actionCount = actionList.Count;
+                    for (int j = 1; j <= actionCount; j++)
+                    {
+                        object? action = actionList[j];
+                        try
+                        {
+                            dynamic exec = action!;
+                            // 0 = TASK_ACTION_EXEC.
+                            if ((int)exec.Type != 0) continue;
+                            string program = Environment.ExpandEnvironmentVariables(((string?)exec.Path ?? "").Trim().Trim('"'));
+                            if (!string.Equals(Path.GetFileName(program), "QuabenorRelay.exe", StringComparison.OrdinalIgnoreCase)) continue;
+                            // 2 = TASK_STATE_QUEUED, 4 = TASK_STATE_RUNNING.
+                            int state = ((dynamic)task).State;
+                            return new(Path.GetFullPath(program), state is 2 or 4, true);
+                        }
+                        finally { Release(action); }
+                    }
+                }
+                finally
+                {
+                    Release(actions);
+                    Release(definition);
+                    Release(task);
+                }
+            }
+            return new(null, false, true);
+        }
+        catch (Exception e) when (e is COMException or UnauthorizedAccessException or PlatformNotSupportedException or
+            InvalidCastException or ArgumentException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
+        {
+            return new(null, false, false);
+        }
+        finally
+        {
+            Release(tasks);
+            Release(folder);
+            Release(service);
         }
     }
 

@@ -128,6 +128,7 @@ internal static class RelayServer
             if (Authenticate(context, hosts) is not { } host) return Results.Unauthorized();
             if (await ReadBody(context, InvitationLimit) is not { Length: > LookupLength } body)
                 return Results.BadRequest();
+            // Expires counts Environment.TickCount64 milliseconds, so wall clock changes do not move it.
             host.Invitation = new RelayInvitation(
                 body[..LookupLength],
                 body[LookupLength..],

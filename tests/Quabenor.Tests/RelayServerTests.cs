@@ -144,3 +144,25 @@ public sealed class RelayServerTests(RelayProcess relay) : IClassFixture<RelayPr
         Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
     }
 }
+
+/// <summary>The settings panel's relay status, read through the app's own code.</summary>
+[Collection("StorageRoot")]
+public sealed class RelayStatusTests
+{
+    [Fact]
+    public void The_disabled_marker_reports_the_relay_inactive_without_an_address()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(FusePlayer.Services.StorageRootService.AppDataRoot, "RelayTrial"));
+        File.WriteAllText(Path.Combine(folder.FullName, "disabled"), "");
+        try
+        {
+            var status = FusePlayer.Services.QuabenorMobileServer.CheckRelay();
+            Assert.Equal(FusePlayer.Services.QuabenorRelayPhase.Inactive, status.Phase);
+            Assert.Null(status.Address);
+        }
+        finally
+        {
+            folder.Delete(recursive: true);
+        }
+    }
+}

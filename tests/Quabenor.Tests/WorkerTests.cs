@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
+using FusePlayer.Services;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
@@ -86,7 +87,15 @@ public sealed class WorkerTests(TmdbStandIn tmdb) : IClassFixture<TmdbStandIn>, 
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(90));
-        await process.WaitForExitAsync(timeout.Token);
+        try
+        {
+            await process.WaitForExitAsync(timeout.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            process.Kill(entireProcessTree: true);
+            throw;
+        }
         return (process.ExitCode, (await output).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), await error);
     }
 
@@ -269,6 +278,38 @@ public sealed class WorkerTests(TmdbStandIn tmdb) : IClassFixture<TmdbStandIn>, 
         catch (SqliteException)
         {
             return 0;
+        }
+    }
+
+    /// <summary>
+    /// The app's start: LibraryHostStartupClient starts the host, then runs the catalogue
+    /// preparation and yields its lines (MainWindow.5.cs). It runs in this process, on the tests'
+    /// data root, with the worker the build copies beside the tests.
+    /// </summary>
+    [Fact]
+    public async Task HostClient_StartsTheHostThenYieldsTheCatalogPreparation()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        Assert.NotNull(LibraryHostStartupClient.FindWorker());
+        try
+        {
+            Assert.True(await LibraryHostStartupClient.EnsureAsync(timeout.Token));
+            Assert.True(LibraryHostChannel.IsHostRunning());
+            var lines = new List<string>();
+            await foreach (var line in LibraryHostStartupClient.RunAsync(["--prepare-catalog"], timeout.Token))
+                lines.Add(line);
+            Assert.Contains("CATALOG_READY\t0", lines);
+            Assert.StartsWith("RESULT\tREADY\t", lines[^1]);
+            // A worker that fails ends the enumeration with its exit code.
+            var failure = await Assert.ThrowsAsync<IOException>(async () =>
+            {
+                await foreach (var _ in LibraryHostStartupClient.RunAsync(["--apply-season-edit"], timeout.Token)) { }
+            });
+            Assert.Contains("SEASON_EDIT_REQUEST_MISSING", failure.Message);
+        }
+        finally
+        {
+            Assert.Equal(LibraryHostChannel.Accepted, await LibraryHostChannel.SendAsync(LibraryHostChannel.Shutdown, TimeSpan.FromSeconds(10)));
         }
     }
 }

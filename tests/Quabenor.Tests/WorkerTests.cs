@@ -40,9 +40,17 @@ public sealed class TmdbStandIn : IAsyncLifetime
 /// Starts QuabenorLibrary as the app does, from Runtime/QuabenorLibrary in the app's output, here as
 /// `dotnet QuabenorLibrary.dll …`, with a temporary HOME and XDG_DATA_HOME as its data root.
 /// </summary>
-public sealed class WorkerTests(TmdbStandIn tmdb) : IClassFixture<TmdbStandIn>, IDisposable
+public sealed class WorkerTests : IClassFixture<TmdbStandIn>, IDisposable
 {
     private readonly string _home = Directory.CreateTempSubdirectory("quabenor-worker-").FullName;
+    private readonly TmdbStandIn tmdb;
+
+    public WorkerTests(TmdbStandIn tmdb)
+    {
+        this.tmdb = tmdb;
+        // .NET gives no local application data folder when XDG_DATA_HOME does not exist.
+        Directory.CreateDirectory(Path.Combine(_home, "data"));
+    }
 
     private string DataRoot => Path.Combine(_home, "data", "Quabenor");
     private string Media => Path.Combine(_home, "media");

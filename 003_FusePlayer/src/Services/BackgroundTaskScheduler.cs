@@ -218,16 +218,24 @@ internal sealed class BackgroundTaskScheduler
                 return callerToken.CanBeCanceled ? shared.WaitAsync(callerToken) : shared;
             }
             var completion = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            // The outcome is kept until the slot is released, so a caller that awaits the work no
+            // longer finds it in the task list.
+            Action settle = () => completion.TrySetCanceled();
             item = new WorkItem(this, kind, priority, resource, key, callerToken, preemptible, enforceBudget, trackProgress,
                 FlowOperation.Value, BackgroundTaskElementResolver.ForWork(kind, FlowElement.Value), completion.Task)
             {
                 Start = async run =>
                 {
-                    try { completion.TrySetResult(await work(run).ConfigureAwait(false)); }
-                    catch (OperationCanceledException) when (!propagateCancellation) { completion.TrySetResult(default!); }
-                    catch (OperationCanceledException exception) { completion.TrySetCanceled(exception.CancellationToken); }
-                    catch (Exception exception) { completion.TrySetException(exception); throw; }
+                    try
+                    {
+                        var result = await work(run).ConfigureAwait(false);
+                        settle = () => completion.TrySetResult(result);
+                    }
+                    catch (OperationCanceledException) when (!propagateCancellation) { settle = () => completion.TrySetResult(default!); }
+                    catch (OperationCanceledException exception) { settle = () => completion.TrySetCanceled(exception.CancellationToken); throw; }
+                    catch (Exception exception) { settle = () => completion.TrySetException(exception); throw; }
                 },
+                Settle = () => settle(),
                 Cancel = () => completion.TrySetCanceled(),
             };
             _pending.Add(item);
@@ -293,7 +301,6 @@ internal sealed class BackgroundTaskScheduler
         }
         catch (OperationCanceledException)
         {
-            item.Cancel!();
             Event("BACKGROUND_TASK_CANCELLED", $"id={item.Id} kind={item.Kind}");
         }
         catch (Exception exception)
@@ -311,6 +318,7 @@ internal sealed class BackgroundTaskScheduler
                 if (item.Key is not null && _byKey.TryGetValue(item.Key, out var owner) && ReferenceEquals(owner, item)) _byKey.Remove(item.Key);
             }
             item.Source.Dispose();
+            item.Settle!();
             Dispatch();
             RaiseChanged();
         }
@@ -942,6 +950,7 @@ internal sealed class BackgroundTaskScheduler
         internal CancellationToken RunToken => Source.Token;
         internal CancellationTokenRegistration CallerRegistration { get; set; }
         internal Func<CancellationToken, Task>? Start { get; init; }
+        internal Action? Settle { get; init; }
         internal Action? Cancel { get; init; }
         internal DateTime QueuedUtc { get; } = DateTime.UtcNow;
         internal DateTime? StartedUtc { get; set; }

@@ -1060,7 +1060,14 @@ internal class BackgroundTaskHandle
 
     internal void Report(string stage) => Update(() => _record.Report(stage, _record.Completed, _record.Total, null, null));
 
-    internal void Report(string stage, long completed, long total) => Update(() => _record.Report(stage, completed, total, null, null));
+    /// <summary>
+    /// A stage with its progress; element, when given, names what the operation now works on.
+    /// </summary>
+    internal void Report(string stage, long completed, long total, BackgroundTaskElement? element = null) => Update(() =>
+    {
+        _record.Report(stage, completed, total, null, null);
+        if (element is not null) _record.Element = element;
+    });
 
     internal void Increment() => Update(() => _record.Report(_record.Stage ?? "", (_record.Completed ?? 0) + 1, _record.Total, null, null));
 

@@ -51,6 +51,14 @@ public sealed record MediaFileFingerprint(long Size, long CreatedTicks, long Wri
         && string.Equals(SampleHash, other.SampleHash, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
+    /// The same content found at another path, with evidence that it is the same file moved or
+    /// copied, not a second copy made later: the same physical id, or the same write time (which a
+    /// move or a copy keeps).
+    /// </summary>
+    public bool ReliableRelocationMatch(MediaFileFingerprint other) =>
+        CertainMatch(other) && (WriteTicks == other.WriteTicks || PhysicalId.Length > 0 && PhysicalId == other.PhysicalId);
+
+    /// <summary>
     /// The file is unchanged since this fingerprint was taken, judged without reading it: same
     /// size and write time, and the same physical id when both know one.
     /// </summary>

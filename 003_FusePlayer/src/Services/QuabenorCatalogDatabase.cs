@@ -89,16 +89,16 @@ public static class QuabenorCatalogDatabase
     /// <summary>
     /// EnsureCreated runs first so a caller never gets an unmigrated file. The shared cache is used
     /// unless isolatedCache is true. With create false the file must already exist: nothing is
-    /// created or migrated.
+    /// created or migrated. A readOnly connection cannot write and uses its own cache.
     /// </summary>
-    public static SqliteConnection OpenConnection(bool isolatedCache = false, bool create = true)
+    public static SqliteConnection OpenConnection(bool isolatedCache = false, bool create = true, bool readOnly = false)
     {
         if (create) EnsureCreated();
         var connection = new SqliteConnection(new SqliteConnectionStringBuilder
         {
             DataSource = DatabasePath,
-            Mode = create ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite,
-            Cache = isolatedCache
+            Mode = readOnly ? SqliteOpenMode.ReadOnly : create ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite,
+            Cache = isolatedCache || readOnly
                 ? SqliteCacheMode.Private
                 : SqliteCacheMode.Shared,
             Pooling = true,

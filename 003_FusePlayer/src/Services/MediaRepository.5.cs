@@ -231,7 +231,7 @@ public sealed partial class MediaRepository {
                 update.Parameters.AddWithValue("$id", snapshot.VersionId);
                 update.Parameters.AddWithValue("$duration", technical.DurationMilliseconds);
                 update.Parameters.AddWithValue("$technical",
-                    JsonSerializer.Serialize(technical));
+                    QuabenorCatalogDatabase.SaveJson(technical));
                 update.Parameters.AddWithValue("$availability",
                     partial ? "partial" : "available");
                 update.Parameters.AddWithValue("$ticks", DateTime.UtcNow.Ticks);

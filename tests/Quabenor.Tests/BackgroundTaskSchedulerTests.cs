@@ -64,9 +64,11 @@ public class BackgroundTaskSchedulerTests
         var operation = scheduler.BeginOperation("sync:1", "tmdb.synchronization", "Synchronisation", BackgroundWorkPriority.UserSynchronization,
             onPause: () => paused = true, element: BackgroundTaskElementResolver.Library("1", "Films"));
         using var gate = new ManualResetEventSlim();
+        using var started = new ManualResetEventSlim();
         Task work;
         using (operation.EnterScope())
-            work = scheduler.Schedule("worker.sync-thumbnails", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Image, _ => gate.Wait());
+            work = scheduler.Schedule("worker.sync-thumbnails", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Image, _ => { started.Set(); gate.Wait(); });
+        started.Wait(TimeSpan.FromSeconds(5));
         operation.Report("Vérification", 3, 10);
 
         // The worker prints the snapshot on its TASKS lines and the app reads it back.

@@ -108,7 +108,7 @@ public sealed partial class MediaRepository
     internal IReadOnlyList<MediaRenameLocalFile> ReadRenameSelection(MediaLibraryData library, MediaRenameContext context, CancellationToken cancellation)
     {
         var libraryKey = LibraryIndexStore.GetLibraryKey(library);
-        using var c=QuabenorCatalogDatabase.OpenConnection(true);
+        using var c=QuabenorCatalogDatabase.OpenConnection(readOnly:true);
         // A deferred transaction gives every query below one consistent read of the catalogue.
         using var tx=c.BeginTransaction(deferred:true);
         var seriesId=context.SeriesId;

@@ -442,7 +442,7 @@ FROM watch_intervals WHERE rowid>$water ORDER BY started_ticks,interval_id;", ("
     /// </summary>
     internal WatchStatisticsSnapshot? ReadCachedWatchStatistics(StatisticsPeriod period)
     {
-        using var connection = QuabenorCatalogDatabase.OpenConnection(true);
+        using var connection = QuabenorCatalogDatabase.OpenConnection(readOnly: true);
         if (QuabenorCatalogDatabase.ReadState(connection, "watch_aggregate_version") != "2") return null;
         using var transaction = connection.BeginTransaction(true);
         try

@@ -43,11 +43,11 @@ public sealed class TmdbStandIn : IAsyncLifetime
 public sealed class WorkerTests : IClassFixture<TmdbStandIn>, IDisposable
 {
     private readonly string _home = Directory.CreateTempSubdirectory("quabenor-worker-").FullName;
-    private readonly TmdbStandIn tmdb;
+    private readonly TmdbStandIn _tmdb;
 
     public WorkerTests(TmdbStandIn tmdb)
     {
-        this.tmdb = tmdb;
+        _tmdb = tmdb;
         // .NET gives no local application data folder when XDG_DATA_HOME does not exist.
         Directory.CreateDirectory(Path.Combine(_home, "data"));
     }
@@ -196,8 +196,8 @@ public sealed class WorkerTests : IClassFixture<TmdbStandIn>, IDisposable
         }
         return new Dictionary<string, string>
         {
-            ["QUABENOR_TMDB_API_URL"] = tmdb.Url + "/3/",
-            ["QUABENOR_TMDB_IMAGE_URL"] = tmdb.Url + "/no-artwork/",
+            ["QUABENOR_TMDB_API_URL"] = _tmdb.Url + "/3/",
+            ["QUABENOR_TMDB_IMAGE_URL"] = _tmdb.Url + "/no-artwork/",
         };
     }
 
@@ -317,7 +317,11 @@ public sealed class WorkerTests : IClassFixture<TmdbStandIn>, IDisposable
         }
         finally
         {
-            Assert.Equal(LibraryHostChannel.Accepted, await LibraryHostChannel.SendAsync(LibraryHostChannel.Shutdown, TimeSpan.FromSeconds(10)));
+            // The host refuses while it indexes what other tests left in the shared data root.
+            var answer = "";
+            for (var waited = Stopwatch.StartNew(); answer != LibraryHostChannel.Accepted && waited.Elapsed < TimeSpan.FromSeconds(30); await Task.Delay(200))
+                answer = await LibraryHostChannel.SendAsync(LibraryHostChannel.Shutdown, TimeSpan.FromSeconds(10));
+            Assert.Equal(LibraryHostChannel.Accepted, answer);
         }
     }
 }

@@ -348,7 +348,7 @@ public partial class MainWindow : WpfWindow
 
             ApplyPlaylistVisibility();
 
-            MonitorDisplayService.MonitorInfo? preferredVideoMonitor = usePreferredVideoDisplay
+            VideoMonitorInfo? preferredVideoMonitor = usePreferredVideoDisplay
                 ? GetPreferredVideoMonitor()
                 : null;
             NativeRect? targetBounds = preferredVideoMonitor?.Monitor;

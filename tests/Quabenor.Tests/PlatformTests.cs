@@ -147,6 +147,34 @@ public sealed class PlatformTests : IDisposable
     }
 
     [Fact]
+    public async Task DisplayRecoveryRecordIsReadBackAndCheckedBeforeAnyRestore()
+    {
+        var path = Path.Combine(StorageRootService.ConfigRoot, "display-refresh-recovery.json");
+        Directory.CreateDirectory(StorageRootService.ConfigRoot);
+        var original = new WindowsDisplayRefresh.Display(@"\\?\DISPLAY#TEST", "Écran", @"\\.\DISPLAY1", true,
+            new WindowsDisplayRefresh.SourceMode { Width = 1920, Height = 1080 },
+            new WindowsDisplayRefresh.Signal { VSync = new(60000, 1001) });
+        string Record(WindowsDisplayRefresh.Display saved) => System.Text.Json.JsonSerializer.Serialize(new
+        {
+            Version = 1, SessionId = "s", Active = true, ProcessId = 1, SavedUtc = DateTime.UtcNow,
+            Original = saved, Expected = saved with { Signal = saved.Signal with { VSync = new(24000, 1001) } }
+        }, new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
+        // A valid record (its original rate reads back above 0 Hz) is accepted and goes on to a
+        // restore, which cannot reach Windows here: no notice about the record, and it stays.
+        File.WriteAllText(path, Record(original));
+        await DisplayRefreshService.Shared.RecoverAsync();
+        Assert.Null(DisplayRefreshService.Shared.RecoveryNotice);
+        Assert.True(File.Exists(path));
+        File.WriteAllText(path, Record(original with { Signal = new() }));
+        await DisplayRefreshService.Shared.RecoverAsync();
+        Assert.Contains("invalide", DisplayRefreshService.Shared.RecoveryNotice);
+        File.WriteAllText(path, "{ not json");
+        await DisplayRefreshService.Shared.RecoverAsync();
+        Assert.Contains("illisible", DisplayRefreshService.Shared.RecoveryNotice);
+        Assert.True(File.Exists(path));
+    }
+
+    [Fact]
     public void FileTypesNormalise()
     {
         Assert.Equal([".mkv", ".mp3"], FileAssociationService.NormalizeExtensions(["MP3", ".MKV", "mkv", ".exe", "", "  "]));

@@ -151,7 +151,8 @@ internal static class SecondaryWindowService
         var area = MonitorDisplayService.WorkAreaFor(window);
         if (area.IsEmpty || area.Width <= 0 || area.Height <= 0)
             return;
-        if (options.Adaptive || options.WidthRatio > 0 || options.HeightRatio > 0 || options.SizeKey is not null)
+        var resized = options.WidthRatio > 0 || options.HeightRatio > 0 || options.SizeKey is not null;
+        if (options.Adaptive || resized)
             window.SizeToContent = SizeToContent.Manual;
         if (options.WidthRatio > 0)
             window.Width = area.Width * Math.Min(1, options.WidthRatio);
@@ -170,6 +171,15 @@ internal static class SecondaryWindowService
             return;
         var width = double.IsNaN(window.Width) ? window.ActualWidth : window.Width;
         var height = double.IsNaN(window.Height) ? window.ActualHeight : window.Height;
+        // A window given a new size after it opened is centred again, on its owner when it has
+        // one.
+        if (resized)
+        {
+            var around = window.Owner is { WindowState: WindowState.Normal } owner
+                ? new Rect(owner.Left, owner.Top, owner.ActualWidth, owner.ActualHeight) : area;
+            window.Left = around.Left + (around.Width - width) / 2;
+            window.Top = around.Top + (around.Height - height) / 2;
+        }
         window.Left = Math.Max(area.Left, Math.Min(window.Left, area.Right - width));
         window.Top = Math.Max(area.Top, Math.Min(window.Top, area.Bottom - height));
     }

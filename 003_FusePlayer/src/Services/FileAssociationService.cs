@@ -121,7 +121,7 @@ internal static class FileAssociationService
             return true;
         }
         catch (Exception exception) when (exception is UnauthorizedAccessException or System.Security.SecurityException
-            or System.IO.IOException or PlatformNotSupportedException or NullReferenceException)
+            or System.IO.IOException or PlatformNotSupportedException)
         {
             error = exception.Message;
             return false;

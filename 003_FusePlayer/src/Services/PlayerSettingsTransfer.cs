@@ -85,7 +85,7 @@ internal static class PlayerSettingsTransfer
         PortableSkipper skipper = new(skipSettings.DetectByAudio ?? false,
             skipSettings.DetectByChapters ?? true, skipSettings.Global?.SkipIntro ?? false,
             skipSettings.Global?.SkipRecap ?? false, skipSettings.Global?.SkipCredits ?? false,
-            skipSettings.EffectiveNames().Values.Where(IsSharedChapterName).ToArray());
+            skipSettings.EffectiveNames(null).Values.Where(IsSharedChapterName).ToArray());
         settings["Skipper"] = JsonSerializer.SerializeToNode(skipper, options);
         return new JsonObject
         {
@@ -295,7 +295,7 @@ internal static class PlayerSettingsTransfer
         var removed = global.RemovedNames;
         if (source.Names is not null)
         {
-            var protectedRules = settings.EffectiveNames().Values
+            var protectedRules = settings.EffectiveNames(null).Values
                 .Concat(Models.ChapterSkipVocabulary.Defaults)
                 .Where(name => name.Kind == Models.ChapterSkipKind.ProtectedScene)
                 .Select(rule => rule.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);

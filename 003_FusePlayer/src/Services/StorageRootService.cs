@@ -17,7 +17,7 @@ internal static class StorageRootService
     private static (string Bootstrap, DateTime BootstrapStamp, bool Portable, string Root)? _resolved;
 
     internal static string AppDataRoot => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quabenor");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Quabenor");
 
     internal static string InstallRoot => Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
 

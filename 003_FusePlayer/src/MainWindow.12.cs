@@ -39,11 +39,6 @@ public partial class MainWindow : Window
         int SeriesTmdbId = 0,
         int? SeasonNumber = null);
 
-    private sealed record PhysicalRenameOperation(
-        string OldPath,
-        string NewPath,
-        bool IsDirectory);
-
     private sealed record GlobalSearchSource(
         MediaLibraryData Library,
         string[] Files,

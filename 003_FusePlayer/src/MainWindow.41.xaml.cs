@@ -116,7 +116,7 @@ public partial class MainWindow : Window
         _backgroundTaskScheduler.SetPlaybackMode(PlaybackPriorityMode.Stopped);
     }
 
-    private static string MapRenamedPathIfPresent(string path, IReadOnlyList<MediaRenameOperation> operations)
+    private static string MapRenamedPathIfPresent(string path, IReadOnlyList<PhysicalRenameOperation> operations)
     {
         // Blank paths are returned as given rather than passed to the rename mapping.
         return string.IsNullOrWhiteSpace(path) ? path : MapRenamedPath(path, operations);

@@ -168,7 +168,7 @@ public partial class MainWindow : Window
                 if (restoreOperationId != null
                     && restored.Count == 0)
                     return new RenameCatalogueValidation(
-                        Array.Empty<RenameCatalogueIdentity>(),
+                        new Dictionary<string, string>(),
                         Array.Empty<RenameDisplacedMedia>());
                 return OrganizerService.ValidateRenameCatalogue(
                     operations, expected, atomicMoves, restored,

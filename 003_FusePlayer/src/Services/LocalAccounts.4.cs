@@ -62,7 +62,7 @@ internal static partial class LocalAccounts
     /// </summary>
     internal static HashSet<string> ReadMobileGrants(string accountId, string[] visibleKeys)
     {
-        using var connection = QuabenorCatalogDatabase.OpenConnection(readOnly: true);
+        using var connection = QuabenorCatalogDatabase.OpenConnection(true);
         using var transaction = connection.BeginTransaction(deferred: true);
         var sharing = ReadMobileGrants(connection, transaction, accountId);
         return visibleKeys.Where(sharing.Contains).ToHashSet(StringComparer.Ordinal);
@@ -138,7 +138,7 @@ internal static partial class LocalAccounts
         string bearer,
         MainWindow.MobileQueueSnapshot snapshot)
     {
-        using var connection = QuabenorCatalogDatabase.OpenConnection(readOnly: true);
+        using var connection = QuabenorCatalogDatabase.OpenConnection(true);
         using var transaction = connection.BeginTransaction(deferred: true);
         var device = AuthenticateDevice(connection, transaction, bearer,
                          AccountPermission.Browse | AccountPermission.ControlPlayback)
@@ -172,7 +172,7 @@ internal static partial class LocalAccounts
         string bearer, MobileSearchLibrary[] configured,
         MobileLibrarySearchQuery query, CancellationToken cancellation)
     {
-        using var connection = QuabenorCatalogDatabase.OpenConnection(readOnly: true);
+        using var connection = QuabenorCatalogDatabase.OpenConnection(true);
         using var transaction = connection.BeginTransaction(deferred: true);
         var device = AuthenticateDevice(connection, transaction, bearer, AccountPermission.Browse)
                      ?? throw new UnauthorizedAccessException();
@@ -182,6 +182,15 @@ internal static partial class LocalAccounts
         if (libraries.Count is 0) return new([], 0, 0, null);
         var search = query.Search.Trim();
         var comparer = CultureInfo.CurrentCulture.CompareInfo;
+        // 0 the whole title, 1 its start, 2 anywhere in it, 3 no match; case and accents are ignored.
+        int Rank(string? title)
+        {
+            const CompareOptions options = CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace;
+            if (string.IsNullOrWhiteSpace(title) || search.Length == 0) return 3;
+            if (comparer.Compare(title.Trim(), search, options) == 0) return 0;
+            if (comparer.IsPrefix(title.Trim(), search, options)) return 1;
+            return comparer.IndexOf(title, search, options) >= 0 ? 2 : 3;
+        }
         var matches = new Dictionary<string, MobileSearchMatch>(StringComparer.OrdinalIgnoreCase);
         var watch = new Dictionary<string, MobileWatchTally>(
             StringComparer.OrdinalIgnoreCase);
@@ -292,7 +301,7 @@ internal static partial class LocalAccounts
                 SeriesPlaybackPolicy.Season(item.Path, item.Metadata.SeasonNumber ?? item.SeasonNumber),
                 false);
 
-        using var connection = QuabenorCatalogDatabase.OpenConnection(readOnly: true);
+        using var connection = QuabenorCatalogDatabase.OpenConnection(true);
         using var transaction = connection.BeginTransaction(deferred: true);
         var device = AuthenticateDevice(connection, transaction, bearer, AccountPermission.Browse)
                      ?? throw new UnauthorizedAccessException();

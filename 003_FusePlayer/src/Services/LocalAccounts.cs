@@ -282,7 +282,7 @@ internal static partial class LocalAccounts
         using var connection = QuabenorCatalogDatabase.OpenConnection(create: true);
         // The write lock is taken up front and released right after the owner checks; the pairing
         // itself lives only in memory.
-        using var tx = connection.BeginTransaction(immediateWriteLock: true);
+        using var tx = connection.BeginTransaction(deferred: false);
         RequireOwner(connection, tx);
         if (FindPhoneScope(connection, tx) != scope)
             throw new InvalidOperationException("L’autorisation de ce PC n’est plus disponible.");
@@ -515,7 +515,7 @@ internal static partial class LocalAccounts
     internal static bool HasExistingAndroidPairing()
     {
         using var connection = QuabenorCatalogDatabase.OpenConnection(create: true);
-        using var tx = connection.BeginTransaction(immediateWriteLock: true);
+        using var tx = connection.BeginTransaction(deferred: false);
         if (!IsActivated(connection, tx)) return false;
         using var command = Sql(connection, tx,
             "SELECT 1 FROM quabenor_device_sessions s JOIN quabenor_accounts a ON a.id=s.account_id\n" +
@@ -584,7 +584,7 @@ internal static partial class LocalAccounts
     internal static bool CanCloseWindowsFromAndroid(string? bearer)
     {
         using var connection = QuabenorCatalogDatabase.OpenConnection(create: true);
-        using var transaction = connection.BeginTransaction(immediateWriteLock: true);
+        using var transaction = connection.BeginTransaction(deferred: false);
         // Closing Windows requires a session that holds Administer.
         return AuthenticateDevice(connection, transaction, bearer, AccountPermission.Administer) is not null;
     }

@@ -62,7 +62,7 @@ internal static partial class LocalAccounts
     /// </summary>
     internal static HashSet<string> ReadMobileGrants(string accountId, string[] visibleKeys)
     {
-        using var connection = QuabenorCatalogDatabase.OpenConnection(true);
+        using var connection = QuabenorCatalogDatabase.OpenConnection(readOnly: true);
         using var transaction = connection.BeginTransaction(deferred: true);
         var sharing = ReadMobileGrants(connection, transaction, accountId);
         return visibleKeys.Where(sharing.Contains).ToHashSet(StringComparer.Ordinal);
@@ -138,7 +138,7 @@ internal static partial class LocalAccounts
         string bearer,
         MainWindow.MobileQueueSnapshot snapshot)
     {
-        using var connection = QuabenorCatalogDatabase.OpenConnection(true);
+        using var connection = QuabenorCatalogDatabase.OpenConnection(readOnly: true);
         using var transaction = connection.BeginTransaction(deferred: true);
         var device = AuthenticateDevice(connection, transaction, bearer,
                          AccountPermission.Browse | AccountPermission.ControlPlayback)
@@ -172,7 +172,7 @@ internal static partial class LocalAccounts
         string bearer, MobileSearchLibrary[] configured,
         MobileLibrarySearchQuery query, CancellationToken cancellation)
     {
-        using var connection = QuabenorCatalogDatabase.OpenConnection(true);
+        using var connection = QuabenorCatalogDatabase.OpenConnection(readOnly: true);
         using var transaction = connection.BeginTransaction(deferred: true);
         var device = AuthenticateDevice(connection, transaction, bearer, AccountPermission.Browse)
                      ?? throw new UnauthorizedAccessException();
@@ -301,7 +301,7 @@ internal static partial class LocalAccounts
                 SeriesPlaybackPolicy.Season(item.Path, item.Metadata.SeasonNumber ?? item.SeasonNumber),
                 false);
 
-        using var connection = QuabenorCatalogDatabase.OpenConnection(true);
+        using var connection = QuabenorCatalogDatabase.OpenConnection(readOnly: true);
         using var transaction = connection.BeginTransaction(deferred: true);
         var device = AuthenticateDevice(connection, transaction, bearer, AccountPermission.Browse)
                      ?? throw new UnauthorizedAccessException();

@@ -47,7 +47,7 @@ internal static partial class QuabenorMobileApi
             await PrepareMobileVideo(context, libraryId, mediaId, true));
         // The GUID is formatted as "N" to match how ticket keys are stored.
         api.MapGet("/video/{ticket:guid}/block", async (HttpContext context, Guid ticket) =>
-            await ReadMobileVideoBlock(context, ticket.ToString("N")));
+            await CloudVideoPolicyResult(context, ticket.ToString("N")));
         api.MapPost("/video/{ticket:guid}/progress", async (HttpContext context, Guid ticket, MobileVideoProgressRequest request) =>
             await WriteMobileVideoProgress(context, ticket.ToString("N"), request));
         api.MapGet("/video-conversion/{id:guid}", (HttpContext context, Guid id) => ReadMobileVideoConversion(context, id.ToString("N")));
@@ -196,7 +196,7 @@ internal static partial class QuabenorMobileApi
             return Results.StatusCode(410);
         var current = GetMobileVideoFile(ticket.Original.Path);
         if (current == null || current.Value.Path != ticket.Original.Path ||
-            current.Value.Length != ticket.Original.Length || current.Value.Stamp != ticket.Original.Stamp)
+            current.Value.Length != ticket.Original.Length || current.Value.Stamp != ticket.Original.LastWriteUtc)
             return Results.StatusCode(410);
         // A null result from OnMainWindow is reported as 503.
         return await OnMainWindow(context, main =>
@@ -349,8 +349,8 @@ internal static partial class QuabenorMobileApi
         if (conversion == null || conversion.Session != MobileVideoSession(bearer)) return Results.StatusCode(410);
         // Never serve a conversion that is no longer backed by the shared,
         // unchanged source file.
-        if (!LocalAccounts.IsMobileLaunchTargetShared(bearer, conversion.Library, conversion.Original.Path) ||
-            GetMobileVideoFile(conversion.Original.Path) is not { } current || current != conversion.Original)
+        if (!LocalAccounts.IsMobileLaunchTargetShared(bearer, conversion.Library, conversion.Original.original) ||
+            GetMobileVideoFile(conversion.Original.original) is not { } current || current != conversion.Original)
         {
             lock (MobileVideoGate) RemoveMobileVideoConversion(conversion);
             return Results.StatusCode(410);

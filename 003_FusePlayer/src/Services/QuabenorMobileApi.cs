@@ -252,10 +252,10 @@ namespace FusePlayer.Services
                 => PlayerArtworkAsync(context, playbackId));
             api.MapGet("/libraries/{libraryId}/media/{mediaId:guid}/detail", (
                 HttpContext context, string libraryId, Guid mediaId)
-                => MediaDetailAsync(context, libraryId, mediaId));
+                => MobileDetail(context, libraryId, mediaId, null));
             api.MapGet("/libraries/{libraryId}/media/{mediaId:guid}/artwork/{kind}", (
                 HttpContext context, string libraryId, Guid mediaId, string kind)
-                => MediaDetailAsync(context, libraryId, mediaId, kind));
+                => MobileDetail(context, libraryId, mediaId, kind));
             api.MapGet("/libraries/{libraryId}/media/{mediaId:guid}/episodes", MobileEpisodesAsync);
             api.MapPost("/player", (HttpContext context, MobilePlayerCommand command)
                 => PlayerAsync(context, command));

@@ -17,6 +17,51 @@ public sealed class LibraryHomeSnapshotStore
     private readonly string _filePath = Path.Combine(StorageRootService.HomeRoot, "home-snapshot.json");
     private readonly JsonSerializerOptions _options = new() { WriteIndented = false };
     private readonly object _gate = new();
+
+    /// <summary>
+    /// False when there is no snapshot or it cannot be read as JSON. Any schema version is
+    /// returned: the home decides whether to migrate or reject it.
+    /// </summary>
+    public bool TryLoad(out LibraryHomeSnapshotDocument? snapshot)
+    {
+        snapshot = null;
+        lock (_gate)
+        {
+            try
+            {
+                if (!File.Exists(_filePath)) return false;
+                snapshot = JsonSerializer.Deserialize<LibraryHomeSnapshotDocument>(File.ReadAllText(_filePath), _options);
+                return snapshot != null;
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException)
+            {
+                UiPerformanceTrace.Event("HOME_SNAPSHOT_LOAD_FAILED", "error=" + error.GetType().Name);
+                return false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Written beside the file first and then moved over it, so a reader never sees half a
+    /// snapshot.
+    /// </summary>
+    public void Save(LibraryHomeSnapshotDocument snapshot)
+    {
+        lock (_gate)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
+            var temporary = _filePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            try
+            {
+                File.WriteAllText(temporary, JsonSerializer.Serialize(snapshot, _options));
+                File.Move(temporary, _filePath, overwrite: true);
+            }
+            finally
+            {
+                if (File.Exists(temporary)) File.Delete(temporary);
+            }
+        }
+    }
 }
 
 public sealed class LibraryHomeSnapshotDocument

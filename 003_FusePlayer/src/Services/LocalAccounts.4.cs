@@ -256,25 +256,10 @@ internal static partial class LocalAccounts
             .ThenBy(hit => hit.Library.Id, StringComparer.Ordinal)
             .Skip(offset)
             .Take(24)
-            .Select(hit =>
-            {
-                var progress = watch[hit.WorkId];
-                // Nothing tallied gives 0. Otherwise series count at least 1 and films at least
-                // the library's version preference. Once every tallied version is watched, the
-                // entry's own count is used: 2 watched of 2, entry count 3, preference 1 gives 3.
-                var total = progress.Versions is 0
-                    ? 0
-                    : Math.Max(
-                        hit.Entry.Kind is "series" ? 1 : hit.Library.Preferences.VersionCount,
-                        progress.Versions > progress.Watched
-                            ? progress.Versions
-                            : hit.Entry.VersionCount);
-                return new MobileSearchHit(
-                    hit.Library.Id, hit.Entry.Id, hit.Entry.Kind, hit.Entry.Title,
-                    hit.Entry.Metadata?.PosterPath, hit.Entry.Metadata?.BackdropPath,
-                    hit.Entry.Metadata?.BackdropPalette, hit.Entry.Metadata?.VoteAverage,
-                    hit.Entry.Metadata?.Genres, Year(hit.Entry), total, progress.Watched);
-            })
+            // The badge covers every row tallied for the work in that library, as on the catalogue.
+            .Select(hit => new MobileSearchHit(
+                hit.Entry.Id, Limit(hit.Entry.Title, 180), Limit(hit.Entry.Metadata?.ReleaseYear, 16),
+                hit.Library.Id, Limit(hit.Library.Data.Name, 120), hit.Library.Cover, watch[hit.Group].Badge))
             .ToArray();
         cancellation.ThrowIfCancellationRequested();
         return new(hits, matches.Count, offset,
@@ -337,7 +322,7 @@ internal static partial class LocalAccounts
             .GroupBy(MobileSeriesSeason).OrderBy(set => set.Key == 0).ToArray();
         var seasons = groups.Select(set => new MobileSeason(set.Key, set.Key is 0
             ? "Épisodes hors saison"
-            : $"Saison {set.Key}")).ToArray();
+            : $"Saison {set.Key}", Badge(set.ToArray()))).ToArray();
         var focused = focus is null
             ? null
             : files
@@ -360,18 +345,16 @@ internal static partial class LocalAccounts
                 versions.Skip(start).Take(30).Select(version =>
                 {
                     var progress = states[version.Path];
+                    var shown = version.DisplayMetadata;
                     return new MobileEpisode(
-                        version.Path,
-                        version.Metadata.EpisodeTitle ?? $"Épisode {version.EpisodeNumber}",
-                        version.Metadata.OverviewForEpisode(version.EpisodeNumber) ?? "",
-                        version.Metadata.StillPath,
-                        Math.Max(0, Math.Round(version.Metadata.EpisodeRuntime is > 0
-                            ? version.Metadata.EpisodeRuntime.Value
-                            : version.Metadata.Runtime is > 0
-                                ? version.Metadata.Runtime.Value
-                                : progress.Duration / 60)),
-                        progress.Watched,
-                        progress.Progress);
+                        progress.Id,
+                        version.EpisodeNumber,
+                        string.IsNullOrWhiteSpace(shown.DisplayTitle) ? $"Épisode {version.EpisodeNumber}" : shown.DisplayTitle,
+                        shown.RuntimeMinutes is > 0 ? shown.RuntimeMinutes : null,
+                        progress.Position,
+                        progress.Duration,
+                        !string.IsNullOrEmpty(shown.EpisodeStillLocalPath),
+                        new MobileWatchBadge(progress.Watched));
                 }).ToArray(),
                 start + 30 < versions.Length
                     ? start + 30
@@ -382,13 +365,16 @@ internal static partial class LocalAccounts
         var next = current is null ? null : $"S{current.SeasonNumber:00} E{current.EpisodeNumber:00}";
         return new(
             seasons,
-            Watched(files),
+            Badge(files),
             next,
             page);
 
         // All on an empty set is true, so a series with no files reads as watched.
         bool Watched(MainWindow.LocalSeriesEntry[] entries) =>
             entries.All(file => states[file.Path].Watched);
+
+        MobileWatchBadge Badge(MainWindow.LocalSeriesEntry[] entries) =>
+            new(Watched(entries), entries.Count(file => states[file.Path].Watched), entries.Length);
     }
 
     /// <summary>

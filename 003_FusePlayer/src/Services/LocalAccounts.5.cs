@@ -193,7 +193,7 @@ internal static partial class LocalAccounts
                 items.Add(new MobileWatchItem(state.Id, item.Path,
                     Math.Max(0, item.Metadata.RuntimeMinutes ?? 0) * 60_000L,
                     HasProgress: state.Version > 0, state.Position, state.Duration,
-                    state.Watched, state.Version));
+                    state.Watched, state.Version) { Kind = "episode" });
             }
         }
         else
@@ -230,7 +230,7 @@ internal static partial class LocalAccounts
                     Math.Max(0, entry?.Metadata?.RuntimeMinutes ?? 0) * 60_000L,
                     HasProgress: databaseReader.GetInt64(8) > 0,
                     databaseReader.GetInt64(6), databaseReader.GetInt64(7),
-                    databaseReader.GetBoolean(5), databaseReader.GetInt64(8)));
+                    databaseReader.GetBoolean(5), databaseReader.GetInt64(8)) { Kind = description.Kind });
             }
         }
         // An empty selection, or one with more than 5000 items, is refused.

@@ -40,10 +40,13 @@ public sealed class RenameTests : IDisposable
         MediaRenameService.ApplyPhysical([new MediaRenameMove(row.CurrentPath, row.ProposedPath, false, row.ExpectedLength, row.ExpectedWrittenTicks)]);
         Assert.True(System.IO.File.Exists(row.ProposedPath));
         Assert.False(System.IO.File.Exists(source));
+        var changes = MediaRenameService.RenameNeedsCatalogueChange([row]);
+        Assert.False(MediaRenameService.CatalogueChangeMatchesAny([row], changes));
 
         var operations = new[] { new PhysicalRenameOperation(source, row.ProposedPath, false) };
         MediaRenameService.Undo(operations);
         Assert.True(MediaRenameService.VerifyTargetsAbsentAndSourcesPresent(operations));
+        Assert.True(MediaRenameService.CatalogueChangeMatchesAny([row], changes));
     }
 
     [Fact]

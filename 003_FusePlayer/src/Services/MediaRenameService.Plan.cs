@@ -262,6 +262,19 @@ internal static partial class MediaRenameService
     internal static bool OriginalPathsIntact(IReadOnlyList<MediaRenameRow> rows) =>
         rows.All(row => StampMatches(row.CurrentPath, row.Source.IsDirectory, row.ExpectedLength, row.ExpectedWrittenTicks));
 
+    /// <summary>The approved rows whose move changes a path the catalogue records.</summary>
+    internal static MediaRenameRow[] RenameNeedsCatalogueChange(IReadOnlyList<MediaRenameRow> rows) =>
+        rows.Where(row => row.Included && row.CanApply && row.ProposedPath.Length > 0
+            && !string.Equals(row.CurrentPath, row.ProposedPath, StringComparison.Ordinal)).ToArray();
+
+    /// <summary>
+    /// After a failed batch: true when the disk agrees that the originals are intact, meaning each
+    /// changing row's source is back with its stamp and its target is gone.
+    /// </summary>
+    internal static bool CatalogueChangeMatchesAny(IReadOnlyList<MediaRenameRow> plan, IReadOnlyList<MediaRenameRow> changes) =>
+        changes.All(row => StampMatches(row.CurrentPath, row.Source.IsDirectory, row.ExpectedLength, row.ExpectedWrittenTicks)
+            && (SamePath(row.CurrentPath, row.ProposedPath) || !Exists(row.ProposedPath)));
+
     /// <summary>Strictly inside the folder (the folder itself is not below itself).</summary>
     internal static bool IsBelow(string path, string folder)
     {

@@ -356,8 +356,10 @@ namespace FusePlayer.Services
         {
             var bearer = MobileBearer(context);
             if (bearer is null) return Results.Unauthorized();
-            var page = LocalAccounts.ReadMobileEpisodes(
-                bearer, libraryId, mediaId.ToString("N"), season, offset, focus);
+            var library = await OnMainWindow(context, main => main.FindMobileLibrary(libraryId)).ConfigureAwait(false);
+            if (library is null) return Results.NotFound();
+            var page = LocalAccounts.ReadMobileSeries(
+                bearer, libraryId, library, mediaId.ToString("N"), season, offset ?? 0, context.RequestAborted, focus);
             return page is null ? Results.NotFound() : Results.Ok(page);
         }
 

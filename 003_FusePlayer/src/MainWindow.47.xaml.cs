@@ -751,7 +751,7 @@ namespace FusePlayer
 
             public bool catalogueCommitted;
 
-            public MainWindow.PhysicalRenameOperation[] sessionMappings;
+            public PhysicalRenameOperation[] sessionMappings;
 
             public RenameSessionScope session;
 

@@ -255,7 +255,7 @@ VALUES($id,$type,$description,'',$before,'','',$backup,'InProgress',1,$now,$now,
                 {
                     // This edits the live playlist objects in place.
                     playlist.MediaPaths.RemoveAll(removedFiles.Contains);
-                    playlist.MediaItems?.RemoveAll(item => removedFiles.Contains(item.FilePath));
+                    playlist.MediaItems?.RemoveAll(item => removedFiles.Contains(item.Path));
                 }
                 var position = session.CustomPlaylists.FindIndex(item => item.Id == playlist.Id);
                 if (position >= 0) session.CustomPlaylists[position] = playlist; else session.CustomPlaylists.Add(playlist);

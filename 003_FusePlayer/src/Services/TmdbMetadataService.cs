@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Data;
 using Microsoft.Data.Sqlite;
 using FusePlayer.Models;
-using SysCanvas = System.Windows.Controls.Canvas;
 
 namespace FusePlayer.Services;
 
@@ -28,8 +27,8 @@ public sealed partial class TmdbMetadataService
     private const int CurrentMetadataSchemaVersion = 6;
     private const int CurrentPersonDataVersion = 8;
     private readonly ConcurrentDictionary<string, (DateTimeOffset FetchedUtc, object Response)> _movieAssociationResponses = new();
-    private readonly ConcurrentDictionary<int, (DateTimeOffset FetchedUtc, TmdbMovieDetail Movie)> _canonicalAssociationMovies = new();
-    private readonly ConcurrentDictionary<(int CollectionId, string Language), (DateTime FetchedUtc, TmdbCollectionDetail Collection)> _movieSagaCollectionCache = new();
+    private readonly ConcurrentDictionary<int, (DateTimeOffset Expires, TmdbMovieDetail Detail)> _canonicalAssociationMovies = new();
+    private readonly ConcurrentDictionary<(int CollectionId, string Language), (DateTime Expires, TmdbCollectionDetail Detail)> _movieSagaCollectionCache = new();
     private readonly ConcurrentDictionary<(int CollectionId, string Language), DateTime> _movieSagaCollectionRetryAfter = new();
     private readonly ConcurrentDictionary<int, DateTime> _movieSagaRetryAfter = new();
     private long _movieSagaRetryAllUntilTicks;
@@ -87,7 +86,7 @@ public sealed partial class TmdbMetadataService
             cancellationToken.ThrowIfCancellationRequested();
             BackgroundTaskScheduler.Shared.YieldToPlayback(cancellationToken);
             IReadOnlyDictionary<string, TmdbMediaMetadata> loaded = _repository.LoadForFiles(chunk);
-            LibraryThumbnailStore.PrepareMetadata(loaded.Values, progress, cancellationToken, persistFiles: true);
+            LibraryThumbnailStore.PrepareMetadata(loaded.Values, progress, cancellationToken);
             prepared += loaded.Count;
         }
         return prepared;
@@ -157,13 +156,13 @@ public sealed partial class TmdbMetadataService
                 ArtworkListSnapshot fresh = CreateArtworkList(response);
                 RememberArtworkList(route, fresh);
                 TimeSpan network = Stopwatch.GetElapsedTime(started);
-                TraceArtworkList(nameof(LoadArtworkDescriptorListAsync) + " network", route, network.TotalMilliseconds, fresh.Options.Count);
+                TraceArtworkList(nameof(LoadArtworkDescriptorListAsync) + " network", route, network.TotalMilliseconds, fresh.Options.Length);
                 return fresh.Options;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
-                stale = await BackgroundTaskScheduler.Shared.ScheduleAsync(
+                stale = await BackgroundTaskScheduler.Shared.Schedule(
                     "artwork.gallery-list-read",
                     BackgroundWorkPriority.Offscreen,
                     BackgroundResource.Disk,
@@ -182,7 +181,7 @@ public sealed partial class TmdbMetadataService
         }
         // Reached with stale still null only when there is no token, because the token branch
         // above either returns or leaves a disk copy in stale.
-        stale ??= await BackgroundTaskScheduler.Shared.ScheduleAsync(
+        stale ??= await BackgroundTaskScheduler.Shared.Schedule(
             "artwork.gallery-list-read",
             BackgroundWorkPriority.Offscreen,
             BackgroundResource.Disk,

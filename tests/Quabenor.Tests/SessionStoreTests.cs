@@ -64,7 +64,7 @@ public sealed class SessionStoreTests : IDisposable
         File.Delete(SessionPath);
         var fromBackup = store.Load();
         Assert.Equal("First", Assert.Single(fromBackup.Libraries).Name);
-        Assert.True(fromBackup.LibraryMediaProgress[@"d:\films\a.mkv"].IsWatched);
+        Assert.True(fromBackup.LibraryMediaProgress[@"D:\Films\a.mkv"].IsWatched);
     }
 
     [Fact]

@@ -12,9 +12,9 @@ public sealed class BottomBarLayoutPresetData
     public List<string> RightItems { get; set; } = [];
     public Dictionary<string, double> HorizontalPositions { get; set; } = new(StringComparer.Ordinal);
     public string? CenterLockedItemId { get; set; }
-    public double CenterBarOffset { get; set; }
-    public double Spacing { get; set; }
-    public double TitleWidth { get; set; }
+    public int CenterBarOffset { get; set; }
+    public int Spacing { get; set; }
+    public int TitleWidth { get; set; }
     public bool HideVerticalGuides { get; set; }
     public bool HideHorizontalCenterGuide { get; set; }
 }

@@ -28,7 +28,7 @@ public sealed class PlayerSession
     public string? AudioDevice { get; set; }
     public int? LibraryGridColumns { get; set; }
     public int? PlaylistGridColumns { get; set; }
-    public double? LibraryGridSizePercent { get; set; }
+    public double LibraryGridSizePercent { get; set; }
     public bool FileAssociationsEnabled { get; set; }
     public List<string> FileAssociationExtensions { get; set; } = [];
     public List<CustomFileAssociationData> CustomFileAssociationTypes { get; set; } = [];

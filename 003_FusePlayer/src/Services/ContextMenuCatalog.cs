@@ -72,7 +72,7 @@ public static class ContextMenuCatalog
         string label,
         bool isProtected = false,
         string group = "Actions")
-        => new(id, label, CardActionIcon.Unknown, isProtected, group, true, false);
+        => new(id, label, DefaultOrder: 0, isProtected, group, true, false);
 
     private static IReadOnlyList<ContextMenuActionDefinition> Ordered(params ContextMenuActionDefinition[] actions)
         => Array.AsReadOnly(actions.Select((action, index) => action with { DefaultOrder = index }).ToArray());

@@ -7,17 +7,21 @@ internal static partial class LocalizationService
 {
     /// <summary>
     /// Marks an element whose text is the user's own (a name, a path, a language's own label):
-    /// ApplyToElement leaves it and what it contains as it is.
+    /// ApplyToElement leaves it and what it contains as it is. The property stands in its own
+    /// class so that using the text methods never loads WPF.
     /// </summary>
-    public static readonly DependencyProperty PreserveUserTextProperty =
-        DependencyProperty.RegisterAttached("PreserveUserText", typeof(bool),
-            typeof(LocalizationService), new PropertyMetadata(false));
+    private static class UserText
+    {
+        public static readonly DependencyProperty PreserveProperty =
+            DependencyProperty.RegisterAttached("PreserveUserText", typeof(bool),
+                typeof(UserText), new PropertyMetadata(false));
+    }
 
     public static void SetPreserveUserText(DependencyObject element, bool preserve)
-        => element.SetValue(PreserveUserTextProperty, preserve);
+        => element.SetValue(UserText.PreserveProperty, preserve);
 
     public static bool GetPreserveUserText(DependencyObject element)
-        => (bool)element.GetValue(PreserveUserTextProperty);
+        => (bool)element.GetValue(UserText.PreserveProperty);
 
     public static void ApplyToWindow(Window window)
     {

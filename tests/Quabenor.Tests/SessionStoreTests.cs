@@ -73,8 +73,11 @@ public sealed class SessionStoreTests : IDisposable
         var store = new SessionStore(_root);
         store.Save(Session("Films"));
         Assert.True(store.SaveMediaInformationPresentation(true));
+        Assert.True(store.SaveInterfacePresentation(new ThemeSettings { Selected = FuseTheme.Light }, new ContextMenuSettings(),
+            new CardQuickActionSettings(), new TextDisclosureSettings { MediaSynopsisEnabled = false }, 7));
         var loaded = store.Load();
         Assert.True(loaded.ShowAdditionalMediaInformation);
+        Assert.Equal((FuseTheme.Light, false, 7), (loaded.Theme!.Selected, loaded.TextDisclosure!.MediaSynopsisEnabled, (int)loaded.NavigationHistoryRetentionDays));
         Assert.Equal("Films", Assert.Single(loaded.Libraries).Name);
 
         File.WriteAllText(SessionPath, "not json");

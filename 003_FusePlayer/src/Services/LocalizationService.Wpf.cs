@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace FusePlayer.Services;
 
@@ -25,35 +26,40 @@ internal static partial class LocalizationService
 
     public static void ApplyToWindow(Window window)
     {
-        if (window.Title is { Length: > 0 } title) window.Title = Get(title);
+        Translate(window, Window.TitleProperty);
         ApplyToElement(window);
     }
 
     /// <summary>
     /// Replaces the interface text of the element and of its logical children by the text for the
     /// current language: text blocks, string contents and headers, string tooltips. Typed input
-    /// (text boxes) and elements marked with SetPreserveUserText are left alone.
+    /// (text boxes), bound values and elements marked with SetPreserveUserText are left alone; a
+    /// text without a translation is not touched.
     /// </summary>
     public static void ApplyToElement(DependencyObject element)
     {
         if (GetPreserveUserText(element) || element is TextBox or PasswordBox) return;
-        switch (element)
-        {
-            case TextBlock block when block.Inlines.Count <= 1 && block.Text.Length > 0:
-                block.Text = Get(block.Text);
-                break;
-            case HeaderedContentControl { Header: string header } headered:
-                headered.Header = Get(header);
-                break;
-            case HeaderedItemsControl { Header: string header } headeredItems:
-                headeredItems.Header = Get(header);
-                break;
-        }
-        if (element is ContentControl { Content: string content } control)
-            control.Content = Get(content);
-        if (element is FrameworkElement { ToolTip: string toolTip } framework)
-            framework.ToolTip = Get(toolTip);
+        if (element is TextBlock { Inlines.Count: <= 1 } block)
+            Translate(block, TextBlock.TextProperty);
+        if (element is ContentControl)
+            Translate(element, ContentControl.ContentProperty);
+        if (element is HeaderedContentControl)
+            Translate(element, HeaderedContentControl.HeaderProperty);
+        if (element is HeaderedItemsControl)
+            Translate(element, HeaderedItemsControl.HeaderProperty);
+        if (element is FrameworkElement)
+            Translate(element, FrameworkElement.ToolTipProperty);
         foreach (var child in LogicalTreeHelper.GetChildren(element).OfType<DependencyObject>().ToArray())
             ApplyToElement(child);
+    }
+
+    private static void Translate(DependencyObject element, DependencyProperty property)
+    {
+        if (element.GetValue(property) is not string { Length: > 0 } text ||
+            BindingOperations.IsDataBound(element, property))
+            return;
+        var translated = Get(text);
+        if (!string.Equals(translated, text, StringComparison.Ordinal))
+            element.SetValue(property, translated);
     }
 }

@@ -160,10 +160,10 @@ public sealed class PlatformTests : IDisposable
             Original = saved, Expected = saved with { Signal = saved.Signal with { VSync = new(24000, 1001) } }
         }, new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
         // A valid record (its original rate reads back above 0 Hz) is accepted and goes on to a
-        // restore, which cannot reach Windows here: no notice about the record, and it stays.
+        // restore, which cannot reach Windows here: the notice is the restore's, and it stays.
         File.WriteAllText(path, Record(original));
         await DisplayRefreshService.Shared.RecoverAsync();
-        Assert.Null(DisplayRefreshService.Shared.RecoveryNotice);
+        Assert.StartsWith("La fréquence précédente n’a pas pu être restaurée", DisplayRefreshService.Shared.RecoveryNotice);
         Assert.True(File.Exists(path));
         File.WriteAllText(path, Record(original with { Signal = new() }));
         await DisplayRefreshService.Shared.RecoverAsync();

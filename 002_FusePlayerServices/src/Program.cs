@@ -12,6 +12,18 @@ using var displayElementScope = workerTaskElement is null ? null : BackgroundTas
 
 // Flags are matched anywhere in args, ignoring case, and the first mode tested wins when several
 // are given.
+if (Enumerable.Any(args, argument => string.Equals(argument, "--background", StringComparison.OrdinalIgnoreCase)))
+{
+    Environment.ExitCode = await QuabenorLibrary.LibraryHost.RunAsync();
+    return;
+}
+
+if (Enumerable.Any(args, argument => string.Equals(argument, "--shutdown", StringComparison.OrdinalIgnoreCase)))
+{
+    Environment.ExitCode = await QuabenorLibrary.LibraryHost.RequestShutdownAsync();
+    return;
+}
+
 if (Enumerable.Any(args, argument => string.Equals(argument, "--prepare-catalog", StringComparison.OrdinalIgnoreCase)))
 {
     Environment.ExitCode = await RunPrepareCatalogAsync();
@@ -110,7 +122,7 @@ static async Task<int> SyncTmdbMetadataAsync(string[] args)
         null,
         null,
         false,
-        element: BackgroundTaskElementResolver.FromArguments(args) ?? BackgroundTaskElementResolver.Library(GetOptionValue(args, "--sync-key") ?? string.Empty));
+        element: BackgroundTaskElementResolver.FromArguments(args) ?? BackgroundTaskElementResolver.Library(GetOptionValue(args, "--sync-key") ?? string.Empty, null));
     using var taskScope = task.EnterScope();
 
     // Publishes the task list every second, starting one second in. DisposeAsync in the outer
@@ -710,7 +722,7 @@ static async Task<int> ReassociateSeriesFolderAsync(string[] args)
             new TmdbMediaSearchResult { TmdbId = selectedId, MediaType = "tv" },
             language,
             cancellationToken: default,
-            libraryData: context);
+            sourceLibrary: context);
         // The lookup must come back as episode S01E01 of the selected series, or nothing is saved.
         if (canonical is null || canonical.SeriesTmdbId != selectedId || !string.Equals(canonical.MediaType, "episode", StringComparison.OrdinalIgnoreCase) ||
             canonical.SeasonNumber != 1 ||

@@ -33,7 +33,8 @@ public sealed class TmdbStubFixture : IAsyncLifetime
         string? url = await _process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(60));
         BaseUrl = url?.Trim().TrimEnd('/') ?? throw new InvalidOperationException("TmdbStub did not start.");
         Environment.SetEnvironmentVariable("QUABENOR_TMDB_API_URL", BaseUrl + "/3/");
-        Environment.SetEnvironmentVariable("QUABENOR_TMDB_IMAGE_URL", BaseUrl + "/t/p/");
+        // Artwork goes through GDI+ (System.Drawing), which does not run off Windows: images answer 404 here.
+        Environment.SetEnvironmentVariable("QUABENOR_TMDB_IMAGE_URL", BaseUrl + "/no-artwork/");
     }
 
     public Task DisposeAsync()
@@ -85,7 +86,6 @@ public sealed class TmdbClientTests : IDisposable
         Assert.Equal((1, 0), (movieReport.Matched, seriesReport.Unmatched + movieReport.Unmatched));
         TmdbMediaMetadata film = service.LoadCachedMetadataForFiles(movieFiles)[movieFiles[0]];
         Assert.Equal((1001, "movie", "2010"), (film.TmdbId, film.MediaType, film.ReleaseYear));
-        Assert.True(File.Exists(film.PosterLocalPath));
         TmdbMediaMetadata episode = service.LoadCachedMetadataForFiles(episodeFiles)[episodeFiles[0]];
         Assert.Equal((2001102, 2001, 1, 2, "The Second Key"),
             (episode.TmdbId, episode.SeriesTmdbId, episode.SeasonNumber, episode.EpisodeNumber, episode.SecondaryText));

@@ -10,6 +10,36 @@ public sealed partial class MediaRepository
         // it change mid-use.
         lock (_userStateGate) _userStateByPath = null;
     }
+
+    private bool _userStateLoaded;
+
+    /// <summary>
+    /// The watchlist and hidden flags of a file, read through its media id. The whole map is read
+    /// once and again after each invalidation; a file without a row has neither flag.
+    /// </summary>
+    public MediaUserState GetUserState(string path)
+    {
+        lock (_userStateGate)
+        {
+            if (_userStateByPath is null || !_userStateLoaded)
+            {
+                var loaded = new Dictionary<string, MediaUserState>(StringComparer.OrdinalIgnoreCase);
+                using var connection = QuabenorCatalogDatabase.OpenConnection();
+                using var command = connection.CreateCommand();
+                command.CommandText = """
+                    SELECT e.file_path, s.media_id, s.watchlist, s.hidden
+                    FROM media_user_state s JOIN media_entities e ON e.media_id = s.media_id;
+                    """;
+                using var reader = command.ExecuteReader();
+                while (reader.Read())
+                    loaded[reader.GetString(0)] = new MediaUserState(reader.GetString(1), reader.GetInt64(2) != 0, reader.GetInt64(3) != 0);
+                _userStateByPath = loaded;
+                _userStateLoaded = true;
+            }
+            return !string.IsNullOrWhiteSpace(path) && _userStateByPath.TryGetValue(path, out var state)
+                ? state : new MediaUserState(string.Empty, false, false);
+        }
+    }
     internal bool TryFinalizeOrganizationEpisodes(IReadOnlyList<OrganizationAlignmentEpisode> episodes)
     {
         // A failed store call returns false before any cache invalidation.
@@ -31,6 +61,11 @@ public sealed partial class MediaRepository
         /// Falls back to the file name without its extension, e.g. "Films/Heat.mkv" gives "Heat".
         /// </summary>
         public string Title => !string.IsNullOrWhiteSpace(Metadata?.DisplayTitle) ? Metadata.DisplayTitle : System.IO.Path.GetFileNameWithoutExtension(Path);
+        /// <summary>
+        /// An episode by its metadata: typed "episode", or numbered as one.
+        /// </summary>
+        public bool Episode => string.Equals(Metadata?.MediaType, "episode", StringComparison.OrdinalIgnoreCase)
+            || Metadata?.EpisodeNumber is not null;
     }
     private sealed record StatisticalActor(int Id, string Name);
     private static readonly string[] FileTables = ["media_entities", "media_metadata", "media_cast", "catalogue_removed_files", "media_user_state", "media_file_fingerprints", "media_progress", "custom_playlists", "playlist_media", "movie_works", "movie_versions", "library_indexes", "library_files", "library_recent_baseline"];

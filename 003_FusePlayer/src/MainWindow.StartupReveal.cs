@@ -367,7 +367,7 @@ public partial class MainWindow
             await ApplicationStartup.RunPhaseAsync("CommitLastKnownGood",token=>Task.Run(async()=>{
                 _safeMode.MarkValidated();
                 _sessionStore.MarkCurrentValidated();
-                await ApplicationStartup.CompleteTelemetryAsync();
+                await ApplicationStartup.CompleteTelemetryAsync(_safeMode.IsSafeMode);
             },token),(error,token)=>Task.CompletedTask);
 
             // Secondary work is deliberately not awaited. The task is handed to the coordinator

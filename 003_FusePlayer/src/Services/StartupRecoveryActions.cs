@@ -123,7 +123,7 @@ internal sealed class StartupResponsivenessMonitor : IDisposable
         _dispatcher.Hooks.OperationCompleted -= Completed;
         _dispatcher.Hooks.OperationAborted -= Aborted;
         lock (_operationGate) _operations.Clear();
-        var counters = UiPerformanceTrace.Counters;
+        (long Card, long Shell, long List, long Metadata, long Image, long Diagnostic, long Layout) counters = UiPerformanceTrace.Counters;
         UiPerformanceTrace.Event("STARTUP_INTERACTIVE_SAMPLE",
             $"worst_queue_ms={_worstQueueMs:F1} worst_operation_ms={_worstOperationMs:F1} slow_operations={_slowOperations} " +
             $"gc0={GC.CollectionCount(0) - _gc0} gc1={GC.CollectionCount(1) - _gc1} gc2={GC.CollectionCount(2) - _gc2} gc_pause_ms={(GC.GetTotalPauseDuration() - _gcPause).TotalMilliseconds:F1} " +

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json;
 
 #nullable disable
@@ -41,17 +42,38 @@ internal sealed record StartupReport(
     string[] ConfigurationChanges,
     string Recovery);
 
+/// <summary>
+/// Where a saved report went: TextPath is the readable report (Path), JsonPath the full record
+/// (ArchivePath). WriteError is null when the files were written.
+/// </summary>
 internal sealed record StartupReportLocation(
     string Id,
     string JsonPath,
     string TextPath,
     string Text,
-    string WriteError);
+    string WriteError,
+    DateTime CreatedUtc)
+{
+    public string Path => TextPath;
+    public string ArchivePath => JsonPath;
+}
 
+/// <summary>
+/// A startup recovery seen by the Health Center. Owner names who may dismiss it; IgnoredUtc is set
+/// when it was dismissed. A recovery in a phase over user data sorts first.
+/// </summary>
 internal sealed record StartupHealthObservation(
     string Id,
     string Phase,
     string Summary,
-    string Path,
+    string Owner,
+    DateTime FirstSeenUtc,
+    DateTime LastSeenUtc,
     bool Active,
-    DateTime CreatedUtc);
+    DateTime? IgnoredUtc,
+    string Path,
+    string ArchivePath)
+{
+    public DateTime CreatedUtc => FirstSeenUtc;
+    public bool IsCritical => StartupPhaseCatalog.All.Any(phase => phase.Id == Phase && phase.DataKind == StartupDataKind.UserAuthoritative);
+}

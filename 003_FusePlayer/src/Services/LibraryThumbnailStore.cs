@@ -53,14 +53,14 @@ public static class LibraryThumbnailStore
     /// missing it is the source path and Expected is 0. Without multiple, only the smallest width
     /// of the kind is expected.
     /// </summary>
-    internal static (int Available, int Expected, string? VerificationPath) CountPreparedVariants(
+    internal static PreparedVariants CountPreparedVariants(
         string sourcePath,
         string kind,
         bool multiple,
         Func<string, bool>? isValid = null)
     {
         if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath))
-            return (0, 0, sourcePath);
+            return new(0, 0, sourcePath);
         int[] widths = kind switch
         {
             "backdrop" when !multiple => [BackdropWidths[0]],
@@ -90,7 +90,7 @@ public static class LibraryThumbnailStore
             }
         }
 
-        return (available, widths.Length, verificationPath);
+        return new(available, widths.Length, verificationPath);
     }
 
 	    /// <summary>
@@ -102,7 +102,8 @@ public static class LibraryThumbnailStore
 	        IEnumerable<TmdbMediaMetadata> metadata,
 	        IProgress<string>? progress = null,
 	        CancellationToken cancellationToken = default,
-	        bool includeProfiles = true)
+	        bool includeProfiles = true,
+	        bool forceRefresh = false)
     {
 	        CachePolicy policy = CacheProfileService.Current;
 	        int[] posterWidths = policy.PrepareMultipleThumbnailSizes ? PosterWidths : [PosterWidths[0]];
@@ -151,6 +152,8 @@ public static class LibraryThumbnailStore
 	                // Reported before and after each variant so the shown path matches the work in
 	                // progress.
 	                BackgroundTaskScheduler.Shared.ReportCurrentWork("Préparation des miniatures", completed, total, "variantes", path);
+	                // A forced refresh drops the existing copy so that it is drawn again.
+	                if (forceRefresh) TryDelete(BuildPath(path, width));
 	                EnsureThumbnail(path, width);
 	                BackgroundTaskScheduler.Shared.ReportCurrentWork("Préparation des miniatures", ++completed, total, "variantes", path);
 	            }
@@ -335,4 +338,17 @@ public static class LibraryThumbnailStore
         var (available, expected, _) = CountPreparedVariants(sourcePath, kind, multiple);
         return (expected > 0 && available == expected, available, expected);
     }
+}
+
+/// <summary>
+/// The prepared variants of one source. Its callers name the counts in two ways: Available,
+/// Prepared or Ready for the variants present, Expected or Total for those wanted, and
+/// VerificationPath or ProbablePath for the first one missing.
+/// </summary>
+internal readonly record struct PreparedVariants(int Available, int Expected, string? VerificationPath)
+{
+    public int Prepared => Available;
+    public int Ready => Available;
+    public int Total => Expected;
+    public string? ProbablePath => VerificationPath;
 }

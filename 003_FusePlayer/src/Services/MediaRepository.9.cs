@@ -425,7 +425,7 @@ FROM watch_intervals WHERE rowid>$water ORDER BY started_ticks,interval_id;", ("
     {
         try
         {
-            using var connection = QuabenorCatalogDatabase.OpenConnection(readOnly: true);
+            using var connection = QuabenorCatalogDatabase.OpenConnection(true);
             EnsureWatchAggregates(connection, token, force: true);
             WatchHistoryChanged?.Invoke();
         }

@@ -62,11 +62,18 @@ public partial class App
             if (StartupCoordinator.HasFailed || StartupCoordinator.IsClosing)
                 return;
             _safeMode.MarkFailure(error);
-            StartupCoordinator.Fail(error);
-            // With a startup screen the failure and its actions show there; otherwise in the
-            // recovery window.
-            if (window is null || !window.HasStartupPresentation)
-                new StartupRecoveryWindow(StartupCoordinator, StartupCoordinator.FailureSummary).Show();
+            // With a startup screen the failure and its actions show there.
+            if (window is { HasStartupPresentation: true })
+            {
+                StartupCoordinator.Fail(error);
+                return;
+            }
+            // Otherwise the recovery window opens; its read-only checks run on the startup
+            // cancellation, so the start is not failed (which cancels it) but left in recovery,
+            // with the report on disk where its diagnostic actions find it.
+            StartupCoordinator.SaveTerminatingDiagnostic(error);
+            StartupCoordinator.Phase(ApplicationStartupState.RecoveryMode, "Démarrage sécurisé : centre de récupération.");
+            new StartupRecoveryWindow(StartupCoordinator, _safeMode.Reason).Show();
         }
     }
 

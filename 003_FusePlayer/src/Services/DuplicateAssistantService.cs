@@ -39,7 +39,7 @@ internal sealed class DuplicateAssistantService
             "duplicate.catalog-snapshot",
             BackgroundWorkPriority.Maintenance,
             BackgroundResource.Sql,
-            token => _repository.CaptureHealthSnapshot(cancellationToken: token),
+            token => _repository.CaptureHealthSnapshot(false, token),
             cancellationToken: cancellationToken);
         var decisions = await _scheduler.Schedule(
             "duplicate.decisions",

@@ -110,7 +110,7 @@ internal sealed class LocalDataCompletionService
         var files = CurrentFiles(data);
         foreach (var path in roots) {
             var evaluation = await Availability.EvaluateLibraryAsync(files, data.Language, Scheduler,
-                BackgroundWorkPriority.UserSynchronization, ct, libraryKey: data.LibraryKey, libraryName: data.LibraryName, expectedMediaPaths: [path], rootMediaPath: path).ConfigureAwait(false);
+                BackgroundWorkPriority.UserSynchronization, ct, libraryKey: data.LibraryKey, libraryName: data.LibraryName, detailPath: path).ConfigureAwait(false);
             var causes = (evaluation.MediaResult?.BlockingItems ?? []).Select(item => $"{item.Target?.Identity}:{item.Target?.Field ?? item.Name}:{item.SynchronizationState}:{item.FailureKind}:{item.Detail}");
             BackgroundSchedulerTrace.Event("ASSOCIATION_LOCAL_DATA_VALIDATED",
                 $"job={data.Id} library={data.LibraryKey} path={path} state={evaluation.MediaResult?.State} " +
@@ -329,7 +329,7 @@ internal sealed class LocalDataCompletionService
                     {
                         var evaluation = await Availability.EvaluateLibraryAsync(CurrentFiles(data), data.Language,
                             Scheduler, priority, ct, (done, total) => operation.Report("Vérification des données locales", done, total), data.LibraryKey,
-                            detachTargets: true, libraryName: data.LibraryName).ConfigureAwait(false);
+                            libraryName: data.LibraryName).ConfigureAwait(false);
                         expected = evaluation.Summary;
                         initialView ??= Availability.PeekLibraryValidation(data.LibraryKey, data.Language);
                         found = evaluation.Targets;
@@ -395,7 +395,7 @@ internal sealed class LocalDataCompletionService
                             .Where(unit => unit.Causes.Any(cause => cause.Target?.PersonId == target.PersonId))
                             .SelectMany(unit => unit.Media.Select(member => member.Path)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
                         var evaluation = await Availability.EvaluateLibraryAsync(CurrentFiles(data), data.Language,
-                            Scheduler, priority, ct, libraryKey: data.LibraryKey, expectedMediaPaths: scopedPaths,
+                            Scheduler, priority, ct, libraryKey: data.LibraryKey, forcePaths: scopedPaths,
                             libraryName: data.LibraryName).ConfigureAwait(false);
                         expected = evaluation.Summary;
                     }
@@ -413,7 +413,7 @@ internal sealed class LocalDataCompletionService
             {
                 var evaluation = await Availability.EvaluateLibraryAsync(CurrentFiles(data), data.Language, Scheduler, priority,
                     ct, (done, total) => operation.Report("Validation finale", done, total), data.LibraryKey,
-                    detachTargets: true, libraryName: data.LibraryName).ConfigureAwait(false);
+                    libraryName: data.LibraryName).ConfigureAwait(false);
                 expected = evaluation.Summary;
             }
             else

@@ -102,6 +102,21 @@ public sealed partial class QuabenorBackupService
         finally { if (File.Exists(target)) File.Delete(target); }
     }
 
+    /// <summary>
+    /// An unknown frequency becomes weekly, the retention stays within the 1–100 the settings page
+    /// accepts, and a chosen directory is made absolute (an invalid one throws here).
+    /// </summary>
+    private static QuabenorBackupPreferences Normalize(QuabenorBackupPreferences preferences)
+    {
+        if (preferences.Frequency is not ("disabled" or "daily" or "weekly"))
+            preferences.Frequency = "weekly";
+        preferences.RetentionCount = Math.Clamp(preferences.RetentionCount, 1, 100);
+        preferences.DirectoryPath = string.IsNullOrWhiteSpace(preferences.DirectoryPath)
+            ? string.Empty
+            : Path.GetFullPath(preferences.DirectoryPath.Trim());
+        return preferences;
+    }
+
     public static string GetDirectory(QuabenorBackupPreferences? preferences = null)
     {
         // A blank directory uses the default. A relative one is resolved against the process's
@@ -771,6 +786,95 @@ UPDATE media_metadata SET payload=$payload, poster_path=$poster,
         {
             Volatile.Write(ref _restoringSnapshotPath, null);
             if (acquired) Gate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Runs with Gate held. The snapshot is validated and extracted into a temporary folder, and a
+    /// safety snapshot of the current state is taken before anything live changes. All replaces
+    /// the catalog and the data files with the library host stopped; the other scopes restore
+    /// their tables and session properties only.
+    /// </summary>
+    private static void RestoreCore(
+        string snapshotPath, QuabenorRestoreScope scope, string? mediaId, CancellationToken cancellation)
+    {
+        var manifest = Validate(snapshotPath);
+        var directory = Path.Combine(
+            Path.GetTempPath(), "quabenor-restore-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(directory);
+        try
+        {
+            ExtractValidated(snapshotPath, manifest, directory);
+            var databasePath = Path.Combine(directory, "catalog.db");
+            var savedSession = Path.Combine(directory, "session.json");
+            var sessionPath = Path.Combine(DataDirectory, "session.json");
+            var metadataDirectory = Path.Combine(DataDirectory, "metadata");
+            VerifyDatabase(databasePath);
+            cancellation.ThrowIfCancellationRequested();
+            // CreateCore rather than CreateAsync: Gate is already held by RestoreAsync.
+            var safety = CreateCore(QuabenorBackupKind.PreRestore,
+                "Avant restauration de " + Path.GetFileNameWithoutExtension(snapshotPath), cancellation);
+            UiPerformanceTrace.Event("RESTORE_PREBACKUP_COMPLETE", $"id={safety.Manifest.Id} scope={scope}");
+            cancellation.ThrowIfCancellationRequested();
+
+            if (scope == QuabenorRestoreScope.All)
+            {
+                RestorationInProgress = true;
+                var hostStopped = false;
+                try
+                {
+                    hostStopped = QuiesceLibraryHost();
+                    var pathsBeforeRestore = ReadMediaPaths();
+                    ReplaceDatabase(databasePath);
+                    AtomicCopy(savedSession, sessionPath);
+                    RestoreOptionalFile(directory, "backup-preferences.json", PreferencesPath);
+                    RestoreOptionalFile(directory, "storage-preferences.json", QuabenorStoragePaths.PreferencesPath);
+                    RestoreOptionalFile(directory, "tmdb-token.dat", Path.Combine(DataDirectory, "tmdb-token.dat"));
+                    foreach (var name in new[] { "library-index.json", "tmdb-metadata.json",
+                                 "tmdb-series-seasons.json", "sync-problems.json", "sync-problems-ignored.json" })
+                        RestorePreviousFileState(directory, name, Path.Combine(metadataDirectory, name));
+                    ReconnectRenamedMedia(pathsBeforeRestore, sessionPath);
+                    RestoreUserArtwork(directory, manifest, scope, mediaId, sessionPath);
+                    RestorationAppliedThisProcess = true;
+                }
+                catch when (hostStopped) { RestartLibraryHost(); throw; }
+                finally { RestorationInProgress = false; }
+            }
+            else
+            {
+                RestoreDatabaseTables(databasePath, scope, mediaId);
+                switch (scope)
+                {
+                    case QuabenorRestoreScope.Media:
+                        RestoreOneMediaSessionState(databasePath, savedSession, sessionPath, mediaId!);
+                        break;
+                    case QuabenorRestoreScope.Playlists:
+                        RestoreSessionProperties(savedSession, sessionPath, PlaylistSessionProperties.Contains);
+                        RemapSessionPathsForMediaIds(databasePath, sessionPath);
+                        break;
+                    case QuabenorRestoreScope.Progress:
+                        RestoreSessionProperties(savedSession, sessionPath, ProgressSessionProperties.Contains);
+                        RemapSessionPathsForMediaIds(databasePath, sessionPath);
+                        break;
+                    case QuabenorRestoreScope.Settings:
+                        RestoreSessionProperties(savedSession, sessionPath,
+                            name => !NonSettingSessionProperties.Contains(name));
+                        break;
+                    case QuabenorRestoreScope.Metadata:
+                        foreach (var name in new[] { "tmdb-metadata.json", "tmdb-series-seasons.json" })
+                            RestorePreviousFileState(directory, name, Path.Combine(metadataDirectory, name));
+                        break;
+                }
+                if (scope is not QuabenorRestoreScope.Settings and not QuabenorRestoreScope.Progress)
+                    RestoreUserArtwork(directory, manifest, scope, mediaId, sessionPath);
+            }
+            UiPerformanceTrace.Event("RESTORE_COMPLETE", $"id={manifest.Id} scope={scope}");
+        }
+        finally
+        {
+            try { DeleteOwnedTemporaryDirectory(directory, Path.GetTempPath()); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            { UiPerformanceTrace.Event("BACKUP_TEMP_CLEANUP_FAILED", ex.Message); }
         }
     }
 

@@ -18,6 +18,8 @@ public enum QuabenorBackupKind
     Scheduled,
     PreRestore,
     Imported,
+    Automatic = Scheduled,
+    PreOperation = PreRestore,
 }
 
 public sealed class QuabenorBackupPreferences

@@ -565,10 +565,10 @@ internal sealed partial class QuabenorHealthCenterService
         public int batchCount;
         public BulkSyncExecutionContext execution;
 
-        internal void ReportStep(string stage, int step, ref axv position) {
+        internal void ReportStep(string stage, int step, int index) {
             // Each target takes three progress steps. For example, batchStart 10, batchCount 4,
             // index 12 and step 2 report (12-10)*3+2 = 8 of 12.
-            child.Report(target.Name + " — " + stage, (position.index - batchStart) * 3 + step, batchCount * 3);
+            child.Report(target.Name + " — " + stage, (index - batchStart) * 3 + step, batchCount * 3);
         }
 
         internal bool HasUnavailableData(CancellationToken cancellationToken) {

@@ -9,5 +9,6 @@ public enum QuabenorRestoreScope
     Media = 1,
     Playlists = 2,
     Settings = 3,
-    Progress = 4
+    Progress = 4,
+    Metadata = 5
 }

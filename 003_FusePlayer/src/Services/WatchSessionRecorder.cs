@@ -185,6 +185,38 @@ internal sealed partial class WatchSessionRecorder : IDisposable
         catch (Exception ex) { UiPerformanceTrace.Event("WATCH_SESSION_RECORD_FAILED", ex.GetType().Name); }
         finally { _flushGate.Release(); }
     }
+    /// <summary>
+    /// Writes the spooled batches to the catalog, oldest file first, deleting each once stored.
+    /// Returns true when the spool is empty. A batch the catalog rejects as invalid is renamed
+    /// .invalid so it cannot block the files after it; nothing is written during a restoration.
+    /// </summary>
+    private bool RecoverSpooledIntervals(CancellationToken token)
+    {
+        if (QuabenorBackupService.RestorationInProgress || QuabenorBackupService.RestorationAppliedThisProcess) return false;
+        lock (_gate) _recoveryPending = false;
+        if (!Directory.Exists(SpoolRoot)) return true;
+        foreach (string path in Directory.EnumerateFiles(SpoolRoot, "*.json").Order(StringComparer.Ordinal))
+        {
+            token.ThrowIfCancellationRequested();
+            try
+            {
+                var batch = System.Text.Json.JsonSerializer.Deserialize<WatchInterval[]>(File.ReadAllText(path)) ?? [];
+                _repository.RecordWatchIntervals(batch, token);
+                File.Delete(path);
+            }
+            catch (Exception ex) when (ex is InvalidDataException or System.Text.Json.JsonException)
+            {
+                UiPerformanceTrace.Event("WATCH_SESSION_SPOOL_INVALID", System.IO.Path.GetFileName(path) + " " + ex.Message);
+                File.Move(path, path + ".invalid", overwrite: true);
+            }
+            catch
+            {
+                lock (_gate) _recoveryPending = true;
+                throw;
+            }
+        }
+        return true;
+    }
     public async Task FinishAsync()
     { _timer.Dispose(); lock (_gate) { CloseInterval(); _playing = false; _closed = true; } await _flushGate.WaitAsync().ConfigureAwait(false); _flushGate.Release(); await FlushSafelyAsync().ConfigureAwait(false); }
     /// <summary>

@@ -131,7 +131,7 @@ internal sealed partial class QuabenorHealthCenterService
             // The observation's Id becomes the issue Id, so the same observation always maps to
             // the same issue. A null path becomes "".
             return new QuabenorHealthIssue(item.Id, "startup-recovery", QuabenorHealthCategory.Maintenance,
-                QuabenorHealthSeverity.Info, "Quabenor a récupéré d’une erreur de démarrage", item.Summary, "",
+                QuabenorHealthSeverity.Information, "Quabenor a récupéré d’une erreur de démarrage", item.Summary, "",
                 item.Path ?? "", "", "", "", "Démarrage Quabenor", "Démarrage récupéré", "",
                 $"Phase : {item.Phase}\nDiagnostic : {item.Id}", null, "", null, "", "", null, "", null,
                 item.CreatedUtc, "", "", null, false, null, "");
@@ -423,7 +423,7 @@ internal sealed partial class QuabenorHealthCenterService
         internal string[] FindMediaIds(CancellationToken ct) {
             // Cancellation is checked before each path lookup. Blank or null ids are dropped, and
             // Cast<string> only narrows the static type.
-            return paths.Select(path => { ct.ThrowIfCancellationRequested(); return service.eiv.FindMediaId(path); })
+            return paths.Select(path => { ct.ThrowIfCancellationRequested(); return service._repository.FindMediaId(path); })
                 .Where(id => !string.IsNullOrWhiteSpace(id)).Cast<string>().ToArray();
         }
 
@@ -460,7 +460,7 @@ internal sealed partial class QuabenorHealthCenterService
         }
 
         internal string FindMediaId(CancellationToken cancellationToken) {
-            return service.eiv.FindMediaId(path) ?? "";
+            return service._repository.FindMediaId(path) ?? "";
         }
 
         internal void StoreCorrections(CancellationToken cancellationToken) {
@@ -520,7 +520,7 @@ internal sealed partial class QuabenorHealthCenterService
         }
 
         internal void ReportProgress(QuabenorHealthScanProgress value) {
-            service.eiw.ReportCurrentWork(value.Stage, value.Completed, value.Total, "éléments");
+            service._scheduler.ReportCurrentWork(value.Stage, value.Completed, value.Total, "éléments");
             operation.Report(value.Stage, value.Completed, value.Total);
         }
 
@@ -579,8 +579,8 @@ internal sealed partial class QuabenorHealthCenterService
             // A person id of 0 or less means a media target. An unknown path is looked up as "",
             // and a missing entry or null SourceData yields false.
             if (target.PersonId <= 0)
-                return execution.service.eiv.LoadForFiles(new[] { execution.service.eiv.FindPath(target.MediaId) ?? "" }).Values.FirstOrDefault()?.SourceData?.Count > 0;
-            return execution.service.eiv.LoadPerson(target.PersonId, target.Language)?.Item1.SourceData?.Count > 0;
+                return execution.service._repository.LoadForFiles(new[] { execution.service._repository.FindPath(target.MediaId) ?? "" }).Values.FirstOrDefault()?.SourceData?.Count > 0;
+            return execution.service._repository.LoadPerson(target.PersonId, target.Language)?.Item1.SourceData?.Count > 0;
         }
 
         internal bool StillHasUnavailableData(CancellationToken cancellationToken) {

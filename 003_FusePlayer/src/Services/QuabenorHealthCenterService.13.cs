@@ -159,7 +159,7 @@ internal sealed partial class QuabenorHealthCenterService
         public BackgroundSchedulerIncident? previous;
         internal void OnTasksChanged()
         {
-            BackgroundSchedulerIncident schedulerIncident = owner!._backgroundScheduler.SchedulerIncident;
+            BackgroundSchedulerIncident schedulerIncident = owner!._scheduler.SchedulerIncident;
             // The cast to object forces reference equality, so a correction is raised only when
             // the incident instance changes. Repeated TasksChanged events with the same incident
             // are ignored.
@@ -174,7 +174,7 @@ internal sealed partial class QuabenorHealthCenterService
         {
             // Removal works with a new delegate because delegate equality compares target and
             // method.
-            owner!._backgroundScheduler.TasksChanged -= new Action(OnTasksChanged);
+            owner!._scheduler.TasksChanged -= new Action(OnTasksChanged);
         }
     }
 
@@ -347,7 +347,7 @@ internal sealed partial class QuabenorHealthCenterService
                     result = result! with
                     {
                         Issues = (from issue in result!.Issues
-                                  where issue.Category is not (QuabenorHealthCategory.File or QuabenorHealthCategory.Integrity) || issue.MediaPaths.All((string path) => !changedFiles.Contains(path))
+                                  where issue.Category is not (QuabenorHealthCategory.File or QuabenorHealthCategory.Integrity) || !changedFiles.Contains(issue.Path)
                                   select issue).ToArray()
                     };
                 }

@@ -89,7 +89,7 @@ internal sealed partial class QuabenorHealthCenterService
         }
         internal void RunStage(string name, Action action)
         {
-            cancellationToken.ThrowIfCancellationRequested(); service.eiw.YieldToPlayback(cancellationToken);
+            cancellationToken.ThrowIfCancellationRequested(); service._scheduler.YieldToPlayback(cancellationToken);
             // When the journal declines the stage, the action and the checkpoint update are both
             // skipped.
             if (!journal.BeginStage(name, sources.GetValueOrDefault(name, ""), issues)) return;
@@ -172,7 +172,7 @@ internal sealed partial class QuabenorHealthCenterService
         {
             for (int total = data.Entities.Count, index = 0; index < total; index++)
             {
-                cancellationToken.ThrowIfCancellationRequested(); service.eiw.YieldToPlayback(cancellationToken);
+                cancellationToken.ThrowIfCancellationRequested(); service._scheduler.YieldToPlayback(cancellationToken);
                 var entity = data.Entities[index];
                 string unit = FileUnitKey(entity);
                 using var scope = journal.Unit(unit, job.FileSources.GetValueOrDefault(unit, SourceHash(entity)), issues, total);

@@ -7,7 +7,7 @@ internal sealed partial class QuabenorHealthCenterService
 {
     private void RegisterBulkSynchronization(BulkSyncJob job)
     {
-        eiw!.RegisterResumableOperation(
+        _scheduler!.RegisterResumableOperation(
             job.Id,
             "health.bulk-sync",
             BulkName(job),
@@ -27,7 +27,7 @@ internal sealed partial class QuabenorHealthCenterService
 
     private void ExecuteBulkSynchronization(BulkSyncJob job)
     {
-        if (!eiw!.IsOperationPending(job.Id)) return;
+        if (!_scheduler!.IsOperationPending(job.Id)) return;
         var deferExecution = false;
         lock (_analysisGate)
         {
@@ -48,7 +48,7 @@ internal sealed partial class QuabenorHealthCenterService
         }
         if (deferExecution)
         {
-            eiw.DeferTaskExecution(job.Id, "Attente de la fin de l’unité de synchronisation en cours");
+            _scheduler.DeferTaskExecution(job.Id, "Attente de la fin de l’unité de synchronisation en cours");
             return;
         }
     }
@@ -71,7 +71,7 @@ internal sealed partial class QuabenorHealthCenterService
             return;
         }
         DeleteBulkCheckpoint(job);
-        new BackgroundTaskScheduler.OperationHandle(eiw!, job.Id).Cancelled();
+        new BackgroundTaskScheduler.OperationHandle(_scheduler!, job.Id).Cancelled();
         lock (_analysisGate) _syncJobs.Remove(job.Id);
     }
 
@@ -152,7 +152,7 @@ internal sealed partial class QuabenorHealthCenterService
         var gateEntered = false;
         try
         {
-            parent = eiw!.BeginOperation(job.Id, "health.bulk-sync", BulkName(job),
+            parent = _scheduler!.BeginOperation(job.Id, "health.bulk-sync", BulkName(job),
                 BackgroundWorkPriority.UserSynchronization,
                 onPause: () => { try { source.Cancel(); } catch (ObjectDisposedException) { } },
                 onCancel: () => { try { source.Cancel(); } catch (ObjectDisposedException) { } },
@@ -169,7 +169,7 @@ internal sealed partial class QuabenorHealthCenterService
             // the acquisition so the finally block releases only a slot this run actually holds.
             await _bulkExecutionGate.WaitAsync(token).ConfigureAwait(false);
             gateEntered = true;
-            using var _ = eix!.BeginTargetedSynchronizationScope();
+            using var _ = _tmdb!.BeginTargetedSynchronizationScope();
             UiPerformanceTrace.Event("HEALTH_BULK_SYNC_STARTED", $"task={job.Id} targets={job.Checkpoint.Targets.Length}");
             BackgroundTaskScheduler.OperationHandle? activeBatch = null;
             var activeBatchStart = -1;
@@ -189,7 +189,7 @@ internal sealed partial class QuabenorHealthCenterService
                 {
                     activeBatch?.Complete();
                     activeBatchStart = batchStart;
-                    activeBatch = eiw.BeginOperation(job.Id + ":batch:" + batchStart, "health.sync-batch",
+                    activeBatch = _scheduler.BeginOperation(job.Id + ":batch:" + batchStart, "health.sync-batch",
                         $"Lot {batchStart / SyncBatchSize + 1} — fiches {batchStart + 1} à {batchStart + batchCount}",
                         BackgroundWorkPriority.UserSynchronization);
                 }
@@ -208,7 +208,7 @@ internal sealed partial class QuabenorHealthCenterService
                     // request.
                     if (!issues.Any(CanSynchronize))
                     {
-                        var unavailable = await eiw.Schedule("health.sync-source-result", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
+                        var unavailable = await _scheduler.Schedule("health.sync-source-result", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
                             ct => HasUnavailableData(target), cancellationToken: token).ConfigureAwait(false);
                         SaveSyncTarget(job, index, target with { Outcome = unavailable ? "Unavailable" : "NotApplicable" });
                         TargetStep("Données déjà prêtes ou non disponibles à la source", 3);
@@ -216,15 +216,15 @@ internal sealed partial class QuabenorHealthCenterService
                         UiPerformanceTrace.Event("HEALTH_ISSUE_NOT_APPLICABLE", $"target={target.Key} remote_request=false");
                         continue;
                     }
-                    if (!eix!.IsConfigured) throw new InvalidOperationException("Configurez TMDB pour synchroniser ces fiches.");
+                    if (!_tmdb!.IsConfigured) throw new InvalidOperationException("Configurez TMDB pour synchroniser ces fiches.");
                     // A Saved flag from the checkpoint is trusted only if the local record still
                     // loads. Otherwise it is reset and persisted so the data is fetched again.
                     if (target.Saved)
                     {
-                        var verified = await eiw.Schedule("health.sync-checkpoint-verify", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
+                        var verified = await _scheduler.Schedule("health.sync-checkpoint-verify", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
                             ct => target.PersonId > 0
-                                ? eiv!.LoadPerson(target.PersonId, target.Language) is not null
-                                : eiv!.LoadForFiles([eiv.FindPath(target.MediaId) ?? ""]).Count == 1,
+                                ? _repository!.LoadPerson(target.PersonId, target.Language) is not null
+                                : _repository!.LoadForFiles([_repository.FindPath(target.MediaId) ?? ""]).Count == 1,
                             cancellationToken: token).ConfigureAwait(false);
                         if (!verified)
                         {
@@ -250,7 +250,7 @@ internal sealed partial class QuabenorHealthCenterService
                     // as Failed.
                     if (remainingIssues.Any(CanSynchronize))
                         throw new IOException("Des données récupérables restent manquantes ou n’ont pas pu être téléchargées.");
-                    var sourceUnavailable = await eiw.Schedule("health.sync-source-result", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
+                    var sourceUnavailable = await _scheduler.Schedule("health.sync-source-result", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
                         ct => HasUnavailableData(target), cancellationToken: token).ConfigureAwait(false);
                     SaveSyncTarget(job, index, target with { Outcome = sourceUnavailable ? "Unavailable" : "Success" });
                     TargetStep(sourceUnavailable ? "Fiche prête — certaines données ne sont pas fournies par TMDB" : "Fiche synchronisée", 3);
@@ -293,8 +293,8 @@ internal sealed partial class QuabenorHealthCenterService
         {
             // parent is null when BeginOperation itself did not complete, so a fresh handle for
             // the same id is used.
-            var scheduler = parent ?? new BackgroundTaskScheduler.OperationHandle(eiw!, job.Id);
-            var requestedState = eiw!.GetOperationsSnapshot("health.bulk-sync").FirstOrDefault(item => item.Id == job.Id)?.State;
+            var scheduler = parent ?? new BackgroundTaskScheduler.OperationHandle(_scheduler!, job.Id);
+            var requestedState = _scheduler!.GetOperationsSnapshot("health.bulk-sync").FirstOrDefault(item => item.Id == job.Id)?.State;
             // A cancel request deletes the checkpoint. Shutdown is checked before pause, so
             // closing during a pause request still ends as Interrupted and can be resumed after
             // restart. Any other cancellation also keeps the checkpoint as Interrupted.
@@ -349,11 +349,11 @@ internal sealed partial class QuabenorHealthCenterService
     {
         UiPerformanceTrace.Event("PERSON_SYNC_STARTED", $"person={target.PersonId} language={target.Language}");
         var started = DateTime.UtcNow;
-        await eix!.LoadPersonAsync(target.PersonId, target.Language, token, includeCredits: true, includeMovies: false, forceRefresh: true)
+        await _tmdb!.LoadPersonAsync(target.PersonId, target.Language, token, includeCredits: true, includeMovies: false, forceRefresh: true)
             .ConfigureAwait(false);
-        var result = await eiw!.Schedule("health.actor-verify", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
-            _ => eiv!.LoadPerson(target.PersonId, target.Language), cancellationToken: token).ConfigureAwait(false);
-        var evidence = eiv!.LoadPersonSourceEvidence(target.PersonId, "Profile", target.Language);
+        var result = await _scheduler!.Schedule("health.actor-verify", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
+            _ => _repository!.LoadPerson(target.PersonId, target.Language), cancellationToken: token).ConfigureAwait(false);
+        var evidence = _repository!.LoadPersonSourceEvidence(target.PersonId, "Profile", target.Language);
         if (SourceData.IsVerified(evidence) && evidence!.Availability == SourceDataAvailability.Unavailable) return;
         if (result is null || result.Value.Metadata.TmdbId != target.PersonId || result.Value.UpdatedUtc < started)
             throw new IOException("La source n’a pas actualisé la fiche. Les anciennes données et le diagnostic ont été conservés.");
@@ -366,13 +366,13 @@ internal sealed partial class QuabenorHealthCenterService
     private bool HasUnavailableData(SyncTarget target)
     {
         var evidence = target.PersonId > 0
-            ? eiv!.LoadPerson(target.PersonId, target.Language)?.Metadata.SourceData
-            : eiv!.LoadForFiles([eiv.FindPath(target.MediaId) ?? ""]).Values.FirstOrDefault()?.SourceData;
+            ? _repository!.LoadPerson(target.PersonId, target.Language)?.Metadata.SourceData
+            : _repository!.LoadForFiles([_repository.FindPath(target.MediaId) ?? ""]).Values.FirstOrDefault()?.SourceData;
         if (target.PersonId > 0)
         {
             foreach (var item in new[] { "Profile", "Portrait" })
             {
-                var entityEvidence = eiv!.LoadPersonSourceEvidence(target.PersonId, item, target.Language);
+                var entityEvidence = _repository!.LoadPersonSourceEvidence(target.PersonId, item, target.Language);
                 if (entityEvidence is not null && SourceData.IsVerified(entityEvidence)
                     && entityEvidence.Availability == SourceDataAvailability.Unavailable) return true;
             }
@@ -389,18 +389,18 @@ internal sealed partial class QuabenorHealthCenterService
     {
         if (target.PersonId > 0)
         {
-            var profileEvidence = await eiw!.Schedule("health.sync-image-source", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
-                _ => eiv!.LoadPersonSourceEvidence(target.PersonId, "Profile", target.Language), cancellationToken: token).ConfigureAwait(false);
+            var profileEvidence = await _scheduler!.Schedule("health.sync-image-source", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
+                _ => _repository!.LoadPersonSourceEvidence(target.PersonId, "Profile", target.Language), cancellationToken: token).ConfigureAwait(false);
             if (SourceData.IsVerified(profileEvidence) && profileEvidence!.Availability == SourceDataAvailability.Unavailable)
                 return;
         }
-        var images = await eiw!.Schedule("health.sync-local-images", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
+        var images = await _scheduler!.Schedule("health.sync-local-images", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
             _ => target.PersonId <= 0
-                ? eiv!.LoadForFiles([eiv.FindPath(target.MediaId) ?? ""]).Values.FirstOrDefault()
-                : new TmdbMediaMetadata { Cast = [new TmdbCastMemberMetadata { TmdbId = target.PersonId, ProfileLocalPath = eiv!.LoadPerson(target.PersonId, target.Language)?.Metadata.ProfileLocalPath }] },
+                ? _repository!.LoadForFiles([_repository.FindPath(target.MediaId) ?? ""]).Values.FirstOrDefault()
+                : new TmdbMediaMetadata { Cast = [new TmdbCastMemberMetadata { TmdbId = target.PersonId, ProfileLocalPath = _repository!.LoadPerson(target.PersonId, target.Language)?.Metadata.ProfileLocalPath }] },
             cancellationToken: token).ConfigureAwait(false);
         if (images is null) return;
-        await eiw.Schedule("health.sync-thumbnails", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Disk, ct =>
+        await _scheduler.Schedule("health.sync-thumbnails", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Disk, ct =>
             LibraryThumbnailStore.PrepareMetadata([images], cancellationToken: ct, includeCast: target.PersonId > 0), cancellationToken: token)
             .ConfigureAwait(false);
     }

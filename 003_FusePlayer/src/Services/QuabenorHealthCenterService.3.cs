@@ -114,7 +114,7 @@ internal sealed partial class QuabenorHealthCenterService
         if (units.Length != view.Summary.Incomplete)
             projected = [.. projected,
                 new(LocalDataValidationStore.Hash("completeness-count-mismatch|" + view.LibraryKey), CompletenessRule,
-                    QuabenorHealthCategory.UserActionRequired, QuabenorHealthSeverity.Blocking, "Compteur de données locales incohérent",
+                    QuabenorHealthCategory.UserActionRequired, QuabenorHealthSeverity.Critical, "Compteur de données locales incohérent",
                     $"Le compteur indique {view.Summary.Incomplete} unité(s) incomplète(s), mais le manifeste en décrit {units.Length}. Revérifier la médiathèque.",
                     "", "", "", "", "", libraryName, "", "",
                     $"Library ID : {view.LibraryKey}\nSummary : {view.Summary}\nUnités : {string.Join(',', units.Select(unit => unit.Key))}",
@@ -145,17 +145,17 @@ internal sealed partial class QuabenorHealthCenterService
         if (Volatile.Read(ref _analysisStopping) != 0) return;
         var cancellationToken = _completenessCancellation.Token;
         SetCompletenessLibraries(libraries);
-        var standard = issues.Where(issue => issue.RuleId != CompletenessRule).ToArray();
+        var standard = issues.Where(issue => issue.Rule != CompletenessRule).ToArray();
         if (standard.Length != 0)
         {
             if (wholeView) SynchronizeAll(standard, libraries);
             else SynchronizeSelection(standard, libraries);
         }
-        var local = issues.Where(issue => issue.RuleId == CompletenessRule).ToArray();
+        var local = issues.Where(issue => issue.Rule == CompletenessRule).ToArray();
         if (local.Length == 0) return;
 
         // Targets are deduplicated by key because several issues can point at the same target.
-        var projectedTargets = local.SelectMany(issue => issue.LocalTargets).DistinctBy(target => target.Key).ToArray();
+        var projectedTargets = local.SelectMany(issue => issue.LocalDataTargets).DistinctBy(target => target.Key).ToArray();
         try
         {
             if (projectedTargets.Length != 0)
@@ -169,12 +169,12 @@ internal sealed partial class QuabenorHealthCenterService
             foreach (var library in libraries.Where(library => LibraryIndexStore.Exists(library)))
             {
                 if (Volatile.Read(ref _analysisStopping) != 0) break;
-                var mediaIds = await eiw.Schedule("health.local-data-index",
+                var mediaIds = await _scheduler.Schedule("health.local-data-index",
                     BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
                     _ => LibraryIndexStore.GetCompletenessCheckpointIds(library), cancellationToken: cancellationToken).ConfigureAwait(false);
                 // A null ID list skips the evaluation for that library.
                 if (mediaIds is not null)
-                    await LocalAvailabilityService.Shared.EvaluateLibraryAsync(mediaIds, library.Language, eiw,
+                    await LocalAvailabilityService.Shared.EvaluateLibraryAsync(mediaIds, library.Language, _scheduler,
                         BackgroundWorkPriority.UserSynchronization,
                         cancellationToken, forceIncremental: true, libraryKey: LibraryIndexStore.GetLibraryKey(library),
                         libraryName: library.Name).ConfigureAwait(false);

@@ -19,18 +19,18 @@ internal async Task<ActorReconciliationReport> ReconcileActorLocalDataAsync(IRea
     // With no affected actors, an all-zero report returns before any background operation is begun
     // or any file is written.
     if (actors.Length == 0) return new(0, 0, 0, 0, 0, 0, causes);
-    var operation=eiw.BeginOperation("actor-local-reconciliation-267","local-data.reconciliation","Réconciliation des données locales des acteurs",BackgroundWorkPriority.Maintenance);
+    var operation=_scheduler.BeginOperation("actor-local-reconciliation-267","local-data.reconciliation","Réconciliation des données locales des acteurs",BackgroundWorkPriority.Maintenance);
     using var scope=operation.EnterScope();
     try
     {
-        await eiw.Schedule("local-data.backup",BackgroundWorkPriority.Maintenance,BackgroundResource.Sql,_=>{},null,ct).ConfigureAwait(false);
-        foreach(var actor in actors){ct.ThrowIfCancellationRequested();await eiw.WaitForPlaybackBudgetAsync(ct).ConfigureAwait(false);
+        await _scheduler.Schedule("local-data.backup",BackgroundWorkPriority.Maintenance,BackgroundResource.Sql,_=>{},null,ct).ConfigureAwait(false);
+        foreach(var actor in actors){ct.ThrowIfCancellationRequested();await _scheduler.WaitForPlaybackBudgetAsync(ct).ConfigureAwait(false);
             // The scheduled work may run off this thread, so the shared counters are only updated
             // under _resultGate.
-            await eiw.Schedule("local-data.reconcile-person",BackgroundWorkPriority.Maintenance,BackgroundResource.Image,t=>{var (_,p,c,r)=ReconcilePersonAsync(actor,t).GetAwaiter().GetResult();lock(_resultGate){portraits+=p;thumbs+=c;unavailable+=r;}},null,ct).ConfigureAwait(false);}
-        var fresh=await eiw.Schedule("local-data.reconcile-snapshot",BackgroundWorkPriority.Maintenance,BackgroundResource.Sql,_=>eiv.CaptureHealthSnapshot(include:true),null,ct).ConfigureAwait(false);var context=new DiagnosticContext(fresh,libraries);
-        var refreshed=new List<QuabenorHealthIssue>();foreach(var actor in actors){await eiw.WaitForPlaybackBudgetAsync(ct).ConfigureAwait(false);
-            var issue=await eiw.Schedule("local-data.revalidate-person",BackgroundWorkPriority.Maintenance,BackgroundResource.Disk,_=>RevalidateActorIssue(actor,false),null,ct).ConfigureAwait(false);if(issue!=null)refreshed.Add(issue);}
+            await _scheduler.Schedule("local-data.reconcile-person",BackgroundWorkPriority.Maintenance,BackgroundResource.Image,t=>{var (_,p,c,r)=ReconcilePersonAsync(actor,t).GetAwaiter().GetResult();lock(_resultGate){portraits+=p;thumbs+=c;unavailable+=r;}},null,ct).ConfigureAwait(false);}
+        var fresh=await _scheduler.Schedule("local-data.reconcile-snapshot",BackgroundWorkPriority.Maintenance,BackgroundResource.Sql,_=>_repository.CaptureHealthSnapshot(include:true),null,ct).ConfigureAwait(false);var context=new DiagnosticContext(fresh,libraries);
+        var refreshed=new List<QuabenorHealthIssue>();foreach(var actor in actors){await _scheduler.WaitForPlaybackBudgetAsync(ct).ConfigureAwait(false);
+            var issue=await _scheduler.Schedule("local-data.revalidate-person",BackgroundWorkPriority.Maintenance,BackgroundResource.Disk,_=>RevalidateActorIssue(actor,false),null,ct).ConfigureAwait(false);if(issue!=null)refreshed.Add(issue);}
         // Preserve findings discovered concurrently for other actors/categories while replacing this scan's actor findings.
         lock(_resultGate){var update=LoadLastScanLocked();if(update!=null&&update.ScannedUtc==scan!.ScannedUtc){var ids=actors.Select(x=>x.PersonId).ToHashSet();var current=update with{Issues=update.Issues.Where(issue=>!(issue.Scope=="actor"&&ids.Contains(issue.PersonId))).Concat(refreshed).DistinctBy(x=>x.Id).ToArray()};WriteAtomically(LastScanPath,JsonSerializer.Serialize(current));_latestScan=current;}}
         // The last count is actors whose finding did not come back after revalidation. For
@@ -49,7 +49,7 @@ private async Task SynchronizeMediaDataAsync(SyncTarget target,IReadOnlyList<Med
 {
     // The snapshot is captured for this one media id and then narrowed to the libraries passed in,
     // so a title outside them is treated as gone.
-    var context=HealthLibraryScope.Build(await eiw.Schedule("health.media-context",BackgroundWorkPriority.UserSynchronization,BackgroundResource.Sql,cancellationToken=>eiv.CaptureHealthSnapshot(include:true,ct:cancellationToken,mediaId:target.MediaId),null,token,true),libraries,token).Data;
+    var context=HealthLibraryScope.Build(await _scheduler.Schedule("health.media-context",BackgroundWorkPriority.UserSynchronization,BackgroundResource.Sql,cancellationToken=>_repository.CaptureHealthSnapshot(include:true,ct:cancellationToken,mediaId:target.MediaId),null,token,true),libraries,token).Data;
     var entity=context.Entities.SingleOrDefault(candidate=>candidate.MediaId==target.MediaId)??throw new IOException("Le média n’appartient plus à une médiathèque actuelle.");
     var stored=context.Metadata.SingleOrDefault(row=>row.Path.Equals(entity.Path,StringComparison.OrdinalIgnoreCase));
     var metadata=stored==null?null:JsonSerializer.Deserialize<TmdbMediaMetadata>(stored.Payload);
@@ -59,10 +59,10 @@ private async Task SynchronizeMediaDataAsync(SyncTarget target,IReadOnlyList<Med
     // The first library holding the path that has a non-blank language wins. Only when none does
     // is the target's own language used.
     var language=new DiagnosticContext(context,libraries).LibrariesFor(entity.Path).Select(name=>libraries.FirstOrDefault(library=>library.Name==name)?.Language).FirstOrDefault(language=>!string.IsNullOrWhiteSpace(language))??target.Language;
-    await eix.EnrichMediaAsync(metadata,language,token,saveSourceData:false).ConfigureAwait(false);
+    await _tmdb.EnrichMediaAsync(metadata,language,token,saveSourceData:false).ConfigureAwait(false);
     // Cancellation is checked right before merging. When Merge reports a changed identity, the
     // enriched data is rejected instead of overwriting newer state.
-    await eiw.Schedule("health.media-save",BackgroundWorkPriority.UserSynchronization,BackgroundResource.Sql,cancellationToken=>{cancellationToken.ThrowIfCancellationRequested();if(!eiv.Merge(new QuabenorIndex<TmdbMediaMetadata>(metadata),false,target.MediaId))throw new IOException("L’identité ou l’association du média a changé pendant la synchronisation. Aucune ancienne réponse n’a été appliquée.");return true;},null,token,true);
+    await _scheduler.Schedule("health.media-save",BackgroundWorkPriority.UserSynchronization,BackgroundResource.Sql,cancellationToken=>{cancellationToken.ThrowIfCancellationRequested();if(!_repository.Merge(new QuabenorIndex<TmdbMediaMetadata>(metadata),false,target.MediaId))throw new IOException("L’identité ou l’association du média a changé pendant la synchronisation. Aucune ancienne réponse n’a été appliquée.");return true;},null,token,true);
 }
 
 private static IReadOnlyList<QuabenorHealthIssue> BuildMediaSourceDiagnostics(HealthRepositorySnapshot data,CancellationToken token,AnalysisJournal? journal=null)
@@ -106,9 +106,9 @@ private static QuabenorHealthScanResult ApplyMediaSyncCorrection(QuabenorHealthS
 
 private async Task<QuabenorHealthIssue[]> RefreshMediaDiagnosticAsync(string mediaId,IReadOnlyList<MediaLibraryData> libraries,CancellationToken token,BackgroundWorkPriority priority=BackgroundWorkPriority.UserSynchronization)
 {
-    var context=await eiw.Schedule("health.media-context",priority,BackgroundResource.Sql,cancellationToken=>eiv.CaptureHealthSnapshot(include:true,ct:cancellationToken,mediaId:mediaId),null,token,true);
+    var context=await _scheduler.Schedule("health.media-context",priority,BackgroundResource.Sql,cancellationToken=>_repository.CaptureHealthSnapshot(include:true,ct:cancellationToken,mediaId:mediaId),null,token,true);
     var data=context;
-    var issues=await eiw.Schedule("health.media-diagnostic",priority,BackgroundResource.Disk,cancellationToken=>{var filtered=HealthLibraryScope.Build(data,libraries,cancellationToken).Data;
+    var issues=await _scheduler.Schedule("health.media-diagnostic",priority,BackgroundResource.Disk,cancellationToken=>{var filtered=HealthLibraryScope.Build(data,libraries,cancellationToken).Data;
         var built=BuildMediaSourceDiagnostics(filtered,cancellationToken).ToList();
         foreach(var row in filtered.Metadata)
         {
@@ -128,7 +128,7 @@ private async Task<QuabenorHealthIssue[]> RefreshMediaDiagnosticAsync(string med
     // Targeted checks are individually fresh for their bounded scope. Normalize legacy consumers
     // to the completeness stage vocabulary and give each check its own unit identity.
     issues=issues.Select(issue=>issue with{VerifiedUtc=DateTime.UtcNow,CheckStage=LegacyIssueStage(issue.Rule),CheckUnit=issue.Rule=="media-source-state"?"source:"+mediaId:"image:"+issue.EntityId}).ToArray();
-    await eiw.Schedule("health.media-result",priority,BackgroundResource.Disk,cancellationToken=>{cancellationToken.ThrowIfCancellationRequested();
+    await _scheduler.Schedule("health.media-result",priority,BackgroundResource.Disk,cancellationToken=>{cancellationToken.ThrowIfCancellationRequested();
         // The generation grows with every refresh, so later readers can order corrections. The
         // correction is recorded even when no stored scan exists.
         lock(_resultGate){_mediaSyncCorrections[mediaId]=(Interlocked.Increment(ref _mediaSyncGeneration),issues);var current=LoadLastScanLocked();if(current==null)return;var result=ApplyMediaSyncCorrection(current,mediaId,issues);

@@ -203,7 +203,7 @@ internal sealed partial class QuabenorHealthCenterService
         // the roots, so a root becoming unavailable invalidates every file.
         return scoped.Entities.DistinctBy(FileUnitKey).ToDictionary(FileUnitKey, e =>
         {
-            eiw.YieldToPlayback(token);
+            _scheduler.YieldToPlayback(token);
             return SourceHash(new { ActionableDiagnosticsVersion = 5, e, Metadata = metadata.GetValueOrDefault(e.Path), Baselines = baselines[e.Path].ToArray(), roots, unavailable });
         });
     }

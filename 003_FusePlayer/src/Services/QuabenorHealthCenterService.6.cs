@@ -22,8 +22,8 @@ internal sealed partial class QuabenorHealthCenterService
             return;
         }
         _enqueueRefresh = enqueue;
-        eiv.Changed += RepositoryHealthChanged;
-        eiv.PersonChanged += PersonHealthChanged;
+        _repository.Changed += RepositoryHealthChanged;
+        _repository.PersonChanged += PersonHealthChanged;
         LocalAvailabilityService.Shared.CacheFileChanged += AssetsHealthChanged;
         LocalAvailabilityService.Shared.ValidationProgress += CompletenessChanged;
         CacheProfileService.Changed += CachePolicyHealthChanged;
@@ -124,8 +124,8 @@ internal sealed partial class QuabenorHealthCenterService
     {
         _refreshTimer?.Dispose();
         _refreshTimer = null;
-        eiv.Changed -= RepositoryHealthChanged;
-        eiv.PersonChanged -= PersonHealthChanged;
+        _repository.Changed -= RepositoryHealthChanged;
+        _repository.PersonChanged -= PersonHealthChanged;
         LocalAvailabilityService.Shared.CacheFileChanged -= AssetsHealthChanged;
         LocalAvailabilityService.Shared.ValidationProgress -= CompletenessChanged;
         CacheProfileService.Changed -= CachePolicyHealthChanged;
@@ -159,26 +159,26 @@ internal sealed partial class QuabenorHealthCenterService
         {
             _pendingPaths.TryRemove(pair);
         }
-        string[] invalidatedIdentities = await eiw.Schedule("health.changed-identities", BackgroundWorkPriority.Maintenance, BackgroundResource.Sql, delegate
+        string[] invalidatedIdentities = await _scheduler.Schedule("health.changed-identities", BackgroundWorkPriority.Maintenance, BackgroundResource.Sql, delegate
         {
             List<string> value = new List<string>();
             // If the deep scan is newer than the latest tentative resolution, only media at the
             // batched paths with no roots are queued. Otherwise every tentative TV candidate is
             // checked against the current libraries and parsed sources.
-            if (known.LastDeepScanUtc.ToFileTimeUtc() > eiv.LatestMediaTentativeResolutionUtcTicks())
+            if (known.LastDeepScanUtc.ToFileTimeUtc() > _repository.LatestMediaTentativeResolutionUtcTicks())
             {
-                value.AddRange(from m in eiv.MediaIdentitiesByPaths(batchedPaths)
+                value.AddRange(from m in _repository.MediaIdentitiesByPaths(batchedPaths)
                     where m.Roots.Count == 0
                     select m.Id);
             }
             else
             {
-                MediaLibraryData[] snapshotLibraries = eiv.Libraries();
-                value.AddRange(from m in eiv.TentativeTvResolutionCandidates()
+                MediaLibraryData[] snapshotLibraries = _repository.Libraries();
+                value.AddRange(from m in _repository.TentativeTvResolutionCandidates()
                     where HistoricalHealthMatcher.TvLibrariesChanged(snapshotLibraries, m.SourceLibraries) || m.HasLibraryOverride && !HistoricalHealthMatcher.RootIsCurrent(m.LibraryOverrideId, snapshotLibraries) || m.Type == MediaType.Unknown && !string.IsNullOrWhiteSpace(m.SourceType) || m.Status != MediaResolutionStatus.Manual && m.ActiveSourceKeys.Any(delegate(string key)
                     {
                         ParsedMediaSource source;
-                        return !string.IsNullOrWhiteSpace(key) && eiv.CurrentParsedSourceByKey(key, out source) && (source.HasProviderHint || !string.IsNullOrWhiteSpace(source.ExternalId) || !MediaRepository.SameTitle(source.ParsedTitle, (m.Metadata?.CheckedTmdb ?? false) ? null : m.Metadata?.Title) || source.Year != ((!(m.Metadata?.CheckedTmdb ?? false)) ? new int?() : m.Metadata?.Year) || source.Type == MediaType.TV != ((m.Metadata?.MediaType ?? MediaType.Movie) == MediaType.TV));
+                        return !string.IsNullOrWhiteSpace(key) && _repository.CurrentParsedSourceByKey(key, out source) && (source.HasProviderHint || !string.IsNullOrWhiteSpace(source.ExternalId) || !MediaRepository.SameTitle(source.ParsedTitle, (m.Metadata?.CheckedTmdb ?? false) ? null : m.Metadata?.Title) || source.Year != ((!(m.Metadata?.CheckedTmdb ?? false)) ? new int?() : m.Metadata?.Year) || source.Type == MediaType.TV != ((m.Metadata?.MediaType ?? MediaType.Movie) == MediaType.TV));
                     })
                     select m.Id);
             }

@@ -24,7 +24,7 @@ internal sealed partial class QuabenorHealthCenterService
 
         internal void ReportProgress(QuabenorHealthScanProgress value)
         {
-            _service.eiw.ReportCurrentWork(value.Stage, value.Completed, value.Total, "éléments");
+            _service._scheduler.ReportCurrentWork(value.Stage, value.Completed, value.Total, "éléments");
             operation?.Report(value.Stage, value.Completed, value.Total);
         }
 

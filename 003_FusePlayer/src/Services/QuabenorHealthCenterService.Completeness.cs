@@ -228,8 +228,8 @@ sealed partial class QuabenorHealthCenterService
             // carry the current library name and key. A renamed library is rebuilt.
             if (!_completenessProjection.TryGetValue(key, out var projection)
                 || !ReferenceEquals(projection.View, view) || projection.Issues
-                    .Any(issue => !issue.LibraryName.Equals(library.Name,
-                        StringComparison.Ordinal) || issue.LibraryId != view.LibraryKey))
+                    .Any(issue => !issue.EntityLabel.Equals(library.Name,
+                        StringComparison.Ordinal) || issue.LocalDataLibraryKey != view.LibraryKey))
             {
                 projection = (view, ProjectCompleteness(view, library.Name));
                 _completenessProjection[key] = projection;
@@ -240,7 +240,7 @@ sealed partial class QuabenorHealthCenterService
             if (!string.IsNullOrWhiteSpace(view.LastError))
                 issues.Add(new QuabenorHealthIssue(LocalDataValidationStore.Hash(
                         $"local-validation-error|{view.LibraryKey}"), CompletenessRule,
-                    QuabenorHealthCategory.Checkpoint, QuabenorHealthSeverity.Warn,
+                    QuabenorHealthCategory.Checkpoint, QuabenorHealthSeverity.Warning,
                     "Erreur de vérification des données locales", view.LastError,
                     "", "", "", "", "", library.Name, "", "",
                     $"Library ID : {view.LibraryKey}\nDernier checkpoint conservé : {view.Summary}\nErreur DB/cache : {view.LastError}",

@@ -26,7 +26,7 @@ internal sealed partial class QuabenorHealthCenterService
     private async Task RefreshReportedCacheDuplicatesAsync(IReadOnlySet<int> people, CancellationToken token)
     {
         if (people.Count == 0) return;
-        await eiw.Schedule("health.cache-duplicates-recheck", BackgroundWorkPriority.Maintenance, BackgroundResource.Disk,
+        await _scheduler.Schedule("health.cache-duplicates-recheck", BackgroundWorkPriority.Maintenance, BackgroundResource.Disk,
             ct =>
             {
                 string cacheDirectory = new TmdbMetadataStore().ImagesDirectory;
@@ -120,7 +120,7 @@ internal sealed partial class QuabenorHealthCenterService
         bool actionable = summary.SourceMismatch && names.Length > 0;
         // The fingerprint needs a SQL read, so it is fetched only when an issue will be built.
         string fingerprint = actionable
-            ? await eiw.Schedule("health.series-count-identity", priority,
+            ? await _scheduler.Schedule("health.series-count-identity", priority,
                 BackgroundResource.Sql, _ => TmdbMetadataStore.GetSeriesSourceFingerprint(summary.SeriesId), cancellationToken: token)
             : "";
         var issues = actionable
@@ -134,11 +134,11 @@ internal sealed partial class QuabenorHealthCenterService
                     summary.SeriesId.ToString(), path,
                     "", "", "",
                     title, "Total officiel d’épisodes contradictoire", fingerprint,
-                    summary.Details, names, "", ObservedUtc: summary.ObservedUtc,
+                    summary.Details, names, "", VerifiedUtc: summary.ObservedUtc,
                     Association: summary.Source, CheckStage: "Structure officielle TMDB", RepairActionLabel: "Synchroniser la série")
             }
             : Array.Empty<QuabenorHealthIssue>();
-        await eiw.Schedule("health.series-count-result", priority, BackgroundResource.Disk,
+        await _scheduler.Schedule("health.series-count-result", priority, BackgroundResource.Disk,
             ct =>
             {
                 // The corrections map is updated before merging so WithSeriesCountCorrections sees
@@ -169,14 +169,14 @@ internal sealed partial class QuabenorHealthCenterService
         ".mpeg", ".flv", ".vob", ".ogm", ".mp3", ".flac", ".wav", ".aac", ".ogg", ".opus", ".m4a"
     };
 
-    internal BackgroundTaskScheduler Scheduler => eiw;
+    internal BackgroundTaskScheduler Scheduler => _scheduler;
 
     internal event Action<QuabenorHealthScanResult>? ScanCompleted;
 
     private static string AnalysisKind(bool deep) => deep ? "health.scan.deep" : "health.scan.quick";
     private static string AnalysisName(bool deep) => deep ? "Analyse approfondie du Centre de santé" : "Analyse rapide du Centre de santé";
     private static string CheckpointPath(bool deep) => Path.Combine(StateDirectory, deep ? "analysis-deep.json" : "analysis-quick.json");
-    internal IReadOnlyList<BackgroundTaskView> GetAnalyses() => eiw.GetOperationsSnapshot(["health.scan.quick", "health.scan.deep"]);
+    internal IReadOnlyList<BackgroundTaskView> GetAnalyses() => _scheduler.GetOperationsSnapshot(["health.scan.quick", "health.scan.deep"]);
 
     internal async Task StartBackgroundAnalysesAsync(IReadOnlyList<MediaLibraryData> libraries, bool playlistsHidden)
     {
@@ -187,8 +187,8 @@ internal sealed partial class QuabenorHealthCenterService
         {
             // The last stored results are loaded first, so they are visible before any restored
             // analysis resumes.
-            await eiw.Schedule("health.restore-visible-cache", BackgroundWorkPriority.Maintenance, BackgroundResource.Disk, _ => LoadLastScan()).ConfigureAwait(false);
-            foreach (AnalysisCheckpoint checkpoint in await eiw.Schedule("health.restore-analysis", BackgroundWorkPriority.Maintenance, BackgroundResource.Disk,
+            await _scheduler.Schedule("health.restore-visible-cache", BackgroundWorkPriority.Maintenance, BackgroundResource.Disk, _ => LoadLastScan()).ConfigureAwait(false);
+            foreach (AnalysisCheckpoint checkpoint in await _scheduler.Schedule("health.restore-analysis", BackgroundWorkPriority.Maintenance, BackgroundResource.Disk,
                 static _ => ReadCheckpoints()).ConfigureAwait(false))
             {
                 if (Volatile.Read(ref _analysisStopping) != 0) return;
@@ -228,9 +228,9 @@ internal sealed partial class QuabenorHealthCenterService
         {
             if (userRequested)
             {
-                if (existing.CanResume) eiw.RequestTaskResume(existing.Id);
-                else if (existing.CanRetry) eiw.RequestTaskRetry(existing.Id);
-                else if (existing.CanForceStart) eiw.RequestTaskForceStart(existing.Id);
+                if (existing.CanResume) _scheduler.RequestTaskResume(existing.Id);
+                else if (existing.CanRetry) _scheduler.RequestTaskRetry(existing.Id);
+                else if (existing.CanForceStart) _scheduler.RequestTaskForceStart(existing.Id);
             }
             return;
         }
@@ -265,7 +265,7 @@ internal sealed partial class QuabenorHealthCenterService
             _analyses[deep] = job;
         }
         RegisterAnalysis(job);
-        if (userRequested) eiw.RequestTaskForceStart(job.Checkpoint.TaskId);
+        if (userRequested) _scheduler.RequestTaskForceStart(job.Checkpoint.TaskId);
     }
 
     private string? AnalysisResumeBlockReason()
@@ -279,7 +279,7 @@ internal sealed partial class QuabenorHealthCenterService
 
     private void RegisterAnalysis(AnalysisJob job)
     {
-        eiw.RegisterResumableOperation(
+        _scheduler.RegisterResumableOperation(
             job.Checkpoint.TaskId, AnalysisKind(job.Checkpoint.Deep), AnalysisName(job.Checkpoint.Deep),
             BackgroundWorkPriority.Maintenance, () => ExecuteAnalysis(job),
             job.Checkpoint.ActiveStage.Length > 0 ? "Reprise — " + job.Checkpoint.ActiveStage
@@ -302,7 +302,7 @@ internal sealed partial class QuabenorHealthCenterService
             return;
         }
         DeleteCheckpoint(job);
-        new BackgroundTaskScheduler.OperationHandle(eiw, job.Checkpoint.TaskId).Cancelled();
+        new BackgroundTaskScheduler.OperationHandle(_scheduler, job.Checkpoint.TaskId).Cancelled();
         // The job is removed only if it is still the current one for its kind, so a newer job is
         // never dropped.
         lock (_analysisGate)
@@ -313,18 +313,18 @@ internal sealed partial class QuabenorHealthCenterService
     {
         string taskId = job.Checkpoint.TaskId;
         // Calls for an operation that is no longer pending are ignored.
-        if (!eiw.IsOperationPending(taskId)) return;
+        if (!_scheduler.IsOperationPending(taskId)) return;
         string? block = AnalysisResumeBlockReason();
         if (block is not null)
         {
-            eiw.DeferTaskExecution(taskId, block);
+            _scheduler.DeferTaskExecution(taskId, block);
             return;
         }
         // The earlier block check can race with another caller. This exchange is what actually
         // claims the single execution slot shared by quick and deep analyses.
         if (Interlocked.CompareExchange(ref _analysisExecuting, 1, 0) != 0)
         {
-            eiw.DeferTaskExecution(taskId, "Une autre analyse du Centre de santé est en cours");
+            _scheduler.DeferTaskExecution(taskId, "Une autre analyse du Centre de santé est en cours");
             return;
         }
         lock (_analysisGate)

@@ -12,10 +12,10 @@ internal sealed partial class QuabenorHealthCenterService
         BackgroundTaskScheduler scheduler,
         TmdbMetadataService metadataService)
     {
-        eiv = repository;
-        eiw = scheduler;
-        eix = metadataService;
-        _completenessRepair = new(eix, LocalAvailabilityService.Shared, eiw);
+        _repository = repository;
+        _scheduler = scheduler;
+        _tmdb = metadataService;
+        _completenessRepair = new(_tmdb, LocalAvailabilityService.Shared, _scheduler);
     }
 
     public QuabenorHealthScanResult? LoadLastScan()
@@ -39,9 +39,9 @@ internal sealed partial class QuabenorHealthCenterService
     internal void ObserveSchedulerDiagnostics()
     {
         BackgroundSchedulerIncident? previous = null;
-        eiw.TasksChanged += () =>
+        _scheduler.TasksChanged += () =>
         {
-            BackgroundSchedulerIncident? current = eiw.SchedulerIncident;
+            BackgroundSchedulerIncident? current = _scheduler.SchedulerIncident;
             // Repeated TasksChanged events with an unchanged incident, including null to null, are
             // skipped so each change starts at most one scan.
             if (Equals(previous, current))
@@ -58,7 +58,7 @@ internal sealed partial class QuabenorHealthCenterService
         // not trigger a second scan on cancellation.
         _completenessCancellation.Token.Register(() =>
         {
-            BackgroundSchedulerIncident? current = eiw.SchedulerIncident;
+            BackgroundSchedulerIncident? current = _scheduler.SchedulerIncident;
             if (Equals(previous, current))
                 return;
             previous = current;
@@ -77,7 +77,7 @@ internal sealed partial class QuabenorHealthCenterService
             {
                 Issues = scan.Issues.Where(static issue => issue.Rule != "background-scheduler-stall").ToArray(),
             };
-        BackgroundSchedulerIncident? schedulerIncident = eiw.SchedulerIncident;
+        BackgroundSchedulerIncident? schedulerIncident = _scheduler.SchedulerIncident;
         if (schedulerIncident is not null)
         {
             // With no saved scan, an empty one is created so the live incident can still be shown.
@@ -87,7 +87,7 @@ internal sealed partial class QuabenorHealthCenterService
                     "background-scheduler-stall",
                     "background-scheduler-stall",
                     QuabenorHealthCategory.Tasks,
-                    QuabenorHealthSeverity.Error,
+                    QuabenorHealthSeverity.Critical,
                     "Planificateur de tâches en arrière-plan bloqué",
                     "Une attente incohérente ou répétée a été détectée. Consultez le Centre des tâches et ses raisons d’attente.",
                     "",
@@ -130,7 +130,7 @@ internal sealed partial class QuabenorHealthCenterService
                 item.Id,
                 "startup-recovery",
                 QuabenorHealthCategory.System,
-                QuabenorHealthSeverity.Error,
+                QuabenorHealthSeverity.Critical,
                 "Quabenor a récupéré d’une erreur de démarrage",
                 item.Summary,
                 "",
@@ -362,7 +362,7 @@ internal sealed partial class QuabenorHealthCenterService
             "actor-local-state|" + personId.ToString())));
         return context.Enrich(new QuabenorHealthIssue(id, "actor-local-state", QuabenorHealthCategory.Metadata,
             invalidPayload || availability.State == LocalAvailabilityState.Error
-                ? QuabenorHealthSeverity.Error : QuabenorHealthSeverity.Warning, subject,
+                ? QuabenorHealthSeverity.Critical : QuabenorHealthSeverity.Warning, subject,
             availability.Explanation.Length > 0
                 ? availability.Explanation
                 : "État calculé à partir des données locales et du profil de cache actuel. Une donnée vide confirmée par TMDB n’est pas assimilée à un téléchargement manquant.",

@@ -16,11 +16,11 @@ internal sealed partial class QuabenorHealthCenterService
     private readonly Dictionary<string, BulkSyncJob> _syncJobs = [];
 
     private const string CompletenessRule = "local-data-completeness";
-    private IReadOnlyDictionary<string, (string Kind, string Name)> _completenessLibraries =
+    private IReadOnlyDictionary<string, (string Name, string Language)> _completenessLibraries =
         new Dictionary<string, (string, string)>(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, (LocalDataValidationView View, QuabenorHealthIssue[] Issues)>
         _completenessProjection = new(StringComparer.Ordinal);
-    private readonly LocalDataCompletionService _completenessRepair = new();
+    private readonly LocalDataCompletionService _completenessRepair;
     private readonly CancellationTokenSource _completenessCancellation = new();
     private MediaRepository _repository;
     private BackgroundTaskScheduler _scheduler;
@@ -80,7 +80,7 @@ internal sealed partial class QuabenorHealthCenterService
                 string.Join('|', RuleVersion, rule, owner, path, "", evidence ?? details)))),
             rule,
             category,
-            QuabenorHealthSeverity.Recommended,
+            QuabenorHealthSeverity.Warning,
             title,
             details,
             owner,
@@ -216,7 +216,7 @@ internal sealed partial class QuabenorHealthCenterService
             "health.actor-context",
             priority,
             BackgroundResource.Sql,
-            ct => _repository.CaptureHealthSnapshot(includePosters: true, ct, personId: personId),
+            ct => _repository.CaptureHealthSnapshot(true, ct, personId: personId),
             cancellationToken: token, enforceBudget: true);
         QuabenorHealthIssue[] issues = await _scheduler.Schedule(
             "health.actor-diagnostic",

@@ -13,7 +13,7 @@ namespace FusePlayer.Services;
 
 internal sealed partial class QuabenorHealthCenterService
 {
-    private sealed partial class CompletenessScope
+    private sealed partial class LocalDataValidationContext
     {
         internal QuabenorHealthIssue BuildIssue(IGrouping<string, (LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause)> group)
         {
@@ -107,7 +107,7 @@ internal sealed partial class QuabenorHealthCenterService
                                             select pair.Cause.Name).Distinct().ToArray();
             string localDataLanguage = view.Language;
             // Uses the latest check time in the group.
-            DateTime localDataCheckedUtc = group.Max<(LocalDataIncompleteUnit, LocalAvailabilityItem)>(((LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause) pair) => pair.Unit.CheckedUtc);
+            DateTime localDataCheckedUtc = group.Max(((LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause) pair) => pair.Unit.CheckedUtc);
             IReadOnlyList<string> localDataMediaPaths = array2;
             bool localDataSourceVerifiedAvailable = tuple.Cause.SourceVerifiedAvailable;
             // OfType drops null targets, and targets are deduplicated by Key.

@@ -15,7 +15,7 @@ namespace FusePlayer.Services;
 /// </summary>
 internal sealed partial class QuabenorHealthCenterService
 {
-    private sealed partial class HealthScanState
+    private sealed partial class ScanContext
     {
         /// <summary>
         /// Reports TMDB association conflicts per Media ID, then per metadata row reports missing
@@ -145,7 +145,7 @@ internal sealed partial class QuabenorHealthCenterService
                 var entity = ResolveEntity(relation.MediaId);
                 // An inconsistent identity stops the relation here, before the path fallback, so
                 // an ambiguous or looping identity is never resolved by path.
-                if (entity is null && HasInconsistentIdentity(relation.MediaId))
+                if (entity is null && IsUnresolvable(relation.MediaId))
                 {
                     AddIssue("playlist-media-identity-inconsistent", QuabenorHealthCategory.Playlists, QuabenorHealthSeverity.Warning, "Identité de relation playlist incohérente", "L’identité est ambiguë ou sa migration contient une boucle. Examinez les identités avant de réassocier la relation; aucun média n’est déclaré absent.", relation.MediaId ?? "", relation.Path, relation.PlaylistId, "", "", null, null, "", "", null);
                     continue;
@@ -220,7 +220,7 @@ internal sealed partial class QuabenorHealthCenterService
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // The scan yields to playback on every credit.
-                service._playbackGovernor.YieldToPlayback(cancellationToken);
+                service._scheduler.YieldToPlayback(cancellationToken);
                 if (!metadataByPath.ContainsKey(credit.Path))
                 {
                     // The orphan and invalid-person checks are independent, so one credit can
@@ -246,7 +246,7 @@ internal sealed partial class QuabenorHealthCenterService
             foreach (var row in data.Metadata)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                service._playbackGovernor.YieldToPlayback(cancellationToken);
+                service._scheduler.YieldToPlayback(cancellationToken);
                 try
                 {
                     var payload = JsonSerializer.Deserialize<TmdbMediaMetadata>(row.Payload);
@@ -323,7 +323,7 @@ internal sealed partial class QuabenorHealthCenterService
                     AddIssue("episode-scope-multiple-series", QuabenorHealthCategory.SeriesEpisodes, QuabenorHealthSeverity.Warning, "Une série locale pointe vers plusieurs séries TMDB", "Périmètre : " + associationScope + "\nIDs TMDB : " + string.Join(", ", seriesIds), "", associationScope, "", "", "", string.Join(',', seriesIds.Order()), null, "", "", null);
                 }
             }
-            issues.AddRange(BuildActorIntegrityDiagnostics(data, cancellationToken, progress, journal, () => service._playbackGovernor.YieldToPlayback(cancellationToken)));
+            issues.AddRange(BuildActorIntegrityDiagnostics(data, cancellationToken, progress, journal, () => service._scheduler.YieldToPlayback(cancellationToken)));
         }
 
         /// <summary>
@@ -345,7 +345,7 @@ internal sealed partial class QuabenorHealthCenterService
         {
             // Only people with at least one valid credit are considered.
             var personIds = data.Cast.Select(credit => credit.PersonId).Where(id => id > 0).ToHashSet();
-            foreach (var duplicate in ActorArtworkCacheDeduplicator.FindConfirmedDuplicates(new TmdbMetadataStore().ImagesDirectory, cancellationToken, personIds, () => service._playbackGovernor.YieldToPlayback(cancellationToken)))
+            foreach (var duplicate in ActorArtworkCacheDeduplicator.FindConfirmedDuplicates(new TmdbMetadataStore().ImagesDirectory, cancellationToken, personIds, () => service._scheduler.YieldToPlayback(cancellationToken)))
             {
                 // The key uses the paths sorted case-insensitively, so it stays stable whatever
                 // order the deduplicator returns them in.
@@ -360,13 +360,13 @@ internal sealed partial class QuabenorHealthCenterService
         internal void AnalyzeDuplicates()
         {
             // Single-item groups are dropped and never reported.
-            var groups = DuplicateAssistantService.Analyze(data, libraries, duplicateDecisions, false, cancellationToken, () => service._playbackGovernor.YieldToPlayback(cancellationToken))
+            var groups = DuplicateAssistantService.Analyze(data, libraries, duplicateDecisions, false, cancellationToken, () => service._scheduler.YieldToPlayback(cancellationToken))
                 .Where(group => group.Items.Count > 1);
             foreach (var group in groups)
             {
-                service._playbackGovernor.YieldToPlayback(cancellationToken);
+                service._scheduler.YieldToPlayback(cancellationToken);
                 var libraryNames = group.Items
-                    .SelectMany(item => item.LibraryNames)
+                    .SelectMany(item => item.Libraries)
                     .Distinct(StringComparer.CurrentCultureIgnoreCase)
                     .ToArray();
                 QuabenorHealthCategory category;
@@ -425,7 +425,7 @@ internal sealed partial class QuabenorHealthCenterService
                     firstItem?.Title ?? group.Title,
                     problemType,
                     "",
-                    string.Join("\n", group.Items.Select(DescribeDuplicateItem)),
+                    string.Join("\n", group.Items.Select(Location)),
                     libraryNames,
                     group.Title,
                     null,

@@ -4,7 +4,7 @@ namespace FusePlayer.Services;
 
 internal sealed partial class QuabenorHealthCenterService
 {
-    private sealed partial class IssueLabelScope
+    private sealed partial class ScanContext
     {
         /// <summary>
         /// A path with no library membership gives an empty index list.
@@ -112,11 +112,11 @@ internal sealed partial class QuabenorHealthCenterService
                     var before = LibraryThumbnailStore.CountPreparedVariants(portrait.Path, "person", true, LocalAvailabilityService.Shared.ImageValid);
                     // Variants are prepared only when some are missing; the gain is clamped at
                     // zero. Example: 2 of 5 before and 5 after adds 3.
-                    if (before.Item1 < before.Item2)
+                    if (before.Available < before.Expected)
                     {
                         LibraryThumbnailStore.PrepareImageVariants(portrait.Path, "person", token, LocalAvailabilityService.Shared.ImageValid);
                         var after = LibraryThumbnailStore.CountPreparedVariants(portrait.Path, "person", true, LocalAvailabilityService.Shared.ImageValid);
-                        refresh.thumbs += Math.Max(0, after.Item1 - before.Item1);
+                        refresh.thumbs += Math.Max(0, after.Available - before.Available);
                     }
                 }
             }
@@ -136,7 +136,7 @@ internal sealed partial class QuabenorHealthCenterService
             {
                 // Causes are keyed by failure kind, or by "name:status" when no kind is set, and
                 // counted per key.
-                var cause = item.FailureKind == RecoveryFailureKind.None ? $"{item.Name}:{item.StatusLabel}" : item.FailureKind.ToString();
+                var cause = item.FailureKind == SourceFailureKind.None ? $"{item.Name}:{item.StatusLabel}" : item.FailureKind.ToString();
                 refresh.causes[cause] = refresh.causes.GetValueOrDefault(cause) + 1;
             }
             refresh.operation.Report("Vérification locale et miniatures", refresh.portraits, refresh.actors.Length);

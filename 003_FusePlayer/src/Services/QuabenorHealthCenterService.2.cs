@@ -198,6 +198,9 @@ internal sealed partial class QuabenorHealthCenterService
                     ? BackgroundTaskElementResolver.Person(target.PersonId, target.Name)
                     : BackgroundTaskElementResolver.Media(target.MediaId, target.Name));
                 using var scope = child.EnterScope();
+                // Each target takes three progress steps within its batch.
+                void TargetStep(string stage, int step) =>
+                    child.Report(target.Name + " — " + stage, (index - batchStart) * 3 + step, batchCount * 3);
                 try
                 {
                     TargetStep("Vérification des données locales", 0);
@@ -341,6 +344,29 @@ internal sealed partial class QuabenorHealthCenterService
     }
 
     /// <summary>
+    /// A person or a media is fetched again from TMDB. A network failure or a rate limit is tried
+    /// again up to three times, after 2 then 4 seconds; any other failure ends the target at once.
+    /// </summary>
+    private async Task SynchronizeWithRetryAsync(SyncTarget target, IReadOnlyList<MediaLibraryData> libraries, CancellationToken token)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                if (target.PersonId > 0) await SynchronizePersonDataAsync(target, token).ConfigureAwait(false);
+                else await SynchronizeMediaDataAsync(target, libraries, token).ConfigureAwait(false);
+                return;
+            }
+            catch (Exception ex) when (attempt < 3 && !token.IsCancellationRequested
+                                       && ex is HttpRequestException or TimeoutException)
+            {
+                UiPerformanceTrace.Event("HEALTH_SYNC_RETRY", $"target={target.Key} attempt={attempt} error={ex.Message}");
+                await Task.Delay(TimeSpan.FromSeconds(1 << attempt), token).ConfigureAwait(false);
+            }
+        }
+    }
+
+    /// <summary>
     /// The data is force-refreshed. The result must carry the same id and have an UpdatedUtc no
     /// earlier than the start, or the old data is kept and the target fails. A profile verified as
     /// unavailable at the source ends without that check.
@@ -355,7 +381,7 @@ internal sealed partial class QuabenorHealthCenterService
             _ => _repository!.LoadPerson(target.PersonId, target.Language), cancellationToken: token).ConfigureAwait(false);
         var evidence = _repository!.LoadPersonSourceEvidence(target.PersonId, "Profile", target.Language);
         if (SourceData.IsVerified(evidence) && evidence!.Availability == SourceDataAvailability.Unavailable) return;
-        if (result is null || result.Value.Metadata.TmdbId != target.PersonId || result.Value.UpdatedUtc < started)
+        if (result is null || result.Value.Metadata.TmdbId != target.PersonId || result.Value.CachedAtUtc < started)
             throw new IOException("La source n’a pas actualisé la fiche. Les anciennes données et le diagnostic ont été conservés.");
     }
 
@@ -401,7 +427,7 @@ internal sealed partial class QuabenorHealthCenterService
             cancellationToken: token).ConfigureAwait(false);
         if (images is null) return;
         await _scheduler.Schedule("health.sync-thumbnails", BackgroundWorkPriority.UserSynchronization, BackgroundResource.Disk, ct =>
-            LibraryThumbnailStore.PrepareMetadata([images], cancellationToken: ct, includeCast: target.PersonId > 0), cancellationToken: token)
+            LibraryThumbnailStore.PrepareMetadata([images], cancellationToken: ct, includeProfiles: target.PersonId > 0), cancellationToken: token)
             .ConfigureAwait(false);
     }
 }

@@ -28,7 +28,7 @@ internal async Task<ActorReconciliationReport> ReconcileActorLocalDataAsync(IRea
             // The scheduled work may run off this thread, so the shared counters are only updated
             // under _resultGate.
             await _scheduler.Schedule("local-data.reconcile-person",BackgroundWorkPriority.Maintenance,BackgroundResource.Image,t=>{var (_,p,c,r)=ReconcilePersonAsync(actor,t).GetAwaiter().GetResult();lock(_resultGate){portraits+=p;thumbs+=c;unavailable+=r;}},null,ct).ConfigureAwait(false);}
-        var fresh=await _scheduler.Schedule("local-data.reconcile-snapshot",BackgroundWorkPriority.Maintenance,BackgroundResource.Sql,_=>_repository.CaptureHealthSnapshot(include:true),null,ct).ConfigureAwait(false);var context=new DiagnosticContext(fresh,libraries);
+        var fresh=await _scheduler.Schedule("local-data.reconcile-snapshot",BackgroundWorkPriority.Maintenance,BackgroundResource.Sql,_=>_repository.CaptureHealthSnapshot(true,_),null,ct).ConfigureAwait(false);var context=new DiagnosticContext(fresh,libraries);
         var refreshed=new List<QuabenorHealthIssue>();foreach(var actor in actors){await _scheduler.WaitForPlaybackBudgetAsync(ct).ConfigureAwait(false);
             var issue=await _scheduler.Schedule("local-data.revalidate-person",BackgroundWorkPriority.Maintenance,BackgroundResource.Disk,_=>RevalidateActorIssue(actor,false),null,ct).ConfigureAwait(false);if(issue!=null)refreshed.Add(issue);}
         // Preserve findings discovered concurrently for other actors/categories while replacing this scan's actor findings.
@@ -49,7 +49,7 @@ private async Task SynchronizeMediaDataAsync(SyncTarget target,IReadOnlyList<Med
 {
     // The snapshot is captured for this one media id and then narrowed to the libraries passed in,
     // so a title outside them is treated as gone.
-    var context=HealthLibraryScope.Build(await _scheduler.Schedule("health.media-context",BackgroundWorkPriority.UserSynchronization,BackgroundResource.Sql,cancellationToken=>_repository.CaptureHealthSnapshot(include:true,ct:cancellationToken,mediaId:target.MediaId),null,token,true),libraries,token).Data;
+    var context=HealthLibraryScope.Build(await _scheduler.Schedule("health.media-context",BackgroundWorkPriority.UserSynchronization,BackgroundResource.Sql,cancellationToken=>_repository.CaptureHealthSnapshot(true,cancellationToken,mediaId:target.MediaId),null,token,true),libraries,token).Data;
     var entity=context.Entities.SingleOrDefault(candidate=>candidate.MediaId==target.MediaId)??throw new IOException("Le média n’appartient plus à une médiathèque actuelle.");
     var stored=context.Metadata.SingleOrDefault(row=>row.Path.Equals(entity.Path,StringComparison.OrdinalIgnoreCase));
     var metadata=stored==null?null:JsonSerializer.Deserialize<TmdbMediaMetadata>(stored.Payload);
@@ -62,7 +62,7 @@ private async Task SynchronizeMediaDataAsync(SyncTarget target,IReadOnlyList<Med
     await _tmdb.EnrichMediaAsync(metadata,language,token,saveSourceData:false).ConfigureAwait(false);
     // Cancellation is checked right before merging. When Merge reports a changed identity, the
     // enriched data is rejected instead of overwriting newer state.
-    await _scheduler.Schedule("health.media-save",BackgroundWorkPriority.UserSynchronization,BackgroundResource.Sql,cancellationToken=>{cancellationToken.ThrowIfCancellationRequested();if(!_repository.Merge(new QuabenorIndex<TmdbMediaMetadata>(metadata),false,target.MediaId))throw new IOException("L’identité ou l’association du média a changé pendant la synchronisation. Aucune ancienne réponse n’a été appliquée.");return true;},null,token,true);
+    await _scheduler.Schedule("health.media-save",BackgroundWorkPriority.UserSynchronization,BackgroundResource.Sql,cancellationToken=>{cancellationToken.ThrowIfCancellationRequested();if(!_repository.Merge([metadata],false,target.MediaId))throw new IOException("L’identité ou l’association du média a changé pendant la synchronisation. Aucune ancienne réponse n’a été appliquée.");return true;},null,token,true);
 }
 
 private static IReadOnlyList<QuabenorHealthIssue> BuildMediaSourceDiagnostics(HealthRepositorySnapshot data,CancellationToken token,AnalysisJournal? journal=null)
@@ -106,7 +106,7 @@ private static QuabenorHealthScanResult ApplyMediaSyncCorrection(QuabenorHealthS
 
 private async Task<QuabenorHealthIssue[]> RefreshMediaDiagnosticAsync(string mediaId,IReadOnlyList<MediaLibraryData> libraries,CancellationToken token,BackgroundWorkPriority priority=BackgroundWorkPriority.UserSynchronization)
 {
-    var context=await _scheduler.Schedule("health.media-context",priority,BackgroundResource.Sql,cancellationToken=>_repository.CaptureHealthSnapshot(include:true,ct:cancellationToken,mediaId:mediaId),null,token,true);
+    var context=await _scheduler.Schedule("health.media-context",priority,BackgroundResource.Sql,cancellationToken=>_repository.CaptureHealthSnapshot(true,cancellationToken,mediaId:mediaId),null,token,true);
     var data=context;
     var issues=await _scheduler.Schedule("health.media-diagnostic",priority,BackgroundResource.Disk,cancellationToken=>{var filtered=HealthLibraryScope.Build(data,libraries,cancellationToken).Data;
         var built=BuildMediaSourceDiagnostics(filtered,cancellationToken).ToList();

@@ -171,12 +171,12 @@ internal sealed partial class QuabenorHealthCenterService
                 if (Volatile.Read(ref _analysisStopping) != 0) break;
                 var mediaIds = await _scheduler.Schedule("health.local-data-index",
                     BackgroundWorkPriority.UserSynchronization, BackgroundResource.Sql,
-                    _ => LibraryIndexStore.GetCompletenessCheckpointIds(library), cancellationToken: cancellationToken).ConfigureAwait(false);
+                    _ => new LibraryIndexStore().TryLoadFast(library, out var files) ? files : null, cancellationToken: cancellationToken).ConfigureAwait(false);
                 // A null ID list skips the evaluation for that library.
                 if (mediaIds is not null)
                     await LocalAvailabilityService.Shared.EvaluateLibraryAsync(mediaIds, library.Language, _scheduler,
                         BackgroundWorkPriority.UserSynchronization,
-                        cancellationToken, forceIncremental: true, libraryKey: LibraryIndexStore.GetLibraryKey(library),
+                        cancellationToken, libraryKey: LibraryIndexStore.GetLibraryKey(library),
                         libraryName: library.Name).ConfigureAwait(false);
             }
         }

@@ -88,7 +88,7 @@ internal sealed partial class QuabenorHealthCenterService
             var current = LoadLastScanLocked() ?? new(1, DateTime.UtcNow, job.Checkpoint.Deep, 0, [], PresentationVersion);
             // Issues without a stage are matched by file unit key, rebuilt from the issue's entity
             // and path. Staged issues are replaced only for this stage's covered units.
-            var replaced = current.Issues.Where(i => string.IsNullOrEmpty(i.CheckStage) ? !units.Contains(FileUnitKey(new HealthMediaEntity(i.EntityId, 0, i.Path, 0))) : !(i.CheckStage == stage && units.Contains(i.CheckUnit))).Concat(verified.Issues);
+            var replaced = current.Issues.Where(i => string.IsNullOrEmpty(i.CheckStage) ? !units.Contains(FileUnitKey(new HealthMediaEntity(i.EntityId, i.Path))) : !(i.CheckStage == stage && units.Contains(i.CheckUnit))).Concat(verified.Issues);
             // DistinctBy keeps the first occurrence, so a retained issue outranks a verified one
             // with the same Id.
             var merged = current with { Issues = replaced.DistinctBy(i => i.Id).ToArray(), PresentationVersion = PresentationVersion, MediaCount = job.MediaCount, Deep = current.Deep || job.Checkpoint.Deep };
@@ -105,9 +105,9 @@ internal sealed partial class QuabenorHealthCenterService
     {
         // Corrections newer than the job's generation snapshot happened after its data was
         // captured, so they are reapplied over the scan's findings.
-        foreach (var (personId, correction) in _actorCorrections.Where(p => p.Value.Revision > job.ActorGeneration))
+        foreach (var (personId, correction) in _actorCorrections.Where(p => p.Value.Generation > job.ActorGeneration))
             result = ApplyActorCorrection(result, personId, correction.Issues);
-        foreach (var (key, correction) in _mediaSyncCorrections.Where(p => p.Value.Revision > job.MediaGeneration))
+        foreach (var (key, correction) in _mediaSyncCorrections.Where(p => p.Value.Generation > job.MediaGeneration))
             result = ApplyMediaSyncCorrection(result, key, correction.Issues);
         var files = _fileCorrections.Where(p => p.Value > job.FileGeneration).Select(p => p.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
         return files.Count == 0 ? result : result with { Issues = result.Issues.Where(i => !files.Contains(i.EntityId)).ToArray() };

@@ -159,36 +159,15 @@ internal sealed partial class QuabenorHealthCenterService
         {
             _pendingPaths.TryRemove(pair);
         }
-        string[] invalidatedIdentities = await _scheduler.Schedule("health.changed-identities", BackgroundWorkPriority.Maintenance, BackgroundResource.Sql, delegate
-        {
-            List<string> value = new List<string>();
-            // If the deep scan is newer than the latest tentative resolution, only media at the
-            // batched paths with no roots are queued. Otherwise every tentative TV candidate is
-            // checked against the current libraries and parsed sources.
-            if (known.LastDeepScanUtc.ToFileTimeUtc() > _repository.LatestMediaTentativeResolutionUtcTicks())
-            {
-                value.AddRange(from m in _repository.MediaIdentitiesByPaths(batchedPaths)
-                    where m.Roots.Count == 0
-                    select m.Id);
-            }
-            else
-            {
-                MediaLibraryData[] snapshotLibraries = _repository.Libraries();
-                value.AddRange(from m in _repository.TentativeTvResolutionCandidates()
-                    where HistoricalHealthMatcher.TvLibrariesChanged(snapshotLibraries, m.SourceLibraries) || m.HasLibraryOverride && !HistoricalHealthMatcher.RootIsCurrent(m.LibraryOverrideId, snapshotLibraries) || m.Type == MediaType.Unknown && !string.IsNullOrWhiteSpace(m.SourceType) || m.Status != MediaResolutionStatus.Manual && m.ActiveSourceKeys.Any(delegate(string key)
-                    {
-                        ParsedMediaSource source;
-                        return !string.IsNullOrWhiteSpace(key) && _repository.CurrentParsedSourceByKey(key, out source) && (source.HasProviderHint || !string.IsNullOrWhiteSpace(source.ExternalId) || !MediaRepository.SameTitle(source.ParsedTitle, (m.Metadata?.CheckedTmdb ?? false) ? null : m.Metadata?.Title) || source.Year != ((!(m.Metadata?.CheckedTmdb ?? false)) ? new int?() : m.Metadata?.Year) || source.Type == MediaType.TV != ((m.Metadata?.MediaType ?? MediaType.Movie) == MediaType.TV));
-                    })
-                    select m.Id);
-            }
-            return value.ToArray();
-        }, null, token, trackProgress: true);
+        // Media at the changed paths are queued, and so are the findings that name one of them.
+        var changed = new PathScopeFilter { paths = batchedPaths, service = this };
+        string[] invalidatedIdentities = await _scheduler.Schedule("health.changed-identities", BackgroundWorkPriority.Maintenance, BackgroundResource.Sql,
+            changed.FindMediaIds, null, token, trackProgress: true);
         foreach (string id in invalidatedIdentities)
         {
             _pendingMedia[id] = NextInvalidation();
         }
-        foreach (QuabenorHealthIssue issue in known.Issues.Where(HealthMatchesCurrentPolicy))
+        foreach (QuabenorHealthIssue issue in known.Issues.Where(changed.cachedPredicate ??= changed.MatchesPath))
         {
             if (issue.PersonId.HasValue && issue.PersonId.GetValueOrDefault() > 0)
             {
@@ -204,8 +183,8 @@ internal sealed partial class QuabenorHealthCenterService
             // Up to 64 of the oldest Are or Relationship issues are also queued. TryAdd keeps any
             // stamp already set above.
             foreach (QuabenorHealthIssue issue2 in (from i in known.Issues
-                where i.Are || i.Kind == QuabenorHealthKind.Relationship
-                orderby i.CreatedUtc
+                where i.Rule == "actor-local-state" || IsActorIntegrityRule(i.Rule)
+                orderby i.VerifiedUtc
                 select i).Take(64))
             {
                 if (issue2.PersonId.HasValue && issue2.PersonId.GetValueOrDefault() > 0)
@@ -220,7 +199,7 @@ internal sealed partial class QuabenorHealthCenterService
         }
         // At most 32 distinct person ids from Integrity issues are rechecked for cache duplicates.
         HashSet<int> duplicatePersonIds = (from i in known.Issues
-            where i.Kind == QuabenorHealthKind.Integrity && i.PersonId.HasValue && i.PersonId.GetValueOrDefault() > 0
+            where changed.ShouldDropCacheDuplicate(i) && i.PersonId.HasValue && i.PersonId.GetValueOrDefault() > 0
             select i.PersonId.Value).Where((int value) => value > 0).Distinct().Take(32)
             .ToHashSet();
         await RefreshReportedCacheDuplicatesAsync(duplicatePersonIds, token).ConfigureAwait(continueOnCapturedContext: false);
@@ -310,7 +289,7 @@ internal sealed partial class QuabenorHealthCenterService
 
     internal void RequestRelocationSearch(IReadOnlyList<MediaLibraryData> libraries, bool playlistsHidden)
     {
-        RequestAnalysis(libraries, playlistsHidden, deep: true, respectVisibilityPreference: true);
+        RequestAnalysis(libraries, playlistsHidden, deep: true);
     }
 
     internal void RemoveResolvedFileIssues(IEnumerable<string> mediaIds)

@@ -286,7 +286,7 @@ internal sealed partial class QuabenorHealthCenterService
             // A relocation needs a complete search, exactly one certain candidate, a target no
             // other media claims, and the profile's consent.
             if (certain is not [{ } target] || globalTargetCounts[target.Path] != 1 ||
-                !ProfileController.CanRelocateTo(result.MediaId, target.Path)) continue;
+                !_repository.CanRelocateTo(result.MediaId, target.Path)) continue;
             try
             {
                 // The target is read again with sampling right before the move, because the file
@@ -310,7 +310,7 @@ internal sealed partial class QuabenorHealthCenterService
         {
             try
             {
-                ProfileController.ChangeCatalogueFiles(relocations.ToArray(), false, null, token, false);
+                _repository.ChangeCatalogueFiles(relocations.ToArray(), false, null, token, false);
                 // Entries are marked Relocated only after the catalogue change succeeds. On
                 // failure none are marked.
                 foreach (var item in relocations) results[item.MediaId] = results[item.MediaId] with { Relocated = true };

@@ -156,8 +156,22 @@ internal sealed partial class QuabenorHealthCenterService
                     ? _mediaIds.GetValueOrDefault(paths.FirstOrDefault() ?? "")?.FirstOrDefault() ?? ""
                     : issue.ReferenceMediaId
             };
-            enriched.EntityLabel = issue.EntityLabel.Length > 0 ? issue.EntityLabel : personId is not null ? "Acteur : " + actorName : "";
-            return enriched;
+            return enriched with { EntityLabel = issue.EntityLabel.Length > 0 ? issue.EntityLabel : personId is not null ? "Acteur : " + actorName : "" };
+        }
+
+        /// <summary>
+        /// Checks a stored finding against the current local source. An actor's local-state finding
+        /// is rebuilt from the person's current rows; a missing-file finding whose file is back no
+        /// longer applies. Null means the finding no longer holds; anything else is enriched again.
+        /// </summary>
+        private QuabenorHealthIssue? RevalidateIssue(QuabenorHealthIssue issue)
+        {
+            if (issue.Rule == "actor-local-state" && issue.PersonId is > 0)
+                return ActorIssueFor(issue.PersonId.Value);
+            if (issue.Rule is "media-file-missing" or "media-relocation-possible" or "media-relocation-incomplete" or "progress-file-orphan"
+                && issue.Path.Length > 0 && (System.IO.File.Exists(issue.Path) || System.IO.Directory.Exists(issue.Path)))
+                return null;
+            return Enrich(issue);
         }
 
         internal HealthPersonSource[] SourceEvidenceRows(int personId) =>

@@ -79,7 +79,7 @@ internal sealed partial class QuabenorHealthCenterService
                                     : issue))
                             .ToArray()
                     };
-                    scan = StoreResultLocked(scan, preserveAnalysisReport: true);
+                    scan = StoreResultLocked(scan, true);
                 }
                 // Listeners are notified outside the lock.
                 if (scan is not null) NotifyResults(scan);
@@ -121,7 +121,7 @@ internal sealed partial class QuabenorHealthCenterService
         // The fingerprint needs a SQL read, so it is fetched only when an issue will be built.
         string fingerprint = actionable
             ? await _scheduler.Schedule("health.series-count-identity", priority,
-                BackgroundResource.Sql, _ => TmdbMetadataStore.GetSeriesSourceFingerprint(summary.SeriesId), cancellationToken: token)
+                BackgroundResource.Sql, _ => SourceHash(new TmdbMetadataStore().LoadSeriesMembers(summary.SeriesId)), cancellationToken: token)
             : "";
         var issues = actionable
             ? new[]
@@ -134,8 +134,8 @@ internal sealed partial class QuabenorHealthCenterService
                     summary.SeriesId.ToString(), path,
                     "", "", "",
                     title, "Total officiel d’épisodes contradictoire", fingerprint,
-                    summary.Details, names, "", VerifiedUtc: summary.ObservedUtc,
-                    Association: summary.Source, CheckStage: "Structure officielle TMDB", RepairActionLabel: "Synchroniser la série")
+                    summary.Details, names, VerifiedUtc: summary.ObservedUtc,
+                    Association: summary.Source, CheckStage: "Structure officielle TMDB")
             }
             : Array.Empty<QuabenorHealthIssue>();
         await _scheduler.Schedule("health.series-count-result", priority, BackgroundResource.Disk,
@@ -149,7 +149,7 @@ internal sealed partial class QuabenorHealthCenterService
                 lock (_resultGate)
                 {
                     QuabenorHealthScanResult? scan = WithSeriesCountCorrections(LoadLastScanLocked());
-                    snapshot = scan is null ? null : StoreResultLocked(scan, preserveAnalysisReport: true);
+                    snapshot = scan is null ? null : StoreResultLocked(scan, true);
                 }
                 if (snapshot is not null) NotifyResults(snapshot);
             }, cancellationToken: token);

@@ -319,7 +319,7 @@ internal sealed partial class QuabenorHealthCenterService
         cachedLanguage = TmdbPersonStore.NormalizeLanguage(preferredLanguage);
         cached = TmdbPersonStore.ResolveLocalized(personId, cachedLanguage,
             (context.People.GetValueOrDefault(personId) ?? [])
-            .Select(row => (row.Language, row.Payload, row.UpdatedTicks)))?.Metadata;
+            .Select(row => (row.Language, row.Payload, row.UpdatedTicks)))?.Person;
 
         Dictionary<string, SourceDataEvidence> evidenceData =
             context.EvidenceFor(personId, cachedLanguage, cached);

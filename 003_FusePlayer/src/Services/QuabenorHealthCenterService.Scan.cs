@@ -193,6 +193,62 @@ internal sealed partial class QuabenorHealthCenterService
         if (scan is not null) NotifyResults(scan);
     }
 
+    /// <summary>
+    /// The quick and deep analysis checkpoints left on disk, with their stages kept in the
+    /// database loaded back. A checkpoint of another version or kind is ignored.
+    /// </summary>
+    private static IReadOnlyList<AnalysisCheckpoint> ReadCheckpoints() =>
+        new[] { false, true }
+            .Select(deep => ReadState<AnalysisCheckpoint>(CheckpointPath(deep)) is { } checkpoint
+                && checkpoint.Version == CheckpointVersion && checkpoint.Deep == deep && checkpoint.TaskId.Length > 0
+                    ? HydrateCheckpoint(checkpoint) : null)
+            .OfType<AnalysisCheckpoint>().ToArray();
+
+    /// <summary>
+    /// Bulk synchronisations an earlier session left unfinished are registered again from their
+    /// checkpoint files and batches, so the task centre offers to resume them.
+    /// </summary>
+    private async Task RestoreActorSynchronizationsAsync(IReadOnlyList<MediaLibraryData> libraries)
+    {
+        var checkpoints = await _scheduler.Schedule("health.restore-bulk-sync", BackgroundWorkPriority.Maintenance,
+            BackgroundResource.Disk, _ => Directory.Exists(StateDirectory)
+                ? Directory.EnumerateFiles(StateDirectory, "health-bulk-sync-*.json")
+                    .Select(ReadState<BulkSyncCheckpoint>).OfType<BulkSyncCheckpoint>()
+                    .Where(checkpoint => checkpoint.Targets is { Length: > 0 }).ToArray()
+                : []).ConfigureAwait(false);
+        foreach (var checkpoint in checkpoints)
+        {
+            RestoreSyncBatches(checkpoint);
+            if (checkpoint.Targets.All(target => target.Outcome.Length > 0)) continue;
+            BulkSyncJob job;
+            lock (_analysisGate)
+            {
+                if (_syncJobs.ContainsKey(checkpoint.TaskId)) continue;
+                job = new BulkSyncJob(checkpoint, libraries);
+                _syncJobs.Add(job.Id, job);
+            }
+            RegisterBulkSynchronization(job);
+            UiPerformanceTrace.Event("HEALTH_BULK_SYNC_RESTORED", $"task={checkpoint.TaskId} targets={checkpoint.Targets.Length}");
+        }
+    }
+
+    /// <summary>
+    /// One actor of the local reconciliation: the portrait is looked up and its thumbnails
+    /// prepared, and the counts of portraits found, thumbnails added and data unavailable at the
+    /// source come back for the report.
+    /// </summary>
+    private Task<(QuabenorHealthIssue Actor, int Portraits, int Thumbnails, int Unavailable)> ReconcilePersonAsync(
+        QuabenorHealthIssue actor, CancellationToken token)
+    {
+        var refresh = new ActorRefreshScope
+        {
+            _service = this, causes = [], actors = [actor],
+            operation = new BackgroundTaskScheduler.OperationHandle(_scheduler, "actor-local-reconciliation-267")
+        };
+        new ActorReadinessScope { actor = actor, scope = new ActorContextScope { refresh = refresh } }.RefreshActor(token);
+        return Task.FromResult((actor, refresh.portraits, refresh.thumbs, refresh.unavailable));
+    }
+
     /// <summary>A rooted path with a drive or share and no character a file name cannot hold.</summary>
     private static bool IsValidAbsolutePath(string? path) =>
         !string.IsNullOrWhiteSpace(path) && path.IndexOfAny(Path.GetInvalidPathChars()) < 0 && Path.IsPathFullyQualified(path);

@@ -100,7 +100,7 @@ internal sealed partial class QuabenorHealthCenterService
             if (new FileInfo(path).Length == 0)
                 return IntegrityIssue("image-empty", QuabenorHealthCategory.Images, $"{label} vide",
                     "Le fichier image fait 0 octet.", owner, path, owner + label + path);
-            if (ArtworkCacheService.DecodeImage(path, 64) is null)
+            if (!LibraryThumbnailStore.IsImageReadable(path))
                 return IntegrityIssue("image-corrupt", QuabenorHealthCategory.Images, $"{label} illisible",
                     "Le décodeur d’images de Quabenor n’a pas pu lire le fichier.", owner, path, owner + label + path);
         }

@@ -80,15 +80,16 @@ internal sealed partial class QuabenorHealthCenterService
     private static bool Reusable(DateTime verified, string recordedTask, string taskId, bool force, IReadOnlyList<QuabenorHealthIssue> issues)
         => verified != default && verified <= DateTime.UtcNow && !(force && recordedTask != taskId) && DateTime.UtcNow - verified < (issues.Count > 0 ? TimeSpan.FromMinutes(5) : TimeSpan.FromHours(6)) && !issues.Any(i => i.Rule == "scan-stage-error");
 
-    private void PublishVerifiedStage(AnalysisJob job, string stage, VerifiedStage verified, HashSet<string> units)
+    private void PublishVerifiedStage(AnalysisJob job, string stage, VerifiedStage verified, HashSet<string>? units)
     {
         QuabenorHealthScanResult stored;
         lock (_resultGate)
         {
             var current = LoadLastScanLocked() ?? new(1, DateTime.UtcNow, job.Checkpoint.Deep, 0, [], PresentationVersion);
             // Issues without a stage are matched by file unit key, rebuilt from the issue's entity
-            // and path. Staged issues are replaced only for this stage's covered units.
-            var replaced = current.Issues.Where(i => string.IsNullOrEmpty(i.CheckStage) ? !units.Contains(FileUnitKey(new HealthMediaEntity(i.EntityId, i.Path))) : !(i.CheckStage == stage && units.Contains(i.CheckUnit))).Concat(verified.Issues);
+            // and path. Staged issues are replaced only for this stage's covered units; a finished
+            // stage passes no unit set and replaces all of its issues.
+            var replaced = current.Issues.Where(i => string.IsNullOrEmpty(i.CheckStage) ? !(units?.Contains(FileUnitKey(new HealthMediaEntity(i.EntityId, i.Path))) ?? false) : !(i.CheckStage == stage && (units?.Contains(i.CheckUnit) ?? true))).Concat(verified.Issues);
             // DistinctBy keeps the first occurrence, so a retained issue outranks a verified one
             // with the same Id.
             var merged = current with { Issues = replaced.DistinctBy(i => i.Id).ToArray(), PresentationVersion = PresentationVersion, MediaCount = job.MediaCount, Deep = current.Deep || job.Checkpoint.Deep };

@@ -1,0 +1,83 @@
+using FusePlayer.Models;
+using FusePlayer.Services;
+using Xunit;
+
+namespace Quabenor.Tests;
+
+/// <summary>
+/// The health centre's analysis run as the app starts it: requested, executed by the scheduler
+/// over the catalogue in the test data root, its result stored and read back.
+/// </summary>
+public sealed class HealthTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("quabenor-health-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    private static void Catalogue(MediaLibraryData library, params string[] paths)
+    {
+        using var connection = QuabenorCatalogDatabase.OpenConnection();
+        for (var index = 0; index < paths.Length; index++)
+        {
+            using var command = connection.CreateCommand();
+            command.CommandText = """
+                INSERT INTO media_entities(media_id, file_path) VALUES($id, $path);
+                INSERT INTO library_files(library_key, ordinal, file_path) VALUES($key, $ordinal, $path);
+                """;
+            command.Parameters.AddWithValue("$id", Guid.NewGuid().ToString("N"));
+            command.Parameters.AddWithValue("$path", paths[index]);
+            command.Parameters.AddWithValue("$key", LibraryIndexStore.GetLibraryKey(library));
+            command.Parameters.AddWithValue("$ordinal", index);
+            command.ExecuteNonQuery();
+        }
+    }
+
+    private static bool IsMissingFile(QuabenorHealthIssue issue) =>
+        issue.Rule is "media-file-missing" or "media-relocation-incomplete" or "media-relocation-possible";
+
+    private async Task<QuabenorHealthScanResult> AnalyzeAsync(MediaLibraryData library)
+    {
+        var credentials = new TmdbCredentialStore(Path.Combine(_root, "tmdb-token.dat"));
+        var service = new QuabenorHealthCenterService(new MediaRepository(), new BackgroundTaskScheduler(),
+            new TmdbMetadataService(credentials));
+        service.RequestAnalysis([library], false, deep: false);
+        for (var wait = 0; wait < 600 && !service.GetAnalyses().Any(task => task.IsFinal); wait++)
+            await Task.Delay(50);
+        var task = Assert.Single(service.GetAnalyses());
+        Assert.True(task.State == "Completed", $"{task.State} {task.Stage} {task.Error} {task.WaitReason}");
+        return service.LoadLastScan()!;
+    }
+
+    [Fact]
+    public async Task An_analysis_reports_a_catalogued_file_that_is_gone_and_not_the_one_present()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_root, "Films")).FullName;
+        var present = Path.Combine(folder, "present.mkv");
+        var gone = Path.Combine(folder, "gone.mkv");
+        File.WriteAllText(present, "video");
+        var library = new MediaLibraryData { Name = "Films", Type = "movie", Folders = [folder] };
+        Catalogue(library, present, gone);
+
+        var scan = await AnalyzeAsync(library);
+
+        // Its library was searched and holds no copy of the same file, so it is reported missing.
+        var missing = Assert.Single(scan.Issues, issue => issue.Path == gone && IsMissingFile(issue));
+        Assert.Equal(("media-file-missing", QuabenorHealthSeverity.Critical), (missing.Rule, missing.Severity));
+        Assert.DoesNotContain(scan.Issues, issue => issue.Path == present && IsMissingFile(issue));
+    }
+
+    [Fact]
+    public async Task An_unreachable_library_source_is_reported_and_its_files_are_not_called_missing()
+    {
+        var offline = Path.Combine(_root, "Disque débranché");
+        var file = Path.Combine(offline, "film.mkv");
+        var library = new MediaLibraryData { Name = "Archives", Type = "movie", Folders = [offline] };
+        Catalogue(library, file);
+
+        var scan = await AnalyzeAsync(library);
+
+        var source = Assert.Single(scan.Issues, issue => issue.Rule == "library-source-missing" && issue.Path == offline);
+        Assert.Equal(QuabenorHealthSeverity.Warning, source.Severity);
+        Assert.DoesNotContain(scan.Issues, issue => issue.Path == file && IsMissingFile(issue));
+    }
+}

@@ -111,9 +111,9 @@ internal sealed class NavigationPerformanceMonitor : IDisposable
             $"cards_unloaded={counters.Unloaded - _countersAtStart.Unloaded} " +
             $"cards_recycled={counters.Recycled - _countersAtStart.Recycled} " +
             $"metadata_requests={counters.Metadata - _countersAtStart.Metadata} " +
-            $"image_decode_attempts={counters.DecodeAttempts - _countersAtStart.DecodeAttempts} " +
-            $"image_cache_hits={counters.CacheHits - _countersAtStart.CacheHits} " +
-            $"layout_passes={counters.Layout - _countersAtStart.Layout}");
+            $"image_decode_attempts={counters.Decoded - _countersAtStart.DecodeAttempts} " +
+            $"image_cache_hits={counters.ImageCacheHits - _countersAtStart.CacheHits} " +
+            $"layout_passes={counters.Layouts - _countersAtStart.Layout}");
         if (_over33 > 0)
             UiPerformanceTrace.Event("UI_FRAME_DROP",
                 $"screen={_screen()} duration_ms={_maxFrameMs:F1} " +

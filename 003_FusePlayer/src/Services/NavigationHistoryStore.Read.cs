@@ -20,7 +20,7 @@ internal sealed partial class NavigationHistoryStore
                 throw new InvalidDataException($"Unsupported navigation history document: {path}");
             return document;
         }
-        catch (Exception error) when (error is JsonException or IOException
+        catch (Exception error) when (error is JsonException or IOException or InvalidDataException
             or UnauthorizedAccessException or NotSupportedException)
         {
             UiPerformanceTrace.Event("NAV_RECENT_READ_FAILED", $"path={path} error={error.Message}");

@@ -27,7 +27,7 @@ internal async Task<ActorReconciliationReport> ReconcileActorLocalDataAsync(IRea
         foreach(var actor in actors){ct.ThrowIfCancellationRequested();await _scheduler.WaitForPlaybackBudgetAsync(ct).ConfigureAwait(false);
             // The scheduled work may run off this thread, so the shared counters are only updated
             // under _resultGate.
-            await _scheduler.Schedule("local-data.reconcile-person",BackgroundWorkPriority.Maintenance,BackgroundResource.Image,t=>{var (_,p,c,r)=ReconcilePersonAsync(actor,t).GetAwaiter().GetResult();lock(_resultGate){portraits+=p;thumbs+=c;unavailable+=r;}},null,ct).ConfigureAwait(false);}
+            await _scheduler.Schedule("local-data.reconcile-person",BackgroundWorkPriority.Maintenance,BackgroundResource.Image,t=>{var (k,p,c,r)=ReconcilePersonAsync(actor,t).GetAwaiter().GetResult();lock(_resultGate){portraits+=p;thumbs+=c;unavailable+=r;foreach(var (cause,count) in k)causes[cause]=causes.GetValueOrDefault(cause)+count;}},null,ct).ConfigureAwait(false);}
         var fresh=await _scheduler.Schedule("local-data.reconcile-snapshot",BackgroundWorkPriority.Maintenance,BackgroundResource.Sql,_=>_repository.CaptureHealthSnapshot(true,_),null,ct).ConfigureAwait(false);var context=new DiagnosticContext(fresh,libraries);
         var refreshed=new List<QuabenorHealthIssue>();foreach(var actor in actors){await _scheduler.WaitForPlaybackBudgetAsync(ct).ConfigureAwait(false);
             var issue=await _scheduler.Schedule("local-data.revalidate-person",BackgroundWorkPriority.Maintenance,BackgroundResource.Disk,_=>context.ActorIssueFor(actor.PersonId!.Value),null,ct).ConfigureAwait(false);if(issue!=null)refreshed.Add(issue);}

@@ -87,7 +87,7 @@ internal sealed partial class QuabenorHealthCenterService
             BackgroundResource.Disk, scope.RunAnalysis, cancellationToken: token).ConfigureAwait(false);
         await _scheduler.Schedule("health.store-result", BackgroundWorkPriority.Maintenance,
             BackgroundResource.Disk, scope.StoreAnalysisResult, cancellationToken: token).ConfigureAwait(false);
-        NotifyResults(scope.result!);
+        // The caller announces the stored result once the checkpoint is marked finished.
         return scope.result!;
     }
 
@@ -234,10 +234,10 @@ internal sealed partial class QuabenorHealthCenterService
 
     /// <summary>
     /// One actor of the local reconciliation: the portrait is looked up and its thumbnails
-    /// prepared, and the counts of portraits found, thumbnails added and data unavailable at the
-    /// source come back for the report.
+    /// prepared. The causes of what stays missing and the counts of portraits found, thumbnails
+    /// added and data unavailable at the source come back for the report.
     /// </summary>
-    private Task<(QuabenorHealthIssue Actor, int Portraits, int Thumbnails, int Unavailable)> ReconcilePersonAsync(
+    private Task<(Dictionary<string, int> Causes, int Portraits, int Thumbnails, int Unavailable)> ReconcilePersonAsync(
         QuabenorHealthIssue actor, CancellationToken token)
     {
         var refresh = new ActorRefreshScope
@@ -246,7 +246,7 @@ internal sealed partial class QuabenorHealthCenterService
             operation = new BackgroundTaskScheduler.OperationHandle(_scheduler, "actor-local-reconciliation-267")
         };
         new ActorReadinessScope { actor = actor, scope = new ActorContextScope { refresh = refresh } }.RefreshActor(token);
-        return Task.FromResult((actor, refresh.portraits, refresh.thumbs, refresh.unavailable));
+        return Task.FromResult((refresh.causes, refresh.portraits, refresh.thumbs, refresh.unavailable));
     }
 
     /// <summary>A rooted path with a drive or share and no character a file name cannot hold.</summary>

@@ -46,6 +46,39 @@ public sealed class BackupTests
                     && item.Manifest.Reason.StartsWith("Avant restauration de ", StringComparison.Ordinal));
     }
 
+    private static object? Sql(string text, params (string Name, object Value)[] values)
+    {
+        using var connection = QuabenorCatalogDatabase.OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = text;
+        foreach (var (name, value) in values) command.Parameters.AddWithValue(name, value);
+        return command.ExecuteScalar();
+    }
+
+    [Fact]
+    public async Task Restored_watch_progress_follows_its_media_to_the_path_it_has_now()
+    {
+        WriteSession(30);
+        var id = Guid.NewGuid().ToString("N");
+        var before = Path.Combine(Path.GetTempPath(), id + "-avant.mkv");
+        var after = Path.Combine(Path.GetTempPath(), id + "-après.mkv");
+        Sql("""
+            INSERT INTO media_entities(media_id, file_path) VALUES($id, $before);
+            INSERT INTO media_progress(entity_key, media_id, location, position_ms, duration_ms, is_watched, updated_ticks)
+            VALUES($id, $id, $before, 5000, 60000, 0, 1);
+            """, ("$id", id), ("$before", before));
+        var service = new QuabenorBackupService();
+        var (path, _) = await service.CreateAsync(QuabenorBackupKind.Manual, "");
+
+        // The file is renamed and its progress lost after the snapshot.
+        Sql("UPDATE media_entities SET file_path=$after WHERE media_id=$id; DELETE FROM media_progress WHERE media_id=$id;",
+            ("$id", id), ("$after", after));
+        await service.RestoreAsync(path, QuabenorRestoreScope.Progress);
+
+        Assert.Equal(after, Sql("SELECT location FROM media_progress WHERE media_id=$id;", ("$id", id)));
+        Assert.Equal(5000L, Sql("SELECT position_ms FROM media_progress WHERE media_id=$id;", ("$id", id)));
+    }
+
     [Fact]
     public async Task A_snapshot_whose_content_no_longer_matches_its_manifest_is_refused()
     {

@@ -1293,6 +1293,14 @@ LEFT JOIN main.media_entities AS e ON e.media_id = p.media_id;
             transaction.Rollback();
             throw;
         }
+        finally
+        {
+            // The pooled connection goes back without the snapshot attached, so the next restore
+            // can attach one again under the same name.
+            using var detach = connection.CreateCommand();
+            detach.CommandText = "DETACH DATABASE saved;";
+            detach.ExecuteNonQuery();
+        }
     }
 
     /// <summary>

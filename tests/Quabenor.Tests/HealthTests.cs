@@ -14,9 +14,10 @@ public sealed class HealthTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    private static void Catalogue(MediaLibraryData library, params string[] paths)
+    private static string[] Catalogue(MediaLibraryData library, params string[] paths)
     {
         using var connection = QuabenorCatalogDatabase.OpenConnection();
+        var ids = paths.Select(_ => Guid.NewGuid().ToString("N")).ToArray();
         for (var index = 0; index < paths.Length; index++)
         {
             using var command = connection.CreateCommand();
@@ -24,12 +25,13 @@ public sealed class HealthTests : IDisposable
                 INSERT INTO media_entities(media_id, file_path) VALUES($id, $path);
                 INSERT INTO library_files(library_key, ordinal, file_path) VALUES($key, $ordinal, $path);
                 """;
-            command.Parameters.AddWithValue("$id", Guid.NewGuid().ToString("N"));
+            command.Parameters.AddWithValue("$id", ids[index]);
             command.Parameters.AddWithValue("$path", paths[index]);
             command.Parameters.AddWithValue("$key", LibraryIndexStore.GetLibraryKey(library));
             command.Parameters.AddWithValue("$ordinal", index);
             command.ExecuteNonQuery();
         }
+        return ids;
     }
 
     private static bool IsMissingFile(QuabenorHealthIssue issue) =>
@@ -79,5 +81,37 @@ public sealed class HealthTests : IDisposable
         var source = Assert.Single(scan.Issues, issue => issue.Rule == "library-source-missing" && issue.Path == offline);
         Assert.Equal(QuabenorHealthSeverity.Warning, source.Severity);
         Assert.DoesNotContain(scan.Issues, issue => issue.Path == file && IsMissingFile(issue));
+    }
+
+    [Fact]
+    public async Task A_playlist_entry_left_on_an_old_path_is_offered_the_current_path_of_its_media()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_root, "Séries")).FullName;
+        var current = Path.Combine(folder, "renamed.mkv");
+        File.WriteAllText(current, "video");
+        var library = new MediaLibraryData { Name = "Séries", Type = "tv", Folders = [folder] };
+        var id = Catalogue(library, current)[0];
+        var playlist = Guid.NewGuid().ToString("N");
+        var old = Path.Combine(folder, "old name.mkv");
+        using (var connection = QuabenorCatalogDatabase.OpenConnection())
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = """
+                INSERT INTO custom_playlists(playlist_id, ordinal, payload) VALUES($playlist, 0, $payload);
+                INSERT INTO playlist_media(playlist_id, ordinal, media_id, location, added_ticks) VALUES($playlist, 0, $id, $old, 1);
+                """;
+            command.Parameters.AddWithValue("$playlist", playlist);
+            command.Parameters.AddWithValue("$payload", $$"""{ "Id": "{{playlist}}", "Name": "Soirée", "ShowInLibrary": true, "LibraryName": "Séries" }""");
+            command.Parameters.AddWithValue("$id", id);
+            command.Parameters.AddWithValue("$old", old);
+            command.ExecuteNonQuery();
+        }
+
+        var scan = await AnalyzeAsync(library);
+
+        // The entry keeps its Media ID, so only its path is stale: the repair proposes the path
+        // the media has now, and the entry is not reported as a missing media.
+        var stale = Assert.Single(scan.Issues, issue => issue.PlaylistId == playlist);
+        Assert.Equal(("playlist-media-old-path", "Chemin de playlist périmé", current), (stale.Rule, stale.ProblemType, stale.ProposedPath));
     }
 }

@@ -1,0 +1,143 @@
+using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using FusePlayer.Services;
+
+namespace FusePlayer;
+
+/// <summary>
+/// Shows what Quabenor keeps on disk, category by category: the folders of its cache, which it can
+/// download again, and its own data beside them, which only backups bring back.
+/// </summary>
+internal sealed class StorageManagerDialog : Window
+{
+    private readonly ListView _list = new() { MinHeight = 220, MaxHeight = 420 };
+    private readonly TextBlock _summary = DialogLayout.Text(string.Empty, secondary: true);
+
+    internal StorageManagerDialog()
+    {
+        Width = 720;
+        var view = new GridView();
+        foreach (var (header, property, width) in new[]
+                 {
+                     ("Catégorie", nameof(StorageCategoryRow.Name), 200d), ("Taille", nameof(StorageCategoryRow.SizeText), 90d),
+                     ("Fichiers", nameof(StorageCategoryRow.CountText), 80d), ("Part", nameof(StorageCategoryRow.RatioText), 70d),
+                     ("Récupération", nameof(StorageCategoryRow.Recovery), 220d)
+                 })
+        {
+            view.Columns.Add(new GridViewColumn { Header = LocalizationService.Get(header), Width = width, DisplayMemberBinding = new Binding(property) });
+        }
+        _list.View = view;
+        var body = new StackPanel();
+        body.Children.Add(_summary);
+        body.Children.Add(_list);
+        DialogLayout.Frame(this, "Stockage", body,
+            DialogLayout.Button("Actualiser", () => _ = RefreshAsync()),
+            DialogLayout.Button("Fermer", Close, accent: true));
+        Loaded += (_, _) => _ = RefreshAsync();
+    }
+
+    /// <summary>
+    /// "0 o", "512 o", "1,5 Ko", "2,0 Mo"… in the interface culture, powers of 1024.
+    /// </summary>
+    internal static string FormatBytes(long bytes)
+    {
+        string[] units = ["o", "Ko", "Mo", "Go", "To"];
+        double value = Math.Max(0, bytes);
+        int unit = 0;
+        while (value >= 1024 && unit < units.Length - 1)
+        {
+            value /= 1024;
+            unit++;
+        }
+        return unit == 0
+            ? $"{value.ToString("0", LocalizationService.CurrentCulture)} {units[unit]}"
+            : $"{value.ToString("0.0", LocalizationService.CurrentCulture)} {units[unit]}";
+    }
+
+    /// <summary>
+    /// One category per folder of the cache root, then the files and other folders of the data
+    /// root (the cache root excluded when it lies inside), largest first. Free space is that of the
+    /// cache root's drive.
+    /// </summary>
+    internal static StorageReport Measure(string dataRoot, string cacheRoot)
+    {
+        var categories = new List<StorageCategory>();
+        var cache = Path.GetFullPath(cacheRoot);
+        if (Directory.Exists(cache))
+        {
+            foreach (var folder in Directory.EnumerateDirectories(cache))
+            {
+                var (bytes, count) = Size(folder, null);
+                categories.Add(new StorageCategory(Path.GetFileName(folder), folder, bytes, count, "Retéléchargé au besoin", false));
+            }
+            var (looseBytes, looseCount) = SizeOfFiles(cache);
+            if (looseCount > 0) categories.Add(new StorageCategory("Index du cache", cache, looseBytes, looseCount, "Reconstruit au besoin", false));
+        }
+        var data = Path.GetFullPath(dataRoot);
+        if (Directory.Exists(data))
+        {
+            var (dataBytes, dataCount) = Size(data, cache);
+            categories.Add(new StorageCategory("Données de Quabenor", data, dataBytes, dataCount, "Restaurées depuis une sauvegarde", true));
+        }
+        long free = 0;
+        try
+        {
+            var drive = Path.GetPathRoot(cache);
+            if (!string.IsNullOrEmpty(drive)) free = new DriveInfo(drive).AvailableFreeSpace;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException) { }
+        var ordered = categories.OrderByDescending(category => category.Bytes).ToArray();
+        return new StorageReport(ordered, ordered.Sum(category => category.Bytes), free, cache);
+    }
+
+    private static (long Bytes, int Count) SizeOfFiles(string folder)
+    {
+        long bytes = 0;
+        int count = 0;
+        foreach (var file in new DirectoryInfo(folder).EnumerateFiles())
+        {
+            bytes += file.Length;
+            count++;
+        }
+        return (bytes, count);
+    }
+
+    /// <summary>
+    /// Files under folder, the skipped folder and its content left out; unreadable folders count
+    /// as empty.
+    /// </summary>
+    private static (long Bytes, int Count) Size(string folder, string? skipped)
+    {
+        long bytes = 0;
+        int count = 0;
+        var pending = new Stack<string>([folder]);
+        while (pending.Count > 0)
+        {
+            var current = pending.Pop();
+            if (skipped is not null && string.Equals(Path.GetFullPath(current).TrimEnd(Path.DirectorySeparatorChar),
+                    skipped.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+                continue;
+            try
+            {
+                var (fileBytes, fileCount) = SizeOfFiles(current);
+                bytes += fileBytes;
+                count += fileCount;
+                foreach (var child in Directory.EnumerateDirectories(current)) pending.Push(child);
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+        }
+        return (bytes, count);
+    }
+
+    private async Task RefreshAsync()
+    {
+        _summary.Text = LocalizationService.Get("Mesure en cours…");
+        var report = await Task.Run(() => Measure(QuabenorStoragePaths.DataRoot, QuabenorStoragePaths.CacheRoot));
+        if (!IsLoaded) return;
+        _list.ItemsSource = report.Categories.Select(category => new StorageCategoryRow(category, report.TotalBytes)).ToArray();
+        _summary.Text = LocalizationService.Format("Total : {0} — espace libre : {1} — cache : {2}",
+            FormatBytes(report.TotalBytes), FormatBytes(report.FreeBytes), report.CacheRoot);
+    }
+}

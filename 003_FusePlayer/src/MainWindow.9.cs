@@ -207,10 +207,10 @@ public partial class MainWindow
             "Fermer Quabenor ?",
             "Une synchronisation TMDB est encore en cours. Si vous quittez maintenant, elle sera interrompue et pourra être reprise au prochain démarrage. Voulez-vous vraiment quitter Quabenor ?",
             "Fermer quand même",
-            muteOnClosing: false,
-            relaunchOnClosing: false,
-            persistOnConfirm: false,
-            synchronizeSynchronizationData: false);
+            false,
+            false,
+            false,
+            false);
         return ShowModalDialog(() => SecondaryWindowService.ShowDialog(dialog, this)) == true && dialog.Confirmed;
     }
 

@@ -27,10 +27,10 @@ public partial class MainWindow
                 "Médiathèque : {0}\nCette action est irréversible. Les correspondances et informations TMDB seront retirées de Quabenor; les fichiers d’origine ne seront pas modifiés.",
                 library.Name),
             "Désynchroniser",
-            closeEnabled: false,
-            detailsEnabled: false,
-            showProgress: false,
-            allowFullScreenBlock: false)
+            false,
+            false,
+            false,
+            false)
         {
             Width = 580,
             Height = 260
@@ -222,7 +222,7 @@ public partial class MainWindow
         var confirmation = new ConfirmCloseDialog("Supprimer la médiathèque",
             FusePlayer.Services.LocalizationService.Format("Supprimer « {0} »?", library.Name),
             "Cette action retire uniquement la médiathèque de Quabenor. Les fichiers de vos dossiers ne seront pas supprimés.",
-            "Supprimer", closeEnabled: false, detailsEnabled: false, showProgress: false, allowFullScreenBlock: false);
+            "Supprimer", false, false, false, false);
         if (ShowModalDialog(() => FusePlayer.Services.SecondaryWindowService.ShowDialog(confirmation, this)) != true ||
             !confirmation.Confirmed)
         {

@@ -60,10 +60,10 @@ public partial class MainWindow
                         "Cette série semble déjà bien organisée.",
                         "Il ne semble pas nécessaire de faire une adaptation.",
                         "Revérifier",
-                        cancelOnClose: false,
-                        includeWindowCloseButton: false,
-                        restoreFocusToPreviousWindow: false,
-                        requireDialogOwner: true);
+                        false,
+                        false,
+                        false,
+                        true);
                     already.EnableAutoDismiss(5, "Fermer");
                     // Only a true result from the dialog (the "Revérifier" choice) starts a
                     // recheck.
@@ -83,10 +83,10 @@ public partial class MainWindow
                         "Des points sont à vérifier.",
                         LocalizationService.Get(plan.Error),
                         "Configurer manuellement",
-                        cancelOnClose: false,
-                        includeWindowCloseButton: false,
-                        restoreFocusToPreviousWindow: false,
-                        requireDialogOwner: true);
+                        false,
+                        false,
+                        false,
+                        true);
                     if (ShowModalDialog(() => SecondaryWindowService.ShowDialog(review, this) == true) != true)
                         return;
 
@@ -112,10 +112,10 @@ public partial class MainWindow
                         string.Join("\n\n", plan.Warnings) + "\n\n" +
                         LocalizationService.Get("Seul l’affichage dans Quabenor change. Les fichiers, fiches TMDB et états de visionnement sont conservés."),
                         "Appliquer l’adaptation",
-                        cancelOnClose: false,
-                        includeWindowCloseButton: false,
-                        restoreFocusToPreviousWindow: false,
-                        requireDialogOwner: true);
+                        false,
+                        false,
+                        false,
+                        true);
                     confirmation.SetStructuredDetails(SeriesOrganizationConfirmationDetails.Create(plan),
                         BottomBarResponsiveMinimumWidth, 620d);
                     if (ShowModalDialog(() => SecondaryWindowService.ShowDialog(confirmation, this) == true) != true)
@@ -219,10 +219,10 @@ public partial class MainWindow
             string.Join("\n\n", plan.Warnings) + "\n\n" +
             LocalizationService.Get("Seul l’affichage dans Quabenor change. Les fichiers, fiches TMDB et états de visionnement sont conservés."),
             "Appliquer l’adaptation",
-            cancelOnClose: false,
-            includeWindowCloseButton: false,
-            restoreFocusToPreviousWindow: false,
-            requireDialogOwner: true);
+            false,
+            false,
+            false,
+            true);
         confirmation.SetStructuredDetails(SeriesOrganizationConfirmationDetails.Create(plan),
             BottomBarResponsiveMinimumWidth, 620d);
         if (ShowModalDialog(() => SecondaryWindowService.ShowDialog(confirmation, this) == true) != true) return;

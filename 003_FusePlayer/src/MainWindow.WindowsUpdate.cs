@@ -69,10 +69,10 @@ namespace FusePlayer
                         LocalizationService.Format("Quabenor {0} est disponible", release.DisplayVersion),
                         "Télécharger le programme d’installation ? Il vous laissera choisir quoi conserver.",
                         "Télécharger le programme d’installation",
-                        hideSaveOption: false,
-                        dangerous: false,
-                        allowWaitForPlayback: true,
-                        showNegativeOption: true);
+                        false,
+                        false,
+                        true,
+                        true);
                     confirmation.SetCancelActionLabel("Plus tard");
                     // Anything but an explicit confirmation, including "Plus tard", ends the
                     // check.

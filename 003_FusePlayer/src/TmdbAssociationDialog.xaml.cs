@@ -1027,9 +1027,9 @@ public partial class TmdbAssociationDialog : Window
         try
         {
             string? mediaId = await BackgroundTaskScheduler.Shared.Schedule(
-                    path: "tmdb.association-identity",
+                    kind: "tmdb.association-identity",
                     priority: BackgroundWorkPriority.Visible,
-                    resources: BackgroundResource.Sql,
+                    resource: BackgroundResource.Sql,
                     work: _ => QuabenorOperationJournal.MediaIdForPath(_filePath),
                     cancellationToken: token)
                 .ConfigureAwait(false);

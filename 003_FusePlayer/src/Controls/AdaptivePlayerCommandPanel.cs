@@ -166,10 +166,10 @@ public sealed class AdaptivePlayerCommandPanel : Canvas
             // Only a visible command can fill the available width. A reserved collapsed slot never
             // does.
             measured.Add(new PlayerCommandMeasure(
-                GetCommandId(child), GetZone(child), width, height,
-                GetFlexible(child), minWidth,
-                GetAnchorToCenter(child),
-                child.Visibility != Visibility.Collapsed &&
+                GetCommandId(child), GetZone(child), width, Height: height,
+                Flexible: GetFlexible(child), MinimumWidth: minWidth,
+                AnchorToCenter: GetAnchorToCenter(child),
+                FillAvailableWidth: child.Visibility != Visibility.Collapsed &&
                 GetFillAvailableWidth(child)));
         }
 

@@ -5,6 +5,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using FusePlayer.Services;
+using Path = System.Windows.Shapes.Path;
 
 namespace FusePlayer.Controls;
 

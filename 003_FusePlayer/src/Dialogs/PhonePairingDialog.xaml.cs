@@ -146,6 +146,12 @@ public partial class PhonePairingDialog : Window
             .Select(check => (string)check.Tag!)];
     }
 
+    private void LibrarySharing_OnChanged(object sender, RoutedEventArgs e)
+    {
+        // Saving is offered only while the ticked libraries differ from the ones last saved.
+        SaveLibrarySharing.IsEnabled = !_savedLibraries.SetEquals(SelectedMobileLibraries());
+    }
+
     private async void SaveLibrarySharing_OnClick(object sender, RoutedEventArgs e)
     {
         if (_busy || _scope is null)
@@ -255,7 +261,7 @@ public partial class PhonePairingDialog : Window
             "Afficher les codes de jumelage ?",
             "Le téléphone pourra contrôler Quabenor Windows et consulter les médiathèques cochées dans « Médiathèques sur mobile ». Elles sont toutes cochées par défaut. Montrez ces codes uniquement à la personne que vous autorisez.",
             "Afficher les codes de jumelage",
-            destructive: false, informational: true, qrCode: true), this) != true)
+            false, false, true), this) != true)
         {
             return;
         }
@@ -331,7 +337,7 @@ public partial class PhonePairingDialog : Window
             L("Settings.Phone.RemotePairing.Confirm"),
             L("Settings.Phone.RemotePairing.Permission"),
             L("Settings.Phone.RemotePairing.Action"),
-            destructive: false, informational: true, qrCode: true), this) != true)
+            false, false, true), this) != true)
         {
             return;
         }

@@ -207,7 +207,7 @@ internal sealed partial class RenameManagerDialog : Window
                     LocalizationService.Format("Appliquer {0} renommage(s) ?", executable.Length),
                     "Une sauvegarde et une entrée du journal seront créées. Annulation possible tant que les chemins restent disponibles.",
                     executable.Length == 1 ? "Confirmer le renommage" : LocalizationService.Format("Renommer {0} éléments", executable.Length),
-                    allowSave: false, allowCancel: true, allowClose: false);
+                    false);
                 confirm.SetReturnAction();
                 confirm.SetStructuredDetails(RenameConfirmationDetails.Create(executable), 1040, 720);
                 if (SecondaryWindowService.ShowDialog(confirm, this) != true) return;

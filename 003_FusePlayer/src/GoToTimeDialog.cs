@@ -19,11 +19,11 @@ internal sealed class GoToTimeDialog : Window
     {
         Width = 360;
         _lengthMilliseconds = lengthMilliseconds;
-        _time = DialogLayout.TextBox(Format(Math.Max(0, currentMilliseconds)));
+        _time = DialogLayout.TextBox(PlaybackTimeText.Format(Math.Max(0, currentMilliseconds)));
         var body = new StackPanel();
         body.Children.Add(DialogLayout.Field("Position (h:mm:ss)", _time));
         if (lengthMilliseconds > 0)
-            body.Children.Add(DialogLayout.Text(LocalizationService.Format("Durée : {0}", Format(lengthMilliseconds)), secondary: true));
+            body.Children.Add(DialogLayout.Text(LocalizationService.Format("Durée : {0}", PlaybackTimeText.Format(lengthMilliseconds)), secondary: true));
         body.Children.Add(_error);
         var cancel = DialogLayout.Button("Annuler", () => DialogResult = false);
         cancel.IsCancel = true;
@@ -35,7 +35,7 @@ internal sealed class GoToTimeDialog : Window
 
     private void Go()
     {
-        if (!TryParse(_time.Text, out var milliseconds))
+        if (!PlaybackTimeText.TryParse(_time.Text, out var milliseconds))
         {
             _error.Text = LocalizationService.Get("Position invalide. Exemple : 1:02:30");
             return;
@@ -43,7 +43,13 @@ internal sealed class GoToTimeDialog : Window
         TargetMilliseconds = _lengthMilliseconds > 0 ? Math.Min(milliseconds, _lengthMilliseconds) : milliseconds;
         DialogResult = true;
     }
+}
 
+/// <summary>
+/// The position text of the go-to dialog.
+/// </summary>
+internal static class PlaybackTimeText
+{
     /// <summary>
     /// Reads "h:mm:ss", "mm:ss" or "ss", each with optional decimals on the seconds (dot or comma).
     /// Minutes and seconds after the first part must stay below 60.
@@ -68,7 +74,7 @@ internal sealed class GoToTimeDialog : Window
         return true;
     }
 
-    private static string Format(long milliseconds)
+    internal static string Format(long milliseconds)
     {
         var time = TimeSpan.FromMilliseconds(milliseconds);
         var text = $"{(int)time.TotalHours}:{time.Minutes:00}:{time.Seconds:00}";

@@ -79,19 +79,6 @@ internal sealed class MediaLibraryDialog : Window
     public string? LastFolderPath { get; private set; }
     public MediaLibraryData? Result { get; private set; }
 
-    /// <summary>
-    /// The reason a library cannot be saved, or null when it can: it needs a name that no other
-    /// library uses (ignoring case) and at least one folder.
-    /// </summary>
-    internal static string? Validate(string name, IReadOnlyCollection<string> folders, IEnumerable<MediaLibraryData> otherLibraries)
-    {
-        if (string.IsNullOrWhiteSpace(name)) return "Entrez un nom de médiathèque.";
-        if (otherLibraries.Any(other => string.Equals(other.Name?.Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase)))
-            return "Une autre médiathèque porte déjà ce nom.";
-        if (folders.Count == 0) return "Ajoutez au moins un dossier.";
-        return null;
-    }
-
     private void AddFolder()
     {
         var dialog = new OpenFolderDialog { Title = LocalizationService.Get("Choisir un dossier"), Multiselect = true };
@@ -107,7 +94,7 @@ internal sealed class MediaLibraryDialog : Window
     private void Confirm()
     {
         var folders = _folders.Items.Cast<string>().ToList();
-        if (Validate(_name.Text, folders, _otherLibraries) is { } error)
+        if (MediaLibraryValidation.Validate(_name.Text, folders, _otherLibraries) is { } error)
         {
             _error.Text = LocalizationService.Get(error);
             return;
@@ -130,5 +117,24 @@ internal sealed class MediaLibraryDialog : Window
             Files = _existing?.Files.ToList() ?? []
         };
         DialogResult = true;
+    }
+}
+
+/// <summary>
+/// What a library needs before it is saved.
+/// </summary>
+internal static class MediaLibraryValidation
+{
+    /// <summary>
+    /// The reason a library cannot be saved, or null when it can: it needs a name that no other
+    /// library uses (ignoring case) and at least one folder.
+    /// </summary>
+    internal static string? Validate(string name, IReadOnlyCollection<string> folders, IEnumerable<MediaLibraryData> otherLibraries)
+    {
+        if (string.IsNullOrWhiteSpace(name)) return "Entrez un nom de médiathèque.";
+        if (otherLibraries.Any(other => string.Equals(other.Name?.Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase)))
+            return "Une autre médiathèque porte déjà ce nom.";
+        if (folders.Count == 0) return "Ajoutez au moins un dossier.";
+        return null;
     }
 }

@@ -56,6 +56,22 @@ internal sealed class StorageManagerDialog : Window
             : $"{value.ToString("0.0", LocalizationService.CurrentCulture)} {units[unit]}";
     }
 
+    private async Task RefreshAsync()
+    {
+        _summary.Text = LocalizationService.Get("Mesure en cours…");
+        var report = await Task.Run(() => StorageUsage.Measure(QuabenorStoragePaths.DataRoot, QuabenorStoragePaths.CacheRoot));
+        if (!IsLoaded) return;
+        _list.ItemsSource = report.Categories.Select(category => new StorageCategoryRow(category, report.TotalBytes)).ToArray();
+        _summary.Text = LocalizationService.Format("Total : {0} — espace libre : {1} — cache : {2}",
+            FormatBytes(report.TotalBytes), FormatBytes(report.FreeBytes), report.CacheRoot);
+    }
+}
+
+/// <summary>
+/// What Quabenor keeps on disk, measured for the storage manager.
+/// </summary>
+internal static class StorageUsage
+{
     /// <summary>
     /// One category per folder of the cache root, then the files and other folders of the data
     /// root (the cache root excluded when it lies inside), largest first. Free space is that of the
@@ -129,15 +145,5 @@ internal sealed class StorageManagerDialog : Window
             catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
         }
         return (bytes, count);
-    }
-
-    private async Task RefreshAsync()
-    {
-        _summary.Text = LocalizationService.Get("Mesure en cours…");
-        var report = await Task.Run(() => Measure(QuabenorStoragePaths.DataRoot, QuabenorStoragePaths.CacheRoot));
-        if (!IsLoaded) return;
-        _list.ItemsSource = report.Categories.Select(category => new StorageCategoryRow(category, report.TotalBytes)).ToArray();
-        _summary.Text = LocalizationService.Format("Total : {0} — espace libre : {1} — cache : {2}",
-            FormatBytes(report.TotalBytes), FormatBytes(report.FreeBytes), report.CacheRoot);
     }
 }

@@ -53,6 +53,31 @@ internal sealed class SeriesOrganizationDialog : Window
 
     public SeriesOrganizationOptions? Options { get; private set; }
 
+    private static void Place(Grid grid, UIElement element, int row, int column)
+    {
+        Grid.SetRow(element, row);
+        Grid.SetColumn(element, column);
+        grid.Children.Add(element);
+    }
+
+    private void Confirm()
+    {
+        Options = SeriesOrganizationChoices.BuildOptions(_plan, _preserve.IsChecked == true,
+            _rows.Select(row => (row.Folder.Key, row.Season.Text, row.Name.Text)));
+        if (Options is null)
+        {
+            _error.Text = LocalizationService.Get("Numéro ou nom de saison invalide.");
+            return;
+        }
+        DialogResult = true;
+    }
+}
+
+/// <summary>
+/// The organization options made of the choices of the dialog.
+/// </summary>
+internal static class SeriesOrganizationChoices
+{
     /// <summary>
     /// The options for the folders as edited, keeping the plan's reference and tracking; null when a
     /// season is not a whole number.
@@ -67,24 +92,5 @@ internal sealed class SeriesOrganizationDialog : Window
             rules[key] = new SeriesOrganizationRule(season, name.Trim());
         }
         return plan.Options with { PreserveEpisodeNumbers = preserveEpisodeNumbers, Folders = rules };
-    }
-
-    private static void Place(Grid grid, UIElement element, int row, int column)
-    {
-        Grid.SetRow(element, row);
-        Grid.SetColumn(element, column);
-        grid.Children.Add(element);
-    }
-
-    private void Confirm()
-    {
-        Options = BuildOptions(_plan, _preserve.IsChecked == true,
-            _rows.Select(row => (row.Folder.Key, row.Season.Text, row.Name.Text)));
-        if (Options is null)
-        {
-            _error.Text = LocalizationService.Get("Numéro ou nom de saison invalide.");
-            return;
-        }
-        DialogResult = true;
     }
 }

@@ -478,7 +478,7 @@ public partial class LibrarySettingsDialog : Window
 
     private void ConfigureTmdb_OnClick(object sender, RoutedEventArgs e) =>
         SecondaryWindowService.ShowDialog(
-            new TmdbSettingsDialog(additionalOptions: false),
+            new TmdbSettingsDialog(reminder: false),
             this);
 
     private void InitializeCustomFileAssociations(

@@ -143,7 +143,7 @@ internal sealed partial class RenameManagerDialog : Window
                     return Task.FromResult((proposedRows, updated));
                 }, cancellationToken: request.Token).ConfigureAwait(true);
             if (_closed || generation != _generation) return;
-            _rows = rows;
+            _rows = rows.ToList();
             foreach (var (path, proposedName) in updatedOverrides)
                 _overrides[path] = proposedName;
             // New overrides change the rows, so the detail selection is dropped.

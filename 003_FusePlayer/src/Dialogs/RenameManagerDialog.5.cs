@@ -109,8 +109,8 @@ internal sealed partial class RenameManagerDialog : Window
         var selectAll = CompactButton("Tout sélectionner");
         var selectNone = CompactButton("Aucun");
         selectAll.VerticalAlignment = selectNone.VerticalAlignment = VerticalAlignment.Top;
-        selectAll.Click += delegate { SetSelection(true); };
-        selectNone.Click += delegate { SetSelection(false); };
+        selectAll.Click += delegate { SelectAll(true); };
+        selectNone.Click += delegate { SelectAll(false); };
         scopeTools.Children.Add(BuildSeasonSelector());
         scopeTools.Children.Add(selectAll);
         scopeTools.Children.Add(selectNone);
@@ -338,7 +338,7 @@ internal sealed partial class RenameManagerDialog : Window
                     // open when Escape was pressed. When that panel was "seasons", focus goes back
                     // to its trigger and CloseOptions is not asked to move it again.
                     int before = _activeOption == "seasons" ? 1 : 0;
-                    CloseSeasonPicker(focusTrigger: true);
+                    CloseSeasonPicker(restoreFocus: true);
                     CloseOptions(restoreFocus: _activeOption == null && before == 0);
                 } else {
                     Close();
@@ -347,6 +347,63 @@ internal sealed partial class RenameManagerDialog : Window
         };
         // Save, Delete and AutoNumber get no click handlers here; the caller wires them.
         return (save, delete, autoNumber);
+
+        // Each option page has its tab in the navigation row. The page starts collapsed; a click
+        // on its tab opens it over the preview, and a second click goes back to the preview. With
+        // an indicator, a dot beside the caption shows that the option is active.
+        StackPanel OptionPage(string key, string caption, bool indicator)
+        {
+            var page = new StackPanel { Visibility = Visibility.Collapsed };
+            _optionViews[key] = page;
+            _optionContent.Children.Add(page);
+            var label = new TextBlock { Text = L(caption), VerticalAlignment = VerticalAlignment.Center };
+            TextBlock? dot = null;
+            var content = new StackPanel { Orientation = Orientation.Horizontal };
+            content.Children.Add(label);
+            if (indicator)
+            {
+                dot = new TextBlock { Text = "●", FontSize = 9, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Hidden };
+                dot.SetResourceReference(TextBlock.ForegroundProperty, "IconAccentBrush");
+                content.Children.Add(dot);
+            }
+            var tab = CompactButton(caption);
+            tab.Content = content;
+            tab.Click += delegate
+            {
+                if (_activeOption == key) CloseOptions(true);
+                else OpenOptions(key);
+            };
+            navigation.Children.Add(tab);
+            _optionTabs[key] = new OptionTab(tab, label, dot, caption);
+            return page;
+        }
+    }
+
+    /// <summary>
+    /// Below 760 px the result goes under the heading, across the row; wider, it sits beside it.
+    /// </summary>
+    static void LayoutHeadingActions(Grid row, FrameworkElement heading, FrameworkElement result)
+    {
+        bool narrow = row.ActualWidth < 760;
+        Grid.SetRow(result, narrow ? 1 : 0);
+        Grid.SetColumn(result, narrow ? 0 : 1);
+        Grid.SetColumnSpan(result, narrow ? 2 : 1);
+        Grid.SetColumnSpan(heading, narrow ? 2 : 1);
+        result.Margin = narrow ? new Thickness(0, 0, 0, 8) : new Thickness(18, 0, 0, 8);
+    }
+
+    /// <summary>
+    /// When the summary would be left less than 240 px beside the buttons, the buttons move to a
+    /// second line, on the right.
+    /// </summary>
+    static void LayoutFooterActions(Grid footer, FrameworkElement actions)
+    {
+        actions.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+        bool narrow = footer.ActualWidth - actions.DesiredSize.Width < 240;
+        Grid.SetRow(actions, narrow ? 1 : 0);
+        Grid.SetColumn(actions, narrow ? 0 : 1);
+        Grid.SetColumnSpan(actions, narrow ? 2 : 1);
+        actions.Margin = narrow ? new Thickness(0, 8, 0, 0) : new Thickness(0);
     }
  
     static Button CompactButton(string caption, string glyph = null) {
@@ -397,7 +454,7 @@ internal sealed partial class RenameManagerDialog : Window
     /// </summary>
     void OpenOptions(string key) {
         // Closing the season picker first keeps a single panel open at a time.
-        CloseSeasonPicker(focusTrigger: false);
+        CloseSeasonPicker(restoreFocus: false);
         _activeOption = key;
         // Only the page whose key matches stays visible; every other page is collapsed.
         foreach (var item in _optionViews) {

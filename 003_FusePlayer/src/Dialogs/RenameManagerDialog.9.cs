@@ -12,31 +12,24 @@ namespace FusePlayer.Dialogs;
 
 internal sealed partial class RenameManagerDialog : Window
 {
-    private static MediaRenameEngine.MediaRenameCustomChoices DefaultCustomChoices(IEnumerable<MediaRenameCandidate> items)
-    {
-        // Only items in the Videos category decide the defaults. Other categories are ignored.
-        var movies = items.Where(item => item.Category == RenameLibraryCategory.Videos).ToList();
-        // With no video items, the result is movies on and TV off. With a mix of series and
-        // non-series videos, both are on.
-        return new() { ScanMovies = movies.Count == 0 || movies.Any(item => !IsSeriesSource(item)), ScanTv = movies.Any(IsSeriesSource) };
-    }
     private sealed record OptionTab(
         Button Button,
         TextBlock Label,
         TextBlock? Dot,
         string Caption);
 
-    private void OpenModelGuide()
+    private void OpenTemplateGuide()
     {
-        var guide = SecondaryDialogWindow.Create(this, "Deux éditeurs, un seul layout", "Modèle de nom");
-        guide.Width = 760;
-        guide.MinWidth = 580;
-        guide.MinHeight = 560;
+        var guide = new Window { Title = L("Modèle de nom"), Width = 760, Height = 680, MinWidth = 580, MinHeight = 560 };
+        SecondaryWindowService.SetAdaptiveContent(guide, true);
 
         var close = CompactButton("Fermer");
         var body = new StackPanel();
+        var heading = Label("Deux éditeurs, un seul layout", 16);
+        heading.FontWeight = System.Windows.FontWeights.SemiBold;
+        body.Children.Add(heading);
         body.Children.Add(Label("Le nom proposé est calculé dans cet ordre : motif du nom, préfixe et suffixe, puis remplacements et nettoyage. L’extension du fichier n’est jamais incluse dans le motif.", 13));
-        body.Children.Add(Label("Les motifs fournis sont uniformes. Vous pouvez les adapter sans conserver leur numérotation : les aperçus montrent le résultat final.", 12, secondary: true));
+        body.Children.Add(Label("Les motifs fournis sont uniformes. Vous pouvez les adapter sans conserver leur numérotation : les aperçus montrent le résultat final.", 12));
 
         void Section(string text)
         {
@@ -55,7 +48,7 @@ internal sealed partial class RenameManagerDialog : Window
             body.Children.Add(box);
         }
         Section("Mécanisme");
-        body.Children.Add(Label("Un motif peut mélanger texte fixe, variables et groupes optionnels. Les variables disponibles dans un éditeur dépendent de sa catégorie. Un bloc complet [ ... ] apparaît uniquement lorsque toutes ses variables requises sont présentes. La syntaxe « variable:{texte} » affiche la valeur dans le texte.", 13, true));
+        body.Children.Add(Label("Un motif peut mélanger texte fixe, variables et groupes optionnels. Les variables disponibles dans un éditeur dépendent de sa catégorie. Un bloc complet [ ... ] apparaît uniquement lorsque toutes ses variables requises sont présentes. La syntaxe « variable:{texte} » affiche la valeur dans le texte.", 13));
 
         Section("Exemples uniformes — Films");
         Pattern("{title} ({year}) {quality}");
@@ -96,72 +89,14 @@ internal sealed partial class RenameManagerDialog : Window
         // The scroll viewer's height is capped so the close button in the auto-sized second row
         // stays visible.
         var scroll = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 570 };
-        guide.Content = new Grid { Margin = new(24, 24, 24, 16), RowDefinitions = { new(), new() { Height = GridLength.Auto } }, Children = { scroll, Bottom(2, close) } };
+        close.HorizontalAlignment = HorizontalAlignment.Right;
+        close.Margin = new Thickness(0, 12, 0, 0);
+        Grid.SetRow(close, 1);
+        var root = new Grid { Margin = new(24, 24, 24, 16), RowDefinitions = { new(), new() { Height = GridLength.Auto } }, Children = { scroll, close } };
+        SecondaryWindowFrame.Attach(guide, root);
         // Focus is set on Loaded because a WPF control cannot take keyboard focus before it is in
         // the visual tree.
         close.Loaded += (_, _) => close.Focus();
-        guide.ShowDialog();
-        TaskbarFlash.Cancel(this);
-    }
-    private void OpenFormatEditor(string? syntax = null)
-    {
-        var family = (FormatFamily)_formatFamily.SelectedItem;
-        var panel = DialogPanel(12);
-        var selection = new ComboBox { ItemsSource = FamiliesForCategory(ActiveCategory), DisplayMemberPath = nameof(FormatFamily.Caption) };
-        var variables = new StackPanel();
-        var window = SecondaryDialogWindow.Create(this, "Modèles et variables disponibles", "Modèles de nom");
-        window.Width = 710;
-        var close = CompactButton("Fermer");
-        close.Click += (_, _) => window.DialogResult = false;
-        panel.Children.Add(Label("Choisissez l’éditeur, puis insérez ses variables valides. Un groupe [ ... ] peut être facultatif. Note : conservez vos extensions de fichier (.mp3, .mkv) ou le fichier n’ouvrira plus via inadvertance."));
-        panel.Children.Add(Label("Motif de nom", 13));
-        panel.Children.Add(selection);
-        void Refresh()
-        {
-            variables.Children.Clear();
-            var current = (FormatFamily)selection.SelectedItem;
-            // Picking a family here also changes the main dialog's family selector, not just this
-            // window's list.
-            _formatFamily.SelectedItem = current;
-            foreach (var variable in VariablesForFamily(current.Key))
-            {
-                var title = Label(variable.Syntax + " · " + L(variable.Label), 14); title.FontWeight = System.Windows.FontWeights.SemiBold;
-                variables.Children.Add(title);
-                Hint(variables, variable.Description);
-                Hint(variables, DescribeBlock(variable.Syntax));
-                var actions = Wrap();
-                var insert = CompactButton("Insérer");
-                // Insert buttons copy the pattern box's enabled state at the time of Refresh. They
-                // are not updated if that state changes later.
-                insert.IsEnabled = _text["pattern"].IsEnabled;
-                insert.Click += (_, _) =>
-                {
-                    window.DialogResult = false;
-                    // The variable syntax replaces the current selection in the pattern box (or is
-                    // inserted at the caret). The caret is then moved to the end of the inserted
-                    // text.
-                    var box = _text["pattern"]; box.SelectedText = variable.Syntax; box.CaretIndex = box.SelectionStart + box.SelectionLength; box.Focus();
-                };
-                actions.Children.Add(insert);
-                if (MediaRenameService.CanCustomizeTokenText(variable.Key))
-                {
-                    var customise = CompactButton("Personnaliser");
-                    customise.Click += (_, _) => { window.DialogResult = false; EditFormatVariable(variable.Syntax); };
-                    actions.Children.Add(customise);
-                }
-                variables.Children.Add(actions);
-            }
-            if (current.Key == "music") Hint(variables, "Le moteur actuel ne fournit pas de variables Artiste, Album ou Piste. Elles ne sont pas inventées : utilisez du texte libre ou le nom actuel.");
-            if (current.Key == "photo") Hint(variables, "Aucune date EXIF ni donnée de prise de vue n’est ajoutée par cet éditeur. Année fonctionne seulement si cette information est déjà disponible.");
-        }
-        selection.SelectionChanged += (_, _) => { Refresh(); };
-        panel.Children.Add(variables);
-        panel.Children.Add(close);
-        window.Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 520 };
-        // This assignment comes after the SelectionChanged handler is attached, so it triggers the
-        // first Refresh. If it were set earlier, the variable list would open empty.
-        selection.SelectedItem = family;
-        window.ShowDialog();
-        TaskbarFlash.Cancel(this);
+        SecondaryWindowService.ShowDialog(guide, this);
     }
 }

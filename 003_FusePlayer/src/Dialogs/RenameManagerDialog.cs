@@ -287,8 +287,8 @@ internal sealed partial class RenameManagerDialog : Window
             _excluded.Add(item.Path);
             _unavailable.Add(item.Path);
         }
-        _filePattern = PrepareTemplateForEditor(MediaRenameService.TemplateFor(initialPreset), defaultPattern: false);
-        _folderPattern = PrepareTemplateForEditor(_folderPattern, defaultPattern: false);
+        _filePattern = PrepareTemplateForEditor(MediaRenameService.TemplateFor(initialPreset), importLegacyLabels: false);
+        _folderPattern = PrepareTemplateForEditor(_folderPattern, importLegacyLabels: false);
         Title = string.IsNullOrWhiteSpace(contextTitle)
             ? L("Gestionnaire de renommage")
             : L("Renommer") + " — " + contextTitle;
@@ -323,13 +323,13 @@ internal sealed partial class RenameManagerDialog : Window
                     _templateNumberPrefixes[field] = DefaultNumberPrefix(field);
                 foreach (var (field, digits) in presentation.Digits) _templateNumberDigits[field] = digits;
                 foreach (var (field, prefix) in presentation.Prefixes) _templateNumberPrefixes[field] = prefix;
-                _text["pattern"].Text = PrepareTemplateForEditor(presentation.EditorPattern, defaultPattern: false);
+                _text["pattern"].Text = PrepareTemplateForEditor(presentation.EditorPattern, importLegacyLabels: false);
             }
             else
             {
                 _text["pattern"].Text = PrepareTemplateForEditor(
                     selected.Pattern ?? MediaRenameService.TemplateFor(selected.Value),
-                    defaultPattern: selected.Id is not null);
+                    importLegacyLabels: selected.Id is not null);
             }
             RefreshTemplateValues();
             InvalidatePreview();
@@ -410,7 +410,7 @@ internal sealed partial class RenameManagerDialog : Window
         label.SetResourceReference(SettingPresentation.ForegroundProperty, "TextSecondary");
         return label;
     }
-    private static void ConfigureCombo(ComboBox combo, string[] values)
+    private static void ConfigureCombo(ComboBox combo, params string[] values)
     {
         combo.SetResourceReference(StyleProperty, "SecondaryDialogComboBox");
         combo.MinWidth = 190;
@@ -425,7 +425,7 @@ internal sealed partial class RenameManagerDialog : Window
         stack.Children.Add(control);
         panel.Children.Add(stack);
     }
-    private void Text(Panel panel, string key, string caption, string value, double width)
+    private void Text(Panel panel, string key, string caption, string value, double width = double.NaN)
     {
         var box = new TextBox { Text = value, Width = width };
         box.SetResourceReference(StyleProperty, "SecondaryDialogTextBox");

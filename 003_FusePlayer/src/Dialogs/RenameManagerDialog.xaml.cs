@@ -9,7 +9,7 @@ internal sealed partial class RenameManagerDialog : Window
 {
     private RoutedEventHandler ChangedHandler(string key) => (_, _) => Changed(key);
 
-    private RoutedEventHandler LoadOnOpen(string? initialPreset) => async (_, _) => await LoadSettingsAsync(initialPreset);
+    private RoutedEventHandler LoadOnOpen(MediaRenamePreset initialPreset) => async (_, _) => await LoadSettingsAsync(initialPreset);
 
     private void Toggle(object sender, RoutedEventArgs e)
     {

@@ -252,10 +252,10 @@ namespace FusePlayer.Services
                 => PlayerArtworkAsync(context, playbackId));
             api.MapGet("/libraries/{libraryId}/media/{mediaId:guid}/detail", (
                 HttpContext context, string libraryId, Guid mediaId)
-                => MediaDetailAsync(context, libraryId, mediaId));
+                => MobileDetail(context, libraryId, mediaId, null));
             api.MapGet("/libraries/{libraryId}/media/{mediaId:guid}/artwork/{kind}", (
                 HttpContext context, string libraryId, Guid mediaId, string kind)
-                => MediaDetailAsync(context, libraryId, mediaId, kind));
+                => MobileDetail(context, libraryId, mediaId, kind));
             api.MapGet("/libraries/{libraryId}/media/{mediaId:guid}/episodes", MobileEpisodesAsync);
             api.MapPost("/player", (HttpContext context, MobilePlayerCommand command)
                 => PlayerAsync(context, command));
@@ -356,8 +356,10 @@ namespace FusePlayer.Services
         {
             var bearer = MobileBearer(context);
             if (bearer is null) return Results.Unauthorized();
-            var page = LocalAccounts.ReadMobileEpisodes(
-                bearer, libraryId, mediaId.ToString("N"), season, offset, focus);
+            var library = await OnMainWindow(context, main => main.FindMobileLibrary(libraryId)).ConfigureAwait(false);
+            if (library is null) return Results.NotFound();
+            var page = LocalAccounts.ReadMobileSeries(
+                bearer, libraryId, library, mediaId.ToString("N"), season, offset ?? 0, context.RequestAborted, focus);
             return page is null ? Results.NotFound() : Results.Ok(page);
         }
 

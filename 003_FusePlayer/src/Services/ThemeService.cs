@@ -39,7 +39,7 @@ public static class ThemeService
         var token=ThemeResourceCatalog.Colors.FirstOrDefault(token=>token.Key==key);
         // A null Key means the catalog has no such key.
         if(token.Key is null)throw new ArgumentException("Unknown semantic theme resource: "+key);
-        return Register(token.Key,token.Role,(Color)DefaultResources[token.Key+"Color"]);
+        return Register(token.Key,token.PaletteKey,(Color)DefaultResources[token.Key+"Color"]);
     }
     private static SolidColorBrush Register(string key,string role,Color original)
     {
@@ -63,7 +63,7 @@ public static class ThemeService
     }
     private static void ApplyResources(Application app,ThemeAppearance appearance)
     {
-        foreach(var token in ThemeResourceCatalog.Colors)if(!BrushesByKey.ContainsKey(token.Key))Register(token.Key,token.Role,(Color)DefaultResources[token.Key+"Color"]);
+        foreach(var token in ThemeResourceCatalog.Colors)if(!BrushesByKey.ContainsKey(token.Key))Register(token.Key,token.PaletteKey,(Color)DefaultResources[token.Key+"Color"]);
         foreach(var brush in BrushesByKey.Values)brush.Source.Color=Resolve(brush.Role,brush.Original,appearance);
         foreach(var token in ThemeResourceCatalog.Colors)app.Resources[token.Key+"Color"]=(Color)BrushesByKey[token.Key].Source.Color;
         // Scaling always starts from the default radius, so repeated Apply calls never compound.

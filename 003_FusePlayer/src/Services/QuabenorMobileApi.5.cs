@@ -174,34 +174,6 @@ internal static partial class QuabenorMobileApi
         return start;
     }
 
-    internal static string? FindPhoneVideoFfmpeg(bool includeBundled = true)
-    {
-        var directory = AppContext.BaseDirectory;
-        var bundled = WindowsMediaRuntime.BundledFfmpeg;
-        // Search order is bundled, then the app directory, then the fixed path, then PATH. With
-        // includeBundled false, the bundled file is skipped even when found elsewhere, compared
-        // case-insensitively.
-        if (includeBundled && GetMobileVideoFile(bundled) is { Path: var global })
-            return global;
-        foreach (var candidate in new[]
-        {
-            Path.Combine(directory, "ffmpeg.exe"),
-            "C:\\FFMPEG Program\\ffmpeg.exe"
-        })
-            if (GetMobileVideoFile(candidate) is { Path: var path }
-                && (includeBundled || !string.Equals(
-                    path, bundled, StringComparison.OrdinalIgnoreCase)))
-                return path;
-        foreach (var directory2 in (Environment.GetEnvironmentVariable("PATH") ?? "")
-                .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries
-                    | StringSplitOptions.TrimEntries))
-            if (GetMobileVideoFile(Path.Combine(directory2.Trim('"'), "ffmpeg.exe"))
-                    is { Path: var path }
-                && (includeBundled || !string.Equals(
-                        path, bundled, StringComparison.OrdinalIgnoreCase)))
-                return path;
-        return null;
-    }
 
 
     private static bool IsSafePhoneVideoCache()

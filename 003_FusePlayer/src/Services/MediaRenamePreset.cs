@@ -9,5 +9,9 @@ internal enum MediaRenamePreset
     Series = 1,
     AnimeSeasons = 2,
     AnimeAbsolute = 3,
-    Custom = 4
+    Custom = 4,
+    /// <summary>
+    /// Video folders renamed as folders; their names follow the movie template.
+    /// </summary>
+    VideoFolder = 5
 }

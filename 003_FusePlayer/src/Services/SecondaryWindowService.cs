@@ -92,6 +92,16 @@ internal static class SecondaryWindowService
     }
 
     /// <summary>
+    /// A file or folder picker over its owner; while it is open it counts as a modal window.
+    /// </summary>
+    internal static bool? ShowDialog(Microsoft.Win32.CommonDialog dialog, Window owner)
+    {
+        _modalDepth++;
+        try { return dialog.ShowDialog(owner); }
+        finally { _modalDepth--; }
+    }
+
+    /// <summary>
     /// Restores a minimized window and brings it above its owner.
     /// </summary>
     internal static void EnsureInFront(Window window)

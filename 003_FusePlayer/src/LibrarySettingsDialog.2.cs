@@ -448,7 +448,7 @@ public partial class LibrarySettingsDialog : Window
             settings.PreferredForcedSubtitleProfile,
             "default");
         UpdatePreferredTrackControlStates();
-        DiagnosticLogPathTextBlock.Text = SettingsDialog.DiagnosticLogPath;
+        DiagnosticLogPathTextBlock.Text = PlayerDiagnosticLog.DiagnosticLogPath;
     }
 
     private void UpdatePreferredTrackControlStates()

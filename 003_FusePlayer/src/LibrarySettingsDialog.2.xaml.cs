@@ -83,7 +83,89 @@ public partial class LibrarySettingsDialog : System.Windows.Window
         retryRecovery.Click += delegate { RequestDisplayRefreshRetry?.Invoke(); SetRecoveryStatus("Nouvelle tentative planifiée…", false); };
         // The dependency state is applied once the window has loaded, not during construction.
         Loaded += (_, _) => NotifyDisplayRefreshDependencies();
+
+        // Any mode other than Disabled switches the refresh rate.
+        bool DisplayRefreshEnabled() =>
+            _refreshMode.SelectedItem is System.Windows.Controls.ComboBoxItem { Tag: FusePlayer.Models.DisplayRefreshMode mode } && mode != FusePlayer.Models.DisplayRefreshMode.Disabled;
+        FusePlayer.Models.DisplayRefreshTarget? RefreshTarget() =>
+            (_refreshTarget.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as FusePlayer.Models.DisplayRefreshTarget?;
+        // A preset delay in seconds; null for the custom entry.
+        double? RefreshDelay() => (_refreshDelay.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as double?;
+        // Each edit that reads as a valid delay becomes the fallback of the custom box.
+        void RefreshCustomDelayChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) =>
+            _lastValidRefreshCustomDelay = ReadCustomDisplayRefreshDelay();
+        // The notice and its retry button show together; a blank notice hides both.
+        void SetRecoveryStatus(string text, bool offerRetry)
+        {
+            recoveryStatus.Text = LocalizationService.Get(text);
+            bool shown = !string.IsNullOrWhiteSpace(recoveryStatus.Text);
+            recoveryStatus.Visibility = shown ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+            retryRecovery.Visibility = shown && offerRetry ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        }
+        // On load: the pending recovery notice of the display service, then the connected screens
+        // for the specific-screen choice. A saved screen that is not connected stays listed, marked
+        // unavailable, so the saved choice is kept.
+        async void NotifyDisplayRefreshDependencies()
+        {
+            SetRecoveryStatus(DisplayRefreshService.Shared.RecoveryNotice ?? string.Empty, true);
+            try
+            {
+                var displays = await Task.Run(() => WindowsDisplayRefresh.Read().Displays);
+                if (!IsLoaded) return;
+                _refreshMonitor.Items.Clear();
+                foreach (var display in displays)
+                    _refreshMonitor.Items.Add(new System.Windows.Controls.ComboBoxItem
+                    {
+                        Tag = display.Id,
+                        Content = $"{display.Name} — {display.GdiName} ({display.Source.Width} × {display.Source.Height})"
+                    });
+                SelectTaggedItem(_refreshMonitor, settings.DisplayId, string.Empty);
+                if (_refreshMonitor.SelectedItem == null && !string.IsNullOrWhiteSpace(settings.DisplayId))
+                {
+                    var missing = new System.Windows.Controls.ComboBoxItem
+                    {
+                        Content = LocalizationService.Format("{0} — indisponible", settings.DisplayName),
+                        DataContext = settings.DisplayName,
+                        Tag = settings.DisplayId
+                    };
+                    _refreshMonitor.Items.Add(missing);
+                    _refreshMonitor.SelectedItem = missing;
+                }
+                else if (_refreshMonitor.SelectedItem == null && _refreshMonitor.Items.Count > 0)
+                    _refreshMonitor.SelectedIndex = 0;
+            }
+            catch (Exception exception)
+            {
+                // The list stays as it was, and a notice says no change will be forced.
+                UiPerformanceTrace.Event("DISPLAY_REFRESH_TARGET_SELECTED", "Monitor enumeration unavailable: " + exception.Message);
+                var notice = new System.Windows.Controls.TextBlock
+                {
+                    Text = LocalizationService.Get("Liste des écrans indisponible. Aucun changement automatique ne sera forcé."),
+                    TextWrapping = System.Windows.TextWrapping.Wrap
+                };
+                notice.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "AccentPrimaryShade009");
+                content.Children.Add(notice);
+            }
+        }
     }
+
+    /// <summary>
+    /// A combo box of (title, value) items; each item carries its value as Tag.
+    /// </summary>
+    private System.Windows.Controls.ComboBox CreateCombo((string Title, object Value)[] items)
+    {
+        var combo = new System.Windows.Controls.ComboBox { Width = 260, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        combo.SetResourceReference(StyleProperty, "SettingsComboBox");
+        foreach (var (title, value) in items)
+            combo.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = LocalizationService.Get(title), Tag = value });
+        return combo;
+    }
+
+    /// <summary>
+    /// Selects the item whose Tag equals value; nothing is selected when none does.
+    /// </summary>
+    private static void SetSelected(System.Windows.Controls.ComboBox combo, object value) =>
+        combo.SelectedItem = combo.Items.OfType<System.Windows.Controls.ComboBoxItem>().FirstOrDefault(item => Equals(item.Tag, value));
 
     // Carries the user's edited order and enablement; the returned list is already normalized.
     public IReadOnlyList<FusePlayer.Models.HomeSectionSettings> HomeSections

@@ -95,7 +95,7 @@ namespace FusePlayer
             transparencyContent.Children.Add(unit);
             // The step helper covers 0 to 25 in steps of 1. Its fallback turns the stored
             // ThemeTransparency fraction into a percentage, so 0.12 shows as 12.
-            _themeTransparencySteps = new(_themeTransparency, 0, 25, 1, () => FuseRadius.ThemeTransparency * 100);
+            _themeTransparencySteps = new(_themeTransparency, 0, 25, 1, () => _themeDraft.Custom.Transparency * 100);
             AddElementRow("Transparence des surfaces", transparencyContent);
             _themeText = AddComboRow("Contraste du texte",
                 ("Doux", ThemeTextContrast.Soft), ("Normal", ThemeTextContrast.Normal), ("Élevé", ThemeTextContrast.High));
@@ -158,11 +158,25 @@ namespace FusePlayer
             RefreshThemeControls();
             // The trailing controls are the ones these rows depend on. The condition dereferences
             // _themeDraft, which is assigned at the top of this method.
-            _settingDependencies.Add(SettingDependencies.Item(_themeBase), () => _themeDraft!.Base == FuseTheme.Custom, _themeChoice);
-            _settingDependencies.Add(SettingDependencies.Item(_themeTransparency), () => _themeDraft!.Base == FuseTheme.Custom, _themeChoice, _themeBase);
-            _settingDependencies.Add(SettingDependencies.Item(_themeBackground), () => _themeDraft!.Base == FuseTheme.Custom, _themeChoice, _themeBase);
+            _settingDependencies.Add(SettingDependencies.Item(_themeBase), () => _themeDraft!.Selected == FuseTheme.Custom, _themeChoice);
+            _settingDependencies.Add(SettingDependencies.Item(_themeTransparency), () => _themeDraft!.Selected == FuseTheme.Custom, _themeChoice, _themeBase);
+            _settingDependencies.Add(SettingDependencies.Item(_themeBackground), () => _themeDraft!.Selected == FuseTheme.Custom, _themeChoice, _themeBase);
             // This runs on every close, whether the dialog was saved or cancelled.
             Closed += (_, _) => PersistNavigationHistoryRetention();
+
+            // A row of the Apparence group: a title beside a combo box of (label, value) choices, or
+            // beside any element.
+            ComboBox AddComboRow(string title, params (string Label, object Value)[] choices)
+            {
+                var combo = new ComboBox { Width = 230, DisplayMemberPath = "Label", SelectedValuePath = "Value" };
+                combo.SetResourceReference(StyleProperty, "SettingsComboBox");
+                combo.ItemsSource = choices.Select(choice => new ThemeChoice(Services.LocalizationService.Get(choice.Label), choice.Value)).ToArray();
+                AddElementRow(title, combo);
+                return combo;
+            }
+
+            void AddElementRow(string title, UIElement element) =>
+                panel.Children.Add(new SettingItem { Title = title, Content = element });
         }
 
         /// <summary>
@@ -173,7 +187,7 @@ namespace FusePlayer
         {
             if (!TryReadTransparencyPercentage(out _))
             {
-                Views.QuabenorMessageBox.Show(this, "La transparence doit être un nombre compris entre 0 et 25 %.",
+                QuabenorMessageBox.Show(this, "La transparence doit être un nombre compris entre 0 et 25 %.",
                     "Transparence des surfaces", MessageBoxButton.OK, MessageBoxImage.Warning);
                 _themeTransparency.Focus();
                 _themeTransparency.SelectAll();
@@ -183,7 +197,7 @@ namespace FusePlayer
             {
                 return true;
             }
-            Views.QuabenorMessageBox.Show(this, "La couleur d’accent doit être au format #RRGGBB.", "Thème personnalisé",
+            QuabenorMessageBox.Show(this, "La couleur d’accent doit être au format #RRGGBB.", "Thème personnalisé",
                 MessageBoxButton.OK, MessageBoxImage.Warning);
             return false;
         }

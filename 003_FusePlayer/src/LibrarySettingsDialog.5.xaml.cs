@@ -245,6 +245,12 @@ public partial class LibrarySettingsDialog : Window
         }
     }
 
+    private void RefreshBackupsDisplay()
+    {
+        RefreshBackupDirectory();
+        RefreshBackupSnapshots();
+    }
+
     private void RefreshBackupSnapshots()
     {
         BackupSnapshotsList.Items.Clear();
@@ -460,7 +466,7 @@ public partial class LibrarySettingsDialog : Window
     {
         try
         {
-            var directory = Path.GetDirectoryName(SettingsDialog.DiagnosticLogPath);
+            var directory = Path.GetDirectoryName(PlayerDiagnosticLog.DiagnosticLogPath);
             // The folder is created so Explorer has a location to open, even before the log file
             // has been written.
             if (!string.IsNullOrWhiteSpace(directory)) Directory.CreateDirectory(directory);
@@ -469,7 +475,7 @@ public partial class LibrarySettingsDialog : Window
                 // Select the local log in Explorer rather than invoking an
                 // arbitrary file-type handler for a support attachment.
                 FileName = "explorer.exe",
-                Arguments = $"/select,\"{SettingsDialog.DiagnosticLogPath}\"",
+                Arguments = $"/select,\"{PlayerDiagnosticLog.DiagnosticLogPath}\"",
                 UseShellExecute = true
             };
             Process.Start(processStart);

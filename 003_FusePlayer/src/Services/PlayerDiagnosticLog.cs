@@ -14,6 +14,10 @@ internal static class PlayerDiagnosticLog
     /// </summary>
     private static readonly Timer Writer = new(_ => Flush(), null, 1000, 1000);
     static PlayerDiagnosticLog() => AppDomain.CurrentDomain.ProcessExit += (_, _) => Flush();
+    /// <summary>
+    /// The file the diagnostic messages go to, which the settings show and open.
+    /// </summary>
+    internal static string DiagnosticLogPath => Path.Combine(StorageRootService.LogsRoot, "diagnostic.log");
     internal static void Enqueue(bool startup,string message)
     {
         // Above 2048 pending messages, new ones are dropped, and the increment is undone to keep
@@ -36,7 +40,7 @@ internal static class PlayerDiagnosticLog
             }
             var folder=StorageRootService.LogsRoot; Directory.CreateDirectory(folder);
             Write(Path.Combine(folder,"playback-startup.log"),startupBatch,2_000_000);
-            Write(Path.Combine(folder,"diagnostic.log"),diagnosticBatch,1_000_000);
+            Write(DiagnosticLogPath,diagnosticBatch,1_000_000);
         }
         catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or TypeInitializationException) { UiPerformanceTrace.Event("PLAYER_DIAGNOSTIC_WRITE_FAILED",ex.GetType().Name); }
         finally { Volatile.Write(ref _writing,0); }

@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using System.Windows.Threading;
 using FusePlayer.Controls;
 using FusePlayer.Models;
 using FusePlayer.Services;
@@ -40,6 +41,28 @@ public partial class LibrarySettingsDialog
     private CancellationTokenSource? _portableTransferCts;
     private CancellationTokenSource? _portableTransferOperation;
     private bool _portableTransferCommitting;
+
+    /// <summary>
+    /// Shows the transfer's progress bar only when the transfer lasts, so a quick one does not
+    /// flash it; the transfer stops it when it ends.
+    /// </summary>
+    private DispatcherTimer SettingsTransferProgressTimer
+    {
+        get
+        {
+            if (_settingsTransferProgressTimer is null)
+            {
+                _settingsTransferProgressTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+                _settingsTransferProgressTimer.Tick += (_, _) =>
+                {
+                    _settingsTransferProgressTimer.Stop();
+                    SettingsTransferProgress.Visibility = System.Windows.Visibility.Visible;
+                };
+            }
+            return _settingsTransferProgressTimer;
+        }
+    }
+    private DispatcherTimer? _settingsTransferProgressTimer;
 
     private ReorderListDragController<Border>? _homeReorder;
     private TextBlock _quickActionValidation = new();

@@ -111,6 +111,7 @@ public partial class LibrarySettingsDialog
         _portableTransfer.IsEnabled = false;
         _configurationArchives.IsEnabled = false;
         PortableTransferState.Text = status;
+        SettingsTransferProgressTimer.Start();
         try
         {
             // The work runs on the thread pool. The status updates after the await resume on the

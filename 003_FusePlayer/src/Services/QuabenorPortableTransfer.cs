@@ -7,6 +7,8 @@ namespace FusePlayer.Services;
 internal static class QuabenorPortableTransfer
 {
 internal const string Extension=".fuzetransfer";
+/// <summary>The transfer states shown once a run ends.</summary>
+internal const string Completed="Transfert terminé",Cancelled="Transfert annulé";
 const int Version=1;
 const int MaxRoots=256,MaxEntries=100000;
 const long MaxBytes=128L<<20;

@@ -63,6 +63,9 @@ internal static class LibraryHost
             var busy = BackgroundTaskScheduler.Shared.GetTasksSnapshot().Any(task => task.State == "Running");
             return busy ? (LibraryHostChannel.Busy, false) : (LibraryHostChannel.Accepted, true);
         }
+        // The task centre of the app lists the host's work beside its own.
+        if (string.Equals(request, LibraryHostChannel.Tasks, StringComparison.Ordinal))
+            return (System.Text.Json.JsonSerializer.Serialize(BackgroundTaskScheduler.Shared.GetTasksSnapshot()), false);
         return (string.Equals(request, LibraryHostChannel.Ping, StringComparison.Ordinal) ? LibraryHostChannel.Ready : "UNKNOWN", false);
     }
 

@@ -18,6 +18,10 @@ internal static class LibraryHostChannel
     internal const string Ready = "READY";
     internal const string Accepted = "ACCEPTED";
     internal const string Busy = "BUSY";
+    /// <summary>
+    /// Asks the host for its scheduler's tasks; the answer is their JSON array on one line.
+    /// </summary>
+    internal const string Tasks = "TASKS";
 
     private static readonly UTF8Encoding Utf8 = new(false);
 

@@ -28,14 +28,14 @@ namespace FusePlayer;
 
 public partial class MainWindow
 {
-    private readonly HomeViewModel _homeViewModel;
+    private readonly HomeViewModel _homeViewModel = new();
     private bool _isLibraryPlaylistsVisible;
     private CustomPlaylistData? _selectedCustomPlaylist;
     private string? _customPlaylistSortKey;
     private bool _customPlaylistSortDescending;
     private string? _customPlaylistOverviewSortKey;
     private bool _customPlaylistOverviewSortDescending;
-    private readonly LibraryViewModel _libraryViewModel;
+    private readonly LibraryViewModel _libraryViewModel = new();
     private readonly MediaDetailViewModel _mediaDetailViewModel;
     private WatchStateService _watchStateService;
 

@@ -689,7 +689,7 @@ namespace FusePlayer
             }
         }
 
-        public ObservableCollection<PlaylistItem> Playlist { get; }
+        public ObservableCollection<PlaylistItem> Playlist { get; } = [];
 
         private void ShowSafeModeRecoveryPrompt()
         {

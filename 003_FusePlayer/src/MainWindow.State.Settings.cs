@@ -1,0 +1,75 @@
+using System.Collections.Concurrent;
+using System.Numerics;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Interop;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using FusePlayer.Controls;
+using FusePlayer.Models;
+using FusePlayer.Playback;
+using FusePlayer.Services;
+
+namespace FusePlayer;
+
+// State of MainWindow: the remaining settings and session values. Plain fields, typed from their uses.
+public partial class MainWindow
+{
+    private bool _activeTopmostApplied;
+    private DispatcherTimer _activeZOrderTimer;
+    private bool _alwaysOnTop;
+    private bool _autoAnalyzeLibraries;
+    private bool _autoPlayOnOpen;
+    private int _backgroundSessionSavePending;
+    private ExpandableTextController _biographyDisclosure;
+    private (NavigationPage Page, string? DetailPath, string? SourcePath, int? SeasonNumber, int? EpisodeNumber, string? Key)? _boundScrollRestorationPoint;
+    private DispatcherTimer _controlsHideTimer;
+    private int _currentIndex;
+    private CustomFileAssociationData[] _customFileAssociationTypes = [];
+    private bool _diagnosticLoggingEnabled;
+    private bool _externalApplicationForegroundPending;
+    private bool _externalApplicationLaunchStarted;
+    private IReadOnlyList<string> _fileAssociationExtensions;
+    private bool _fileAssociationsEnabled;
+    private TaskCompletionSource _firstContentFrame = new();
+    private int _forwardSeconds;
+    private bool _initialized;
+    private string _interfaceLanguage;
+    private int _interfaceScale;
+    private long _lastFuseForegroundTick;
+    private long _lastMouseMaintenanceSignalTick;
+    private NativeRect _lastNativeSizingBounds;
+    private List<MediaLibraryData> _libraries = [];
+    private bool _loadingApplicationView;
+    private bool _localCompletionRunning;
+    private LocalDataCompletionService _localDataCompletion;
+    private TmdbMetadataStore _metadataStore = new();
+    private DispatcherTimer _operationBannerTimer = new();
+    private bool _presentationSavePending;
+    private bool _restartForInterfaceLanguage;
+    private int _rewindSeconds;
+    private SafeModeService _safeMode;
+    private bool _safeModeSettingsApproved;
+    private object _sessionSaveLock = new();
+    private SessionStore _sessionStore;
+    private bool _setupSettingsSaveRequested;
+    private bool _showTotalDuration;
+    private SqlMaintenanceService _sqlMaintenanceService;
+    private DispatcherTimer _sqlMaintenanceTimer;
+    private bool _stableUpdateCheckStarted;
+    private string _startedThresholdMode;
+    private double _startedThresholdValue;
+    private StatisticsViewSettings _statisticsViewSettings = new();
+    private ExpandableTextController _synopsisDisclosure;
+    private bool _taskCenterPauseRequested;
+    private TextDisclosureSettings _textDisclosureSettings;
+    private ThemeSettings _themeSettings;
+    private string _topmostBehavior;
+    private DispatcherTimer _uiTimer;
+    private CancellationTokenSource? _updateCancellation;
+    private int _updateCheckGeneration;
+}

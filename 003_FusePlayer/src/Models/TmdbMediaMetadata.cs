@@ -56,6 +56,8 @@ public sealed class TmdbMediaMetadata
     public string SeriesOverview { get; set; } = string.Empty;
     public List<TmdbCastMemberMetadata> Cast { get; set; } = [];
     public int CastDataVersion { get; set; }
+    /// <summary>Version 2: series cast built from credits and aggregate credits.</summary>
+    public const int CurrentCastDataVersion = 2;
     public System.DateTime MatchedUtc { get; set; } = System.DateTime.UtcNow;
 
     /// <summary>

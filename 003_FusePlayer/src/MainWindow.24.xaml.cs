@@ -414,7 +414,7 @@ public partial class MainWindow : Window
 
         AddConfiguredContextAction(menu, "Synchronize", "Synchroniser les fichiers de cette médiathèque", () =>
         {
-            _ = SynchronizeSingleMediaLibraryAsync(library, showToast: true);
+            _ = SynchronizeSingleMediaLibraryAsync(library, reportFinalState: true);
         });
 
         AddConfiguredContextAction(menu, "AdvancedRename", "Gestionnaire de renommage…", () =>

@@ -401,7 +401,7 @@ public partial class MainWindow
         }
 
         // Saved as critical so a menu change survives an abrupt exit.
-        PersistSession(critical: true);
+        PersistSession(flushImmediately: true);
     }
 
     private string[] _libraryAllFiles

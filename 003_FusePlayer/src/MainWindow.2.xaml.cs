@@ -36,7 +36,7 @@ public partial class MainWindow : Window
     private readonly List<string> _recentMedia;
     private readonly List<MediaLibraryData> _mediaLibraries;
     private List<HomeSectionSettings> _homeSections = HomeSectionSettingsCatalog.Normalize(null);
-    private SmartPlaylistService _smartPlaylistService = new();
+    private SmartPlaylistService _smartPlaylistService;
     private readonly Dictionary<MediaLibraryData, string[]> _libraryFileCache = new();
     private readonly Dictionary<MediaLibraryData, LibraryRecentBaselineEntry[]> _libraryRecentBaselineCache = new();
 
@@ -134,7 +134,7 @@ public partial class MainWindow : Window
         // Migration only runs while the library setup matches the snapshot and the sections are
         // still the defaults. The sections are compared through their serialized JSON. Any user
         // customisation leaves the snapshot unmigrated.
-        if (!string.Equals(snapshot.LibraryConfigurationFingerprint, GetLibraryHomeConfigurationFingerprint(includeContent: false), StringComparison.Ordinal)
+        if (!string.Equals(snapshot.LibraryConfigurationFingerprint, GetLibraryHomeConfigurationFingerprint(includeSections: false), StringComparison.Ordinal)
             || !string.Equals(
                 JsonSerializer.Serialize(_homeSections),
                 JsonSerializer.Serialize(HomeSectionSettingsCatalog.Normalize(null)),
@@ -185,7 +185,7 @@ public partial class MainWindow : Window
             .ToList();
         // The fingerprint is replaced with the content-inclusive one, so later checks compare
         // against the migrated state.
-        snapshot.LibraryConfigurationFingerprint = GetLibraryHomeConfigurationFingerprint(includeContent: true);
+        snapshot.LibraryConfigurationFingerprint = GetLibraryHomeConfigurationFingerprint(includeSections: true);
         UiPerformanceTrace.Event("HOME_CACHE_STATE", "legacy_sections_migrated=true");
         return true;
     }
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
             var cardSource = representative.IsSeries
                 ? ResolveHomeSeriesCardSource(files.Select(item => (item.FilePath, item.Metadata)))
                 : ResolveHomeMovieCardSource(files.Select(item => (item.FilePath, item.Metadata)));
-            result.Add(new LibraryHomeMediaEntry(representative.Library, cardSource.Path, cardSource.Metadata, files.Max(item => item.ActivityUtc)));
+            result.Add(new LibraryHomeMediaEntry(representative.Library, cardSource.Item1, cardSource.Item2, files.Max(item => item.ActivityUtc)));
         }
         return result;
     }

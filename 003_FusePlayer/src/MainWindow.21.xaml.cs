@@ -67,8 +67,8 @@ namespace FusePlayer
 
                 results.Add(new LibraryHomeMediaEntry(
                     newest.Library,
-                    sourcePath.Path,
-                    sourcePath.Metadata,
+                    sourcePath.Item1,
+                    sourcePath.Item2,
                     newest.ActivityUtc,
                     newest.Path,
                     LibrarySelectionKind.Media));
@@ -109,8 +109,8 @@ namespace FusePlayer
                 // Films pass null as the fifth argument; series pass the newest member's path.
                 results.Add(new LibraryHomeMediaEntry(
                     newest.Library,
-                    sourcePath.Path,
-                    sourcePath.Metadata,
+                    sourcePath.Item1,
+                    sourcePath.Item2,
                     newest.ActivityUtc,
                     newest.IsSeries ? newest.Path : null,
                     LibrarySelectionKind.Media));

@@ -168,7 +168,7 @@ public partial class MainWindow : Window
         _libraryPreloadSnapshots[library] = new LibraryPreloadSnapshot(
             files.ToArray(),
             new Dictionary<string, TmdbMediaMetadata>(metadata, StringComparer.OrdinalIgnoreCase),
-            fullCatalog: true);
+            HasPersistedMetadata: true);
         RefreshLibraryPersonOwnedMediaMap();
     }
 
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
         if (!_libraryPreloadSnapshots.TryGetValue(library, out LibraryPreloadSnapshot? snapshot)
             || !snapshot.Files.SequenceEqual(_libraryAllFiles, StringComparer.OrdinalIgnoreCase))
         {
-            snapshot = new LibraryPreloadSnapshot(_libraryAllFiles.ToArray(), _libraryMetadataByFile, fullCatalog: true);
+            snapshot = new LibraryPreloadSnapshot(_libraryAllFiles.ToArray(), _libraryMetadataByFile, HasPersistedMetadata: true);
             _libraryPreloadSnapshots[library] = snapshot;
         }
 
@@ -336,7 +336,7 @@ public partial class MainWindow : Window
         PushCurrentLibraryNavigationState();
         if (_selectedMediaLibrary is not null && !_libraryItemBatchRenderInProgress)
             CaptureLibraryRenderedSnapshot(_selectedMediaLibrary);
-        CloseLibraryPersonDetails(restoreRoot: false);
+        CloseLibraryPersonDetails(restoreMediaDetail: false);
 
         bool wasGenreBrowsing = _navigationLocalGenre is not null;
         _navigationLocalGenre = null;
@@ -350,7 +350,7 @@ public partial class MainWindow : Window
         if (_librarySelectionModeActive
             && !ReferenceEquals(_librarySelectionContextLibrary, library))
         {
-            ResetLibraryMediaSelection(clearSelection: true);
+            ResetLibraryMediaSelection(deactivate: true);
         }
 
         // Selecting the current library again does not reload it. It closes an open detail page,
@@ -478,7 +478,7 @@ public partial class MainWindow : Window
             {
                 // An open detail page is shown again so it reflects the new title and artwork
                 // settings.
-                RenderFilteredLibraryItems(restorePreviousSnapshot: true);
+                RenderFilteredLibraryItems(preserveScrollPosition: true);
                 if (LibraryMediaDetailsPanel?.Visibility == Visibility.Visible
                     && !string.IsNullOrWhiteSpace(_libraryDetailMediaPath)
                     && _libraryDetailMetadata is not null)

@@ -609,11 +609,11 @@ namespace FusePlayer
             {
                 _libraryMetadataByFile = nextMetadataByFile;
             }
-            PersistSession(saveLibraryState: true, refreshLibraryHome: false);
+            PersistSession();
             if (ReferenceEquals(selectedLibrary, _selectedMediaLibrary))
             {
                 var changedRepresentedPaths = updates.Select(update => update.FilePath).ToArray();
-                RenderFilteredLibraryItems(changedRepresentedPaths, force: true);
+                RenderFilteredLibraryItems(changedRepresentedPaths, preserveScrollPosition: true);
                 // The detail pane is redrawn only if it still shows this item.
                 if (string.Equals(_libraryDetailMediaPath, path, StringComparison.OrdinalIgnoreCase))
                 {

@@ -453,7 +453,7 @@ public partial class MainWindow
         if (LibraryPersonDetailsPanel?.Visibility == Visibility.Visible
             && !string.Equals(_libraryDetailMediaPath, path, StringComparison.OrdinalIgnoreCase))
         {
-            CloseLibraryPersonDetails(preferPreviousMedia: false);
+            CloseLibraryPersonDetails(restoreMediaDetail: false);
         }
         if (_librarySelectionModeActive)
         {
@@ -504,7 +504,7 @@ public partial class MainWindow
             LibrarySearchTextBox.IsHitTestVisible = true;
             if (!string.IsNullOrWhiteSpace(LibrarySearchTextBox.Text))
             {
-                ScheduleGlobalSearchPresentation(performImmediateSearch: false);
+                ScheduleGlobalSearchPresentation(forceRequery: false);
             }
         }
 
@@ -570,8 +570,8 @@ public partial class MainWindow
         }
         else
         {
-            SetLibraryFinancialText(LibraryDetailBudgetText, receivesMoney: false, metadata?.Budget);
-            SetLibraryFinancialText(LibraryDetailRevenueText, receivesMoney: true, metadata?.Revenue);
+            SetLibraryFinancialText(LibraryDetailBudgetText, revenue: false, metadata?.Budget);
+            SetLibraryFinancialText(LibraryDetailRevenueText, revenue: true, metadata?.Revenue);
             LibraryDetailBudgetSeparator.Visibility = LibraryDetailBudgetText.Visibility;
             LibraryDetailRevenueSeparator.Visibility = LibraryDetailRevenueText.Visibility;
         }

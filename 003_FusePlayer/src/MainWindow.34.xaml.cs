@@ -100,7 +100,7 @@ public partial class MainWindow : Window
                 pathsToUpdate,
                 watched,
                 () => SetLibrarySeriesSeasonWatched(seriesId, seasonNumber, refresh: false, watchedOverride: watched, journalOperation: false, refreshOverride: null, referencePath: referencePath, libraryOverride: libraryOverride),
-                refreshOverride ?? (() => RefreshLibraryWatchStatePresentation()));
+                refreshOverride ?? (() => RefreshLibraryWatchStatePresentation([])));
             return;
         }
 
@@ -118,7 +118,7 @@ public partial class MainWindow : Window
         }
 
         PersistSession(false, false);
-        RefreshLibraryWatchStatePresentation();
+        RefreshLibraryWatchStatePresentation([]);
     }
 
     private async Task EnrichLibraryMediaDetailsAsync(string path, TmdbMediaMetadata metadata)

@@ -72,7 +72,7 @@ public partial class MainWindow : Window
         _libraryRenderedAdditionalMediaPath = _libraryDetailMediaPath;
         if (metadata is null || _selectedMediaLibrary is null || _librarySeriesEpisodesPageVisible)
         {
-            ApplyLibraryDetailVisibilitySettings(episodeSelection: false);
+            ApplyLibraryDetailVisibilitySettings(rebuildAdditionalMedia: false);
             return;
         }
 
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
         // Sections hidden by the user's toggles are still added, but the panel shows only if at
         // least one is visible.
         LibraryDetailOwnedActorMediaPanel.Visibility = sections.Any(section => section.Visibility == Visibility.Visible) ? Visibility.Visible : Visibility.Collapsed;
-        ApplyLibraryDetailVisibilitySettings(episodeSelection: false);
+        ApplyLibraryDetailVisibilitySettings(rebuildAdditionalMedia: false);
         FusePlayer.Services.UiPerformanceTrace.End("detail.related.render", buildStarted, $"sections={sections.Count}; files={_libraryAllFiles.Length}");
     }
 

@@ -419,7 +419,7 @@ public partial class MainWindow : Window
 
         MarkCurrentMediaAsWatched();
         // Saved with history but without a cloud push.
-        PersistSession(updateHistory: true, pushToCloud: false);
+        PersistSession();
     }
 
     private Boolean IsEpisodeTransitionWithinOneSeries(String currentPath, String nextPath)
@@ -644,7 +644,7 @@ public partial class MainWindow : Window
         // An unsupported kind still counts as a movie when its extension is a known media
         // extension.
         return contract.Kind == LibraryMediaKind.Movie
-            || (contract.Kind == LibraryMediaKind.Unsupported
+            || (contract.Kind == LibraryMediaKind.Unknown
                 && MediaExtensions.Contains(Path.GetExtension(path)));
     }
 }

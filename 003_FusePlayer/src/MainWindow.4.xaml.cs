@@ -69,8 +69,8 @@ public partial class MainWindow
                     .ToArray();
 
             var value = criterion == "Note TMDB"
-                ? Prepare(entries, static metadata => metadata.Rating)
-                : Prepare(entries, static metadata => metadata.Runtime);
+                ? Prepare(entries, static metadata => metadata.TmdbRating)
+                : Prepare(entries, static metadata => metadata.RuntimeMinutes);
             return settings.SortDescending
                 ? value.Where(static item => item.Value.HasValue).OrderByDescending(static item => item.Value)
                     .Concat(value.Where(static item => !item.Value.HasValue)).Select(static item => item.Entry)
@@ -105,8 +105,8 @@ public partial class MainWindow
         // Any unrecognised criterion sorts by title with natural ordering, so "Episode 2" comes
         // before "Episode 10".
         return settings.SortDescending
-            ? entries.OrderByDescending(entry => entry.Metadata.Title, FusePlayer.Services.NaturalTextComparer.Instance)
-            : entries.OrderBy(entry => entry.Metadata.Title, FusePlayer.Services.NaturalTextComparer.Instance);
+            ? entries.OrderByDescending(entry => entry.Metadata.DisplayTitle, FusePlayer.Services.NaturalTextComparer.Instance)
+            : entries.OrderBy(entry => entry.Metadata.DisplayTitle, FusePlayer.Services.NaturalTextComparer.Instance);
     }
 
     private bool CanApplyLibraryHomeCardLayout

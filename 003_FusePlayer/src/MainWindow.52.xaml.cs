@@ -123,7 +123,7 @@ public partial class MainWindow
 
                     // 仅全量刷新周期才触发过滤重渲。
                     if (fullRefresh && library is not null)
-                        RenderFilteredLibraryItems(forceDetailsRefresh: true);
+                        RenderFilteredLibraryItems(preserveScrollPosition: true);
                 }
 
                 // Compare with the current detail path, because the user may have opened another

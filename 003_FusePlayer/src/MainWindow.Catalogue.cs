@@ -188,7 +188,7 @@ public partial class MainWindow
                     changed.ShowInLibrary = previous.ShowInLibrary;
                     changed.ModifiedUtc = DateTime.UtcNow;
                 }
-                if (!PersistSession(saveMediaState: false, keepStatus: false))
+                if (!PersistSession(flushImmediately: true))
                     throw new IOException("Les associations précédentes n’ont pas pu être enregistrées.");
             }
             else if (original.Type == "PlaylistDelete")
@@ -197,21 +197,21 @@ public partial class MainWindow
                 // ones. For example, ordinals 2 then 5 each land at their recorded positions.
                 foreach (var item in deletedPlaylists.OrderBy(item => item.Ordinal))
                     _playlistService.Insert(item.Ordinal, item.Playlist);
-                if (!PersistSession(saveMediaState: false, keepStatus: false))
+                if (!PersistSession(flushImmediately: true))
                     throw new IOException("Les playlists restaurées n’ont pas pu être enregistrées.");
             }
             else if (original.Type == "PlaylistEdit")
             {
                 ApplyPlaylistEdit(_customPlaylists.First(item => string.Equals(item.Id, playlistEditBefore!.PlaylistId, StringComparison.OrdinalIgnoreCase)),
                     playlistEditBefore!);
-                if (!PersistSession(saveMediaState: false, keepStatus: false))
+                if (!PersistSession(flushImmediately: true))
                     throw new IOException("L’ancienne playlist n’a pas pu être enregistrée.");
             }
             else if (original.Type == "PlaylistCreate")
             {
                 var createdIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { createdPlaylist!.Id };
                 _playlistService.RemoveByIds(createdIds);
-                if (!PersistSession(saveMediaState: false, keepStatus: false))
+                if (!PersistSession(flushImmediately: true))
                     throw new IOException("L’annulation de la création n’a pas pu être enregistrée.");
             }
             else if (original.Type == "HealthPlaylistPathRepair")
@@ -228,7 +228,7 @@ public partial class MainWindow
             else if (original.Type == "WatchState")
             {
                 ApplyWatchState(watchBefore);
-                if (!PersistSession(saveMediaState: false, keepStatus: false))
+                if (!PersistSession(flushImmediately: true))
                     throw new IOException("L’ancien état de visionnement n’a pas pu être enregistré.");
             }
             else if (original.Type == "MediaUserState")
@@ -253,17 +253,17 @@ public partial class MainWindow
             // throws, the restored data is kept and only the Undo entry is flagged for recovery.
             _operationJournal.CompleteUndo(original.Id);
             undoStarted = false;
-            _operationJournal.Complete(undo.Id, restoredInterruptedReference: false);
+            _operationJournal.Complete(undo.Id, undoable: false);
             // Refreshes run only after both journal entries are complete.
-            ResetLibraryMediaSelection(animated: true);
+            ResetLibraryMediaSelection(deactivate: true);
             RefreshLibraryPlaylistsCards();
             RefreshLibraryAfterPlaylistChange();
-            QueueLibraryHomeSectionsRefresh(animated: true);
-            ScheduleGlobalSearchPresentation(animated: true);
+            QueueLibraryHomeSectionsRefresh(force: true);
+            ScheduleGlobalSearchPresentation(forceRequery: true);
             if (_selectedMediaLibrary is not null)
                 RenderFilteredLibraryItems(null, true);
             if (original.Type == "WatchState")
-                RefreshLibraryWatchStatePresentation();
+                RefreshLibraryWatchStatePresentation([]);
             ShowLatestOperation(undo.Id);
             return true;
         }
@@ -289,7 +289,7 @@ public partial class MainWindow
                             current.ShowInLibrary = expected.ShowInLibrary;
                         }
                     }
-                    restoreFailed = !PersistSession(saveMediaState: false, keepStatus: false);
+                    restoreFailed = !PersistSession(flushImmediately: true);
                 }
                 else if (original.Type == "PlaylistDelete")
                 {
@@ -298,7 +298,7 @@ public partial class MainWindow
                     var restoredIds = (original.Before<QuabenorDeletedPlaylist[]>() ?? []).Select(saved => saved.Playlist.Id)
                         .ToHashSet(StringComparer.OrdinalIgnoreCase);
                     _playlistService.RemoveByIds(restoredIds);
-                    restoreFailed = !PersistSession(saveMediaState: false, keepStatus: false);
+                    restoreFailed = !PersistSession(flushImmediately: true);
                 }
                 else if (original.Type == "PlaylistEdit")
                 {
@@ -309,7 +309,7 @@ public partial class MainWindow
                     if (current is not null && expected is not null)
                     {
                         ApplyPlaylistEdit(current, expected);
-                        restoreFailed = !PersistSession(saveMediaState: false, keepStatus: false);
+                        restoreFailed = !PersistSession(flushImmediately: true);
                     }
                 }
                 else if (original.Type == "PlaylistCreate")
@@ -319,7 +319,7 @@ public partial class MainWindow
                     // duplicated.
                     if (created is not null && !_customPlaylists.Any(item => string.Equals(item.Id, created.Id, StringComparison.OrdinalIgnoreCase)))
                         _playlistService.Add(created);
-                    restoreFailed = !PersistSession(saveMediaState: false, keepStatus: false);
+                    restoreFailed = !PersistSession(flushImmediately: true);
                 }
                 else if (original.Type == "HealthPlaylistPathRepair")
                 {
@@ -343,7 +343,7 @@ public partial class MainWindow
                 else if (original.Type == "WatchState")
                 {
                     ApplyWatchState(original.After<QuabenorWatchSnapshot[]>() ?? []);
-                    restoreFailed = !PersistSession(saveMediaState: false, keepStatus: false);
+                    restoreFailed = !PersistSession(flushImmediately: true);
                 }
                 else if (original.Type == "MediaUserState")
                 {

@@ -75,7 +75,7 @@ public partial class MainWindow
             _libraryFileCache.Remove(library);
             if (_selectedMediaLibrary == library)
             {
-                _libraryMetadataByFile = new(StringComparer.OrdinalIgnoreCase);
+                _libraryMetadataByFile = new Dictionary<string, TmdbMediaMetadata>(StringComparer.OrdinalIgnoreCase);
                 _libraryFullMetadataByFile.Clear();
             }
 
@@ -272,7 +272,7 @@ public partial class MainWindow
                     Playlists = affectedPlaylists.Select(CloneCustomPlaylist).ToArray()
                 },
                 new { DestinationByPlaylist = assignments.ToDictionary(pair => pair.Key.Id, pair => pair.Value) },
-                folders: library.Folders?.ToArray(), preOperationBackupId: _lastPreOperationBackupId);
+                library.Folders?.ToArray(), true, _lastPreOperationBackupId);
             _operationJournal.Start(journalEntry.Id);
         }
         catch (Exception ex)
@@ -506,7 +506,7 @@ public partial class MainWindow
             repairEntry = _operationJournal.Create("AutomaticRepair",
                 "Réparation automatique de « " + library.Name + " »", library.Name,
                 new { library.IsSynchronized, library.SynchronizedElementCount }, null,
-                folders: library.Folders?.ToArray(), preOperationBackupId: _lastPreOperationBackupId);
+                library.Folders?.ToArray(), false, _lastPreOperationBackupId);
             _operationJournal.Start(repairEntry.Id);
             await SynchronizeSingleMediaLibraryAsync(library);
             _operationJournal.UpdateAfter(repairEntry.Id,

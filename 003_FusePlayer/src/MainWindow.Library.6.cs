@@ -116,7 +116,7 @@ public partial class MainWindow
                 .Where(path => BuildCollectionGroupKey(path) == path)
                 .Select(path => (Path: path, Metadata: _mediaDetailsService.GetCachedMetadata(path)))
                 .Where(item => item.Metadata.TmdbId > 0)
-                .GroupBy(item => $"{item.Metadata.TmdbMediaType}:{item.Metadata.TmdbId}",
+                .GroupBy(item => $"{item.Metadata.MediaType}:{item.Metadata.TmdbId}",
                     StringComparer.OrdinalIgnoreCase)
                 .Where(group => group.Count() > 1)
                 .SelectMany(group => group
@@ -137,9 +137,7 @@ public partial class MainWindow
             IncompleteCollectionFilter => files.Where(p =>
             {
                 var group = BuildCollectionGroupKey(p);
-                var isIncomplete = incompleteGroups?.TryGetValue(
-                    group,
-                    out bool value) == true && value;
+                var isIncomplete = incompleteGroups?.Contains(group) == true;
                 // An incomplete group is still hidden when its collection shows more owned
                 // episodes than TMDB lists.
                 if (!isIncomplete) return false;

@@ -216,15 +216,15 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Keeps the spinning drives of the libraries awake while libraries exist, reading from every
-    /// library folder; with none, the reads stop.
+    /// Keeps the spinning drives of the library folders awake when the setting asks for it; with
+    /// the setting off or no folder, the reads stop.
     /// </summary>
     private void RefreshLibraryDriveKeepAwake()
     {
         var folders = _mediaLibraries
             .SelectMany(library => library.Folders ?? [])
             .ToArray();
-        _libraryDriveKeepAwake.Configure(!_isClosing && folders.Length > 0, folders);
+        _libraryDriveKeepAwake.Configure(_keepLibraryHardDrivesActive && !_isClosing && folders.Length > 0, folders);
     }
 
     /// <summary>

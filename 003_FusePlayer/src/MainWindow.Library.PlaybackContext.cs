@@ -40,7 +40,7 @@ public partial class MainWindow
     /// One stage of the playback start traced by BeginStartupPlaybackTrace; nothing is written
     /// when no start is being traced.
     /// </summary>
-    private void TraceStartupPlaybackDuration(string stage, long stageStartedAt, string? detail)
+    private void TraceStartupPlaybackDuration(string stage, long stageStartedAt, string? detail = null)
     {
         if (!_startupPlaybackTraceActive) return;
         var elapsed = Stopwatch.GetElapsedTime(stageStartedAt).TotalMilliseconds;

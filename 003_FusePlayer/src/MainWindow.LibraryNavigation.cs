@@ -78,7 +78,7 @@ public partial class MainWindow
                 {
                     _libraryRenderedSnapshots.Remove(_selectedMediaLibrary);
                     _libraryVirtualColumns = -1;
-                    RenderFilteredLibraryItems(resetScroll: true);
+                    RenderFilteredLibraryItems();
                 }
                 else if (LibraryFolderItemsPanel.Items.Count == 0)
                 {

@@ -188,7 +188,7 @@ public partial class MainWindow
             _incompleteCollectionGroups = new HashSet<string>(
                 StringComparer.OrdinalIgnoreCase);
             ApplyGlobalLibraryFilterControls();
-            RenderFilteredLibraryItems(invalidate: true);
+            RenderFilteredLibraryItems();
         }
         UiPerformanceTrace.Event(
             "LIBRARY_TYPE_CONTEXT_CHANGED",

@@ -1,0 +1,158 @@
+using System.Windows.Threading;
+using FusePlayer.Models;
+using FusePlayer.Services;
+
+namespace FusePlayer;
+
+public partial class MainWindow
+{
+    // state
+    private bool _sessionSavePending;
+    private bool _sessionSaveBackupPending;
+
+    /// <summary>
+    /// Saves the libraries, playlists, progress and player settings the window holds. Without
+    /// flushImmediately the write is queued at background priority and merged with the other
+    /// requests of the same moment (one of them asking for a backup is enough); while closing it is
+    /// always written at once. Returns false when the write was refused or failed, true when it was
+    /// done or queued.
+    /// </summary>
+    private bool PersistSession(bool createBackup = false, bool flushImmediately = false)
+    {
+        _sessionSaveBackupPending |= createBackup;
+        if (flushImmediately || _isClosing)
+        {
+            _sessionSavePending = false;
+            return WritePendingSession();
+        }
+        if (_sessionSavePending) return true;
+        _sessionSavePending = true;
+        Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+        {
+            if (!_sessionSavePending) return;
+            _sessionSavePending = false;
+            WritePendingSession();
+        }));
+        return true;
+    }
+
+    /// <summary>
+    /// Nothing is written before the start is complete, during or after a backup restoration, or in
+    /// safe mode without approved settings. The interface presentation (theme, menus, quick actions,
+    /// text disclosure, history retention, media information) has its own atomic save and is left
+    /// as stored, so unsaved drafts never reach the disk through here.
+    /// </summary>
+    private bool WritePendingSession()
+    {
+        var createBackup = _sessionSaveBackupPending;
+        _sessionSaveBackupPending = false;
+        lock (_sessionSaveLock)
+        {
+            if (!_applicationStartupReady ||
+                QuabenorBackupService.RestorationInProgress ||
+                QuabenorBackupService.RestorationAppliedThisProcess ||
+                (_safeMode.IsSafeMode && !_safeModeSettingsApproved))
+                return false;
+            var session = _sessionStore.Load();
+            CaptureSessionState(session);
+            var mediaStateSaved = _mediaRepository.SaveSessionMediaState(session);
+            var saved = _sessionStore.Save(session, createBackup);
+            if (saved) Interlocked.Increment(ref _sessionSynchronousSaveGeneration);
+            if (!saved || !mediaStateSaved)
+                UiPerformanceTrace.Event("SESSION_SAVE_FAILED", $"session={saved} media_state={mediaStateSaved}");
+            return saved && mediaStateSaved;
+        }
+    }
+
+    private void CaptureSessionState(PlayerSession session)
+    {
+        session.Libraries = _mediaLibraries.ToList();
+        session.CustomPlaylists = _customPlaylists.ToList();
+        session.LibraryMediaProgress = new Dictionary<string, MediaWatchProgressData>(_libraryMediaProgress, StringComparer.OrdinalIgnoreCase);
+        session.AutoAnalyzeLibraries = _autoAnalyzeLibraries;
+        session.PendingLibrarySynchronization = _pendingLibrarySynchronization;
+        session.ChapterSkip = _chapterSkip;
+        session.AudioDevice = _selectedAudioDevice;
+        session.LibraryGridColumns = _libraryGridColumns;
+        session.PlaylistGridColumns = _playlistGridColumns;
+        session.FileAssociationsEnabled = _fileAssociationsEnabled;
+        session.FileAssociationExtensions = _fileAssociationExtensions.ToList();
+        session.CustomFileAssociationTypes = _customFileAssociationTypes.ToList();
+        session.TopmostBehavior = _topmostBehavior;
+        session.DisablePlayerToolTips = _disablePlayerToolTips;
+        session.AlwaysPrioritizeForcedSubtitles = _alwaysPrioritizeForcedSubtitles;
+        session.SubtitleAutoAlignmentEnabled = _subtitleAutoAlignmentEnabled;
+        session.AudioAutoAlignmentEnabled = _audioAutoAlignmentEnabled;
+        session.PreferredForcedSubtitleProfile = _preferredForcedSubtitleProfile;
+        session.VideoZoom = _videoZoom;
+        session.RewindSeconds = _rewindSeconds;
+        session.ForwardSeconds = _forwardSeconds;
+        session.PrioritizeChapters = _prioritizeChapters;
+        session.PlayNextMediaAutomatically = _playNextMediaAutomatically;
+        session.EnhancedPlaybackEnabled = _enhancedPlaybackEnabled;
+        session.EnhancedFolderAdvanceEnabled = _enhancedFolderAdvanceEnabled;
+        session.ShowEnhancedUpcomingInPlaylist = _showEnhancedUpcomingInPlaylist;
+        session.ShowEnhancedNextFolderInPlaylist = _showEnhancedNextFolderInPlaylist;
+        session.ResumePlayback = _resumePlayback;
+        session.ResumePromptStartSkipPercent = _resumePromptStartSkipPercent;
+        session.ResumePromptEndSkipPercent = _resumePromptEndSkipPercent;
+        session.AutoPlayOnOpen = _autoPlayOnOpen;
+        session.RememberMediaSettings = _rememberMediaSettings;
+        session.RecentMediaRetentionDays = _recentMediaRetentionDays;
+        session.PlaylistFolderDepth = _playlistFolderDepth;
+        session.ShufflePlayback = _shufflePlayback;
+        session.RepeatPlayback = _repeatPlayback;
+        session.RepeatPlaylist = _repeatPlaylist;
+        session.KeepLibraryHardDrivesActive = _keepLibraryHardDrivesActive;
+        session.AdaptiveAudioModeEnabled = _adaptiveAudioModeEnabled;
+        session.CursorAutoHideDelayMilliseconds = _cursorAutoHideDelayMilliseconds;
+        session.InterfaceLanguage = _interfaceLanguage;
+        session.DisableToolTips = _disableToolTips;
+        session.TogglePlaybackOnSingleClick = _togglePlaybackOnSingleClick;
+        session.ToggleFullscreenOnDoubleClick = _toggleFullscreenOnDoubleClick;
+        session.DiagnosticLoggingEnabled = _diagnosticLoggingEnabled;
+        session.TopBarAutoHideDelayMilliseconds = _topBarAutoHideDelayMilliseconds;
+        session.BottomBarAutoHideDelayMilliseconds = _bottomBarAutoHideDelayMilliseconds;
+        session.AutoCompactMissingBottomBarItems = _autoCompactMissingBottomBarItems;
+        session.VolumeControlStyle = _volumeControlStyle;
+        session.VolumePopupHideDelayMilliseconds = _volumePopupHideDelayMilliseconds;
+        session.VolumeIndicatorHideDelayMilliseconds = _volumeIndicatorHideDelayMilliseconds;
+        session.StartVideoFullscreen = _startVideoFullscreen;
+        session.MouseWheelTimelineEnabled = _mouseWheelTimelineEnabled;
+        session.CenterWheelVolumeEnabled = _centerWheelVolumeEnabled;
+        session.CenterWheelTimelineEnabled = _centerWheelTimelineEnabled;
+        session.IgnoreKeyboardVolumeButtons = _ignoreKeyboardVolumeButtons;
+        session.DisableAudioByDefault = _disableAudioByDefault;
+        session.AutoSelectPreferredAudio = _autoSelectPreferredAudio;
+        session.PreferredAudioProfile = _preferredAudioProfile;
+        session.AutoSelectPreferredSubtitle = _autoSelectPreferredSubtitle;
+        session.PreferredSubtitleProfile = _preferredSubtitleProfile;
+        session.DisableSubtitlesByDefault = _disableSubtitlesByDefault;
+        session.StatisticsView = _statisticsViewSettings;
+        session.DisplayFilterOptions = _displayFilterOptions;
+        session.LibrarySortOptions = _librarySortOptions;
+        session.PlaylistSortOptions = _playlistSortOptions;
+        session.LibraryDisplayFilter = _libraryStatusFilterKey;
+        session.LibrarySortCriterion = _librarySortKey;
+        session.LibrarySortDescending = _librarySortDescending;
+        session.PlaylistMediaSortCriterion = _customPlaylistSortKey;
+        session.PlaylistMediaSortDescending = _customPlaylistSortDescending;
+        session.KeyboardShortcuts = new Dictionary<string, string>(_keyboardShortcuts);
+        session.WatchedThresholdMode = _watchedThresholdMode;
+        session.WatchedThresholdValue = _watchedThresholdValue;
+        session.StartedThresholdMode = _startedThresholdMode;
+        session.StartedThresholdValue = _startedThresholdValue;
+        session.MarkEpisodeWatchedOnNextEpisode = _markEpisodeWatchedOnNextEpisode;
+        session.NextEpisodeWatchedThresholdMode = _nextEpisodeWatchedThresholdMode;
+        session.NextEpisodeWatchedThresholdValue = _nextEpisodeWatchedThresholdValue;
+        session.HideLibrarySidebarScrollbar = _hideLibrarySidebarScrollbar;
+        session.HideLibraryHomeNavigation = _hideLibraryHomeNavigation;
+        session.HideLibraryPlaylistsNavigation = _hideLibraryPlaylistsNavigation;
+        session.ShowMediaCast = _showMediaCast;
+        session.ShowOtherMedia = _showOtherMedia;
+        session.ShowOtherMediaSameGenre = _showOtherMediaSameGenre;
+        session.ShowRelatedMedia = _showRelatedMedia;
+        session.ShowMediaTrailer = _showMediaTrailer;
+        session.PreferredCertificationCountry = _preferredCertificationCountry;
+    }
+}

@@ -1,17 +1,20 @@
 using System.Globalization;
+using System.Text.Json;
 
 namespace FusePlayer.Services;
 
 /// <summary>
 /// Interface text. The code writes its French text in place (Get, Format) or names it by a key
-/// (GetKey, FormatKey); either is the source text. A translation for the current language replaces
-/// it where one exists; otherwise the source text is shown as written. This part builds without WPF;
+/// (GetKey, FormatKey) whose French text stands in Localization/keys.fr.json, embedded in the
+/// assembly; either is the source text. A translation for the current language replaces it where
+/// one exists; otherwise the source text is shown. This part builds without WPF;
 /// applying text to elements stands in LocalizationService.Wpf.cs.
 /// </summary>
 internal static partial class LocalizationService
 {
     private static readonly object Gate = new();
     private static readonly Dictionary<string, string> Translations = new(StringComparer.Ordinal);
+    private static readonly Dictionary<string, string> KeyTexts = LoadKeyTexts();
     private static string _currentLanguage = "en";
     private static CultureInfo _currentCulture = CultureInfo.GetCultureInfo("en");
 
@@ -54,7 +57,8 @@ internal static partial class LocalizationService
     public static string Get(string text) => Translate(text);
 
     /// <summary>
-    /// The text for the current language of a named text; the key itself when none is known.
+    /// The text for the current language of a named text: its translation, else its French text,
+    /// else the key itself.
     /// </summary>
     public static string GetKey(string key) => Translate(key);
 
@@ -68,6 +72,14 @@ internal static partial class LocalizationService
     {
         if (string.IsNullOrEmpty(source)) return source ?? "";
         lock (Gate)
-            return Translations.TryGetValue(source, out var text) ? text : source;
+            return Translations.TryGetValue(source, out var text) ? text
+                : KeyTexts.TryGetValue(source, out var french) ? french : source;
+    }
+
+    private static Dictionary<string, string> LoadKeyTexts()
+    {
+        using var stream = typeof(LocalizationService).Assembly.GetManifestResourceStream("Quabenor.Localization.keys.fr.json")
+            ?? throw new InvalidOperationException("Localization/keys.fr.json is missing from the assembly.");
+        return JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
     }
 }

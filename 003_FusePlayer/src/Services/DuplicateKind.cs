@@ -7,8 +7,9 @@ public enum DuplicateKind
 {
     Exact,
     PhysicalExact,
-    SameContent,
     SameWork,
+    // MediaRepository.GroupMovieVersions names the same-work groups SameContent.
+    SameContent = SameWork,
     Probable,
     Ghost,
     LibraryOverlap,

@@ -67,6 +67,8 @@ public partial class MainWindow
     private static readonly TimeSpan UpdateStartupDelay = TimeSpan.FromSeconds(30);
 
     // Brushes of the bottom bar layout editor and of selected rows.
+    private static readonly Brush BottomBarLayoutNormalBorderBrush = Frozen(Color.FromArgb(0x66, 0xFF, 0xFF, 0xFF));
+    private static readonly Brush BottomBarLayoutNormalFillBrush = Frozen(Color.FromArgb(0x14, 0xFF, 0xFF, 0xFF));
     private static readonly Brush BottomBarLayoutSelectedBorderBrush = Frozen(Color.FromRgb(0x4C, 0xA3, 0xFF));
     private static readonly Brush BottomBarLayoutSelectedFillBrush = Frozen(Color.FromArgb(0x33, 0x4C, 0xA3, 0xFF));
     private static readonly Brush SelectionActiveBackground = Frozen(Color.FromArgb(0x40, 0xFF, 0xFF, 0xFF));

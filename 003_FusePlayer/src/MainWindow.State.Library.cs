@@ -256,4 +256,6 @@ public partial class MainWindow
     private bool _tmdbSynchronizationInProgress;
     private bool _tmdbSynchronizationRollbackRequested;
     private bool _updatingMovieVersionSelector;
+    private bool _playlistDragging;
+    private Point _playlistDragLastPoint;
 }

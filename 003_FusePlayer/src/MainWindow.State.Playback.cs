@@ -223,4 +223,7 @@ public partial class MainWindow
     private DispatcherTimer _volumePopupHideTimer;
     private string _watchedThresholdMode;
     private double _watchedThresholdValue;
+    private bool _playbackRestartedForCurrentMedia;
+    private bool _startupPlaybackWatchdogTriggered;
+    private MpvMedia? _startupPlaybackPendingMedia;
 }

@@ -72,4 +72,5 @@ public partial class MainWindow
     private DispatcherTimer _uiTimer;
     private CancellationTokenSource? _updateCancellation;
     private int _updateCheckGeneration;
+    private bool _autoHideCursor = true;
 }

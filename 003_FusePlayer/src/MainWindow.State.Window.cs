@@ -179,4 +179,8 @@ public partial class MainWindow
     private long _windowsCommandResumeNotBeforeTick;
     private bool _windowsCommandTopmostSuspended;
     private HashSet<int> _windowsGlobalShortcutKeysDown = [];
+    private ContextMenu? _activeThreeDotsMenu;
+    private bool _hasLastCursorPosition;
+    private Point _lastCursorPosition;
+    private bool _seekPreviewPointerMoved;
 }

@@ -448,7 +448,7 @@ public partial class LibrarySettingsDialog : Window
             settings.PreferredForcedSubtitleProfile,
             "default");
         UpdatePreferredTrackControlStates();
-        DiagnosticLogPathTextBlock.Text = SettingsDialog.DiagnosticLogPath;
+        DiagnosticLogPathTextBlock.Text = PlayerDiagnosticLog.DiagnosticLogPath;
     }
 
     private void UpdatePreferredTrackControlStates()
@@ -478,7 +478,7 @@ public partial class LibrarySettingsDialog : Window
 
     private void ConfigureTmdb_OnClick(object sender, RoutedEventArgs e) =>
         SecondaryWindowService.ShowDialog(
-            new TmdbSettingsDialog(additionalOptions: false),
+            new TmdbSettingsDialog(reminder: false),
             this);
 
     private void InitializeCustomFileAssociations(

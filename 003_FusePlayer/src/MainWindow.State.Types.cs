@@ -53,6 +53,9 @@ public partial class MainWindow
     /// <summary>Repeat applies to the current media.</summary>
     private bool RepeatCurrentMediaActive => _repeatPlayback && _currentIndex >= 0;
 
+    /// <summary>The library the window shows, for the phone API.</summary>
+    internal MediaLibraryData? MediaLibrary => _selectedMediaLibrary;
+
     /// <summary>Dialogs are owned by the visible auxiliary window that is active, else by this window.</summary>
     private Window DialogOwnerWindow =>
         _auxiliaryDialogs.LastOrDefault(dialog => dialog.IsVisible && dialog.IsActive) ?? this;

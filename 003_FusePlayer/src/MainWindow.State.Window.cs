@@ -183,4 +183,5 @@ public partial class MainWindow
     private bool _hasLastCursorPosition;
     private Point _lastCursorPosition;
     private bool _seekPreviewPointerMoved;
+    private Button? _activeThreeDotsTarget;
 }

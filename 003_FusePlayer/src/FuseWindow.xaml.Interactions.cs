@@ -408,7 +408,7 @@ public partial class MainWindow
         }
 
         // The session is saved before any branch below replaces or stops the current media.
-        PersistSession(savePlaying: true);
+        PersistSession();
         // A scheduled stop after this episode takes precedence over repeat and auto-advance.
         if (StopAfterCurrentEpisode)
         {

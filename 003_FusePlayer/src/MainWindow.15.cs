@@ -83,7 +83,7 @@ namespace FusePlayer
             _navigationService.RemapPaths(path => sessionMappings.FirstOrDefault(item => string.Equals(item.SourcePath, path, StringComparison.OrdinalIgnoreCase))?.TargetPath ?? path);
             RefreshLibraryDriveKeepAwake();
             // Caches, navigation and the catalogue are already updated when this throws.
-            if (!PersistSession(save: false, clearSingleFileDeferral: false)) throw new IOException("Les nouveaux chemins n’ont pas pu être enregistrés dans la session.");
+            if (!PersistSession(flushImmediately: true)) throw new IOException("Les nouveaux chemins n’ont pas pu être enregistrés dans la session.");
             UiPerformanceTrace.Event("RENAME_DATABASE_UPDATED", $"identities={snapshot.AtomicMoves.Length} metadata={snapshot.MetadataCount}");
         }
 

@@ -838,7 +838,7 @@ public partial class MainWindow : WpfWindow
 
         _videoZoom = mpvZoom;
         SaveCurrentMediaPlaybackPreferences();
-        PersistSession(immediate: false);
+        PersistSession();
         ShowToast(LocalizationService.Format("Zoom vidéo • {0} %", roundedPercent));
     }
 

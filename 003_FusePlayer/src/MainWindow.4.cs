@@ -123,7 +123,7 @@ namespace FusePlayer
                 _playlistService.RemoveByIds(ids);
                 // A failed save is turned into an exception so that the catch block rolls the
                 // removal back.
-                if (!PersistSession(immediateBackup: false, showErrorMessage: false))
+                if (!PersistSession(flushImmediately: true))
                     throw new IOException("La suppression des playlists n’a pas pu être enregistrée.");
                 _operationJournal.Complete(operation.Id, true);
                 ShowLatestOperation(operation.Id);
@@ -143,7 +143,7 @@ namespace FusePlayer
                 // lack the playlists, so recovery is required.
                 if (operation != null)
                 {
-                    if (PersistSession(immediateBackup: false, showErrorMessage: false)) _operationJournal.Fail(operation.Id, ex);
+                    if (PersistSession(flushImmediately: true)) _operationJournal.Fail(operation.Id, ex);
                     else _operationJournal.RequireRecovery(operation.Id, ex.ToString());
                 }
                 QuabenorMessageBox.Show(DialogOwnerWindow, ex.Message, "Suppression de playlists",
@@ -198,7 +198,7 @@ namespace FusePlayer
                 _smartPlaylistService.InvalidateCatalog();
                 // A failed save becomes an exception so that the catch block reapplies the before
                 // state.
-                if (!PersistSession(immediateBackup: false, showErrorMessage: false))
+                if (!PersistSession(flushImmediately: true))
                     throw new IOException("La playlist modifiée n’a pas pu être enregistrée.");
                 _operationJournal.Complete(operation.Id, true);
             }
@@ -210,7 +210,7 @@ namespace FusePlayer
                 _smartPlaylistService.InvalidateCatalog();
                 if (operation != null)
                 {
-                    if (PersistSession(immediateBackup: false, showErrorMessage: false)) _operationJournal.Fail(operation.Id, ex);
+                    if (PersistSession(flushImmediately: true)) _operationJournal.Fail(operation.Id, ex);
                     else _operationJournal.RequireRecovery(operation.Id, ex.ToString());
                 }
                 QuabenorMessageBox.Show(DialogOwnerWindow, ex.Message, "Modification de playlist", MessageBoxButton.OK, MessageBoxImage.Warning);

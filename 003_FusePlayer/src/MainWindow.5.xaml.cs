@@ -56,8 +56,8 @@ namespace FusePlayer
                         {
                             return _localAvailability.EvaluatePerson(
                                 personId,
-                                _mediaRepository.LoadPerson(personId, language)?.Person,
-                                detailCounts: true,
+                                _mediaRepository.LoadPerson(personId, language)?.Metadata,
+                                refresh: true,
                                 language: language);
                         }
                         TmdbMediaMetadata? detailMetadata = _mediaRepository.LoadForFiles([path!]).GetValueOrDefault(path!);
@@ -223,8 +223,8 @@ namespace FusePlayer
                     cancellationToken,
                     libraryKey: libraryKey!,
                     libraryName: libraryName,
-                    mediaPath: path,
-                    onKnownResult: known =>
+                    detailPath: path,
+                    knownMediaResult: known =>
                     {
                         if (_isClosing || cancellationToken.IsCancellationRequested
                             || Dispatcher.HasShutdownStarted)
@@ -314,12 +314,12 @@ namespace FusePlayer
                         // interface language.
                         TmdbPersonMetadata? loaded = _mediaRepository.LoadPerson(
                             fallback.TmdbId,
-                            FusePlayer.Services.TmdbMetadataService.ResolveLanguage(_interfaceLanguage))?.Person;
+                            FusePlayer.Services.TmdbMetadataService.ResolveLanguage(_interfaceLanguage))?.Metadata;
                         return _localAvailability.EvaluatePerson(
                             fallback.TmdbId,
                             loaded,
                             language: _interfaceLanguage,
-                            profileLocalPath: fallback.ProfileLocalPath);
+                            fallbackPortrait: fallback.ProfileLocalPath);
                     });
                 // The result is discarded if another person was selected meanwhile.
                 if (!_isClosing && generation == _localPersonAvailabilityGeneration && _libraryPersonTmdbId == fallback.TmdbId)
@@ -345,7 +345,7 @@ namespace FusePlayer
                 text.Text = label;
             if (!Equals(text.ToolTip, details))
                 text.ToolTip = details;
-            Brush color = result?.State == LocalAvailabilityState.Ok
+            Brush color = result?.State == LocalAvailabilityState.Complete
                 ? ThemeService.Brush("SuccessShade001")
                 : ThemeService.Brush("IconAccentBrush");
             if (text.Foreground != color)
@@ -409,7 +409,7 @@ namespace FusePlayer
                 LibraryIndexStore.GetLibraryKey(library),
                 library.Language);
             if (persistedValidation is not null)
-                ApplyLocalValidationView(persistedValidation, isCurrent: true);
+                ApplyLocalValidationView(persistedValidation, checking: false);
             else
                 ApplyLocalCompletionButtonState(null);
             _ = EvaluateLibraryAvailabilityAsync(library, totalFiles, generation, cancellation.Token);
@@ -454,7 +454,7 @@ namespace FusePlayer
                         LibraryIndexStore.GetLibraryKey(library),
                         library.Language);
                     if (stored is not null)
-                        ApplyLocalValidationView(stored with { LastError = ex.Message }, isCurrent: false);
+                        ApplyLocalValidationView(stored with { LastError = ex.Message }, checking: false);
                     else
                         LibraryLocalAvailabilityText.Text = LocalizationService.GetKey("Library.Availability.CheckUnavailable");
                 }
@@ -551,8 +551,7 @@ namespace FusePlayer
                         library.Name,
                         library.Language,
                         files,
-                        CancellationToken.None,
-                        includeImages: false);
+                        CancellationToken.None);
                     // The worker runs on a thread pool thread, so the summary is queued through
                     // the dispatcher.
                     if (!_isClosing && ReferenceEquals(_selectedMediaLibrary, library))
@@ -592,10 +591,11 @@ namespace FusePlayer
                     await Task.Delay(900, ApplicationStartup.Cancellation);
                     if (_isClosing || _syncActive || !ReferenceEquals(_selectedMediaLibrary, library))
                         return;
-                    var result = await completion.CompleteMediaAssociationsAsync(
+                    var result = await completion.CompleteAssociationAsync(
                         libraryKey,
                         name,
                         language,
+                        files,
                         persisted,
                         CancellationToken.None);
                     if (!_isClosing && ReferenceEquals(_selectedMediaLibrary, library))

@@ -301,7 +301,7 @@ namespace FusePlayer
             {
                 // Skipped while closing. Recency changes alone never advance the catalogue
                 // revision.
-                PersistSession(includeRecentlyAdded: true, advanceCatalogueRevision: false);
+                PersistSession();
             }
 
             // The catalogue poll passes false and queues its own home refresh after publishing.
@@ -462,7 +462,7 @@ namespace FusePlayer
                 if (library.SynchronizedFiles.RemoveAll(path => !available.Contains(path)) > 0)
                 {
                     library.SynchronizedElementCount = null;
-                    PersistSession(includeRecentlyAdded: true, advanceCatalogueRevision: false);
+                    PersistSession();
                 }
             }
 

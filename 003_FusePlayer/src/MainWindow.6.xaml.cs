@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         // exactly this value.
         revision = _libraryMediaProgress[path].UpdatedUtc.Ticks;
         _mobileHomePhoneProgressDirty = true;
-        PersistSession(silent: true, saveAnchor: false);
+        PersistSession();
         return 200;
     }
 
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
             ApplyWatchState(Snap(changed.Select(index => desired[index]).ToArray()));
             // A failed save is turned into an exception so the catch block rolls the in-memory
             // state back.
-            if (!PersistSession(silent: false, saveAnchor: false))
+            if (!PersistSession(flushImmediately: true))
                 throw new IOException("La progression n’a pas pu être enregistrée.");
             var committed = CaptureMobileOwnerWatch(selection);
             if (undoJournal is not null) _operationJournal.CompleteUndo(undoJournal);
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
             ApplyWatchState(Snap(changed.Select(index => expected[index]).ToArray()));
             // If the rollback itself cannot be saved, the journal is flagged as needing recovery
             // instead of being treated as a plain failure.
-            var restored = PersistSession(silent: false, saveAnchor: false);
+            var restored = PersistSession(flushImmediately: true);
             if (undoJournal is not null) _operationJournal.FailUndo(undoJournal, ex, !restored);
             else if (journal is not null)
             {

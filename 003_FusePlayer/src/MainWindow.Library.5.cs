@@ -640,7 +640,7 @@ public partial class MainWindow
         }
 
         // The session is saved before the view is redrawn from the new state.
-        PersistSession(animateProgress: false);
+        PersistSession();
 
         RefreshLibraryWatchStatePresentation();
     }

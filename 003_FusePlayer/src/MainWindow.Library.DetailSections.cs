@@ -112,6 +112,12 @@ public partial class MainWindow
         await SelectLibraryGenreAsync(genre);
     }
 
+    private Task<TmdbMediaSummary?> GetTmdbMovieDetailsByIdAsync(int tmdbId) =>
+        _tmdbMetadataService.LoadMediaSummaryAsync(tmdbId, "movie", _selectedMediaLibrary?.Language);
+
+    private Task<TmdbMediaSummary?> GetTmdbSeriesDetailsByIdAsync(int tmdbId) =>
+        _tmdbMetadataService.LoadMediaSummaryAsync(tmdbId, "tv", _selectedMediaLibrary?.Language);
+
     /// <summary>
     /// "owned" keeps titles found in a library, "movie" and "tv" keep that kind; any other value is
     /// a department ("Acting", "Directing"…) the person worked in on that title.

@@ -119,6 +119,22 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Opens the duplicate assistant on the given group. Opened from the health centre, that
+    /// window comes back in front when the assistant closes.
+    /// </summary>
+    private void OpenDuplicateAssistant(string groupId, bool returnToHealth)
+    {
+        var dialog = new DuplicateAssistantDialog(
+            new DuplicateAssistantService(_mediaRepository, _backgroundTaskScheduler),
+            _mediaLibraries.Select(CloneMediaLibrary).ToArray(),
+            groupId);
+        dialog.Loaded += (_, _) => BringAuxiliaryDialogAboveVideo(dialog);
+        ShowModalDialog(() => SecondaryWindowService.ShowDialog(dialog, this));
+        if (returnToHealth && _healthCenterDialog is { IsVisible: true } health)
+            SecondaryWindowService.EnsureInFront(health);
+    }
+
+    /// <summary>
     /// Has QuabenorLibrary write the edited records (--apply-media-edit) and rebuild their
     /// thumbnails. True only when the worker answered RESULT APPLIED and exited with 0; its
     /// progress lines show in the library status.

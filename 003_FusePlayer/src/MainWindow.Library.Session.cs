@@ -105,6 +105,7 @@ public partial class MainWindow
         session.RepeatPlaylist = _repeatPlaylist;
         session.KeepLibraryHardDrivesActive = _keepLibraryHardDrivesActive;
         session.AdaptiveAudioModeEnabled = _adaptiveAudioModeEnabled;
+        session.AutoHideCursor = _autoHideCursor;
         session.CursorAutoHideDelayMilliseconds = _cursorAutoHideDelayMilliseconds;
         session.InterfaceLanguage = _interfaceLanguage;
         session.DisableToolTips = _disableToolTips;

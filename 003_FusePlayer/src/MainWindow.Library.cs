@@ -22,7 +22,7 @@ public partial class MainWindow
         }
         var group = string.IsNullOrWhiteSpace(anchor) ? null :
             GetLibrarySeriesDisplayGroupKey(anchor, metadataByFile.GetValueOrDefault(anchor),
-                library: library);
+                true, library);
         var organizationKey = library == null || anchor == null ? null :
             SeriesOrganizationKey(anchor, metadataByFile.GetValueOrDefault(anchor), library);
         var organizationActive = organizationKey != null && SeriesOrganizationStore.Get(organizationKey) != null;
@@ -41,7 +41,7 @@ public partial class MainWindow
                 ? SeriesOrganizationKey(path, metadataByFile.GetValueOrDefault(path), library) == organizationKey
                 : group != null
                 ? string.Equals(GetLibrarySeriesDisplayGroupKey(path, metadataByFile.GetValueOrDefault(path),
-                    library: library), group, StringComparison.OrdinalIgnoreCase)
+                    true, library), group, StringComparison.OrdinalIgnoreCase)
                 : metadataByFile.TryGetValue(path, out var metadata) && GetSeriesTmdbId(metadata) == seriesId)
             .ToArray(), metadataByFile, library, group);
         // The cache is capped at 32 entries and evicts the oldest first.
@@ -367,7 +367,7 @@ public partial class MainWindow
         // Without a representative file, the default state is returned, which is neither hidden
         // nor on the watch list.
         if (representative == null) return default;
-        var library = FindOwningMediaLibrary(representative);
+        var library = FindOwningMediaLibrary(representative, null);
         var metadata = GetLibraryCardMetadata(representative, library);
         var kind = File.Exists(path) && metadata?.EpisodeNumber is >= 0
             ? LibrarySelectionKind.Episode

@@ -112,7 +112,7 @@ public partial class MainWindow
             // leaves the previous fingerprint unchanged.
             if (!foundMedia && allSourcesAvailable && GetKnownLibraryHomeMediaCount() == 0)
             {
-                _libraryHomeVerifiedEmptyConfigurationFingerprint = GetLibraryHomeConfigurationFingerprint(includeActivity: true);
+                _libraryHomeVerifiedEmptyConfigurationFingerprint = GetLibraryHomeConfigurationFingerprint(includeSections: true);
             }
             else if (foundMedia)
             {
@@ -244,7 +244,7 @@ public partial class MainWindow
         }
         _homeAllKnownMediaHidden = knownMedia > 0 && liveMedia.Count == 0;
         _homePreparedLiveSources = liveMedia.ToArray();
-        UpdateLibraryHomeProgressFingerprints(liveMedia, anchorToCurrentWallClock: true);
+        UpdateLibraryHomeProgressFingerprints(liveMedia, replaceAll: true);
 
         foreach (HomeSectionSettings section in _homeSections.Where(item => item.Enabled))
         {

@@ -188,7 +188,7 @@ public partial class MainWindow
                 UpdateLibraryPersonDetails(cached.Value.Person, generation);
                 // A complete cache entry ends the load with no network call. An incomplete one is
                 // shown at once and then replaced by the remote result below.
-                if (cached.Value.Complete)
+                if (cached.Value.HasCacheHit)
                 {
                     return;
                 }
@@ -242,7 +242,7 @@ public partial class MainWindow
         var unavailable = LocalizationService.Get("Non renseigné");
         // Formatted in the current culture. For example, 5 March 1970 reads "5 mars 1970" under a
         // French culture.
-        var birthday = person.Birthday?.ToString("d MMMM yyyy", LocalizationService.CurrentCulture) ?? unavailable;
+        var birthday = (DateTime.TryParse(person.Birthday, System.Globalization.CultureInfo.InvariantCulture, out var born) ? born.ToString("d MMMM yyyy", LocalizationService.CurrentCulture) : null) ?? unavailable;
         var birthplace = string.IsNullOrWhiteSpace(person.PlaceOfBirth) ? unavailable : person.PlaceOfBirth.Trim();
         var gender = LocalizeLibraryPersonGender(person.Gender, unavailable);
         var department = LocalizeLibraryPersonDepartment(person.KnownForDepartment, unavailable);

@@ -505,7 +505,7 @@ public partial class MainWindow
             metadataByFile[entry.Key] = entry.Value;
         }
 
-        var resolvedMap = BuildOwnedTmdbMediaMap(librarySnapshots, metadataByFile, movieTitles, seriesTitles);
+        var resolvedMap = BuildOwnedTmdbMediaMap(librarySnapshots, metadataByFile);
         // Re-checked before publishing, because building the map may take time and the page may
         // have changed meanwhile.
         if (generation != _libraryPersonOwnedMediaGeneration

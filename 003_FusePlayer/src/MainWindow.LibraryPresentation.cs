@@ -554,7 +554,7 @@ public partial class MainWindow
             return false;
         var previous = _pendingLibrarySynchronization;
         _pendingLibrarySynchronization = ClonePendingLibrarySynchronization(_activeManualLibrarySynchronization);
-        if (PersistSession(preserveSynchronization: false, clearManualSynchronization: false))
+        if (PersistSession(flushImmediately: true))
             return true;
         _pendingLibrarySynchronization = previous;
         return false;
@@ -567,7 +567,7 @@ public partial class MainWindow
             return;
         _activeManualLibrarySynchronization = null;
         _pendingLibrarySynchronization = null;
-        PersistSession(preserveSynchronization: false, clearManualSynchronization: false);
+        PersistSession();
     }
 
     /// <summary>
@@ -688,7 +688,7 @@ public partial class MainWindow
                 var previousActive = _activeManualLibrarySynchronization;
                 _activeManualLibrarySynchronization = null;
                 _pendingLibrarySynchronization = null;
-                if (!PersistSession(preserveSynchronization: false, clearManualSynchronization: false))
+                if (!PersistSession(flushImmediately: true))
                 {
                     _pendingLibrarySynchronization = pending;
                     _activeManualLibrarySynchronization = previousActive;

@@ -372,10 +372,9 @@ public partial class MainWindow
         {
             await SynchronizeSingleMediaLibraryAsync(
                 library,
-                notifyCompletion: false,
-                onlyFiles: files,
-                replaceMissingFileMetadataAfterRepair: false,
-                forceMetadataRefresh: false).ConfigureAwait(true);
+                reportFinalState: false,
+                filePaths: files,
+                replaceMetadata: false).ConfigureAwait(true);
         }
         finally
         {
@@ -625,7 +624,7 @@ public partial class MainWindow
         var ancestors = relativeDirectories.Length > 1 ? relativeDirectories[..^1] : [];
         var seasonDirectoryIndex = Array.FindIndex(
             ancestors,
-            static directory => TryParseSeriesSeasonDirectoryName(directory, out _));
+            directory => TryParseSeriesSeasonDirectoryName(directory, out _));
         // A file directly under the root has no folder to name it, so the title before an SxxEyy
         // marker is used. "Show Name - S01E02.mkv" gives "Show Name".
         if (seasonDirectoryIndex < 0 && ancestors.Length == 0)

@@ -65,7 +65,7 @@ public partial class MainWindow
             if (edition) _mediaRepository.SetMovieVersionEdition(version.Path, input.Text);
             else _mediaRepository.SetMovieVersionLabel(version.Path, input.Text);
             // A repository error skips this refresh and ends in the warning box instead.
-            if (_libraryDetailMediaPath is { } path) RefreshLibraryMovieVersionSelector(path);
+            if (_libraryDetailMediaPath is { } path) RefreshLibraryMovieVersionSelector(path, false);
         }
         catch (Exception error) { QuabenorMessageBox.Show(DialogOwnerWindow, error.Message, LocalizationService.GetKey("MediaDetail.MovieVersions.Title"), MessageBoxButton.OK, MessageBoxImage.Warning); }
     }
@@ -93,14 +93,14 @@ public partial class MainWindow
             // A same-work group with two fresh random ids, pairing the reference version with the
             // chosen file. The same instance drives both the preview and the write, so what the
             // user confirms is what gets grouped.
-            var group = new DuplicateGroup(Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"), DuplicateKind.SameWork, DuplicateConfidence.Possible, "Rattachement manuel", "Choix explicite de l’utilisateur", "", [new DuplicateMediaItem(reference.MediaId, reference.Path), new DuplicateMediaItem(candidateId, dialog.FileName)], "");
+            var group = new DuplicateGroup(Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"), DuplicateKind.SameWork, DuplicateConfidence.Possible, "Rattachement manuel", "Choix explicite de l’utilisateur", "", [new DuplicateMediaItem(reference.MediaId, reference.Path, Path.GetFileNameWithoutExtension(reference.Path), "", 0, "movie", -1, true, []), new DuplicateMediaItem(candidateId, dialog.FileName, Path.GetFileNameWithoutExtension(dialog.FileName), "", 0, "movie", -1, true, [])], "");
             var preview = _mediaRepository.BuildMovieVersionGroupingPreview(group);
             if (SecondaryWindowService.ShowDialog(new ConfirmCloseDialog(LocalizationService.GetKey("MediaDetail.MovieVersions.AttachTitle"), LocalizationService.GetKey("MediaDetail.MovieVersions.AttachQuestion"), preview, LocalizationService.GetKey("MediaDetail.MovieVersions.AttachAction"), false, false, true, false), this) != true) return;
             // The backup comes only after confirmation and before the write, and its manifest id
             // goes with the change. If the backup throws, grouping never runs.
             var backup = await new QuabenorBackupService().CreateAsync(QuabenorBackupKind.PreOperation, "Rattachement d’une version de film");
             _mediaRepository.GroupMovieVersions(group, backup.Manifest.Id);
-            if (_libraryDetailMediaPath is { } path) RefreshLibraryMovieVersionSelector(path);
+            if (_libraryDetailMediaPath is { } path) RefreshLibraryMovieVersionSelector(path, false);
         }
         catch (Exception error) { QuabenorMessageBox.Show(DialogOwnerWindow, error.Message, LocalizationService.GetKey("MediaDetail.MovieVersions.AttachFailed"), MessageBoxButton.OK, MessageBoxImage.Warning); }
     }
@@ -113,7 +113,7 @@ public partial class MainWindow
             // If the backup fails, the exception is caught here and the version stays attached.
             var backup = await new QuabenorBackupService().CreateAsync(QuabenorBackupKind.PreOperation, "Détachement d’une version de film");
             _mediaRepository.DetachMovieVersion(version.Path, backup.Manifest.Id);
-            if (_libraryDetailMediaPath is { } path) RefreshLibraryMovieVersionSelector(path);
+            if (_libraryDetailMediaPath is { } path) RefreshLibraryMovieVersionSelector(path, false);
         }
         catch (Exception error) { QuabenorMessageBox.Show(DialogOwnerWindow, error.Message, LocalizationService.GetKey("MediaDetail.MovieVersions.DetachFailed"), MessageBoxButton.OK, MessageBoxImage.Warning); }
     }

@@ -51,7 +51,7 @@ public partial class MainWindow
         if (!pending.AllLibraries && library == null)
         {
             _pendingLibrarySynchronization = null;
-            PersistSession(suspend: false);
+            PersistSession();
             return;
         }
 
@@ -321,7 +321,7 @@ public partial class MainWindow
         // decides.
         _activeManualLibrarySynchronization = CreatePendingAllLibrariesSynchronization();
         _pendingLibrarySynchronization = ClonePendingLibrarySynchronization(_activeManualLibrarySynchronization);
-        PersistSession(suspend: false);
+        PersistSession();
         using var synchronizationCancellation = new CancellationTokenSource();
         _tmdbSynchronizationCancellation = synchronizationCancellation;
         _tmdbSynchronizationCancellationFile = null;
@@ -459,7 +459,7 @@ public partial class MainWindow
                 libraryTask.Complete();
                 activeLibraryTask = null;
             }
-            PersistSession(suspend: false);
+            PersistSession();
             foreach (var changedLibrary in libraries)
             {
                 _libraryElementCounts.Remove(changedLibrary);
@@ -651,7 +651,7 @@ public partial class MainWindow
             // settings. A failed save aborts the backup.
             if (!_safeMode.IsSafeMode || _safeModeSettingsApproved)
             {
-                if (!PersistSession(suspend: false))
+                if (!PersistSession(flushImmediately: true))
                 {
                     throw new IOException("La session courante n’a pas pu être enregistrée.");
                 }

@@ -510,7 +510,7 @@ public partial class MainWindow
             _localAvailability.Invalidate();
             if (!_isClosing)
             {
-                await RefreshOpenLocalAvailabilityAsync(force: true);
+                await RefreshOpenLocalAvailabilityAsync(forceApply: true);
                 RefreshVisibleLocalAvailability();
             }
         }
@@ -520,7 +520,7 @@ public partial class MainWindow
     {
         if (_isClosing) return;
         if (_localAvailabilityDetailsDialog is not null)
-            _ = RefreshOpenLocalAvailabilityAsync(force: false);
+            _ = RefreshOpenLocalAvailabilityAsync(forceApply: false);
         _smartPlaylistService.InvalidateAvailability(_customPlaylists);
         if (_isLibraryPlaylistsVisible)
         {

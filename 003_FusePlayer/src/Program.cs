@@ -324,7 +324,7 @@ public partial class MainWindow
             mutate();
             // The session must be saved before the after-state is recorded and the entry
             // completed. A failed save throws so the catch block rolls the change back.
-            if (!PersistSession(forceWrite: false, captureMonitorLayout: false))
+            if (!PersistSession(flushImmediately: true))
                 throw new IOException("La progression n’a pas pu être enregistrée.");
             _operationJournal.UpdateAfter(operation.Id, CaptureWatchState(paths));
             _operationJournal.Complete(operation.Id, true);
@@ -343,7 +343,7 @@ public partial class MainWindow
                 ApplyWatchState(before);
                 if (operation is not null)
                 {
-                    if (PersistSession(forceWrite: false, captureMonitorLayout: false))
+                    if (PersistSession(flushImmediately: true))
                         _operationJournal.Fail(operation.Id, ex);
                     else
                         _operationJournal.RequireRecovery(operation.Id, ex.ToString());
@@ -465,7 +465,7 @@ public partial class MainWindow
         {
             if (libraryOverride is null || ReferenceEquals(libraryOverride, _selectedMediaLibrary))
                 RenderFilteredLibraryItems(work is null ? targetPaths : null, refreshTypeChips: true);
-            PersistSession(captureMonitorLayout: false);
+            PersistSession();
             QueueLibraryHomeSectionsRefresh();
         }
     }

@@ -51,3 +51,37 @@ public sealed partial class TmdbMetadataService
         return (text, detailed);
     }
 }
+
+public sealed partial class TmdbMetadataService
+{
+    /// <summary>
+    /// The title and year of one movie ("movie") or series ("tv") from TMDB in the language given.
+    /// Null without a token, for an id of 0 or less, for an unknown id or when the request fails.
+    /// </summary>
+    public async Task<TmdbMediaSummary?> LoadMediaSummaryAsync(
+        int tmdbId,
+        string mediaType,
+        string? language = null,
+        CancellationToken cancellationToken = default)
+    {
+        var token = _credentials.LoadToken();
+        if (string.IsNullOrWhiteSpace(token) || tmdbId <= 0) return null;
+        var resolvedLanguage = Uri.EscapeDataString(ResolveLanguage(language));
+        try
+        {
+            if (string.Equals(mediaType, "tv", StringComparison.OrdinalIgnoreCase))
+            {
+                var series = await GetAsync<TmdbTvDetail>($"tv/{tmdbId}?language={resolvedLanguage}", token, cancellationToken, allowMissing: true);
+                return series is null ? null : new TmdbMediaSummary(tmdbId, "tv", series.Name ?? series.OriginalName ?? string.Empty, Year(series.FirstAirDate));
+            }
+            var movie = await GetAsync<TmdbMovieDetail>($"movie/{tmdbId}?language={resolvedLanguage}", token, cancellationToken, allowMissing: true);
+            return movie is null ? null : new TmdbMediaSummary(tmdbId, "movie", movie.Title ?? movie.OriginalTitle, Year(movie.ReleaseDate));
+        }
+        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException)
+        {
+            return null;
+        }
+
+        static string Year(string? date) => date is { Length: >= 4 } ? date[..4] : string.Empty;
+    }
+}

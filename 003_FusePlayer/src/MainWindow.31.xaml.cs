@@ -377,7 +377,7 @@ public partial class MainWindow
                 {
                     _deferredCastCardRefresh = updatedDetail; _deferredDetailRefreshPath = _libraryDetailMediaPath; _deferredDetailRefreshMetadata = merged; _hasPendingMenuUpdate = updatedDetail; FusePlayer.Services.UiPerformanceTrace.Event("SERIES_CAST_UPDATE_DEFERRED", "visible=false reason=active_menu"); return;
                 }
-                ShowLibraryMediaDetails(detailPath, merged, MediaPaths.IsSamePath(detailPath, sourcePath), updatedDetail);
+                ShowLibraryMediaDetails(detailPath, merged);
             });
         }
         catch (Exception ex)

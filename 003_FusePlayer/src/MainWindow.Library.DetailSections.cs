@@ -8,6 +8,10 @@ namespace FusePlayer;
 
 public partial class MainWindow
 {
+    // state
+    private readonly Dictionary<string, TmdbMediaMetadata> _allMediaMetadataByFile = new(StringComparer.OrdinalIgnoreCase);
+    private bool _hasPendingMenuUpdate;
+
     /// <summary>
     /// TMDB reads for the library pages go through the window's metadata service.
     /// </summary>

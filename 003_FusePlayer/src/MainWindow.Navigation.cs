@@ -71,10 +71,9 @@ public partial class MainWindow
         {
             // Copy first: Path is settable, so assigning it on item would also change the saved
             // state's selection.
-            var selection = item with { };
-            selection.Path = string.IsNullOrEmpty(item.MediaId)
+            var selection = item with { Path = string.IsNullOrEmpty(item.MediaId)
                 ? item.Path
-                : owner._mediaRepository.FindPath(item.MediaId) ?? "";
+                : owner._mediaRepository.FindPath(item.MediaId) ?? "" };
             return selection;
         }
     }

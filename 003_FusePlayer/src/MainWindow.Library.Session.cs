@@ -1,4 +1,3 @@
-using System.Windows.Threading;
 using FusePlayer.Models;
 using FusePlayer.Services;
 
@@ -6,46 +5,15 @@ namespace FusePlayer;
 
 public partial class MainWindow
 {
-    // state
-    private bool _sessionSavePending;
-    private bool _sessionSaveBackupPending;
-
     /// <summary>
-    /// Saves the libraries, playlists, progress and player settings the window holds. Without
-    /// flushImmediately the write is queued at background priority and merged with the other
-    /// requests of the same moment (one of them asking for a backup is enough); while closing it is
-    /// always written at once. Returns false when the write was refused or failed, true when it was
-    /// done or queued.
+    /// Writes the libraries and settings the window holds to the session file now (with the
+    /// previous file kept as backup when asked) and returns whether that worked. The progress and
+    /// playlist rows go to the catalogue too: at once with flushImmediately, otherwise in the
+    /// background from a copy taken now. Nothing is written before the start is complete, during or
+    /// after a backup restoration, or in safe mode without approved settings.
     /// </summary>
     private bool PersistSession(bool createBackup = false, bool flushImmediately = false)
     {
-        _sessionSaveBackupPending |= createBackup;
-        if (flushImmediately || _isClosing)
-        {
-            _sessionSavePending = false;
-            return WritePendingSession();
-        }
-        if (_sessionSavePending) return true;
-        _sessionSavePending = true;
-        Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
-        {
-            if (!_sessionSavePending) return;
-            _sessionSavePending = false;
-            WritePendingSession();
-        }));
-        return true;
-    }
-
-    /// <summary>
-    /// Nothing is written before the start is complete, during or after a backup restoration, or in
-    /// safe mode without approved settings. The interface presentation (theme, menus, quick actions,
-    /// text disclosure, history retention, media information) has its own atomic save and is left
-    /// as stored, so unsaved drafts never reach the disk through here.
-    /// </summary>
-    private bool WritePendingSession()
-    {
-        var createBackup = _sessionSaveBackupPending;
-        _sessionSaveBackupPending = false;
         lock (_sessionSaveLock)
         {
             if (!_applicationStartupReady ||
@@ -55,13 +23,35 @@ public partial class MainWindow
                 return false;
             var session = _sessionStore.Load();
             CaptureSessionState(session);
-            var mediaStateSaved = _mediaRepository.SaveSessionMediaState(session);
+            var mediaStateSaved = true;
+            if (flushImmediately)
+                mediaStateSaved = _mediaRepository.SaveSessionMediaState(session);
+            else
+                QueueSessionMediaStateSave(session);
             var saved = _sessionStore.Save(session, createBackup);
             if (saved) Interlocked.Increment(ref _sessionSynchronousSaveGeneration);
             if (!saved || !mediaStateSaved)
                 UiPerformanceTrace.Event("SESSION_SAVE_FAILED", $"session={saved} media_state={mediaStateSaved}");
             return saved && mediaStateSaved;
         }
+    }
+
+    /// <summary>
+    /// The catalogue keeps only the rows that changed since its last write, so queued saves of
+    /// successive copies stay cheap and the last one leaves the latest state.
+    /// </summary>
+    private void QueueSessionMediaStateSave(PlayerSession session)
+    {
+        var snapshot = new PlayerSession
+        {
+            LibraryMediaProgress = session.LibraryMediaProgress,
+            CustomPlaylists = session.CustomPlaylists
+        };
+        _ = RunScheduled(() =>
+        {
+            if (!_mediaRepository.SaveSessionMediaState(snapshot))
+                UiPerformanceTrace.Event("SESSION_MEDIA_STATE_SAVE_FAILED", string.Empty);
+        }, BackgroundResource.Sql, BackgroundWorkPriority.Interaction);
     }
 
     private void CaptureSessionState(PlayerSession session)
@@ -130,6 +120,12 @@ public partial class MainWindow
         session.PreferredSubtitleProfile = _preferredSubtitleProfile;
         session.DisableSubtitlesByDefault = _disableSubtitlesByDefault;
         session.StatisticsView = _statisticsViewSettings;
+        session.Theme = _themeSettings;
+        session.TextDisclosure = _textDisclosureSettings;
+        session.ContextMenus = _contextMenus.Snapshot;
+        session.CardQuickActions = _cardQuickActions;
+        session.NavigationHistoryRetentionDays = _navigationHistoryRetentionDays;
+        session.ShowAdditionalMediaInformation = _showAdditionalMediaInformation;
         session.DisplayFilterOptions = _displayFilterOptions;
         session.LibrarySortOptions = _librarySortOptions;
         session.PlaylistSortOptions = _playlistSortOptions;

@@ -593,13 +593,13 @@ public partial class MainWindow
         {
             // GetMonitorInfo requires Size to be set before the call. If the call fails, the
             // monitor counts as not primary.
-            MonitorInfoExW monitorInfo = new() { Size = (uint)Marshal.SizeOf<MonitorInfoExW>() };
+            MonitorInfoEx monitorInfo = new() { Size = (uint)Marshal.SizeOf<MonitorInfoEx>() };
             bool isPrimary = GetMonitorInfo(monitor, ref monitorInfo) && (monitorInfo.Flags & MonitorInfoPrimary) != 0;
-            string? gdiName = string.IsNullOrWhiteSpace(monitorInfo.DeviceName) ? null : monitorInfo.DeviceName.Trim();
+            string? gdiName = string.IsNullOrWhiteSpace(monitorInfo.Device) ? null : monitorInfo.Device.Trim();
             // A monitor with no device name is identified by its handle in hex. Monitors are
             // sorted by id, and this order sets the "Écran N" numbering.
             string id = !string.IsNullOrWhiteSpace(gdiName) ? gdiName : $"0x{monitor.ToInt64():X}";
-            monitors.Add(new VideoMonitorInfo(monitor, id, gdiName, rect, monitorInfo.WorkArea, isPrimary));
+            monitors.Add(new VideoMonitorInfo(id, rect, monitorInfo.WorkArea, isPrimary));
             return true;
         };
 

@@ -382,6 +382,12 @@ public sealed class MpvPlayer : IDisposable
     /// <summary>Zoom as mpv's video-zoom: a base-2 logarithm (1 is twice the size).</summary>
     public bool SetVideoZoom(double zoom) => SetDouble("video-zoom", zoom);
 
+    /// <summary>Playback speed, 1 being normal speed.</summary>
+    public bool SetSpeed(double speed) => SetDouble("speed", speed);
+
+    /// <summary>Writes the current video frame, without subtitles or OSD, to an image file.</summary>
+    public bool TakeScreenshot(string path) => Command("screenshot-to-file", path, "video") >= 0;
+
     /// <summary>
     /// Picks the video output from the app setting: auto, d3d11, d3d9 (through ANGLE), opengl or
     /// software (no hardware decoding).

@@ -759,6 +759,24 @@ public sealed class MpvPlayer : IDisposable
         }
     }
 
+    /// <summary>The outputs mpv can play to, "auto" first as mpv lists it.</summary>
+    public AudioDeviceDescription[] AudioDeviceDescriptions()
+    {
+        var list = GetString("audio-device-list");
+        if (string.IsNullOrEmpty(list))
+        {
+            return [];
+        }
+
+        using var document = JsonDocument.Parse(list);
+        return document.RootElement.EnumerateArray()
+            .Select(device => new AudioDeviceDescription(
+                device.TryGetProperty("name", out var name) ? name.GetString() ?? string.Empty : string.Empty,
+                device.TryGetProperty("description", out var description) ? description.GetString() ?? string.Empty : string.Empty))
+            .Where(device => device.Name.Length > 0)
+            .ToArray();
+    }
+
     private IEnumerable<string> ReadAudioDeviceNames()
     {
         var list = GetString("audio-device-list");

@@ -15,6 +15,9 @@ public enum PlaybackState
 /// <summary>An audio or subtitle track; Id -1 is the entry that turns the kind off.</summary>
 public sealed record TrackDescription(int Id, string Name);
 
+/// <summary>An audio output from mpv's audio-device-list: its mpv name and readable description.</summary>
+public sealed record AudioDeviceDescription(string Name, string Description);
+
 /// <summary>Chapter start and length in milliseconds.</summary>
 public sealed record ChapterDescription(long TimeOffset, long Duration, string? Name);
 

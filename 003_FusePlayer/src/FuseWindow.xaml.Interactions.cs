@@ -281,7 +281,7 @@ public partial class MainWindow
             return false;
         }
 
-        PlayAt(prevIndex, startPlayback: true, startPosition: 0, reason: "manual_previous");
+        PlayAt(prevIndex, startPlayback: true, explicitResumePositionMs: 0, configuredStartSource: "manual_previous");
         return true;
     }
 
@@ -315,7 +315,7 @@ public partial class MainWindow
             // The current episode is evaluated against the target location before PlayAt replaces
             // the current media.
             MaybeMarkCurrentEpisodeWatchedOnNextEpisode(Playlist[nextIndex].Location);
-            PlayAt(nextIndex, startPlayback: true, startPosition: 0, reason: "manual_next");
+            PlayAt(nextIndex, startPlayback: true, explicitResumePositionMs: 0, configuredStartSource: "manual_next");
             return true;
         }
 

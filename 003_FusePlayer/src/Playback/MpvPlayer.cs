@@ -233,9 +233,16 @@ public sealed class MpvPlayer : IDisposable
     /// Replaces whatever plays with media. The file opens asynchronously: State is Opening until
     /// mpv has loaded it and started playback (its first PLAYBACK_RESTART); a file that cannot be opened raises EncounteredError.
     /// </summary>
-    public void Play(MpvMedia media, bool startPaused = false)
+    public void Play(MpvMedia media, bool startPaused = false) => Play(media, startPaused, 0);
+
+    /// <summary>As Play, starting at startMilliseconds (0 or less: from the beginning).</summary>
+    public void Play(MpvMedia media, bool startPaused, long startMilliseconds)
     {
         Check(MpvNative.mpv_set_property_string(Handle, "pause", startPaused ? "yes" : "no"), "pause");
+        // "start" applies to every later file, so it is set (or cleared) for each one.
+        Check(MpvNative.mpv_set_property_string(Handle, "start", startMilliseconds > 0
+            ? (startMilliseconds / 1000.0).ToString("0.###", CultureInfo.InvariantCulture)
+            : "none"), "start");
         media.Player = this;
         lock (_gate)
         {

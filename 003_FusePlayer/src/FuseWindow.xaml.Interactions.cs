@@ -487,7 +487,7 @@ public partial class MainWindow
         }
         else
         {
-            EnterLibraryHome(false, resetScroll: false);
+            EnterLibraryHome(false, false);
         }
     }
 
@@ -501,7 +501,7 @@ public partial class MainWindow
             && LibraryFolderItemsPanel.Items.Count > 0;
         if (!_isLibraryHomeVisible)
         {
-            EnterLibraryHome(libraryStillLoaded, resetScroll: false);
+            EnterLibraryHome(libraryStillLoaded, false);
         }
 
         if (library is null || !_mediaLibraries.Contains(library))

@@ -189,7 +189,7 @@ public partial class MainWindow
         var displayGroup = GetLibrarySeriesDisplayGroupKey(
             path,
             metadata,
-            treatNoSeasonAsMovie: true,
+            seriesContext: true,
             library);
         if (string.IsNullOrWhiteSpace(displayGroup)
             || !index.ByDisplayGroup.TryGetValue(displayGroup, out var episodePaths)
@@ -219,7 +219,7 @@ public partial class MainWindow
         var groupKey = GetLibrarySeriesDisplayGroupKey(
             path,
             metadata,
-            treatNoSeasonAsMovie: true,
+            seriesContext: true,
             library);
         if (string.IsNullOrWhiteSpace(groupKey))
             return new[] { path };
@@ -238,7 +238,7 @@ public partial class MainWindow
             {
                 metadataByFile.TryGetValue(candidate, out var candidateMetadata);
                 return string.Equals(
-                    GetLibrarySeriesDisplayGroupKey(candidate, candidateMetadata, treatNoSeasonAsMovie: true, library),
+                    GetLibrarySeriesDisplayGroupKey(candidate, candidateMetadata, seriesContext: true, library),
                     groupKey,
                     StringComparison.OrdinalIgnoreCase);
             })

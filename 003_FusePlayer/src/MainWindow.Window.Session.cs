@@ -1,0 +1,116 @@
+using System.Windows;
+using FusePlayer.Models;
+using FusePlayer.Services;
+
+namespace FusePlayer;
+
+// Window: per-media playback choices, the banner of the latest journaled operation, and
+// presentations kept in step with repository changes.
+public partial class MainWindow
+{
+    // state
+    private Dictionary<string, MediaPlaybackPreferenceData> _mediaPlaybackPreferences = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Remembers the tracks, delays and framing of the playing media, when the user asked for
+    /// media settings to be remembered. The session saves the table.
+    /// </summary>
+    private void SaveCurrentMediaPlaybackPreferences()
+    {
+        if (!_rememberMediaSettings || _currentMedia is not { } media)
+        {
+            return;
+        }
+
+        _mediaPlaybackPreferences[media.Location] = new MediaPlaybackPreferenceData
+        {
+            AudioTrack = _mediaPlayer.AudioTrack,
+            SubtitleTrack = _mediaPlayer.Spu,
+            VideoSyncMilliseconds = _videoSyncMilliseconds,
+            AudioSyncMilliseconds = _audioSyncMilliseconds,
+            SubtitleSyncMilliseconds = _subtitleSyncMilliseconds,
+            VideoZoom = _videoZoom,
+            VideoPanX = _videoPanX,
+            VideoPanY = _videoPanY,
+            SavedUtc = DateTime.UtcNow
+        };
+    }
+
+    /// <summary>Shows the banner for a finished operation, with Undo when the journal allows it.</summary>
+    private void ShowLatestOperation(string operationId)
+    {
+        if (_operationJournal.Get(operationId) is not { } entry)
+        {
+            return;
+        }
+
+        OperationBannerText.Text = OperationJournalDisplay.Description(entry);
+        OperationUndoButton.Tag = entry.Id;
+        OperationUndoButton.Content ??= LocalizationService.Get("Annuler");
+        OperationUndoButton.Visibility = entry.Undoable ? Visibility.Visible : Visibility.Collapsed;
+        OperationBanner.Visibility = Visibility.Visible;
+        _operationBannerTimer.Stop();
+        _operationBannerTimer.Interval = TimeSpan.FromSeconds(8);
+        _operationBannerTimer.Start();
+    }
+
+    /// <summary>A change to the playing file's record resolves its playback context again.</summary>
+    private void RefreshCurrentPlaybackContext(MediaRepositoryChange change)
+    {
+        if (_currentIndex < 0 || _currentIndex >= Playlist.Count)
+        {
+            return;
+        }
+
+        var item = Playlist[_currentIndex];
+        bool concernsCurrent = change.Kind is "external" or "restore"
+                               || MediaLocationsMatch(change.FilePath, item.Location)
+                               || change.Paths?.Any(path => MediaLocationsMatch(path, item.Location)) == true;
+        if (!concernsCurrent)
+        {
+            return;
+        }
+
+        item.PlaybackContext = null;
+        ResolvePlaylistPlaybackContext(item, "repository_" + change.Kind);
+        // The series (and so the skip rules) may have changed with the metadata.
+        InvalidateChapterSkipPlan();
+    }
+
+    private Task RefreshRepositoryPresentationsAsync() => RefreshLibraryMediaRepositoryAsync();
+
+    /// <summary>
+    /// The episodes of a series library grouped by display group, folder group and TMDB series,
+    /// built once per snapshot of files and metadata (compared by reference).
+    /// </summary>
+    private LibrarySeriesEpisodeIndex GetLibrarySeriesEpisodeIndex(
+        MediaLibraryData library,
+        string[] files,
+        IReadOnlyDictionary<string, TmdbMediaMetadata> metadataByFile)
+    {
+        if (_librarySeriesEpisodeIndexes.TryGetValue(library, out var cached)
+            && ReferenceEquals(cached.Files, files)
+            && ReferenceEquals(cached.Metadata, metadataByFile))
+        {
+            return cached;
+        }
+
+        static Dictionary<string, string[]> Group(IEnumerable<(string? Key, string Path)> pairs)
+            => pairs.Where(pair => !string.IsNullOrWhiteSpace(pair.Key))
+                .GroupBy(pair => pair.Key!, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(group => group.Key, group => group.Select(pair => pair.Path).ToArray(), StringComparer.OrdinalIgnoreCase);
+
+        var entries = files.Select(path => (Path: path, Metadata: metadataByFile.GetValueOrDefault(path))).ToArray();
+        var index = new LibrarySeriesEpisodeIndex(
+            files,
+            metadataByFile,
+            Group(entries.Select(entry => (GetLibrarySeriesDisplayGroupKey(entry.Path, entry.Metadata, true, library), entry.Path))),
+            Group(entries.Select(entry => (GetSeriesFolderGroupKey(entry.Path, library), entry.Path))),
+            entries.Select(entry => (Id: entry.Metadata is null ? 0 : GetSeriesTmdbId(entry.Metadata), entry.Path))
+                .Where(pair => pair.Id > 0)
+                .GroupBy(pair => pair.Id)
+                .ToDictionary(group => group.Key, group => group.Select(pair => pair.Path).ToArray()));
+        _librarySeriesEpisodeIndexes[library] = index;
+        return index;
+    }
+}

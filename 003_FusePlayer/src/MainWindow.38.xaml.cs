@@ -480,7 +480,7 @@ public partial class MainWindow
         {
             if (!_isClosing && !_isFullscreen && !_fullscreenTransitionInProgress && ReferenceEquals(_currentMedia, capturedMedia))
             {
-                ToggleFullscreen(suppressToast: true);
+                ToggleFullscreen(true);
             }
         }), DispatcherPriority.Render);
     }

@@ -68,7 +68,7 @@ namespace FusePlayer
             {
                 RestoreNormalPlaylistSortIfSmart();
                 _selectedCustomPlaylist = null;
-                ResetLibraryMediaSelection(clearViewState: true);
+                ResetLibraryMediaSelection(true);
             }
 
             RefreshLibraryPlaylistsCards();
@@ -348,7 +348,7 @@ namespace FusePlayer
                     // even when this run saves nothing.
                     _libraryHomeSnapshotPersistenceQueued = false;
                     if (_isClosing || _homeViewModel.HasPendingWatchChanges
-                        || !TryBuildLibraryHomeSections(includeContinueWatching: true, out var sections, out var complete)
+                        || !TryBuildLibraryHomeSections(true, out var sections, out var complete)
                         || !complete)
                         return;
                     // An empty result is not saved while the empty state still needs verifying, so
@@ -418,7 +418,7 @@ namespace FusePlayer
                 return _mediaRepository.GetMovieGroupKey(path);
 
             // When no series key is found, "file:" plus the path gives each file its own group.
-            return GetLibrarySeriesDisplayGroupKey(path, metadata, synchronizeStoredAssociation: true, library) ?? "file:" + path;
+            return GetLibrarySeriesDisplayGroupKey(path, metadata, true, library) ?? "file:" + path;
         }
 
         private static string GetHomeMediaTitle(MediaLibraryData library, string path, TmdbMediaMetadata? metadata)
@@ -543,7 +543,7 @@ namespace FusePlayer
             // differs from the last one that was verified empty.
             return !string.Equals(
                 _libraryHomeVerifiedEmptyConfigurationFingerprint,
-                GetLibraryHomeConfigurationFingerprint(includeContinueWatching: true),
+                GetLibraryHomeConfigurationFingerprint(true),
                 StringComparison.Ordinal);
         }
 

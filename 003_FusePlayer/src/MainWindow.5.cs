@@ -459,7 +459,7 @@ namespace FusePlayer
                     _libraryPreloadSnapshots[library] = new LibraryPreloadSnapshot(
                         files.ToArray(),
                         immediateMetadata,
-                        MetadataComplete: false);
+                        HasPersistedMetadata: false);
                     QueueLibraryHomeSectionsRefresh(
                         true,
                         "preload_index:" + library.Name);
@@ -481,7 +481,7 @@ namespace FusePlayer
                             library,
                             files,
                             BackgroundWorkPriority.Visible,
-                            preserveHomeSnapshots: true);
+                            true);
                     }
                     if (IsStartupStopping) return;
                     // Missing files are queued for synchronization only after startup is ready.
@@ -520,7 +520,7 @@ namespace FusePlayer
                     _libraryPreloadSnapshots[library] = new LibraryPreloadSnapshot(
                         files.ToArray(),
                         metadata,
-                        MetadataComplete: true);
+                        HasPersistedMetadata: true);
                     RemoveResolvedSynchronizationProblems(library, files, metadata, true);
                     QueueLibraryHomeSectionsRefresh(
                         true,
@@ -664,14 +664,14 @@ namespace FusePlayer
                 {
                     foreach (TmdbMediaMetadata item in metadata)
                     {
-                        add(item.PosterUrl, posterWidth);
-                        add(item.BackdropUrl, 1280);
-                        foreach (TmdbPerson actor in (item.Actors ?? new List<TmdbPerson>())
+                        add(item.PosterLocalPath, posterWidth);
+                        add(item.BackdropLocalPath, 1280);
+                        foreach (TmdbCastMemberMetadata actor in (item.Cast ?? new List<TmdbCastMemberMetadata>())
                             .Take(actorPreloadDepth))
-                            add(actor.ProfileUrl, 92);
+                            add(actor.ProfileLocalPath, 92);
                     }
                     foreach (TmdbSeriesSeasonMetadata season in seasons)
-                        add(season.PosterUrl, posterWidth);
+                        add(season.PosterLocalPath, posterWidth);
                     RestoreTrackerImages();
                     HeroCarouselService.ObserveArtwork(
                         requests.Select(request => request.Uri));

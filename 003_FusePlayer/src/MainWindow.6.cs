@@ -41,8 +41,8 @@ namespace FusePlayer
             // comparison.
             if (_libraryBaselineTrackingActive.TryGetValue(library, out var active) &&
                 priority < active.Priority &&
-                active.Paths.Length == files.Count &&
-                active.Paths.ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(files))
+                active.Files.Length == files.Count &&
+                active.Files.ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(files))
             {
                 return false;
             }
@@ -196,7 +196,7 @@ namespace FusePlayer
                         "library.baseline-relocate",
                         priority,
                         BackgroundResource.Disk,
-                        token => _mediaRepository.ChangeCatalogueFiles(targets, token: token),
+                        token => _mediaRepository.ChangeCatalogueFiles(targets, false, null, token: token),
                         null,
                         ApplicationStartup.Cancellation,
                         true);
@@ -235,8 +235,8 @@ namespace FusePlayer
                         library,
                         currentEntries,
                         token,
-                        includeIdentities: true,
-                        advanceCatalogueRevision: priority != BackgroundWorkPriority.Maintenance),
+                        true,
+                        priority != BackgroundWorkPriority.Maintenance),
                     token: ApplicationStartup.Cancellation);
                 _libraryRecentBaselineCache[library] = currentEntries.ToArray();
                 // Completing the first scan alone counts as a change, so the session gets
@@ -277,7 +277,7 @@ namespace FusePlayer
                             currentEntries,
                             token,
                             delta.BaselineChanged,
-                            advanceCatalogueRevision: priority != BackgroundWorkPriority.Maintenance),
+                            priority != BackgroundWorkPriority.Maintenance),
                         token: ApplicationStartup.Cancellation);
                 }
 
@@ -307,7 +307,7 @@ namespace FusePlayer
             // The catalogue poll passes false and queues its own home refresh after publishing.
             if (changed && queueHomeRefresh)
             {
-                QueueLibraryHomeSectionsRefresh(reason: "unspecified");
+                QueueLibraryHomeSectionsRefresh(source: "unspecified");
             }
 
             return changed;
@@ -403,7 +403,7 @@ namespace FusePlayer
                 // the series identity fallback.
                 if (metadata.Count == 0 && IsSeriesLibrary(library.Type))
                 {
-                    metadata = BuildImmediateLibraryMetadata(library, files, allowSeriesIdentityFallback: false);
+                    metadata = BuildImmediateLibraryMetadata(library, files);
                 }
 
                 // The revision is read again after loading. If it moved meanwhile, this snapshot
@@ -479,7 +479,7 @@ namespace FusePlayer
                     // published file tick must be able to add the new media
                     // to Recently Added even when the older recency baseline
                     // path produced no local change.
-                    QueueLibraryHomeSectionsRefresh(reason: "catalog_index");
+                    QueueLibraryHomeSectionsRefresh(source: "catalog_index");
                 }
             }
             UiPerformanceTrace.Event(
@@ -599,7 +599,7 @@ namespace FusePlayer
                 _smartPlaylistService.InvalidateCatalog();
                 if (_selectedMediaLibrary is not null)
                 {
-                    RenderFilteredLibraryItems(preserveScroll: true);
+                    RenderFilteredLibraryItems(preserveScrollPosition: true);
                 }
                 if (_libraryDetailMediaPath is not null &&
                     LibraryMediaDetailsPanel?.Visibility == Visibility.Visible)
@@ -607,14 +607,14 @@ namespace FusePlayer
                     RefreshLibraryMovieVersionSelector(
                         _libraryDetailMediaPath,
                         IsSeriesMedia(_libraryDetailMetadata, _selectedMediaLibrary),
-                        playSelection: false);
+                        selectExactPath: false);
                 }
                 if (_selectedCustomPlaylist is not null)
                 {
                     RefreshCustomPlaylistMediaCards();
                 }
-                QueueLibraryHomeSectionsRefresh(reason: "movie_versions");
-                ScheduleGlobalSearchPresentation(resetScroll: true);
+                QueueLibraryHomeSectionsRefresh(source: "movie_versions");
+                ScheduleGlobalSearchPresentation(true);
                 return;
             }
 

@@ -113,4 +113,61 @@ public partial class MainWindow
         _librarySeriesEpisodeIndexes[library] = index;
         return index;
     }
+
+    /// <summary>
+    /// Trims the prepared thumbnails to the cache profile's limit, oldest first (once, by the first
+    /// worker of a session). The newest keepRecentItems files are never removed. Returns how many
+    /// files went.
+    /// </summary>
+    private static int TrimProjectedArtworkSupport(int keepRecentItems, bool initialWorker)
+    {
+        if (!initialWorker || Interlocked.Exchange(ref _projectedArtworkTrimmed, 1) == 1)
+        {
+            return 0;
+        }
+
+        var policy = CacheProfileService.Current;
+        var directory = LibraryThumbnailStore.DirectoryPath;
+        if (policy.ProtectOwnedMediaData || !System.IO.Directory.Exists(directory))
+        {
+            return 0;
+        }
+
+        var limit = Math.Min(LibraryThumbnailStore.MaximumCacheBytes, policy.MaxCacheBytes ?? long.MaxValue);
+        int removed = 0;
+        try
+        {
+            var files = new System.IO.DirectoryInfo(directory).EnumerateFiles("*.jpg")
+                .OrderByDescending(file => file.LastWriteTimeUtc)
+                .ToArray();
+            long total = files.Sum(file => file.Length);
+            // Oldest first, sparing the newest keepRecentItems files.
+            foreach (var file in files.Skip(Math.Max(0, keepRecentItems)).Reverse())
+            {
+                if (total <= limit * 0.9)
+                {
+                    break;
+                }
+
+                long size = file.Length;
+                try
+                {
+                    file.Delete();
+                    total -= size;
+                    removed++;
+                }
+                catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+                {
+                }
+            }
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        {
+        }
+
+        return removed;
+    }
+
+    // state
+    private static int _projectedArtworkTrimmed;
 }

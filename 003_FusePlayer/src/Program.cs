@@ -315,8 +315,9 @@ public partial class MainWindow
                 : $"{paths.Count} médias marqués {(watched ? "vus" : "non vus")}",
                 paths.Count == 1 ? before[0].MediaId : "batch:" + Guid.NewGuid().ToString("N"),
                 before,
-                affectedPaths: paths,
-                isMediaMutation: true);
+                null,
+                paths,
+                true);
             _operationJournal.Start(operation.Id);
             // The mutation re-enters SetLibraryMediaWatchedState with refreshPresentation and
             // journalOperation both false. This runs the direct branch, so it can neither journal
@@ -387,14 +388,14 @@ public partial class MainWindow
             RunJournaledWatchChange(targetPaths, watched,
                 () => SetLibraryMediaWatchedState(path, watched, sourceButton, libraryOverride,
                     refreshPresentation: false, journalOperation: false),
-                refreshOverride ?? (() =>
+                refreshOverride ?? (Action)(() =>
                 {
                     if (libraryOverride is null
                         || ReferenceEquals(libraryOverride, _selectedMediaLibrary))
                     {
                         // Movie works re-render the full list. Other media pass only the changed
                         // paths.
-                        RenderFilteredLibraryItems(work is null ? targetPaths : null, refreshTypeChips: true);
+                        RenderFilteredLibraryItems(work is null ? targetPaths : null);
                     }
                     QueueLibraryHomeSectionsRefresh();
                 }));
@@ -464,7 +465,7 @@ public partial class MainWindow
         if (refreshPresentation)
         {
             if (libraryOverride is null || ReferenceEquals(libraryOverride, _selectedMediaLibrary))
-                RenderFilteredLibraryItems(work is null ? targetPaths : null, refreshTypeChips: true);
+                RenderFilteredLibraryItems(work is null ? targetPaths : null);
             PersistSession(captureMonitorLayout: false);
             QueueLibraryHomeSectionsRefresh();
         }

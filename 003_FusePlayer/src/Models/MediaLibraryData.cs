@@ -25,7 +25,7 @@ public sealed class MediaLibraryData
     public bool HideSingleSeason { get; set; }
     public bool AutoSynchronize { get; set; }
     public bool IsSynchronized { get; set; }
-    public int SynchronizedElementCount { get; set; }
+    public int? SynchronizedElementCount { get; set; }
     public List<string> SynchronizedFiles { get; set; } = [];
     public List<string> Folders { get; set; } = [];
     public List<string> Files { get; set; } = [];

@@ -170,6 +170,38 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Applies chapter descriptions read in the background. A load for an earlier media
+    /// (another generation) is dropped; an empty read of a file that has chapters is tried again
+    /// on a later tick.
+    /// </summary>
+    private void CompleteChapterMarkerLoad(int generation, long mediaLength, int chapterCount, ChapterDescription[] descriptions)
+    {
+        if (_isClosing || generation != _chapterMediaGeneration)
+        {
+            return;
+        }
+
+        _chapterMarkerLoadInProgress = false;
+        var markers = descriptions
+            .Where(description => description.TimeOffset >= 0 && (mediaLength <= 0 || description.TimeOffset < mediaLength))
+            .OrderBy(description => description.TimeOffset)
+            .Select((description, index) => new ChapterMarkerInfo(index, description.TimeOffset,
+                string.IsNullOrWhiteSpace(description.Name)
+                    ? LocalizationService.Format("Chapitre {0}", index + 1)
+                    : description.Name))
+            .ToList();
+        if (markers.Count == 0 && chapterCount > 0)
+        {
+            return;
+        }
+
+        _chapterMarkers = markers;
+        _chapterMarkersReady = true;
+        InvalidateChapterSkipPlan();
+        UpdateChapterMarkerLayout(SeekSurface.ActualWidth, mediaLength);
+    }
+
+    /// <summary>
     /// Sizes the time fields for the widest text the current duration can show, so the digits do
     /// not push the bar around while the time runs.
     /// </summary>

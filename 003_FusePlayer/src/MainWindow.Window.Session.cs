@@ -170,4 +170,7 @@ public partial class MainWindow
 
     // state
     private static int _projectedArtworkTrimmed;
+
+    /// <summary>Brings back the warmed-artwork tracker saved by earlier runs (once per run).</summary>
+    private static void RestoreTrackerImages() => HeroCarouselService.Restore();
 }

@@ -113,8 +113,8 @@ internal static class StartupArtworkWarmupGate
 }
 
 /// <summary>
-/// The artwork the library has warmed, most recent first, for the home's featured rotation to
-/// pick images that show without waiting.
+/// Tracks the artwork the library has warmed, most recent first and kept across runs, for the
+/// home's featured rotation to pick images that show without waiting.
 /// </summary>
 internal static class HeroCarouselService
 {
@@ -123,23 +123,85 @@ internal static class HeroCarouselService
     private static readonly LinkedList<string> Recent = new();
     private static readonly Dictionary<string, LinkedListNode<string>> Nodes = new(StringComparer.OrdinalIgnoreCase);
 
+    private static bool _restored;
+
+    private static string StorePath => Path.Combine(QuabenorStoragePaths.CacheRoot, "warmed-artwork.json");
+
     internal static void ObserveArtwork(IEnumerable<string> paths)
+    {
+        string[] snapshot;
+        lock (Gate)
+        {
+            Add(paths.Reverse());
+            snapshot = Recent.ToArray();
+        }
+
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(StorePath)!);
+            File.WriteAllText(StorePath, System.Text.Json.JsonSerializer.Serialize(snapshot));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Reads back, once per run, the artwork warmed in earlier runs whose files still exist, so the
+    /// tracker does not start empty.
+    /// </summary>
+    internal static void Restore()
     {
         lock (Gate)
         {
-            foreach (var path in paths.Where(path => !string.IsNullOrWhiteSpace(path)))
+            if (_restored)
             {
-                if (Nodes.Remove(path, out var node))
-                {
-                    Recent.Remove(node);
-                }
+                return;
+            }
 
-                Nodes[path] = Recent.AddFirst(path);
-                if (Recent.Count > Capacity && Recent.Last is { } oldest)
-                {
-                    Nodes.Remove(oldest.Value);
-                    Recent.RemoveLast();
-                }
+            _restored = true;
+        }
+
+        string[] saved;
+        try
+        {
+            saved = File.Exists(StorePath)
+                ? System.Text.Json.JsonSerializer.Deserialize<string[]>(File.ReadAllText(StorePath)) ?? []
+                : [];
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            saved = [];
+        }
+
+        var existing = saved.Where(File.Exists).ToArray();
+        lock (Gate)
+        {
+            // Oldest first, so the saved order (most recent first) is kept; artwork observed in
+            // this run stays ahead of it.
+            var current = Recent.ToArray();
+            Recent.Clear();
+            Nodes.Clear();
+            Add(existing.Reverse());
+            Add(current.Reverse());
+        }
+    }
+
+    // Callers hold Gate. Each path becomes the most recent.
+    private static void Add(IEnumerable<string> paths)
+    {
+        foreach (var path in paths.Where(path => !string.IsNullOrWhiteSpace(path)))
+        {
+            if (Nodes.Remove(path, out var node))
+            {
+                Recent.Remove(node);
+            }
+
+            Nodes[path] = Recent.AddFirst(path);
+            if (Recent.Count > Capacity && Recent.Last is { } oldest)
+            {
+                Nodes.Remove(oldest.Value);
+                Recent.RemoveLast();
             }
         }
     }

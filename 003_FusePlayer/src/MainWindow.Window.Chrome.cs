@@ -149,17 +149,16 @@ public partial class MainWindow
         QueueAdaptiveAudioDeviceUpdate();
     }
 
+    /// <summary>
+    /// The first Close is held back: the session is saved and the display refresh rate restored,
+    /// then the window closes for good. A close during a TMDB synchronization asks first, unless
+    /// the phone asked for it.
+    /// </summary>
     private async void Window_OnClosing(object? sender, CancelEventArgs e)
     {
         if (_isClosing)
         {
             return;
-        }
-
-        if (!_applicationStartupReady)
-        {
-            // Startup is stopped by its own path, which closes the window when it has wound down.
-            _startupCloseRequested = true;
         }
 
         if (_displayRefreshCloseInProgress)
@@ -168,17 +167,29 @@ public partial class MainWindow
             return;
         }
 
-        // The close waits once for the display refresh rate to be restored, then closes for good.
+        if (_applicationStartupReady && !_mobileCloseConfirmed && !_restartForInterfaceLanguage
+            && _tmdbSynchronizationInProgress && !AskToConfirmCloseDuringSynchronization())
+        {
+            e.Cancel = true;
+            return;
+        }
+
+        if (!_applicationStartupReady)
+        {
+            // Startup work still running sees this and stops.
+            _startupCloseRequested = true;
+        }
+
         e.Cancel = true;
         _displayRefreshCloseInProgress = true;
         try
         {
             SaveCurrentMediaPlaybackPreferences();
-            PersistSession(immediate: true);
+            PersistSession();
         }
         catch (Exception ex)
         {
-            ApplicationStartup.Diagnostic("MAIN_WINDOW_CLOSE_SAVE_FAILED", ex.Message);
+            UiPerformanceTrace.Event("MAIN_WINDOW_CLOSE_SAVE_FAILED", ex.Message);
         }
 
         try
@@ -187,7 +198,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            ApplicationStartup.Diagnostic("MAIN_WINDOW_CLOSE_DISPLAY_RESTORE_FAILED", ex.Message);
+            UiPerformanceTrace.Event("MAIN_WINDOW_CLOSE_DISPLAY_RESTORE_FAILED", ex.Message);
         }
 
         _isClosing = true;
@@ -196,6 +207,8 @@ public partial class MainWindow
         _toolBarHideTimer?.Stop();
         _cursorHideTimer?.Stop();
         _videoLayoutTimer?.Stop();
+        _seekCommitTimer?.Stop();
+        UpdateSystemPlaybackAwakeState(false);
         foreach (int id in _registeredWindowMoveHotkeys)
         {
             UnregisterHotKey(_windowHandle, id);
@@ -206,10 +219,19 @@ public partial class MainWindow
             UnhookWindowsHookEx(_windowMoveKeyboardHook);
             _windowMoveKeyboardHook = IntPtr.Zero;
         }
+        StopAudioEndpointMonitoring();
         _videoOverlayWindow?.Close();
+        _mediaPlayer?.Dispose();
         _displayRefreshCloseInProgress = false;
-        ApplicationStartup.Diagnostic("MAIN_WINDOW_CLOSING", $"restart_language={_restartForInterfaceLanguage}");
-        Close();
+        UiPerformanceTrace.Event("MAIN_WINDOW_CLOSING", $"restart_language={_restartForInterfaceLanguage}");
+        if (_restartForInterfaceLanguage && Application.Current is App app)
+        {
+            // Starts Quabenor again, in the new language, once this instance has exited.
+            app.RestartStartup(false);
+        }
+
+        // Queued: when the restore finished at once, this handler is still inside the first Close.
+        Dispatcher.BeginInvoke(new Action(Close));
     }
 
     /// <summary>The full bounds, in pixels, of the monitor that holds most of the window.</summary>

@@ -211,7 +211,7 @@ public partial class MainWindow
             CollapseToolBar();
         }
 
-        PersistSession(immediate: false);
+        PersistSession();
     }
 
     private void ShuffleButton_OnClick(object sender, RoutedEventArgs e)
@@ -221,7 +221,7 @@ public partial class MainWindow
         _shufflePlayedIndices.Clear();
         ShuffleButton.Opacity = _shufflePlayback ? 1 : 0.55;
         ShowToast(LocalizationService.Get(_shufflePlayback ? "Lecture aléatoire activée" : "Lecture aléatoire désactivée"));
-        PersistSession(immediate: false);
+        PersistSession();
     }
 
     /// <summary>Cycles: no repeat → repeat the playlist → repeat the current media → no repeat.</summary>
@@ -237,7 +237,7 @@ public partial class MainWindow
         RepeatButton.Opacity = _repeatPlaylist || _repeatPlayback ? 1 : 0.55;
         ShowToast(LocalizationService.Get(_repeatPlayback ? "Répéter le média en cours"
             : _repeatPlaylist ? "Répéter la liste de lecture" : "Répétition désactivée"));
-        PersistSession(immediate: false);
+        PersistSession();
     }
 
     /// <summary>Next speed step, back to the slowest after the fastest.</summary>

@@ -47,13 +47,14 @@ public partial class MainWindow
                 break;
             }
             case WmEnterSizeMove:
+                // Also sent for a move; the bars are hidden only once sizing messages arrive.
                 _isLiveWindowResize = true;
                 CaptureLiveResizeMetrics();
                 CaptureLiveResizeVideoWindows();
                 GetWindowRect(window, out _lastNativeSizingBounds);
-                HidePlaybackBarsForResize();
                 break;
             case WmSizing when _isLiveWindowResize:
+                HidePlaybackBarsForResize();
                 PrepareLiveVideoForSizing(lParam);
                 break;
             case WmExitSizeMove:

@@ -190,7 +190,7 @@ public partial class MainWindow
         var itemsRevision = Convert.ToHexStringLower(identity.GetCurrentHash());
         // GetCurrentHash does not reset, so the full revision covers the item list plus index,
         // playback id and play modes, while itemsRevision covers only ids and paths.
-        identity.AppendData(Encoding.UTF8.GetBytes($"{_currentIndex}|{playback.PlaybackId}|{_shufflePlayback}|{_repeatPlaylist}|{_librarySeriesContinuousPlayback}"));
+        identity.AppendData(Encoding.UTF8.GetBytes($"{_currentIndex}|{playback?.PlaybackId}|{_shufflePlayback}|{_repeatPlaylist}|{_librarySeriesContinuousPlayback}"));
         return new MobileQueueSnapshot(Convert.ToHexStringLower(identity.GetHashAndReset()), itemsRevision, entries,
             _currentMedia is not null && _currentIndex >= 0 && _currentIndex < entries.Length && MediaLocationsMatch(entries[_currentIndex].Path, _currentMedia.Location) ? entries[_currentIndex].Id : null,
             GetMobileLibraries(), _shufflePlayback && !_librarySeriesContinuousPlayback, _repeatPlaylist,
@@ -209,7 +209,7 @@ public partial class MainWindow
         if (index < 0) return "changed";
         // Authorization sees only the selected item and the current item, but keeps the full-queue
         // revision.
-        var access = LocalAccountService.AuthorizeMobileQueue(bearer, snapshot with { Items = snapshot.Items.Where(item => item.Id == itemId || item.Id == snapshot.CurrentId).ToArray() });
+        var access = LocalAccounts.AuthorizeMobileQueue(bearer, snapshot with { Items = snapshot.Items.Where(item => item.Id == itemId || item.Id == snapshot.CurrentId).ToArray() });
         // A refused selection throws instead of returning a status code, unlike every other
         // outcome here.
         if (!access.CanSelect || !access.Paths.Contains(snapshot.Items[index].Path)) throw new UnauthorizedAccessException();

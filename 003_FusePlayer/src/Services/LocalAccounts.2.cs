@@ -145,7 +145,7 @@ internal static partial class LocalAccounts
         // local library that holds the path is used.
         MobileLibrary? GrantedLibrary() =>
             configured.FirstOrDefault(l => l.Id == originLibraryId && grants.Contains(l.Id)) ??
-            configured.Where(l => grants.Contains(l.Id) && PeerDiscovery.IsLocalLibrary(l.Url)).FirstOrDefault(library =>
+            configured.Where(l => grants.Contains(l.Id)).FirstOrDefault(library =>
             {
                 command.Parameters["$key"].Value = library.Id;
                 return command.ExecuteScalar() is not null;

@@ -306,14 +306,14 @@ internal static partial class LocalAccounts
         if (anchor is null) return null;
         var entry = TmdbMetadataStore.LoadOneCatalog(connection, transaction, anchor);
         var described = MainWindow.DescribeMobileCatalogueEntry(anchor, entry, library);
-        if (described.Kind != "series") return null;
+        if (described.ItemType != "series") return null;
         // Files without a work id are grouped under a key built from the media id.
-        var work = described.WorkId ?? "file:" + mediaId;
+        var work = described.MovieSeriesComparisonKey ?? "file:" + mediaId;
         var (states, metadata) = ReadMobileSeriesRows(
             connection, transaction, libraryId, library, work, device.IsOwner,
             device.AccountId, cancellation);
         transaction.Commit();
-        var files = MainWindow.ProjectLocalSeriesEntries(states.Keys, metadata, library, described.WorkId, false);
+        var files = MainWindow.ProjectLocalSeriesEntries(states.Keys, metadata, library, described.MovieSeriesComparisonKey, false);
         cancellation.ThrowIfCancellationRequested();
         var regular = files.Where(Regular).ToArray();
         var first = SeriesPlaybackPolicy.SelectStartIndex(regular, item => !states[item.Path].Watched, true);

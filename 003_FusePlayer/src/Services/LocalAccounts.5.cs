@@ -177,16 +177,16 @@ internal static partial class LocalAccounts
         var items = new List<MobileWatchItem>();
         if (season is not null || allSeasons)
         {
-            if (description.Kind != "series") return null;
+            if (description.ItemType != "series") return null;
             // A series without a group falls back to a group named after the id, for example
             // "file:" + mediaId.
-            var group = description.Group ?? ("file:" + mediaId);
+            var group = description.MovieSeriesComparisonKey ?? ("file:" + mediaId);
             var (states, metadataByPath) = ReadMobileSeriesRows(
                 connection, transaction, libraryId, library, group,
                 device.IsOwner, device.AccountId, cancellation);
             // The projection is fed states.Keys, so each item path should be found in states on
             // the next line. The lookup ignores case.
-            foreach (var item in MainWindow.ProjectLocalSeriesEntries(states.Keys, metadataByPath, library, description.Group, false)
+            foreach (var item in MainWindow.ProjectLocalSeriesEntries(states.Keys, metadataByPath, library, description.MovieSeriesComparisonKey, false)
                 .Where(item => allSeasons || MobileSeriesSeason(item) == season))
             {
                 var state = states[item.Path];
@@ -214,7 +214,7 @@ internal static partial class LocalAccounts
                 """,
                 ("$key", libraryId),
                 ("$id", mediaId),
-                ("$movie", description.Kind == "movie"),
+                ("$movie", description.ItemType == "movie"),
                 ("$owner", device.IsOwner),
                 ("$account", device.AccountId));
             databaseCommand.CommandTimeout = 5;
@@ -230,7 +230,7 @@ internal static partial class LocalAccounts
                     Math.Max(0, entry?.Metadata?.RuntimeMinutes ?? 0) * 60_000L,
                     HasProgress: databaseReader.GetInt64(8) > 0,
                     databaseReader.GetInt64(6), databaseReader.GetInt64(7),
-                    databaseReader.GetBoolean(5), databaseReader.GetInt64(8)) { Kind = description.Kind });
+                    databaseReader.GetBoolean(5), databaseReader.GetInt64(8)) { Kind = description.ItemType });
             }
         }
         // An empty selection, or one with more than 5000 items, is refused.

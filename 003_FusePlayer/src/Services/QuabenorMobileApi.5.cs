@@ -292,7 +292,7 @@ internal static partial class QuabenorMobileApi
                 pair.Value.Expires <= DateTime.UtcNow).Select(pair => pair.Key)
                 .ToArray())
                 WatchPlans.Remove(key);
-            var library = await OnMainWindow(context, app => app.MediaLibrary)
+            var library = await OnMainWindow(context, app => app.CaptureMobileLibrary(libraryId))
                 .ConfigureAwait(false);
             if (library == null) return Results.NotFound();
             if (command == null)
@@ -318,7 +318,7 @@ internal static partial class QuabenorMobileApi
                     WatchPlans.Remove(key);
                 var before = selection.Owner
                     ? await OnMainWindow(context, app =>
-                        app.GetMobileWatchItems(selection.Items))
+                        app.CaptureMobileOwnerWatch(selection))
                         .ConfigureAwait(false)
                     : selection.Items;
                 if (before == null)
@@ -363,7 +363,7 @@ internal static partial class QuabenorMobileApi
             var expected = action == "undo" ? plan.After! : plan.Before;
             var current = plan.Selection.Owner
                 ? await OnMainWindow(context, app =>
-                    app.GetMobileWatchItems(plan.Selection.Items)).ConfigureAwait(false)
+                    app.CaptureMobileOwnerWatch(plan.Selection)).ConfigureAwait(false)
                 : fresh.Items;
             // Record equality against the state the plan expects. Any edit made since the preview,
             // or since the apply when undoing, turns into 409 instead of being overwritten.
@@ -386,7 +386,8 @@ internal static partial class QuabenorMobileApi
             // which is reported as a conflict.
             var after = plan.Selection.Owner
                 ? await OnMainWindow(context, app =>
-                    app.SetMobileWatchItems(expected, desired)).ConfigureAwait(false)
+                    app.ApplyMobileOwnerWatch(bearer, plan.Selection, expected, desired,
+                        journal => plan.Journal = journal, action == "undo" ? plan.Journal : null)).ConfigureAwait(false)
                 : LocalAccounts.WriteMobileGuestWatch(
                     bearer, plan.Selection, expected, desired);
             if (after == null) return Results.Conflict();

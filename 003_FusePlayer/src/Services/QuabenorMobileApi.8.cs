@@ -32,12 +32,12 @@ internal static partial class QuabenorMobileApi
         if (kind != null)
         {
             var library = await OnMainWindow<MediaLibraryData?>(
-                context, main => main.FindMobileLibrary(libraryId)).ConfigureAwait(false);
+                context, main => main.CaptureMobileLibrary(libraryId)).ConfigureAwait(false);
             if (library == null) return Results.NotFound();
             // Stills are read from freshly fetched episode metadata, not from the metadata the
             // access check returned.
             if (kind == "still") metadata = await OnMainWindow(context, main =>
-                main.FetchMobileEpisodeMetadata(library, mediaId)).ConfigureAwait(false);
+                main.FetchMobileEpisodeMetadata(library, access.Path)).ConfigureAwait(false);
             var path = MobileArtworkPath(metadata, kind);
             if (path == null) return Results.NotFound();
             // Caps concurrent artwork conversions. A request waits at most 2 seconds for a slot
@@ -56,7 +56,7 @@ internal static partial class QuabenorMobileApi
         }
 
         var presentation = await OnMainWindow(context, main =>
-            main.CreateMobileDetailPresentation(bearer, libraryId, mediaId))
+            main.DescribeMobileMedia(libraryId, access))
             .ConfigureAwait(false);
         if (presentation == null) return Results.NotFound();
         var title = MobileText(presentation.Title, 300);
@@ -123,19 +123,17 @@ internal static partial class QuabenorMobileApi
         // Without a current grant, a state read gets an empty unavailable state and a command gets
         // a conflict.
         if (!grant.Current) return request == null
-            ? Results.Ok(WithExactLaunch(new MainWindow.MobilePlayerState(false))) : Results.Conflict();
+            ? Results.Ok(new MainWindow.MobilePlayerState(false)) : Results.Conflict();
         // A command for an item other than the one playing now gets a conflict, so it can never
         // act on a newer item.
         if (request != null && request.PlaybackId != snapshot.PlaybackId)
             return Results.Conflict();
-        var state = await OnMainWindow(context, main => main.ObserveMobilePlayback(
-            snapshot.PlaybackId, snapshot.Context, BrainEngine.ObservationBudget,
-            () => request == null || main.ApplyMobilePlaybackCommand(
-                request.PlaybackId, request.Action, request.Value))).ConfigureAwait(false);
+        var state = await OnMainWindow(context, main => main.ApplyMobilePlayback(
+            snapshot, grant, request?.Action, request?.Value)).ConfigureAwait(false);
         if (state == null) return request == null
-            ? Results.Ok(WithExactLaunch(new MainWindow.MobilePlayerState(false))) : Results.Conflict();
-        return Results.Ok(WithExactLaunch(state.Available
+            ? Results.Ok(new MainWindow.MobilePlayerState(false)) : Results.Conflict();
+        return Results.Ok(state.Available
             ? state with { Location = grant.Location }
-            : state));
+            : state);
     }
 }

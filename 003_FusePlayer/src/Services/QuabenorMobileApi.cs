@@ -356,36 +356,22 @@ namespace FusePlayer.Services
         {
             var bearer = MobileBearer(context);
             if (bearer is null) return Results.Unauthorized();
-            var library = await OnMainWindow(context, main => main.FindMobileLibrary(libraryId)).ConfigureAwait(false);
+            var library = await OnMainWindow(context, main => main.CaptureMobileLibrary(libraryId)).ConfigureAwait(false);
             if (library is null) return Results.NotFound();
             var page = LocalAccounts.ReadMobileSeries(
                 bearer, libraryId, library, mediaId.ToString("N"), season, offset ?? 0, context.RequestAborted, focus);
             return page is null ? Results.NotFound() : Results.Ok(page);
         }
 
-        private static async Task<IResult> PlayerAsync(HttpContext context, MobilePlayerCommand? request = null)
+        private static Task<IResult> PlayerAsync(HttpContext context, MobilePlayerCommand? request = null)
         {
             if (context.Request.Method == HttpMethods.Get)
             {
                 UiPerformanceTrace.Event("MOBILE_PLAYER_POLL");
-                return Results.Ok(await OnMainWindow(context,
-                    static main => main.ReadAuthoritativeMobilePlayerState(default,
-                        new() { HolderConnection = MobileFormAction.KeepHolderConnection() }),
-                    new() { HolderConnection = MobileFormAction.KeepHolderConnection() }).ConfigureAwait(false));
+                return MobilePlayer(context, null);
             }
 
-            if (request is null)
-                return Results.BadRequest();
-            var result = await OnMainWindow(context, main => main.CommandMobilePlayer(request), request).ConfigureAwait(false);
-            // The safety-exit arm has to stay above "ok" so that an exit is never answered as a
-            // plain state echo.
-            return result switch
-            {
-                "ok" or "noop" when request.IsSafetyExit => PlayerExitResult(request),
-                "ok" => Results.Ok(new MobilePlayerState(request.SequenceId, request.Action.ToString(), request.Value, request.Tracks)),
-                "noop" => Results.Ok(new MobilePlayerState(request.SequenceId, "Noop", request.Value, request.Tracks)),
-                _ => PlayerErrorResult("unavailable")
-            };
+            return MobilePlayer(context, request ?? new MobilePlayerCommand());
         }
 
         /// <summary>

@@ -32,12 +32,12 @@ internal static partial class LocalAccounts
         string code,
         DateTime expiresUtc,
         string qrAuthorization,
-        IReadOnlyList<(string PairingCode, string Authorization)> manualCodes)
+        IReadOnlyList<(string Address, string Code)> manualCodes)
     {
         internal string Code { get; } = code;
         internal DateTime ExpiresUtc { get; } = expiresUtc;
         internal string QrAuthorization { get; } = qrAuthorization;
-        internal IReadOnlyList<(string PairingCode, string Authorization)> ManualCodes { get; } = manualCodes;
+        internal IReadOnlyList<(string Address, string Code)> ManualCodes { get; } = manualCodes;
 
         public override string ToString() => "PairingInvitation";
     }

@@ -471,14 +471,14 @@ public partial class MainWindow
             // a failure that can be retried.
             if (_taskCenterPauseRequested)
             {
-                bool hasCheckpoint = await HasSynchronizationCheckpointAsync(library).ConfigureAwait(true);
+                bool hasCheckpoint = await HasSynchronizationCheckpointAsync([library]).ConfigureAwait(true);
                 syncTask.SetCheckpointAvailable(hasCheckpoint);
                 if (hasCheckpoint) syncTask.Paused();
                 else syncTask.Fail("Pause interrompue : aucun checkpoint valide n’est disponible. Relancer est possible.");
             }
             else if (operationCancellation.IsCancellationRequested) syncTask.Cancelled();
             else if (completed) syncTask.Complete();
-            else { syncTask.SetCheckpointAvailable(await HasSynchronizationCheckpointAsync(library).ConfigureAwait(true)); syncTask.Fail(failureMessage ?? "Synchronisation interrompue."); }
+            else { syncTask.SetCheckpointAvailable(await HasSynchronizationCheckpointAsync([library]).ConfigureAwait(true)); syncTask.Fail(failureMessage ?? "Synchronisation interrompue."); }
             // A cancel file that cannot be deleted does not affect the outcome.
             try { if (File.Exists(cancelFile)) File.Delete(cancelFile); } catch (IOException) { }
             _tmdbSynchronizationInProgress = false; _tmdbSynchronizationRollbackRequested = false;

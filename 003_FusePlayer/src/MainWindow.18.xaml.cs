@@ -133,7 +133,7 @@ namespace FusePlayer
 
             foreach (string path in playbackPaths)
             {
-                MediaLibraryData? library = FindOwningMediaLibrary(path);
+                MediaLibraryData? library = FindOwningMediaLibrary(path, null);
                 TmdbMediaMetadata? metadata = GetLibraryCardMetadata(path, library);
                 foreach (string value in GetLibraryMetadataValues(path, criterion, metadata))
                 {
@@ -239,7 +239,7 @@ namespace FusePlayer
                 return null;
             }
 
-            MediaLibraryData? library = FindOwningMediaLibrary(representative);
+            MediaLibraryData? library = FindOwningMediaLibrary(representative, null);
             return GetLibraryNumericSortValue(representative, criterion, library);
         }
 
@@ -271,7 +271,7 @@ namespace FusePlayer
                 return false;
             }
 
-            MediaLibraryData? library = FindOwningMediaLibrary(representative);
+            MediaLibraryData? library = FindOwningMediaLibrary(representative, null);
             string[] affectedPaths = GetCustomPlaylistFilterTargetPaths(item.Path, representative, library);
             // When no target paths resolve, the entry is judged by its representative file alone.
             if (affectedPaths.Length == 0)
@@ -321,7 +321,7 @@ namespace FusePlayer
             {
                 foreach (string mediaPath in ResolveCustomPlaylistPlaybackPaths(item.Path))
                 {
-                    MediaLibraryData? library = FindOwningMediaLibrary(mediaPath);
+                    MediaLibraryData? library = FindOwningMediaLibrary(mediaPath, null);
                     TmdbMediaMetadata? metadata = GetLibraryCardMetadata(mediaPath, library);
                     // Media without a TMDB match never takes part in duplicate detection.
                     if (metadata == null || metadata.TmdbId <= 0)
@@ -419,7 +419,7 @@ namespace FusePlayer
             string? representative = GetCustomPlaylistRepresentativePath(path);
             // The library is looked up from the entry's own path first and then from its
             // representative file.
-            MediaLibraryData? library = FindOwningMediaLibrary(path) ?? (representative == null ? null : FindOwningMediaLibrary(representative));
+            MediaLibraryData? library = FindOwningMediaLibrary(path, null) ?? (representative == null ? null : FindOwningMediaLibrary(representative, null));
             if (library == null)
             {
                 // An entry outside every library gets 0 and sorts as the oldest.

@@ -110,7 +110,7 @@ public partial class MainWindow
     /// </summary>
     private Task OpenHealthAssociationAsync(QuabenorHealthIssue issue)
     {
-        var library = FindOwningMediaLibrary(issue.Path);
+        var library = FindOwningMediaLibrary(issue.Path, null);
         if (library == null || !File.Exists(issue.Path))
         {
             ShowToast("Ce média n’est plus accessible dans une médiathèque.");
@@ -174,7 +174,7 @@ public partial class MainWindow
             var after = before with { MediaId = issue.EntityId!, Location = issue.ProposedPath! };
             journal = _operationJournal.Create("HealthPlaylistPathRepair", "Chemin de playlist réparé : " + playlist.Name,
                 playlist.Id, before, after, new { issue.Id, issue.EntityId, issue.Path, issue.ProposedPath },
-                removesManagedContent: true, backupId: _lastPreOperationBackupId);
+                undoable: true, backupId: _lastPreOperationBackupId);
             _operationJournal.Start(journal.Id);
             UiPerformanceTrace.Event("HEALTH_REPAIR_START", "id=" + issue.Id + " operation=" + journal.Id);
             // The before values are passed along with the new ones so the update can be refused
@@ -228,7 +228,7 @@ public partial class MainWindow
         {
             if (!await RequirePreOperationBackupAsync("Reconstruction de l’index " + issue.ProposedPath).ConfigureAwait(true)) return false;
             journal = _operationJournal.Create("SqlIndexRepair", "Index SQLite reconstruit : " + issue.ProposedPath,
-                issue.ProposedPath, new { Index = issue.ProposedPath }, new { Index = issue.ProposedPath }, null, removesManagedContent: false, backupId: _lastPreOperationBackupId);
+                issue.ProposedPath, new { Index = issue.ProposedPath }, new { Index = issue.ProposedPath }, null, undoable: false, backupId: _lastPreOperationBackupId);
             _operationJournal.Start(journal.Id);
             UiPerformanceTrace.Event("HEALTH_REPAIR_START", "id=" + issue.Id + " operation=" + journal.Id);
             // Runs on the background scheduler under the Sql resource, so it is ordered with other
@@ -390,14 +390,14 @@ public partial class MainWindow
         // Home sections are applied before the save and are not part of the rollback below.
         _homeSections = FusePlayer.Models.HomeSectionSettingsCatalog.Normalize(dialog.HomeSections);
         PruneDeletedHomeLibraries();
-        QueueLibraryHomeSectionsRefresh(force: true, trigger: "home_settings");
+        QueueLibraryHomeSectionsRefresh(force: true, source: "home_settings");
         // Snapshot of the visual state to restore if PersistSession fails.
         var previousTheme = _themeSettings.ValidatedCopy();
         var previousTextDisclosure = _textDisclosureSettings;
         var previousMenus = _contextMenus.Snapshot;
         var previousCardQuickActions = _cardQuickActions.Clone();
         _themeSettings = dialog.ThemeSettings;
-        ThemeService.Apply(_themeSettings, updateComponents: true);
+        ThemeService.Apply(_themeSettings);
         _textDisclosureSettings = dialog.TextDisclosureSettings;
         TextDisclosureService.Apply(_textDisclosureSettings);
         _contextMenus.Load(dialog.ContextMenuSettings);
@@ -499,7 +499,7 @@ public partial class MainWindow
             _audioAutoAlignmentEnabled = previousAudioAlignment;
             _interfaceLanguage = previousInterfaceLanguage;
             _themeSettings = previousTheme;
-            ThemeService.Apply(_themeSettings, updateComponents: true);
+            ThemeService.Apply(_themeSettings);
             _textDisclosureSettings = previousTextDisclosure;
             TextDisclosureService.Apply(_textDisclosureSettings);
             _contextMenus.Load(previousMenus);
@@ -511,8 +511,8 @@ public partial class MainWindow
         if (saved && (previousSubtitleAlignment != _subtitleAutoAlignmentEnabled ||
             previousAudioAlignment != _audioAutoAlignmentEnabled))
         {
-            if (!_subtitleAutoAlignmentEnabled) ClearSubtitleAlignment(reloadCurrent: true);
-            if (!_audioAutoAlignmentEnabled) ClearAudioAlignment(reloadCurrent: true);
+            if (!_subtitleAutoAlignmentEnabled) ClearSubtitleAlignment(restoreTrack: true);
+            if (!_audioAutoAlignmentEnabled) ClearAudioAlignment(restore: true);
             _trackSyncDialog?.Close();
         }
         if (_safeMode.IsSafeMode && !saved) _safeModeSettingsApproved = false;

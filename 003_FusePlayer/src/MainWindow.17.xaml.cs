@@ -318,7 +318,7 @@ public partial class MainWindow
         UpdateLibraryFilterValueChoices();
         // -1 is not a real column count, so the render below cannot reuse the previous layout.
         _libraryVirtualColumns = -1;
-        RenderFilteredLibraryItems(restoreMediaScroll: true);
+        RenderFilteredLibraryItems(preserveScrollPosition: true);
     }
 
     private static string GetEmbeddedPlaylistKey(CustomPlaylistData playlist)

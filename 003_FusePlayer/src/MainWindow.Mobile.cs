@@ -32,8 +32,8 @@ public partial class MainWindow
                 : ResolveHomeMovieCardSource(entries.Select(entry => (entry.Path, entry.Metadata)));
             result.Add(new LibraryHomeMediaEntry(
                 entries[0].Library,
-                source.Path,
-                source.Metadata,
+                source.Item1,
+                source.Item2,
                 DateTime.MinValue,
                 null,
                 LibrarySelectionKind.Media));
@@ -109,7 +109,8 @@ public partial class MainWindow
                 before.MediaId,
                 beforeSnapshot,
                 afterSnapshot,
-                statePath);
+                statePath,
+                true);
             _operationJournal.Start(operation.Id);
             // A false result becomes an exception so the journal entry is settled by the same
             // catch path as any other failure.
@@ -189,7 +190,7 @@ public partial class MainWindow
                     || path.StartsWith($"{change.FilePath.TrimEnd('\\', '/')}{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase))
                 .ToArray();
             // When no path matches, null is passed rather than an empty array.
-            RenderFilteredLibraryItems(affectedPaths.Length == 0 ? null : affectedPaths, calculateOriginalLanguage: true);
+            RenderFilteredLibraryItems(affectedPaths.Length == 0 ? null : affectedPaths);
             if (field == MediaUserStateField.Hidden
                 && !string.IsNullOrWhiteSpace(_libraryDetailMediaPath)
                 && IsSeriesMedia(_libraryDetailMetadata, _selectedMediaLibrary))
@@ -198,10 +199,10 @@ public partial class MainWindow
             }
         }
 
-        QueueLibraryHomeSectionsRefresh(persistSnapshot: false, reason: "media_user_state");
+        QueueLibraryHomeSectionsRefresh(source: "media_user_state");
         if (field == MediaUserStateField.Hidden)
         {
-            ScheduleGlobalSearchPresentation(refreshHomeIfDisplayed: true);
+            ScheduleGlobalSearchPresentation(forceRequery: true);
         }
     }
 
@@ -367,13 +368,13 @@ public partial class MainWindow
         // rebuild is accepted only when the empty state needs no check.
         if (_mobileHomePhoneProgressDirty)
         {
-            if (TryRefreshLibraryHomeWatchState(preserveCardCaches: true))
+            if (TryRefreshLibraryHomeWatchState(mobileOnly: true))
             {
                 _mobileHomePhoneProgressDirty = false;
             }
             else if (!_startupHomeDegraded
                 && TryBuildLibraryHomeSections(
-                    preserveCardCaches: true,
+                    requireAuthoritativeSnapshots: true,
                     out var builtSections,
                     out var complete)
                 && complete
@@ -427,7 +428,7 @@ public partial class MainWindow
                 ? "movie"
                 : "video";
         var comparisonKey = isSeries
-            ? GetLibrarySeriesDisplayGroupKey(path, metadata, isSeries: true, library: library)
+            ? GetLibrarySeriesDisplayGroupKey(path, metadata, seriesContext: true, library: library)
             : null;
         // An episode must be a series item, belong to a series library or carry an episode number
         // of 0 or more, and have a media extension. Folders therefore never count.

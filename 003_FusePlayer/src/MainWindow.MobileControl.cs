@@ -128,7 +128,7 @@ public partial class MainWindow
         if (!_mediaLibraries.Any(library => ReferenceEquals(library, launch.Library) && LibraryIndexStore.GetLibraryKey(library) == libraryId) || !File.Exists(launch.Path)) return "missing";
         // While another title is playing or paused, a launch cannot replace it.
         if (CanOperateMobilePlayer() && !MediaLocationsMatch(_currentMedia!.Location, launch.Path)) return "busy";
-        OpenOrResumeLibraryMedia(launch.Path, launch.Library, origin: PlaybackLaunchOrigin.FuseLibrary, alignSeriesDirectory: true, autoResume: true, explicitStartPosition: explicitStartPosition);
+        OpenOrResumeLibraryMedia(launch.Path, launch.Library, playbackOriginOverride: PlaybackLaunchOrigin.FuseLibrary, resumeFromMobile: true, explicitStartPosition: explicitStartPosition);
         return "accepted";
     }
 
@@ -153,7 +153,7 @@ public partial class MainWindow
         if (!series) return Array.Empty<MobileOfflineCandidate>();
         // Plusieurs qualités d’un même épisode occupent la même case : les épisodes restent
         // les entités téléchargées. Le choix exact d’un fichier passe par « Fichier du film ».
-        var episodes = GetRegularSeriesPlaybackEntries(GetSeriesTmdbId(metadata), path, library).Where(episode => IsPhoneVideoConversionCandidate(episode.Path)).GroupBy(episode => (episode.SeasonNumber, episode.EpisodeNumber > 0 ? episode.EpisodeNumber.ToString() : episode.Path)).Select(candidates => candidates.OrderByDescending(candidate => string.Equals(NormaliseWatchProgressPath(candidate.Path), NormaliseWatchProgressPath(path), StringComparison.Ordinal)).ThenByDescending(candidate => candidate.AddedUtc).ThenBy(candidate => GetSeriesVersionPriority(candidate.Path)).ThenBy(candidate => candidate.Path, StringComparer.OrdinalIgnoreCase).First()).ToArray();
+        var episodes = GetRegularSeriesPlaybackEntries(GetSeriesTmdbId(metadata), path, library).Where(episode => IsPhoneVideoConversionCandidate(episode.Path)).GroupBy(episode => (episode.SeasonNumber, episode.EpisodeNumber > 0 ? episode.EpisodeNumber.ToString() : episode.Path)).Select(candidates => candidates.OrderByDescending(candidate => string.Equals(NormaliseWatchProgressPath(candidate.Path), NormaliseWatchProgressPath(path), StringComparison.Ordinal)).ThenByDescending(candidate => library.RecentlyAdded?.FirstOrDefault(item => string.Equals(item.Path, candidate.Path, StringComparison.OrdinalIgnoreCase))?.AddedUtc ?? DateTime.MinValue).ThenBy(candidate => GetSeriesVersionPriority(candidate.Path)).ThenBy(candidate => candidate.Path, StringComparer.OrdinalIgnoreCase).First()).ToArray();
         var current = episodes.FirstOrDefault(episode => MediaLocationsMatch(episode.Path, path));
         // If the requested path is not among the kept episodes, the list starts at the first
         // episode instead.
@@ -161,13 +161,12 @@ public partial class MainWindow
         return episodes.Skip(current_index).Take(LibraryGridColumnsMaximum).Select(episode => Candidate(episode.Path, null)).ToArray();
         MobileOfflineCandidate Candidate(string candidatePath, string? versionId)
         {
-            var preview = BuildMobilePosterPreview(GetLibraryCardMetadata(candidatePath, library), candidatePath);
-            // The revision changes when the normalised path, write time, file length or preview
-            // revision changes. Any one of these is enough to mark the offline copy as outdated.
-            var revision = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes($"{NormaliseWatchProgressPath(candidatePath)}|{TryGetFileWriteTimeUtcTicks(candidatePath)}|{GetFileLength(candidatePath)}|{preview.Revision}")));
-            // RefreshedUtcTicks is set after the revision is computed, so refreshing the preview
-            // never changes the revision.
-            return new MobileOfflineCandidate(candidatePath, GetLibraryCardTitle(candidatePath, metadata, library), preview with { RefreshedUtcTicks = DateTime.UtcNow.Ticks }, versionId, revision, series);
+            // The preview is the resume preview the phone shows; the revision is the progress
+            // revision offline progress is checked against, as for the video console.
+            var preview = CaptureMobileResume(new MobileMediaLaunch(library, candidatePath));
+            _libraryMediaProgress.TryGetValue(candidatePath, out var progress);
+            var edition = versionId is null ? string.Empty : _mediaRepository.GetMovieWork(candidatePath)?.Versions.FirstOrDefault(version => version.VersionId == versionId)?.DisplayLabel ?? string.Empty;
+            return new MobileOfflineCandidate(preview, edition, progress?.UpdatedUtc.Ticks ?? 0);
         }
     }
 

@@ -96,20 +96,6 @@ public partial class MainWindow
         return path.Replace('/', '\\').TrimEnd('\\').ToUpperInvariant();
     }
 
-    /// <summary>Last write time in UTC ticks, or 0 when the file cannot be read.</summary>
-    private static long TryGetFileWriteTimeUtcTicks(string path)
-    {
-        try { return File.Exists(path) ? File.GetLastWriteTimeUtc(path).Ticks : 0; }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException) { return 0; }
-    }
-
-    /// <summary>File size in bytes, or -1 when the file is missing or unreadable.</summary>
-    private static long GetFileLength(string path)
-    {
-        try { var file = new FileInfo(path); return file.Exists ? file.Length : -1; }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException) { return -1; }
-    }
-
     /// <summary>
     /// Order among versions of one episode, lower first: the highest resolution named in the file
     /// name wins, e.g. "2160p" gives 0, "1080p" 1, "720p" 2, anything else 3.

@@ -67,6 +67,13 @@ public partial class MainWindow
         UiPerformanceTrace.Event("PLAYBACK_JUMP_INTERACTION", "source=" + source);
     }
 
+    /// <summary>
+    /// The last automatic chapter skip while Previous may still return to it, i.e. within
+    /// ChapterSkipReturnWindowMs of the skip; otherwise null.
+    /// </summary>
+    private ChapterSkipPreviousAction? CurrentChapterSkipPreviousAction()
+        => _chapterSkipPreviousAction is { } action && Environment.TickCount64 - action.SkippedAt <= ChapterSkipReturnWindowMs ? action : null;
+
     /// <summary>Selects an audio track; the choice is kept for the media when settings are remembered.</summary>
     private bool RequestAudioTrack(int id)
     {

@@ -115,6 +115,18 @@ public partial class MainWindow
         foreach (var path in expired) _recentMediaLastOpenedUtc.Remove(path);
     }
 
+    /// <summary>
+    /// Forgets the remembered per-media settings saved before the recent-media retention, the
+    /// same limit as the recent media list; 0 keeps them all.
+    /// </summary>
+    private void PruneMediaPlaybackPreferences()
+    {
+        if (_recentMediaRetentionDays <= 0) return;
+        var cutoff = DateTime.UtcNow.AddDays(-_recentMediaRetentionDays);
+        foreach (var path in _mediaPlaybackPreferences.Where(pair => pair.Value.SavedUtc < cutoff).Select(pair => pair.Key).ToArray())
+            _mediaPlaybackPreferences.Remove(path);
+    }
+
     /// <summary>Rebuilds the "Médias récents" submenu, newest first; a click opens the file.</summary>
     private void RefreshRecentMediaMenu()
     {

@@ -189,7 +189,7 @@ public partial class MainWindow
         var itemsRevision = Convert.ToHexStringLower(identity.GetCurrentHash());
         // GetCurrentHash does not reset, so the full revision covers the item list plus index,
         // playback id and play modes, while itemsRevision covers only ids and paths.
-        identity.AppendData(Encoding.UTF8.GetBytes($"{_currentIndex}|{playback?.PlaybackId}|{_shufflePlayback}|{_repeatPlaylist}|{_librarySeriesContinuousPlayback}"));
+        identity.AppendData(Encoding.UTF8.GetBytes($"{_currentIndex}|{playback.PlaybackId}|{_shufflePlayback}|{_repeatPlaylist}|{_librarySeriesContinuousPlayback}"));
         return new MobileQueueSnapshot(Convert.ToHexStringLower(identity.GetHashAndReset()), itemsRevision, entries,
             _currentMedia is not null && _currentIndex >= 0 && _currentIndex < entries.Length && MediaLocationsMatch(entries[_currentIndex].Path, _currentMedia.Location) ? entries[_currentIndex].Id : null,
             GetMobileLibraries(), _shufflePlayback && !_librarySeriesContinuousPlayback, _repeatPlaylist,

@@ -14,12 +14,15 @@ public partial class MainWindow
     private bool CanResumeStoppedMobilePlayer() => HasMobilePlaybackContext() && CurrentStoppedPlaybackPoint is not null;
 
     /// <summary>
-    /// The phone's view of the current item, or null when nothing can be driven. A newly loaded
-    /// media gets a new playback id, so a command built for the previous one is refused.
+    /// The phone's view of the current item. With nothing the phone can drive, the path and
+    /// playback id are empty, which no grant accepts. A newly loaded media gets a new playback id,
+    /// so a command built for the previous one is refused.
     /// </summary>
-    internal MobilePlaybackSnapshot? CaptureMobilePlayback()
+    internal MobilePlaybackSnapshot CaptureMobilePlayback()
     {
-        if (!HasMobilePlaybackContext()) return null;
+        if (!HasMobilePlaybackContext())
+            return new MobilePlaybackSnapshot(string.Empty, string.Empty, string.Empty, string.Empty, GetMobileLibraries(),
+                false, string.Empty, Array.Empty<string>(), Array.Empty<string>(), MobileAccentColor());
         if (!ReferenceEquals(_mobilePlaybackMedia, _currentMedia) || string.IsNullOrEmpty(_mobilePlaybackId))
         {
             _mobilePlaybackMedia = _currentMedia;

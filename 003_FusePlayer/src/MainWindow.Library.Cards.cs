@@ -333,4 +333,17 @@ public partial class MainWindow
             return;
         SetLibraryVirtualItems(sourcePaths, _libraryVirtualDuplicateContext);
     }
+
+    /// <summary>
+    /// Metadata shown on the detail page: the full record loaded for the file wins, the given one
+    /// fills its gaps, and a series gets its series presentation (status, overview, cast).
+    /// </summary>
+    private TmdbMediaMetadata? PrepareLibraryDetailMetadata(string path, TmdbMediaMetadata? metadata)
+    {
+        if (metadata == null)
+            return null;
+        var full = _libraryFullMetadataByFile.GetValueOrDefault(path);
+        var merged = MergeLibraryDetailMetadata(full, metadata) ?? metadata;
+        return BuildSeriesPresentationMetadata(path, merged) ?? merged;
+    }
 }

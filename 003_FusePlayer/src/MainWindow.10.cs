@@ -315,7 +315,7 @@ public partial class MainWindow
                             && MainWindow.IsSeriesMedia(_metadata, _library)
                             ? _owner.ResolveSeriesRepresentedLocation(_representedPath ?? _path, _library)
                             : _representedPath ?? _path;
-                        _owner.AddMediaLocationsToExistingPlaylists([location]);
+                        _owner.AddMediaLocationsToExistingPlaylists([location], false);
                     }
                     else if (id == "OpenLocation")
                     {

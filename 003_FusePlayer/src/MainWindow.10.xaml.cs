@@ -214,7 +214,7 @@ public partial class MainWindow : Window
 
     private PlaybackMediaContext ApplyOrganizationPlaybackTitle(PlaybackMediaContext context)
     {
-        var library = FindOwningMediaLibrary(context.FilePath);
+        var library = FindOwningMediaLibrary(context.FilePath, null);
         TryGetKnownPlaybackMetadata(context.FilePath, out var metadata);
         if (!HasSeriesOrganization(context.FilePath, metadata, library)) return context;
         var local = GetLocalSeriesEntries(context.SeriesId ?? 0, context.FilePath, library)

@@ -258,7 +258,7 @@ public partial class MainWindow : Window
             ?? TryFindResource("LibraryNavigationButton") as Style;
         var listDimensions = GetLibraryListItemDimensions(_libraryListSizePercent);
         // Shell rows never reserve room for a progress bar.
-        var height = GetLibraryListItemHeight(listDimensions, includeProgress: false);
+        var height = GetLibraryListItemHeight(listDimensions, false, false);
         // Each side is 10 smaller than its cell but never below the progress overlay height. An
         // icon column of 90 gives 80.
         var posterDimension = Math.Max(LibraryProgressOverlayHeight, listDimensions.IconColumnWidth - 10);
@@ -391,15 +391,15 @@ public partial class MainWindow : Window
         }
 
         if (!IsLibraryMediaWatched(displayPath) &&
-            progress.HasProgress &&
-            !progress.IsCompleted &&
-            HasReachedStartedThreshold(progress.DurationMilliseconds - progress.ElapsedMilliseconds, progress.DurationMilliseconds))
+            progress.CanUpdateFromCurrentMedia &&
+            !progress.IsWatched &&
+            HasReachedStartedThreshold(progress.DurationMilliseconds - progress.PositionMilliseconds, progress.DurationMilliseconds))
         {
-            state.ProgressPercent = progress.Percent;
+            state.ProgressPercent = progress.ProgressPercent;
             state.DurationMilliseconds = progress.DurationMilliseconds;
             // This holds the remaining time, not the elapsed time. With a duration of 3,600,000
             // and 1,000,000 elapsed it stores 2,600,000. Elapsed beyond the duration clamps to 0.
-            state.ElapsedMilliseconds = Math.Clamp(progress.DurationMilliseconds - progress.ElapsedMilliseconds, 0, progress.DurationMilliseconds);
+            state.ElapsedMilliseconds = Math.Clamp(progress.DurationMilliseconds - progress.PositionMilliseconds, 0, progress.DurationMilliseconds);
             state.EpisodeLabel = GetLibraryProgressEpisodeLabel(displayPath, libraryOverride);
         }
         return state;

@@ -200,7 +200,7 @@ public partial class MainWindow
         // item opens next.
         CloseLibraryPersonDetails(restoreMediaDetail: false);
         TryGetKnownPlaybackMetadata(path, out var metadata);
-        OpenPrimaryLibraryMedia(path, FindOwningMediaLibrary(path), metadata);
+        OpenPrimaryLibraryMedia(path, FindOwningMediaLibrary(path, metadata), metadata);
     }
 
     private void LibraryDetailOptionsButton_OnClick(object sender, RoutedEventArgs e)

@@ -287,7 +287,7 @@ public partial class MainWindow
             case NavigationPage.Person:
             {
                 var path = state.DetailPath ?? NavigationPath(state);
-                var metadata = _mediaRepository.LoadForFile(path ?? "");
+                var metadata = _mediaRepository.LoadForFiles([path ?? ""]).GetValueOrDefault(path ?? "");
                 if (!IsValidNavigationMedia(path, metadata) || state.PersonId <= 0) return false;
                 var personLibrary = path is null ? null : ResolveLibraryAncestor(path, _mediaLibraries);
                 ShowLibraryMediaDetails(path ?? "", metadata);
@@ -312,7 +312,7 @@ public partial class MainWindow
                 // falls back to the current values when the entry has none.
                 _customPlaylistMediaStatusKey = _customPlaylistMediaDefaultStatus;
                 _customPlaylistSortKey = state.Sort ?? _customPlaylistSortKey;
-                _customPlaylistSortDescending = state.Descending ?? _customPlaylistSortDescending;
+                _customPlaylistSortDescending = state.Descending;
                 _ = ShowFavoritesContent(playlist);
                 if (LibraryFilterValueCombo is not null && state.FilterValue is not null)
                     LibraryFilterValueCombo.SelectedItem = state.FilterValue;
@@ -325,7 +325,7 @@ public partial class MainWindow
                 if (state.LocalGenre is not null && LibraryFilterValueCombo is not null) RemoveResultFilter(LibraryFilterValueCombo);
                 // All view fields are set before the library is opened, so it loads with them.
                 // With a local genre, the value filter is removed and not reapplied afterwards.
-                _navigationLocalGenre = state.LocalGenre; _libraryStatusFilterKey = state.Filter ?? "all"; _librarySortKey = state.Sort ?? CurrentLibrarySortKey(); _librarySortDescending = state.Descending ?? _librarySortDescending; _libraryUsesGridView = state.GridView ?? _libraryUsesGridView; _libraryGridColumns = state.Columns ?? _libraryGridColumns;
+                _navigationLocalGenre = state.LocalGenre; _libraryStatusFilterKey = state.Filter ?? "all"; _librarySortKey = state.Sort ?? CurrentLibrarySortKey(); _librarySortDescending = state.Descending; _libraryUsesGridView = state.GridView; _libraryGridColumns = state.Columns;
                 _playlistDisplayMode = state.PlaylistView ?? _playlistDisplayMode;
                 await LibraryCard_OnClickAsync(library);
                 if (LibraryFilterValueCombo is not null && state.FilterValue is not null && state.LocalGenre is null) LibraryFilterValueCombo.SelectedItem = state.FilterValue;
@@ -340,7 +340,7 @@ public partial class MainWindow
             case NavigationPage.Media when state.DetailPath is not null:
             {
                 var path = state.DetailPath ?? NavigationPath(state);
-                var metadata = _mediaRepository.LoadForFile(path ?? "");
+                var metadata = _mediaRepository.LoadForFiles([path ?? ""]).GetValueOrDefault(path ?? "");
                 if (!IsValidNavigationMedia(path, metadata)) return false;
                 var episodeLibrary = path is null ? null : ResolveLibraryAncestor(path, _mediaLibraries);
                 // A non-null result means the episode page was shown and metadata may have been

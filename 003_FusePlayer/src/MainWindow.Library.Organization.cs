@@ -43,7 +43,7 @@ public partial class MainWindow {
                     if (seen.Count == activeKeys.Count) break;
                     // Yields to the dispatcher every 256 paths so a large library doesn't freeze
                     // the UI.
-                    if (++inspected % 256 == 0) await Dispatcher.Yield();
+                    if (++inspected % 256 == 0) await System.Windows.Threading.Dispatcher.Yield();
                     var summary = metadata.GetValueOrDefault(path);
                     var key = SeriesOrganizationKey(path, summary, library);
                     // seen.Add comes last, so a key counts as handled only while it still has a

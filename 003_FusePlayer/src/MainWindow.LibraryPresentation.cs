@@ -286,7 +286,7 @@ public partial class MainWindow
                 return;
             _playlistUsesGridView = false;
             _playlistDisplayMode = "list";
-            UpdatePlaylistDisplayControls();
+            UpdatePlaylistDisplayControls(refresh: true);
             QueueLibraryPresentationPersistence();
             return;
         }
@@ -315,7 +315,7 @@ public partial class MainWindow
                 return;
             _playlistUsesGridView = true;
             _playlistDisplayMode = "grid";
-            UpdatePlaylistDisplayControls();
+            UpdatePlaylistDisplayControls(refresh: true);
             QueueLibraryPresentationPersistence();
             return;
         }
@@ -386,7 +386,7 @@ public partial class MainWindow
                                             LibraryStatusFilterKeys),
                     "Doublons",
                     StringComparison.OrdinalIgnoreCase);
-                SetLibraryVirtualItems(sourcePaths, showDuplicateMedia: duplicateFilter);
+                SetLibraryVirtualItems(sourcePaths, duplicateContext: duplicateFilter);
             }
             else
             {

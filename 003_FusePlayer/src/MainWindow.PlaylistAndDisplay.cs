@@ -348,7 +348,7 @@ public partial class MainWindow
             return new TextBlock { Text = GetCustomPlaylistMediaTitle(path) };
         }
 
-        var owner = FindOwningMediaLibrary(playbackPath, GetLibraryCardMetadata(playbackPath));
+        var owner = FindOwningMediaLibrary(playbackPath, GetLibraryCardMetadata(playbackPath, null));
         if (owner is null)
         {
             return new TextBlock { Text = GetCustomPlaylistMediaTitle(path) };
@@ -435,7 +435,7 @@ public partial class MainWindow
                         return null;
                     }
 
-                    var owner = FindOwningMediaLibrary(playbackPath);
+                    var owner = FindOwningMediaLibrary(playbackPath, null);
                     if (owner is null)
                     {
                         return null;
@@ -625,7 +625,7 @@ public partial class MainWindow
         // match, and the folder path itself never matches.
         var fullPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         var prefix = fullPath + Path.DirectorySeparatorChar;
-        var owner = FindOwningMediaLibrary(path);
+        var owner = FindOwningMediaLibrary(path, null);
         // A folder in a series library that is not itself a season folder counts as a series root.
         // Only main series playback members are kept for it, while a season folder keeps all of
         // its files.

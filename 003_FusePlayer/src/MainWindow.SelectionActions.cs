@@ -229,7 +229,7 @@ public partial class MainWindow
                             SetLibrarySeriesEpisodeWatched(entry.Path, watched, false);
                             break;
                         default:
-                            SetLibraryMediaWatchedState(entry.Path, watched, library: entry.Library);
+                            SetLibraryMediaWatchedState(entry.Path, watched, libraryOverride: entry.Library);
                             break;
                     }
                 }
@@ -271,7 +271,7 @@ public partial class MainWindow
             BuildLibrarySeriesSeasonCards();
             var metadata = _libraryDetailMetadata;
             if (metadata != null && IsSeriesMedia(metadata, _selectedMediaLibrary))
-                SetLibrarySeriesEpisodeCountLabels(GetSeriesTmdbId(metadata));
+                SetLibrarySeriesEpisodeCountLabels(GetSeriesTmdbId(metadata), true);
 
             // Episode cards are rebuilt only when a season is chosen and a positive series id is
             // known.

@@ -277,7 +277,7 @@ public partial class MainWindow
         // Without a library id, the library is found from the path. Otherwise it is matched by
         // library key, and when nothing matches the original metadata is returned.
         MediaLibraryData? library = libraryId == null
-            ? FindOwningMediaLibrary(path)
+            ? FindOwningMediaLibrary(path, null)
             : _mediaLibraries.FirstOrDefault(item => LibraryIndexStore.GetLibraryKey(item) == libraryId);
         if (original == null || library == null || !HasSeriesOrganization(path, original, library))
             return original;
@@ -453,8 +453,8 @@ public partial class MainWindow
                     && MediaLocationsMatch(playing.FilePath, Playlist[_currentIndex].Location)
                     && SeriesOrganizationKey(
                         playing.FilePath,
-                        GetLibraryCardMetadata(playing.FilePath, FindOwningMediaLibrary(playing.FilePath)),
-                        FindOwningMediaLibrary(playing.FilePath)) == key)
+                        GetLibraryCardMetadata(playing.FilePath, FindOwningMediaLibrary(playing.FilePath, null)),
+                        FindOwningMediaLibrary(playing.FilePath, null)) == key)
                 {
                     PlaylistItem item = Playlist[_currentIndex];
                     ResolvePlaylistPlaybackContext(item, "organization_details_refresh");

@@ -54,7 +54,7 @@ namespace FusePlayer
                     // local entries share a path, ignoring case.
                     ordered = items.OrderBy(item => positions.GetValueOrDefault(item.Path, int.MaxValue)).ToArray();
                 }
-                var index = SeriesPlaybackPolicy.SelectStartIndex(ordered, item => GetProgressWatched(item.Path));
+                var index = SeriesPlaybackPolicy.SelectStartIndex(ordered, item => GetProgressWatched(item.Path), false);
                 if (index < 0)
                 {
                     continue;
@@ -110,7 +110,7 @@ namespace FusePlayer
                     ? ResolveHomeSeriesCardSource(members.Select(entry => (entry.Path, entry.Metadata)))
                     : ResolveHomeMovieCardSource(members.Select(entry => (entry.Path, entry.Metadata)));
                 // Cards here are dated by when they were added to the playlist.
-                entries.Add(new LibraryHomeMediaEntry(match.Library, target.Path, target.Metadata, item.AddedUtc));
+                entries.Add(new LibraryHomeMediaEntry(match.Library, target.Item1, target.Item2, item.AddedUtc));
             }
             return entries;
         }

@@ -358,7 +358,7 @@ namespace FusePlayer
                     personId: null)));
             // Started after the local cards are built and not awaited, so the page is usable
             // before the refresh completes.
-            LoadLibrarySeriesEpisodesAsync(seriesId, seasonNumber, refreshMissingEpisodes: true);
+            LoadLibrarySeriesEpisodesAsync(seriesId, seasonNumber, localCardsAlreadyBuilt: true);
             FusePlayer.Services.UiPerformanceTrace.End(
                 "season.initial",
                 navigationStarted,

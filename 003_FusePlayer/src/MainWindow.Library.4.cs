@@ -331,7 +331,8 @@ namespace FusePlayer
 
             var startIndex = SeriesPlaybackPolicy.SelectStartIndex(
                 entries,
-                item => IsLibraryMediaWatched(item.Path));
+                item => IsLibraryMediaWatched(item.Path),
+                true);
             // A negative index from SelectStartIndex means no entry qualifies, and that is
             // reported as null.
             return startIndex < 0 ? null : entries[startIndex].Path;

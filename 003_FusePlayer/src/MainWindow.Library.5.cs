@@ -586,7 +586,7 @@ public partial class MainWindow
                 new[] { path },
                 watched,
                 () => SetLibrarySeriesEpisodeWatched(path, watched, refresh: false, journalOperation: false),
-                refreshOverride ?? (() => RefreshLibraryWatchStatePresentation()));
+                refreshOverride ?? (() => RefreshLibraryWatchStatePresentation([])));
             return;
         }
 
@@ -642,6 +642,6 @@ public partial class MainWindow
         // The session is saved before the view is redrawn from the new state.
         PersistSession(animateProgress: false);
 
-        RefreshLibraryWatchStatePresentation();
+        RefreshLibraryWatchStatePresentation([]);
     }
 }

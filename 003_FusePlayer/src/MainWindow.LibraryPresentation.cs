@@ -536,7 +536,7 @@ public partial class MainWindow
                 _activeManualLibrarySynchronization.ResumeAfterRestart = false;
             throw new IOException("Le checkpoint de reprise ne peut pas être enregistré.");
         }
-        RequestTmdbSynchronizationCancellation(manual: false);
+        RequestTmdbSynchronizationCancellation(rollback: false);
     }
 
     private static void ReportSynchronizationTaskProgress(

@@ -282,7 +282,7 @@ public partial class MainWindow
         if (changedPaths is { Count: > 0 })
         {
             var changedListMode = string.Equals(_customPlaylistMediaDisplayMode, "list", StringComparison.Ordinal);
-            var changedTextPanel = changedListMode ? LibraryPlaylistMediaListPanel : LibraryPlaylistMediaCardsPanel;
+            var changedTextPanel = changedListMode ? (System.Windows.Controls.Panel)LibraryPlaylistMediaListPanel : LibraryPlaylistMediaCardsPanel;
             var changedTextItems = GetCustomPlaylistMediaItemsForCurrentView();
             if (changedTextItems.Count > 0)
             {
@@ -306,7 +306,7 @@ public partial class MainWindow
             LibraryPlaylistMediaListScrollViewer.Visibility = listMode ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        var targetPanel = listMode ? LibraryPlaylistMediaListPanel : LibraryPlaylistMediaCardsPanel;
+        var targetPanel = listMode ? (System.Windows.Controls.Panel)LibraryPlaylistMediaListPanel : LibraryPlaylistMediaCardsPanel;
         var items = GetCustomPlaylistMediaItemsForCurrentView();
         if (items.Count == 0)
         {
@@ -715,7 +715,7 @@ public partial class MainWindow
             if (!_librarySelectionModeActive ||
                 !string.Equals(_librarySelectionScope, "playlists", StringComparison.Ordinal))
             {
-                ResetLibraryMediaSelection(restoreView: true);
+                ResetLibraryMediaSelection(deactivate: true);
                 _librarySelectionModeActive = true;
                 _librarySelectionScope = "playlists";
                 _librarySelectablePlaylistsInDisplayOrder = GetOrderedCustomPlaylists().ToArray();

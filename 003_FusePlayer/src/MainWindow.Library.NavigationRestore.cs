@@ -235,4 +235,19 @@ public partial class MainWindow
         }
         _navigationHistoryItems = items;
     }
+
+    /// <summary>
+    /// An episode outside a series presentation (episode number, not series media) has its own
+    /// detail page, as CaptureCurrentLibraryNavigationState records it. Its metadata becomes the
+    /// full detail record, which is returned; any other media gives null and is left to the
+    /// caller.
+    /// </summary>
+    private TmdbMediaMetadata? ShowLibraryEpisodePage(string path, ref TmdbMediaMetadata? metadata, MediaLibraryData? library)
+    {
+        if (metadata?.EpisodeNumber is not >= 0 || IsSeriesMedia(metadata, library!))
+            return null;
+        metadata = MergeLibraryDetailMetadata(_libraryFullMetadataByFile.GetValueOrDefault(path), metadata) ?? metadata;
+        ShowLibraryMediaDetails(path, metadata);
+        return metadata;
+    }
 }

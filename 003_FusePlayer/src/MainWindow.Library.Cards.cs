@@ -22,17 +22,18 @@ public partial class MainWindow
 
     /// <summary>
     /// Round overlay button of a card (selection, play, options). The two offsets are the margins
-    /// on the sides the button is aligned to; a selection glyph "○" / "✓" becomes its shape.
+    /// on the sides the button is aligned to (none by default: a centred button); a selection
+    /// glyph "○" / "✓" becomes its shape.
     /// </summary>
     internal Button CreateLibraryOverlayButton(
         object content,
         object? tag,
         RoutedEventHandler onClick,
         double size,
-        double horizontalOffset,
-        double verticalOffset,
-        HorizontalAlignment horizontalAlignment,
-        VerticalAlignment verticalAlignment)
+        double horizontalOffset = 0,
+        double verticalOffset = 0,
+        HorizontalAlignment horizontalAlignment = HorizontalAlignment.Center,
+        VerticalAlignment verticalAlignment = VerticalAlignment.Center)
     {
         var button = new Button
         {

@@ -282,7 +282,7 @@ public partial class MainWindow
         if (changedPaths is { Count: > 0 })
         {
             var changedListMode = string.Equals(_customPlaylistMediaDisplayMode, "list", StringComparison.Ordinal);
-            var changedTextPanel = changedListMode ? LibraryPlaylistMediaListPanel : LibraryPlaylistMediaCardsPanel;
+            var changedTextPanel = changedListMode ? (System.Windows.Controls.Panel)LibraryPlaylistMediaListPanel : LibraryPlaylistMediaCardsPanel;
             var changedTextItems = GetCustomPlaylistMediaItemsForCurrentView();
             if (changedTextItems.Count > 0)
             {
@@ -306,7 +306,7 @@ public partial class MainWindow
             LibraryPlaylistMediaListScrollViewer.Visibility = listMode ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        var targetPanel = listMode ? LibraryPlaylistMediaListPanel : LibraryPlaylistMediaCardsPanel;
+        var targetPanel = listMode ? (System.Windows.Controls.Panel)LibraryPlaylistMediaListPanel : LibraryPlaylistMediaCardsPanel;
         var items = GetCustomPlaylistMediaItemsForCurrentView();
         if (items.Count == 0)
         {
@@ -348,7 +348,7 @@ public partial class MainWindow
             return new TextBlock { Text = GetCustomPlaylistMediaTitle(path) };
         }
 
-        var owner = FindOwningMediaLibrary(playbackPath, GetLibraryCardMetadata(playbackPath));
+        var owner = FindOwningMediaLibrary(playbackPath, GetLibraryCardMetadata(playbackPath, null));
         if (owner is null)
         {
             return new TextBlock { Text = GetCustomPlaylistMediaTitle(path) };
@@ -435,7 +435,7 @@ public partial class MainWindow
                         return null;
                     }
 
-                    var owner = FindOwningMediaLibrary(playbackPath);
+                    var owner = FindOwningMediaLibrary(playbackPath, null);
                     if (owner is null)
                     {
                         return null;
@@ -625,7 +625,7 @@ public partial class MainWindow
         // match, and the folder path itself never matches.
         var fullPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         var prefix = fullPath + Path.DirectorySeparatorChar;
-        var owner = FindOwningMediaLibrary(path);
+        var owner = FindOwningMediaLibrary(path, null);
         // A folder in a series library that is not itself a season folder counts as a series root.
         // Only main series playback members are kept for it, while a season folder keeps all of
         // its files.
@@ -715,7 +715,7 @@ public partial class MainWindow
             if (!_librarySelectionModeActive ||
                 !string.Equals(_librarySelectionScope, "playlists", StringComparison.Ordinal))
             {
-                ResetLibraryMediaSelection(restoreView: true);
+                ResetLibraryMediaSelection(deactivate: true);
                 _librarySelectionModeActive = true;
                 _librarySelectionScope = "playlists";
                 _librarySelectablePlaylistsInDisplayOrder = GetOrderedCustomPlaylists().ToArray();

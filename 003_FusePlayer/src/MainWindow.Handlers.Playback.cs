@@ -18,6 +18,8 @@ public partial class MainWindow
 {
     // state
     private bool _audioPassthrough;
+    // state
+    private string _videoAspectRatio = "no";
 
     private void PlayButton_OnClick(object sender, RoutedEventArgs e)
     {
@@ -511,6 +513,44 @@ public partial class MainWindow
         SaveCurrentMediaPlaybackPreferences();
         PersistSession();
         ShowToast(LocalizationService.Format("Zoom vidéo • {0} %", percent));
+    }
+
+    private void VideoAspectMenuItem_OnSubmenuOpened(object sender, RoutedEventArgs e)
+    {
+        if (!ReferenceEquals(e.OriginalSource, VideoAspectMenuItem)) return;
+        VideoAspectMenuItem.Items.Clear();
+        if (_currentIndex < 0)
+        {
+            VideoAspectMenuItem.Items.Add(DisabledMenuItem("Aucun média ouvert"));
+            return;
+        }
+
+        foreach (var option in VideoAspectOptions)
+        {
+            var value = option.Value;
+            var item = new MenuItem
+            {
+                Header = LocalizationService.Get(option.Label),
+                IsCheckable = true,
+                IsChecked = string.Equals(value, _videoAspectRatio, StringComparison.OrdinalIgnoreCase)
+            };
+            item.Click += (_, _) => SetVideoAspectRatio(value, option.Label);
+            VideoAspectMenuItem.Items.Add(item);
+        }
+    }
+
+    private void SetVideoAspectRatio(string value, string label)
+    {
+        var aspect = NormalizeVideoAspectRatio(value);
+        if (!_mediaPlayer.SetVideoAspect(aspect))
+        {
+            return;
+        }
+
+        _videoAspectRatio = aspect;
+        SaveCurrentMediaPlaybackPreferences();
+        PersistSession();
+        ShowToast(LocalizationService.Format("Format d’image • {0}", LocalizationService.Get(label)));
     }
 
     private static MenuItem DisabledMenuItem(string text) =>

@@ -369,6 +369,9 @@ public sealed class MpvPlayer : IDisposable
         }
     }
 
+    /// <summary>Aspect as mpv's video-aspect-override: "no" keeps the file's own, else "w:h".</summary>
+    public bool SetVideoAspect(string aspect) => SetString("video-aspect-override", aspect);
+
     /// <summary>
     /// Delays in milliseconds. mpv delays audio and subtitles relative to the video, so a video
     /// delay moves both the other way.

@@ -308,23 +308,25 @@ public partial class MainWindow
     {
         if (!ReferenceEquals(e.OriginalSource, VideoTracksMenuItem)) return;
         VideoTracksMenuItem.Items.Clear();
-        // The player chooses the video stream itself; the menu lists how many the media has.
-        var count = _currentIndex < 0 ? 0 : _mediaPlayer.VideoTrackCount;
-        if (count == 0)
+        var tracks = _currentIndex < 0 ? [] : _mediaPlayer.VideoTrackDescription;
+        if (tracks.Length == 0)
         {
-            VideoTracksMenuItem.Items.Add(DisabledMenuItem(_currentIndex < 0 ? "Aucun média ouvert" : "Aucune piste vidéo"));
+            VideoTracksMenuItem.Items.Add(DisabledMenuItem("Aucun média ouvert"));
             return;
         }
 
-        for (var index = 1; index <= count; index++)
+        var selected = _mediaPlayer.VideoTrack;
+        foreach (var track in tracks)
         {
-            VideoTracksMenuItem.Items.Add(new MenuItem
+            var item = new MenuItem { Header = track.Name, IsCheckable = true, IsChecked = track.Id == selected };
+            item.Click += (_, _) =>
             {
-                Header = LocalizationService.Format("Piste {0}", index),
-                IsCheckable = true,
-                IsChecked = index == 1,
-                IsEnabled = false
-            });
+                if (_mediaPlayer.SetVideoTrack(track.Id))
+                {
+                    ShowToast(LocalizationService.Format("Vidéo • {0}", track.Name));
+                }
+            };
+            VideoTracksMenuItem.Items.Add(item);
         }
     }
 
@@ -348,20 +350,15 @@ public partial class MainWindow
 
     private void FillSubtitleTracksMenu(ItemCollection items)
     {
-        var tracks = _currentIndex < 0 ? [] : _mediaPlayer.SpuDescription;
         if (_currentIndex < 0)
         {
             items.Add(DisabledMenuItem("Aucun média ouvert"));
             return;
         }
 
-        var selected = _mediaPlayer.Spu;
-        // The list always offers "off" (id -1), even when the player does not list it.
-        if (!tracks.Any(track => track.Id == -1))
-        {
-            tracks = [new TrackDescription(-1, LocalizationService.Get("Désactivés")), .. tracks];
-        }
+        var tracks = _mediaPlayer.SpuDescription;
 
+        var selected = _mediaPlayer.Spu;
         foreach (var track in tracks)
         {
             var item = new MenuItem { Header = track.Name, IsCheckable = true, IsChecked = track.Id == selected, Tag = track.Id };

@@ -372,6 +372,13 @@ public sealed class MpvPlayer : IDisposable
     /// <summary>Aspect as mpv's video-aspect-override: "no" keeps the file's own, else "w:h".</summary>
     public bool SetVideoAspect(string aspect) => SetString("video-aspect-override", aspect);
 
+    public int VideoTrack => ParseTrackId(GetString("vid"));
+
+    public TrackDescription[] VideoTrackDescription => Describe("video");
+
+    /// <summary>Selects a video track by id; -1 turns video off.</summary>
+    public bool SetVideoTrack(int id) => SetString("vid", id < 0 ? "no" : id.ToString(CultureInfo.InvariantCulture));
+
     /// <summary>
     /// Delays in milliseconds. mpv delays audio and subtitles relative to the video, so a video
     /// delay moves both the other way.

@@ -501,12 +501,13 @@ public partial class MainWindow
     private void SetVideoZoomPercent(int percent)
     {
         var mpvZoom = ZoomPercentToMpv(percent);
-        if (!_mediaPlayer.SetVideoZoom(mpvZoom))
+        if (!EnsureManualVideoFraming() || !_mediaPlayer.SetVideoZoom(mpvZoom))
         {
             return;
         }
 
         _videoZoom = mpvZoom;
+        UpdateVideoFramingLabels();
         SaveCurrentMediaPlaybackPreferences();
         PersistSession();
         ShowToast(LocalizationService.Format("Zoom vidéo • {0} %", percent));

@@ -286,7 +286,7 @@ public partial class MainWindow
                 return;
             _playlistUsesGridView = false;
             _playlistDisplayMode = "list";
-            UpdatePlaylistDisplayControls();
+            UpdatePlaylistDisplayControls(refresh: true);
             QueueLibraryPresentationPersistence();
             return;
         }
@@ -315,7 +315,7 @@ public partial class MainWindow
                 return;
             _playlistUsesGridView = true;
             _playlistDisplayMode = "grid";
-            UpdatePlaylistDisplayControls();
+            UpdatePlaylistDisplayControls(refresh: true);
             QueueLibraryPresentationPersistence();
             return;
         }
@@ -386,7 +386,7 @@ public partial class MainWindow
                                             LibraryStatusFilterKeys),
                     "Doublons",
                     StringComparison.OrdinalIgnoreCase);
-                SetLibraryVirtualItems(sourcePaths, showDuplicateMedia: duplicateFilter);
+                SetLibraryVirtualItems(sourcePaths, duplicateContext: duplicateFilter);
             }
             else
             {
@@ -536,7 +536,7 @@ public partial class MainWindow
                 _activeManualLibrarySynchronization.ResumeAfterRestart = false;
             throw new IOException("Le checkpoint de reprise ne peut pas être enregistré.");
         }
-        RequestTmdbSynchronizationCancellation(manual: false);
+        RequestTmdbSynchronizationCancellation(rollback: false);
     }
 
     private static void ReportSynchronizationTaskProgress(

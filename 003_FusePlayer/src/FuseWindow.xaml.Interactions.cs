@@ -281,7 +281,7 @@ public partial class MainWindow
             return false;
         }
 
-        PlayAt(prevIndex, startPlayback: true, startPosition: 0, reason: "manual_previous");
+        PlayAt(prevIndex, startPlayback: true, explicitResumePositionMs: 0, configuredStartSource: "manual_previous");
         return true;
     }
 
@@ -315,7 +315,7 @@ public partial class MainWindow
             // The current episode is evaluated against the target location before PlayAt replaces
             // the current media.
             MaybeMarkCurrentEpisodeWatchedOnNextEpisode(Playlist[nextIndex].Location);
-            PlayAt(nextIndex, startPlayback: true, startPosition: 0, reason: "manual_next");
+            PlayAt(nextIndex, startPlayback: true, explicitResumePositionMs: 0, configuredStartSource: "manual_next");
             return true;
         }
 
@@ -487,7 +487,7 @@ public partial class MainWindow
         }
         else
         {
-            EnterLibraryHome(false, resetScroll: false);
+            EnterLibraryHome(false, false);
         }
     }
 
@@ -501,7 +501,7 @@ public partial class MainWindow
             && LibraryFolderItemsPanel.Items.Count > 0;
         if (!_isLibraryHomeVisible)
         {
-            EnterLibraryHome(libraryStillLoaded, resetScroll: false);
+            EnterLibraryHome(libraryStillLoaded, false);
         }
 
         if (library is null || !_mediaLibraries.Contains(library))

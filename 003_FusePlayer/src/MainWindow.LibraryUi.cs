@@ -24,6 +24,7 @@ using System.Windows.Input;
 using FusePlayer.Models;
 using FusePlayer.Services;
 using Microsoft.Win32;
+using Path = System.IO.Path;
 
 namespace FusePlayer;
 
@@ -451,7 +452,7 @@ public partial class MainWindow
             UiPerformanceTrace.Event(
                 "CACHE_HIT",
                 $"scope=library_metadata library={library.Name} files={files.Count}");
-            return existingTask;
+            return (Task<IReadOnlyDictionary<string, TmdbMediaMetadata>>)existingTask;
         }
         // Copied because the caller's collection may change before the scheduled load runs.
         var requestedFiles = files.ToArray();

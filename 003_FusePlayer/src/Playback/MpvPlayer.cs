@@ -233,9 +233,16 @@ public sealed class MpvPlayer : IDisposable
     /// Replaces whatever plays with media. The file opens asynchronously: State is Opening until
     /// mpv has loaded it and started playback (its first PLAYBACK_RESTART); a file that cannot be opened raises EncounteredError.
     /// </summary>
-    public void Play(MpvMedia media, bool startPaused = false)
+    public void Play(MpvMedia media, bool startPaused = false) => Play(media, startPaused, 0);
+
+    /// <summary>As Play, starting at startMilliseconds (0 or less: from the beginning).</summary>
+    public void Play(MpvMedia media, bool startPaused, long startMilliseconds)
     {
         Check(MpvNative.mpv_set_property_string(Handle, "pause", startPaused ? "yes" : "no"), "pause");
+        // "start" applies to every later file, so it is set (or cleared) for each one.
+        Check(MpvNative.mpv_set_property_string(Handle, "start", startMilliseconds > 0
+            ? (startMilliseconds / 1000.0).ToString("0.###", CultureInfo.InvariantCulture)
+            : "none"), "start");
         media.Player = this;
         lock (_gate)
         {
@@ -369,6 +376,16 @@ public sealed class MpvPlayer : IDisposable
         }
     }
 
+    /// <summary>Aspect as mpv's video-aspect-override: "no" keeps the file's own, else "w:h".</summary>
+    public bool SetVideoAspect(string aspect) => SetString("video-aspect-override", aspect);
+
+    public int VideoTrack => ParseTrackId(GetString("vid"));
+
+    public TrackDescription[] VideoTrackDescription => Describe("video");
+
+    /// <summary>Selects a video track by id; -1 turns video off.</summary>
+    public bool SetVideoTrack(int id) => SetString("vid", id < 0 ? "no" : id.ToString(CultureInfo.InvariantCulture));
+
     /// <summary>
     /// Delays in milliseconds. mpv delays audio and subtitles relative to the video, so a video
     /// delay moves both the other way.
@@ -381,6 +398,12 @@ public sealed class MpvPlayer : IDisposable
 
     /// <summary>Zoom as mpv's video-zoom: a base-2 logarithm (1 is twice the size).</summary>
     public bool SetVideoZoom(double zoom) => SetDouble("video-zoom", zoom);
+
+    /// <summary>Playback speed, 1 being normal speed.</summary>
+    public bool SetSpeed(double speed) => SetDouble("speed", speed);
+
+    /// <summary>Writes the current video frame, without subtitles or OSD, to an image file.</summary>
+    public bool TakeScreenshot(string path) => Command("screenshot-to-file", path, "video") >= 0;
 
     /// <summary>
     /// Picks the video output from the app setting: auto, d3d11, d3d9 (through ANGLE), opengl or
@@ -751,6 +774,24 @@ public sealed class MpvPlayer : IDisposable
                 .Prepend(new TrackDescription(-1, "Désactiver"))
                 .ToArray();
         }
+    }
+
+    /// <summary>The outputs mpv can play to, "auto" first as mpv lists it.</summary>
+    public AudioDeviceDescription[] AudioDeviceDescriptions()
+    {
+        var list = GetString("audio-device-list");
+        if (string.IsNullOrEmpty(list))
+        {
+            return [];
+        }
+
+        using var document = JsonDocument.Parse(list);
+        return document.RootElement.EnumerateArray()
+            .Select(device => new AudioDeviceDescription(
+                device.TryGetProperty("name", out var name) ? name.GetString() ?? string.Empty : string.Empty,
+                device.TryGetProperty("description", out var description) ? description.GetString() ?? string.Empty : string.Empty))
+            .Where(device => device.Name.Length > 0)
+            .ToArray();
     }
 
     private IEnumerable<string> ReadAudioDeviceNames()

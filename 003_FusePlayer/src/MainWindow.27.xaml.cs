@@ -59,8 +59,8 @@ public partial class MainWindow
 
         FusePlayer.Services.UiPerformanceTrace.LayoutPass();
         var dimensions = GetLibraryPosterCardDimensions(columns);
-        double cardWidth = dimensions.CardWidth;
-        double posterHeight = dimensions.PosterHeight;
+        double cardWidth = dimensions.Width;
+        double posterHeight = dimensions.Height;
 
         UpdateLibraryVirtualRowHeights();
 

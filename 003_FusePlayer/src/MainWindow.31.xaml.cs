@@ -534,7 +534,7 @@ public partial class MainWindow
 
         var isSeries = IsSeriesMedia(metadata, _selectedMediaLibrary);
         RefreshLibraryMovieVersionSelector(path, isSeries);
-        var title = GetLibraryCardTitle(path, metadata, load: null);
+        var title = GetLibraryCardTitle(path, metadata, owner: null);
         if (isSeries && metadata?.MediaType == "episode")
         {
             // Strips an episode suffix, e.g. "Show — S01E02" becomes "Show". An index of 0 leaves

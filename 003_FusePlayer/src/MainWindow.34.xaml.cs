@@ -195,7 +195,7 @@ public partial class MainWindow : Window
             UpdateLibraryDetailTitleMetadata(detailMetadata);
 
             QueueLibraryDetailImageLoad(LibraryDetailPosterImage, detailMetadata.PosterLocalPath, 500, path, LibraryDetailPosterFallback);
-            QueueLibraryDetailImageLoad(LibraryDetailBackdropImage, detailMetadata.BackdropLocalPath, 1280, path);
+            QueueLibraryDetailImageLoad(LibraryDetailBackdropImage, detailMetadata.BackdropLocalPath, 1280, path, null);
 
             var isSeries = IsSeriesMedia(detailMetadata, _selectedMediaLibrary);
             var tmdbId = GetSeriesTmdbId(detailMetadata);

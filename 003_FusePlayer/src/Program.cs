@@ -465,13 +465,8 @@ public partial class MainWindow
         if (refreshPresentation)
         {
             if (libraryOverride is null || ReferenceEquals(libraryOverride, _selectedMediaLibrary))
-<<<<<<< HEAD
-                RenderFilteredLibraryItems(work is null ? targetPaths : null, refreshTypeChips: true);
-            PersistSession();
-=======
                 RenderFilteredLibraryItems(work is null ? targetPaths : null);
-            PersistSession(captureMonitorLayout: false);
->>>>>>> main
+            PersistSession();
             QueueLibraryHomeSectionsRefresh();
         }
     }

@@ -7,6 +7,7 @@ namespace Quabenor.Tests;
 /// The watchlist and hidden flags change only from the value the caller last saw, so a stale
 /// toggle (phone, undo) never overwrites a newer one.
 /// </summary>
+[Collection("StorageRoot")]
 public sealed class LibraryUserStateTests
 {
     [Fact]

@@ -21,15 +21,17 @@ public partial class MainWindow
 
     /// <summary>
     /// Two records describe the same title when both exist and their TMDB identities (the series
-    /// id for series and episodes, the own id otherwise) match; when either lacks an identity, their
-    /// display titles must match, ignoring case and surrounding spaces.
+    /// id for series and episodes, the own id otherwise) and kinds match; when either lacks an
+    /// identity, their display titles must match, ignoring case and surrounding spaces.
     /// </summary>
     private static bool AreLibraryDetailMetadataCompatible(TmdbMediaMetadata? primary, TmdbMediaMetadata? fallback)
     {
         if (primary is null || fallback is null) return false;
         var primaryId = GetSeriesTmdbId(primary) > 0 ? GetSeriesTmdbId(primary) : primary.TmdbId;
         var fallbackId = GetSeriesTmdbId(fallback) > 0 ? GetSeriesTmdbId(fallback) : fallback.TmdbId;
-        if (primaryId > 0 && fallbackId > 0) return primaryId == fallbackId;
+        // Movie and series ids are separate TMDB ranges, so the kinds must match as well.
+        if (primaryId > 0 && fallbackId > 0)
+            return primaryId == fallbackId && (GetSeriesTmdbId(primary) > 0) == (GetSeriesTmdbId(fallback) > 0);
         return string.Equals(primary.DisplayTitle?.Trim(), fallback.DisplayTitle?.Trim(), StringComparison.CurrentCultureIgnoreCase);
     }
 

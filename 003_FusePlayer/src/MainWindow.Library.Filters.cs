@@ -85,33 +85,33 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Per criterion, the first value of each file of the library (genre, year, director…), kept
-    /// until the file list or the metadata map is replaced.
+    /// Per criterion, the first value of each file of the library (genre, year, director…). Only
+    /// the criterion chosen in the sort menu is read, once until the file list or the metadata map
+    /// is replaced.
     /// </summary>
     private Dictionary<string, Dictionary<string, string>> facetValueCache
     {
         get
         {
-            if (ReferenceEquals(_facetValueFiles, _libraryAllFiles) &&
-                ReferenceEquals(_facetValueMetadata, _libraryMetadataByFile))
-                return _facetValues;
-
-            var values = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
-            foreach (var criterion in LibrarySortCriterionKeys.Where(key => key is not ("Note TMDB" or "Durée" or "Date d’ajout")))
+            if (!ReferenceEquals(_facetValueFiles, _libraryAllFiles) ||
+                !ReferenceEquals(_facetValueMetadata, _libraryMetadataByFile))
             {
-                var byPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var path in _libraryAllFiles)
-                {
-                    var value = GetLibraryMetadataValues(path, criterion).FirstOrDefault();
-                    if (!string.IsNullOrWhiteSpace(value)) byPath[path] = value;
-                }
-                values[criterion] = byPath;
+                _facetValues = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
+                _facetValueFiles = _libraryAllFiles;
+                _facetValueMetadata = _libraryMetadataByFile;
             }
 
-            _facetValues = values;
-            _facetValueFiles = _libraryAllFiles;
-            _facetValueMetadata = _libraryMetadataByFile;
-            return values;
+            var criterion = ResolveLibraryFilterKey(LibrarySortCriterionCombo?.SelectedItem as string, LibrarySortCriterionKeys);
+            if (criterion is "Note TMDB" or "Durée" or "Date d’ajout" || _facetValues.ContainsKey(criterion))
+                return _facetValues;
+            var byPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var path in _libraryAllFiles)
+            {
+                var value = GetLibraryMetadataValues(path, criterion).FirstOrDefault();
+                if (!string.IsNullOrWhiteSpace(value)) byPath[path] = value;
+            }
+            _facetValues[criterion] = byPath;
+            return _facetValues;
         }
     }
 

@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// The tests share one data root and one catalogue database; run one class at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Quabenor.Tests;
 
 /// <summary>

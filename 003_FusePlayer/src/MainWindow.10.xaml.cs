@@ -272,9 +272,8 @@ public partial class MainWindow : Window
         SeriesOrganizationSource[] sources, MediaLibraryData library,
         SeriesOrganizationOptions? options = null, bool refresh = false)
     {
-        var reference = await EnsureSeriesReferenceAsync(sources, library, SeriesOrganizationScope.ApplicationSession, refresh);
-        // A missing reference gives an empty source string.
-        return SeriesOrganization.Build(sources, options, reference.reference, reference.reference?.Source ?? string.Empty);
+        var reference = await EnsureSeriesReferenceAsync(sources);
+        return SeriesOrganization.Build(sources, reference == null ? options : (options ?? SeriesOrganization.Build(sources).Options) with { Reference = reference });
     }
 
     private void ShowOrganizationResult(string question, string details)

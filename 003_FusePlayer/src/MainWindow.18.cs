@@ -110,7 +110,7 @@ public partial class MainWindow
         // Explicit targets skip rehashing. Manual runs rehash files whose size changed.
         string[] libraryFiles = filesOverride != null
             ? await GetIndexedLibraryFilesAsync(library).ConfigureAwait(true)
-            : await GetIndexedLibraryFilesAsync(library, rehashSizeChanges: manual).ConfigureAwait(true);
+            : await GetIndexedLibraryFilesAsync(library, forceRefresh: manual).ConfigureAwait(true);
         if (requestedTaskPending && !_backgroundTaskScheduler.IsOperationPending(requestedTaskId)) return;
         await TrackLibraryFileChangesAsync(library, libraryFiles, BackgroundWorkPriority.Visible, true).ConfigureAwait(true);
         // With explicit targets, only existing files are kept, already synchronized ones are

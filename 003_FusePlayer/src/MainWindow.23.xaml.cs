@@ -349,8 +349,7 @@ public partial class MainWindow : Window
                 }
 
                 var files = await GetIndexedLibraryFilesAsync(
-                    library,
-                    collectDuplicateHashes: false);
+                    library);
                 // Re-checked after the await, since the window may close or a newer search may
                 // start meanwhile.
                 if (_isClosing || generation != _globalSearchGeneration)

@@ -96,6 +96,53 @@ internal static class PlayerSettingsTransfer
     }
 
     /// <summary>
+    /// The reverse of CreateExport: reads a document of this format into destination and returns
+    /// how many settings were applied. A document of another format, of a newer version or larger
+    /// than the limit applies nothing. A value that fails to read or is not usable is skipped.
+    /// </summary>
+    internal static int Apply(string json, Models.PlayerSession destination, JsonSerializerOptions options)
+    {
+        if (Encoding.UTF8.GetByteCount(json) > MaximumBytes)
+            return 0;
+        using var document = JsonDocument.Parse(json);
+        var root = document.RootElement;
+        if (!TryString(root, "Format", out var format) || format != Format ||
+            !root.TryGetProperty("Version", out var version) || !version.TryGetInt32(out var number) ||
+            number > FormatVersion || !TryObject(root, "Settings", out var values))
+            return 0;
+        var applied = 0;
+        foreach (var property in Properties)
+        {
+            if (!values.TryGetProperty(property.Name, out var item) || item.ValueKind == JsonValueKind.Null)
+                continue;
+            try
+            {
+                var value = item.Deserialize(property.PropertyType, options);
+                if (!IsUsable(value))
+                    continue;
+                property.SetValue(destination, value);
+                applied++;
+            }
+            catch (JsonException)
+            {
+            }
+        }
+        applied += ApplyShortcuts(values, destination);
+        applied += ApplyLayouts(values, destination, options);
+        if (ReadAccent(values) is { } accent)
+        {
+            destination.Theme = (destination.Theme ?? new Models.ThemeSettings()).WithAccent(accent);
+            applied++;
+        }
+        if (ReadSkipper(values, options) is { } skipper)
+        {
+            ApplySkipper(destination, skipper);
+            applied++;
+        }
+        return applied;
+    }
+
+    /// <summary>
     /// The merge works on a copy, and the destination is replaced only when at least one entry
     /// passed. A blank value is accepted and stored as an empty string. The 128-character limit is
     /// checked before trimming.

@@ -96,6 +96,9 @@ public sealed class SessionStore
             session.NavigationHistoryRetentionDays = navigationHistoryRetentionDays;
         });
 
+    public bool SaveNavigationHistoryRetention(BigInteger navigationHistoryRetentionDays)
+        => Update(session => session.NavigationHistoryRetentionDays = navigationHistoryRetentionDays);
+
     public bool SaveMediaInformationPresentation(bool showAdditionalMediaInformation)
         => Update(session => session.ShowAdditionalMediaInformation = showAdditionalMediaInformation);
 

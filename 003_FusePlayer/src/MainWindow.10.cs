@@ -337,8 +337,8 @@ public partial class MainWindow
                         {
                             _owner.SetLibrarySeriesSeasonWatched(
                                 seriesId, seasonNumber, true,
-                                forceState: true, refresh: refresh,
-                                selectedPath: _path, library: _library);
+                                refreshOverride: refresh,
+                                referencePath: _path, libraryOverride: _library);
                         }
                         else if (_context == ContextMenuContext.Episode)
                         {

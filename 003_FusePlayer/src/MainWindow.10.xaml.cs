@@ -55,7 +55,7 @@ public partial class MainWindow : Window
                 if (specialCount > 0)
                 {
                     officialDefinitions.RemoveAll(item => item.Number == 0);
-                    officialDefinitions.Add(new(0, specialCount));
+                    officialDefinitions.Add(new(0, specialCount, string.Empty));
                 }
             }
 
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
             .Where(item => item.Episode.HasValue && item.Entry.Metadata.MediaType == "episode").ToLookup(item => item.Episode!.Value);
         // One card per episode number, with the first row kept, in ascending order. Rows of other
         // media types are excluded.
-        return official.Where(row => row.MediaType == "episode").DistinctBy(row => row.EpisodeNumber)
+        return official.DistinctBy(row => row.EpisodeNumber)
             .OrderBy(row => row.EpisodeNumber).Select(row => row).ToArray();
     }
     private IReadOnlyList<TmdbSeriesEpisodeMetadata> BuildCachedOfficialEpisodeCards(int seriesId, int season)
@@ -306,7 +306,6 @@ public partial class MainWindow : Window
                 EpisodeNumber = effective.Episode,
                 SeasonName = effective.SeasonName,
                 CustomSeason = false,
-                LocalOnly = true,
                 Adapted = true,
                 PresentationMetadata = OrganizationDisplayMetadata(key, options, item.Path, item.Metadata,
                     effective.Season, effective.Episode)

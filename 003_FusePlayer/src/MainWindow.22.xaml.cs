@@ -434,7 +434,7 @@ namespace FusePlayer
                 if (missingCastFiles.Length > 0)
                 {
                     IReadOnlyDictionary<string, TmdbMediaMetadata> diskMetadata =
-                        _mediaRepository!.LoadSummariesForFiles(missingCastFiles, loadCast: true);
+                        _mediaRepository!.LoadSummariesForFiles(missingCastFiles, includeCast: true);
                     foreach (string path in missingCastFiles)
                     {
                         if (diskMetadata.TryGetValue(path, out TmdbMediaMetadata? metadata)

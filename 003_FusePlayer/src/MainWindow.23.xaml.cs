@@ -360,7 +360,7 @@ public partial class MainWindow : Window
                 _libraryPreloadSnapshots[library] = new LibraryPreloadSnapshot(
                     files,
                     metadata,
-                    HasCompleteDirectoryIndex: true);
+                    HasPersistedMetadata: true);
                 snapshotAdded = true;
             }
         }

@@ -209,12 +209,12 @@ namespace FusePlayer
             /// </summary>
             internal void OnDialogRoutedEvent(object sender, RoutedEventArgs e)
             {
-                owner.BringAuxiliaryDialogAboveVideo(dialog);
+                BringAuxiliaryDialogAboveVideo(dialog);
             }
 
             internal void OnDialogEvent(object sender, EventArgs e)
             {
-                owner.BringAuxiliaryDialogAboveVideo(dialog);
+                BringAuxiliaryDialogAboveVideo(dialog);
             }
 
             internal bool? ShowDialog()
@@ -792,7 +792,7 @@ namespace FusePlayer
                     snapshot.Restored);
                 if (!session.owner._tmdbMetadataService.TryMoveMetadataPaths(
                         snapshot.AtomicMoves,
-                        out _,
+                        out int _,
                         snapshot.Identities,
                         snapshot.MetadataCount,
                         session.remapAssets ??= session.RemapAssets,

@@ -607,7 +607,7 @@ namespace FusePlayer
                         // Only when something was downloaded is the detail check rerun. The text
                         // is collapsed and its Tag cleared, so the next result, even a null one,
                         // is shown.
-                        if (result.Downloaded > 0)
+                        if (result.Summary is not null)
                         {
                             await Dispatcher.InvokeAsync(() =>
                             {

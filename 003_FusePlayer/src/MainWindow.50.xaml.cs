@@ -17,23 +17,23 @@ public partial class MainWindow
         // the manifest if scanning is not allowed.
         var index = forceRefresh
             ? (false, Array.Empty<string>())
-            : await RunScheduled(() => _libraryIndexStore.TryLoad(library), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
+            : await RunScheduled(() => (_libraryIndexStore.TryLoad(library, out var indexed), indexed), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
         if (index.Item1)
         {
             var indexedFiles = index.Item2;
             _libraryFileCache[library] = indexedFiles;
             _deferredLibraryIndexRefreshes.Remove(library);
-            _libraryCatalogUpdatedTicks[library] = await RunScheduled(() => _libraryIndexStore.ReadLastUpdatedTicks(library), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
+            _libraryCatalogUpdatedTicks[library] = await RunScheduled(() => _libraryIndexStore.ReadUpdatedTicks(library), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
             return indexedFiles;
         }
         if (!forceRefresh)
         {
-            var snapshot = await RunScheduled(() => _libraryIndexStore.TryLoadSnapshot(library), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
+            var snapshot = await RunScheduled(() => (_libraryIndexStore.TryLoadStale(library, out var stale), stale), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
             if (snapshot.Item1)
             {
                 var snapshotFiles = snapshot.Item2;
                 _libraryFileCache[library] = snapshotFiles;
-                _libraryCatalogUpdatedTicks[library] = await RunScheduled(() => _libraryIndexStore.ReadLastUpdatedTicks(library), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
+                _libraryCatalogUpdatedTicks[library] = await RunScheduled(() => _libraryIndexStore.ReadUpdatedTicks(library), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
                 return snapshotFiles;
             }
         }
@@ -54,9 +54,9 @@ public partial class MainWindow
         }
         var files = await IndexLibraryFilesAsync(GetLibrarySources(library));
         _libraryFileCache[library] = files;
-        await RunScheduled(() => _libraryIndexStore.SaveFilesSnapshot(library, files), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
+        await RunScheduled(() => _libraryIndexStore.Save(library, files), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
         _smartPlaylistService.InvalidateCatalog();
-        _libraryCatalogUpdatedTicks[library] = await RunScheduled(() => _libraryIndexStore.ReadLastUpdatedTicks(library), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
+        _libraryCatalogUpdatedTicks[library] = await RunScheduled(() => _libraryIndexStore.ReadUpdatedTicks(library), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
         _deferredLibraryIndexRefreshes.Remove(library);
         return files;
     }
@@ -68,7 +68,7 @@ public partial class MainWindow
             return;
         try
         {
-            var cache = await RunScheduled(() => _metadataStore.LoadCache(), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
+            var cache = await RunScheduled(() => _metadataStore.Load(), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
             if (!cache.TryGetValue(sourcePath, out var sourceMetadata)
                 || sourceMetadata.Cast is not { Count: > 0 }
                 || _isClosing)
@@ -107,7 +107,7 @@ public partial class MainWindow
             return;
         try
         {
-        var cache = await RunScheduled(() => _metadataStore.LoadCache(), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
+        var cache = await RunScheduled(() => _metadataStore.Load(), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
         if (!cache.TryGetValue(path, out var loadedMetadata) || _isClosing)
             return;
 
@@ -131,7 +131,7 @@ public partial class MainWindow
         }
 
         _libraryDetailMetadata = PrepareLibraryDetailMetadata(path, loadedMetadata);
-        UpdateLibraryMediaDetailContent(path, _libraryDetailMetadata, animate: true);
+        UpdateLibraryMediaDetailContent(path, _libraryDetailMetadata, true);
         }
         finally
         {
@@ -144,7 +144,7 @@ public partial class MainWindow
         try
         {
             var traceStart = Services.UiPerformanceTrace.Start();
-            cached = await RunScheduled(() => _metadataStore.LoadTargetedCache(movieIds, seriesIds), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
+            cached = await RunScheduled(() => _metadataStore.LoadSummariesForTmdbIds(movieIds, seriesIds), Services.BackgroundResource.Sql, Services.BackgroundWorkPriority.Visible);
             // Each side is split into batches of 400 ids, rounded up and never below one: 850
             // movie ids give (850 + 399) / 400 = 3, and zero ids still count as 1. The trace
             // reports the product of both sides.

@@ -258,7 +258,7 @@ public partial class MainWindow : Window
                     .Select(static item => item.Adapted ? (item.Metadata.SeasonNumber, item.Metadata.EpisodeNumber) : ((int?)item.SeasonNumber, (int?)item.EpisodeNumber))
                     .Distinct().Count();
                 // Redraw the labels only when the summary differs from the previous one.
-                if (previous != summary) SetLibrarySeriesEpisodeCountLabels(seriesId, animate: true);
+                if (previous != summary) SetLibrarySeriesEpisodeCountLabels(seriesId, true);
                 UiPerformanceTrace.Event("SERIES_OFFICIAL_COUNTS",
                     summary.Details + $"\nÉpisodes réguliers indexés localement (distincts) : {localRegularEpisodes}\nAvant : {before}\nAprès : {LibraryDetailEpisodeCountText?.Text}");
             }

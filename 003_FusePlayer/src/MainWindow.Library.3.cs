@@ -244,7 +244,8 @@ public partial class MainWindow
                 QuabenorOperationJournal.MediaIdForPath(path),
                 previousMetadata.Values.ToArray(),
                 associationMetadata,
-                affectedPaths);
+                affectedPaths,
+                true);
             // Start comes before the write so that an interruption mid-write stays visible in the
             // journal.
             _operationJournal.Start(journalEntry.Id);
@@ -288,8 +289,8 @@ public partial class MainWindow
             // uses the stored rows.
             _operationJournal.UpdateAfter(
                 journalEntry.Id,
-                [.. persistedAssociations.Values]);
-            _operationJournal.Complete(journalEntry.Id, rescanRequired: true);
+                persistedAssociations.Values.ToArray());
+            _operationJournal.Complete(journalEntry.Id, undoable: true);
             ShowLatestOperation(journalEntry.Id);
             BackgroundSchedulerTrace.Event(
                 "ASSOCIATION_PERSISTENCE_CONFIRMED",
@@ -301,7 +302,7 @@ public partial class MainWindow
                 [.. persistedAssociations.Values]);
             ReplaceSynchronizationProblemsForFiles(
                 selectedLibrary,
-                [.. associationMetadata.Select(entry => entry.FilePath)]);
+                [.. associationMetadata.Select(entry => entry.FilePath)], []);
             // The data is already saved and journaled here. Closing only skips the UI refresh.
             if (_isClosing)
             {
@@ -346,8 +347,7 @@ public partial class MainWindow
             }
             UpdateLibraryFilterValueChoices();
             RenderFilteredLibraryItems(
-                associationMetadata.Select(entry => entry.FilePath).ToArray(),
-                resetScroll: true);
+                associationMetadata.Select(entry => entry.FilePath).ToArray());
             if (wasDetailPage)
             {
                 // Prefer the stored row. The fetched metadata is a fallback for when the chosen

@@ -306,7 +306,7 @@ public partial class MainWindow
             case NavigationPage.Playlist:
                 // Exactly one playlist must match the stored id. Zero or several matches count as
                 // invalid.
-                if (DesktopDataService.FilterPlaylists(_savedPlaylists, state.PlaylistId?.ToString(), null) is not [var playlist])
+                if (_customPlaylists.Where(item => item.Id == state.PlaylistId).ToArray() is not [var playlist])
                     return false;
                 // The status filter is reset to its default rather than taken from the entry. Sort
                 // falls back to the current values when the entry has none.
@@ -316,7 +316,7 @@ public partial class MainWindow
                 _ = ShowFavoritesContent(playlist);
                 if (LibraryFilterValueCombo is not null && state.FilterValue is not null)
                     LibraryFilterValueCombo.SelectedItem = state.FilterValue;
-                _boundScrollRestorationPoint = (NavigationPage.Playlist, null, playlist.SourcePath, null, null, null);
+                _boundScrollRestorationPoint = (NavigationPage.Playlist, null, playlist.Id, null, null, null);
                 break;
             // Only when the stored key still resolves to a library. Otherwise the next case
             // returns false.

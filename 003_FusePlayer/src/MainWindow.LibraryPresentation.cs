@@ -676,7 +676,7 @@ public partial class MainWindow
     {
         if (_tmdbSynchronizationInProgress && _activeSynchronizationTask?.Id == taskId)
         {
-            RequestTmdbSynchronizationCancellation(manual: true);
+            RequestTmdbSynchronizationCancellation(rollback: false);
             return;
         }
         var pending = _pendingLibrarySynchronization;

@@ -407,7 +407,7 @@ public partial class MainWindow
             seriesTmdbId,
             seasonNumber);
 
-        return CreateLibraryMediaItem(path, cardMetadata, false, entry, isGridCard: !isList, displayTitle: cardTitle, playbackPath: playbackPath, scrollViewer: isList ? null : LibraryPlaylistMediaGridScrollViewer, itemCount: itemCount);
+        return CreateLibraryMediaItem(path, cardMetadata, false, entry, gridViewOverride: !isList, titleOverride: cardTitle, progressPathOverride: playbackPath, layoutHost: isList ? null : LibraryPlaylistMediaGridScrollViewer, itemCountOverride: itemCount);
     }
 
     /// <summary>
@@ -533,11 +533,7 @@ public partial class MainWindow
         OpenLocations(
             playbackPaths,
             PlaybackLaunchOrigin.LibraryHome,
-            playbackPaths[0],
-            launchMultilocalPlaylist: false,
-            resumeSavedProgress: false,
-            cacheBehindPlayback: false,
-            explicitStartPositionMs: null);
+            playbackPaths[0]);
     }
 
     private void CustomPlaylistMediaPlayButton_OnClick(object sender, RoutedEventArgs e)
@@ -553,7 +549,7 @@ public partial class MainWindow
         var playbackPaths = ResolveCustomPlaylistPlaybackPaths(path);
         if (playbackPaths.Count > 0)
         {
-            OpenLocations(playbackPaths, PlaybackLaunchOrigin.LibraryHome, playbackPaths[0], launchMultilocalPlaylist: false, resumeSavedProgress: false, cacheBehindPlayback: false, explicitStartPositionMs: null);
+            OpenLocations(playbackPaths, PlaybackLaunchOrigin.LibraryHome, playbackPaths[0]);
         }
     }
 
@@ -597,11 +593,7 @@ public partial class MainWindow
             playbackPaths,
             PlaybackLaunchOrigin.LibraryHome,
             playbackPaths[0],
-            titles,
-            launchMultilocalPlaylist: playbackPaths.Length > 1,
-            resumeSavedProgress: false,
-            cacheBehindPlayback: false,
-            explicitStartPositionMs: null);
+            titles);
     }
 
     /// <summary>

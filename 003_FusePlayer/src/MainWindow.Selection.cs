@@ -27,7 +27,7 @@ public partial class MainWindow
             "series.organization.reference",
             BackgroundWorkPriority.Interaction,
             BackgroundResource.Disk,
-            _ => SeriesCollectionFacts.Load(sources));
+            _ => SeriesCollectionStore.Load(id));
         // Recheck on an explicit refresh, when no stored facts exist, when they are over one day
         // old, or when the official counts are flagged as doubtful.
         if (id>0&&(refresh||facts is null||
@@ -51,7 +51,7 @@ public partial class MainWindow
                 "series.organization.reference-refreshed",
                 BackgroundWorkPriority.Interaction,
                 BackgroundResource.Disk,
-                _ => SeriesCollectionFacts.Load(sources));
+                _ => SeriesCollectionStore.Load(id));
         }
         var plan = await _backgroundTaskScheduler.Schedule(
             "series.organization.preview",

@@ -343,17 +343,7 @@ namespace FusePlayer
             // becomes an empty suffix.
             _ = Dispatcher.BeginInvoke(
                 DispatcherPriority.Background,
-                new Action(() => PersistLibraryListStateSnapshot(
-                    "main",
-                    _libraryShowMissingSeasons,
-                    _libraryPosterSize,
-                    _libraryDefaultSortMode,
-                    _libraryDefaultSortDirection,
-                libraryKeySuffix: GetSeriesFolderGroupKey(_libraryDetailMediaPath, _selectedMediaLibrary) ?? string.Empty,
-                    seriesId: seriesId,
-                    seasonNumber: seasonNumber,
-                    genreId: null,
-                    personId: null)));
+                new Action(CaptureDisplayedNavigation));
             // Started after the local cards are built and not awaited, so the page is usable
             // before the refresh completes.
             LoadLibrarySeriesEpisodesAsync(seriesId, seasonNumber, localCardsAlreadyBuilt: true);

@@ -96,6 +96,12 @@ public sealed class MpvPlayer : IDisposable
     /// <summary>Raised when a file cannot be opened or stops on an error.</summary>
     public event EventHandler<MpvException>? EncounteredError;
 
+    /// <summary>Raised once a file has started playing (its first PLAYBACK_RESTART after the load).</summary>
+    public event EventHandler? PlaybackRestarted;
+
+    /// <summary>Raised when a file plays to its end; the argument is its length in milliseconds.</summary>
+    public event EventHandler<long>? EndReached;
+
     public bool IsInitialized { get; private set; }
 
     public PlaybackState State
@@ -589,6 +595,7 @@ public sealed class MpvPlayer : IDisposable
     private void OnEndFile(MpvNative.EndFile endFile)
     {
         string? failed;
+        long ended = -1;
         lock (_gate)
         {
             failed = endFile.Reason == MpvNative.EndFileError ? _loadedLocation ?? _requestedLocation : null;
@@ -608,6 +615,8 @@ public sealed class MpvPlayer : IDisposable
                 {
                     _time = _length;
                 }
+
+                ended = _length;
             }
             else
             {
@@ -620,6 +629,10 @@ public sealed class MpvPlayer : IDisposable
         {
             EncounteredError?.Invoke(this, new MpvException(endFile.Error, "open " + failed));
         }
+        else if (endFile.Reason == MpvNative.EndFileEof)
+        {
+            EndReached?.Invoke(this, ended);
+        }
     }
 
     private void OnPlaybackRestart()
@@ -627,12 +640,14 @@ public sealed class MpvPlayer : IDisposable
         long? position = MpvNative.mpv_get_property_double(_handle, "time-pos", MpvNative.FormatDouble, out var seconds) >= 0
             ? (long)Math.Round(seconds * 1000)
             : null;
+        bool started = false;
         lock (_gate)
         {
             // The first restart after a load is where playback really begins.
             if (_phase == FilePhase.Opening && _pendingStarts == 0 && _loadedLocation is not null)
             {
                 _phase = FilePhase.Loaded;
+                started = true;
             }
 
             _seekPending = false;
@@ -642,6 +657,11 @@ public sealed class MpvPlayer : IDisposable
             }
 
             _latestSeekRestart = new SeekRestart(++_seekSequence, _loadedLocation, position);
+        }
+
+        if (started)
+        {
+            PlaybackRestarted?.Invoke(this, EventArgs.Empty);
         }
     }
 

@@ -35,6 +35,10 @@ public partial class MainWindow : Window
     private async Task AnalyzeSubtitleAsync(TrackSyncDialog dialog, MpvMedia media, SubtitleAlignmentInput input, int audioId, int subtitleId)
     {
         var alignmentCancellation = new CancellationTokenSource();
+        // This run is the active one while its source is still published, not cancelled, and
+        // the same media is loaded.
+        bool IsActiveSubtitleAnalysis() => ReferenceEquals(_subtitleAlignmentCancellation, alignmentCancellation)
+            && !alignmentCancellation.IsCancellationRequested && ReferenceEquals(_currentMedia, media);
         try
         {
         // Published in a field so ClearSubtitleAlignment can cancel this run. The finally below

@@ -520,7 +520,7 @@ public partial class MainWindow : Window
             {
                 // Keep the current application behavior while the storage
                 // problem is reported.
-                ThemeService.Apply(_themeSettings, immediateFullRefresh: true);
+                ThemeService.Apply(_themeSettings);
                 TextDisclosureService.Apply(_textDisclosureSettings);
                 ShowToast(
                     "Les réglages d’interface n’ont pas pu être enregistrés. Les réglages précédents sont conservés.");
@@ -543,7 +543,7 @@ public partial class MainWindow : Window
                 ex.GetType().Name + ": " + ex.Message);
             if (!_isClosing)
             {
-                ThemeService.Apply(_themeSettings, immediateFullRefresh: true);
+                ThemeService.Apply(_themeSettings);
                 TextDisclosureService.Apply(_textDisclosureSettings);
                 ShowToast(
                     "Les réglages d’interface n’ont pas pu être enregistrés. Les réglages précédents sont conservés.");

@@ -672,7 +672,7 @@ namespace FusePlayer
                                     "HOME_STARTUP_LOAD_RETRY",
                                     $"libraries={_mediaLibraries.Count} " +
                                     $"known_media={GetKnownLibraryHomeMediaCount()}");
-                                ActivateLibraryHomePage(forceReload: true);
+                                ActivateLibraryHomePage();
                             }
                         }
                         return;

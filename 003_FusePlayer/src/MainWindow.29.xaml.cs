@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         bool? watchedState = TryGetReadyLibraryMediaCardWatched(path, libraryOverride, fileMetadata);
         AddConfiguredContextAction(contextMenu, "WatchStateToggle",
             !watchedState.HasValue ? "Modifier l’état Vu" : watchedState.Value ? "Marquer comme non vu" : "Marquer comme vu",
-            () => SetLibraryMediaWatchedState(path, !IsLibraryMediaCardWatched(path, libraryOverride), libraryOverride: libraryOverride, applyToLibrary: true), watchedState == true);
+            () => SetLibraryMediaWatchedState(path, !IsLibraryMediaCardWatched(path, libraryOverride), libraryOverride: libraryOverride), watchedState == true);
         AddMediaUserStateActions(contextMenu, path, libraryOverride ?? _selectedMediaLibrary, fileMetadata, selectionKind);
         AddConfiguredContextAction(contextMenu, "EditDetails", LocalizationService.Get("Modifier la fiche"), () => OpenLibraryMediaEdit(path, libraryOverride));
         if (context == ContextMenuContext.Series)

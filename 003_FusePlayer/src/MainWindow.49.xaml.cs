@@ -324,10 +324,10 @@ public partial class MainWindow : Window
             SeriesOrganizationSource seriesOrganizationSource = item with
             {
                 TmdbSeries = MainWindow.GetSeriesTmdbId(tmdbMediaMetadata),
-                TmdbSeason = ((tmdbMediaMetadata != null) ? new int?(tmdbMediaMetadata.SeasonNumber) : null),
-                TmdbEpisode = ((tmdbMediaMetadata != null) ? new int?(tmdbMediaMetadata.EpisodeNumber) : null),
+                TmdbSeason = ((tmdbMediaMetadata != null) ? tmdbMediaMetadata.SeasonNumber : null),
+                TmdbEpisode = ((tmdbMediaMetadata != null) ? tmdbMediaMetadata.EpisodeNumber : null),
                 TmdbEpisodeId = ((tmdbMediaMetadata != null && tmdbMediaMetadata.MediaType == "episode") ? tmdbMediaMetadata.TmdbId : 0),
-                LocalSpecial = SeriesPlaybackPolicy.Season(item.Path, (tmdbMediaMetadata != null) ? new int?(tmdbMediaMetadata.SeasonNumber) : null) == 0
+                LocalSpecial = SeriesPlaybackPolicy.Season(item.Path, (tmdbMediaMetadata != null) ? tmdbMediaMetadata.SeasonNumber : null) == 0
             };
             return seriesOrganizationSource;
         }

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
             return null;
         QuabenorWatchSnapshot[] Snap(MobileWatchItem[] items) => items.Select(item => new QuabenorWatchSnapshot(
             item.Id, item.Path, item.HasProgress, item.Position, item.Duration, item.Watched)).ToArray();
-        if (!LocalAccounts.AuthorizeMobileWatch(bearer, selection, adult: true))
+        if (!LocalAccounts.AuthorizeMobileWatch(bearer, selection, write: true))
             throw new UnauthorizedAccessException();
         // The whole selection must still match what the phone last saw, item by item and in order,
         // or nothing is applied.

@@ -188,14 +188,14 @@ public partial class MainWindow : Window
                 // into the recovery path.
                 await ApplyPhysicalRenameOperationsAsync(moves, snapshot: snapshot, approvedRows: plan, reportProgress: Increment,
                     operationId: journal.Id);
-                _operationJournal.Complete(journal.Id, synchronized: true);
+                _operationJournal.Complete(journal.Id, undoable: true);
                 task.Complete();
                 completed = true;
                 UiPerformanceTrace.Event("RENAME_BATCH_COMPLETE", $"operation={journal.Id} count={moves.Length}");
                 RefreshLibraryPlaylistsCards();
                 RefreshLibraryAfterPlaylistChange();
                 QueueLibraryHomeSectionsRefresh(force: true);
-                ScheduleGlobalSearchPresentation(refreshAll: true);
+                ScheduleGlobalSearchPresentation(forceRequery: true);
                 if (_selectedMediaLibrary is not null)
                 {
                     RenderFilteredLibraryItems();

@@ -161,7 +161,7 @@ namespace FusePlayer
             // not to restore. Back navigation then returns to the person view instead of whatever
             // was under it.
             PushCurrentLibraryNavigationState();
-            CloseLibraryPersonDetails(restoreNavigationState: false);
+            CloseLibraryPersonDetails(restoreMediaDetail: false);
             if (!ReferenceEquals(_selectedMediaLibrary, targetLibrary))
             {
                 // A snapshot taken mid-batch would hold a half-rendered library, so it is skipped

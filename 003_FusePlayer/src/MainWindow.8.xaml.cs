@@ -132,8 +132,7 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
             ResolveLibrarySeasonPosterPath(season),
             width,
             height,
-            $"S{season.SeasonNumber}",
-            preferFinal: true);
+            $"S{season.SeasonNumber}");
         RegisterSeasonArtworkSurface(surface, season, _selectedMediaLibrary?.Language, width, height);
         return surface;
     }
@@ -462,7 +461,7 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
             }
             if (!_isClosing && !HasActiveVideoPlayback && _isLibraryHomeVisible && CurrentLibraryStatusFilterKey() == IncompleteCollectionFilter)
             {
-                RenderFilteredLibraryItems(refresh: true);
+                RenderFilteredLibraryItems(preserveScrollPosition: true);
             }
         }));
     }

@@ -213,7 +213,7 @@ public partial class MainWindow
         }
         if (newFiles > 0)
         {
-            parts.Add(FormatSynchronizationBlock(newFiles, "nouveau fichier", "nouveaux fichiers"));
+            parts.Add(FormatSynchronizationBlock(newFiles.Value, "nouveau fichier", "nouveaux fichiers"));
         }
         if (newProblemCount > 0)
         {
@@ -522,8 +522,8 @@ public partial class MainWindow
                 {
                     UiPerformanceTrace.Event(
                         "CACHE_STATE_OLDER_THAN_DB",
-                        $"source=global_sync_rollback snapshot_revision={synchronizationSnapshotStamp.Revision} " +
-                        $"current_revision={currentMetadataStamp.Revision} action=scoped_restore");
+                        $"source=global_sync_rollback snapshot_revision={synchronizationSnapshotStamp} " +
+                        $"current_revision={currentMetadataStamp} action=scoped_restore");
                 }
                 _tmdbMetadataService.RestoreCachedMetadataForFiles(synchronizationRollbackPaths, synchronizationSnapshot);
                 LibrarySyncStatusText.Text = LocalizationService.Get("Synchronisation TMDB annulée.");

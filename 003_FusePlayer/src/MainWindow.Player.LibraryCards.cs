@@ -83,4 +83,7 @@ public partial class MainWindow
             .Where(File.Exists)
             .ToArray();
     }
+
+    /// <summary>The owner's own watch state of one item of a phone selection, read now.</summary>
+    private LocalAccounts.MobileWatchItem CaptureMobileWatchItem(LocalAccounts.MobileWatchItem item) => WithLibraryWatchState(item);
 }

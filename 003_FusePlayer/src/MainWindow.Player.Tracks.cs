@@ -1,4 +1,5 @@
 using System.Windows;
+using FusePlayer.Playback;
 using FusePlayer.Services;
 
 namespace FusePlayer;
@@ -82,7 +83,38 @@ public partial class MainWindow
     /// The local file the engine plays, or null for a stream or when nothing is loaded.
     /// </summary>
     private string? GetPlayingFileLocation()
-        => _mediaPlayer.LoadedLocation is { } location && Playback.MpvPlayer.TryGetLocalFilePath(location, out var path)
+        => _mediaPlayer.LoadedLocation is { } location && MpvPlayer.TryGetLocalFilePath(location, out var path)
             ? path
             : null;
+
+    /// <summary>
+    /// What the audio-to-subtitle alignment reads for the playing file: its path, the selected
+    /// embedded audio stream, the selected subtitle (an embedded stream, or an external file)
+    /// and the length. mpv numbers the tracks of each kind from 1 in file order, so stream
+    /// indexes are one lower. False without a local file, an embedded audio track or a subtitle.
+    /// </summary>
+    private bool TryGetTrackAlignmentSource(MpvMedia media, out SubtitleAlignmentInput input, out int audioId, out int subtitleId)
+    {
+        input = null!;
+        audioId = -1;
+        subtitleId = -1;
+        if (!MediaLocationsMatch(media.Location, _mediaPlayer.LoadedLocation)
+            || !MpvPlayer.TryGetLocalFilePath(media.Location, out var path)
+            || _mediaPlayer.Length <= 0)
+        {
+            return false;
+        }
+
+        var (audio, audioSource) = _mediaPlayer.SelectedTrackSource(false);
+        var (subtitle, subtitleSource) = _mediaPlayer.SelectedTrackSource(true);
+        if (audio < 1 || audioSource is not null || subtitle < 1)
+        {
+            return false;
+        }
+
+        audioId = audio;
+        subtitleId = subtitle;
+        input = new SubtitleAlignmentInput(path, audio - 1, subtitleSource is null ? subtitle - 1 : 0, subtitleSource ?? string.Empty, _mediaPlayer.Length);
+        return true;
+    }
 }

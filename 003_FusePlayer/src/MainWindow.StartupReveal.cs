@@ -232,7 +232,7 @@ public partial class MainWindow
                 {
                     cancellation.ThrowIfCancellationRequested();
                     var item=new MenuItem();
-                    ContextMenuIconService.Apply(item,cardIcon);
+                    ContextMenuIconService.Apply(item,cardIcon,false);
                     ((FuseActionIcon)item.Icon).Measure(new Size(LibraryProgressOverlayHeight,LibraryProgressOverlayHeight));
                     // Yielding at Background priority between icons keeps the dispatcher
                     // responsive during preparation.

@@ -381,7 +381,7 @@ namespace FusePlayer
                         WindowsAudioSnapshot windows = await _audioOutputHealth.GetSnapshotAsync();
                         AudioOutputHealth health = AudioOutputHealth.Evaluate(_mediaPlayer.AudioExpectedForCurrentMedia,
                             _mediaPlayer.AudioTrackCount, _selectedAudioDevice, output, packet, device, windows.Driver);
-                        return AudioOutputIsReady(health, windows, out _);
+                        return AudioOutputIsReady(health, windows, out var _);
                     },
                     "player.audio-recovery",
                     _audioRecoveryCancellation.Token);
@@ -622,7 +622,7 @@ namespace FusePlayer
                             .ToArray();
                         if (affectedPaths.Length > 0)
                         {
-                            RenderFilteredLibraryItems(affectedPaths, refreshExisting: true);
+                            RenderFilteredLibraryItems(affectedPaths, preserveScrollPosition: true);
                         }
                     }
 
@@ -731,7 +731,7 @@ namespace FusePlayer
                 && !_isLibraryPlaylistsVisible
                 && LibraryMediaDetailsPanel?.Visibility != Visibility.Visible)
             {
-                RenderFilteredLibraryItems(playlists.Select(GetEmbeddedPlaylistKey).ToArray(), refreshExisting: true);
+                RenderFilteredLibraryItems(playlists.Select(GetEmbeddedPlaylistKey).ToArray(), preserveScrollPosition: true);
             }
 
             QueueLibraryHomeSectionsRefresh(false, "quick_action_playlist");

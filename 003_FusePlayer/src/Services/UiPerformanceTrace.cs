@@ -128,6 +128,14 @@ internal static partial class UiPerformanceTrace
             Event("SQL_SLOW_QUERY", $"operation={operation} duration_ms={elapsed:F1}");
     }
 
+    /// <summary>Runs the work and records it as one timed operation, even when it throws.</summary>
+    internal static void Measure(string operation, string? detail, Action work)
+    {
+        long started = Start();
+        try { work(); }
+        finally { End(operation, started, detail); }
+    }
+
     internal static void EndIfSlow(string operation, long started, double thresholdMilliseconds, string? detail = null)
     {
         if (!Enabled || started == 0) return;

@@ -270,6 +270,9 @@ public sealed class MpvPlayer : IDisposable
     /// <summary>Stops playback and empties mpv's playlist.</summary>
     public void Stop() => Command("stop");
 
+    /// <summary>Writes the current video frame (without subtitles or OSD) to an image file.</summary>
+    public bool SaveVideoFrame(string path) => Command("screenshot-to-file", path, "video") >= 0;
+
     /// <summary>Drops the entries queued after the current file.</summary>
     public void ClearQueuedMedia() => Command("playlist-clear");
 

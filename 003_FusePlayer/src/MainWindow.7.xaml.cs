@@ -142,7 +142,7 @@ public partial class MainWindow : Window
                 preflight.Select(move => move.OldPath).ToArray(),
                 preflight.Select(move => move.NewPath).ToArray(),
                 preflight,
-                persistMetadata: true,
+                undoable: true,
                 backupId: _lastPreOperationBackupId);
             _operationJournal.Start(journal.Id);
             task = _backgroundTaskScheduler.BeginOperation(
@@ -268,6 +268,18 @@ public partial class MainWindow : Window
             }
         }
 
+        // The journal keeps, for each move, what identifies the file before it moves: its length,
+        // creation and write times, and its catalogue media id.
+        QuabenorJournalPathMove[] CaptureRenamePreflightTexts() => moves.Select(move =>
+        {
+            var info = move.IsDirectory ? null : new FileInfo(move.OldPath);
+            bool exists = info?.Exists == true;
+            return new QuabenorJournalPathMove(move.OldPath, move.NewPath, move.IsDirectory,
+                exists ? info!.Length : -1, exists ? info!.CreationTimeUtc.Ticks : 0,
+                move.IsDirectory ? null : _mediaRepository.FindMediaId(move.OldPath),
+                exists ? info!.LastWriteTimeUtc.Ticks : 0);
+        }).ToArray();
+
         bool IsPlayingMediaAffected()
         {
             if (!TryGetCurrentLibraryPreviewMedia(out var media) || media is null)
@@ -278,7 +290,7 @@ public partial class MainWindow : Window
             var mediaPath = Path.GetFullPath(media.FilePath);
             // Renaming a folder that contains the playing file also counts, not only renaming the
             // file itself.
-            return moves.Any(move => PathUtilityService.IsSameOrChild(mediaPath, move.OldPath));
+            return moves.Any(move => IsPathAffectedByPhysicalRename(mediaPath, move));
         }
 
         void Increment() => task?.Increment();

@@ -367,4 +367,33 @@ public partial class MainWindow
     {
         _playbackControlsStartupStabilizing = false;
     }
+
+    /// <summary>
+    /// The external application the player stepped aside for has started and the window is
+    /// active again: the handoff ends and the topmost protection applies again.
+    /// </summary>
+    private void CompleteExternalApplicationForegroundHandoff()
+    {
+        _externalApplicationForegroundPending = false;
+        _externalApplicationLaunchStarted = false;
+        UpdateActiveTopmostProtection();
+    }
+
+    /// <summary>
+    /// A press outside the element that holds the mouse: the library's open popup (search
+    /// results) closes unless the press is on it or on its search box, and the capture ends.
+    /// </summary>
+    private void LibraryFilterPopup_OnPreviewMouseDownOutsideCapturedElement(object sender, MouseButtonEventArgs e)
+    {
+        if (GlobalSearchResultsPopup.IsOpen && !IsPointerInsideElement(GlobalSearchResultsPopup.Child as FrameworkElement)
+            && !LibrarySearchTextBox.IsMouseOver)
+        {
+            CloseGlobalSearchResults();
+        }
+
+        if (Mouse.Captured is UIElement captured && !captured.IsMouseOver)
+        {
+            captured.ReleaseMouseCapture();
+        }
+    }
 }

@@ -1,4 +1,5 @@
 using System.Windows;
+using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
 
@@ -115,6 +116,24 @@ public partial class MainWindow
         audioId = audio;
         subtitleId = subtitle;
         input = new SubtitleAlignmentInput(path, audio - 1, subtitleSource is null ? subtitle - 1 : 0, subtitleSource ?? string.Empty, _mediaPlayer.Length);
+        return true;
+    }
+
+    /// <summary>
+    /// The media the player holds, as a playback context (its resolved context when it describes
+    /// the loaded file, else one carrying only the local path). False when nothing local is loaded.
+    /// </summary>
+    private bool TryGetCurrentLibraryPreviewMedia(out PlaybackMediaContext? media)
+    {
+        media = null;
+        if (_currentMedia is null || !MpvPlayer.TryGetLocalFilePath(_currentMedia.Location, out var path))
+        {
+            return false;
+        }
+
+        media = _currentPlaybackContext is { FilePath: { } contextPath } context && MediaLocationsMatch(contextPath, path)
+            ? context
+            : new PlaybackMediaContext(null, null, null, null, null, null, null, path, null, false);
         return true;
     }
 }

@@ -92,7 +92,7 @@ public sealed class MpvPlayerTests : IDisposable
     }
 
     /// <summary>A mono 8 kHz 16-bit PCM sine tone.</summary>
-    private static string WriteTone(string path, int seconds)
+    internal static string WriteTone(string path, int seconds)
     {
         const int rate = 8000;
         using var writer = new BinaryWriter(File.Create(path));

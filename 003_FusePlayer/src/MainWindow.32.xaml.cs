@@ -276,7 +276,7 @@ public partial class MainWindow
                 language,
                 ApplicationStartup.Cancellation,
                 protectedPaths,
-                verifyEnded: true);
+                requireOfficialList: true);
             // A stale or empty online result keeps the persisted list on screen and its checkpoint
             // in place.
             if (!IsCurrentSeriesEpisodeLoad(seriesId, seasonNumber, generation) || episodes.Count == 0)

@@ -263,7 +263,7 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
         else if (host is Border posterBorder)
         {
             QueueLibraryBorderImageLoad(posterBorder, poster, GetLibraryDecodePixelWidth(width),
-                Stretch.UniformToFill, new(0), decodedLocalPoster: false);
+                Stretch.UniformToFill, new(0));
         }
         UiPerformanceTrace.Event(
             "SEASON_POSTER_UI_UPDATED",

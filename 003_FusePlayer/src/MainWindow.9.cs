@@ -125,7 +125,7 @@ public partial class MainWindow
         ExitLibraryHome();
         ReleaseLibraryVisualResourcesForPlayback();
         TraceStartupPlaybackDuration("Préparation de la vue du lecteur", visualStarted, null);
-        PlayAt(Math.Clamp(startIndex, 0, Math.Max(0, Playlist.Count - 1)), resumeFromMobile || startFromBeginning || _autoPlayOnOpen, forwardNavigation: false, resumePosition, origin: "direct");
+        PlayAt(Math.Clamp(startIndex, 0, Math.Max(0, Playlist.Count - 1)), resumeFromMobile || startFromBeginning || _autoPlayOnOpen, resumeFromLastPosition: false, resumePosition, configuredStartSource: "direct");
         EnsurePlaybackViewVisible();
         // Without the upcoming list shown, discovery still starts from
         // ResetEnhancedPlaybackStateForCurrentMedia.

@@ -636,7 +636,7 @@ namespace FusePlayer
                         RefreshCustomPlaylistMediaCards(targets);
                     }
 
-                    QueueLibraryHomeSectionsRefresh(rebuild: false, "quick_action_watch");
+                    QueueLibraryHomeSectionsRefresh(force: false, "quick_action_watch");
                 },
                 "L");
         }

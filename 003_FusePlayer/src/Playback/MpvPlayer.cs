@@ -93,6 +93,8 @@ public sealed class MpvPlayer : IDisposable
     /// <summary>Raised when mpv's list of audio devices changes.</summary>
     public event EventHandler? AudioDevicesChanged;
 
+    private long _playbackDiagnosticGeneration;
+
     /// <summary>Raised when a file cannot be opened or stops on an error.</summary>
     public event EventHandler<MpvException>? EncounteredError;
 
@@ -254,6 +256,7 @@ public sealed class MpvPlayer : IDisposable
         {
             _currentMedia = media;
             _requestedLocation = media.Location;
+            _playbackDiagnosticGeneration++;
             _phase = FilePhase.Opening;
             _pendingStarts++;
             _paused = startPaused;
@@ -276,6 +279,17 @@ public sealed class MpvPlayer : IDisposable
 
     /// <summary>Stops playback and empties mpv's playlist.</summary>
     public void Stop() => Command("stop");
+
+    /// <summary>Counts the files played, so a trace line can be tied to the file it belongs to.</summary>
+    public long PlaybackDiagnosticGeneration { get { lock (_gate) return _playbackDiagnosticGeneration; } }
+
+    /// <summary>
+    /// Writes one trace line about the window's handling of a file: the generation it was taken
+    /// for and whether that file is still the one playing.
+    /// </summary>
+    public void TracePlaybackUi(long generation, string stage, string? location, string detail)
+        => FusePlayer.Services.UiPerformanceTrace.Event("PLAYER_UI",
+            $"generation={generation} current={generation == PlaybackDiagnosticGeneration} stage={stage} file={Path.GetFileName(location)} {detail}");
 
     /// <summary>Writes the current video frame (without subtitles or OSD) to an image file.</summary>
     public bool SaveVideoFrame(string path) => Command("screenshot-to-file", path, "video") >= 0;

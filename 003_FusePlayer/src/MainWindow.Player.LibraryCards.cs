@@ -86,4 +86,59 @@ public partial class MainWindow
 
     /// <summary>The owner's own watch state of one item of a phone selection, read now.</summary>
     private LocalAccounts.MobileWatchItem CaptureMobileWatchItem(LocalAccounts.MobileWatchItem item) => WithLibraryWatchState(item);
+
+    /// <summary>Adds "Informations": the technical description of the media's file.</summary>
+    private void AddLibraryMediaInformationContextAction(ContextMenu menu, string path, string title)
+        => AddConfiguredContextAction(menu, "MediaInformation", "Informations", () => _ = ShowLibraryMediaInformationAsync(path, title));
+
+    /// <summary>
+    /// Reads the file's streams off the UI thread (ffprobe) and shows them with the file's place
+    /// and size in a read-only dialog whose text can be copied.
+    /// </summary>
+    private async Task ShowLibraryMediaInformationAsync(string path, string title)
+    {
+        MediaTechnicalData technical;
+        try
+        {
+            technical = await _backgroundTaskScheduler.ScheduleAsync(
+                "media.information",
+                BackgroundWorkPriority.Interaction,
+                BackgroundResource.Disk,
+                token => MediaProbeService.ReadAsync(path, token),
+                cancellationToken: ApplicationStartup.Cancellation);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        if (_isClosing)
+        {
+            return;
+        }
+
+        var lines = new List<string> { LocalizationService.Format("Fichier : {0}", path) };
+        try
+        {
+            var file = new FileInfo(path);
+            if (file.Exists)
+            {
+                lines.Add(LocalizationService.Format("Taille : {0:N1} Mo", file.Length / 1048576d));
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+        }
+
+        if (technical.DurationMilliseconds > 0) lines.Add(LocalizationService.Format("Durée : {0}", FormatTime(technical.DurationMilliseconds)));
+        if (technical.Video is { } video) lines.Add(LocalizationService.Format("Vidéo : {0}", video));
+        if (technical.AudioStreams.Count > 0) lines.Add(LocalizationService.Format("Audio : {0}", string.Join(", ", technical.AudioStreams)));
+        if (technical.SubtitleLanguages.Count > 0) lines.Add(LocalizationService.Format("Sous-titres : {0}", string.Join(", ", technical.SubtitleLanguages)));
+        if (technical.Chapters.Count > 0) lines.Add(LocalizationService.Format("Chapitres : {0}", technical.Chapters.Count));
+        if (!string.IsNullOrWhiteSpace(technical.Problem)) lines.Add(LocalizationService.Format("Analyse : {0}", technical.Problem));
+
+        var dialog = new ConfirmCloseDialog("Informations", title, string.Join(Environment.NewLine, lines), "Fermer",
+            closeOnly: true, informational: true);
+        ShowModalDialog(() => SecondaryWindowService.ShowDialog(dialog, this));
+    }
 }

@@ -162,7 +162,7 @@ public partial class MainWindow
         }
 
         SaveCurrentMediaPlaybackPreferences();
-        PersistSession(savePlaying: true);
+        PersistSession();
     }
 
     /// <summary>

@@ -1,0 +1,126 @@
+using FusePlayer.Models;
+using FusePlayer.Services;
+
+namespace FusePlayer;
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// Takes the window's settings back from a saved session (the inverse of what a save
+    /// captures): libraries, playback, interface and library view preferences, the volume on the
+    /// slider (the startup volume when the session resets it) and the keyboard shortcuts. With
+    /// loadPlaylist the saved custom playlists come back too; with applyPreferences the theme,
+    /// text disclosure and context menu profiles are applied at once (at startup the constructor
+    /// has applied them already).
+    /// </summary>
+    private void RestoreSession(PlayerSession session, bool loadPlaylist, bool applyPreferences)
+    {
+        _mediaLibraries.Clear();
+        _mediaLibraries.AddRange(session.Libraries ?? []);
+        if (loadPlaylist)
+        {
+            _playlistService.ReplaceAll(session.CustomPlaylists ?? []);
+        }
+
+        _fileAssociationExtensions = (session.FileAssociationExtensions ?? []).ToArray();
+        _customFileAssociationTypes = (session.CustomFileAssociationTypes ?? []).ToArray();
+        _keyboardShortcuts = new Dictionary<string, string>(session.KeyboardShortcuts ?? [], StringComparer.Ordinal);
+        _autoAnalyzeLibraries = session.AutoAnalyzeLibraries;
+        _pendingLibrarySynchronization = session.PendingLibrarySynchronization;
+        _chapterSkip = session.ChapterSkip;
+        _selectedAudioDevice = session.AudioDevice;
+        _libraryGridColumns = ReadLibraryGridColumns(session);
+        _playlistGridColumns = ReadPlaylistGridColumns(session);
+        _fileAssociationsEnabled = session.FileAssociationsEnabled;
+        _topmostBehavior = session.TopmostBehavior;
+        _disablePlayerToolTips = session.DisablePlayerToolTips;
+        _alwaysPrioritizeForcedSubtitles = session.AlwaysPrioritizeForcedSubtitles;
+        _subtitleAutoAlignmentEnabled = session.SubtitleAutoAlignmentEnabled;
+        _audioAutoAlignmentEnabled = session.AudioAutoAlignmentEnabled;
+        _preferredForcedSubtitleProfile = session.PreferredForcedSubtitleProfile;
+        _videoZoom = session.VideoZoom;
+        _rewindSeconds = session.RewindSeconds;
+        _forwardSeconds = session.ForwardSeconds;
+        _prioritizeChapters = session.PrioritizeChapters;
+        _playNextMediaAutomatically = session.PlayNextMediaAutomatically;
+        _enhancedPlaybackEnabled = session.EnhancedPlaybackEnabled;
+        _enhancedFolderAdvanceEnabled = session.EnhancedFolderAdvanceEnabled;
+        _showEnhancedUpcomingInPlaylist = session.ShowEnhancedUpcomingInPlaylist;
+        _showEnhancedNextFolderInPlaylist = session.ShowEnhancedNextFolderInPlaylist;
+        _resumePlayback = session.ResumePlayback;
+        _resumePromptStartSkipPercent = session.ResumePromptStartSkipPercent;
+        _resumePromptEndSkipPercent = session.ResumePromptEndSkipPercent;
+        _autoPlayOnOpen = session.AutoPlayOnOpen;
+        _rememberMediaSettings = session.RememberMediaSettings;
+        _recentMediaRetentionDays = session.RecentMediaRetentionDays;
+        _playlistFolderDepth = session.PlaylistFolderDepth;
+        _shufflePlayback = session.ShufflePlayback;
+        _repeatPlayback = session.RepeatPlayback;
+        _repeatPlaylist = session.RepeatPlaylist;
+        _keepLibraryHardDrivesActive = session.KeepLibraryHardDrivesActive;
+        _adaptiveAudioModeEnabled = session.AdaptiveAudioModeEnabled;
+        _autoHideCursor = session.AutoHideCursor;
+        _cursorAutoHideDelayMilliseconds = session.CursorAutoHideDelayMilliseconds;
+        _interfaceLanguage = session.InterfaceLanguage;
+        _disableToolTips = session.DisableToolTips;
+        _togglePlaybackOnSingleClick = session.TogglePlaybackOnSingleClick;
+        _toggleFullscreenOnDoubleClick = session.ToggleFullscreenOnDoubleClick;
+        _diagnosticLoggingEnabled = session.DiagnosticLoggingEnabled;
+        _topBarAutoHideDelayMilliseconds = session.TopBarAutoHideDelayMilliseconds;
+        _bottomBarAutoHideDelayMilliseconds = session.BottomBarAutoHideDelayMilliseconds;
+        _autoCompactMissingBottomBarItems = session.AutoCompactMissingBottomBarItems;
+        _volumeControlStyle = session.VolumeControlStyle;
+        _volumePopupHideDelayMilliseconds = session.VolumePopupHideDelayMilliseconds;
+        _volumeIndicatorHideDelayMilliseconds = session.VolumeIndicatorHideDelayMilliseconds;
+        _startVideoFullscreen = session.StartVideoFullscreen;
+        _mouseWheelTimelineEnabled = session.MouseWheelTimelineEnabled;
+        _centerWheelVolumeEnabled = session.CenterWheelVolumeEnabled;
+        _centerWheelTimelineEnabled = session.CenterWheelTimelineEnabled;
+        _ignoreKeyboardVolumeButtons = session.IgnoreKeyboardVolumeButtons;
+        _disableAudioByDefault = session.DisableAudioByDefault;
+        _autoSelectPreferredAudio = session.AutoSelectPreferredAudio;
+        _preferredAudioProfile = session.PreferredAudioProfile;
+        _autoSelectPreferredSubtitle = session.AutoSelectPreferredSubtitle;
+        _preferredSubtitleProfile = session.PreferredSubtitleProfile;
+        _disableSubtitlesByDefault = session.DisableSubtitlesByDefault;
+        _statisticsViewSettings = session.StatisticsView;
+        _themeSettings = session.Theme;
+        _textDisclosureSettings = session.TextDisclosure;
+        _cardQuickActions = session.CardQuickActions;
+        _navigationHistoryRetentionDays = session.NavigationHistoryRetentionDays;
+        _mediaInformationPreference.Restore(session.ShowAdditionalMediaInformation);
+        _displayFilterOptions = session.DisplayFilterOptions;
+        _librarySortOptions = session.LibrarySortOptions;
+        _playlistSortOptions = session.PlaylistSortOptions;
+        _libraryStatusFilterKey = session.LibraryDisplayFilter;
+        _librarySortKey = session.LibrarySortCriterion;
+        _librarySortDescending = session.LibrarySortDescending;
+        _customPlaylistSortKey = session.PlaylistMediaSortCriterion;
+        _customPlaylistSortDescending = session.PlaylistMediaSortDescending;
+        _watchedThresholdMode = session.WatchedThresholdMode;
+        _watchedThresholdValue = session.WatchedThresholdValue;
+        _startedThresholdMode = session.StartedThresholdMode;
+        _startedThresholdValue = session.StartedThresholdValue;
+        _markEpisodeWatchedOnNextEpisode = session.MarkEpisodeWatchedOnNextEpisode;
+        _nextEpisodeWatchedThresholdMode = session.NextEpisodeWatchedThresholdMode;
+        _nextEpisodeWatchedThresholdValue = session.NextEpisodeWatchedThresholdValue;
+        _hideLibrarySidebarScrollbar = session.HideLibrarySidebarScrollbar;
+        _hideLibraryHomeNavigation = session.HideLibraryHomeNavigation;
+        _hideLibraryPlaylistsNavigation = session.HideLibraryPlaylistsNavigation;
+        _showMediaCast = session.ShowMediaCast;
+        _showOtherMedia = session.ShowOtherMedia;
+        _showOtherMediaSameGenre = session.ShowOtherMediaSameGenre;
+        _showRelatedMedia = session.ShowRelatedMedia;
+        _showMediaTrailer = session.ShowMediaTrailer;
+        _preferredCertificationCountry = session.PreferredCertificationCountry;
+
+        VolumeSlider.Value = Math.Clamp(session.ResetVolumeOnStartup ? session.StartupVolume : session.Volume,
+            (int)VolumeSlider.Minimum, (int)VolumeSlider.Maximum);
+        if (applyPreferences)
+        {
+            ThemeService.Apply(_themeSettings);
+            TextDisclosureService.Apply(_textDisclosureSettings);
+            _contextMenus.Load(session.ContextMenus);
+        }
+    }
+}

@@ -56,4 +56,19 @@ public partial class MainWindow
         string? path = location is not null && MpvPlayer.TryGetLocalFilePath(location, out var local) ? local : playlist;
         return string.IsNullOrWhiteSpace(path) ? null : RootPath(Path.GetDirectoryName(Path.GetFullPath(path)));
     }
+
+    /// <summary>
+    /// Waits, at most the given time, until no rename, incremental synchronisation or library
+    /// index refresh is changing local media, so what follows reads settled files.
+    /// </summary>
+    private async Task WaitForLocalMediaMutationsAsync(TimeSpan timeout)
+    {
+        long deadline = Environment.TickCount64 + (long)timeout.TotalMilliseconds;
+        while (!_isClosing
+               && (_mediaRenameBusy || _incrementalSynchronizationTaskRunning || _libraryIndexRefreshesInProgress.Count > 0)
+               && Environment.TickCount64 < deadline)
+        {
+            await Task.Delay(50);
+        }
+    }
 }

@@ -27,9 +27,10 @@ public partial class MainWindow
         {
             bool inside = IsCursorInTopBarZone();
             // Only an arrival reveals the bar; a pointer resting there does not reveal it again.
-            if (inside && !_topBarPointerInside)
+            if (inside && !_topBarPointerInside && !_isLibraryHomeVisible && !_toolBarPinnedOpen)
             {
-                TrackPointerProximity("top-bar");
+                ExpandToolBar(temporary: true);
+                RestartToolBarHideTimer("top-bar-pointer", keepPlaybackControlsVisible: false);
             }
             _topBarPointerInside = inside;
         };
@@ -294,11 +295,7 @@ public partial class MainWindow
 
         if (topBar)
         {
-            _toolBarAnimationVersion++;
-            ToolBarHost.BeginAnimation(OpacityProperty, null);
-            ToolBarHost.Opacity = 0;
-            ToolBarHost.IsHitTestVisible = false;
-            _toolBarTemporarilyExpanded = false;
+            CollapseToolBar();
         }
         else
         {
@@ -320,29 +317,32 @@ public partial class MainWindow
         ControlsPanel.IsHitTestVisible = false;
         if (!_toolBarPinnedOpen)
         {
-            ToolBarHost.Opacity = 0;
+            // The bar goes straight to its collapsed state, the end of CollapseToolBar's fade.
             ToolBarHost.IsHitTestVisible = false;
+            CompleteToolBarCollapse(_toolBarAnimationVersion);
         }
         _toolBarTemporarilyExpanded = false;
         HideVolumePopup();
     }
 
     /// <summary>
-    /// The top bar as the player view starts it: in place, without animation, shown only when
-    /// pinned; the pointer reveals it otherwise.
+    /// The top bar as the player view starts it, without animation: open when pinned, otherwise
+    /// collapsed until the pointer reveals it.
     /// </summary>
     private void ResetTopBarForPlaybackView()
     {
+        _toolBarHideTimer.Stop();
         _toolBarAnimationVersion++;
-        ToolBarHost.BeginAnimation(OpacityProperty, null);
-        ToolBarTranslate.BeginAnimation(TranslateTransform.YProperty, null);
-        ToolBarTranslate.Y = 0;
-        ToolBarHost.Visibility = Visibility.Visible;
-        ToolBarHost.Opacity = _toolBarPinnedOpen ? 1 : 0;
-        ToolBarHost.IsHitTestVisible = _toolBarPinnedOpen;
         _toolBarTemporarilyExpanded = false;
         _toolBarFadeOutInProgress = false;
-        _toolBarHideTimer.Stop();
+        if (_toolBarPinnedOpen)
+        {
+            ExpandToolBar(temporary: false);
+            return;
+        }
+
+        ToolBarHost.IsHitTestVisible = false;
+        CompleteToolBarCollapse(_toolBarAnimationVersion);
     }
 
     /// <summary>

@@ -234,7 +234,7 @@ public partial class MainWindow
 
         if (!IsWindowVisible(_videoOverlayHandle))
         {
-            ShowWindow(_videoOverlayHandle, 4);
+            ShowWindow(_videoOverlayHandle, SwShowNoActivate);
             AlignVideoOverlayWindow();
         }
     }

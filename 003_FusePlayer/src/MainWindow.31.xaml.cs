@@ -377,7 +377,7 @@ public partial class MainWindow
                 {
                     _deferredCastCardRefresh = updatedDetail; _deferredDetailRefreshPath = _libraryDetailMediaPath; _deferredDetailRefreshMetadata = merged; _hasPendingMenuUpdate = updatedDetail; FusePlayer.Services.UiPerformanceTrace.Event("SERIES_CAST_UPDATE_DEFERRED", "visible=false reason=active_menu"); return;
                 }
-                ShowLibraryMediaDetails(detailPath, merged, MediaPaths.IsSamePath(detailPath, sourcePath), updatedDetail);
+                ShowLibraryMediaDetails(detailPath, merged);
             });
         }
         catch (Exception ex)
@@ -453,7 +453,7 @@ public partial class MainWindow
         if (LibraryPersonDetailsPanel?.Visibility == Visibility.Visible
             && !string.Equals(_libraryDetailMediaPath, path, StringComparison.OrdinalIgnoreCase))
         {
-            CloseLibraryPersonDetails(preferPreviousMedia: false);
+            CloseLibraryPersonDetails(restoreMediaDetail: false);
         }
         if (_librarySelectionModeActive)
         {
@@ -504,7 +504,7 @@ public partial class MainWindow
             LibrarySearchTextBox.IsHitTestVisible = true;
             if (!string.IsNullOrWhiteSpace(LibrarySearchTextBox.Text))
             {
-                ScheduleGlobalSearchPresentation(performImmediateSearch: false);
+                ScheduleGlobalSearchPresentation(forceRequery: false);
             }
         }
 
@@ -534,7 +534,7 @@ public partial class MainWindow
 
         var isSeries = IsSeriesMedia(metadata, _selectedMediaLibrary);
         RefreshLibraryMovieVersionSelector(path, isSeries);
-        var title = GetLibraryCardTitle(path, metadata, load: null);
+        var title = GetLibraryCardTitle(path, metadata, owner: null);
         if (isSeries && metadata?.MediaType == "episode")
         {
             // Strips an episode suffix, e.g. "Show — S01E02" becomes "Show". An index of 0 leaves
@@ -570,8 +570,8 @@ public partial class MainWindow
         }
         else
         {
-            SetLibraryFinancialText(LibraryDetailBudgetText, receivesMoney: false, metadata?.Budget);
-            SetLibraryFinancialText(LibraryDetailRevenueText, receivesMoney: true, metadata?.Revenue);
+            SetLibraryFinancialText(LibraryDetailBudgetText, revenue: false, metadata?.Budget);
+            SetLibraryFinancialText(LibraryDetailRevenueText, revenue: true, metadata?.Revenue);
             LibraryDetailBudgetSeparator.Visibility = LibraryDetailBudgetText.Visibility;
             LibraryDetailRevenueSeparator.Visibility = LibraryDetailRevenueText.Visibility;
         }

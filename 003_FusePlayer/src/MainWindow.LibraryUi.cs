@@ -24,6 +24,7 @@ using System.Windows.Input;
 using FusePlayer.Models;
 using FusePlayer.Services;
 using Microsoft.Win32;
+using Path = System.IO.Path;
 
 namespace FusePlayer;
 
@@ -372,10 +373,9 @@ public partial class MainWindow
         {
             await SynchronizeSingleMediaLibraryAsync(
                 library,
-                notifyCompletion: false,
-                onlyFiles: files,
-                replaceMissingFileMetadataAfterRepair: false,
-                forceMetadataRefresh: false).ConfigureAwait(true);
+                reportFinalState: false,
+                filePaths: files,
+                replaceMetadata: false).ConfigureAwait(true);
         }
         finally
         {
@@ -452,7 +452,7 @@ public partial class MainWindow
             UiPerformanceTrace.Event(
                 "CACHE_HIT",
                 $"scope=library_metadata library={library.Name} files={files.Count}");
-            return existingTask;
+            return (Task<IReadOnlyDictionary<string, TmdbMediaMetadata>>)existingTask;
         }
         // Copied because the caller's collection may change before the scheduled load runs.
         var requestedFiles = files.ToArray();
@@ -625,7 +625,7 @@ public partial class MainWindow
         var ancestors = relativeDirectories.Length > 1 ? relativeDirectories[..^1] : [];
         var seasonDirectoryIndex = Array.FindIndex(
             ancestors,
-            static directory => TryParseSeriesSeasonDirectoryName(directory, out _));
+            directory => TryParseSeriesSeasonDirectoryName(directory, out _));
         // A file directly under the root has no folder to name it, so the title before an SxxEyy
         // marker is used. "Show Name - S01E02.mkv" gives "Show Name".
         if (seasonDirectoryIndex < 0 && ancestors.Length == 0)

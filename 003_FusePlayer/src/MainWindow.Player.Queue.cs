@@ -95,28 +95,4 @@ public partial class MainWindow
         PlaylistList.SelectedItem = dragged;
         PlaylistList.ScrollIntoView(dragged);
     }
-
-    private static T? FindVisualDescendant<T>(DependencyObject? root) where T : DependencyObject
-    {
-        if (root is null)
-        {
-            return null;
-        }
-
-        for (int index = 0; index < VisualTreeHelper.GetChildrenCount(root); index++)
-        {
-            var child = VisualTreeHelper.GetChild(root, index);
-            if (child is T match)
-            {
-                return match;
-            }
-
-            if (FindVisualDescendant<T>(child) is { } found)
-            {
-                return found;
-            }
-        }
-
-        return null;
-    }
 }

@@ -35,6 +35,10 @@ public partial class MainWindow : Window
     private async Task AnalyzeSubtitleAsync(TrackSyncDialog dialog, MpvMedia media, SubtitleAlignmentInput input, int audioId, int subtitleId)
     {
         var alignmentCancellation = new CancellationTokenSource();
+        // This run is the active one while its source is still published, not cancelled, and
+        // the same media is loaded.
+        bool IsActiveSubtitleAnalysis() => ReferenceEquals(_subtitleAlignmentCancellation, alignmentCancellation)
+            && !alignmentCancellation.IsCancellationRequested && ReferenceEquals(_currentMedia, media);
         try
         {
         // Published in a field so ClearSubtitleAlignment can cancel this run. The finally below
@@ -516,7 +520,7 @@ public partial class MainWindow : Window
             {
                 // Keep the current application behavior while the storage
                 // problem is reported.
-                ThemeService.Apply(_themeSettings, immediateFullRefresh: true);
+                ThemeService.Apply(_themeSettings);
                 TextDisclosureService.Apply(_textDisclosureSettings);
                 ShowToast(
                     "Les réglages d’interface n’ont pas pu être enregistrés. Les réglages précédents sont conservés.");
@@ -539,7 +543,7 @@ public partial class MainWindow : Window
                 ex.GetType().Name + ": " + ex.Message);
             if (!_isClosing)
             {
-                ThemeService.Apply(_themeSettings, immediateFullRefresh: true);
+                ThemeService.Apply(_themeSettings);
                 TextDisclosureService.Apply(_textDisclosureSettings);
                 ShowToast(
                     "Les réglages d’interface n’ont pas pu être enregistrés. Les réglages précédents sont conservés.");

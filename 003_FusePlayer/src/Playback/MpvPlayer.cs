@@ -93,8 +93,16 @@ public sealed class MpvPlayer : IDisposable
     /// <summary>Raised when mpv's list of audio devices changes.</summary>
     public event EventHandler? AudioDevicesChanged;
 
+    private long _playbackDiagnosticGeneration;
+
     /// <summary>Raised when a file cannot be opened or stops on an error.</summary>
     public event EventHandler<MpvException>? EncounteredError;
+
+    /// <summary>Raised once a file has started playing (its first PLAYBACK_RESTART after the load).</summary>
+    public event EventHandler? PlaybackRestarted;
+
+    /// <summary>Raised when a file plays to its end; the argument is its length in milliseconds.</summary>
+    public event EventHandler<long>? EndReached;
 
     public bool IsInitialized { get; private set; }
 
@@ -248,6 +256,7 @@ public sealed class MpvPlayer : IDisposable
         {
             _currentMedia = media;
             _requestedLocation = media.Location;
+            _playbackDiagnosticGeneration++;
             _phase = FilePhase.Opening;
             _pendingStarts++;
             _paused = startPaused;
@@ -270,6 +279,20 @@ public sealed class MpvPlayer : IDisposable
 
     /// <summary>Stops playback and empties mpv's playlist.</summary>
     public void Stop() => Command("stop");
+
+    /// <summary>Counts the files played, so a trace line can be tied to the file it belongs to.</summary>
+    public long PlaybackDiagnosticGeneration { get { lock (_gate) return _playbackDiagnosticGeneration; } }
+
+    /// <summary>
+    /// Writes one trace line about the window's handling of a file: the generation it was taken
+    /// for and whether that file is still the one playing.
+    /// </summary>
+    public void TracePlaybackUi(long generation, string stage, string? location, string detail)
+        => FusePlayer.Services.UiPerformanceTrace.Event("PLAYER_UI",
+            $"generation={generation} current={generation == PlaybackDiagnosticGeneration} stage={stage} file={Path.GetFileName(location)} {detail}");
+
+    /// <summary>Writes the current video frame (without subtitles or OSD) to an image file.</summary>
+    public bool SaveVideoFrame(string path) => Command("screenshot-to-file", path, "video") >= 0;
 
     /// <summary>Drops the entries queued after the current file.</summary>
     public void ClearQueuedMedia() => Command("playlist-clear");
@@ -612,6 +635,7 @@ public sealed class MpvPlayer : IDisposable
     private void OnEndFile(MpvNative.EndFile endFile)
     {
         string? failed;
+        long ended = -1;
         lock (_gate)
         {
             failed = endFile.Reason == MpvNative.EndFileError ? _loadedLocation ?? _requestedLocation : null;
@@ -631,6 +655,8 @@ public sealed class MpvPlayer : IDisposable
                 {
                     _time = _length;
                 }
+
+                ended = _length;
             }
             else
             {
@@ -643,6 +669,10 @@ public sealed class MpvPlayer : IDisposable
         {
             EncounteredError?.Invoke(this, new MpvException(endFile.Error, "open " + failed));
         }
+        else if (endFile.Reason == MpvNative.EndFileEof)
+        {
+            EndReached?.Invoke(this, ended);
+        }
     }
 
     private void OnPlaybackRestart()
@@ -650,12 +680,14 @@ public sealed class MpvPlayer : IDisposable
         long? position = MpvNative.mpv_get_property_double(_handle, "time-pos", MpvNative.FormatDouble, out var seconds) >= 0
             ? (long)Math.Round(seconds * 1000)
             : null;
+        bool started = false;
         lock (_gate)
         {
             // The first restart after a load is where playback really begins.
             if (_phase == FilePhase.Opening && _pendingStarts == 0 && _loadedLocation is not null)
             {
                 _phase = FilePhase.Loaded;
+                started = true;
             }
 
             _seekPending = false;
@@ -665,6 +697,11 @@ public sealed class MpvPlayer : IDisposable
             }
 
             _latestSeekRestart = new SeekRestart(++_seekSequence, _loadedLocation, position);
+        }
+
+        if (started)
+        {
+            PlaybackRestarted?.Invoke(this, EventArgs.Empty);
         }
     }
 

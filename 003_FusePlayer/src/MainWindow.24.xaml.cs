@@ -49,7 +49,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            string[] files = await GetIndexedLibraryFilesAsync(library, saveSynchronizedCount: false, refreshInBackground: true);
+            string[] files = await GetIndexedLibraryFilesAsync(library, refreshInBackground: true);
             // State is checked again after the await because closing, playback startup or a newer
             // refresh generation can start while files are indexed. If playback startup is busy,
             // the deferred flag makes a later pass run the refresh again.
@@ -567,7 +567,6 @@ public partial class MainWindow : Window
 
             string[] libraryFiles = await GetIndexedLibraryFilesAsync(
                 library,
-                saveSynchronizedCount: false,
                 refreshInBackground: true);
             if (_isClosing)
                 return;

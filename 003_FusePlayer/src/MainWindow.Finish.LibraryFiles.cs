@@ -20,7 +20,6 @@ public partial class MainWindow
         bool refresh = false,
         bool preserveMetadata = true,
         bool forceRefresh = false,
-        bool saveSynchronizedCount = true,
         bool refreshInBackground = false,
         bool rescan = false,
         bool createMissingRecord = false,
@@ -35,8 +34,6 @@ public partial class MainWindow
         // so the next presentation reads the metadata again.
         if (!preserveMetadata)
             _libraryPreloadSnapshots.Remove(library);
-        if (saveSynchronizedCount)
-            library.SynchronizedElementCount = files.Length;
         // The files returned now are checked against the disk afterwards, without waiting.
         if (refreshInBackground && !force)
             QueueLibraryIndexValidation(library, files);

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text.Json;
-using System.Windows;
 using FusePlayer.Services;
 
 namespace FusePlayer;
@@ -34,9 +33,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Reads an exported settings file into the saved session (the previous file kept as backup).
-    /// The window reads its settings from the session at start, so the imported values apply once
-    /// Quabenor is reopened.
+    /// Reads an exported settings file into the saved session (the previous file kept as backup)
+    /// and takes the window's settings back from it.
     /// </summary>
     private void ImportInterfaceSettings(string path)
     {
@@ -50,8 +48,8 @@ public partial class MainWindow
                 ShowToast(LocalizationService.Get("Aucun paramètre importé."));
                 return;
             }
-            MessageBox.Show(this, LocalizationService.Get("Les paramètres ont été importés. Rouvrez Quabenor pour les appliquer."),
-                "Quabenor", MessageBoxButton.OK, MessageBoxImage.Information);
+            RestoreSession(session, loadPlaylist: false, applyPreferences: true);
+            ShowToast(LocalizationService.Get("Paramètres importés."));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {

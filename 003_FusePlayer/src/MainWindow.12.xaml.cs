@@ -591,7 +591,7 @@ public partial class MainWindow : Window
         {
             // Not tied to a cancellation token, so saving and validation run to completion even if
             // the window starts closing. _isClosing is checked afterwards.
-            var result = await _backgroundTaskScheduler.Schedule(
+            var result = await _backgroundTaskScheduler.ScheduleAsync(
                 "tmdb.setup",
                 BackgroundWorkPriority.Interaction,
                 BackgroundResource.Network,
@@ -606,8 +606,8 @@ public partial class MainWindow : Window
             if (result.Success)
             {
                 // A new service is built so search picks up the credentials just saved.
-                _tmdb = new TmdbMetadataService();
-                _searchService.SetTmdb(_tmdb);
+                _tmdb = new TmdbMetadataService(null, null, _mediaRepository);
+                _tmdbMetadataService = _tmdb;
                 DiagnosticLogService.Info($"Startup TMDb setup saved accounts={result.AccountCount}.");
                 ShowToast(result.AccountCount > 1
                     ? string.Format(
@@ -626,7 +626,7 @@ public partial class MainWindow : Window
                     // once.
                     _ = EnrichKnownLibrariesWithBulkMetadataAsync(
                         "personnalité",
-                        _libraries);
+                        _mediaLibraries);
                 }
                 return;
             }

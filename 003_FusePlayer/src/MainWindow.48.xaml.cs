@@ -11,58 +11,37 @@ namespace FusePlayer;
 public partial class MainWindow
 {
     /// <summary>
-    /// Opens the dialog first and loads the plan behind it. _renameManagerLoadGeneration marks
-    /// which opening still owns the dialog, so stale work from an earlier opening is dropped.
+    /// Opens the rename manager on the playing media's folder. _renameManagerLoadGeneration marks
+    /// which opening still owns the load, so stale work from an earlier opening is dropped.
     /// </summary>
     private async void OpenRenameManager()
     {
         string folder = string.IsNullOrWhiteSpace(_currentMedia?.Folder) ? FindLibraryRoot(_currentPlaylist, _currentMedia?.Location) ?? "" : _currentMedia!.Folder;
         string[] roots = CurrentLibraryRoots();
         string? library = RootPath(folder) is { } r ? LibraryNameForLibraryPath(r) : null;
-        if (string.IsNullOrWhiteSpace(folder) || string.IsNullOrWhiteSpace(library) || roots.Length == 0) { StatusMessage.Warn("Dossier local introuvable dans la bibliothèque active"); return; }
-        var dialog = SecondaryWindowService.CreateChild<RenameManagerDialog>(this);
-        dialog.SetGenerating("Sauvegarde du lecteur en cours…");
-        dialog.SetFocusLabel("Dossier : ");
-        dialog.SetFocus(folder, RenameManagerFocusKind.Directory);
-        dialog.Loaded += (_, _) => BringAuxiliaryDialogAboveVideo(dialog);
-        // Queued through the dispatcher so the modal loop starts while this method keeps saving
-        // state and starting the service. Awaiting modalTask is what waits for the dialog to
-        // close.
-        var modalTask = Dispatcher.InvokeAsync(() => SecondaryWindowService.ShowDialog(dialog, this)).Task;
+        MediaLibraryData? owner = _mediaLibraries.FirstOrDefault(item => string.Equals(item.Name, library, StringComparison.OrdinalIgnoreCase));
+        if (string.IsNullOrWhiteSpace(folder) || owner is null || roots.Length == 0) { StatusMessage.Warn("Dossier local introuvable dans la bibliothèque active"); return; }
+        if (_mediaRenameBusy || _mediaRenameRecoveryPending) return;
         int generation = ++_renameManagerLoadGeneration;
-        RemoveRenameReviews(RenameReviewTransitionMode.Cancel);
         if (_currentMedia is not null) SaveCurrentMediaState();
         await WaitForLocalMediaMutationsAsync(TimeSpan.FromSeconds(2.5));
         // A newer opening bumped the counter during the wait, so this one stops.
         if (generation != _renameManagerLoadGeneration) return;
-        if (!_rename.Start()) {
-            dialog.SetGenerating("");
-            dialog.LoadError("Relancez Quabenor, puis rouvrez le gestionnaire.", "Service de renommage indisponible.");
-            dialog.ShowAlertDialog("Service indisponible", "Le service de renommage n’a pas pu démarrer.\nRelancez Quabenor, puis rouvrez le gestionnaire.", System.Windows.MessageBoxImage.Error);
-            await modalTask;
-            return;
-        }
-        dialog.RejectDeleteRequested += (from, profile) => _rename.AcceptRejectIntent(from, profile, CancellationToken.None);
-        dialog.RejectUndoRequested += (sender, _) => _rename.EnqueueRejectUndo(sender, CancellationToken.None);
-        dialog.RevealReviewRequested += (sender, _) => EnqueueMainOnly(() => Dispatcher.InvokeAsync(() => ShowRenameReview(sender)));
-        // Not awaited, so the user sees the dialog while candidates load. Its results are applied
-        // only if the generation is unchanged.
-        _ = LoadRenamePlanAsync(dialog, folder, library, roots, generation);
-        await modalTask;
-        if (generation != _renameManagerLoadGeneration) return;
-        // Bumped after close so a load still running never fills a closed dialog.
+        var candidates = await LoadRenamePlanAsync(folder, owner, roots);
+        if (candidates is null || _isClosing || generation != _renameManagerLoadGeneration) return;
+        var dialog = new RenameManagerDialog(candidates, MediaRenamePreset.Custom, false, Path.GetFileName(folder));
+        dialog.Loaded += (_, _) => BringAuxiliaryDialogAboveVideo(dialog);
+        bool? result = ShowModalDialog(() => SecondaryWindowService.ShowDialog(dialog, this));
+        // Bumped after close so a load still running never opens a second dialog.
         _renameManagerLoadGeneration++;
-        await dialog.DisposeSlideshowPreviewAsync();
-        // The next opening starts with a fresh service instance.
-        Interlocked.Exchange(ref _rename, new MediaRenameService());
-        if (_rename.HasPendingWork) StatusMessage.Warn("Renommage terminé, des actions restent en attente");
+        if (result == true) await ApplyMediaRenamePlanAsync(owner, dialog.ApprovedRows);
     }
 
-    private async Task LoadRenamePlanAsync(RenameManagerDialog dialog, string folder, string library, string[] roots, int generation)
+    private async Task<List<MediaRenameCandidate>?> LoadRenamePlanAsync(string folder, MediaLibraryData library, string[] roots)
     {
         try
         {
-            var candidates = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 if (!Directory.Exists(folder)) throw new IOException("Dossier local introuvable.");
                 // If the fast load fails, no files are listed and the dialog shows only the folder
@@ -81,14 +60,12 @@ public partial class MainWindow
                 items.Add(folderCandidate);
                 return items;
             });
-            if (generation == _renameManagerLoadGeneration) await dialog.LoadCandidatesAsync(candidates, null, Array.Empty<string>());
         }
-        catch (OperationCanceledException) { }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            if (generation != _renameManagerLoadGeneration) return;
             // Access denial is shown as temporary. A missing folder is not.
-            dialog.LoadError("Dossier indisponible.", ex.Message, temporary: ex is UnauthorizedAccessException);
+            ShowToast(ex is UnauthorizedAccessException ? "Dossier momentanément indisponible : " + ex.Message : "Dossier indisponible : " + ex.Message);
+            return null;
         }
     }
 

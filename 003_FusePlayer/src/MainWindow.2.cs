@@ -104,13 +104,8 @@ namespace FusePlayer
                     _ => BuildMediaRenameCandidates([folder], roots));
                 if (_isClosing || generation != _renameCatalogGeneration) return;
                 var dialog = new RenameManagerDialog(preparedRows, MediaRenamePreset.Custom, true);
-                dialog.Loaded += async (_, _) =>
-                {
-                    // A presentation failure is reported inside the open dialog rather than
-                    // closing it.
-                    try { await dialog.PreparePresentationAsync(new Progress<int>()); }
-                    catch (Exception error) { dialog.ApplyPresentationFailure(error.Message); }
-                };
+                // The dialog prepares its presets on Loaded and reports a failure inside itself.
+                dialog.Loaded += (_, _) => BringAuxiliaryDialogAboveVideo(dialog);
                 bool? result = ShowModalDialog(() =>
                     SecondaryWindowService.ShowDialog(dialog, this));
                 if (result == true) await ApplyMediaRenamePlanAsync(library, dialog.ApprovedRows);
@@ -148,7 +143,7 @@ namespace FusePlayer
             // The library type picks the preset; "anime" is checked before the generic series
             // test.
             MediaRenamePreset preset = string.Equals(library.Type, "anime", StringComparison.OrdinalIgnoreCase)
-                ? MediaRenamePreset.Anime
+                ? MediaRenamePreset.AnimeSeasons
                 : IsSeriesLibrary(library.Type) ? MediaRenamePreset.Series : MediaRenamePreset.Movie;
             var dialog = new RenameManagerDialog(rows, preset, false);
             dialog.Loaded += (_, _) => BringAuxiliaryDialogAboveVideo(dialog);

@@ -108,7 +108,7 @@ namespace FusePlayer
                 if (_isClosing || generation != _renameCatalogGeneration) return;
                 // If the candidates hold only directories, there is nothing indexed to rename.
                 if (!result.Candidates.Any(item => !item.IsDirectory)) { ShowToast("Aucun fichier indexé à renommer."); return; }
-                preset = result.Candidates.Any(item => item.MediaType == "episode") ? MediaRenamePreset.EpisodeStandalone
+                preset = result.Candidates.Any(item => item.MediaType == "episode") ? MediaRenamePreset.Series
                     : MediaRenamePreset.Series;
                 var dialog = new Dialogs.RenameManagerDialog(result.Candidates, preset, false, result.Target);
                 dialog.Loaded += (_, _) => BringAuxiliaryDialogAboveVideo(dialog);

@@ -611,12 +611,13 @@ namespace FusePlayer
                 }, TaskScheduler.Default);
         }
 
-        private Task<BitmapImage?> LoadLibraryImageOnBackgroundAsync(
+        private async Task<BitmapImage?> LoadLibraryImageOnBackgroundAsync(
             string path,
             string? fallbackPath,
             int decodePixelWidth,
             bool normalizeExifOrientation = false)
-            => _artworkCache.LoadAsync(path, fallbackPath, decodePixelWidth, normalizeExifOrientation, () => _isClosing);
+            => _isClosing ? null : await _artworkCache.LoadThumbnailAsync(path, decodePixelWidth, BackgroundWorkPriority.Visible, CancellationToken.None)
+                ?? (string.IsNullOrWhiteSpace(fallbackPath) || _isClosing ? null : await _artworkCache.LoadThumbnailAsync(fallbackPath, decodePixelWidth, BackgroundWorkPriority.Visible, CancellationToken.None));
     }
     #endregion
 }

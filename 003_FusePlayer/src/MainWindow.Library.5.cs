@@ -484,13 +484,11 @@ public partial class MainWindow
                             organizationKey,
                             localPath,
                             episodeLibrary,
-                            GetSeriesTmdbId(originalMetadata),
-                            portraitCoverAnchor: false,
-                            scanFirst: true);
+                            GetSeriesTmdbId(originalMetadata));
                     }
                     else
                     {
-                        _ = SynchronizeSingleMediaLibraryAsync(episodeLibrary, force: false, files: new[] { localPath! }, suppressRadarrRefresh: true);
+                        _ = SynchronizeSingleMediaLibraryAsync(episodeLibrary, filePaths: new[] { localPath! });
                     }
                 });
             }

@@ -62,7 +62,7 @@ namespace FusePlayer
                 RemapMediaLibraryPaths(movie, operations);
                 // An index of [A, B] with operation A→C becomes [C, B]. Case-only duplicates
                 // collapse to one entry.
-                var indexed = snapshot.Index[movie].Select(path => operations.FirstOrDefault(item => string.Equals(item.SourcePath, path, StringComparison.OrdinalIgnoreCase))?.TargetPath ?? path).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+                var indexed = snapshot.Index[movie].Select(path => operations.FirstOrDefault(item => string.Equals(item.OldPath, path, StringComparison.OrdinalIgnoreCase))?.NewPath ?? path).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
                 // An empty index falls back to the movie's own files so the baseline isn't built
                 // from nothing.
                 if (indexed.Length == 0 && movie.Files.Count > 0) indexed = movie.Files.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();

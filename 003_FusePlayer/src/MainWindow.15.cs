@@ -58,7 +58,7 @@ namespace FusePlayer
             await RemapSeasonAssetPathsAsync(operations, sessionMappings);
             foreach (var movie in affectedMovies)
             {
-                if (!snapshot.Index[movie].Concat(movie.Files).Concat(movie.Folders).Any(path => sessionMappings.Any(item => string.Equals(item.SourcePath, path, StringComparison.OrdinalIgnoreCase)))) continue;
+                if (!snapshot.Index[movie].Concat(movie.Files).Concat(movie.Folders).Any(path => sessionMappings.Any(item => string.Equals(item.OldPath, path, StringComparison.OrdinalIgnoreCase)))) continue;
                 RemapMediaLibraryPaths(movie, operations);
                 // An index of [A, B] with operation A→C becomes [C, B]. Case-only duplicates
                 // collapse to one entry.
@@ -80,7 +80,7 @@ namespace FusePlayer
             }
             _smartPlaylistService.InvalidateCatalog();
             RemapSessionPaths(sessionMappings);
-            _navigationService.RemapPaths(path => sessionMappings.FirstOrDefault(item => string.Equals(item.SourcePath, path, StringComparison.OrdinalIgnoreCase))?.TargetPath ?? path);
+            _navigationService.RemapPaths(path => sessionMappings.FirstOrDefault(item => string.Equals(item.OldPath, path, StringComparison.OrdinalIgnoreCase))?.NewPath ?? path);
             RefreshLibraryDriveKeepAwake();
             // Caches, navigation and the catalogue are already updated when this throws.
             if (!PersistSession(flushImmediately: true)) throw new IOException("Les nouveaux chemins n’ont pas pu être enregistrés dans la session.");

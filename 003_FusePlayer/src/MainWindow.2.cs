@@ -104,6 +104,8 @@ namespace FusePlayer
                     _ => BuildMediaRenameCandidates([folder], roots));
                 if (_isClosing || generation != _renameCatalogGeneration) return;
                 var dialog = new RenameManagerDialog(preparedRows, MediaRenamePreset.Custom, true);
+                // The dialog prepares its presets on Loaded and reports a failure inside itself.
+                dialog.Loaded += (_, _) => BringAuxiliaryDialogAboveVideo(dialog);
                 bool? result = ShowModalDialog(() =>
                     SecondaryWindowService.ShowDialog(dialog, this));
                 if (result == true) await ApplyMediaRenamePlanAsync(library, dialog.ApprovedRows);

@@ -418,7 +418,7 @@ public partial class MainWindow
                     progress,
                     synchronizationCancellation.Token,
                     forceRefresh: true,
-                    resumeCheckpoint: resumeRequested);
+                    resume: resumeRequested);
                 // If the service returns normally after cancellation, this throws anyway, so a
                 // partial report is never counted as completed.
                 synchronizationCancellation.Token.ThrowIfCancellationRequested();

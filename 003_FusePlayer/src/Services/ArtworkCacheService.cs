@@ -65,19 +65,6 @@ internal sealed class ArtworkCacheService
     }
 
     /// <summary>
-    /// Decodes the requested images into the cache one after another, offscreen, until shouldStop
-    /// answers true.
-    /// </summary>
-    internal async Task WarmupAsync(IReadOnlyList<(string Path, int Width)> requests, Func<bool> shouldStop)
-    {
-        foreach (var (path, width) in requests)
-        {
-            if (shouldStop()) return;
-            await LoadThumbnailAsync(path, width, BackgroundWorkPriority.Offscreen, CancellationToken.None).ConfigureAwait(false);
-        }
-    }
-
-    /// <summary>
     /// Forgets every width of path, after the file changed; true when something was cached.
     /// </summary>
     internal bool Invalidate(string path)

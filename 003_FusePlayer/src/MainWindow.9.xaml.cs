@@ -60,7 +60,10 @@ public partial class MainWindow : Window
         var revision = _collectionRevision;
         var filesInput = _libraryAllFiles;
         var metadataInput = _libraryMetadataByFile;
-        var files = SelectCollectionFiles(groups!, libraryType);
+        var files = groups
+            .Where(static pair => pair.Value is not null)
+            .Select(pair => new CollectionLocalFile(pair.Key, pair.Value ?? ""))
+            .ToArray();
         var localLibrary = new MediaLibraryData { Type = library.Type, Folders = library.Folders.ToList() };
         var reusable = _collectionGroups.GetValueOrDefault(library) ?? new Dictionary<string, CollectionGroupCache>(StringComparer.OrdinalIgnoreCase);
         var currentGroups = new Dictionary<string, CollectionGroupCache>(reusable, StringComparer.OrdinalIgnoreCase);
@@ -167,10 +170,10 @@ public partial class MainWindow : Window
             var libraries = _mediaLibraries.Select(CloneMediaLibrary).ToArray();
             owners = [.. owners.Where(owner => libraries.Any(library =>
                 (LibraryMediaTypePolicy.ContentKinds(library.Type) & LibraryContentKinds.Series) != 0
-                && QuabenorHealthCenterService.WithinLibrary(owner.FilePath, library)))
-                .OrderBy(owner => _officialSeriesCounts.TryGetValue(owner.SeriesId, out var count) && count.Seasons is not null && count.Episodes is not null ? 1 : 0)];
+                && QuabenorHealthCenterService.WithinLibrary(owner.Path, library)))
+                .OrderBy(owner => _officialSeriesCounts.TryGetValue(owner.Series, out var count) && count.Seasons is not null && count.Episodes is not null ? 1 : 0)];
             var incomplete = owners.Count(owner =>
-                !_officialSeriesCounts.TryGetValue(owner.SeriesId, out var count) || count.Seasons is null || count.Episodes is null || count.NeedsValidation);
+                !_officialSeriesCounts.TryGetValue(owner.Series, out var count) || count.Seasons is null || count.Episodes is null || count.NeedsValidation);
             // Log a regression only for ten or more owners with at least half incomplete. For
             // example, 10 owners with 5 incomplete triggers it, and 4 owners do not.
             if (owners.Length >= 10 && incomplete * 2 >= owners.Length)
@@ -178,21 +181,21 @@ public partial class MainWindow : Window
             foreach (var owner in owners)
             {
                 if (IsStartupStopping) return;
-                var previous = _officialSeriesCounts.GetValueOrDefault(owner.SeriesId);
+                var previous = _officialSeriesCounts.GetValueOrDefault(owner.Series);
                 // Historical cache entries are migrated before recovery is requested.
                 if (previous?.Source == "HistoricalTMDBSeasonCache")
                     await RunScheduled(() => SeriesCollectionStore.MigrateDisplayCheckpoint(previous), BackgroundResource.Disk, BackgroundWorkPriority.Offscreen);
-                var diagnostic = previous ?? SeriesOfficialCounts.Calculate(null, owner.SeriesId);
+                var diagnostic = previous ?? SeriesOfficialCounts.Calculate(null, owner.Series);
                 if (diagnostic.Seasons is null || diagnostic.Episodes is null || diagnostic.NeedsValidation)
-                    UiPerformanceTrace.Event("SERIES_STRUCTURE_METADATA_STATE", $"media={owner.MediaId} series={owner.SeriesId} library={string.Join(';', libraries.Where(library => QuabenorHealthCenterService.WithinLibrary(owner.FilePath, library)).Select(LibraryIndexStore.GetLibraryKey))} " +
-                        $"path={owner.FilePath} title={owner.MediaTitle} cache_seasons={diagnostic.Seasons} cache_episodes={diagnostic.Episodes} " +
+                    UiPerformanceTrace.Event("SERIES_STRUCTURE_METADATA_STATE", $"media={owner.MediaId} series={owner.Series} library={string.Join(';', libraries.Where(library => QuabenorHealthCenterService.WithinLibrary(owner.Path, library)).Select(LibraryIndexStore.GetLibraryKey))} " +
+                        $"path={owner.Path} title={owner.Title} cache_seasons={diagnostic.Seasons} cache_episodes={diagnostic.Episodes} " +
                         $"source={diagnostic.Source} db_count_columns=not_used remote_root_available={diagnostic.Source is not "Unknown" and not "HistoricalTMDBSeasonCache"} " +
                         $"reason={diagnostic.ValidationReason ?? "RemoteDetailsNeverFetched"} observed_utc={diagnostic.ObservedUtc:O}");
                 // Use the language of the first library that contains the path. It is null when
                 // none does.
-                var language = libraries.FirstOrDefault(library => QuabenorHealthCenterService.WithinLibrary(owner.FilePath, library))?.Language;
-                await _tmdbMetadataService.RecoverSeriesStructureAsync(owner.SeriesId, language, BackgroundWorkPriority.Offscreen, ApplicationStartup.Cancellation);
-                await RefreshOfficialSeriesCountsAsync(owner.SeriesId);
+                var language = libraries.FirstOrDefault(library => QuabenorHealthCenterService.WithinLibrary(owner.Path, library))?.Language;
+                await _tmdbMetadataService.RecoverSeriesStructureAsync(owner.Series, language, BackgroundWorkPriority.Offscreen, ApplicationStartup.Cancellation);
+                await RefreshOfficialSeriesCountsAsync(owner.Series);
             }
         }
         catch (OperationCanceledException) when (IsStartupStopping) { }
@@ -255,7 +258,7 @@ public partial class MainWindow : Window
                     .Select(static item => item.Adapted ? (item.Metadata.SeasonNumber, item.Metadata.EpisodeNumber) : ((int?)item.SeasonNumber, (int?)item.EpisodeNumber))
                     .Distinct().Count();
                 // Redraw the labels only when the summary differs from the previous one.
-                if (previous != summary) SetLibrarySeriesEpisodeCountLabels(seriesId, true);
+                if (previous != summary) SetLibrarySeriesEpisodeCountLabels(seriesId, animate: true);
                 UiPerformanceTrace.Event("SERIES_OFFICIAL_COUNTS",
                     summary.Details + $"\nÉpisodes réguliers indexés localement (distincts) : {localRegularEpisodes}\nAvant : {before}\nAprès : {LibraryDetailEpisodeCountText?.Text}");
             }
@@ -274,8 +277,8 @@ public partial class MainWindow : Window
                         candidate => owners.Any(library => QuabenorHealthCenterService.WithinLibrary(candidate, library)
                             && (LibraryMediaTypePolicy.ContentKinds(library.Type) & LibraryContentKinds.Series) != 0)),
                     BackgroundResource.Sql, priority);
-                path = representative?.FilePath;
-                title = representative?.DisplayTitle;
+                path = representative?.File;
+                title = representative?.Title;
             }
             if (!string.IsNullOrWhiteSpace(path))
             {

@@ -598,7 +598,7 @@ namespace FusePlayer
                     foreach (string target in targets)
                     {
                         _smartPlaylistService.InvalidateMedia(
-                            target, SmartPlaylistRules.WatchState, _mediaLibraries, _customPlaylists);
+                            target, "WatchState", _mediaLibraries, _customPlaylists);
                         QueueCardQuickActionRefresh(target);
                     }
 

@@ -1,0 +1,68 @@
+using System.IO;
+using System.Text.Json;
+
+namespace FusePlayer.Services;
+
+/// <summary>
+/// Moves of the cache folder. A move is journalled in the data root before it starts and the
+/// journal is removed when it ends, so a journal left behind marks an interrupted move that can
+/// be resumed: the files still missing at the target are copied, the cache preference points
+/// at the target, and the source copies are removed.
+/// </summary>
+internal sealed class QuabenorStorageManagerService(BackgroundTaskScheduler scheduler, MediaRepository repository)
+{
+    internal sealed record PendingCacheMove(string Source, string Target);
+
+    private static string JournalPath => Path.Combine(StorageRootService.Root, "cache-move.json");
+
+    /// <summary>
+    /// "source → target" of an interrupted cache move, or null when none is pending or the
+    /// journal cannot be read.
+    /// </summary>
+    internal static string? PendingMoveDescription =>
+        ReadPending() is { } move ? $"{move.Source} → {move.Target}" : null;
+
+    private static PendingCacheMove? ReadPending()
+    {
+        try
+        {
+            return File.Exists(JournalPath) ? JsonSerializer.Deserialize<PendingCacheMove>(File.ReadAllText(JournalPath)) : null;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
+        }
+    }
+
+    internal Task RecoverPendingMoveAsync() =>
+        scheduler.ScheduleAsync("storage.cache-move-recovery", BackgroundWorkPriority.Maintenance, BackgroundResource.Disk,
+            async token =>
+            {
+                if (ReadPending() is not { } move) return;
+                if (Directory.Exists(move.Source))
+                {
+                    foreach (var file in Directory.EnumerateFiles(move.Source, "*", SearchOption.AllDirectories))
+                    {
+                        token.ThrowIfCancellationRequested();
+                        var target = Path.Combine(move.Target, Path.GetRelativePath(move.Source, file));
+                        // A target file of the same length was copied before the interruption.
+                        if (File.Exists(target) && new FileInfo(target).Length == new FileInfo(file).Length) continue;
+                        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                        var partial = target + ".partial";
+                        await using (var input = File.OpenRead(file))
+                        await using (var output = File.Create(partial))
+                        {
+                            await input.CopyToAsync(output, token).ConfigureAwait(false);
+                        }
+                        File.Move(partial, target, true);
+                    }
+                }
+                var preferences = QuabenorStoragePaths.Current;
+                preferences.CacheRoot = StorageRootService.PersistCachePreference(move.Target);
+                QuabenorStoragePaths.Save(preferences);
+                // The source is removed only once the target holds everything and is in use.
+                if (Directory.Exists(move.Source)) Directory.Delete(move.Source, true);
+                File.Delete(JournalPath);
+                repository.InvalidateReadCache();
+            }, "storage:cache-move-recovery");
+}

@@ -58,9 +58,7 @@ public partial class MainWindow : Window
                 BackgroundWorkPriority.PlaybackCritical,
                 BackgroundResource.Cpu,
                 token => Task.Run(() => SubtitleAudioAligner.AlignFirstCue(
-                    input.SubtitlePath,
-                    input.Paths,
-                    input.Delay,
+                    input,
                     token), token),
                 cancellationToken: alignmentCancellation.Token);
             // A null result keeps the NoMatch message. A run that is no longer the active analysis

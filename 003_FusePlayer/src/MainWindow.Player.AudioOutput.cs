@@ -8,6 +8,7 @@ public partial class MainWindow
     // state
     private readonly AudioEndpointMonitor _audioEndpointMonitor = new();
     private AudioOutputHealthProbe _audioOutputHealth => new(_audioEndpointMonitor);
+    private readonly SubtitleAlignmentService _subtitleAlignmentService = new();
 
     /// <summary>
     /// What one audio output check captured when it started (see VerifyAudioOutputAsync): the

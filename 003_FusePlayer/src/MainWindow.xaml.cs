@@ -637,8 +637,7 @@ namespace FusePlayer
                     }
 
                     QueueLibraryHomeSectionsRefresh(force: false, "quick_action_watch");
-                },
-                "L");
+                });
         }
 
         private static IEnumerable<Button> GetCardOverlayButtons(Grid surface)

@@ -62,7 +62,10 @@ public partial class MainWindow : Window
         var metadataInput = _libraryMetadataByFile;
         var files = groups
             .Where(static pair => pair.Value is not null)
-            .Select(pair => new CollectionLocalFile(pair.Key, pair.Value ?? ""))
+            .Select(pair => metadataInput.GetValueOrDefault(pair.Key) is var metadata
+                ? new CollectionLocalFile(pair.Key, pair.Value ?? "", metadata is null ? 0 : GetSeriesTmdbId(metadata), metadata?.SeasonNumber,
+                    metadata?.EpisodeNumber, metadata?.TmdbId ?? 0, metadata?.EpisodeAssociationVersion ?? 0, metadata?.MediaType ?? "")
+                : null!)
             .ToArray();
         var localLibrary = new MediaLibraryData { Type = library.Type, Folders = library.Folders.ToList() };
         var reusable = _collectionGroups.GetValueOrDefault(library) ?? new Dictionary<string, CollectionGroupCache>(StringComparer.OrdinalIgnoreCase);
@@ -71,6 +74,8 @@ public partial class MainWindow : Window
         _incompleteCollectionGroups = preserveDisplayed
             ? _incompleteCollectionGroups.Where(activeGroups.Contains).ToHashSet(StringComparer.OrdinalIgnoreCase)
             : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        new afg { mpd = this, token = token, generation = generation, revision = revision, library = library, libraryType = libraryType, day = day,
+            filesInput = filesInput, metadataInput = metadataInput, files = files, localLibrary = localLibrary, reusable = reusable }.ApplyCollectionFilter();
         // The render is queued at Background priority, and the caller gets the current set right
         // away.
         _ = Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, () =>
@@ -162,8 +167,9 @@ public partial class MainWindow : Window
     {
         try
         {
-            var owners = await RunScheduled(_mediaRepository.LoadSeriesStructureOwners,
-                BackgroundResource.Sql, BackgroundWorkPriority.Offscreen);
+            var owners = (await RunScheduled(_mediaRepository.LoadSeriesStructureOwners,
+                BackgroundResource.Sql, BackgroundWorkPriority.Offscreen))
+                .Select(owner => (Series: owner.SeriesId, owner.MediaId, Path: owner.FilePath, Title: owner.MediaTitle)).ToArray();
             if (IsStartupStopping) return;
             // Work on clones so that the loop can await without the library list changing
             // underneath it.
@@ -258,7 +264,7 @@ public partial class MainWindow : Window
                     .Select(static item => item.Adapted ? (item.Metadata.SeasonNumber, item.Metadata.EpisodeNumber) : ((int?)item.SeasonNumber, (int?)item.EpisodeNumber))
                     .Distinct().Count();
                 // Redraw the labels only when the summary differs from the previous one.
-                if (previous != summary) SetLibrarySeriesEpisodeCountLabels(seriesId, animate: true);
+                if (previous != summary) SetLibrarySeriesEpisodeCountLabels(seriesId, visible: true);
                 UiPerformanceTrace.Event("SERIES_OFFICIAL_COUNTS",
                     summary.Details + $"\nÉpisodes réguliers indexés localement (distincts) : {localRegularEpisodes}\nAvant : {before}\nAprès : {LibraryDetailEpisodeCountText?.Text}");
             }
@@ -277,8 +283,8 @@ public partial class MainWindow : Window
                         candidate => owners.Any(library => QuabenorHealthCenterService.WithinLibrary(candidate, library)
                             && (LibraryMediaTypePolicy.ContentKinds(library.Type) & LibraryContentKinds.Series) != 0)),
                     BackgroundResource.Sql, priority);
-                path = representative?.File;
-                title = representative?.Title;
+                path = representative?.FilePath;
+                title = representative?.DisplayTitle;
             }
             if (!string.IsNullOrWhiteSpace(path))
             {

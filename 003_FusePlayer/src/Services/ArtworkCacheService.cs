@@ -1,3 +1,4 @@
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace FusePlayer.Services;
@@ -62,6 +63,68 @@ internal sealed class ArtworkCacheService
             _ => DecodeImage(path, decodePixelWidth), cancellationToken: cancellationToken).ConfigureAwait(false);
         if (image is not null) Store(path, decodePixelWidth, image);
         return image;
+    }
+
+    /// <summary>
+    /// The image of path, else that of the fallback, decoded off the calling thread; null when
+    /// neither decodes or cancelled() turns true. An image turned upright from its EXIF
+    /// orientation is not cached, so the plain entry of the same file stays as it is.
+    /// </summary>
+    internal async Task<BitmapImage?> LoadAsync(string path, string? fallbackPath, int decodePixelWidth, bool normalizeExifOrientation, Func<bool> cancelled)
+    {
+        if (!normalizeExifOrientation && TryGetWithFallback(path, fallbackPath, decodePixelWidth, out var cached)) return cached;
+        foreach (var candidate in new[] { path, fallbackPath })
+        {
+            if (cancelled()) return null;
+            if (string.IsNullOrWhiteSpace(candidate)) continue;
+            var image = await Task.Run(() => normalizeExifOrientation
+                ? DecodeUpright(candidate, decodePixelWidth)
+                : DecodeImage(candidate, decodePixelWidth)).ConfigureAwait(false);
+            if (image is null) continue;
+            if (cancelled()) return null;
+            if (!normalizeExifOrientation) Store(candidate, decodePixelWidth, image);
+            return image;
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// DecodeImage, then turned by the EXIF orientation tag (2-8: mirrored and/or rotated) and
+    /// re-encoded as PNG so the result is still a frozen BitmapImage.
+    /// </summary>
+    private static BitmapImage? DecodeUpright(string path, int decodePixelWidth)
+    {
+        var image = DecodeImage(path, decodePixelWidth);
+        if (image is null) return null;
+        ushort orientation;
+        try
+        {
+            using var stream = File.OpenRead(path);
+            var frame = BitmapFrame.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
+            orientation = (frame.Metadata as BitmapMetadata)?.GetQuery("/app1/ifd/{ushort=274}") is ushort value ? value : (ushort)1;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or NotSupportedException
+                                          or ArgumentException or InvalidOperationException)
+        {
+            return image;
+        }
+        if (orientation is < 2 or > 8) return image;
+        var transform = new TransformGroup();
+        if (orientation is 2 or 4 or 5 or 7) transform.Children.Add(new ScaleTransform(-1, 1));
+        double angle = orientation switch { 3 or 4 => 180, 6 or 7 => 90, 5 or 8 => 270, _ => 0 };
+        if (angle != 0) transform.Children.Add(new RotateTransform(angle));
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(new TransformedBitmap(image, transform)));
+        var buffer = new MemoryStream();
+        encoder.Save(buffer);
+        buffer.Position = 0;
+        var upright = new BitmapImage();
+        upright.BeginInit();
+        upright.CacheOption = BitmapCacheOption.OnLoad;
+        upright.StreamSource = buffer;
+        upright.EndInit();
+        upright.Freeze();
+        return upright;
     }
 
     /// <summary>

@@ -45,7 +45,7 @@ internal sealed class AudioEndpointMonitor : IMMNotificationClient, IDisposable
 
     /// <summary>
     /// Enumerates the render endpoints. With includeSessions, each active endpoint also counts
-    /// this process's audio sessions (all, and those currently active). A failure is returned in
+    /// this process's live audio sessions (all not expired, and those currently playing). A failure is returned in
     /// Error with no endpoints.
     /// </summary>
     public WindowsAudioSnapshot Capture(bool includeSessions)
@@ -60,6 +60,7 @@ internal sealed class AudioEndpointMonitor : IMMNotificationClient, IDisposable
             var endpoints = new List<WindowsAudioEndpoint>();
             foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.All))
             {
+                using var release = device;
                 var state = (uint)device.State;
                 int sessions = 0, active = 0;
                 var checkedSessions = false;
@@ -75,7 +76,9 @@ internal sealed class AudioEndpointMonitor : IMMNotificationClient, IDisposable
                         for (var index = 0; index < list.Count; index++)
                         {
                             var session = list[index];
-                            if (session.GetProcessID != process) continue;
+                            using var releaseSession = session;
+                            // Expired sessions are gone; the others are live for this process.
+                            if (session.GetProcessID != process || session.State == AudioSessionState.AudioSessionStateExpired) continue;
                             sessions++;
                             if (session.State == AudioSessionState.AudioSessionStateActive) active++;
                         }

@@ -335,7 +335,7 @@ namespace FusePlayer
                              && element.Visibility == Visibility.Visible)
                 .OrderBy(id => keepDragOrder
                                && _bottomBarLayoutDragStartPositions.TryGetValue(id, out var dragStart)
-                               ? dragStart
+                               ? dragStart.X
                                : preset.HorizontalPositions.TryGetValue(id, out var p) ? p : 0.5)
                 .ToArray();
             // Nothing visible gives an empty list.

@@ -53,9 +53,12 @@ internal sealed class AudioEndpointMonitor : IMMNotificationClient, IDisposable
         try
         {
             using var enumerator = new MMDeviceEnumerator();
-            string? defaultId = enumerator.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)
-                ? enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia).ID
-                : null;
+            string? defaultId = null;
+            if (enumerator.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
+            {
+                using var defaultDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                defaultId = defaultDevice.ID;
+            }
             var process = (uint)Environment.ProcessId;
             var endpoints = new List<WindowsAudioEndpoint>();
             foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.All))

@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         poster.Uid = "LibraryPosterImageHost";
         poster.BorderThickness = new Thickness(0);
         posterLayer.Children.Add(poster);
-        QueueLibraryBorderImageLoad(poster, metadata?.PosterLocalPath, pixelWidth: GetLibraryDecodePixelWidth(width), stretch: Stretch.UniformToFill, imageOffset: new Thickness(0), shouldPromoteCache: false);
+        QueueLibraryBorderImageLoad(poster, metadata?.PosterLocalPath, decodePixelWidth: GetLibraryDecodePixelWidth(width), stretch: Stretch.UniformToFill, margin: new Thickness(0));
         RegisterSeasonMetadataPoster(poster, metadata, homeEntry?.Library, width, height, homeEntry);
         // Click handlers get either a LibraryHomeMediaEntry or a string path here, so they must
         // handle both.
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         poster.Uid = "LibraryPosterImageHost";
         poster.BorderThickness = new Thickness(0);
         posterLayer.Children.Add(poster);
-        QueueLibraryBorderImageLoad(poster, metadata?.PosterLocalPath, pixelWidth: GetLibraryDecodePixelWidth(width), stretch: Stretch.UniformToFill, imageOffset: new Thickness(0), shouldPromoteCache: false);
+        QueueLibraryBorderImageLoad(poster, metadata?.PosterLocalPath, decodePixelWidth: GetLibraryDecodePixelWidth(width), stretch: Stretch.UniformToFill, margin: new Thickness(0));
         RegisterSeasonMetadataPoster(poster, metadata, _selectedMediaLibrary, width, height);
         var seenOverlay = CreateLibraryOverlayButton(GetLibrarySelectionButtonContent(path, _selectedMediaLibrary), path, LibrarySeenOverlayButton_OnClick, 28, 5, 5, HorizontalAlignment.Left, VerticalAlignment.Top);
         ConfigureLibrarySelectionButton(seenOverlay);
@@ -287,7 +287,7 @@ public partial class MainWindow : Window
         poster.HorizontalAlignment = HorizontalAlignment.Center;
         poster.VerticalAlignment = VerticalAlignment.Center;
         iconHost.Children.Add(poster);
-        QueueLibraryBorderImageLoad(poster, metadata?.PosterLocalPath, pixelWidth: GetLibraryDecodePixelWidth(posterDimension), stretch: Stretch.UniformToFill, imageOffset: new Thickness(0), shouldPromoteCache: false);
+        QueueLibraryBorderImageLoad(poster, metadata?.PosterLocalPath, decodePixelWidth: GetLibraryDecodePixelWidth(posterDimension), stretch: Stretch.UniformToFill, margin: new Thickness(0));
         var seenOverlay = CreateLibraryOverlayButton(GetLibrarySelectionButtonContent(path, _selectedMediaLibrary), path, LibrarySeenOverlayButton_OnClick, 24, -5, 5, HorizontalAlignment.Left, VerticalAlignment.Top);
         ConfigureLibrarySelectionButton(seenOverlay);
         var playOverlay = CreateLibraryOverlayButton("▶", path, LibraryPlayOverlayButton_OnClick, 30, 0, 0, HorizontalAlignment.Center, VerticalAlignment.Center);

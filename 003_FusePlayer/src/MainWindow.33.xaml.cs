@@ -62,8 +62,7 @@ namespace FusePlayer
                 _ = LoadLibraryImageOnBackgroundAsync(
                     posterPath,
                     fallbackPath: null,
-                    pixelWidth,
-                    displayDirectly: false);
+                    pixelWidth);
             }
         }
 
@@ -115,8 +114,7 @@ namespace FusePlayer
             _ = LoadLibraryImageOnBackgroundAsync(
                     path,
                     fallbackPath,
-                    pixelWidth,
-                    displayDirectly: false)
+                    pixelWidth)
                 .ContinueWith(
                     task =>
                     {

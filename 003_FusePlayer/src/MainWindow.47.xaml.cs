@@ -209,12 +209,12 @@ namespace FusePlayer
             /// </summary>
             internal void OnDialogRoutedEvent(object sender, RoutedEventArgs e)
             {
-                owner.BringAuxiliaryDialogAboveVideo(dialog);
+                BringAuxiliaryDialogAboveVideo(dialog);
             }
 
             internal void OnDialogEvent(object sender, EventArgs e)
             {
-                owner.BringAuxiliaryDialogAboveVideo(dialog);
+                BringAuxiliaryDialogAboveVideo(dialog);
             }
 
             internal bool? ShowDialog()

@@ -332,7 +332,7 @@ public partial class MainWindow
 
         if (string.Equals(_librarySelectionScope, "playlists", StringComparison.Ordinal))
         {
-            var playlistTotal = _librarySelectablePlaylistsInDisplayOrder.Count;
+            var playlistTotal = _librarySelectablePlaylistsInDisplayOrder.Length;
             // The button clears only when everything is selected. A partial selection becomes a
             // full one. With zero selectable items it calls select-all, which adds nothing.
             if (playlistTotal > 0 && _librarySelectedPlaylists.Count >= playlistTotal)
@@ -366,7 +366,7 @@ public partial class MainWindow
         int selected;
         if (string.Equals(_librarySelectionScope, "playlists", StringComparison.Ordinal))
         {
-            total = _librarySelectablePlaylistsInDisplayOrder.Count;
+            total = _librarySelectablePlaylistsInDisplayOrder.Length;
             selected = _librarySelectedPlaylists.Count;
         }
         else

@@ -128,6 +128,23 @@ internal sealed class ArtworkCacheService
     }
 
     /// <summary>
+    /// Decodes the requested images into the cache ahead of display, in order, on the
+    /// scheduler's image slots at Warm priority; stops as soon as shouldStop() turns true.
+    /// </summary>
+    internal async Task WarmupAsync(IReadOnlyList<(string Path, int Width)> requests, Func<bool> shouldStop)
+    {
+        foreach (var (path, width) in requests)
+        {
+            if (shouldStop()) return;
+            if (TryGet(path, width, out _)) continue;
+            var image = await BackgroundTaskScheduler.Shared.Schedule(
+                "artwork.warmup", BackgroundWorkPriority.Warm, BackgroundResource.Image,
+                _ => DecodeImage(path, width)).ConfigureAwait(false);
+            if (image is not null) Store(path, width, image);
+        }
+    }
+
+    /// <summary>
     /// Forgets every width of path, after the file changed; true when something was cached.
     /// </summary>
     internal bool Invalidate(string path)

@@ -523,7 +523,7 @@ namespace FusePlayer
                     menu,
                     seasonMediaPath,
                     _selectedMediaLibrary,
-                    mediaType: LibrarySelectionKind.Season);
+                    null, LibrarySelectionKind.Season);
             }
             AddConfiguredContextAction(
                 menu,

@@ -42,34 +42,7 @@ public partial class MainWindow
                 return;
             }
 
-            while (!userInitiated && !_isClosing && (!IsActive || WindowState == WindowState.Minimized || _currentMedia != null
-                   || _isFullscreen || HasOpenMenuOrVersionPicker || _modalDialogDepth > 0 || SecondaryWindowService.HasOpenWindows))
-            {
-                await Task.Delay(TimeSpan.FromSeconds(3), cancellation.Token);
-            }
-
-            if (_isClosing || release.IsExpired)
-            {
-                return;
-            }
-
-            var confirmation = new ConfirmCloseDialog(
-                "Mise à jour de Quabenor",
-                LocalizationService.Format("Quabenor {0} est disponible", release.DisplayVersion),
-                "Télécharger le programme d’installation ? Il vous laissera choisir quoi conserver.",
-                "Télécharger le programme d’installation",
-                false,
-                false,
-                true,
-                true);
-            confirmation.SetCancelActionLabel("Plus tard");
-            if (ShowModalDialog(() => confirmation.ShowDialog()) != true || _isClosing)
-            {
-                return;
-            }
-
-            OpenAboutDialog(startUpdateDownload: false);
-            _aboutDialog?.BeginSetupDownload(release);
+            await OfferStableUpdateAsync(release, waitForQuietMoment: !userInitiated, cancellation.Token);
         }
         catch (Exception exception) when (exception is OperationCanceledException or HttpRequestException
                                           or IOException or InvalidDataException or JsonException

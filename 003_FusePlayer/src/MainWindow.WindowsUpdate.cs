@@ -52,36 +52,7 @@ namespace FusePlayer
                     {
                         return;
                     }
-                    // Polls every 3 seconds until the window is active and not minimized, with no
-                    // playback, fullscreen, open menus, modal dialogs or secondary windows.
-                    while (!_isClosing && (!IsActive || WindowState == WindowState.Minimized || _currentMedia != null
-                           || _isFullscreen || HasOpenMenuOrVersionPicker || _modalDialogDepth > 0 || SecondaryWindowService.HasOpenWindows))
-                    {
-                        await Task.Delay(TimeSpan.FromSeconds(3), cancellation.Token);
-                    }
-                    // The release can expire during the wait, so it is checked again here.
-                    if (_isClosing || cancellation.IsCancellationRequested || release.IsExpired)
-                    {
-                        return;
-                    }
-                    var confirmation = new ConfirmCloseDialog(
-                        "Mise à jour de Quabenor",
-                        LocalizationService.Format("Quabenor {0} est disponible", release.DisplayVersion),
-                        "Télécharger le programme d’installation ? Il vous laissera choisir quoi conserver.",
-                        "Télécharger le programme d’installation",
-                        false,
-                        false,
-                        true,
-                        true);
-                    confirmation.SetCancelActionLabel("Plus tard");
-                    // Anything but an explicit confirmation, including "Plus tard", ends the
-                    // check.
-                    if (ShowModalDialog(() => confirmation.ShowDialog()) != true || _isClosing)
-                    {
-                        return;
-                    }
-                    OpenAboutDialog(startUpdateDownload: false);
-                    _aboutDialog?.BeginSetupDownload(release);
+                    await OfferStableUpdateAsync(release, waitForQuietMoment: true, cancellation.Token);
                 }
                 catch (Exception exception) when (exception is OperationCanceledException or HttpRequestException
                                                   or IOException or InvalidDataException or JsonException
@@ -94,6 +65,44 @@ namespace FusePlayer
                     // Unsubscribes before the using declaration disposes the token source.
                     Closed -= CancelCheck;
                 }
+            }
+
+            /// <summary>
+            /// Offers the download of a newer release; an automatic check first waits for a quiet
+            /// moment.
+            /// </summary>
+            private async Task OfferStableUpdateAsync(WindowsUpdateRelease release, bool waitForQuietMoment, CancellationToken cancellationToken)
+            {
+                // Polls every 3 seconds until the window is active and not minimized, with no
+                // playback, fullscreen, open menus, modal dialogs or secondary windows.
+                while (waitForQuietMoment && !_isClosing && (!IsActive || WindowState == WindowState.Minimized || _currentMedia != null
+                       || _isFullscreen || HasOpenMenuOrVersionPicker || _modalDialogDepth > 0 || SecondaryWindowService.HasOpenWindows))
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(3), cancellationToken);
+                }
+                // The release can expire during the wait, so it is checked again here.
+                if (_isClosing || cancellationToken.IsCancellationRequested || release.IsExpired)
+                {
+                    return;
+                }
+                var confirmation = new ConfirmCloseDialog(
+                    "Mise à jour de Quabenor",
+                    LocalizationService.Format("Quabenor {0} est disponible", release.DisplayVersion),
+                    "Télécharger le programme d’installation ? Il vous laissera choisir quoi conserver.",
+                    "Télécharger le programme d’installation",
+                    false,
+                    false,
+                    true,
+                    true);
+                confirmation.SetCancelActionLabel("Plus tard");
+                // Anything but an explicit confirmation, including "Plus tard", ends the
+                // check.
+                if (ShowModalDialog(() => confirmation.ShowDialog()) != true || _isClosing)
+                {
+                    return;
+                }
+                OpenAboutDialog(startUpdateDownload: false);
+                _aboutDialog?.BeginSetupDownload(release);
             }
     }
 }

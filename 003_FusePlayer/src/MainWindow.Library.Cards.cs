@@ -289,37 +289,9 @@ public partial class MainWindow
 
     private void UpdateLibraryViewModeControls()
     {
-        var showingList = !_libraryUsesGridView;
-        var selectedForeground = ThemeService.Brush("IconAccentBrush");
-        var unselectedForeground = ThemeService.Brush("SurfaceHoverShade019");
-        var selectedBackground = ThemeService.Brush("AccentPrimaryShade005");
-
-        if (LibraryListViewButton is not null)
-        {
-            LibraryListViewButton.Background = showingList ? selectedBackground : Brushes.Transparent;
-            LibraryListViewButton.Foreground = showingList ? selectedForeground : unselectedForeground;
-        }
-        if (LibraryGridViewButton is not null)
-        {
-            LibraryGridViewButton.Background = !showingList ? selectedBackground : Brushes.Transparent;
-            LibraryGridViewButton.Foreground = !showingList ? selectedForeground : unselectedForeground;
-        }
-        if (LibrarySizeControlsPanel is not null)
-            LibrarySizeControlsPanel.Visibility = showingList ? Visibility.Collapsed : Visibility.Visible;
-        if (LibraryCardSizeText is not null)
-            LibraryCardSizeText.Text = _libraryGridColumns.ToString(CultureInfo.InvariantCulture);
-        if (LibraryCardSizeSlider is not null)
-        {
-            _isUpdatingLibrarySizeControl = true;
-            try
-            {
-                LibraryCardSizeSlider.Value = _libraryGridColumns;
-            }
-            finally
-            {
-                _isUpdatingLibrarySizeControl = false;
-            }
-        }
+        if (LibraryListViewButton is null || LibraryGridViewButton is null)
+            return;
+        ApplyViewModeControls(!_libraryUsesGridView);
     }
 
     /// <summary>

@@ -227,7 +227,19 @@ public partial class MainWindow
             return;
         }
 
-        var showingList = !_playlistUsesGridView;
+        ApplyViewModeControls(!_playlistUsesGridView);
+
+        if (refresh)
+        {
+            RefreshLibraryPlaylistsCards();
+        }
+    }
+
+    /// <summary>
+    /// Marks the list or grid button of the library header as selected and syncs the size controls.
+    /// </summary>
+    private void ApplyViewModeControls(bool showingList)
+    {
         var selectedForeground = ThemeService.Brush("IconAccentBrush");
         var unselectedForeground = ThemeService.Brush("SurfaceHoverShade019");
         var selectedBackground = ThemeService.Brush("AccentPrimaryShade005");
@@ -260,11 +272,6 @@ public partial class MainWindow
             {
                 _isUpdatingLibrarySizeControl = false;
             }
-        }
-
-        if (refresh)
-        {
-            RefreshLibraryPlaylistsCards();
         }
     }
 

@@ -150,6 +150,8 @@ namespace FusePlayer
             // re-enabled.
             _sqlMaintenanceTimer.Tick += (_, _) =>
             {
+                // A due scheduled backup starts first, so the idle flag below sees it busy.
+                _ = CreateScheduledBackupIfDueAsync();
                 _sqlMaintenanceService.TryRunIfIdleAsync(
                     !_isClosing
                     && _safeMode.IsEnabled(SafeModeComponent.Maintenance)

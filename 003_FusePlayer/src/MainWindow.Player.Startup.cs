@@ -124,9 +124,30 @@ public partial class MainWindow
         if (_safeMode.IsEnabled(SafeModeComponent.Maintenance))
         {
             _sqlMaintenanceTimer.Start();
+            _ = CreateScheduledBackupIfDueAsync();
         }
         ApplicationStartup.SetContext("scheduler.state", "ready; secondary work started");
         return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The automatic snapshot of the backup settings' frequency, taken once its interval has passed;
+    /// run after the secondary work and on each maintenance tick, so only while Maintenance is on.
+    /// </summary>
+    private async Task CreateScheduledBackupIfDueAsync()
+    {
+        if (_isClosing)
+        {
+            return;
+        }
+        try
+        {
+            await new QuabenorBackupService().CreateScheduledIfDueAsync();
+        }
+        catch (Exception exception)
+        {
+            WriteDiagnosticLog("Sauvegarde programmée : " + exception.Message);
+        }
     }
 
     /// <summary>A series data file changed on disk (watcher thread).</summary>

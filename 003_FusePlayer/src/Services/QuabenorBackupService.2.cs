@@ -201,6 +201,8 @@ public sealed partial class QuabenorBackupService
 
     public async Task CreateScheduledIfDueAsync(CancellationToken cancellation = default)
     {
+        // A running backup, restore or import defers the schedule to a later call.
+        if (IsBusy) return;
         var preferences = LoadPreferences();
         // Any frequency other than "disabled" or "daily" is treated as weekly.
         if (preferences.Frequency == "disabled") return;

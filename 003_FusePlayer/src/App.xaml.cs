@@ -213,19 +213,15 @@ public partial class MainWindow
         }
 
         // The Windows key is masked out here. Shift+arrow counts as a monitor move only when the
-        // Windows key is also held, and plain Ctrl+arrow counts on its own. These combinations
-        // never reach the shortcut lookup.
+        // Windows key is also held, and plain Ctrl+arrow counts on its own. A combination that
+        // moves no window goes on to the shortcut lookup.
         ModifierKeys modifiers = Keyboard.Modifiers & (ModifierKeys.Alt | ModifierKeys.Control | ModifierKeys.Shift);
         if (modifiers == ModifierKeys.Control ||
             (modifiers == ModifierKeys.Shift && IsWindowsShiftPressed()))
         {
-            if (effectiveKey is Key.Left or Key.Right or Key.Up or Key.Down)
+            if (effectiveKey is Key.Left or Key.Right or Key.Up or Key.Down && MoveWindowToAdjacentMonitor(effectiveKey))
             {
-                if (MoveWindowToAdjacentMonitor(effectiveKey))
-                {
-                    e.Handled = true;
-                }
-
+                e.Handled = true;
                 return;
             }
         }
@@ -442,6 +438,9 @@ public partial class MainWindow
 
             _windowSource.AddHook(WindowProcedure);
         }
+
+        RegisterWindowMoveHotkeys();
+        InstallWindowMoveKeyboardHook();
     }
 
     private void RegisterWindowMoveHotkeys()

@@ -150,6 +150,7 @@ public partial class MainWindow : Window
             message = LocalizationService.GetKey("Playback.SubtitleAlignment.Cancelled");
         }
         catch (Exception ex) when (ex is IOException
+            or InvalidDataException
             or UnauthorizedAccessException
             or DecoderFallbackException
             or System.ComponentModel.Win32Exception

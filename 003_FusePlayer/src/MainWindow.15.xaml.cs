@@ -459,6 +459,11 @@ public partial class MainWindow
         {
             RefreshLibraryMiniPlayer();
         }
+        else if (_currentMedia is not null && _mediaPlayer.LoadedLocation is not null)
+        {
+            // Media still open in the player goes on in the mini player over the library.
+            ShowLibraryMiniPlayer();
+        }
 
         QueueCardQuickActionRefresh(null);
 

@@ -35,11 +35,20 @@ public partial class MainWindow
                 return;
             }
 
-            // The first restart of a file is its first decoded frame: the surface can be shown.
+            // The first restart of a file is its first decoded frame: the surface can be shown,
+            // and its tracks and frame rate are known.
+            bool first = !_playbackRestartedForCurrentMedia && MediaLocationsMatch(_currentMedia.Location, _mediaPlayer.LoadedLocation);
             _playbackRestartedForCurrentMedia = true;
             if (!_videoSurfaceReady)
             {
                 ScheduleVideoSurfaceReveal(false);
+            }
+
+            if (first)
+            {
+                TryApplyPreferredAudioTrack();
+                TryApplyPreferredSubtitleTrack();
+                _ = _displayRefreshService.ReportPlayerCadenceAsync(_currentMedia.Location, _mediaPlayer.GetStringPropertyAsync);
             }
         });
         _mediaPlayer.EndReached += (_, length) => Dispatcher.BeginInvoke(() =>

@@ -63,7 +63,7 @@ public partial class MainWindow
     private long _displayGeometryPresentationDeadline;
     private int _displayGeometryReadyGeneration;
     private bool _displayRefreshCloseInProgress;
-    private DisplayRefreshService _displayRefreshService = new();
+    private DisplayRefreshService _displayRefreshService = DisplayRefreshService.Shared;
     private DisplayRefreshSettings _displayRefreshSettings;
     private int _displayTransitionGeneration;
     private IEnumerable<PlaylistItem>? _displayedPlaylist;

@@ -347,7 +347,11 @@ public partial class MainWindow
         return tracks[next];
     }
 
-    /// <summary>Saves the current frame as a PNG in Pictures\Quabenor.</summary>
+    /// <summary>
+    /// Saves the current frame with the screenshot settings of the session: its folder in
+    /// Pictures, PNG or JPG, the affix before or after the media name, the next free number or the
+    /// time, and a copy on the clipboard when asked.
+    /// </summary>
     private void TakeSnapshot()
     {
         if (_currentMedia == null || _mediaPlayer.VideoTrackCount == 0)
@@ -356,17 +360,38 @@ public partial class MainWindow
             return;
         }
 
-        string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Quabenor");
+        var session = _sessionStore.Load();
+        string folder = Path.Combine(NormalizeScreenshotBaseDirectory(null), NormalizeScreenshotFolderName(session.ScreenshotFolderName));
+        string extension = "." + NormalizeScreenshotFormat(session.ScreenshotFormat);
+        string affix = string.Concat((session.ScreenshotAffixText ?? string.Empty).Trim().Where(c => !Path.GetInvalidFileNameChars().Contains(c)));
         string name = Path.GetFileNameWithoutExtension(GetPlayingFileLocation() ?? "Quabenor");
-        string path = Path.Combine(folder, $"{name} {DateTime.Now:yyyy-MM-dd HH.mm.ss}.png");
+        if (affix.Length > 0)
+        {
+            name = NormalizeScreenshotAffixMode(session.ScreenshotAffixMode) == "suffix" ? $"{name} {affix}" : $"{affix} {name}";
+        }
+
+        string Candidate(int number) => Path.Combine(folder,
+            (session.ScreenshotSequentialNumbering ? $"{name} {number:000}" : $"{name} {DateTime.Now:yyyy-MM-dd HH.mm.ss}") + extension);
+        string path = Candidate(1);
+        for (int number = 2; session.ScreenshotSequentialNumbering && File.Exists(path); number++)
+        {
+            path = Candidate(number);
+        }
+
         try
         {
             Directory.CreateDirectory(folder);
-            ShowToast(_mediaPlayer.TakeScreenshot(path)
+            bool saved = _mediaPlayer.TakeScreenshot(path);
+            if (saved && session.CopyScreenshotsToClipboard)
+            {
+                Clipboard.SetImage(System.Windows.Media.Imaging.BitmapFrame.Create(new Uri(path),
+                    System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad));
+            }
+            ShowToast(saved
                 ? LocalizationService.Format("Capture enregistrée : {0}", Path.GetFileName(path))
                 : LocalizationService.Get("La capture a échoué."));
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ExternalException)
         {
             ShowToast(LocalizationService.Format("La capture a échoué : {0}", ex.Message));
         }

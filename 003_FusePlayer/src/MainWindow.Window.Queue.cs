@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows;
+using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
 
@@ -109,7 +110,17 @@ public partial class MainWindow
         var media = new MpvMedia(item.Location, Path.GetDirectoryName(item.Location));
         _currentMedia = media;
         ResolvePlaylistPlaybackContext(item, configuredStartSource);
-        NowPlayingTitle.Text = item.Title ?? Path.GetFileNameWithoutExtension(item.Location);
+        ApplyPlayerPlaybackContext(item, configuredStartSource);
+        ResetSkipperPlayback();
+        _playbackRestartedForCurrentMedia = false;
+        _preferredAudioAppliedForCurrentMedia = _preferredSubtitleAppliedForCurrentMedia = false;
+        _playbackChapterSkipSeries = ChapterSkipSettings.PlaybackKey(item.PlaybackContext, ResolvePlaybackChapterSkipSeries);
+        if (!item.IsNetwork)
+        {
+            _recentMedia.RemoveAll(path => string.Equals(path, item.Location, StringComparison.OrdinalIgnoreCase));
+            _recentMedia.Insert(0, item.Location);
+            _recentMediaLastOpenedUtc[item.Location] = DateTime.UtcNow;
+        }
         UiPerformanceTrace.Event("PLAYER_PLAY_AT",
             $"index={index} source={configuredStartSource} start_ms={start} play={startPlayback}");
         try

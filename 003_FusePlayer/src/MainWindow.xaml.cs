@@ -196,6 +196,7 @@ namespace FusePlayer
                 }
                 catch (Exception exception) when (
                     exception is IOException
+                        or InvalidDataException
                         or UnauthorizedAccessException
                         or DecoderFallbackException
                         or System.ComponentModel.Win32Exception
@@ -372,8 +373,8 @@ namespace FusePlayer
                     BackgroundResource.Playback,
                     async _ =>
                     {
-                        // Reinitialisation comes first, so the properties read next describe the
-                        // new output.
+                        // An output that is missing or on the wrong device is reopened first, so
+                        // the properties read next describe the new output.
                         await _mediaPlayer.ReinitializeAudioOutputAsync();
                         string output = await _mediaPlayer.GetStringPropertyAsync("current-ao");
                         string packet = await _mediaPlayer.GetStringPropertyAsync("audio-out-params");

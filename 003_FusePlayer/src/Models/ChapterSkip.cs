@@ -86,6 +86,14 @@ public sealed record ChapterSkipSettings(
         key.StartsWith(FilmKeyPrefix, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
+    /// The key the playing media's choices are read under: an episode's series (seriesKey), a
+    /// film's "film:" and media id, the key its card menu writes; null when neither is known.
+    /// </summary>
+    internal static string? PlaybackKey(PlaybackMediaContext? context, Func<PlaybackMediaContext, string?> seriesKey) =>
+        context is { IsEpisode: true } ? seriesKey(context)
+            : context?.MediaId is { Length: > 0 } mediaId ? FilmKeyPrefix + mediaId : null;
+
+    /// <summary>
     /// Keys starting with "film:" in any case read Films, others Series; a missing or null key
     /// yields an empty profile.
     /// </summary>

@@ -489,7 +489,8 @@ public sealed class MpvPlayer : IDisposable
 
     /// <summary>
     /// Reopens the audio output on the chosen device, or on the default one while the chosen
-    /// device is not in mpv's device list.
+    /// device is not in mpv's device list. An output already open, with a format, on that device
+    /// is left alone.
     /// </summary>
     public Task ReinitializeAudioOutputAsync()
         => Task.Run(() =>
@@ -498,6 +499,13 @@ public sealed class MpvPlayer : IDisposable
             var device = preferred == "auto" || ReadAudioDeviceNames().Contains(preferred, StringComparer.OrdinalIgnoreCase)
                 ? preferred
                 : "auto";
+            if (GetString("current-ao") is { Length: > 0 } output && output != "null"
+                && !string.IsNullOrWhiteSpace(GetString("audio-out-params"))
+                && string.Equals(GetString("audio-device"), device, StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
             Check(MpvNative.mpv_set_property_string(Handle, "audio-device", device), "audio-device");
             var result = Command("ao-reload");
             if (result < 0)

@@ -1,10 +1,12 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using FusePlayer.Models;
+using FusePlayer.Playback;
 
 namespace FusePlayer.Services;
 
@@ -137,6 +139,32 @@ internal sealed class DisplayRefreshService
             Log("DISPLAY_REFRESH_DETECTED_FPS", $"session={_sessionId} fps={fps:0.######} source={source}");
             CancelRequest();
             ScheduleCore();
+        }
+    }
+
+    /// <summary>
+    /// The media's frame rate as the player gives it (readProperty reads one of its properties
+    /// as text): the container's rate, else the rate measured on decoded frames. With neither, or
+    /// when the player cannot be read, the cadence is unavailable.
+    /// </summary>
+    internal async Task ReportPlayerCadenceAsync(string media, Func<string, Task<string>> readProperty)
+    {
+        try
+        {
+            foreach (var property in new[] { "container-fps", "estimated-vf-fps" })
+            {
+                if (double.TryParse(await readProperty(property).ConfigureAwait(false), NumberStyles.Float,
+                        CultureInfo.InvariantCulture, out var fps) && fps > 0)
+                {
+                    ReportCadence(media, fps, property);
+                    return;
+                }
+            }
+            CadenceUnavailable(media, "no_frame_rate");
+        }
+        catch (Exception ex) when (ex is MpvException or ObjectDisposedException)
+        {
+            CadenceUnavailable(media, ex.Message);
         }
     }
 

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media.Imaging;
 using FusePlayer.Services;
 
 namespace FusePlayer;
@@ -384,8 +385,7 @@ public partial class MainWindow
             bool saved = _mediaPlayer.TakeScreenshot(path);
             if (saved && session.CopyScreenshotsToClipboard)
             {
-                Clipboard.SetImage(System.Windows.Media.Imaging.BitmapFrame.Create(new Uri(path),
-                    System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad));
+                Clipboard.SetImage(BitmapFrame.Create(new Uri(path), BitmapCreateOptions.None, BitmapCacheOption.OnLoad));
             }
             ShowToast(saved
                 ? LocalizationService.Format("Capture enregistrée : {0}", Path.GetFileName(path))

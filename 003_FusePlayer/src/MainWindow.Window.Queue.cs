@@ -115,12 +115,6 @@ public partial class MainWindow
         _playbackRestartedForCurrentMedia = false;
         _preferredAudioAppliedForCurrentMedia = _preferredSubtitleAppliedForCurrentMedia = false;
         _playbackChapterSkipSeries = ChapterSkipSettings.PlaybackKey(item.PlaybackContext, ResolvePlaybackChapterSkipSeries);
-        if (!item.IsNetwork)
-        {
-            _recentMedia.RemoveAll(path => string.Equals(path, item.Location, StringComparison.OrdinalIgnoreCase));
-            _recentMedia.Insert(0, item.Location);
-            _recentMediaLastOpenedUtc[item.Location] = DateTime.UtcNow;
-        }
         UiPerformanceTrace.Event("PLAYER_PLAY_AT",
             $"index={index} source={configuredStartSource} start_ms={start} play={startPlayback}");
         try
@@ -137,6 +131,12 @@ public partial class MainWindow
         }
 
         _displayRefreshService.BeginMedia(item.Location, _windowHandle, _isFullscreen);
+        if (!item.IsNetwork)
+        {
+            _recentMedia.RemoveAll(path => string.Equals(path, item.Location, StringComparison.OrdinalIgnoreCase));
+            _recentMedia.Insert(0, item.Location);
+            _recentMediaLastOpenedUtc[item.Location] = DateTime.UtcNow;
+        }
         SetPlayPauseVisual(startPlayback);
         SetEngineState(startPlayback ? "EN LECTURE" : "EN PAUSE", "#FFFFFFFF");
         UpdateSystemPlaybackAwakeState(startPlayback);

@@ -39,6 +39,11 @@ namespace FusePlayer
             // a validated copy.
             _themeBeforePreview = Services.ThemeService.Current;
             _themeDraft = _themeBeforePreview.ValidatedCopy();
+            Closed += (_, _) =>
+            {
+                if (DialogResult != true && !SettingsImported)
+                    Services.ThemeService.Apply(_themeBeforePreview, diagnostics: false);
+            };
             var panel = new StackPanel();
             ThemeSettingsHost.Child = new SettingGroup
             {

@@ -136,7 +136,8 @@ public partial class LibrarySettingsDialog : Window
     }
 
     public event Action<string>? ExportSettingsRequested;
-    public event Action<string>? ImportSettingsRequested;
+    /// <summary>True when the settings were imported; the dialog then closes, so Save cannot write its older values back.</summary>
+    public event Func<string, bool>? ImportSettingsRequested;
 
     public void ShowTransferNotice(string title, string message)
     {
@@ -186,8 +187,12 @@ public partial class LibrarySettingsDialog : Window
             Multiselect = false
         };
 
-        if (SecondaryWindowService.ShowDialog(dialog, this) == true)
-            ImportSettingsRequested?.Invoke(dialog.FileName);
+        if (SecondaryWindowService.ShowDialog(dialog, this) == true
+            && ImportSettingsRequested?.Invoke(dialog.FileName) == true)
+        {
+            SettingsImported = true;
+            Close();
+        }
     }
 
     private void InitializeBackupSettings()

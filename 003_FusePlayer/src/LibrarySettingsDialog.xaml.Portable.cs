@@ -114,9 +114,9 @@ public partial class LibrarySettingsDialog
         SettingsTransferProgressTimer.Start();
         try
         {
-            // The work runs on the thread pool. The status updates after the await resume on the
-            // dialog's context.
-            await Task.Run(() => run(cancellation.Token));
+            // The steps run on the UI thread, where they update the dialog; each one moves its own
+            // heavy work to the thread pool.
+            await run(cancellation.Token);
             PortableTransferState.Text = QuabenorPortableTransfer.Completed;
         }
         catch (OperationCanceledException)

@@ -27,6 +27,7 @@ public partial class LibrarySettingsDialog
     private string NonThemeFingerprint() => JsonSerializer.Serialize(new
     {
         KeepLibraryHardDrivesActive,
+        HideUnownedSeasons,
         HideLibrarySidebarScrollbar,
         HideLibraryHomeNavigation,
         HideLibraryPlaylistsNavigation,

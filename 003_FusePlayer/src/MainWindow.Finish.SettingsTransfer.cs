@@ -34,9 +34,9 @@ public partial class MainWindow
 
     /// <summary>
     /// Reads an exported settings file into the saved session (the previous file kept as backup)
-    /// and takes the window's settings back from it.
+    /// and takes the window's settings back from it. True once imported.
     /// </summary>
-    private void ImportInterfaceSettings(string path)
+    private bool ImportInterfaceSettings(string path)
     {
         try
         {
@@ -46,15 +46,16 @@ public partial class MainWindow
             if (applied == 0 || !_sessionStore.Save(session, true))
             {
                 ShowToast(LocalizationService.Get("Aucun paramètre importé."));
-                return;
+                return false;
             }
             RestoreSession(session, loadPlaylist: false, applyPreferences: true);
-            ShowToast(LocalizationService.Get("Paramètres importés."));
+            return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
             UiPerformanceTrace.Event("SETTINGS_IMPORT_FAILED", ex.Message);
             ShowToast(LocalizationService.Get("Impossible d’importer les paramètres."));
+            return false;
         }
     }
 }

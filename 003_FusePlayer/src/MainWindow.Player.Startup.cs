@@ -125,6 +125,7 @@ public partial class MainWindow
         {
             _sqlMaintenanceTimer.Start();
         }
+        _ = Task.Run(() => QuabenorMobileApi.RestoreAccessAsync(ApplicationStartup.Cancellation));
         ApplicationStartup.SetContext("scheduler.state", "ready; secondary work started");
         return Task.CompletedTask;
     }

@@ -201,6 +201,8 @@ public partial class MainWindow
             UiPerformanceTrace.Event("MAIN_WINDOW_CLOSE_DISPLAY_RESTORE_FAILED", ex.Message);
         }
 
+        await QuabenorMobileApi.ShutdownAsync();
+
         _isClosing = true;
         _toastTimer?.Stop();
         _controlsHideTimer?.Stop();

@@ -556,7 +556,8 @@ public partial class PhonePairingDialog : Window
                 StatusText.Text = "";
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or IOException or
-            UnauthorizedAccessException or SqliteException or CryptographicException or SocketException)
+            UnauthorizedAccessException or SqliteException or CryptographicException or SocketException or
+            HttpRequestException or OperationCanceledException)
         {
             if (!_closed)
                 StatusText.Text = ex is ArgumentException or InvalidOperationException

@@ -100,6 +100,19 @@ namespace FusePlayer.Services
             finally { AccessChoice.Release(); }
         }
 
+        /// <summary>
+        /// Stops the server when the application closes. The saved choice stays as it is, so
+        /// RestoreAccessAsync starts phone access again at the next launch. A failure is traced.
+        /// </summary>
+        internal static async Task ShutdownAsync()
+        {
+            try { await StopAsync().ConfigureAwait(false); }
+            catch (Exception error)
+            {
+                UiPerformanceTrace.Event("MOBILE_ACCESS_STOP_FAILED", "error=" + error.GetType().Name);
+            }
+        }
+
         private static void LoadAccessPreference()
         {
             string raw;
@@ -151,14 +164,16 @@ namespace FusePlayer.Services
         /// Each catalog handler takes its main-window snapshot before waiting on CatalogSlots, so a
         /// slot is never held across a dispatcher call.
         /// </summary>
-        private static void MapCatalogAndPlayer(RouteGroupBuilder api)
+        internal static void MapCatalogAndPlayer(RouteGroupBuilder api)
         {
             MapMobileWatch(api);
             MapMobileResume(api);
             MapMobileVideo(api);
             MapMobileQueue(api);
             MapMobileDiagnostics(api);
-            api.MapGet("/home", MobileHomeAsync);
+            // Typed as a delegate that returns IResult, so the result is written (a plain
+            // HttpContext handler would bind as a RequestDelegate and answer an empty 200).
+            api.MapGet("/home", (Func<HttpContext, Task<IResult>>)MobileHomeAsync);
             api.MapPost("/libraries/search", async (HttpContext context, MobileLibrarySearchQuery query) =>
             {
                 var bearer = MobileBearer(context);
@@ -245,7 +260,7 @@ namespace FusePlayer.Services
                     snapshots.Any(library => library.Id == libraryId));
                 return page is null ? Results.NotFound() : Results.Ok(page);
             });
-            api.MapGet("/player", (HttpContext context) => PlayerAsync(context));
+            api.MapGet("/player", (Func<HttpContext, Task<IResult>>)(context => PlayerAsync(context)));
             api.MapPost("/app/close", (HttpContext context, MobileCloseRequest request) =>
                 CloseWindowsAsync(context, request));
             api.MapGet("/player/artwork/{playbackId}", (HttpContext context, string playbackId)

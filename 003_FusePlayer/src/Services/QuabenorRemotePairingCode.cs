@@ -10,7 +10,12 @@ namespace FusePlayer.Services;
 /// <summary>A 30-decimal-digit remote pairing code and its sealed capsule.</summary>
 internal static class QuabenorRemotePairingCode
 {
-    private static readonly Uri Directory = new("https://pairing.example/quabenor/remote-pairing");
+    /// <summary>Points the directory elsewhere, e.g. a relay's http://127.0.0.1:47732/v1/invite/fetch.</summary>
+    internal const string DirectoryVariable = "QUABENOR_PAIRING_DIRECTORY";
+
+    private static Uri Directory =>
+        Uri.TryCreate(Environment.GetEnvironmentVariable(DirectoryVariable), UriKind.Absolute, out var custom)
+            ? custom : new("https://pairing.example/quabenor/remote-pairing");
     private static readonly HttpClient DirectoryClient = new(new SocketsHttpHandler
     {
         AllowAutoRedirect = false,

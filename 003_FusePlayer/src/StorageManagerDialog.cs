@@ -8,12 +8,15 @@ namespace FusePlayer;
 
 /// <summary>
 /// Shows what Quabenor keeps on disk, category by category: the folders of its cache, which it can
-/// download again, and its own data beside them, which only backups bring back.
+/// download again, and its own data beside them, which only backups bring back. It also sets the
+/// cache profile and its size limit, and moves the cache to another folder.
 /// </summary>
 internal sealed class StorageManagerDialog : Window
 {
     private readonly ListView _list = new() { MinHeight = 220, MaxHeight = 420 };
     private readonly TextBlock _summary = DialogLayout.Text(string.Empty, secondary: true);
+    private readonly ComboBox _profile = DialogLayout.ComboBox();
+    private readonly TextBox _limit = DialogLayout.TextBox(null);
 
     internal StorageManagerDialog()
     {
@@ -32,10 +35,90 @@ internal sealed class StorageManagerDialog : Window
         var body = new StackPanel();
         body.Children.Add(_summary);
         body.Children.Add(_list);
+        body.Children.Add(DialogLayout.Field("Profil du cache", _profile));
+        var limitRow = new DockPanel();
+        var applyLimit = DialogLayout.Button("Appliquer", ApplyLimit);
+        applyLimit.Margin = new Thickness(8, 0, 0, 0);
+        DockPanel.SetDock(applyLimit, Dock.Right);
+        limitRow.Children.Add(applyLimit);
+        limitRow.Children.Add(_limit);
+        body.Children.Add(DialogLayout.Field("Taille maximale du cache en Go (vide : sans limite)", limitRow));
+        // The named profiles, and the active one when it is another.
+        var active = CacheProfileService.ActiveProfile;
+        DialogLayout.Fill(_profile, Enum.GetValues<CacheProfile>().Where(profile => profile <= CacheProfile.Custom || profile == active)
+            .Select(profile => (profile.ToString(), CacheProfileService.DisplayName(profile))), active.ToString());
+        ShowLimit();
+        // Attached after the first fill, so showing the active profile selects nothing.
+        _profile.SelectionChanged += (_, _) =>
+        {
+            if (_profile.SelectedValue is string key && Enum.TryParse<CacheProfile>(key, out var profile)) CacheProfileService.Select(profile);
+            ShowLimit();
+        };
         DialogLayout.Frame(this, "Stockage", body,
             DialogLayout.Button("Actualiser", () => _ = RefreshAsync()),
+            DialogLayout.Button("Déplacer le cache…", () => _ = MoveCacheAsync()),
             DialogLayout.Button("Fermer", Close, accent: true));
         Loaded += (_, _) => _ = RefreshAsync();
+    }
+
+    /// <summary>
+    /// The size limit of the active policy, in Go; empty when there is none.
+    /// </summary>
+    private void ShowLimit()
+    {
+        _limit.Text = CacheProfileService.Current.MaxCacheBytes is { } bytes
+            ? (bytes / 1_073_741_824d).ToString("0.#", LocalizationService.CurrentCulture) : string.Empty;
+    }
+
+    /// <summary>
+    /// An edit of the limit makes the policy custom (CacheProfileService.Change); an empty box
+    /// removes the limit.
+    /// </summary>
+    private void ApplyLimit()
+    {
+        long? limit = null;
+        if (!string.IsNullOrWhiteSpace(_limit.Text))
+        {
+            if (!double.TryParse(_limit.Text, NumberStyles.Float, LocalizationService.CurrentCulture, out var gigabytes) || gigabytes <= 0)
+            {
+                _summary.Text = LocalizationService.Get("Indiquez une taille en Go, ou laissez vide.");
+                return;
+            }
+            limit = (long)Math.Min(gigabytes * 1_073_741_824d, long.MaxValue);
+        }
+        CacheProfileService.Change(policy => policy with { MaxCacheBytes = limit });
+        // A real change makes the profile custom; selecting it again changes nothing more.
+        _profile.SelectedValue = CacheProfileService.ActiveProfile.ToString();
+        ShowLimit();
+    }
+
+    /// <summary>
+    /// Moves the cache into the folder chosen, as a background task; a folder inside the cache is
+    /// refused, since the move removes the old cache with all it holds.
+    /// </summary>
+    private async Task MoveCacheAsync()
+    {
+        var current = Path.GetFullPath(QuabenorStoragePaths.CacheRoot);
+        var dialog = new Microsoft.Win32.OpenFolderDialog { Title = LocalizationService.Get("Déplacer le cache"), InitialDirectory = current };
+        if (SecondaryWindowService.ShowDialog(dialog, this) != true) return;
+        var target = Path.GetFullPath(dialog.FolderName);
+        if ((target + Path.DirectorySeparatorChar).StartsWith(current + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        {
+            _summary.Text = LocalizationService.Get("Choisissez un dossier hors du cache actuel.");
+            return;
+        }
+        IsEnabled = false;
+        _summary.Text = LocalizationService.Get("Déplacement du cache…");
+        try
+        {
+            await new QuabenorStorageManagerService(BackgroundTaskScheduler.Shared, MediaRepository.Shared).MoveCacheAsync(target);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or OperationCanceledException)
+        {
+            QuabenorMessageBox.Show(this, error.Message, LocalizationService.Get("Déplacer le cache"), MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+        finally { IsEnabled = true; }
+        await RefreshAsync();
     }
 
     /// <summary>

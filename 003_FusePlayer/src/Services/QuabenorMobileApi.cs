@@ -164,7 +164,7 @@ namespace FusePlayer.Services
         /// Each catalog handler takes its main-window snapshot before waiting on CatalogSlots, so a
         /// slot is never held across a dispatcher call.
         /// </summary>
-        internal static void MapCatalogAndPlayer(RouteGroupBuilder api)
+        private static void MapCatalogAndPlayer(RouteGroupBuilder api)
         {
             MapMobileWatch(api);
             MapMobileResume(api);

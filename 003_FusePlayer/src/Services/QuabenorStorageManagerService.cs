@@ -34,9 +34,23 @@ internal sealed class QuabenorStorageManagerService(BackgroundTaskScheduler sche
         }
     }
 
+    /// <summary>
+    /// Moves the cache folder to target as the background task "storage.cache-move". The journal
+    /// is written first, so an interrupted move is resumed by RecoverPendingMoveAsync.
+    /// </summary>
+    internal Task MoveCacheAsync(string target)
+    {
+        var move = new PendingCacheMove(QuabenorStoragePaths.CacheRoot, Path.GetFullPath(target));
+        File.WriteAllText(JournalPath, JsonSerializer.Serialize(move));
+        return scheduler.ScheduleAsync("storage.cache-move", BackgroundWorkPriority.UserSynchronization,
+            BackgroundResource.Disk, CompletePendingMoveAsync, "storage:cache-move", userInitiated: true);
+    }
+
     internal Task RecoverPendingMoveAsync() =>
         scheduler.ScheduleAsync("storage.cache-move-recovery", BackgroundWorkPriority.Maintenance, BackgroundResource.Disk,
-            async token =>
+            CompletePendingMoveAsync, "storage:cache-move-recovery");
+
+    private async Task CompletePendingMoveAsync(CancellationToken token)
             {
                 if (ReadPending() is not { } move) return;
                 if (Directory.Exists(move.Source))
@@ -64,5 +78,5 @@ internal sealed class QuabenorStorageManagerService(BackgroundTaskScheduler sche
                 if (Directory.Exists(move.Source)) Directory.Delete(move.Source, true);
                 File.Delete(JournalPath);
                 repository.InvalidateReadCache();
-            }, "storage:cache-move-recovery");
+            }
 }

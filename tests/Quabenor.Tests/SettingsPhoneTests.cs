@@ -1,0 +1,60 @@
+using System.Net;
+using System.Security.Cryptography;
+using FusePlayer.Services;
+using Xunit;
+
+namespace Quabenor.Tests;
+
+/// <summary>
+/// The phone API's GET /home and GET /player cannot run here: their handlers, and ReadMobileHome
+/// that builds the home, hold main-window (WPF) types, so even the 401 path throws while loading
+/// PresentationFramework.
+/// </summary>
+public sealed class SettingsPhoneTests(RelayProcess relay) : IClassFixture<RelayProcess>
+{
+    [Fact]
+    public async Task A_remote_invitation_counts_once_the_relay_directory_holds_its_capsule()
+    {
+        var digits = QuabenorRemotePairingCode.NewDigits();
+        var lookup = QuabenorRemotePairingCode.Derive(digits, "lookup");
+        var capsule = QuabenorRemotePairingCode.Seal(digits, lookup, "PC", "pin", new { origin = "https://relay" });
+        using (var publish = await relay.Http.SendAsync(relay.AsHost("v1/invite/publish", [.. lookup, .. capsule])))
+            Assert.Equal(HttpStatusCode.NoContent, publish.StatusCode);
+
+        Environment.SetEnvironmentVariable(QuabenorRemotePairingCode.DirectoryVariable, new Uri(relay.Http.BaseAddress!, "v1/invite/fetch").ToString());
+        try
+        {
+            Assert.True(await QuabenorRemotePairingCode.DirectoryHasAsync(lookup, capsule, default));
+            Assert.False(await QuabenorRemotePairingCode.DirectoryHasAsync(lookup, RandomNumberGenerator.GetBytes(capsule.Length), default));
+            Assert.False(await QuabenorRemotePairingCode.DirectoryHasAsync(RandomNumberGenerator.GetBytes(32), capsule, default));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(QuabenorRemotePairingCode.DirectoryVariable, null);
+        }
+    }
+
+    [Fact]
+    public async Task Moving_the_cache_copies_it_to_the_target_points_the_cache_there_and_removes_the_old_folder()
+    {
+        var source = QuabenorStoragePaths.CacheRoot;
+        var image = Path.Combine(source, "images", "poster.jpg");
+        Directory.CreateDirectory(Path.GetDirectoryName(image)!);
+        File.WriteAllBytes(image, [1, 2, 3]);
+        var target = Path.Combine(Directory.CreateTempSubdirectory("quabenor-cache-").FullName, "cache");
+        var storage = new QuabenorStorageManagerService(BackgroundTaskScheduler.Shared, MediaRepository.Shared);
+
+        await storage.MoveCacheAsync(target);
+        try
+        {
+            Assert.Equal(target, QuabenorStoragePaths.CacheRoot);
+            Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(target, "images", "poster.jpg")));
+            Assert.False(Directory.Exists(source));
+            Assert.Null(QuabenorStorageManagerService.PendingMoveDescription);
+        }
+        finally
+        {
+            await storage.MoveCacheAsync(source);
+        }
+    }
+}

@@ -126,6 +126,7 @@ public partial class MainWindow
             _sqlMaintenanceTimer.Start();
             _ = CreateScheduledBackupIfDueAsync();
         }
+        _ = Task.Run(() => QuabenorMobileApi.RestoreAccessAsync(ApplicationStartup.Cancellation));
         ApplicationStartup.SetContext("scheduler.state", "ready; secondary work started");
         return Task.CompletedTask;
     }

@@ -232,7 +232,8 @@ namespace FusePlayer
                 ToolTipService.ToolTipClosingEvent,
                 new ToolTipEventHandler(VideoToolTip_OnClosing),
                 handledEventsToo: true);
-            PlaylistList.ItemsSource = _displayedPlaylist;
+            // Binds the list to the queue itself; a search shows a filtered copy of it.
+            ApplyPlaylistSearch();
             VideoOverlay.AddHandler(DragDrop.DragEnterEvent, new DragEventHandler(Window_OnDragOver), handledEventsToo: true);
             VideoOverlay.AddHandler(DragDrop.DragOverEvent, new DragEventHandler(Window_OnDragOver), handledEventsToo: true);
             VideoOverlay.AddHandler(DragDrop.DropEvent, new DragEventHandler(Window_OnDrop), handledEventsToo: true);

@@ -106,8 +106,9 @@ public partial class MainWindow : Window
         if (_isUpdatingLibraryMiniPlayerVolume || VolumeSlider is null)
             return;
 
-        // The mini volume slider drives the main VolumeSlider, clamped to its range. The guard
-        // stops echoes while the mini slider is being synced.
+        // The mini volume slider, like the bar's compact, inline and popup sliders, drives the main
+        // VolumeSlider, clamped to its range. The guard stops echoes while the mini slider is
+        // being synced.
         VolumeSlider.Value = Math.Clamp(e.NewValue, VolumeSlider.Minimum, VolumeSlider.Maximum);
     }
 

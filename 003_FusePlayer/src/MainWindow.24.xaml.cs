@@ -375,6 +375,8 @@ public partial class MainWindow : Window
             return;
         }
 
+        // An open detail page closes while the previous library is still the selected one.
+        HideLibraryMediaDetails();
         _libraryRenderGeneration++;
         _libraryItemBatchRenderInProgress = false;
 
@@ -385,7 +387,13 @@ public partial class MainWindow : Window
         UiPerformanceTrace.Reaction(interaction);
 
         if (!TryRestoreLibraryRenderedSnapshot(library))
+        {
+            // Without a snapshot the library page is presented as LibraryCard_OnClickAsync does:
+            // the filter bar, no Home sections or subtitle (the detail page is closed above).
+            LibraryFilterBar.Visibility = Visibility.Visible;
+            LibraryHomeSectionsScrollViewer.Visibility = LibraryContentSubtitleText.Visibility = Visibility.Collapsed;
             await LoadSelectedLibraryFilesAsync(library);
+        }
 
         QueueDisplayedNavigationCapture();
         UiPerformanceTrace.RenderAndInteractive(interaction, Dispatcher);

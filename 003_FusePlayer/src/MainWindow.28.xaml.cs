@@ -201,10 +201,25 @@ public partial class MainWindow
             ? "○"
             : "✓";
     }
-    private static void ConfigureLibrarySelectionButton(Button button)
+    private void ConfigureLibrarySelectionButton(Button button)
     {
         button.Uid = "LibrarySelectionToggle";
         button.ToolTip = LocalizationService.Get("Sélection");
+        TrackLibrarySelectionButton(button);
+    }
+
+    /// <summary>
+    /// Keeps the toggle in _loadedLibrarySelectionButtons while it is loaded, so
+    /// UpdateLibrarySelectionPresentation repaints it.
+    /// </summary>
+    private void TrackLibrarySelectionButton(Button button)
+    {
+        button.Loaded += (_, _) =>
+        {
+            if (!_loadedLibrarySelectionButtons.Contains(button))
+                _loadedLibrarySelectionButtons.Add(button);
+        };
+        button.Unloaded += (_, _) => _loadedLibrarySelectionButtons.Remove(button);
     }
     private void ToggleLibraryMediaSelection(string path, MediaLibraryData? library, TmdbMediaMetadata? metadata = null)
     {

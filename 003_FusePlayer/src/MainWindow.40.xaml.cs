@@ -340,6 +340,8 @@ namespace FusePlayer
             // popup sliders are wired only for wheel and right-button release.
             VolumeSlider.ValueChanged += VolumeSlider_OnValueChanged;
             VolumeTriangleCanvas = new Canvas();
+            // The triangle's fill follows its width, known from the first layout.
+            VolumeTriangleCanvas.SizeChanged += (_, _) => UpdateVolumePresentation();
             VolumeHitArea = new Path();
             VolumeHitArea.MouseLeftButtonDown += VolumeControl_OnMouseLeftButtonDown;
             VolumeHitArea.MouseLeftButtonUp += VolumeControl_OnMouseLeftButtonUp;
@@ -351,10 +353,12 @@ namespace FusePlayer
             VolumeText = new TextBlock();
             VolumeCompactBarHost = new Grid();
             CompactVolumeSlider = new Slider();
+            CompactVolumeSlider.ValueChanged += LibraryMiniPlayerVolumeSlider_OnValueChanged;
             CompactVolumeSlider.PreviewMouseWheel += VolumeControl_OnMouseWheel;
             CompactVolumeSlider.MouseRightButtonUp += VolumeControl_OnMouseRightButtonUp;
             VolumeInlineBarHost = new Grid();
             InlineVolumeSlider = new Slider();
+            InlineVolumeSlider.ValueChanged += LibraryMiniPlayerVolumeSlider_OnValueChanged;
             InlineVolumeSlider.PreviewMouseWheel += VolumeControl_OnMouseWheel;
             InlineVolumeSlider.MouseRightButtonUp += VolumeControl_OnMouseRightButtonUp;
             VolumeInlineBarText = new TextBlock();
@@ -398,6 +402,7 @@ namespace FusePlayer
             VolumePopup.MouseEnter += VolumePopup_OnMouseEnter;
             VolumePopup.MouseLeave += VolumePopup_OnMouseLeave;
             VolumePopupSlider = new Slider();
+            VolumePopupSlider.ValueChanged += LibraryMiniPlayerVolumeSlider_OnValueChanged;
             VolumePopupSlider.PreviewMouseWheel += VolumeControl_OnMouseWheel;
             VolumePopupPercent = new TextBlock();
 

@@ -220,6 +220,10 @@ public partial class MainWindow
         var text = _isMuted ? LocalizationService.Get("Muet") : $"{percent} %";
 
         MuteButton.Content = _isMuted ? "\uD83D\uDD07" : "\uD83D\uDD0A";
+        // The bar shows the control of the volume style: the triangle (0) or the inline bar (3).
+        // Styles 1 and 2 show the volume on demand (indicator, popup).
+        VolumeControlHost.Visibility = _volumeControlStyle == 0 ? Visibility.Visible : Visibility.Collapsed;
+        VolumeInlineBarHost.Visibility = _volumeControlStyle == 3 ? Visibility.Visible : Visibility.Collapsed;
         VolumeText.Text = text;
         VolumeInlineBarText.Text = text;
         VolumePopupPercent.Text = text;

@@ -1,8 +1,10 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Markup;
 using System.Windows.Media;
+using FusePlayer.Controls;
 using FusePlayer.Services;
 
 namespace FusePlayer;
@@ -44,6 +46,7 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
         OperationBanner.VerticalAlignment = VerticalAlignment.Top;
         OperationBanner.Padding = new Thickness(12, 6, 12, 6);
         OperationBanner.Visibility = Visibility.Collapsed;
+        operationJournalButton.Content = LocalizationService.Get("Journal des opérations");
         OperationBanner.Child = LayoutRow(OperationBannerText, OperationUndoButton, operationJournalButton);
         Grid.SetRowSpan(OperationBanner, 2);
         Panel.SetZIndex(OperationBanner, 10);
@@ -81,6 +84,9 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
 
     private void BuildVideoOverlay()
     {
+        // The overlay window passes alpha-0 pixels through to the video, so the free picture area
+        // gets an almost transparent background that receives clicks, moves and the wheel.
+        VideoOverlay.Background = new SolidColorBrush(Color.FromArgb(1, 0, 0, 0));
         TopActivationZone.VerticalAlignment = VerticalAlignment.Top;
         TopActivationZone.Height = 12;
         TopActivationZone.Background = Brushes.Transparent;
@@ -183,6 +189,12 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
             reportProblemMenuItem, "Signaler un problème", websiteMenuItem, "Site web",
             checkForUpdatesMenuItem, "Rechercher des mises à jour", aboutMenuItem, "À propos"));
         SafeModeRecoveryMenuItem.Visibility = Visibility.Collapsed;
+        // A MenuItem without items never opens, so each submenu filled by its SubmenuOpened
+        // handler starts with a placeholder that the handler replaces.
+        foreach (var submenu in new[] { RecentMediaMenuItem, ChaptersMenuItem, PlaybackSpeedMenuItem, AudioTracksMenuItem,
+                     AudioDevicesMenuItem, AudioModesMenuItem, AudioProcessingMenuItem, VideoTracksMenuItem, VideoZoomMenuItem,
+                     VideoAspectMenuItem, SubtitleTracksMenuItem })
+            submenu.Items.Add(new MenuItem { Header = "\u2026", IsEnabled = false });
     }
 
     /// <summary>A top-level menu: its header, then pairs of item and header.</summary>
@@ -209,6 +221,7 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
         PlaylistSearchPlaceholderText.IsHitTestVisible = false;
         PlaylistSearchPlaceholderText.Margin = new Thickness(6, 0, 0, 0);
         PlaylistSearchPlaceholderText.VerticalAlignment = VerticalAlignment.Center;
+        PlaylistList.DisplayMemberPath = nameof(PlaylistItem.Title);
 
         var header = new DockPanel();
         DockPanel.SetDock(playlistCloseButton, Dock.Right);
@@ -245,9 +258,14 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
         SeekTrackBackground.Height = SeekBufferedFill.Height = SeekProgressFill.Height = 4;
         SeekPlayhead.Width = 3;
         SeekPlayhead.Height = 12;
+        SetSeekBarFills(SeekTrackBackground, SeekBufferedFill, SeekProgressFill, SeekPlayhead);
+        Canvas.SetTop(SeekPlayhead, 2);
         LayoutAdd(SeekCanvas, SeekTrackBackground, SeekBufferedFill, SeekProgressFill, ChapterMarkersCanvas, SeekPlayhead);
         var seek = new Grid();
+        // The slider carries the position on 0-1000; presses go past it to the seek surface.
+        SeekSlider.Maximum = 1000;
         SeekSlider.Opacity = 0;
+        SeekSlider.IsHitTestVisible = false;
         LayoutAdd(seek, SeekSlider, SeekCanvas);
         SeekSurface.Child = seek;
 
@@ -287,11 +305,20 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
         OptionsBarPinButton.Content = "\u25B2";
         MuteButton.Content = "\uD83D\uDD0A";
         FullscreenButton.Content = "\u26F6";
-        VolumeSlider.Width = 96;
-        VolumeSlider.Maximum = 100;
+        // VolumeSlider carries the volume (0-100); the bar shows the control of the volume style
+        // (UpdateVolumePresentation): the triangle with its text, or the inline bar.
+        VolumeSlider.Visibility = Visibility.Collapsed;
+        VolumeSlider.Maximum = CompactVolumeSlider.Maximum = InlineVolumeSlider.Maximum = VolumePopupSlider.Maximum = 100;
+        VolumeTriangleCanvas.Width = PlayerControlMetrics.VolumeTriangleWidth;
+        VolumeTriangleCanvas.Height = 20;
+        VolumeHitArea.Data = VolumeFillPath.Data = Geometry.Parse("M 0,20 L 100,20 L 100,0 Z");
+        VolumeHitArea.Fill = ThemeService.Brush("BorderDefault");
+        VolumeFillPath.Fill = ThemeService.Brush("IconAccentBrush");
+        VolumeFillPath.IsHitTestVisible = false;
         VolumeFillPath.Clip = VolumeFillClip;
         LayoutAdd(VolumeTriangleCanvas, VolumeHitArea, VolumeFillPath);
-        LayoutAdd(VolumeControlHost, VolumeSlider, VolumeTriangleCanvas, VolumeText);
+        LayoutColumns(VolumeControlHost, VolumeSlider, VolumeTriangleCanvas, VolumeText);
+        VolumeCompactBarHost.Visibility = VolumeInlineBarHost.Visibility = Visibility.Collapsed;
         VolumeCompactBarHost.Children.Add(CompactVolumeSlider);
         LayoutAdd(VolumeInlineBarHost, InlineVolumeSlider, VolumeInlineBarText);
         RightControlsHost.Orientation = Orientation.Horizontal;
@@ -358,6 +385,9 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
         GlobalSearchResultsPopup.PlacementTarget = LibrarySearchHost;
         GlobalSearchResultsPopup.Placement = PlacementMode.Bottom;
         GlobalSearchResultsPopup.StaysOpen = false;
+        LayoutChoices(GlobalSearchFilterComboBox, GlobalSearchFilterAll, "Tous", "title", "Titre", "actor", "Acteur",
+            "director", "Réalisateur", "genre", "Genre", "year", "Année", "file", "Fichier");
+        GlobalSearchFilterComboBox.SelectedIndex = 0;
         LayoutColumns(LibrarySearchHost, LibrarySearchTextBox, GlobalSearchFilterComboBox);
         LibrarySearchHost.Children.Add(GlobalSearchResultsPopup);
         LibrarySettingsButton.Content = "\u2699";
@@ -491,6 +521,16 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
         LibraryContentEmptyState.VerticalAlignment = VerticalAlignment.Center;
         LayoutAdd(LibraryContentEmptyState, LibraryNoMediaText, LibraryNoMediaDescription);
         LibraryContentEmptyState.Visibility = Visibility.Collapsed;
+        // A row of the library grid or list holds its cards side by side, each one made by a
+        // DeferredContentControl once the row is realized.
+        var cards = new FrameworkElementFactory(typeof(ItemsControl));
+        cards.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("Cards"));
+        cards.SetBinding(FrameworkElement.HeightProperty, new Binding("RowHeight"));
+        var cardsRow = new FrameworkElementFactory(typeof(StackPanel));
+        cardsRow.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        cards.SetValue(ItemsControl.ItemsPanelProperty, new ItemsPanelTemplate(cardsRow));
+        cards.SetValue(ItemsControl.ItemTemplateProperty, new DataTemplate { VisualTree = new FrameworkElementFactory(typeof(DeferredContentControl)) });
+        LibraryFolderItemsPanel.ItemTemplate = new DataTemplate { VisualTree = cards };
         var pages = new Grid();
         LayoutAdd(pages, LibraryHomeSectionsScrollViewer, LibraryFolderItemsPanel, LibraryPlaylistsPanel, LibraryMediaDetailsPanel,
             LibraryPersonDetailsPanel, LibraryContentEmptyState);
@@ -549,6 +589,8 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
         LibraryDetailTrailerButton.Content = LocalizationService.Get("Bande-annonce");
         LibraryMovieVersionManageButton.Content = "\u2699";
         LibraryMovieVersionPanel.Orientation = Orientation.Horizontal;
+        LibraryMovieVersionComboBox.SelectedValuePath = nameof(MovieVersionData.VersionId);
+        LibraryMovieVersionComboBox.DisplayMemberPath = nameof(MovieVersionData.DisplayLabel);
         LayoutAdd(LibraryMovieVersionPanel, LibraryMovieVersionComboBox, LibraryMovieVersionManageButton);
         LibraryMovieVersionPanel.Visibility = Visibility.Collapsed;
         LibraryDetailOverviewText.TextWrapping = TextWrapping.Wrap;
@@ -599,6 +641,11 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
         libraryPersonKnownForScrollViewer.Content = LibraryPersonKnownForPanel;
         LayoutHorizontal(libraryPersonKnownForScrollViewer);
         LibraryPersonKnownForFilter.HorizontalAlignment = HorizontalAlignment.Left;
+        // Opening a person page selects the first choice, "all".
+        LayoutChoices(LibraryPersonKnownForFilter, GlobalSearchFilterAll, "Tous", "owned", "Possédés", "movie", "Films", "tv", "Séries");
+        foreach (var department in new[] { "Acting", "Directing", "Production", "Writing", "Camera", "Editing", "Sound", "Music",
+                     "Art", "Crew", "Costume & Make-Up", "Visual Effects" })
+            LibraryPersonKnownForFilter.Items.Add(new ComboBoxItem { Tag = department, Content = LocalizeLibraryPersonDepartment(department, department) });
         LibraryPersonCreditsSection.Children.Add(LibraryPersonCreditsPanel);
         var person = LayoutColumn(top, LibraryPersonKnownForFilter, libraryPersonKnownForScrollViewer, LibraryPersonCreditsSection);
         person.Margin = new Thickness(24);
@@ -615,8 +662,12 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
         LibraryMiniPlayerSeekTrackBackground.Height = LibraryMiniPlayerSeekBufferedFill.Height =
             LibraryMiniPlayerSeekProgressFill.Height = 4;
         LibraryMiniPlayerSeekThumb.Width = LibraryMiniPlayerSeekThumb.Height = MiniPlayerSeekThumbSize;
+        SetSeekBarFills(LibraryMiniPlayerSeekTrackBackground, LibraryMiniPlayerSeekBufferedFill, LibraryMiniPlayerSeekProgressFill,
+            LibraryMiniPlayerSeekThumb);
+        Canvas.SetTop(LibraryMiniPlayerSeekThumb, 2);
         LayoutAdd(LibraryMiniPlayerSeekCanvas, LibraryMiniPlayerSeekTrackBackground, LibraryMiniPlayerSeekBufferedFill,
             LibraryMiniPlayerSeekProgressFill, LibraryMiniPlayerSeekThumb);
+        LibraryMiniPlayerSeekSlider.Maximum = 1000;
         LibraryMiniPlayerSeekSlider.Opacity = 0;
         LibraryMiniPlayerSeekHitArea.Background = Brushes.Transparent;
         LibraryMiniPlayerSeekSurface.Height = 16;
@@ -660,6 +711,25 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
         LibraryMiniPlayer.VerticalAlignment = VerticalAlignment.Bottom;
         LibraryMiniPlayer.Child = LayoutColumn(picture, LibraryMiniPlayerTitle, LibraryMiniPlayerSeekSurface, times, buttons);
         LibraryMiniPlayer.Visibility = Visibility.Collapsed;
+    }
+
+    /// <summary>A seek bar in the theme's colours: track, buffered and played fills, 6 from the top, and playhead.</summary>
+    private static void SetSeekBarFills(System.Windows.Shapes.Shape track, System.Windows.Shapes.Shape buffered,
+        System.Windows.Shapes.Shape progress, System.Windows.Shapes.Shape playhead)
+    {
+        track.Fill = ThemeService.Brush("BorderDefault");
+        buffered.Fill = ThemeService.Brush("AccentBufferedBrush");
+        progress.Fill = ThemeService.Brush("IconAccentBrush");
+        playhead.Fill = ThemeService.Brush("TextPrimary");
+        foreach (var fill in new[] { track, buffered, progress })
+            Canvas.SetTop(fill, 6);
+    }
+
+    /// <summary>Choices of a combo box: pairs of tag and label.</summary>
+    private static void LayoutChoices(ComboBox combo, params string[] tagsAndLabels)
+    {
+        for (var index = 0; index + 1 < tagsAndLabels.Length; index += 2)
+            combo.Items.Add(new ComboBoxItem { Tag = tagsAndLabels[index], Content = LocalizationService.Get(tagsAndLabels[index + 1]) });
     }
 
     private static void LayoutAdd(Panel panel, params UIElement[] children)

@@ -116,6 +116,7 @@ public partial class MainWindow
 
         VolumeSlider.Value = Math.Clamp(session.ResetVolumeOnStartup ? session.StartupVolume : session.Volume,
             (int)VolumeSlider.Minimum, (int)VolumeSlider.Maximum);
+        UpdateVolumePresentation();
         if (applyPreferences)
         {
             ThemeService.Apply(_themeSettings);

@@ -694,10 +694,11 @@ public partial class MainWindow
             ? "✓"
             : "○";
 
-    private static void ConfigureCustomPlaylistSelectionButton(WpfButton button)
+    private void ConfigureCustomPlaylistSelectionButton(WpfButton button)
     {
         button.Uid = "LibraryPlaylistSelectionToggle";
         ToolTipService.SetToolTip(button, LocalizationService.Get("Sélection"));
+        TrackLibrarySelectionButton(button);
     }
 
     private void ToggleCustomPlaylistSelection(CustomPlaylistData playlist)

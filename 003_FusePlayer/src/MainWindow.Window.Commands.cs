@@ -179,6 +179,9 @@ public partial class MainWindow
         AddContextAction(menu, "Vitesse suivante", () => SpeedButton_OnClick(this, new RoutedEventArgs()));
         AddContextAction(menu, "Capture d’écran", TakeSnapshot);
         AddContextAction(menu, "Synchronisation des pistes", () => TrackSynchronizationMenuItem_OnClick(this, new RoutedEventArgs()));
+        // While it is open, the press that closes it does not also reach the video (VideoView_OnMouseLeftButtonDown).
+        _playbackOpenContextMenus.Add(menu);
+        menu.Closed += (_, _) => _playbackOpenContextMenus.Remove(menu);
         OpenContextMenu(menu, VideoOverlay, PlacementMode.MousePoint);
     }
 

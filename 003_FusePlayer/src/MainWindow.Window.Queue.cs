@@ -136,6 +136,7 @@ public partial class MainWindow
             _recentMedia.RemoveAll(path => string.Equals(path, item.Location, StringComparison.OrdinalIgnoreCase));
             _recentMedia.Insert(0, item.Location);
             _recentMediaLastOpenedUtc[item.Location] = DateTime.UtcNow;
+            RefreshRecentMediaMenu();
         }
         SetPlayPauseVisual(startPlayback);
         SetEngineState(startPlayback ? "EN LECTURE" : "EN PAUSE", "#FFFFFFFF");

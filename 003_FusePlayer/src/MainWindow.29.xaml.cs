@@ -271,8 +271,8 @@ public partial class MainWindow : Window
             _libraryMetadataByFile = LoadLibraryMetadataForFiles(library, refreshedFiles);
         }
         var filesToSynchronize = GetLibraryMediaSynchronizationFiles(path, library, seasonNumber);
-        // An empty list starts no synchronisation.
-        if (filesToSynchronize.Count > 0) await SynchronizeSingleMediaLibraryAsync(library, false, filesToSynchronize);
+        // An empty list starts no synchronisation; the listed files are queried again even when already synchronised.
+        if (filesToSynchronize.Count > 0) await SynchronizeSingleMediaLibraryAsync(library, false, filesToSynchronize, replaceMetadata: true);
     }
 
     private IReadOnlyList<string> GetLibraryMediaSynchronizationFiles(string path, MediaLibraryData library, int? seasonNumber)

@@ -109,7 +109,7 @@ namespace FusePlayer
                 // If the candidates hold only directories, there is nothing indexed to rename.
                 if (!result.Candidates.Any(item => !item.IsDirectory)) { ShowToast("Aucun fichier indexé à renommer."); return; }
                 preset = result.Candidates.Any(item => item.MediaType == "episode") ? MediaRenamePreset.Series
-                    : MediaRenamePreset.Series;
+                    : MediaRenamePreset.Movie;
                 var dialog = new Dialogs.RenameManagerDialog(result.Candidates, preset, false, result.Target);
                 dialog.Loaded += (_, _) => BringAuxiliaryDialogAboveVideo(dialog);
                 if (ShowModalDialog(() => SecondaryWindowService.ShowDialog(dialog, this)) == true)

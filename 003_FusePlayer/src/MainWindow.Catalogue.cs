@@ -172,8 +172,15 @@ public partial class MainWindow
                     throw new IOException("Un renommage ou la lecture de ce média est en cours.");
                 _mediaRenameBusy = true; _activeRenamePaths = restoreMoves;
                 // A failure leaves the flag for pending recovery set, which blocks later renames
-                // through the check above. The busy state is always cleared.
-                try { await ApplyPhysicalRenameOperationsAsync(restoreMoves, false, null, null, null, null, original.Id); }
+                // through the check above. The busy state is always cleared. As in the forward
+                // rename, the catalogue plan is read before the files move back; the catalogue then
+                // follows them and gets back the entries this rename set aside.
+                try
+                {
+                    var restoreCatalogue = await PrepareRenameCatalogueAsync(restoreMoves, null, original.Id);
+                    await ApplyPhysicalRenameOperationsAsync(restoreMoves, false, restoreCatalogue, operationId: undo.Id);
+                    await ApplyPhysicalRenameOperationsAsync(restoreMoves, snapshot: restoreCatalogue, operationId: undo.Id);
+                }
                 catch { _mediaRenameRecoveryPending = true; throw; }
                 finally { _mediaRenameBusy = false; _activeRenamePaths = []; }
             }

@@ -272,7 +272,7 @@ public partial class MainWindow
                     Playlists = affectedPlaylists.Select(CloneCustomPlaylist).ToArray()
                 },
                 new { DestinationByPlaylist = assignments.ToDictionary(pair => pair.Key.Id, pair => pair.Value) },
-                library.Folders?.ToArray(), true, _lastPreOperationBackupId);
+                library.Folders?.ToArray(), false, _lastPreOperationBackupId);
             _operationJournal.Start(journalEntry.Id);
         }
         catch (Exception ex)

@@ -126,8 +126,10 @@ public partial class MainWindow
             : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         // Files missing on disk are dropped here, so no filter branch or card below can point at
-        // them.
-        var files = _libraryAllFiles.Where(p => File.Exists(p)).ToArray();
+        // them. "Masqués" keeps only hidden items, "À regarder" the watch list, and every other
+        // filter leaves hidden items out.
+        var files = _libraryAllFiles.Where(p => File.Exists(p) && MatchesDisplayUserState(
+            GetPresentationUserState(p, _selectedMediaLibrary, _libraryMetadataByFile.GetValueOrDefault(p)), status)).ToArray();
         var incompleteGroups = status == IncompleteCollectionFilter && seriesGroupKeyByPath != null
             ? GetIncompleteCollectionGroups(seriesGroupKeyByPath)
             : null;

@@ -1,3 +1,4 @@
+using System.IO;
 using FusePlayer.Models;
 
 namespace FusePlayer.Services;
@@ -7,9 +8,10 @@ public sealed partial class MediaRepository
     /// <summary>
     /// Sets the watchlist or hidden flag of a file, only if the flag still holds the expected
     /// value. The check and the write share one transaction, so a change made meanwhile (another
-    /// window, the phone, an undo) is never overwritten. False when the file has no media id, when
-    /// the flag differs from the expected value, or when the write fails; before is the state read,
-    /// after the state stored (before again when nothing was written).
+    /// window, the phone, an undo) is never overwritten. A series or season folder gets its media id
+    /// in that transaction. False when a file has no media id, when the flag differs from the
+    /// expected value, or when the write fails; before is the state read, after the state stored
+    /// (before again when nothing was written). A write publishes a "user_state:&lt;field&gt;" change.
     /// </summary>
     public bool TrySetUserState(string path, MediaUserStateField field, bool value, bool expected,
         out MediaUserState before, out MediaUserState after)
@@ -17,6 +19,7 @@ public sealed partial class MediaRepository
         before = after = new MediaUserState(string.Empty, false, false);
         if (string.IsNullOrWhiteSpace(path) || field is not (MediaUserStateField.Watchlist or MediaUserStateField.Hidden))
             return false;
+        bool written = false;
         lock (_userStateGate)
         {
             try
@@ -33,9 +36,13 @@ public sealed partial class MediaRepository
                 read.Parameters.AddWithValue("$path", path);
                 using (var reader = read.ExecuteReader())
                 {
-                    if (!reader.Read()) return false;
-                    before = new MediaUserState(reader.GetString(0), reader.GetInt64(1) != 0, reader.GetInt64(2) != 0);
+                    if (reader.Read())
+                        before = new MediaUserState(reader.GetString(0), reader.GetInt64(1) != 0, reader.GetInt64(2) != 0);
+                    else if (!Directory.Exists(path))
+                        return false;
                 }
+                if (before.MediaId.Length == 0)
+                    before = before with { MediaId = QuabenorCatalogDatabase.EnsureMediaId(connection, transaction, path) ?? string.Empty };
                 after = before;
                 if (before.ValueOf(field) != expected) return false;
                 var next = field == MediaUserStateField.Watchlist
@@ -57,12 +64,14 @@ public sealed partial class MediaRepository
                 transaction.Commit();
                 after = next;
                 _userStateByPath = null;
-                return true;
+                written = true;
             }
             catch (Microsoft.Data.Sqlite.SqliteException)
             {
                 return false;
             }
         }
+        if (written) PublishChange(new MediaRepositoryChange($"user_state:{field}", after.MediaId, path));
+        return written;
     }
 }

@@ -23,6 +23,7 @@ public sealed partial class TmdbMetadataService
     {
         string? token = _credentials.LoadToken();
         if (string.IsNullOrWhiteSpace(token)) throw new TmdbNotConfiguredException();
+        _repository.PrepareCatalogFromLegacy();
         string language = ResolveLanguage(library.Language);
         bool seriesContext = IsSeriesLibrary(library.Type);
         string[] targets = files.Where(static file => !string.IsNullOrWhiteSpace(file))

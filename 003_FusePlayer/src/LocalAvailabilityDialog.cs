@@ -64,6 +64,12 @@ internal sealed class LocalAvailabilityDialog : Window
         {
             await _synchronize(targets);
         }
+        catch (Exception error)
+        {
+            // The window passes a failed run on (safe mode, a source error): its message is shown
+            // here under the availability.
+            _details.Text = Result.Details + Environment.NewLine + Environment.NewLine + error.Message;
+        }
         finally
         {
             if (IsVisible) _synchronizeButton.IsEnabled = Result.SynchronizableCount > 0;

@@ -763,22 +763,68 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Counts of the libraries, their media and how many are watched or in progress.
+    /// The watch statistics of all time, read off the UI thread from the recorded viewing time:
+    /// the totals, then the first rows of each ranked table, in a read-only dialog.
     /// </summary>
-    private void LibraryStatisticsButton_OnClick(object sender, RoutedEventArgs e)
+    private async void LibraryStatisticsButton_OnClick(object sender, RoutedEventArgs e)
     {
-        var files = _libraryAllFiles.ToArray();
-        var watched = files.Count(IsLibraryMediaWatched);
-        var inProgress = files.Count(path => IsLibraryMediaInProgress(path));
-        var lines = new[]
+        var period = new StatisticsPeriod(null, null);
+        var libraries = _mediaLibraries.ToArray();
+        WatchStatisticsSnapshot? statistics;
+        ActorStatisticsSnapshot actors;
+        try
         {
-            LocalizationService.Format("Médiathèques : {0}", _mediaLibraries.Count),
-            LocalizationService.Format("Médias : {0}", files.Length),
-            LocalizationService.Format("Vus : {0}", watched),
-            LocalizationService.Format("En cours : {0}", inProgress),
-            LocalizationService.Format("À voir : {0}", files.Length - watched - inProgress)
+            (statistics, actors) = await _backgroundTaskScheduler.Schedule("watch.statistics", BackgroundWorkPriority.Interaction,
+                BackgroundResource.Sql, token => (_mediaRepository.ReadWatchStatistics(period, libraries, token),
+                    _mediaRepository.ReadActorWatchStatistics(period, token)));
+        }
+        catch (OperationCanceledException) { return; }
+        catch (Exception error)
+        {
+            ShowToast(LocalizationService.Format("Statistiques indisponibles : {0}", error.Message));
+            return;
+        }
+        if (_isClosing || statistics is null) return;
+        var lines = new List<string>
+        {
+            LocalizationService.Format("Temps de visionnement : {0}", WatchStatisticsFormat.Duration(statistics.TotalMilliseconds)),
+            LocalizationService.Format("Cette année : {0}", WatchStatisticsFormat.Duration(statistics.YearMilliseconds)),
+            LocalizationService.Format("Ce mois-ci : {0}", WatchStatisticsFormat.Duration(statistics.MonthMilliseconds)),
+            LocalizationService.Format("Plus longue séance : {0}", WatchStatisticsFormat.Duration(statistics.LongestMilliseconds)),
+            LocalizationService.Format("Films terminés : {0}", statistics.CompletedMovies),
+            LocalizationService.Format("Épisodes vus : {0}", statistics.WatchedEpisodes),
+            LocalizationService.Format("Séries terminées : {0}", statistics.CompletedSeries),
+            LocalizationService.Format("Médias commencés : {0}", statistics.StartedMedia),
+            LocalizationService.Format("Visionnements complets : {0}", statistics.CompletedViewings),
+            LocalizationService.Format("Revisionnements : {0}", statistics.Rewatches),
+            LocalizationService.Format("Temps restant : {0}", WatchStatisticsFormat.Duration(statistics.RemainingMilliseconds)),
+            LocalizationService.Format("Acteurs distincts : {0}", actors.DistinctActors)
         };
-        QuabenorMessageBox.Show(DialogOwnerWindow, string.Join(Environment.NewLine, lines), LocalizationService.Get("Statistiques"), MessageBoxButton.OK, MessageBoxImage.Information);
+        if (statistics.FirstMeasuredDay.Length > 0)
+            lines.Add(LocalizationService.Format("Mesuré depuis le {0}", statistics.FirstMeasuredDay));
+        // Each table keeps its own order (ranked, or by date for years and months); a row shows
+        // its time, its detail or share, and how many media or viewings it counts.
+        foreach (var (title, rows) in new (string, IReadOnlyList<StatisticsRow>)[]
+        {
+            ("Années", statistics.Years), ("Mois", statistics.Months), ("Genres", statistics.Genres),
+            ("Acteurs", actors.Rows), ("Réalisateurs", statistics.Directors), ("Séries", statistics.Series),
+            ("Médiathèques", statistics.Libraries), ("Les plus revus", statistics.MostRewatched)
+        })
+        {
+            if (rows.Count == 0) continue;
+            lines.Add("");
+            lines.Add(LocalizationService.Get(title));
+            lines.AddRange(rows.Take(10).Select(row => "  " + string.Join(" — ", new[]
+            {
+                row.Name,
+                row.Milliseconds > 0 ? row.Time : "",
+                row.Detail.Length > 0 ? row.Detail : row.Percentage > 0 ? $"{row.Percentage:0} %" : "",
+                row.Count > 0 ? row.CountText : ""
+            }.Where(part => part.Length > 0))));
+        }
+        var dialog = new ConfirmCloseDialog("Statistiques", "Statistiques de visionnement", string.Join(Environment.NewLine, lines),
+            "Fermer", closeOnly: true, informational: true);
+        ShowModalDialog(() => SecondaryWindowService.ShowDialog(dialog, this));
     }
 
     /// <summary>

@@ -8,8 +8,8 @@ namespace FusePlayer.Services;
 /// The local channel of the resident QuabenorLibrary host (--background) and its clients
 /// (--shutdown and the app's LibraryHostStartupClient). There is one host per user: the lock file
 /// lies in the user's AppDataRoot and the pipe name is derived from that path. AppDataRoot rather
-/// than Root, because a portable Root is found beside each program and the app and the worker stand
-/// in different folders. A request is one line and the answer is one line.
+/// than Root, because the data root can move while a host runs. A request is one line and the
+/// answer is one line.
 /// </summary>
 internal static class LibraryHostChannel
 {

@@ -1154,27 +1154,27 @@ UPDATE library_recent_baseline SET file_path=$new WHERE file_path=$old;
     }
 
     /// <summary>
-    /// Only processes whose executable is this installation's copy are considered. A running worker
-    /// blocks the restore outright. The host must acknowledge --shutdown with exit code 0 within 10
-    /// s and then exit within another 10 s. A return of false means nothing was stopped, so nothing
-    /// needs restarting.
+    /// Only processes whose executable is this installation's copy are considered. The worker and
+    /// the resident host are one program, QuabenorLibrary: the host runs once per user and holds its
+    /// lock, so any other such process is a worker, and a running worker blocks the restore
+    /// outright. The host must acknowledge --shutdown with exit code 0 within 10 s and then exit
+    /// within another 10 s. A return of false means nothing was stopped, so nothing needs
+    /// restarting.
     /// </summary>
     private static bool QuiesceLibraryHost()
     {
         var hostPath = Path.GetFullPath(Path.Combine(
             AppContext.BaseDirectory, "Runtime", "QuabenorLibrary", "QuabenorLibrary.exe"));
-        var workerPath = Path.GetFullPath(Path.Combine(
-            AppContext.BaseDirectory, "Runtime", "QuabenorWorker", "QuabenorWorker.exe"));
-        foreach (var process in Process.GetProcessesByName("QuabenorWorker"))
-        using (process)
-        if (!process.HasExited && string.Equals(
-                process.MainModule?.FileName, workerPath, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidOperationException("Un traitement QuabenorWorker est encore actif; restauration reportée.");
-
         var hosts = Process.GetProcessesByName("QuabenorLibrary")
             .Where(process => !process.HasExited && string.Equals(
                 process.MainModule?.FileName, hostPath, StringComparison.OrdinalIgnoreCase))
             .ToArray();
+        var hostRunning = LibraryHostChannel.IsHostRunning();
+        if (hosts.Length > (hostRunning ? 1 : 0))
+        {
+            foreach (var process in hosts) process.Dispose();
+            throw new InvalidOperationException("Un traitement QuabenorLibrary est encore actif; restauration reportée.");
+        }
         if (hosts.Length == 0) return false;
         try
         {

@@ -8,8 +8,8 @@ namespace FusePlayer.Services;
 /// Where Quabenor keeps its data. AppDataRoot is always %LOCALAPPDATA%\Quabenor, the folder the
 /// relay supervisor uses too, and holds the bootstrap file (storage-location.json, a
 /// StorageLocation) that says where the data root is: AppData keeps it there, Custom moves it to
-/// CustomRoot, Portable puts it beside the program. A portable marker file beside the program
-/// forces portable mode whatever the bootstrap says.
+/// CustomRoot, Portable puts it beside the app. A portable marker file beside the app forces
+/// portable mode whatever the bootstrap says.
 /// </summary>
 internal static class StorageRootService
 {
@@ -19,7 +19,20 @@ internal static class StorageRootService
     internal static string AppDataRoot => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Quabenor");
 
-    internal static string InstallRoot => Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+    /// <summary>
+    /// The app's folder. QuabenorLibrary runs from Runtime\QuabenorLibrary beside Quabenor.exe, so
+    /// from there it is two levels up: every program finds the app's marker and portable root.
+    /// </summary>
+    internal static string InstallRoot
+    {
+        get
+        {
+            var directory = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+            var runtime = Path.GetDirectoryName(directory);
+            return string.Equals(Path.GetFileName(runtime), "Runtime", StringComparison.OrdinalIgnoreCase)
+                ? Path.GetDirectoryName(runtime)! : directory;
+        }
+    }
 
     internal static string BootstrapPath => Path.Combine(AppDataRoot, "storage-location.json");
 

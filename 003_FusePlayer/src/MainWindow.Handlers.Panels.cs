@@ -802,8 +802,8 @@ public partial class MainWindow
         };
         if (statistics.FirstMeasuredDay.Length > 0)
             lines.Add(LocalizationService.Format("Mesuré depuis le {0}", statistics.FirstMeasuredDay));
-        // Each table keeps its own order (ranked, or by date for years and months); a row shows
-        // its time, its detail or share, and how many media or viewings it counts.
+        // Ranked tables show their first rows, years and months their latest; a row shows its time,
+        // its detail or share, and how many media or viewings it counts.
         foreach (var (title, rows) in new (string, IReadOnlyList<StatisticsRow>)[]
         {
             ("Années", statistics.Years), ("Mois", statistics.Months), ("Genres", statistics.Genres),
@@ -814,7 +814,7 @@ public partial class MainWindow
             if (rows.Count == 0) continue;
             lines.Add("");
             lines.Add(LocalizationService.Get(title));
-            lines.AddRange(rows.Take(10).Select(row => "  " + string.Join(" — ", new[]
+            lines.AddRange((title is "Années" or "Mois" ? rows.TakeLast(10) : rows.Take(10)).Select(row => "  " + string.Join(" — ", new[]
             {
                 row.Name,
                 row.Milliseconds > 0 ? row.Time : "",

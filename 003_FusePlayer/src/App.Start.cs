@@ -93,7 +93,7 @@ public partial class App : Application
                 _ =>
                 {
                     _session = new SessionStore().Load();
-                    LocalizationService.SetLanguage(_session.InterfaceLanguage);
+                    LocalizationService.SetLanguage(_session.InterfaceLanguage, LocalizationService.LoadTranslations(_session.InterfaceLanguage));
                     startup.SetContext("language", LocalizationService.CurrentLanguage);
                     return Task.CompletedTask;
                 },

@@ -76,10 +76,25 @@ internal static partial class LocalizationService
                 : KeyTexts.TryGetValue(source, out var french) ? french : source;
     }
 
-    private static Dictionary<string, string> LoadKeyTexts()
+    /// <summary>
+    /// The translations a language ships, for SetLanguage: Localization/{code}.json (French text
+    /// written in the code → text) and Localization/keys.{code}.json (key → text), embedded in the
+    /// assembly. A language without them is shown in the source text.
+    /// </summary>
+    public static Dictionary<string, string> LoadTranslations(string code)
     {
-        using var stream = typeof(LocalizationService).Assembly.GetManifestResourceStream("Quabenor.Localization.keys.fr.json")
-            ?? throw new InvalidOperationException("Localization/keys.fr.json is missing from the assembly.");
-        return JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
+        var translations = ReadTexts(code) ?? new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var (key, text) in ReadTexts("keys." + code) ?? [])
+            translations[key] = text;
+        return translations;
+    }
+
+    private static Dictionary<string, string> LoadKeyTexts()
+        => ReadTexts("keys.fr") ?? throw new InvalidOperationException("Localization/keys.fr.json is missing from the assembly.");
+
+    private static Dictionary<string, string>? ReadTexts(string name)
+    {
+        using var stream = typeof(LocalizationService).Assembly.GetManifestResourceStream($"Quabenor.Localization.{name}.json");
+        return stream is null ? null : JsonSerializer.Deserialize<Dictionary<string, string>>(stream);
     }
 }

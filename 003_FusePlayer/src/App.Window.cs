@@ -21,6 +21,15 @@ public partial class App
         // The installer starts Quabenor once with this argument to pin it to Start.
         if (SetupStartMenuPin.Configure(e.Args, !File.Exists(StorageRootService.PortableMarkerPath), "Quabenor"))
             return;
+        // A start with files (Explorer, a file association) hands them to the window already
+        // running and ends; with none running it starts as usual.
+        var externalLocations = FusePlayer.MainWindow.ResolveCommandLineMediaLocations();
+        if (ExternalOpenChannel.AnotherInstanceRuns() && externalLocations.Length > 0
+            && await ExternalOpenChannel.TrySendAsync(externalLocations, TimeSpan.FromSeconds(5)))
+        {
+            Shutdown();
+            return;
+        }
         StartupCoordinator = new StartupCoordinator();
         ObserveUnhandledErrors();
         bool requestedSafeMode = e.Args.Contains(SafeModeArgument, StringComparer.OrdinalIgnoreCase);
@@ -50,6 +59,8 @@ public partial class App
                 StartupCoordinator.Phase(ApplicationStartupState.RecoveryMode, "Démarrage sécurisé : centre de récupération.");
                 return;
             }
+            _ = ExternalOpenChannel.ListenAsync(locations => window!.Dispatcher.BeginInvoke(
+                new Action(() => window.HandleExternalOpenRequest(locations))), CancellationToken.None);
             window!.PrepareShellForInteraction();
             await window.InitializeApplicationAsync();
         }

@@ -36,7 +36,7 @@ public partial class MainWindow
     private string? _customPlaylistOverviewSortKey;
     private bool _customPlaylistOverviewSortDescending;
     private readonly LibraryViewModel _libraryViewModel = new();
-    private readonly MediaDetailViewModel _mediaDetailViewModel;
+    private readonly MediaDetailViewModel _mediaDetailViewModel = new();
     private WatchStateService _watchStateService;
 
     /// <summary>

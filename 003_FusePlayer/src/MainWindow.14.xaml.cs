@@ -232,7 +232,7 @@ namespace FusePlayer
                 ToolTipService.ToolTipClosingEvent,
                 new ToolTipEventHandler(VideoToolTip_OnClosing),
                 handledEventsToo: true);
-            PlaylistList.ItemsSource = _displayedPlaylist;
+            PlaylistList.ItemsSource = _displayedPlaylist ??= Playlist;
             VideoOverlay.AddHandler(DragDrop.DragEnterEvent, new DragEventHandler(Window_OnDragOver), handledEventsToo: true);
             VideoOverlay.AddHandler(DragDrop.DragOverEvent, new DragEventHandler(Window_OnDragOver), handledEventsToo: true);
             VideoOverlay.AddHandler(DragDrop.DropEvent, new DragEventHandler(Window_OnDrop), handledEventsToo: true);

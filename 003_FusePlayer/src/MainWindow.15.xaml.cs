@@ -176,7 +176,7 @@ public partial class MainWindow
         return location;
     }
 
-    private static string[] ResolveCommandLineMediaLocations()
+    internal static string[] ResolveCommandLineMediaLocations()
     {
         // Skip(1) drops the executable path.
         var arguments = Environment.GetCommandLineArgs()

@@ -33,8 +33,8 @@ namespace FusePlayer;
 
 public partial class MainWindow : Window
 {
-    private readonly List<string> _recentMedia;
-    private readonly List<MediaLibraryData> _mediaLibraries;
+    private readonly List<string> _recentMedia = [];
+    private readonly List<MediaLibraryData> _mediaLibraries = [];
     private List<HomeSectionSettings> _homeSections = HomeSectionSettingsCatalog.Normalize(null);
     private SmartPlaylistService _smartPlaylistService;
     private readonly Dictionary<MediaLibraryData, string[]> _libraryFileCache = new();

@@ -26,9 +26,9 @@ public partial class MainWindow : Window
     private volatile bool _mediaRenameRecoveryPending;
     private IReadOnlyList<PhysicalRenameOperation> _activeRenamePaths = Array.Empty<PhysicalRenameOperation>();
     private FileSystemWatcher? _seasonArtworkWatcher;
-    private readonly Dictionary<int, IReadOnlyList<TmdbSeriesEpisodeMetadata>> _libraryDetailEpisodesBySeason;
+    private readonly Dictionary<int, IReadOnlyList<TmdbSeriesEpisodeMetadata>> _libraryDetailEpisodesBySeason = [];
     private MediaRepository _mediaRepository;
-    private readonly QuabenorOperationJournal _operationJournal;
+    private readonly QuabenorOperationJournal _operationJournal = new();
     private string? _lastPreOperationBackupId;
     private readonly HashSet<MediaLibraryData> _deferredLibraryIndexRefreshes = [];
     private BackgroundTaskScheduler _backgroundTaskScheduler = null!;

@@ -177,6 +177,7 @@ public partial class MainWindow
             .Where(line => line.Length > 0 && !line.StartsWith('#'))
             .Select(line => Uri.TryCreate(line, UriKind.Absolute, out _) || Path.IsPathRooted(line) ? line : Path.GetFullPath(Path.Combine(folder, line)))
             .ToArray();
+        _currentPlaylist = dialog.FileName;
         OpenLocations(locations);
     }
 

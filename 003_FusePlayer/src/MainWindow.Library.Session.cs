@@ -47,11 +47,14 @@ public partial class MainWindow
             LibraryMediaProgress = session.LibraryMediaProgress,
             CustomPlaylists = session.CustomPlaylists
         };
+        // The home snapshot writer waits while a save is pending.
+        Interlocked.Increment(ref _backgroundSessionSavePending);
         _ = RunScheduled(() =>
         {
             if (!_mediaRepository.SaveSessionMediaState(snapshot))
                 UiPerformanceTrace.Event("SESSION_MEDIA_STATE_SAVE_FAILED", string.Empty);
-        }, BackgroundResource.Sql, BackgroundWorkPriority.Interaction);
+        }, BackgroundResource.Sql, BackgroundWorkPriority.Interaction)
+            .ContinueWith(_ => Interlocked.Decrement(ref _backgroundSessionSavePending), TaskScheduler.Default);
     }
 
     private void CaptureSessionState(PlayerSession session)
@@ -62,6 +65,7 @@ public partial class MainWindow
         session.AutoAnalyzeLibraries = _autoAnalyzeLibraries;
         session.PendingLibrarySynchronization = _pendingLibrarySynchronization;
         session.ChapterSkip = _chapterSkip;
+        session.DisplayRefresh = _displayRefreshSettings;
         session.AudioDevice = _selectedAudioDevice;
         session.LibraryGridColumns = _libraryGridColumns;
         session.PlaylistGridColumns = _playlistGridColumns;
@@ -129,8 +133,8 @@ public partial class MainWindow
         session.DisplayFilterOptions = _displayFilterOptions;
         session.LibrarySortOptions = _librarySortOptions;
         session.PlaylistSortOptions = _playlistSortOptions;
-        session.LibraryDisplayFilter = _libraryStatusFilterKey;
-        session.LibrarySortCriterion = _librarySortKey;
+        session.LibraryDisplayFilter = _libraryDisplayFilterKey;
+        session.LibrarySortCriterion = _librarySortCriterionKey;
         session.LibrarySortDescending = _librarySortDescending;
         session.PlaylistMediaSortCriterion = _customPlaylistSortKey;
         session.PlaylistMediaSortDescending = _customPlaylistSortDescending;
@@ -151,5 +155,18 @@ public partial class MainWindow
         session.ShowRelatedMedia = _showRelatedMedia;
         session.ShowMediaTrailer = _showMediaTrailer;
         session.PreferredCertificationCountry = _preferredCertificationCountry;
+        session.HideUnownedSeasons = _hideUnownedSeasons;
+        session.HomeSections = _homeSections;
+        session.LibraryFolderPickerPath = _lastLibraryFolderPickerPath;
+        session.AudioExclusive = _mediaPlayer.AudioExclusive;
+        session.AudioPassthrough = _audioPassthrough;
+        session.ToolBarPinnedOpen = _toolBarPinnedOpen;
+        session.RecentMedia = _recentMedia.ToList();
+        session.RecentMediaLastOpenedUtc = new Dictionary<string, DateTime>(_recentMediaLastOpenedUtc);
+        session.MediaPlaybackPreferences = new Dictionary<string, MediaPlaybackPreferenceData>(_mediaPlaybackPreferences);
+        if (_currentMedia is { } current && _mediaPlayer.Time > 0)
+            (_lastMediaLocation, _lastMediaPositionMilliseconds) = (current.Location, _mediaPlayer.Time);
+        session.LastMediaLocation = _lastMediaLocation;
+        session.LastMediaPositionMilliseconds = _lastMediaPositionMilliseconds;
     }
 }

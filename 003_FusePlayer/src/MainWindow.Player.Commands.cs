@@ -35,7 +35,9 @@ public partial class MainWindow
                 return;
             }
 
-            // The first restart of a file is its first decoded frame: the surface can be shown.
+            // The first restart of a file is its first decoded frame: the surface can be shown,
+            // and the tracks are known for its remembered settings.
+            ApplyMediaPlaybackPreferences();
             _playbackRestartedForCurrentMedia = true;
             if (!_videoSurfaceReady)
             {

@@ -19,15 +19,25 @@ public partial class MainWindow
         _mediaLibraries.AddRange(session.Libraries ?? []);
         if (loadPlaylist)
         {
+            // The catalogue's progress and playlists come first, so the first save keeps them.
+            _mediaRepository.LoadSessionMediaState(session);
             _playlistService.ReplaceAll(session.CustomPlaylists ?? []);
+            _libraryMediaProgress.Clear();
+            _libraryWatchedMedia.Clear();
+            foreach (var (path, progress) in session.LibraryMediaProgress ?? [])
+            {
+                _libraryMediaProgress[path] = progress;
+                if (progress.IsWatched) _libraryWatchedMedia.Add(path);
+            }
         }
 
         _fileAssociationExtensions = (session.FileAssociationExtensions ?? []).ToArray();
         _customFileAssociationTypes = (session.CustomFileAssociationTypes ?? []).ToArray();
-        _keyboardShortcuts = new Dictionary<string, string>(session.KeyboardShortcuts ?? [], StringComparer.Ordinal);
+        _keyboardShortcuts = ShortcutCatalog.WithDefaults(session.KeyboardShortcuts);
         _autoAnalyzeLibraries = session.AutoAnalyzeLibraries;
         _pendingLibrarySynchronization = session.PendingLibrarySynchronization;
-        _chapterSkip = session.ChapterSkip;
+        _chapterSkip = (session.ChapterSkip ?? new()).ValidatedCopy();
+        ConfigureDisplayRefresh(session.DisplayRefresh ?? new());
         _selectedAudioDevice = session.AudioDevice;
         _libraryGridColumns = ReadLibraryGridColumns(session);
         _playlistGridColumns = ReadPlaylistGridColumns(session);
@@ -39,6 +49,7 @@ public partial class MainWindow
         _audioAutoAlignmentEnabled = session.AudioAutoAlignmentEnabled;
         _preferredForcedSubtitleProfile = session.PreferredForcedSubtitleProfile;
         _videoZoom = session.VideoZoom;
+        _mediaPlayer.SetVideoZoom(_videoZoom);
         _rewindSeconds = session.RewindSeconds;
         _forwardSeconds = session.ForwardSeconds;
         _prioritizeChapters = session.PrioritizeChapters;
@@ -83,17 +94,17 @@ public partial class MainWindow
         _autoSelectPreferredSubtitle = session.AutoSelectPreferredSubtitle;
         _preferredSubtitleProfile = session.PreferredSubtitleProfile;
         _disableSubtitlesByDefault = session.DisableSubtitlesByDefault;
-        _statisticsViewSettings = session.StatisticsView;
-        _themeSettings = session.Theme;
-        _textDisclosureSettings = session.TextDisclosure;
-        _cardQuickActions = session.CardQuickActions;
+        _statisticsViewSettings = (session.StatisticsView ?? new()).ValidatedCopy();
+        _themeSettings = (session.Theme ?? new()).ValidatedCopy();
+        _textDisclosureSettings = session.TextDisclosure ?? new();
+        _cardQuickActions = CardQuickActionCatalog.Normalize(session.CardQuickActions);
         _navigationHistoryRetentionDays = session.NavigationHistoryRetentionDays;
         _mediaInformationPreference.Restore(session.ShowAdditionalMediaInformation);
-        _displayFilterOptions = session.DisplayFilterOptions;
-        _librarySortOptions = session.LibrarySortOptions;
-        _playlistSortOptions = session.PlaylistSortOptions;
-        _libraryStatusFilterKey = session.LibraryDisplayFilter;
-        _librarySortKey = session.LibrarySortCriterion;
+        _displayFilterOptions = NormalizeMenuOptions(session.DisplayFilterOptions, DisplayFilterOptionKeys);
+        _librarySortOptions = NormalizeMenuOptions(session.LibrarySortOptions, LibrarySortCriterionKeys);
+        _playlistSortOptions = NormalizeMenuOptions(session.PlaylistSortOptions, PlaylistOverviewSortCriterionKeys);
+        RestoreGlobalLibraryViewPreferences(session);
+        _librarySortCriterionKey = session.LibrarySortCriterion ?? "";
         _librarySortDescending = session.LibrarySortDescending;
         _customPlaylistSortKey = session.PlaylistMediaSortCriterion;
         _customPlaylistSortDescending = session.PlaylistMediaSortDescending;
@@ -113,6 +124,17 @@ public partial class MainWindow
         _showRelatedMedia = session.ShowRelatedMedia;
         _showMediaTrailer = session.ShowMediaTrailer;
         _preferredCertificationCountry = session.PreferredCertificationCountry;
+        _hideUnownedSeasons = session.HideUnownedSeasons;
+        _homeSections = HomeSectionSettingsCatalog.Normalize(session.HomeSections ?? []);
+        _lastLibraryFolderPickerPath = session.LibraryFolderPickerPath;
+        _audioPassthrough = session.AudioPassthrough;
+        _toolBarPinnedOpen = session.ToolBarPinnedOpen;
+        _recentMedia.Clear();
+        _recentMedia.AddRange(session.RecentMedia ?? []);
+        _recentMediaLastOpenedUtc = new(session.RecentMediaLastOpenedUtc ?? [], StringComparer.OrdinalIgnoreCase);
+        _mediaPlaybackPreferences = new(session.MediaPlaybackPreferences ?? [], StringComparer.OrdinalIgnoreCase);
+        _lastMediaLocation = session.LastMediaLocation;
+        _lastMediaPositionMilliseconds = session.LastMediaPositionMilliseconds;
 
         VolumeSlider.Value = Math.Clamp(session.ResetVolumeOnStartup ? session.StartupVolume : session.Volume,
             (int)VolumeSlider.Minimum, (int)VolumeSlider.Maximum);
@@ -122,5 +144,6 @@ public partial class MainWindow
             TextDisclosureService.Apply(_textDisclosureSettings);
             _contextMenus.Load(session.ContextMenus);
         }
+        RefreshLibraryDriveKeepAwake();
     }
 }

@@ -178,7 +178,7 @@ public partial class MainWindow
     private int _libraryVisualReleaseGeneration;
     private List<CardQuickActionBinding> _loadedCardQuickActions = [];
     private List<Button> _loadedLibrarySelectionButtons = [];
-    private LocalAvailabilityService _localAvailability;
+    private LocalAvailabilityService _localAvailability = LocalAvailabilityService.Shared;
     private int _localAvailabilityDetailsPersonId;
     private TextBlock? _localAvailabilityDetailsSource;
     private int _localAvailabilityRefreshQueued;

@@ -39,7 +39,7 @@ public partial class MainWindow
     private int _forwardSeconds;
     private bool _initialized;
     private string _interfaceLanguage;
-    private int _interfaceScale;
+    private double _interfaceScale = 1.0;
     private long _lastFuseForegroundTick;
     private long _lastMouseMaintenanceSignalTick;
     private NativeRect _lastNativeSizingBounds;

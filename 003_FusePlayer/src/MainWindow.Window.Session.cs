@@ -1,5 +1,6 @@
 using System.Windows;
 using FusePlayer.Models;
+using FusePlayer.Playback;
 using FusePlayer.Services;
 
 namespace FusePlayer;
@@ -10,6 +11,7 @@ public partial class MainWindow
 {
     // state
     private Dictionary<string, MediaPlaybackPreferenceData> _mediaPlaybackPreferences = new(StringComparer.OrdinalIgnoreCase);
+    private MpvMedia? _mediaPlaybackPreferencesApplied;
 
     /// <summary>
     /// Remembers the tracks, delays and framing of the playing media, when the user asked for
@@ -34,6 +36,31 @@ public partial class MainWindow
             VideoPanY = _videoPanY,
             SavedUtc = DateTime.UtcNow
         };
+    }
+
+    /// <summary>
+    /// Gives the engine back the tracks, delays and framing remembered for the media that has just
+    /// opened, once per opening; nothing changes for a media without remembered settings.
+    /// </summary>
+    private void ApplyMediaPlaybackPreferences()
+    {
+        if (ReferenceEquals(_mediaPlaybackPreferencesApplied, _currentMedia)) return;
+        _mediaPlaybackPreferencesApplied = _currentMedia;
+        if (!_rememberMediaSettings || _currentMedia is not { } media
+            || !_mediaPlaybackPreferences.TryGetValue(media.Location, out var saved))
+        {
+            return;
+        }
+
+        _mediaPlayer.SetAudioTrack(saved.AudioTrack);
+        _mediaPlayer.SetSpu(saved.SubtitleTrack);
+        if (_mediaPlayer.SetTrackSynchronization(saved.VideoSyncMilliseconds, saved.AudioSyncMilliseconds, saved.SubtitleSyncMilliseconds))
+            (_videoSyncMilliseconds, _audioSyncMilliseconds, _subtitleSyncMilliseconds) =
+                (saved.VideoSyncMilliseconds, saved.AudioSyncMilliseconds, saved.SubtitleSyncMilliseconds);
+        if (_mediaPlayer.SetVideoZoom(saved.VideoZoom))
+            _videoZoom = saved.VideoZoom;
+        if (_mediaPlayer.SetVideoPan(saved.VideoPanX, saved.VideoPanY))
+            (_videoPanX, _videoPanY) = (saved.VideoPanX, saved.VideoPanY);
     }
 
     /// <summary>Shows the banner for a finished operation, with Undo when the journal allows it.</summary>

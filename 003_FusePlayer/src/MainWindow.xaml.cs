@@ -460,7 +460,8 @@ namespace FusePlayer
         private void StopAudioEndpointMonitoring(bool background = false)
         {
             _audioRecoveryCancellation.Cancel();
-            _mediaPlayer.AudioDevicesChanged -= AudioDevices_OnChanged;
+            // Before the content exists (a close from the startup screen) there is no player yet.
+            if (_mediaPlayer is not null) _mediaPlayer.AudioDevicesChanged -= AudioDevices_OnChanged;
             _audioEndpointMonitor.Changed -= AudioEndpoints_OnChanged;
             if (background) Task.Run(_audioEndpointMonitor.Dispose);
             else _audioEndpointMonitor.Dispose();

@@ -24,7 +24,7 @@ public sealed class SessionStoreTests : IDisposable
     [Fact]
     public void A_saved_session_reads_back_in_the_shape_the_library_host_reads()
     {
-        File.WriteAllText(SessionPath, """{ "MediaPlaybackPreferences": { "x.mkv": { "Audio": 2 } } }""");
+        File.WriteAllText(SessionPath, """{ "SelectedLibraryName": { "x.mkv": { "Audio": 2 } } }""");
         var store = new SessionStore(_root);
         var session = store.Load();
         session.Libraries = Session("Films").Libraries;
@@ -42,7 +42,7 @@ public sealed class SessionStoreTests : IDisposable
         Assert.Equal(@"E:\one.mkv", library.GetProperty("Files")[0].GetString());
         Assert.Equal("movie", library.GetProperty("Type").GetString());
         Assert.False(json.RootElement.GetProperty("AutoAnalyzeLibraries").GetBoolean());
-        Assert.Equal(2, json.RootElement.GetProperty("MediaPlaybackPreferences").GetProperty("x.mkv").GetProperty("Audio").GetInt32());
+        Assert.Equal(2, json.RootElement.GetProperty("SelectedLibraryName").GetProperty("x.mkv").GetProperty("Audio").GetInt32());
     }
 
     [Fact]

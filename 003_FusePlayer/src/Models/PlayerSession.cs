@@ -46,22 +46,22 @@ public sealed class PlayerSession
     public string PreferredForcedSubtitleProfile { get; set; } = "default";
     public double VideoZoom { get; set; }
     public string? VideoAspectRatio { get; set; }
-    public int Volume { get; set; }
+    public int Volume { get; set; } = 100;
     public bool ResetVolumeOnStartup { get; set; }
     public int StartupVolume { get; set; }
-    public int RewindSeconds { get; set; }
-    public int ForwardSeconds { get; set; }
+    public int RewindSeconds { get; set; } = 10;
+    public int ForwardSeconds { get; set; } = 10;
     public bool PrioritizeChapters { get; set; }
-    public bool PlayNextMediaAutomatically { get; set; }
+    public bool PlayNextMediaAutomatically { get; set; } = true;
     public bool EnhancedPlaybackEnabled { get; set; }
     public bool EnhancedFolderAdvanceEnabled { get; set; }
     public bool EnhancedFolderShowNameEnabled { get; set; }
     public bool ShowEnhancedUpcomingInPlaylist { get; set; }
     public bool ShowEnhancedNextFolderInPlaylist { get; set; }
-    public bool ResumePlayback { get; set; }
+    public bool ResumePlayback { get; set; } = true;
     public int ResumePromptStartSkipPercent { get; set; }
     public int ResumePromptEndSkipPercent { get; set; }
-    public bool AutoPlayOnOpen { get; set; }
+    public bool AutoPlayOnOpen { get; set; } = true;
     public bool ConfirmClose { get; set; }
     public bool PreventSleepDuringPlayback { get; set; }
     public bool RememberMediaSettings { get; set; }
@@ -197,6 +197,15 @@ public sealed class PlayerSession
     public bool ShowRelatedMedia { get; set; }
     public bool ShowMediaTrailer { get; set; }
     public string PreferredCertificationCountry { get; set; } = "US";
+    public bool HideUnownedSeasons { get; set; }
+    public List<HomeSectionSettings>? HomeSections { get; set; }
+    public string? LibraryFolderPickerPath { get; set; }
+    public bool ToolBarPinnedOpen { get; set; }
+    public List<string>? RecentMedia { get; set; }
+    public Dictionary<string, DateTime>? RecentMediaLastOpenedUtc { get; set; }
+    public Dictionary<string, MediaPlaybackPreferenceData>? MediaPlaybackPreferences { get; set; }
+    public string? LastMediaLocation { get; set; }
+    public long LastMediaPositionMilliseconds { get; set; }
     public List<BottomBarLayoutPresetData>? BottomBarLayoutPresets { get; set; }
     public string? ActiveBottomBarLayoutPreset { get; set; }
 

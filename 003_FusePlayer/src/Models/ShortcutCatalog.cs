@@ -50,6 +50,18 @@ internal static class ShortcutCatalog
     ];
 
     /// <summary>
+    /// The stored bindings, with its Default for every command the store does not name; a stored
+    /// binding, blank included, is kept.
+    /// </summary>
+    internal static Dictionary<string, string> WithDefaults(Dictionary<string, string>? stored)
+    {
+        var bindings = new Dictionary<string, string>(stored ?? [], StringComparer.Ordinal);
+        foreach (var definition in Definitions)
+            bindings.TryAdd(definition.Id, definition.Default);
+        return bindings;
+    }
+
+    /// <summary>
     /// False for blank text, an unknown or repeated modifier, a missing key, or a key that is
     /// itself a modifier.
     /// </summary>

@@ -867,6 +867,8 @@ UPDATE media_metadata SET payload=$payload, poster_path=$poster,
                 }
                 if (scope is not QuabenorRestoreScope.Settings and not QuabenorRestoreScope.Progress)
                     RestoreUserArtwork(directory, manifest, scope, mediaId, sessionPath);
+                // The window's state is now older than the files: its closing save must not undo them.
+                RestorationAppliedThisProcess = true;
             }
             UiPerformanceTrace.Event("RESTORE_COMPLETE", $"id={manifest.Id} scope={scope}");
         }

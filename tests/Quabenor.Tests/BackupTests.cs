@@ -9,8 +9,10 @@ namespace Quabenor.Tests;
 /// Snapshots of the catalogue and session in the test data root. The backup service keeps one
 /// data root and one preferences file per process, so its tests run in this one class.
 /// </summary>
-public sealed class BackupTests
+public sealed class BackupTests : IDisposable
 {
+    public void Dispose() => SessionRestoreTests.ForgetRestoration();
+
     private static string SessionPath => Path.Combine(StorageRootService.Root, "session.json");
 
     private static void WriteSession(int volume)

@@ -7,11 +7,13 @@ public partial class MainWindow
 {
     /// <summary>
     /// Takes the window's settings back from a saved session (the inverse of what a save
-    /// captures): libraries, playback, interface and library view preferences, the volume on the
-    /// slider (the startup volume when the session resets it) and the keyboard shortcuts. With
-    /// loadPlaylist the saved custom playlists come back too; with applyPreferences the theme,
-    /// text disclosure and context menu profiles are applied at once (at startup the constructor
-    /// has applied them already).
+    /// captures): libraries, playback, interface and library view preferences, recent media, the
+    /// volume on the slider (the startup volume when the session resets it) and the keyboard
+    /// shortcuts (a command the session does not bind gets its default). A settings object the
+    /// session lacks comes back as its defaults. With loadPlaylist the watch progress and the
+    /// custom playlists come back too, as the catalogue holds them; with applyPreferences the
+    /// theme, text disclosure and context menu profiles are applied at once (at startup the
+    /// constructor has applied them already).
     /// </summary>
     private void RestoreSession(PlayerSession session, bool loadPlaylist, bool applyPreferences)
     {

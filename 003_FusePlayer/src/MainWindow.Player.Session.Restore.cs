@@ -105,9 +105,9 @@ public partial class MainWindow
         _displayFilterOptions = NormalizeMenuOptions(session.DisplayFilterOptions, DisplayFilterOptionKeys);
         _librarySortOptions = NormalizeMenuOptions(session.LibrarySortOptions, LibrarySortCriterionKeys);
         _playlistSortOptions = NormalizeMenuOptions(session.PlaylistSortOptions, PlaylistOverviewSortCriterionKeys);
-        RestoreGlobalLibraryViewPreferences(session);
         _librarySortCriterionKey = session.LibrarySortCriterion ?? "";
         _librarySortDescending = session.LibrarySortDescending;
+        RestoreGlobalLibraryViewPreferences(session);
         _customPlaylistSortKey = session.PlaylistMediaSortCriterion;
         _customPlaylistSortDescending = session.PlaylistMediaSortDescending;
         _watchedThresholdMode = session.WatchedThresholdMode;

@@ -542,7 +542,7 @@ namespace FusePlayer
                     // Work starts after a short delay. Shutdown cancels the wait, and the checks
                     // after it drop the work if sync started or the library changed.
                     await Task.Delay(900, ApplicationStartup.Cancellation);
-                    if (_isClosing || _syncActive || !ReferenceEquals(_selectedMediaLibrary, library))
+                    if (_isClosing || _tmdbSynchronizationInProgress || !ReferenceEquals(_selectedMediaLibrary, library))
                         return;
                     // Once started, the completion is not cancelled by shutdown or by a selection
                     // change. Images are left out of this background pass.
@@ -589,7 +589,7 @@ namespace FusePlayer
                 try
                 {
                     await Task.Delay(900, ApplicationStartup.Cancellation);
-                    if (_isClosing || _syncActive || !ReferenceEquals(_selectedMediaLibrary, library))
+                    if (_isClosing || _tmdbSynchronizationInProgress || !ReferenceEquals(_selectedMediaLibrary, library))
                         return;
                     var result = await completion.CompleteAssociationAsync(
                         libraryKey,

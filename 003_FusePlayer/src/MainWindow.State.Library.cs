@@ -247,7 +247,6 @@ public partial class MainWindow
     private bool _seriesOrganizationBusy;
     private int _sessionSynchronousSaveGeneration;
     private DispatcherTimer _smartPlaylistDateTimer = new();
-    private bool _syncActive;
     private Dictionary<string, TmdbSynchronizationProblem> _synchronizationProblems = new(StringComparer.OrdinalIgnoreCase);
     private TmdbMetadataService _tmdb;
     private TmdbMetadataService _tmdbMetadataService;

@@ -97,12 +97,12 @@ public sealed class SessionRestoreTests : IDisposable
         using var stop = new CancellationTokenSource();
         var received = new TaskCompletionSource<string[]>();
         var listening = ExternalOpenChannel.ListenAsync(locations => received.TrySetResult(locations), stop.Token);
-        // A second listener (another instance already serves the pipe) ends at once.
-        await ExternalOpenChannel.ListenAsync(_ => { }, stop.Token).WaitAsync(TimeSpan.FromSeconds(10));
+        // A later instance waits while the first one serves the pipe and gets nothing.
+        var waiting = ExternalOpenChannel.ListenAsync(_ => received.TrySetException(new InvalidOperationException()), stop.Token);
 
         Assert.True(await ExternalOpenChannel.TrySendAsync([@"C:\Films\a.mkv", @"C:\Films\b c.mkv"], TimeSpan.FromSeconds(10)));
         Assert.Equal([@"C:\Films\a.mkv", @"C:\Films\b c.mkv"], await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         stop.Cancel();
-        await listening.WaitAsync(TimeSpan.FromSeconds(10));
+        await Task.WhenAll(listening, waiting).WaitAsync(TimeSpan.FromSeconds(10));
     }
 }

@@ -55,7 +55,8 @@ internal static class ExternalOpenChannel
 
     /// <summary>
     /// Gives each request's locations to open, one request at a time, until the token is
-    /// cancelled. Ends at once when another instance already serves the pipe.
+    /// cancelled. While another instance still serves the pipe (one closing after a restart), it
+    /// waits and tries again.
     /// </summary>
     internal static async Task ListenAsync(Action<string[]> open, CancellationToken cancellationToken)
     {
@@ -69,7 +70,9 @@ internal static class ExternalOpenChannel
             }
             catch (IOException)
             {
-                return;
+                try { await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken); }
+                catch (OperationCanceledException) { return; }
+                continue;
             }
             await using (pipe)
             {

@@ -48,6 +48,8 @@ public partial class MainWindow
             {
                 TryApplyPreferredAudioTrack();
                 TryApplyPreferredSubtitleTrack();
+                // The media's remembered settings come after the preferred tracks, which they override.
+                ApplyMediaPlaybackPreferences();
                 _ = _displayRefreshService.ReportPlayerCadenceAsync(_currentMedia.Location, _mediaPlayer.GetStringPropertyAsync);
             }
         });

@@ -178,7 +178,7 @@ public partial class MainWindow
     private int _libraryVisualReleaseGeneration;
     private List<CardQuickActionBinding> _loadedCardQuickActions = [];
     private List<Button> _loadedLibrarySelectionButtons = [];
-    private LocalAvailabilityService _localAvailability;
+    private LocalAvailabilityService _localAvailability = LocalAvailabilityService.Shared;
     private int _localAvailabilityDetailsPersonId;
     private TextBlock? _localAvailabilityDetailsSource;
     private int _localAvailabilityRefreshQueued;
@@ -247,7 +247,6 @@ public partial class MainWindow
     private bool _seriesOrganizationBusy;
     private int _sessionSynchronousSaveGeneration;
     private DispatcherTimer _smartPlaylistDateTimer = new();
-    private bool _syncActive;
     private Dictionary<string, TmdbSynchronizationProblem> _synchronizationProblems = new(StringComparer.OrdinalIgnoreCase);
     private TmdbMetadataService _tmdb;
     private TmdbMetadataService _tmdbMetadataService;

@@ -36,6 +36,29 @@ public partial class MainWindow
         };
     }
 
+    /// <summary>
+    /// Gives the engine back the tracks, delays and framing remembered for the media that has just
+    /// opened (on its first restart); nothing changes for a media without remembered settings.
+    /// </summary>
+    private void ApplyMediaPlaybackPreferences()
+    {
+        if (!_rememberMediaSettings || _currentMedia is not { } media
+            || !_mediaPlaybackPreferences.TryGetValue(media.Location, out var saved))
+        {
+            return;
+        }
+
+        _mediaPlayer.SetAudioTrack(saved.AudioTrack);
+        _mediaPlayer.SetSpu(saved.SubtitleTrack);
+        if (_mediaPlayer.SetTrackSynchronization(saved.VideoSyncMilliseconds, saved.AudioSyncMilliseconds, saved.SubtitleSyncMilliseconds))
+            (_videoSyncMilliseconds, _audioSyncMilliseconds, _subtitleSyncMilliseconds) =
+                (saved.VideoSyncMilliseconds, saved.AudioSyncMilliseconds, saved.SubtitleSyncMilliseconds);
+        if (_mediaPlayer.SetVideoZoom(saved.VideoZoom))
+            _videoZoom = saved.VideoZoom;
+        if (_mediaPlayer.SetVideoPan(saved.VideoPanX, saved.VideoPanY))
+            (_videoPanX, _videoPanY) = (saved.VideoPanX, saved.VideoPanY);
+    }
+
     /// <summary>Shows the banner for a finished operation, with Undo when the journal allows it.</summary>
     private void ShowLatestOperation(string operationId)
     {

@@ -305,7 +305,7 @@ namespace FusePlayer
 
         private async void ExportPortableTransfer_OnClick(object sender, RoutedEventArgs e)
         {
-            if (_portableTransferOperation != null || !CheckPortableTransferReady()) return;
+            if (_portableTransferCts != null || !CheckPortableTransferReady()) return;
             var dialog = new SaveFileDialog
             {
                 Title = PortableText("Exporter le transfert Quabenor"),
@@ -344,7 +344,7 @@ namespace FusePlayer
 
         private async void ImportPortableTransfer_OnClick(object sender, RoutedEventArgs e)
         {
-            if (_portableTransferOperation != null || !CheckPortableTransferReady()) return;
+            if (_portableTransferCts != null || !CheckPortableTransferReady()) return;
             var dialog = new OpenFileDialog
             {
                 Title = PortableText("Importer le transfert Quabenor"),

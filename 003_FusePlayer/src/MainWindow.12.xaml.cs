@@ -555,7 +555,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task OfferTmdbSetupAtStartupAsync()
+    private async Task OfferTmdbSetupAtStartupAsync(TmdbSetupDialog? retry = null)
     {
         if (_isClosing)
         {
@@ -571,7 +571,7 @@ public partial class MainWindow : Window
         }
 
         // A null result means no dialog was completed, and nothing else happens.
-        var dialog = TmdbSetupDialog.TryShow(this);
+        var dialog = retry ?? TmdbSetupDialog.TryShow(this);
         if (dialog == null)
         {
             return;
@@ -640,6 +640,12 @@ public partial class MainWindow : Window
             dialog.SetBusy(false, LocalizationService.GetKey("Settings.Tmdb.DefaultFailure"));
             ShowToast(LocalizationService.Get("Impossible d’enregistrer la clé TMDb."));
             DiagnosticLogService.Warn($"Startup TMDb setup failed: {ex.GetType().Name}");
+        }
+
+        // The next token enabled in the open dialog is checked the same way.
+        if (dialog.WaitForRetry())
+        {
+            await OfferTmdbSetupAtStartupAsync(dialog);
         }
     }
 

@@ -8,7 +8,8 @@ namespace FusePlayer;
 /// <summary>
 /// The start-up offer to enable TMDB. TryShow waits, while the window stays open, until the user
 /// pastes a token and enables it or skips; the caller then checks the token and keeps the window
-/// open with SetBusy, closing it on success. A window closed with ✕ gives no result.
+/// open with SetBusy, closing it on success, or waits with WaitForRetry for the next choice after a
+/// failure. A window closed with ✕ gives no result.
 /// </summary>
 internal sealed class TmdbSetupDialog : Window
 {
@@ -60,14 +61,21 @@ internal sealed class TmdbSetupDialog : Window
         _status.Text = message;
     }
 
+    /// <summary>
+    /// After a failed check, waits as TryShow does for the next token or a skip; false when the
+    /// window was closed without a choice.
+    /// </summary>
+    internal bool WaitForRetry()
+    {
+        if (!IsVisible) return false;
+        _chosen = false;
+        _waiting = new DispatcherFrame();
+        Dispatcher.PushFrame(_waiting);
+        return _chosen;
+    }
+
     private void Enable()
     {
-        if (_waiting is null)
-        {
-            // After a failed check the caller has returned: a new token is checked here.
-            _ = RetryAsync();
-            return;
-        }
         Token = _token.Password.Trim();
         _chosen = true;
         EndWait();
@@ -78,15 +86,6 @@ internal sealed class TmdbSetupDialog : Window
         Token = string.Empty;
         _chosen = true;
         Close();
-    }
-
-    private async Task RetryAsync()
-    {
-        SetBusy(true, LocalizationService.GetKey("Settings.Tmdb.Enabling"));
-        var result = await TmdbMetadataService.SaveCredentialsAndValidateAsync(_token.Password.Trim());
-        if (!IsLoaded) return;
-        if (result.Success) Close();
-        else SetBusy(false, result.Message);
     }
 
     private void EndWait()

@@ -60,7 +60,8 @@ public partial class MainWindow
         _libraryAllFiles = files;
         _libraryMetadataByFile = metadata;
         _libraryPreloadSnapshots[library] = new(files, metadata, true);
-        UpdateLibraryFilterValueChoices();
+        // The status and sort choices depend on the library and its files, as on a snapshot restore.
+        ApplyGlobalLibraryFilterControls();
         RenderFilteredLibraryItems(preserveScrollPosition: preserveScroll);
         QueueLibraryAvailabilitySummary(library, files);
         if (restartWatcher)

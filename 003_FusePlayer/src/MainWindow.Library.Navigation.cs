@@ -325,7 +325,7 @@ public partial class MainWindow
                 if (state.LocalGenre is not null && LibraryFilterValueCombo is not null) RemoveResultFilter(LibraryFilterValueCombo);
                 // All view fields are set before the library is opened, so it loads with them.
                 // With a local genre, the value filter is removed and not reapplied afterwards.
-                _navigationLocalGenre = state.LocalGenre; _libraryStatusFilterKey = state.Filter ?? "all"; _librarySortKey = state.Sort ?? CurrentLibrarySortKey(); _librarySortDescending = state.Descending; _libraryUsesGridView = state.GridView; _libraryGridColumns = state.Columns;
+                _navigationLocalGenre = state.LocalGenre; _libraryDisplayFilterKey = state.Filter ?? "all"; _librarySortCriterionKey = state.Sort ?? CurrentLibrarySortKey(); _librarySortDescending = state.Descending; _libraryUsesGridView = state.GridView; _libraryGridColumns = state.Columns;
                 _playlistDisplayMode = state.PlaylistView ?? _playlistDisplayMode;
                 await LibraryCard_OnClickAsync(library);
                 if (LibraryFilterValueCombo is not null && state.FilterValue is not null && state.LocalGenre is null) LibraryFilterValueCombo.SelectedItem = state.FilterValue;

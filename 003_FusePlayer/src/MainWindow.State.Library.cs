@@ -168,8 +168,6 @@ public partial class MainWindow
     private bool _libraryShowMissingSeasons;
     private string _librarySortCriterionKey = "";
     private bool _librarySortDescending;
-    private string _librarySortKey;
-    private string _libraryStatusFilterKey;
     private bool _libraryUsesGridView;
     private bool _libraryViewPreferenceMigrationNeeded;
     private int _libraryVirtualColumns;

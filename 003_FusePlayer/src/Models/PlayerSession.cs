@@ -89,7 +89,7 @@ public sealed class PlayerSession
     public bool DisableToolTips { get; set; }
     public bool ShowChapterNameInSeekPreview { get; set; }
     public bool TogglePlaybackOnSingleClick { get; set; }
-    public bool ToggleFullscreenOnDoubleClick { get; set; }
+    public bool ToggleFullscreenOnDoubleClick { get; set; } = true;
     public bool DiscordActivityEnabled { get; set; }
     public bool DiagnosticLoggingEnabled { get; set; }
     public int TopBarAutoHideDelayMilliseconds { get; set; }

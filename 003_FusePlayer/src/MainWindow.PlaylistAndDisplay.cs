@@ -540,7 +540,8 @@ public partial class MainWindow
         OpenLocations(
             playbackPaths,
             PlaybackLaunchOrigin.LibraryHome,
-            playbackPaths[0]);
+            playbackPaths[0],
+            explicitStartPosition: 0);
     }
 
     private void CustomPlaylistMediaPlayButton_OnClick(object sender, RoutedEventArgs e)
@@ -556,7 +557,7 @@ public partial class MainWindow
         var playbackPaths = ResolveCustomPlaylistPlaybackPaths(path);
         if (playbackPaths.Count > 0)
         {
-            OpenLocations(playbackPaths, PlaybackLaunchOrigin.LibraryHome, playbackPaths[0]);
+            OpenLocations(playbackPaths, PlaybackLaunchOrigin.LibraryHome, playbackPaths[0], explicitStartPosition: 0);
         }
     }
 
@@ -587,20 +588,22 @@ public partial class MainWindow
             .OrderByDescending(item => item.AddedUtc)
             .Select(item => item.Path)
             .SelectMany(ResolveCustomPlaylistPlaybackPaths)
+            .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
         if (playbackPaths.Length == 0)
         {
             ShowToast(LocalizationService.Get("Cette playlist est vide."));
             return;
         }
-        // Keys are compared case-insensitively, so playbackPaths must not hold the same path
-        // twice, even with different case, or ToDictionary throws.
+        // Keys are compared case-insensitively; playbackPaths holds each path once (a folder and a
+        // file inside it, or two versions of one film, resolve to the same path).
         var titles = playbackPaths.ToDictionary(path => path, GetCustomPlaylistMediaTitle, StringComparer.OrdinalIgnoreCase);
         OpenLocations(
             playbackPaths,
             PlaybackLaunchOrigin.LibraryHome,
             playbackPaths[0],
-            titles);
+            titles,
+            explicitStartPosition: 0);
     }
 
     /// <summary>

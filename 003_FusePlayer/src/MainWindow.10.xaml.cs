@@ -272,7 +272,7 @@ public partial class MainWindow : Window
         SeriesOrganizationSource[] sources, MediaLibraryData library,
         SeriesOrganizationOptions? options = null, bool refresh = false)
     {
-        var reference = await EnsureSeriesReferenceAsync(sources);
+        var reference = await EnsureSeriesReferenceAsync(sources, library, refresh);
         return SeriesOrganization.Build(sources, reference == null ? options : (options ?? SeriesOrganization.Build(sources).Options) with { Reference = reference });
     }
 

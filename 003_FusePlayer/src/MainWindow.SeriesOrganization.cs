@@ -205,7 +205,7 @@ public partial class MainWindow
             .ToArray();
         SeriesOrganizationOptions? current = SeriesOrganizationStore.Get(
             SeriesOrganizationKey(path, metadata, library)!);
-        SeriesOrganizationPlan plan = await AnalyzeSeriesOrganizationAsync(sources, library, current);
+        SeriesOrganizationPlan plan = await AnalyzeSeriesOrganizationAsync(sources, library, current, refresh: true);
         if (_isClosing) return;
         if (plan.Error != null)
         {

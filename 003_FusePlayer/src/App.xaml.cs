@@ -550,6 +550,8 @@ public partial class MainWindow
             ResizeMode = ResizeMode.NoResize,
             AllowsTransparency = true,
             Background = System.Windows.Media.Brushes.Transparent,
+            // Files dropped on the picture reach the overlay's drop handlers.
+            AllowDrop = true,
             ShowInTaskbar = false,
             ShowActivated = false,
             WindowStartupLocation = WindowStartupLocation.Manual,

@@ -336,8 +336,7 @@ namespace FusePlayer
             MuteButton.MouseLeave += MuteButton_OnMouseLeave;
             VolumeControlHost = new Grid();
             VolumeSlider = new Slider();
-            // Only this volume slider gets a ValueChanged handler here. The compact, inline and
-            // popup sliders are wired only for wheel and right-button release.
+            // This volume slider carries the level; the compact, inline and popup sliders drive it.
             VolumeSlider.ValueChanged += VolumeSlider_OnValueChanged;
             VolumeTriangleCanvas = new Canvas();
             // The triangle's fill follows its width, known from the first layout.

@@ -99,6 +99,7 @@ public partial class MainWindow
         session.RepeatPlaylist = _repeatPlaylist;
         session.KeepLibraryHardDrivesActive = _keepLibraryHardDrivesActive;
         session.AdaptiveAudioModeEnabled = _adaptiveAudioModeEnabled;
+        session.AdaptiveAudioDisplayMappings = _adaptiveAudioDisplayMappings.ToList();
         session.AutoHideCursor = _autoHideCursor;
         session.CursorAutoHideDelayMilliseconds = _cursorAutoHideDelayMilliseconds;
         session.InterfaceLanguage = _interfaceLanguage;

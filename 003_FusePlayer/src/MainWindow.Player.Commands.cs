@@ -50,6 +50,7 @@ public partial class MainWindow
                 TryApplyPreferredSubtitleTrack();
                 // The media's remembered settings come after the preferred tracks, which they override.
                 ApplyMediaPlaybackPreferences();
+                UpdateTrackIndicators();
                 _ = _displayRefreshService.ReportPlayerCadenceAsync(_currentMedia.Location, _mediaPlayer.GetStringPropertyAsync);
             }
         });

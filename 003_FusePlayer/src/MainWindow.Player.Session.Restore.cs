@@ -72,6 +72,7 @@ public partial class MainWindow
         _repeatPlaylist = session.RepeatPlaylist;
         _keepLibraryHardDrivesActive = session.KeepLibraryHardDrivesActive;
         _adaptiveAudioModeEnabled = session.AdaptiveAudioModeEnabled;
+        _adaptiveAudioDisplayMappings = session.AdaptiveAudioDisplayMappings ?? [];
         _autoHideCursor = session.AutoHideCursor;
         _cursorAutoHideDelayMilliseconds = session.CursorAutoHideDelayMilliseconds;
         _interfaceLanguage = session.InterfaceLanguage;
@@ -130,6 +131,8 @@ public partial class MainWindow
         _homeSections = HomeSectionSettingsCatalog.Normalize(session.HomeSections ?? []);
         _lastLibraryFolderPickerPath = session.LibraryFolderPickerPath;
         _audioPassthrough = session.AudioPassthrough;
+        _mediaPlayer.SetAudioExclusive(session.AudioExclusive);
+        _mediaPlayer.SetAudioPassthrough(_audioPassthrough);
         _toolBarPinnedOpen = session.ToolBarPinnedOpen;
         _recentMedia.Clear();
         _recentMedia.AddRange(session.RecentMedia ?? []);

@@ -79,6 +79,7 @@ public sealed class PlayerSession
     public bool AudioNormalization { get; set; }
     public bool AutoSwitchAudioDevice { get; set; }
     public bool AdaptiveAudioModeEnabled { get; set; }
+    public List<AdaptiveAudioDisplayMappingData>? AdaptiveAudioDisplayMappings { get; set; }
     public bool PreferSdhSubtitles { get; set; }
     public bool ShowScreenshotButton { get; set; }
     public bool AdaptiveInterfaceScale { get; set; }

@@ -536,7 +536,8 @@ public sealed class MpvPlayer : IDisposable
         var chapters = new ChapterDescription[count];
         for (var index = 0; index < count; index++)
         {
-            var start = (long)Math.Round(starts[index] * 1000);
+            // A chapter mpv places just before the file's start (audio priming) starts at 0.
+            var start = Math.Max(0, (long)Math.Round(starts[index] * 1000));
             var end = index + 1 < count ? (long)Math.Round(starts[index + 1] * 1000) : length;
             chapters[index] = new ChapterDescription(start, Math.Max(0, end - start), names[index]);
         }

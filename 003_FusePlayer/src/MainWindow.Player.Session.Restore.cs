@@ -86,6 +86,10 @@ public partial class MainWindow
         _volumeControlStyle = session.VolumeControlStyle;
         _volumePopupHideDelayMilliseconds = session.VolumePopupHideDelayMilliseconds;
         _volumeIndicatorHideDelayMilliseconds = session.VolumeIndicatorHideDelayMilliseconds;
+        // The hide timers were made before the session came back; they take its delays now.
+        _volumePopupHideTimer.Interval = TimeSpan.FromMilliseconds(_volumePopupHideDelayMilliseconds);
+        _volumeIndicatorHideTimer.Interval = TimeSpan.FromMilliseconds(_volumeIndicatorHideDelayMilliseconds);
+        _cursorHideTimer.Interval = TimeSpan.FromMilliseconds(_cursorAutoHideDelayMilliseconds);
         _startVideoFullscreen = session.StartVideoFullscreen;
         _mouseWheelTimelineEnabled = session.MouseWheelTimelineEnabled;
         _centerWheelVolumeEnabled = session.CenterWheelVolumeEnabled;

@@ -113,6 +113,7 @@ public partial class MainWindow
         session.VolumeControlStyle = _volumeControlStyle;
         session.VolumePopupHideDelayMilliseconds = _volumePopupHideDelayMilliseconds;
         session.VolumeIndicatorHideDelayMilliseconds = _volumeIndicatorHideDelayMilliseconds;
+        session.Volume = (int)Math.Round(VolumeSlider.Value);
         session.StartVideoFullscreen = _startVideoFullscreen;
         session.MouseWheelTimelineEnabled = _mouseWheelTimelineEnabled;
         session.CenterWheelVolumeEnabled = _centerWheelVolumeEnabled;

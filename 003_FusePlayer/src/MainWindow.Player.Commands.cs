@@ -51,6 +51,8 @@ public partial class MainWindow
                 // The media's remembered settings come after the preferred tracks, which they override.
                 ApplyMediaPlaybackPreferences();
                 UpdateTrackIndicators();
+                // The video track is only known now: the display is kept awake from here.
+                UpdateSystemPlaybackAwakeState(!_mediaPlayer.IsPaused);
                 _ = _displayRefreshService.ReportPlayerCadenceAsync(_currentMedia.Location, _mediaPlayer.GetStringPropertyAsync);
             }
         });

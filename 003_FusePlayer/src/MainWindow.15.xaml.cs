@@ -740,13 +740,13 @@ public partial class MainWindow
         var displayedRemaining = _showTotalDuration ? duration : Math.Max(0, duration - elapsed);
         LibraryMiniPlayerRemainingText.Text = (_showTotalDuration ? string.Empty : "-") + FormatTime(displayedRemaining, _showTimelineMilliseconds);
         UpdateLibraryMiniPlayerSeekSurface();
-        LibraryMiniPlayerStateText.Text = _mediaPlayer.State switch
+        LibraryMiniPlayerStateText.Text = LocalizationService.Get(_mediaPlayer.State switch
         {
             PlaybackState.Playing or PlaybackState.Buffering => "EN LECTURE",
             PlaybackState.Paused => "EN PAUSE",
             PlaybackState.Ended => "TERMINÉ",
             _ => "PRÊT",
-        };
+        });
         var playing = _mediaPlayer.State is PlaybackState.Playing or PlaybackState.Buffering;
         UpdateLibraryMiniPlayerPlayPauseGlyph(playing);
 

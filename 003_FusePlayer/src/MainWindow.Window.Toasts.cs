@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Media.Animation;
+using FusePlayer.Services;
 
 namespace FusePlayer;
 
@@ -13,7 +14,7 @@ public partial class MainWindow
             return;
         }
 
-        ToastText.Text = message;
+        ToastText.Text = LocalizationService.Get(message);
         Toast.BeginAnimation(OpacityProperty, null);
         Toast.Opacity = 1;
         Toast.Visibility = Visibility.Visible;

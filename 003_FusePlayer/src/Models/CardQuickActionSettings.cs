@@ -12,7 +12,10 @@ public sealed class CardQuickActionSettings
 
     public string? BottomRight { get; set; }
 
-    public List<string>? Actions { get; set; }
+    /// <summary>
+    /// The untouched card's layout: selection at the top left, the three dots at the top right.
+    /// </summary>
+    public List<string>? Actions { get; set; } = ["SelectionMode", "ContextMenu", "", ""];
 
     /// <summary>
     /// A named corner wins; otherwise the Actions entry at the corner's numeric value is used, and

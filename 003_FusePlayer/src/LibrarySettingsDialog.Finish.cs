@@ -15,6 +15,8 @@ public partial class LibrarySettingsDialog
     {
         PerformanceEventsList.ItemsSource = _performanceRows;
         PerformanceEventsList.SelectionChanged += (_, _) => UpdatePerformanceEventSelection();
+        _performanceEventDetailsButton.Click += (_, _) => TogglePerformanceEventDetails();
+        _performanceEventCopyButton.Click += (_, _) => CopySelectedPerformanceEvent();
         var reading = false;
         async void Refresh()
         {

@@ -67,6 +67,11 @@ namespace FusePlayer
             MediaLibraryData library = CloneMediaLibrary(dialog.Result);
             _mediaLibraries.Add(library);
             _selectedMediaLibrary = library;
+            // The new library's page replaces the current one, as when it is opened from the
+            // sidebar; a later click on it then finds its page shown.
+            _isLibraryPlaylistsVisible = false;
+            HideLibraryMediaDetails();
+            LibraryPlaylistsPanel.Visibility = LibraryHomeSectionsScrollViewer.Visibility = LibraryContentSubtitleText.Visibility = Visibility.Collapsed;
             RefreshLibraryDriveKeepAwake();
             LibrarySyncStatusText.Text = LocalizationService.Format("Vérification des fichiers de {0}…", library.Name);
             RefreshLibraryFolders();

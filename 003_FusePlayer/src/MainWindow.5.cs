@@ -66,11 +66,13 @@ namespace FusePlayer
             // _mediaLibraries.
             MediaLibraryData library = CloneMediaLibrary(dialog.Result);
             _mediaLibraries.Add(library);
-            _selectedMediaLibrary = library;
             // The new library's page replaces the current one, as when it is opened from the
-            // sidebar; a later click on it then finds its page shown.
+            // sidebar (LibraryDefinition_OnClick); a later click on it then finds its page shown.
             _isLibraryPlaylistsVisible = false;
             HideLibraryMediaDetails();
+            _selectedMediaLibrary = library;
+            SetLibraryViewModeButtonsVisible(true);
+            LibraryFilterBar.Visibility = Visibility.Visible;
             LibraryPlaylistsPanel.Visibility = LibraryHomeSectionsScrollViewer.Visibility = LibraryContentSubtitleText.Visibility = Visibility.Collapsed;
             RefreshLibraryDriveKeepAwake();
             LibrarySyncStatusText.Text = LocalizationService.Format("Vérification des fichiers de {0}…", library.Name);

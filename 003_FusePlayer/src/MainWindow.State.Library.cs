@@ -244,7 +244,9 @@ public partial class MainWindow
     private HashSet<MediaLibraryData> _seriesMetadataRepairQueued = [];
     private bool _seriesOrganizationBusy;
     private int _sessionSynchronousSaveGeneration;
-    private DispatcherTimer _smartPlaylistDateTimer = new();
+    // Relative-date smart playlists are rebuilt once their list is five minutes old
+    // (SmartPlaylistService.GetItems); the tick asks the visible ones for it.
+    private DispatcherTimer _smartPlaylistDateTimer = new() { Interval = TimeSpan.FromMinutes(1) };
     private Dictionary<string, TmdbSynchronizationProblem> _synchronizationProblems = new(StringComparer.OrdinalIgnoreCase);
     private TmdbMetadataService _tmdb;
     private TmdbMetadataService _tmdbMetadataService;

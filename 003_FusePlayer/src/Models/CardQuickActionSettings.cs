@@ -12,7 +12,11 @@ public sealed class CardQuickActionSettings
 
     public string? BottomRight { get; set; }
 
-    public List<string>? Actions { get; set; }
+    /// <summary>
+    /// The default layout is the selection mode and the three-dots menu on top, with the bottom
+    /// corners empty: what CardQuickActionCatalog.Normalize makes when nothing else is chosen.
+    /// </summary>
+    public List<string>? Actions { get; set; } = ["SelectionMode", "ContextMenu", "", ""];
 
     /// <summary>
     /// A named corner wins; otherwise the Actions entry at the corner's numeric value is used, and

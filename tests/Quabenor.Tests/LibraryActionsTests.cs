@@ -113,7 +113,7 @@ public sealed class LibraryActionsTests
     }
 
     [Fact]
-    public async Task Recorded_viewing_time_reaches_the_watch_statistics()
+    public void Recorded_viewing_time_reaches_the_watch_statistics()
     {
         var id = Guid.NewGuid().ToString("N");
         var path = Path.Combine(Path.GetTempPath(), id + ".mkv");
@@ -129,20 +129,15 @@ public sealed class LibraryActionsTests
         var period = new StatisticsPeriod(null, null);
         var before = repository.ReadWatchStatistics(period, [], CancellationToken.None)!;
 
-        using (var recorder = new WatchSessionRecorder(repository))
-        {
-            recorder.Begin(path, playing: true);
-            await Task.Delay(300);
-            recorder.Sample(10_000, 600_000, 1);
-            await Task.Delay(600);
-            recorder.Sample(10_600, 600_000, 1);
-            await recorder.FinishAsync();
-        }
+        // An interval as the recorder stores it (WatchHistoryTests covers the recorder itself).
+        var now = DateTime.UtcNow;
+        var today = now.ToLocalTime().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        repository.RecordWatchIntervals([new WatchInterval(Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"),
+            Guid.NewGuid().ToString("N"), id, path, now.AddSeconds(-1).Ticks, now.Ticks, today, 600, 10_000, 10_600, 600_000, false)],
+            CancellationToken.None);
         var after = repository.ReadWatchStatistics(period, [], CancellationToken.None)!;
 
-        // Other tests' recorders may still be writing to the shared catalogue, so only a floor.
-        var played = after.TotalMilliseconds - before.TotalMilliseconds;
-        Assert.True(played >= 400, $"played {played} ms");
-        Assert.Contains(after.Days, day => day.Name == DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) && day.Milliseconds >= played);
+        Assert.Equal(600, after.TotalMilliseconds - before.TotalMilliseconds);
+        Assert.Contains(after.Days, day => day.Name == today && day.Milliseconds >= 600);
     }
 }

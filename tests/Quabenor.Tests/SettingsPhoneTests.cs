@@ -35,8 +35,9 @@ public sealed class SettingsPhoneTests(RelayProcess relay) : IClassFixture<Relay
     }
 
     [Fact]
-    public async Task Moving_the_cache_copies_it_to_the_target_points_the_cache_there_and_removes_the_old_folder()
+    public async Task Moving_the_cache_copies_it_to_the_target_points_the_cache_there_and_leaves_the_catalogue()
     {
+        QuabenorCatalogDatabase.OpenConnection().Dispose();
         var source = QuabenorStoragePaths.CacheRoot;
         var image = Path.Combine(source, "images", "poster.jpg");
         Directory.CreateDirectory(Path.GetDirectoryName(image)!);
@@ -49,7 +50,8 @@ public sealed class SettingsPhoneTests(RelayProcess relay) : IClassFixture<Relay
         {
             Assert.Equal(target, QuabenorStoragePaths.CacheRoot);
             Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(target, "images", "poster.jpg")));
-            Assert.False(Directory.Exists(source));
+            Assert.False(Directory.Exists(Path.GetDirectoryName(image)));
+            Assert.True(File.Exists(QuabenorCatalogDatabase.DatabasePath));
             Assert.Null(QuabenorStorageManagerService.PendingMoveDescription);
         }
         finally

@@ -46,6 +46,8 @@ internal sealed class QuabenorStorageManagerService(BackgroundTaskScheduler sche
             BackgroundResource.Disk, CompletePendingMoveAsync, "storage:cache-move", userInitiated: true);
     }
 
+    private static readonly string[] CacheEntries = ["images", "thumbnails", "warmed-artwork.json"];
+
     internal Task RecoverPendingMoveAsync() =>
         scheduler.ScheduleAsync("storage.cache-move-recovery", BackgroundWorkPriority.Maintenance, BackgroundResource.Disk,
             CompletePendingMoveAsync, "storage:cache-move-recovery");
@@ -53,9 +55,14 @@ internal sealed class QuabenorStorageManagerService(BackgroundTaskScheduler sche
     private async Task CompletePendingMoveAsync(CancellationToken token)
             {
                 if (ReadPending() is not { } move) return;
+                // The cache is its images, thumbnails and warm-up list: by default it shares the
+                // metadata folder with the catalogue, which stays where it is.
+                var entries = CacheEntries.Select(entry => Path.Combine(move.Source, entry)).ToArray();
                 if (Directory.Exists(move.Source))
                 {
-                    foreach (var file in Directory.EnumerateFiles(move.Source, "*", SearchOption.AllDirectories))
+                    foreach (var file in entries.SelectMany(entry => Directory.Exists(entry)
+                                 ? Directory.EnumerateFiles(entry, "*", SearchOption.AllDirectories)
+                                 : File.Exists(entry) ? [entry] : Array.Empty<string>()))
                     {
                         token.ThrowIfCancellationRequested();
                         var target = Path.Combine(move.Target, Path.GetRelativePath(move.Source, file));
@@ -74,8 +81,12 @@ internal sealed class QuabenorStorageManagerService(BackgroundTaskScheduler sche
                 var preferences = QuabenorStoragePaths.Current;
                 preferences.CacheRoot = StorageRootService.PersistCachePreference(move.Target);
                 QuabenorStoragePaths.Save(preferences);
-                // The source is removed only once the target holds everything and is in use.
-                if (Directory.Exists(move.Source)) Directory.Delete(move.Source, true);
+                // The source's cache is removed only once the target holds everything and is in use.
+                foreach (var entry in entries)
+                {
+                    if (Directory.Exists(entry)) Directory.Delete(entry, true);
+                    else if (File.Exists(entry)) File.Delete(entry);
+                }
                 File.Delete(JournalPath);
                 repository.InvalidateReadCache();
             }

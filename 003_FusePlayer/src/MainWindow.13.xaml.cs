@@ -91,20 +91,27 @@ public partial class MainWindow
 
     /// <summary>
     /// These French strings are both localization lookup keys and the identifiers stored in saved
-    /// settings, so editing one breaks translation and orphans saved preferences.
+    /// settings, so editing one breaks translation and orphans saved preferences. They are the
+    /// criteria RenderFilteredLibraryItems and GetLibraryMetadataValues implement; the earlier
+    /// names migrate through GetSortCriterionAliases.
     /// </summary>
     private static string[] LibrarySortCriterionKeys { get; } =
     {
-        "Dernier ajouté",
-        "Premier ajouté",
+        "Aucun tri",
+        "Date d’ajout",
         "Ordre de saga",
-        "Alphanumérique",
         "Année",
-        "Dernière modification",
-        "Note TMDB — Plus élevée",
-        "Note TMDB — Plus basse",
-        "Durée — Plus longue",
-        "Durée — Plus courte"
+        "Note TMDB",
+        "Durée",
+        "Genre",
+        "Classification",
+        "Réalisateur",
+        "Acteur",
+        "Scénariste",
+        "Producteur",
+        "Pays",
+        "Studio",
+        "Emplacement du dossier"
     };
 
     /// <summary>
@@ -166,17 +173,12 @@ public partial class MainWindow
         "Plus ancien"
     };
 
-    private static string[] DisplayFilterOptionKeys { get; } =
-    {
-        "Afficher les éléments déjà vus",
-        "Afficher les éléments jamais vus",
-        "Seulement les séries entières déjà vues",
-        "Seulement les sagas entières déjà vues",
-        "Afficher les éléments déjà commencés dans « Voir aussi »",
-        "Afficher les éléments masqués",
-        "Afficher les médias sans poster",
-        "Afficher les sagas"
-    };
+    /// <summary>
+    /// The status filters the library and playlist combos offer: the ids of
+    /// LibraryDisplayFilterCatalog, then the playlist media kinds. Read at call time, as those
+    /// lists are initialized in another part of the class.
+    /// </summary>
+    private static string[] DisplayFilterOptionKeys => [.. LibraryStatusFilterKeys, .. CustomPlaylistMediaTypeFilterKeys];
 
     private MenuOptionPreferences _displayFilterOptions = new();
     private MenuOptionPreferences _librarySortOptions = new();

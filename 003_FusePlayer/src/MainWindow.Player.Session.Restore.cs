@@ -110,8 +110,11 @@ public partial class MainWindow
         _displayFilterOptions = NormalizeMenuOptions(session.DisplayFilterOptions, DisplayFilterOptionKeys);
         _librarySortOptions = NormalizeMenuOptions(session.LibrarySortOptions, LibrarySortCriterionKeys);
         _playlistSortOptions = NormalizeMenuOptions(session.PlaylistSortOptions, PlaylistOverviewSortCriterionKeys);
-        _librarySortCriterionKey = session.LibrarySortCriterion ?? "";
-        _librarySortDescending = session.LibrarySortDescending;
+        _librarySortCriterionKey = MigrateSortCriterionKey(session.LibrarySortCriterion, LibrarySortCriterionKeys, "");
+        // The stored direction belongs to the stored name; a criterion renamed through the aliases
+        // starts in its own default direction.
+        _librarySortDescending = _librarySortCriterionKey == session.LibrarySortCriterion
+            ? session.LibrarySortDescending : GetDefaultSortDescending(_librarySortCriterionKey);
         RestoreGlobalLibraryViewPreferences(session);
         _customPlaylistSortKey = session.PlaylistMediaSortCriterion;
         _customPlaylistSortDescending = session.PlaylistMediaSortDescending;

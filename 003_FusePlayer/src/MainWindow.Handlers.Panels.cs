@@ -680,10 +680,17 @@ public partial class MainWindow
         PersistSession();
     }
 
-    private void LibraryFilterValueCombo_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+    private async void LibraryFilterValueCombo_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_isUpdatingLibraryFilters)
         {
+            return;
+        }
+
+        // Under "Genre" the values are the genre view's choices ("Tous les genres" clears it).
+        if (CurrentLibrarySortKey() == "Genre")
+        {
+            await SelectLibraryGenreAsync(LibraryFilterValueCombo.SelectedItem as string);
             return;
         }
 

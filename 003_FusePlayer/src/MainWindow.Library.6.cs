@@ -176,6 +176,9 @@ public partial class MainWindow
             "Doublons" => files.Where(duplicateTitles.Contains),
             _ => files
         };
+        // A genre chosen from a detail page or the genre values shows only that genre's media.
+        if (genre != null)
+            filtered = filtered.Where(path => GetLibraryMetadataValues(path, "Genre").Contains(genre, StringComparer.CurrentCultureIgnoreCase));
 
         // A chosen value under the "Playlists" criterion empties the media list. Playlists are
         // added back later only by status.

@@ -140,6 +140,11 @@ public partial class MainWindow
                 _customPlaylistOverviewSortDescending = GetDefaultSortDescending(selectedKey);
             }
 
+            // Each combo gets its own items, tagged with the option key the handler reads.
+            if (LibraryPlaylistOverviewSortComboBox is not null)
+                LibraryPlaylistOverviewSortComboBox.ItemsSource = CreateLocalizedComboBoxItems(visibleKeys);
+            if (LibraryPlaylistOverviewSortComboBoxLegacy is not null)
+                LibraryPlaylistOverviewSortComboBoxLegacy.ItemsSource = CreateLocalizedComboBoxItems(visibleKeys);
             SelectSortOption(LibraryPlaylistOverviewSortComboBox, selectedKey);
             SelectSortOption(LibraryPlaylistOverviewSortComboBoxLegacy, selectedKey);
             UpdateSortDirectionControls();

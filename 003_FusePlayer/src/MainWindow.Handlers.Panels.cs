@@ -760,7 +760,10 @@ public partial class MainWindow
         }
 
         // A film with several versions plays the one picked in the selector.
-        OpenPrimaryLibraryMedia(SelectedLibraryMovieVersionPath() ?? _libraryDetailMediaPath, _selectedMediaLibrary, _libraryDetailMetadata);
+        if (SelectedLibraryMovieVersionPath() is { } version)
+            OpenOrResumeLibraryMedia(version, _selectedMediaLibrary, versionSelectedExplicitly: true);
+        else
+            OpenPrimaryLibraryMedia(_libraryDetailMediaPath, _selectedMediaLibrary, _libraryDetailMetadata);
     }
 
     /// <summary>

@@ -488,7 +488,7 @@ public partial class MainWindow
                     }
                     else
                     {
-                        _ = SynchronizeSingleMediaLibraryAsync(episodeLibrary, filePaths: new[] { localPath! });
+                        _ = SynchronizeSingleMediaLibraryAsync(episodeLibrary, filePaths: new[] { localPath! }, replaceMetadata: true);
                     }
                 });
             }

@@ -288,7 +288,8 @@ public partial class MainWindow
             return !string.IsNullOrWhiteSpace(parent) &&
                 TryParseSeriesSeasonDirectoryName(Path.GetFileName(parent), out _) ? parent : path;
         }
-        if (!IsSeriesMedia(metadata, library)) return path;
+        // A film's versions share the state of the work's canonical version.
+        if (!IsSeriesMedia(metadata, library)) return _mediaRepository.GetMovieWork(path)?.Canonical?.Path ?? path;
         // Flat series layouts have no series folder, so state stays per file.
         if (GetSeriesFolderIdentityKey(path, library)?.StartsWith("flat:", StringComparison.Ordinal) == true) return path;
         var represented = ResolveSeriesRepresentedLocation(path, library);

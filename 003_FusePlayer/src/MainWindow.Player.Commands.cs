@@ -260,7 +260,7 @@ public partial class MainWindow
     /// </summary>
     private MenuItem AddConfiguredContextAction(ContextMenu menu, string actionId, string header, Action action, bool active = false, bool isDisabled = false)
     {
-        var item = new MenuItem { Header = header, IsEnabled = !isDisabled };
+        var item = new MenuItem { Header = LocalizationService.Get(header), IsEnabled = !isDisabled };
         ContextMenuConfigurationService.Identify(item, actionId);
         ContextMenuIconService.Apply(item, actionId, active);
         item.Click += (_, e) =>

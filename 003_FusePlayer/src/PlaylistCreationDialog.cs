@@ -127,8 +127,8 @@ internal sealed class PlaylistCreationDialog : Window
             return;
         }
         PlaylistName = name;
-        // A smart playlist without edited rules starts from an empty group.
-        if (PlaylistKind == "SmartPlaylist") SmartRules ??= new SmartPlaylistRuleGroup();
+        // A smart playlist without edited rules starts from the editor's default group.
+        if (PlaylistKind == "SmartPlaylist") SmartRules ??= SmartPlaylistService.NewGroup();
         DialogResult = true;
     }
 }

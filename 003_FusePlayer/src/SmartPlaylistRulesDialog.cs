@@ -116,10 +116,7 @@ internal sealed class SmartPlaylistRulesDialog : Window
         Render();
     }
 
-    private static SmartPlaylistRuleGroup NewGroup() => new()
-    {
-        Rules = [new SmartPlaylistRule { Field = "WatchState", Operator = "Is", Value = "Non vu" }]
-    };
+    private static SmartPlaylistRuleGroup NewGroup() => SmartPlaylistService.NewGroup();
 
     private static SmartPlaylistRuleGroup Group(params SmartPlaylistRule[] rules) => new() { Rules = [.. rules] };
 

@@ -192,11 +192,11 @@ public sealed class PlayerSession
     public bool HideLibrarySidebarScrollbar { get; set; }
     public bool HideLibraryHomeNavigation { get; set; }
     public bool HideLibraryPlaylistsNavigation { get; set; }
-    public bool ShowMediaCast { get; set; }
-    public bool ShowOtherMedia { get; set; }
-    public bool ShowOtherMediaSameGenre { get; set; }
-    public bool ShowRelatedMedia { get; set; }
-    public bool ShowMediaTrailer { get; set; }
+    public bool ShowMediaCast { get; set; } = true;
+    public bool ShowOtherMedia { get; set; } = true;
+    public bool ShowOtherMediaSameGenre { get; set; } = true;
+    public bool ShowRelatedMedia { get; set; } = true;
+    public bool ShowMediaTrailer { get; set; } = true;
     public string PreferredCertificationCountry { get; set; } = "US";
     public bool HideUnownedSeasons { get; set; }
     public List<HomeSectionSettings>? HomeSections { get; set; }

@@ -35,13 +35,15 @@ public sealed class SettingsPhoneTests(RelayProcess relay) : IClassFixture<Relay
     }
 
     [Fact]
-    public async Task Moving_the_cache_copies_it_to_the_target_points_the_cache_there_and_leaves_the_catalogue()
+    public async Task Moving_the_cache_copies_it_to_the_target_points_the_cache_and_the_catalogue_artwork_there_and_leaves_the_catalogue()
     {
-        QuabenorCatalogDatabase.OpenConnection().Dispose();
+        MediaRepository.Shared.PrepareCatalogFromLegacy();
         var source = QuabenorStoragePaths.CacheRoot;
         var image = Path.Combine(source, "images", "poster.jpg");
         Directory.CreateDirectory(Path.GetDirectoryName(image)!);
         File.WriteAllBytes(image, [1, 2, 3]);
+        var film = Path.Combine(source, "film.mkv");
+        Assert.True(MediaRepository.Shared.Merge([new FusePlayer.Models.TmdbMediaMetadata { FilePath = film, TmdbId = 1, MediaType = "movie", PosterLocalPath = image }]));
         var target = Path.Combine(Directory.CreateTempSubdirectory("quabenor-cache-").FullName, "cache");
         var storage = new QuabenorStorageManagerService(BackgroundTaskScheduler.Shared, MediaRepository.Shared);
 
@@ -49,7 +51,9 @@ public sealed class SettingsPhoneTests(RelayProcess relay) : IClassFixture<Relay
         try
         {
             Assert.Equal(target, QuabenorStoragePaths.CacheRoot);
-            Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(target, "images", "poster.jpg")));
+            var poster = MediaRepository.Shared.LoadForFiles([film])[film].PosterLocalPath;
+            Assert.Equal(Path.Combine(target, "images", "poster.jpg"), poster);
+            Assert.Equal([1, 2, 3], File.ReadAllBytes(poster!));
             Assert.False(Directory.Exists(Path.GetDirectoryName(image)));
             Assert.True(File.Exists(QuabenorCatalogDatabase.DatabasePath));
             Assert.Null(QuabenorStorageManagerService.PendingMoveDescription);

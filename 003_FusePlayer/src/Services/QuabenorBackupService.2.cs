@@ -501,6 +501,74 @@ public sealed partial class QuabenorBackupService
         }
     }
 
+    /// <summary>
+    /// Rewrites the poster_path and backdrop_path of the catalogue (of one media when mediaId is
+    /// given) and the same fields in the payload, for each path that replace maps to a new one.
+    /// </summary>
+    internal static void RewriteArtworkPaths(Func<string, string?> replace, string? mediaId = null)
+    {
+        using (var connection = QuabenorCatalogDatabase.OpenConnection())
+        using (var transaction = connection.BeginTransaction())
+        using (var select = connection.CreateCommand())
+        {
+            select.Transaction = transaction;
+            select.CommandText = mediaId is not null
+                ? """
+SELECT m.file_path, m.payload, m.poster_path, m.backdrop_path
+FROM media_metadata AS m JOIN media_entities AS e
+ON e.file_path=m.file_path WHERE e.media_id=$id;
+"""
+                : "SELECT file_path, payload, poster_path, backdrop_path FROM media_metadata;";
+            if (mediaId is not null)
+                select.Parameters.AddWithValue("$id", mediaId!);
+            // Updates are collected first and written after the reader is disposed, so the
+            // table is not modified while it is being enumerated.
+            var updates = new List<(string Path, string Payload, string? Poster, string? Backdrop)>();
+            using (var reader = select.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    string? poster = reader.IsDBNull(2) ? null : reader.GetString(2);
+                    string? backdrop = reader.IsDBNull(3) ? null : reader.GetString(3);
+                    var changed = false;
+                    if (JsonNode.Parse(reader.GetString(1)) is not JsonObject payload) continue;
+                    // Matching uses the poster_path and backdrop_path columns. Each match
+                    // rewrites both the column and the same field inside the JSON payload so
+                    // they stay equal.
+                    if (poster is not null && replace(poster) is { } newPoster)
+                    {
+                        poster = newPoster;
+                        payload["PosterLocalPath"] = newPoster;
+                        changed = true;
+                    }
+                    if (backdrop is not null && replace(backdrop) is { } newBackdrop)
+                    {
+                        backdrop = newBackdrop;
+                        payload["BackdropLocalPath"] = newBackdrop;
+                        changed = true;
+                    }
+                    if (changed)
+                        updates.Add((reader.GetString(0), payload.ToJsonString(), poster, backdrop));
+                }
+            }
+            foreach (var update in updates)
+            {
+                using var write = connection.CreateCommand();
+                write.Transaction = transaction;
+                write.CommandText = """
+UPDATE media_metadata SET payload=$payload, poster_path=$poster,
+    backdrop_path=$backdrop WHERE file_path=$path;
+""";
+                write.Parameters.AddWithValue("$payload", update.Payload);
+                write.Parameters.AddWithValue("$poster", (object?)update.Poster ?? DBNull.Value);
+                write.Parameters.AddWithValue("$backdrop", (object?)update.Backdrop ?? DBNull.Value);
+                write.Parameters.AddWithValue("$path", update.Path);
+                write.ExecuteNonQuery();
+            }
+            transaction.Commit();
+        }
+    }
+
     private static void RestoreUserArtwork(
         string temporaryDirectory, QuabenorBackupManifest manifest,
         QuabenorRestoreScope scope, string? mediaId, string sessionPath)
@@ -566,68 +634,8 @@ WHERE e.media_id=$id;
         }
 
         if (scope is QuabenorRestoreScope.Metadata or QuabenorRestoreScope.Media)
-        {
-            using (var connection = QuabenorCatalogDatabase.OpenConnection())
-            using (var transaction = connection.BeginTransaction())
-            using (var select = connection.CreateCommand())
-            {
-                select.Transaction = transaction;
-                select.CommandText = scope == QuabenorRestoreScope.Media
-                    ? """
-SELECT m.file_path, m.payload, m.poster_path, m.backdrop_path
-FROM media_metadata AS m JOIN media_entities AS e
-ON e.file_path=m.file_path WHERE e.media_id=$id;
-"""
-                    : "SELECT file_path, payload, poster_path, backdrop_path FROM media_metadata;";
-                if (scope == QuabenorRestoreScope.Media)
-                    select.Parameters.AddWithValue("$id", mediaId!);
-                // Updates are collected first and written after the reader is disposed, so the
-                // table is not modified while it is being enumerated.
-                var updates = new List<(string Path, string Payload, string? Poster, string? Backdrop)>();
-                using (var reader = select.ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        string? poster = reader.IsDBNull(2) ? null : reader.GetString(2);
-                        string? backdrop = reader.IsDBNull(3) ? null : reader.GetString(3);
-                        var changed = false;
-                        if (JsonNode.Parse(reader.GetString(1)) is not JsonObject payload) continue;
-                        // Matching uses the poster_path and backdrop_path columns. Each match
-                        // rewrites both the column and the same field inside the JSON payload so
-                        // they stay equal.
-                        if (poster is not null && replacements.TryGetValue(poster, out var newPoster))
-                        {
-                            poster = newPoster;
-                            payload["PosterLocalPath"] = newPoster;
-                            changed = true;
-                        }
-                        if (backdrop is not null && replacements.TryGetValue(backdrop, out var newBackdrop))
-                        {
-                            backdrop = newBackdrop;
-                            payload["BackdropLocalPath"] = newBackdrop;
-                            changed = true;
-                        }
-                        if (changed)
-                            updates.Add((reader.GetString(0), payload.ToJsonString(), poster, backdrop));
-                    }
-                }
-                foreach (var update in updates)
-                {
-                    using var write = connection.CreateCommand();
-                    write.Transaction = transaction;
-                    write.CommandText = """
-UPDATE media_metadata SET payload=$payload, poster_path=$poster,
-    backdrop_path=$backdrop WHERE file_path=$path;
-""";
-                    write.Parameters.AddWithValue("$payload", update.Payload);
-                    write.Parameters.AddWithValue("$poster", (object?)update.Poster ?? DBNull.Value);
-                    write.Parameters.AddWithValue("$backdrop", (object?)update.Backdrop ?? DBNull.Value);
-                    write.Parameters.AddWithValue("$path", update.Path);
-                    write.ExecuteNonQuery();
-                }
-                transaction.Commit();
-            }
-        }
+            RewriteArtworkPaths(path => replacements.GetValueOrDefault(path),
+                scope == QuabenorRestoreScope.Media ? mediaId : null);
 
         // Playlist images are referenced both in custom_playlists and in the session's
         // CustomPlaylists. Both are rewritten to the restored copy.

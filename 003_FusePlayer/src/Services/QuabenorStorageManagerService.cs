@@ -7,7 +7,8 @@ namespace FusePlayer.Services;
 /// Moves of the cache folder. A move is journalled in the data root before it starts and the
 /// journal is removed when it ends, so a journal left behind marks an interrupted move that can
 /// be resumed: the files still missing at the target are copied, the cache preference points
-/// at the target, and the source copies are removed.
+/// at the target, the catalogue's artwork paths name the target's copies, and the source copies
+/// are removed.
 /// </summary>
 internal sealed class QuabenorStorageManagerService(BackgroundTaskScheduler scheduler, MediaRepository repository)
 {
@@ -81,6 +82,11 @@ internal sealed class QuabenorStorageManagerService(BackgroundTaskScheduler sche
                 var preferences = QuabenorStoragePaths.Current;
                 preferences.CacheRoot = StorageRootService.PersistCachePreference(move.Target);
                 QuabenorStoragePaths.Save(preferences);
+                // The catalogue names its artwork by absolute path: those under the source's images
+                // now name the target's copies, before the source's cache is removed.
+                var images = Path.Combine(move.Source, "images") + Path.DirectorySeparatorChar;
+                QuabenorBackupService.RewriteArtworkPaths(path => path.StartsWith(images, StringComparison.OrdinalIgnoreCase)
+                    ? Path.Combine(move.Target, "images", path[images.Length..]) : null);
                 // The source's cache is removed only once the target holds everything and is in use.
                 foreach (var entry in entries)
                 {
@@ -88,6 +94,6 @@ internal sealed class QuabenorStorageManagerService(BackgroundTaskScheduler sche
                     else if (File.Exists(entry)) File.Delete(entry);
                 }
                 File.Delete(JournalPath);
-                repository.InvalidateReadCache();
+                repository.NotifyArtworkCacheRelocated();
             }
 }

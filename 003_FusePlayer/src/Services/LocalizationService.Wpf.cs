@@ -32,7 +32,8 @@ internal static partial class LocalizationService
 
     /// <summary>
     /// Replaces the interface text of the element and of its logical children by the text for the
-    /// current language: text blocks, string contents and headers, string tooltips. Typed input
+    /// current language: text blocks, string contents and headers, string tooltips, the titles and
+    /// descriptions of setting groups and rows. Typed input
     /// (text boxes), bound values and elements marked with SetPreserveUserText are left alone; a
     /// text without a translation is not touched.
     /// </summary>
@@ -49,6 +50,16 @@ internal static partial class LocalizationService
             Translate(element, HeaderedItemsControl.HeaderProperty);
         if (element is FrameworkElement)
             Translate(element, FrameworkElement.ToolTipProperty);
+        if (element is Controls.SettingGroup)
+        {
+            Translate(element, Controls.SettingGroup.TitleProperty);
+            Translate(element, Controls.SettingGroup.DescriptionProperty);
+        }
+        if (element is Controls.SettingItem)
+        {
+            Translate(element, Controls.SettingItem.TitleProperty);
+            Translate(element, Controls.SettingItem.DescriptionProperty);
+        }
         foreach (var child in LogicalTreeHelper.GetChildren(element).OfType<DependencyObject>().ToArray())
             ApplyToElement(child);
     }

@@ -67,6 +67,13 @@ public partial class LibrarySettingsDialog
             0);
     }
 
+    /// <summary>
+    /// Like PersistSession, writes nothing during or after a backup restoration: the dialog closes
+    /// when the application exits after a restore, and its draft is the value from before it.
+    /// </summary>
     private void PersistNavigationHistoryRetention()
-        => new SessionStore().SaveNavigationHistoryRetention(_navigationHistoryRetentionDraft);
+    {
+        if (QuabenorBackupService.RestorationInProgress || QuabenorBackupService.RestorationAppliedThisProcess) return;
+        new SessionStore().SaveNavigationHistoryRetention(_navigationHistoryRetentionDraft);
+    }
 }

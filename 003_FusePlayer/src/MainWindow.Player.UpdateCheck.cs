@@ -11,12 +11,17 @@ public partial class MainWindow
     /// Asks the stable feed for a newer release. An automatic check runs only for installed
     /// stable builds outside safe mode and waits for a quiet moment (no playback, menus, dialogs
     /// or fullscreen) before offering the download; a check the user asked for reports its
-    /// outcome. One check runs at a time; closing the window cancels it.
+    /// outcome. One check runs at a time: a check the user asks for takes the place of one still
+    /// running or waiting. Closing the window cancels it.
     /// </summary>
     private async Task CheckStableUpdateAsync(bool userInitiated)
     {
-        if (_isClosing || _updateCancellation is not null
-            || (!userInitiated && (!WindowsUpdateService.IsInstalledStable || _safeMode.IsSafeMode)))
+        if (userInitiated)
+        {
+            _updateCancellation?.Cancel();
+        }
+        if (_isClosing
+            || (!userInitiated && (_updateCancellation is not null || !WindowsUpdateService.IsInstalledStable || _safeMode.IsSafeMode)))
         {
             return;
         }

@@ -185,7 +185,8 @@ public partial class MainWindow
         try
         {
             SaveCurrentMediaPlaybackPreferences();
-            PersistSession();
+            // The progress goes to the catalogue now: nothing waits for a queued write before exit.
+            PersistSession(flushImmediately: true);
         }
         catch (Exception ex)
         {

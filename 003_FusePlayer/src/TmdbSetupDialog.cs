@@ -74,8 +74,14 @@ internal sealed class TmdbSetupDialog : Window
         return _chosen;
     }
 
+    /// <summary>An empty token is refused here, and the wait goes on for the next choice.</summary>
     private void Enable()
     {
+        if (_token.Password.Trim().Length == 0)
+        {
+            _status.Text = LocalizationService.Get("Saisissez un jeton de lecture TMDB.");
+            return;
+        }
         Token = _token.Password.Trim();
         _chosen = true;
         EndWait();

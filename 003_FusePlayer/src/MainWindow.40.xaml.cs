@@ -24,6 +24,7 @@ namespace FusePlayer
         private readonly MenuItem savePlaylistMenuItem = new MenuItem();
         private readonly MenuItem openPlaylistMenuItem = new MenuItem();
         private readonly MenuItem closeCurrentMediaMenuItem = new MenuItem();
+        private readonly MenuItem libraryMenuItem = new MenuItem();
         private readonly MenuItem playMenuItem = new MenuItem();
         private readonly MenuItem goToTimeMenuItem = new MenuItem();
         private readonly MenuItem previousChapterMenuItem = new MenuItem();
@@ -122,6 +123,7 @@ namespace FusePlayer
             OpenPlayingFileLocationItem = new MenuItem();
             OpenPlayingFileLocationItem.Click += OpenPlayingFileLocationItem_OnClick;
             closeCurrentMediaMenuItem.Click += CloseCurrentMediaButton_OnClick;
+            libraryMenuItem.Click += LibraryMenuItem_OnClick;
 
             // Several menu entries share handlers with bottom-bar buttons: play, rewind, forward,
             // mute, fullscreen, snapshot and track synchronization. Those handlers run for a

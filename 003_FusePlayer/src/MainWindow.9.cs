@@ -11,7 +11,7 @@ namespace FusePlayer;
 
 public partial class MainWindow
 {
-    private void OpenLocations(IEnumerable<string> locations, PlaybackLaunchOrigin launchOrigin = PlaybackLaunchOrigin.PersonalFolder, string? initialLocation = null, IReadOnlyDictionary<string, string>? displayTitles = null, bool continuousSeriesPlayback = false, bool catalogSeriesQueue = false, bool resumeFromMobile = false, long? explicitStartPosition = null)
+    private void OpenLocations(IEnumerable<string> locations, PlaybackLaunchOrigin launchOrigin = PlaybackLaunchOrigin.PersonalFolder, string? initialLocation = null, IReadOnlyDictionary<string, string>? displayTitles = null, bool continuousSeriesPlayback = false, bool catalogSeriesQueue = false, bool resumeFromMobile = false, long? explicitStartPosition = null, bool keepOrder = false)
     {
         if (!_startupPlaybackTraceActive)
         {
@@ -78,7 +78,7 @@ public partial class MainWindow
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Count() == 1;
         TraceStartupPlaybackDuration("Vérification locale des fichiers/dossiers", localFilesStarted, localFiles ? (localFolder ? "même dossier" : "dossiers multiples") : "source non locale");
-        if (localFolder)
+        if (localFolder && !keepOrder)
         {
             items = items.OrderBy(path => path, NaturalPathComparer.Instance).ToArray();
         }

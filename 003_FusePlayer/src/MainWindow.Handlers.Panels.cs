@@ -32,6 +32,12 @@ public partial class MainWindow
         savePlaylistMenuItem.IsEnabled = Playlist.Count > 0;
     }
 
+    private void LibraryMenuItem_OnClick(object sender, RoutedEventArgs e)
+    {
+        // The open media goes on in the library's mini player.
+        EnterLibraryHome(true);
+    }
+
     private void RecentMediaMenuItem_OnSubmenuOpened(object sender, RoutedEventArgs e)
     {
         if (!ReferenceEquals(e.OriginalSource, RecentMediaMenuItem)) return;
@@ -178,7 +184,7 @@ public partial class MainWindow
             .Select(line => Uri.TryCreate(line, UriKind.Absolute, out _) || Path.IsPathRooted(line) ? line : Path.GetFullPath(Path.Combine(folder, line)))
             .ToArray();
         _currentPlaylist = dialog.FileName;
-        OpenLocations(locations);
+        OpenLocations(locations, keepOrder: true);
     }
 
     private void MediaInformationButton_OnClick(object sender, RoutedEventArgs e)

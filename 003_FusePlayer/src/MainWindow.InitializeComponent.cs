@@ -162,7 +162,7 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
             RecentMediaMenuItem, "Médias récents", savePlaylistMenuItem, "Enregistrer la playlist",
             openPlaylistMenuItem, "Ouvrir une playlist", MediaInformationMenuItem, "Informations sur le média",
             OpenPlayingFileLocationItem, "Ouvrir l’emplacement du fichier",
-            closeCurrentMediaMenuItem, "Fermer le média"));
+            closeCurrentMediaMenuItem, "Fermer le média", libraryMenuItem, "Médiathèque"));
         MenuBar.Items.Add(LayoutMenu("Lecture", new MenuItem(),
             playMenuItem, "Lecture / Pause", ChaptersMenuItem, "Chapitres", goToTimeMenuItem, "Aller à…",
             PlaybackSpeedMenuItem, "Vitesse de lecture", previousChapterMenuItem, "Chapitre précédent",

@@ -62,18 +62,19 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Selects subtitles by profile, once per media. With forced subtitles prioritised, a forced
-    /// track in the forced profile's language wins; then "none" turns subtitles off and "fr" or
-    /// "en" take a full track in that language.
+    /// Selects subtitles by profile, once per media. Subtitles disabled by default are turned off;
+    /// otherwise, with forced subtitles prioritised, a forced track in the forced profile's
+    /// language wins; then "none" turns subtitles off and "fr" or "en" take a full track in that
+    /// language.
     /// </summary>
     private void TryApplyPreferredSubtitleTrack()
     {
-        if (_currentMedia is null || _preferredSubtitleAppliedForCurrentMedia || _disableSubtitlesByDefault) return;
+        if (_currentMedia is null || _preferredSubtitleAppliedForCurrentMedia) return;
         var tracks = _mediaPlayer.SpuDescription.Where(track => track.Id >= 0).ToArray();
         TrackDescription? forced = _alwaysPrioritizeForcedSubtitles && _preferredForcedSubtitleProfile is "fr" or "en"
             ? tracks.FirstOrDefault(track => IsForcedTrack(track.Name) && IsTrackLanguage(track.Name, _preferredForcedSubtitleProfile))
             : null;
-        int? target = forced?.Id;
+        int? target = _disableSubtitlesByDefault ? -1 : forced?.Id;
         if (target is null && _autoSelectPreferredSubtitle)
             target = _preferredSubtitleProfile switch
             {

@@ -70,7 +70,9 @@ public partial class MainWindow
                 int index = wParam.ToInt32() - WindowMoveHotkeyBaseId;
                 // Same order as the registration: left, up, right, down.
                 Key[] directions = [Key.Left, Key.Up, Key.Right, Key.Down];
-                if (index >= 0 && index < directions.Length && _registeredWindowMoveHotkeys.Contains(wParam.ToInt32()))
+                // Like the keyboard hook, the hotkey moves Quabenor only while it is in front.
+                if (index >= 0 && index < directions.Length && _registeredWindowMoveHotkeys.Contains(wParam.ToInt32()) &&
+                    IsQuabenorForegroundWindow())
                 {
                     handled = MoveWindowToAdjacentMonitor(directions[index]);
                 }

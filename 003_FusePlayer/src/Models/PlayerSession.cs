@@ -84,7 +84,7 @@ public sealed class PlayerSession
     public bool ShowScreenshotButton { get; set; }
     public bool AdaptiveInterfaceScale { get; set; }
     public bool AutoHideCursor { get; set; }
-    public int CursorAutoHideDelayMilliseconds { get; set; }
+    public int CursorAutoHideDelayMilliseconds { get; set; } = 3000;
     public bool ShowOsd { get; set; }
     public string InterfaceLanguage { get; set; } = "en";
     public bool DisableToolTips { get; set; }
@@ -93,13 +93,13 @@ public sealed class PlayerSession
     public bool ToggleFullscreenOnDoubleClick { get; set; } = true;
     public bool DiscordActivityEnabled { get; set; }
     public bool DiagnosticLoggingEnabled { get; set; }
-    public int TopBarAutoHideDelayMilliseconds { get; set; }
-    public int BottomBarAutoHideDelayMilliseconds { get; set; }
+    public int TopBarAutoHideDelayMilliseconds { get; set; } = 3000;
+    public int BottomBarAutoHideDelayMilliseconds { get; set; } = 3000;
     public double PlaylistScrollSpeed { get; set; }
     public bool AutoCompactMissingBottomBarItems { get; set; }
     public int VolumeControlStyle { get; set; }
-    public int VolumePopupHideDelayMilliseconds { get; set; }
-    public int VolumeIndicatorHideDelayMilliseconds { get; set; }
+    public int VolumePopupHideDelayMilliseconds { get; set; } = 2000;
+    public int VolumeIndicatorHideDelayMilliseconds { get; set; } = 2000;
     public bool HideInterfaceOnVideoStart { get; set; }
     public bool ShowSynchronizationButton { get; set; }
     public bool ShowShuffleButton { get; set; }

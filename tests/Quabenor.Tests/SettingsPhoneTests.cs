@@ -61,6 +61,9 @@ public sealed class SettingsPhoneTests(RelayProcess relay) : IClassFixture<Relay
         finally
         {
             await storage.MoveCacheAsync(source);
+            // Artwork left in the shared catalogue would make the worker's catalogue preparation
+            // draw thumbnails, which GDI+ cannot do off Windows.
+            MediaRepository.Shared.Remove([film]);
         }
     }
 }

@@ -269,10 +269,10 @@ public partial class MainWindow
         var status = ResolveLibraryFilterKey(
             LibraryStatusFilterCombo?.SelectedItem as string,
             LibraryStatusFilterKeys);
-        // Only applies while a library's media details are shown, the playlists view is hidden,
-        // and the status filter is "Tous" or "Playlists".
+        // Only applies while a library's media are listed (its media details and the playlists
+        // view are hidden), and the status filter is "Tous" or "Playlists".
         if (library == null || _isLibraryPlaylistsVisible ||
-            LibraryMediaDetailsPanel?.Visibility != Visibility.Visible ||
+            LibraryMediaDetailsPanel?.Visibility == Visibility.Visible ||
             (status != "Tous" && status != "Playlists"))
         {
             return 0;
@@ -309,8 +309,8 @@ public partial class MainWindow
         // The smart playlist catalog is invalidated before anything is rebuilt from it.
         _smartPlaylistService.InvalidateCatalog();
         RefreshAssociatedLibraryPlaylists();
-        if (_selectedMediaLibrary == null || _isLibraryPlaylistsVisible ||
-            LibraryMediaDetailsPanel?.Visibility != Visibility.Visible)
+        // Re-rendered only while the library's media list is the view shown.
+        if (!IsLibraryGenreListVisible)
         {
             return;
         }

@@ -191,10 +191,9 @@ public partial class MainWindow
         else if (criterion != "Genre" &&
             !string.IsNullOrWhiteSpace(selectedValue))
         {
-            // A path with no cached value for the criterion is dropped, not treated as a mismatch.
-            filtered = filtered.Where(path => facetValueCache.TryGetValue(criterion, out var values) &&
-                values.TryGetValue(path, out string value) &&
-                string.Equals(value, selectedValue, StringComparison.OrdinalIgnoreCase));
+            // A path passes when any of its values matches; a path with no value is dropped.
+            filtered = filtered.Where(path => GetLibraryMetadataValues(path, criterion)
+                .Any(value => string.Equals(value, selectedValue, StringComparison.OrdinalIgnoreCase)));
         }
 
         string[] ordered;

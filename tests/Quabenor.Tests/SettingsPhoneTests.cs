@@ -42,8 +42,10 @@ public sealed class SettingsPhoneTests(RelayProcess relay) : IClassFixture<Relay
         var image = Path.Combine(source, "images", "poster.jpg");
         Directory.CreateDirectory(Path.GetDirectoryName(image)!);
         File.WriteAllBytes(image, [1, 2, 3]);
+        File.WriteAllBytes(Path.Combine(source, "images", "still.jpg"), [4]);
         var film = Path.Combine(source, "film.mkv");
-        Assert.True(MediaRepository.Shared.Merge([new FusePlayer.Models.TmdbMediaMetadata { FilePath = film, TmdbId = 1, MediaType = "movie", PosterLocalPath = image }]));
+        Assert.True(MediaRepository.Shared.Merge([new FusePlayer.Models.TmdbMediaMetadata { FilePath = film, TmdbId = 1, MediaType = "movie", PosterLocalPath = image,
+            EpisodeStillLocalPath = Path.Combine(source, "images", "still.jpg") }]));
         var target = Path.Combine(Directory.CreateTempSubdirectory("quabenor-cache-").FullName, "cache");
         var storage = new QuabenorStorageManagerService(BackgroundTaskScheduler.Shared, MediaRepository.Shared);
 
@@ -54,6 +56,12 @@ public sealed class SettingsPhoneTests(RelayProcess relay) : IClassFixture<Relay
             var poster = MediaRepository.Shared.LoadForFiles([film])[film].PosterLocalPath;
             Assert.Equal(Path.Combine(target, "images", "poster.jpg"), poster);
             Assert.Equal([1, 2, 3], File.ReadAllBytes(poster!));
+            // The cards read the summary; the episode rows and the phone read the still.
+            var card = MediaRepository.Shared.LoadSummariesForFiles([film])[film];
+            var still = Path.Combine(target, "images", "still.jpg");
+            Assert.Equal((poster, still), (card.PosterLocalPath, card.EpisodeStillLocalPath));
+            Assert.Equal(still, MediaRepository.Shared.LoadForFiles([film])[film].EpisodeStillLocalPath);
+            Assert.Equal([4], File.ReadAllBytes(still));
             Assert.False(Directory.Exists(Path.GetDirectoryName(image)));
             Assert.True(File.Exists(QuabenorCatalogDatabase.DatabasePath));
             Assert.Null(QuabenorStorageManagerService.PendingMoveDescription);

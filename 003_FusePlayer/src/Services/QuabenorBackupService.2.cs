@@ -502,8 +502,9 @@ public sealed partial class QuabenorBackupService
     }
 
     /// <summary>
-    /// Rewrites the poster_path and backdrop_path of the catalogue (of one media when mediaId is
-    /// given) and the same fields in the payload, for each path that replace maps to a new one.
+    /// Rewrites the poster, backdrop and episode still of the catalogue (of one media when mediaId
+    /// is given) in the payload and the summary payload, for each path that replace maps to a new
+    /// one. The poster_path and backdrop_path columns take the payload's values.
     /// </summary>
     internal static void RewriteArtworkPaths(Func<string, string?> replace, string? mediaId = null)
     {
@@ -514,41 +515,40 @@ public sealed partial class QuabenorBackupService
             select.Transaction = transaction;
             select.CommandText = mediaId is not null
                 ? """
-SELECT m.file_path, m.payload, m.poster_path, m.backdrop_path
+SELECT m.file_path, m.payload, m.summary_payload
 FROM media_metadata AS m JOIN media_entities AS e
 ON e.file_path=m.file_path WHERE e.media_id=$id;
 """
-                : "SELECT file_path, payload, poster_path, backdrop_path FROM media_metadata;";
+                : "SELECT file_path, payload, summary_payload FROM media_metadata;";
             if (mediaId is not null)
                 select.Parameters.AddWithValue("$id", mediaId!);
             // Updates are collected first and written after the reader is disposed, so the
             // table is not modified while it is being enumerated.
-            var updates = new List<(string Path, string Payload, string? Poster, string? Backdrop)>();
+            var updates = new List<(string Path, string Payload, string Summary, string? Poster, string? Backdrop)>();
+            bool Rewrite(JsonObject? document)
+            {
+                var changed = false;
+                foreach (var field in new[] { "PosterLocalPath", "BackdropLocalPath", "EpisodeStillLocalPath" })
+                    if (document?[field] is JsonValue value && value.TryGetValue<string>(out var path)
+                        && replace(path) is { } newPath)
+                    {
+                        document[field] = newPath;
+                        changed = true;
+                    }
+                return changed;
+            }
             using (var reader = select.ExecuteReader())
             {
                 while (reader.Read())
                 {
-                    string? poster = reader.IsDBNull(2) ? null : reader.GetString(2);
-                    string? backdrop = reader.IsDBNull(3) ? null : reader.GetString(3);
-                    var changed = false;
                     if (JsonNode.Parse(reader.GetString(1)) is not JsonObject payload) continue;
-                    // Matching uses the poster_path and backdrop_path columns. Each match
-                    // rewrites both the column and the same field inside the JSON payload so
-                    // they stay equal.
-                    if (poster is not null && replace(poster) is { } newPoster)
-                    {
-                        poster = newPoster;
-                        payload["PosterLocalPath"] = newPoster;
-                        changed = true;
-                    }
-                    if (backdrop is not null && replace(backdrop) is { } newBackdrop)
-                    {
-                        backdrop = newBackdrop;
-                        payload["BackdropLocalPath"] = newBackdrop;
-                        changed = true;
-                    }
-                    if (changed)
-                        updates.Add((reader.GetString(0), payload.ToJsonString(), poster, backdrop));
+                    // An empty summary (the cards then read the payload) stays empty.
+                    var summaryText = reader.GetString(2);
+                    var summary = summaryText.Length == 0 ? null : JsonNode.Parse(summaryText) as JsonObject;
+                    // | rather than ||, so both documents are rewritten.
+                    if (Rewrite(payload) | Rewrite(summary))
+                        updates.Add((reader.GetString(0), payload.ToJsonString(), summary?.ToJsonString() ?? summaryText,
+                            payload["PosterLocalPath"]?.GetValue<string>(), payload["BackdropLocalPath"]?.GetValue<string>()));
                 }
             }
             foreach (var update in updates)
@@ -556,10 +556,11 @@ ON e.file_path=m.file_path WHERE e.media_id=$id;
                 using var write = connection.CreateCommand();
                 write.Transaction = transaction;
                 write.CommandText = """
-UPDATE media_metadata SET payload=$payload, poster_path=$poster,
+UPDATE media_metadata SET payload=$payload, summary_payload=$summary, poster_path=$poster,
     backdrop_path=$backdrop WHERE file_path=$path;
 """;
                 write.Parameters.AddWithValue("$payload", update.Payload);
+                write.Parameters.AddWithValue("$summary", update.Summary);
                 write.Parameters.AddWithValue("$poster", (object?)update.Poster ?? DBNull.Value);
                 write.Parameters.AddWithValue("$backdrop", (object?)update.Backdrop ?? DBNull.Value);
                 write.Parameters.AddWithValue("$path", update.Path);

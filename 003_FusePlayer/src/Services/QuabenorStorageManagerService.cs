@@ -82,11 +82,28 @@ internal sealed class QuabenorStorageManagerService(BackgroundTaskScheduler sche
                 var preferences = QuabenorStoragePaths.Current;
                 preferences.CacheRoot = StorageRootService.PersistCachePreference(move.Target);
                 QuabenorStoragePaths.Save(preferences);
-                // The catalogue names its artwork by absolute path: those under the source's images
-                // now name the target's copies, before the source's cache is removed.
+                // The catalogue and the seasons file (which stays in the data root) name their artwork
+                // by absolute path: those under the source's images now name the target's copies,
+                // before the source's cache is removed.
                 var images = Path.Combine(move.Source, "images") + Path.DirectorySeparatorChar;
-                QuabenorBackupService.RewriteArtworkPaths(path => path.StartsWith(images, StringComparison.OrdinalIgnoreCase)
-                    ? Path.Combine(move.Target, "images", path[images.Length..]) : null);
+                Func<string, string?> replace = path => path.StartsWith(images, StringComparison.OrdinalIgnoreCase)
+                    ? Path.Combine(move.Target, "images", path[images.Length..]) : null;
+                QuabenorBackupService.RewriteArtworkPaths(replace);
+                foreach (var (key, seasons) in repository.LoadSeriesArtworkSnapshot())
+                {
+                    var changed = false;
+                    foreach (var season in seasons.Where(season => season is not null))
+                    {
+                        var poster = replace(season.PosterLocalPath ?? "");
+                        var synchronized = replace(season.SynchronizedPosterLocalPath ?? "");
+                        changed |= poster is not null || synchronized is not null;
+                        season.PosterLocalPath = poster ?? season.PosterLocalPath;
+                        season.SynchronizedPosterLocalPath = synchronized ?? season.SynchronizedPosterLocalPath;
+                    }
+                    // Saved through the repository, so the open window reloads its season posters.
+                    if (changed && int.TryParse(key.Split(':')[0], out var seriesId))
+                        repository.SaveSeriesSeasons(seriesId, key.Split(':', 2)[1], seasons);
+                }
                 // The source's cache is removed only once the target holds everything and is in use.
                 foreach (var entry in entries)
                 {

@@ -101,8 +101,8 @@ internal sealed class QuabenorStorageManagerService(BackgroundTaskScheduler sche
                         season.SynchronizedPosterLocalPath = synchronized ?? season.SynchronizedPosterLocalPath;
                     }
                     // Saved through the repository, so the open window reloads its season posters.
-                    if (changed && int.TryParse(key.Split(':')[0], out var seriesId))
-                        repository.SaveSeriesSeasons(seriesId, key.Split(':', 2)[1], seasons);
+                    if (changed && key.Split(':', 2) is [var id, var language] && int.TryParse(id, out var seriesId))
+                        repository.SaveSeriesSeasons(seriesId, language, seasons);
                 }
                 // The source's cache is removed only once the target holds everything and is in use.
                 foreach (var entry in entries)

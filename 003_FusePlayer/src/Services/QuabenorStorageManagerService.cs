@@ -92,7 +92,7 @@ internal sealed class QuabenorStorageManagerService(BackgroundTaskScheduler sche
                 foreach (var (key, seasons) in repository.LoadSeriesArtworkSnapshot())
                 {
                     var changed = false;
-                    foreach (var season in seasons.Where(season => season is not null))
+                    foreach (var season in seasons)
                     {
                         var poster = replace(season.PosterLocalPath ?? "");
                         var synchronized = replace(season.SynchronizedPosterLocalPath ?? "");

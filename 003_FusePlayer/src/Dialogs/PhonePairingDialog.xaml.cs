@@ -256,7 +256,7 @@ public partial class PhonePairingDialog : Window
     {
         if (_busy || _scope is not { } scope)
             return;
-        if (!SecondaryWindowService.ShowDialog(new ConfirmCloseDialog(
+        if (SecondaryWindowService.ShowDialog(new ConfirmCloseDialog(
             "Jumeler un téléphone",
             "Afficher les codes de jumelage ?",
             "Le téléphone pourra contrôler Quabenor Windows et consulter les médiathèques cochées dans « Médiathèques sur mobile ». Elles sont toutes cochées par défaut. Montrez ces codes uniquement à la personne que vous autorisez.",
@@ -332,7 +332,7 @@ public partial class PhonePairingDialog : Window
     {
         if (_busy || _scope is not { } scope)
             return;
-        if (!SecondaryWindowService.ShowDialog(new ConfirmCloseDialog(
+        if (SecondaryWindowService.ShowDialog(new ConfirmCloseDialog(
             L("Settings.Phone.RemotePairing.Heading"),
             L("Settings.Phone.RemotePairing.Confirm"),
             L("Settings.Phone.RemotePairing.Permission"),
@@ -518,7 +518,7 @@ public partial class PhonePairingDialog : Window
         {
             return;
         }
-        if (!SecondaryWindowService.ShowDialog(new ConfirmCloseDialog(
+        if (SecondaryWindowService.ShowDialog(new ConfirmCloseDialog(
             "Retirer l’accès au téléphone",
             device.Name,
             "Ce téléphone devra utiliser un nouveau code de jumelage. Les autres appareils ne sont pas concernés.",

@@ -137,7 +137,7 @@ internal sealed partial class RenameManagerDialog
   // Only the extension of the first non-directory candidate is checked. A known audio extension
   // overrides the preset-based choice with the music family, and a known image extension with the
   // photo family.
-  families.SelectedIndex=initialPreset is MediaRenamePreset.Movie or MediaRenamePreset.VideoFolder?2:
+  families.SelectedIndex=initialPreset is MediaRenamePreset.Movie or MediaRenamePreset.VideoFolder?0:
    initialPreset==MediaRenamePreset.Series?1:0;
   var extension=Path.GetExtension(_candidates.FirstOrDefault(item=>!item.IsDirectory)?.Path??"").ToLowerInvariant();
   if(extension is ".mp3" or ".flac" or ".wav" or ".m4a" or ".ogg" or ".aac")families.SelectedIndex=3;
@@ -249,7 +249,7 @@ internal sealed partial class RenameManagerDialog
   text.TextChanged+=delegate{error.Text="";State();};
   cancel.Click+=delegate{window.Close();};
   save.Click+=delegate{
-   if(!(bool)useCustom.IsChecked!){window.DialogResult=false;window.Close();return;}
+   if(!(bool)useCustom.IsChecked!){window.DialogResult=true;window.Close();return;}
    var value=text.Text;
    // Custom text must stay literal. A percent sign or brace keeps the window open with a warning
    // instead of adding a variable.

@@ -774,7 +774,7 @@ public partial class MainWindow
         SeekBufferedFill.Width = Math.Round(innerWidth * bufferedRatio);
         var fillWidth = innerWidth * ratio;
         SeekProgressFill.Width = fillWidth <= 0 ? 0 : Math.Round(Math.Min(innerWidth, fillWidth));
-        var playheadLeft = Math.Clamp(8 + fillWidth - BottomBarTitleResizeCurve, 0, Math.Max(0, surfaceWidth - 3));
+        var playheadLeft = Math.Clamp(8 + fillWidth - SeekPlayhead.ActualWidth / 2, 0, Math.Max(0, surfaceWidth - 3));
         Canvas.SetLeft(SeekPlayhead, Math.Round(playheadLeft));
         UpdateChapterMarkerLayout(surfaceWidth, Math.Max(0, _mediaPlayer.Length));
     }

@@ -169,6 +169,12 @@ public partial class MainWindow
             return;
         }
         if (requestedTaskPending && !_backgroundTaskScheduler.IsOperationPending(requestedTaskId)) return;
+        // Another run may have started during the awaits above.
+        if (_tmdbSynchronizationInProgress)
+        {
+            if (resumeRequested) _backgroundTaskScheduler.ResetResumeAvailable(SynchronizationTaskId(library));
+            return;
+        }
 
         // A snapshot of the existing problem keys, used later to count only the problems this run
         // added.
@@ -285,6 +291,7 @@ public partial class MainWindow
                 return;
             }
             TmdbSynchronizationReport? report = null;
+            var standardErrorTask = process.StandardError.ReadToEndAsync();
             string? line;
             // Reads until the worker closes its output. Lines are either imported subtasks,
             // PROGRESS status lines or a RESULT JSON report, and any other line is ignored. If
@@ -311,7 +318,7 @@ public partial class MainWindow
                 }
             }
 
-            string? standardError = await process.StandardError.ReadToEndAsync().ConfigureAwait(true);
+            string? standardError = await standardErrorTask.ConfigureAwait(true);
             string? errorDetails = standardError;
             await process.WaitForExitAsync().ConfigureAwait(true);
             // Exit code 5 counts as a cancellation only when this side requested it. Otherwise it
@@ -358,9 +365,11 @@ public partial class MainWindow
                 // resolved anywhere in the library are removed next.
                 var updatedProblemKeys = ReplaceSynchronizationProblemsForFiles(library, filesToSynchronize, report.Problems);
                 RemoveResolvedSynchronizationProblems(library, libraryFiles); library.IsSynchronized = true;
-                // The synchronized list is the whole indexed library still on disk, not just this
-                // run's targets.
-                library.SynchronizedFiles = libraryFiles.Where(File.Exists).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                // The synchronized list is the whole indexed library still on disk, or with explicit
+                // targets, the previously synchronized files plus this run's targets.
+                var synchronizedNow = filesOverride == null ? null : filesToSynchronize.Concat(synchronizedPaths).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                library.SynchronizedFiles = libraryFiles.Where(path => synchronizedNow == null || synchronizedNow.Contains(path))
+                    .Where(File.Exists).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 int newProblems = updatedProblemKeys.Count(key => !previouslyActiveProblemKeys.Contains(key));
                 string summary = BuildSynchronizationSummary(report, newProblems, manualTotal);
                 LibrarySyncStatusText.Text = summary;

@@ -101,7 +101,12 @@ namespace FusePlayer
                     "rename.folder.catalog",
                     BackgroundWorkPriority.Interaction,
                     BackgroundResource.Sql,
-                    _ => BuildMediaRenameCandidates([folder], roots));
+                    _ =>
+                    {
+                        string[] files = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).ToArray();
+                        var ids = _mediaRepository.FindMediaIds(files);
+                        return BuildMediaRenameCandidates(files.Where(ids.ContainsKey).ToArray(), roots, identities: ids);
+                    });
                 if (_isClosing || generation != _renameCatalogGeneration) return;
                 var dialog = new RenameManagerDialog(preparedRows, MediaRenamePreset.Custom, true);
                 // The dialog prepares its presets on Loaded and reports a failure inside itself.

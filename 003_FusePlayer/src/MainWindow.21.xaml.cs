@@ -88,10 +88,14 @@ namespace FusePlayer
             {
                 var groupedEntries = group.ToArray();
                 var representative = groupedEntries[0];
-                // A series lands here only when every entry is watched, a film when any entry is.
+                // A series lands here only when every main entry (or every entry, if none is main)
+                // is watched, a film when any entry is.
                 // A group matching neither this nor the continue rules appears on neither shelf.
+                var mainSeriesEntries = representative.IsSeries
+                    ? groupedEntries.Where(entry => IsMainSeriesPlaybackMember(entry.Path, entry.Metadata, entry.Library)).ToArray()
+                    : groupedEntries;
                 var include = representative.IsSeries
-                    ? groupedEntries.Length > 0 && groupedEntries.All(entry => GetProgressWatched(entry.Path))
+                    ? groupedEntries.Length > 0 && (mainSeriesEntries.Length > 0 ? mainSeriesEntries : groupedEntries).All(entry => GetProgressWatched(entry.Path))
                     : groupedEntries.Any(entry => GetProgressWatched(entry.Path));
                 if (!include)
                 {

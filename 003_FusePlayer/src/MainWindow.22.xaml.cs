@@ -78,9 +78,8 @@ namespace FusePlayer
         private bool GetProgressStarted(string path)
         {
             (bool HasProgress, bool IsWatched, double Progress, long PositionMs, long DurationMs) progressState = GetLibraryMediaProgressState(path);
-            // The remaining time, duration minus position, is what gets tested against the started
-            // threshold.
-            return progressState.HasProgress && HasReachedStartedThreshold(progressState.DurationMs - progressState.PositionMs, progressState.DurationMs);
+            // The playback position is what gets tested against the started threshold.
+            return progressState.HasProgress && HasReachedStartedThreshold(progressState.PositionMs, progressState.DurationMs);
         }
 
         private bool GetProgressWatched(string path)

@@ -567,7 +567,7 @@ public partial class MainWindow : Window
             return;
 
         var elementCounts = new Dictionary<MediaLibraryData, int>(_libraryElementCounts);
-        foreach (MediaLibraryData library in _mediaLibraries)
+        foreach (MediaLibraryData library in _mediaLibraries.ToArray())
         {
             // Missing counts are computed and also stored in _libraryElementCounts for later use.
             if (elementCounts.ContainsKey(library))

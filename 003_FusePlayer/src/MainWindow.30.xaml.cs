@@ -501,6 +501,7 @@ namespace FusePlayer
                 parent.DisplayTitle = editedMetadata.DisplayTitle;
                 parent.SortTitle = editedMetadata.SortTitle;
                 parent.ReleaseYear = editedMetadata.ReleaseYear;
+                parent.ContentRating = editedMetadata.ContentRating;
                 parent.SecondaryText = editedMetadata.SecondaryText;
                 parent.SeriesOverview = editedMetadata.SeriesOverview;
                 parent.SeriesOverviewLoaded = true;

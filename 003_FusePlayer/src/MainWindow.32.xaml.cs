@@ -144,7 +144,11 @@ public partial class MainWindow
             seriesId,
             language,
             cacheKey);
-        _librarySeriesSeasonLoadTasks[cacheKey] = load;
+        if (!load.IsCompleted)
+        {
+            _librarySeriesSeasonLoadTasks[cacheKey] = load;
+        }
+
         return load;
     }
 

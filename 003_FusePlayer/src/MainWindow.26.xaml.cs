@@ -393,7 +393,7 @@ public partial class MainWindow : Window
         if (!IsLibraryMediaWatched(displayPath) &&
             progress.CanUpdateFromCurrentMedia &&
             !progress.IsWatched &&
-            HasReachedStartedThreshold(progress.DurationMilliseconds - progress.PositionMilliseconds, progress.DurationMilliseconds))
+            HasReachedStartedThreshold(progress.PositionMilliseconds, progress.DurationMilliseconds))
         {
             state.ProgressPercent = progress.ProgressPercent;
             state.DurationMilliseconds = progress.DurationMilliseconds;

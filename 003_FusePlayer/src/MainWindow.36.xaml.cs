@@ -335,7 +335,7 @@ public partial class MainWindow : Window
         return progress.CanUpdateFromCurrentMedia &&
                !progress.IsWatched &&
                HasReachedStartedThreshold(
-                   progress.DurationMilliseconds - progress.PositionMilliseconds,
+                   progress.PositionMilliseconds,
                    progress.DurationMilliseconds);
     }
 

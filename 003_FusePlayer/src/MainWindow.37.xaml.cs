@@ -391,6 +391,7 @@ public partial class MainWindow : WpfWindow
         {
             TitleRow.Height = GridLength.Auto;
             TitleBar.Visibility = WpfVisibility.Visible;
+            MenuRow.Height = GridLength.Auto;
             // The window is set back to Normal before SetWindowPlacement so the saved placement is
             // applied to a window that is not maximized.
             ResizeMode = _resizeModeBeforeFullscreen;

@@ -118,7 +118,7 @@ public partial class MainWindow : Window
             .Where(pair => !string.Equals(pair.Metadata.FilePath, pair.OldPath, StringComparison.OrdinalIgnoreCase))
             .Select(pair => new TmdbMetadataPathMove(
                 TmdbMediaMetadata.NormaliseProviderKind(pair.Metadata.ProviderKind),
-                pair.Metadata.ProviderId, pair.OldPath, "",
+                pair.Metadata.ProviderId, pair.Metadata.FilePath, "",
                 pair.Metadata.MediaType, pair.Metadata.LibraryRootPath.TrimEnd('\\')))
             .ToArray();
         // Only included, applicable file rows are kept. A duplicate CurrentPath that differs only

@@ -153,6 +153,11 @@ public partial class MainWindow
             // meantime.
             if (original.Type == "FileRename" && !QuabenorOperationJournal.CanUndoRename(moves))
                 throw new IOException("Les fichiers ont changé pendant la sauvegarde. Annulation non exécutée.");
+            // Refused, before the undo begins, while another rename runs, while an earlier failed
+            // rename still awaits recovery, or while the playing media sits under a path being moved.
+            if (original.Type == "FileRename" && (_mediaRenameBusy || _mediaRenameRecoveryPending || (_currentMedia is not null
+                && moves.Any(move => IsPathAffectedByPhysicalRename(_currentMedia.Location, new PhysicalRenameOperation(move.NewPath, move.OldPath, move.IsDirectory))))))
+                throw new IOException("Un renommage ou la lecture de ce média est en cours.");
             // The Undo entry swaps After and Before so that it describes the reverse change. It
             // points back to the original id, cannot itself be undone, and records the backup it
             // relies on.
@@ -166,10 +171,6 @@ public partial class MainWindow
                 // Moves are replayed newest first. For example, A→B then B→C is undone as C→B,
                 // then B→A.
                 var restoreMoves = moves.Reverse().Select(move => new PhysicalRenameOperation(move.NewPath, move.OldPath, move.IsDirectory)).ToArray();
-                // Refused while another rename runs, while an earlier failed rename still awaits
-                // recovery, or while the playing media sits under a path being moved.
-                if (_mediaRenameBusy || _mediaRenameRecoveryPending || (_currentMedia is not null && restoreMoves.Any(move => IsPathAffectedByPhysicalRename(_currentMedia.Location, move))))
-                    throw new IOException("Un renommage ou la lecture de ce média est en cours.");
                 _mediaRenameBusy = true; _activeRenamePaths = restoreMoves;
                 // A failure leaves the flag for pending recovery set, which blocks later renames
                 // through the check above. The busy state is always cleared. As in the forward

@@ -75,7 +75,7 @@ public partial class MainWindow : Window
             _recentMedia.RemoveAll(removed.Contains);
             foreach (var library in _mediaLibraries)
             {
-                library.SynchronizedFiles.RemoveAll(removed.Contains);
+                library.SynchronizedFiles?.RemoveAll(removed.Contains);
                 library.RecentlyAdded?.RemoveAll(path => removed.Contains(path.Path));
             }
         }

@@ -168,7 +168,7 @@ namespace FusePlayer
         private static void RemapMediaLibraryPaths(MediaLibraryData library, IReadOnlyList<PhysicalRenameOperation> operations)
         {
             RemapStringList(library.Folders, operations); RemapStringList(library.Files, operations);
-            RemapStringList(library.SynchronizedFiles, operations);
+            RemapStringList(library.SynchronizedFiles ?? [], operations);
             foreach (var item in library.RecentlyAdded ?? []) item.Path = MapRenamedPath(item.Path, operations);
         }
 

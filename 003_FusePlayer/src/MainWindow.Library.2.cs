@@ -160,7 +160,7 @@ public partial class MainWindow
             _libraryFileCache.Remove(library);
             library.IsSynchronized = false;
             library.SynchronizedElementCount = null;
-            library.SynchronizedFiles.Clear();
+            library.SynchronizedFiles?.Clear();
         }
         else if (foldersChanged)
         {

@@ -318,7 +318,7 @@ public partial class MainWindow
             // Case-insensitive check, so a path differing only in case is not added twice.
             foreach (var entry in associationMetadata)
             {
-                if (!selectedLibrary.SynchronizedFiles.Contains(
+                if (!(selectedLibrary.SynchronizedFiles ??= []).Contains(
                     entry.FilePath, StringComparer.OrdinalIgnoreCase))
                 {
                     selectedLibrary.SynchronizedFiles.Add(entry.FilePath);

@@ -78,6 +78,11 @@ public partial class MainWindow
 
         if (!indexed && !_isClosing && _mediaLibraries.Contains(library))
         {
+            if (_playbackStartupBusy || _mediaRenameBusy || _mediaRenameRecoveryPending)
+            {
+                _deferredLibraryIndexRefreshes.Add(library);
+                return;
+            }
             await RefreshLibraryIndexInBackgroundAsync(library, previous).ConfigureAwait(true);
         }
     }

@@ -236,6 +236,17 @@ public partial class MainWindow
         {
             QueueOrganizationDetailsSync(SeriesOrganizationKey(path, metadata, library)!, path, library,
                 GetSeriesTmdbId(metadata));
+            _localSeriesProjections.Clear();
+            _librarySeriesDetailGeneration++;
+            _librarySeriesEpisodeGeneration++;
+            if (ReferenceEquals(_selectedMediaLibrary, library)
+                && _libraryDetailMediaPath is string visiblePath
+                && SeriesOrganizationKey(visiblePath, _libraryDetailMetadata, library)
+                    == SeriesOrganizationKey(path, metadata, library))
+            {
+                _libraryDetailEpisodesBySeason.Clear();
+                ShowLibraryMediaDetailsCore(visiblePath, _libraryDetailMetadata);
+            }
             ShowToast("L’organisation de la série a été adaptée.");
         }
         else

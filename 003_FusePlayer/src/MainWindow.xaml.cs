@@ -395,6 +395,12 @@ namespace FusePlayer
                     // apply to the next call.
                     _audioValidatedRevision = revision; _audioWindowsOutputReady = ready;
                     _lastAudioOutputValidationTick = Environment.TickCount64;
+                    if (!ready)
+                    {
+                        // A not-ready result counts as a failed attempt with the same 10 s wait.
+                        _audioRecoveryNextAttemptTick = Environment.TickCount64 + 10000;
+                        _audioRecoveryAttempts = Math.Min(6, _audioRecoveryAttempts + 1);
+                    }
                     if (ready)
                     {
                         UpdateTrackIndicators();

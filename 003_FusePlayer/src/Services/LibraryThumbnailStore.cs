@@ -214,7 +214,7 @@ public static class LibraryThumbnailStore
             using Image image = Image.FromFile(path);
             return image.Width > 0 && image.Height > 0;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or ExternalException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or ExternalException or OutOfMemoryException)
         {
             return false;
         }
@@ -260,7 +260,7 @@ public static class LibraryThumbnailStore
                 if (existing.Width > 0 && existing.Height > 0 && (isValid?.Invoke(destinationPath) ?? true))
                     return;
             }
-            catch (Exception ex) when (ex is IOException or ArgumentException or ExternalException) { }
+            catch (Exception ex) when (ex is IOException or ArgumentException or ExternalException or OutOfMemoryException) { }
             TryDelete(destinationPath);
         }
         // Encoding goes to a unique temporary file, so a partial JPEG never sits at the
@@ -299,7 +299,7 @@ public static class LibraryThumbnailStore
             File.Move(temporaryPath, destinationPath, overwrite: true);
             CacheQuotaService.RecordWrite(size);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or ExternalException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or ExternalException or OutOfMemoryException)
         {
             TryDelete(temporaryPath);
         }

@@ -212,7 +212,7 @@ WHERE playlist_id=$playlist AND COALESCE(media_id,'')=$expectedMedia
   );";
             BindPlaylistRepair(command, playlistId, expectedMediaId, expectedLocation,
                 authoritativeMediaId, authoritativePath);
-            command.Parameters.AddWithValue("$replacementMedia", replacementMediaId);
+            command.Parameters.AddWithValue("$replacementMedia", replacementMediaId ?? string.Empty);
             command.Parameters.AddWithValue("$replacement", replacementLocation);
             // Any count other than 1 leaves the transaction uncommitted, so it rolls back on
             // dispose and no change is published.
@@ -238,7 +238,7 @@ WHERE playlist_id=$playlist AND COALESCE(media_id,'')=$expectedMedia
             string authoritativeMediaId, string authoritativePath)
         {
             command.Parameters.AddWithValue("$playlist", playlistId);
-            command.Parameters.AddWithValue("$expectedMedia", expectedMediaId);
+            command.Parameters.AddWithValue("$expectedMedia", expectedMediaId ?? string.Empty);
             command.Parameters.AddWithValue("$expected", expectedLocation);
             command.Parameters.AddWithValue("$authorityMedia", authoritativeMediaId);
             command.Parameters.AddWithValue("$authority", authoritativePath);

@@ -1,3 +1,4 @@
+using FusePlayer;
 using FusePlayer.Models;
 using FusePlayer.Services;
 using Xunit;
@@ -113,5 +114,31 @@ public sealed class HealthTests : IDisposable
         // the media has now, and the entry is not reported as a missing media.
         var stale = Assert.Single(scan.Issues, issue => issue.PlaylistId == playlist);
         Assert.Equal(("playlist-media-old-path", "Chemin de playlist périmé", current), (stale.Rule, stale.ProblemType, stale.ProposedPath));
+    }
+
+    [Fact]
+    public void A_relocated_file_keeps_its_progress_under_its_new_path()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_root, "Films")).FullName;
+        var old = Path.Combine(folder, "old.mkv");
+        var found = Path.Combine(folder, "found.mkv");
+        File.WriteAllText(found, "video");
+        var library = new MediaLibraryData { Name = "Films", Type = "movie", Folders = [folder] };
+        var id = Catalogue(library, old)[0];
+        var repository = new MediaRepository();
+        var session = new PlayerSession
+        {
+            MediaStateRevision = DateTime.UtcNow.Ticks + TimeSpan.TicksPerDay,
+            LibraryMediaProgress = { [old] = new MediaWatchProgressData { PositionMilliseconds = 5000, DurationMilliseconds = 60000 } }
+        };
+        repository.LoadSessionMediaState(session);
+        foreach (var pair in session.LibraryMediaProgress) repository.LiveProgress[pair.Key] = pair.Value;
+
+        repository.ChangeCatalogueFiles([new CatalogueFileTarget(id, old, found)], delete: false, backupId: "");
+        // What the window does on the published relocation.
+        repository.ReloadFileSessionState(null, [(old, found)]);
+
+        Assert.Equal(5000, repository.LiveProgress[found].PositionMilliseconds);
+        Assert.False(repository.LiveProgress.ContainsKey(old));
     }
 }

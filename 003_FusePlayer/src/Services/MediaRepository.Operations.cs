@@ -227,10 +227,10 @@ VALUES($id,$type,$description,'',$before,'','',$backup,'InProgress',1,$now,$now,
             // Saved progress is rekeyed through the moves. When two keys collide, the first value
             // wins.
             var savedProgress = _savedProgress.GroupBy(p => moves.TryGetValue(p.Key, out var target) ? target : p.Key, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().Value, StringComparer.OrdinalIgnoreCase);
-            var liveProgress = LiveProgress.Where(p => removedFiles?.Contains(p.Key) != true).ToArray();
+            var liveProgress = LiveProgress.Where(p => removedFiles?.Contains(p.Key) != true).Select(p => new { Key = moves.TryGetValue(p.Key, out var target) ? target : p.Key, p.Value }).ToArray();
             // Paths that were saved but are no longer live count as cleared, and they are removed
             // from the fresh database read.
-            var clearedProgress = savedProgress.Keys.Except(LiveProgress.Keys, StringComparer.OrdinalIgnoreCase).ToArray();
+            var clearedProgress = savedProgress.Keys.Except(LiveProgress.Keys.Select(k => moves.TryGetValue(k, out var target) ? target : k), StringComparer.OrdinalIgnoreCase).ToArray();
             // A playlist's signature is its list position plus its serialized JSON. Only live
             // playlists whose signature differs from the saved one are laid over the database
             // copy.

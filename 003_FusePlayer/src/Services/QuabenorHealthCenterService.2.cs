@@ -135,12 +135,15 @@ internal sealed partial class QuabenorHealthCenterService
     {
         File.Delete(BulkCheckpointPath(job.Id));
         File.Delete(BulkCheckpointPath(job.Id) + ".bak");
-        for (var start = 0; start < job.Checkpoint.Targets.Length; start += SyncBatchSize)
-        {
-            File.Delete(SyncBatchPath(job.Id, start));
-            File.Delete(SyncBatchPath(job.Id, start) + ".bak");
-        }
         var batchDirectory = BulkCheckpointPath(job.Id) + ".items";
+        if (Directory.Exists(batchDirectory))
+        {
+            for (var start = 0; start < job.Checkpoint.Targets.Length; start += SyncBatchSize)
+            {
+                File.Delete(SyncBatchPath(job.Id, start));
+                File.Delete(SyncBatchPath(job.Id, start) + ".bak");
+            }
+        }
         if (Directory.Exists(batchDirectory) && !Directory.EnumerateFileSystemEntries(batchDirectory).Any()) Directory.Delete(batchDirectory);
     }
 

@@ -113,7 +113,7 @@ private async Task<QuabenorHealthIssue[]> RefreshMediaDiagnosticAsync(string med
         foreach(var row in filtered.Metadata)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var metadata=JsonSerializer.Deserialize<TmdbMediaMetadata>(row.Payload);
+            TmdbMediaMetadata? metadata;try{metadata=JsonSerializer.Deserialize<TmdbMediaMetadata>(row.Payload);}catch(JsonException){continue;}
             if(metadata is null) continue;
             foreach (var (path,label,field) in new[]{(metadata.PosterLocalPath,"affiche","Poster"),(metadata.BackdropLocalPath,"fond","Backdrop"),(metadata.EpisodeStillLocalPath,"image d’épisode","EpisodeStill")})
             {

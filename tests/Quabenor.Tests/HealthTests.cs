@@ -38,17 +38,33 @@ public sealed class HealthTests : IDisposable
     private static bool IsMissingFile(QuabenorHealthIssue issue) =>
         issue.Rule is "media-file-missing" or "media-relocation-incomplete" or "media-relocation-possible";
 
+    private QuabenorHealthCenterService Service() => new(new MediaRepository(), new BackgroundTaskScheduler(),
+        new TmdbMetadataService(new TmdbCredentialStore(Path.Combine(_root, "tmdb-token.dat"))));
+
     private async Task<QuabenorHealthScanResult> AnalyzeAsync(MediaLibraryData library)
     {
-        var credentials = new TmdbCredentialStore(Path.Combine(_root, "tmdb-token.dat"));
-        var service = new QuabenorHealthCenterService(new MediaRepository(), new BackgroundTaskScheduler(),
-            new TmdbMetadataService(credentials));
+        var service = Service();
         service.RequestAnalysis([library], false, deep: false);
         for (var wait = 0; wait < 600 && !service.GetAnalyses().Any(task => task.IsFinal); wait++)
             await Task.Delay(50);
         var task = Assert.Single(service.GetAnalyses());
         Assert.True(task.State == "Completed", $"{task.State} {task.Stage} {task.Error} {task.WaitReason}");
         return service.LoadLastScan()!;
+    }
+
+    [Fact]
+    public void Ignored_issues_survive_an_ignore_made_while_their_file_cannot_be_read()
+    {
+        QuabenorHealthIssue Issue(string id) => new(id, "media-file-missing", QuabenorHealthCategory.Files,
+            QuabenorHealthSeverity.Warning, "Fichier introuvable", "");
+        var kept = Issue(Guid.NewGuid().ToString("N"));
+        Service().SetIgnored(kept, true);
+
+        // Another process holds the file while the user ignores a second issue.
+        using (new FileStream(Path.Combine(StorageRootService.HealthRoot, "ignored.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Service().SetIgnored(Issue(Guid.NewGuid().ToString("N")), true);
+
+        Assert.True(Service().IsIgnored(kept));
     }
 
     [Fact]

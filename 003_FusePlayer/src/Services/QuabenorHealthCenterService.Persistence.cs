@@ -198,6 +198,8 @@ internal sealed partial class QuabenorHealthCenterService
             // This is the cached set itself, so the edits below change the in-memory state before
             // the write.
             HashSet<string> values = LoadIgnored();
+            // A failed read is not cached; nothing is written then, so the stored ids are kept.
+            if (_ignored == null) return;
             HashSet<string> previous = new(values);
             foreach (QuabenorHealthIssue issue in issues.Where(item => item.Rule != CompletenessRule))
             {
@@ -219,14 +221,16 @@ internal sealed partial class QuabenorHealthCenterService
             return _ignored;
         try
         {
-            // A null read result becomes an empty set.
-            _ignored = ReadState<HashSet<string>>(IgnoredPath) ?? [];
+            // A null read result becomes an empty set only when the file is missing: ReadState
+            // also returns null for a file it could not read.
+            _ignored = ReadState<HashSet<string>>(IgnoredPath)
+                ?? (File.Exists(IgnoredPath) ? throw new IOException("ignored.json illisible.") : []);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
             UiPerformanceTrace.Event("HEALTH_IGNORED_READ_FAILED", ex.ToString());
-            // The empty set is cached, so a failed read is not retried in this session.
-            _ignored = [];
+            // The empty set is not cached, so a failed read is retried on the next call.
+            return [];
         }
         return _ignored;
     }

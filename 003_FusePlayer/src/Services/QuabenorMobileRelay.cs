@@ -128,7 +128,7 @@ internal sealed class QuabenorMobileRelay : IAsyncDisposable
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or
             ArgumentException or FormatException or CryptographicException or JsonException or
-            InvalidOperationException or KeyNotFoundException)
+            InvalidOperationException or KeyNotFoundException or InvalidDataException)
         {
             UiPerformanceTrace.Event("MOBILE_RELAY_CONFIG_INVALID", $"error={error.GetType().Name}");
             return null;
@@ -235,8 +235,8 @@ internal sealed class QuabenorMobileRelay : IAsyncDisposable
                     !Guid.TryParseExact(jobValues.FirstOrDefault(), "N", out var jobId))
                     throw new InvalidDataException();
                 using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
-                // This one budget covers reading the envelope, running the local call and posting
-                // the reply, and it stays below the 12-second timestamp window.
+                // This one budget covers reading the envelope and running the local call, and it
+                // stays below the 12-second timestamp window.
                 deadline.CancelAfter(TimeSpan.FromSeconds(8));
                 var envelope = await ReadBounded(result.Content, 8192, deadline.Token).ConfigureAwait(false);
                 // Any rejection still sends an empty reply, so the gateway job is always answered.
@@ -252,7 +252,7 @@ internal sealed class QuabenorMobileRelay : IAsyncDisposable
                 using var reply = GatewayRequest("v1/reply");
                 reply.Headers.Add("X-Quabenor-Job", jobId.ToString("N"));
                 reply.Content = new ByteArrayContent(answer);
-                using var response = await _gateway.SendAsync(reply, deadline.Token).ConfigureAwait(false);
+                using var response = await _gateway.SendAsync(reply, cancellation).ConfigureAwait(false);
                 // A 404 is tolerated and does not trigger backoff.
                 if (response.StatusCode != HttpStatusCode.NotFound) response.EnsureSuccessStatusCode();
                 delay = 1;
@@ -370,6 +370,7 @@ internal sealed class QuabenorMobileRelay : IAsyncDisposable
                     }
                 }
                 catch (HttpRequestException) { status = 503; }
+                catch (OperationCanceledException) when (!_shutdown.IsCancellationRequested) { status = 503; }
 
                 // The reply frame is a big-endian 16-bit status followed by the payload. For
                 // example, status 200 with 10 payload bytes gives a 12-byte frame, sealed into 12

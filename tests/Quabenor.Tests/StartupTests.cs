@@ -104,6 +104,21 @@ public sealed class StartupTests
         Assert.False(Start().IsSafeMode);
     }
 
+    [Fact]
+    public void A_safe_mode_kept_in_memory_leaves_the_recorded_failures_as_they_were()
+    {
+        for (var attempt = 0; attempt < SafeModeService.FailedStartupThreshold - 1; attempt++)
+            Start().MarkFailure(new InvalidOperationException("échec"));
+        // The recovery state could not be loaded: the requested Safe Mode stays in memory.
+        var ephemeral = new SafeModeService();
+        ephemeral.BeginEphemeralSafeMode("Mode sans échec demandé manuellement.");
+        ephemeral.Reenable(SafeModeComponent.Synchronization);
+
+        Start().MarkFailure(new InvalidOperationException("échec"));
+
+        Assert.True(Start().IsSafeMode);
+    }
+
     private static StartupReport Report(string phase) => new(
         StartupDiagnosticStore.NewId(), "attempt", DateTime.UtcNow, "1.0", "Linux", ".NET", 1, 1, 12.5,
         phase, "SessionStore", "Recoverable", "L’étape a échoué.", "System.IO.IOException: disque",

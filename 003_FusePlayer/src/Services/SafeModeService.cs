@@ -253,7 +253,10 @@ internal sealed class SafeModeService
                 return;
             }
             _state.ReenabledComponents.Add(component);
-            Persist();
+            if (_begun)
+            {
+                Persist();
+            }
             UiPerformanceTrace.Event(
                 "SAFE_MODE_COMPONENT_REENABLED", component.ToString());
         }
@@ -323,7 +326,10 @@ internal sealed class SafeModeService
             {
                 _state.SafeModeLatch = true;
             }
-            Persist();
+            if (_begun)
+            {
+                Persist();
+            }
             UiPerformanceTrace.Event(
                 "MAIN_SETTINGS_OPEN_FAILED",
                 $"count={_state.SettingsOpenFailures} error={error}");
@@ -339,7 +345,10 @@ internal sealed class SafeModeService
                 return;
             }
             _state.SettingsOpenFailures = 0;
-            Persist();
+            if (_begun)
+            {
+                Persist();
+            }
         }
     }
 

@@ -114,6 +114,18 @@ public sealed class TmdbClientTests : IDisposable
     }
 
     [Fact]
+    public async Task ASeriesFetchedAgainUnchangedKeepsTheSeasonsAlreadyObserved()
+    {
+        using TmdbMetadataService service = Service();
+        await service.LoadSeriesSeasonsAsync(2001, "en-US");
+        await service.LoadSeriesEpisodesAsync(2001, 1, "en-US", requireOfficialList: true);
+
+        await service.LoadSeriesSeasonsAsync(2001, "en-US");
+
+        Assert.True(SeriesCollectionStore.Load(2001)!.Seasons.ContainsKey(1));
+    }
+
+    [Fact]
     public async Task ATokenTmdbRefusesStopsTheSynchronizationAsNotConfigured()
     {
         using TmdbMetadataService service = Service("not-a-valid-token");

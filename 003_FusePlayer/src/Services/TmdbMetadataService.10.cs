@@ -44,8 +44,8 @@ public sealed partial class TmdbMetadataService
             var definitions = reported.Where(item => item.Number > 0).DistinctBy(item => item.Number).ToList();
             update = facts =>
             {
-                bool sourceChanged = string.Equals(facts.SourceETag, tv.ETag, StringComparison.Ordinal) &&
-                    facts.SourceSnapshotMatches(tv.CollectionFactSnapshots, tv.ReleaseCertifications);
+                bool sourceChanged = !string.Equals(facts.SourceETag, tv.ETag, StringComparison.Ordinal) ||
+                    !facts.SourceSnapshotMatches(tv.CollectionFactSnapshots, tv.ReleaseCertifications);
                 facts.ApplySeriesIdentity(tv.Id, tv.Name, tv.OriginalName, tv.Status, tv.AirDate, tv.StillPath,
                     tv.NumberOfSeasons, tv.NumberOfEpisodes, tv.ETag, definitions, reported, tv.HasContentRating,
                     tv.CollectionFactSnapshots, tv.ReleaseCertifications);

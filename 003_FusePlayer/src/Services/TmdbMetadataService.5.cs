@@ -168,7 +168,10 @@ public sealed partial class TmdbMetadataService
                     ? localStill
                     : localByEpisode.TryGetValue(episode.EpisodeNumber, out var local)
                         ? local.EpisodeStillLocalPath
-                        : null
+                        : null,
+                LocalFilePath = localByEpisode.TryGetValue(episode.EpisodeNumber, out var localFile)
+                    ? localFile.FilePath
+                    : null
             });
         }
 

@@ -467,11 +467,13 @@ public sealed partial class TmdbMetadataService
         try { await work.Value.WaitAsync(cancellation).ConfigureAwait(false); }
         finally
         {
-            // Removes the entry only if it is still this Lazy and its task has finished, so a
+            // Removes the entry only if it is still this Lazy, once its task has finished, so a
             // newer recovery for the same series is never dropped.
-            if (work.IsValueCreated && work.Value.IsCompleted)
-                _seriesStructureRecovery.TryRemove(
-                    new KeyValuePair<int, Lazy<Task>>(seriesId, work));
+            if (work.IsValueCreated)
+                _ = work.Value.ContinueWith(task => _seriesStructureRecovery.TryRemove(
+                    new KeyValuePair<int, Lazy<Task>>(seriesId, work)),
+                    CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously,
+                    TaskScheduler.Default);
         }
     }
 

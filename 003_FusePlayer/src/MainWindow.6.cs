@@ -549,11 +549,11 @@ namespace FusePlayer
             if (!Dispatcher.CheckAccess())
             {
                 // Everything else is re-posted to the UI thread. Catalogue file changes use
-                // StartupBarrierLayer priority instead of Background.
+                // Send priority instead of Background.
                 _ = Dispatcher.BeginInvoke(
                     () => MediaRepository_OnChanged(sender, change),
                     change.Kind.StartsWith("catalogue_file", StringComparison.Ordinal)
-                        ? StartupBarrierLayer
+                        ? DispatcherPriority.Send
                         : DispatcherPriority.Background);
                 return;
             }

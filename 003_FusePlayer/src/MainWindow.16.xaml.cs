@@ -364,7 +364,7 @@ public partial class MainWindow : Window
         {
             LibrarySidebarToggleButton.Width = 38;
             LibrarySidebarToggleButton.Height = 38;
-            LibrarySidebarToggleButton.FontSize = collapsed ? (double)VkMenu : 20;
+            LibrarySidebarToggleButton.FontSize = collapsed ? 18 : 20;
             LibrarySidebarToggleButton.HorizontalAlignment = HorizontalAlignment.Left;
             LibrarySidebarToggleButton.Margin = collapsed
                 ? new Thickness(MiniPlayerSeekThumbSize, 0, 0, 0)

@@ -703,7 +703,7 @@ public partial class MainWindow
             return;
         }
 
-        SeekRelative(e.Delta > 0 ? _forwardSeconds * FinalChapterTailMs : -_rewindSeconds * FinalChapterTailMs);
+        SeekRelative(e.Delta > 0 ? _forwardSeconds * 1000 : -_rewindSeconds * 1000);
         e.Handled = true;
     }
 

@@ -186,7 +186,7 @@ namespace FusePlayer
             AddHandler(Mouse.PreviewMouseMoveEvent, new MouseEventHandler(
                 (_, _) => {
                     long now = Environment.TickCount64;
-                    if (now - _lastMouseMaintenanceSignalTick < FinalChapterTailMs)
+                    if (now - _lastMouseMaintenanceSignalTick < 1000)
                     {
                         return;
                     }

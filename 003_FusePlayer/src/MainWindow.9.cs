@@ -171,11 +171,11 @@ public partial class MainWindow
             return false;
         }
 
-        // Library progress takes priority. A watched entry, or one at or below FinalChapterTailMs,
+        // Library progress takes priority. A watched entry, or one at or below 1 s,
         // returns false without falling back to the last-played position.
         if (_libraryMediaProgress.TryGetValue(location, out MediaWatchProgressData? progress))
         {
-            if (progress.IsWatched || progress.PositionMilliseconds <= FinalChapterTailMs)
+            if (progress.IsWatched || progress.PositionMilliseconds <= 1000)
             {
                 return false;
             }
@@ -185,7 +185,7 @@ public partial class MainWindow
         }
 
         // Falls back to the last played media only for the same location, compared without case.
-        if (string.Equals(location, _lastMediaLocation, StringComparison.OrdinalIgnoreCase) && _lastMediaPositionMilliseconds > FinalChapterTailMs)
+        if (string.Equals(location, _lastMediaLocation, StringComparison.OrdinalIgnoreCase) && _lastMediaPositionMilliseconds > 1000)
         {
             positionMilliseconds = _lastMediaPositionMilliseconds;
             return true;

@@ -56,7 +56,6 @@ public partial class MainWindow
         StringComparer.OrdinalIgnoreCase);
 
     // Timings (milliseconds unless named otherwise).
-    private const int FinalChapterTailMs = 1000;
     private const int SeekTargetToleranceMs = 250;
     private const long ChapterSkipReturnWindowMs = 5000;
     private const long MaximumChapterSkipMs = 180_000;

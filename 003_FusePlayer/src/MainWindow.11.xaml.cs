@@ -482,9 +482,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             || binding.Length < 120_000)
             return null;
         var paths = new Dictionary<int, string>();
-        // Scans up to 25 playlist items, starting at most LibraryGridColumnsMaximum items before
+        // Scans up to 25 playlist items, starting at most 10 items before
         // the current one.
-        foreach (var item in Playlist.Skip(Math.Max(0, _currentIndex - LibraryGridColumnsMaximum)).Take(25))
+        foreach (var item in Playlist.Skip(Math.Max(0, _currentIndex - 10)).Take(25))
         {
             if (item.IsNetwork || item.PlaybackContext is not { IsEpisode: true, EpisodeNumber: > 0 } context
                 || context.EpisodeNumber == current.EpisodeNumber

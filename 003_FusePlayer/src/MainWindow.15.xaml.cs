@@ -646,7 +646,7 @@ public partial class MainWindow
 
                 // Two metadata values are enough for a frame that mpv has finished
                 // writing; a separate stability task doubled the temporary IO.
-                await Task.Delay(LibraryGridColumnsMaximum).ConfigureAwait(true);
+                await Task.Delay(10).ConfigureAwait(true);
 
                 long secondLength;
                 try

@@ -522,9 +522,9 @@ public partial class MainWindow : Window
             return;
         }
 
-        // Cards are added in batches of LibraryGridColumnsMaximum. With 6 per batch and 14
-        // members, the batches cover indexes 0–5, 6–11 and 12–13.
-        var endIndex = Math.Min(startIndex + LibraryGridColumnsMaximum, cast.Count);
+        // Cards are added in batches of 10. With 24
+        // members, the batches cover indexes 0–9, 10–19 and 20–23.
+        var endIndex = Math.Min(startIndex + 10, cast.Count);
         for (var index = startIndex; index < endIndex; index++)
         {
             var member = cast[index];

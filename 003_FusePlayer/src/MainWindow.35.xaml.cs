@@ -352,9 +352,9 @@ public partial class MainWindow : Window
             _deferredAdditionalMediaCardBatches.Add(() => AppendLibraryAdditionalMediaCards(row, cards, generation, startIndex));
             return;
         }
-        // With a batch of 8 and 20 cards, cards 0–7 are added now, 8–15 and 16–19 in later
+        // With a batch of 10 and 30 cards, cards 0–9 are added now, 10–19 and 20–29 in later
         // Background callbacks that run after input and rendering.
-        var batchSize = LibraryGridColumnsMaximum;
+        var batchSize = 10;
         var endIndex = Math.Min(startIndex + batchSize, cards.Count);
         for (var index = startIndex; index < endIndex; index++)
             row.Children.Add(CreateLibraryAdditionalMediaCard(cards[index]));

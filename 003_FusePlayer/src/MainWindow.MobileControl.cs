@@ -158,7 +158,7 @@ public partial class MainWindow
         // If the requested path is not among the kept episodes, the list starts at the first
         // episode instead.
         var current_index = current is null ? 0 : Array.IndexOf(episodes, current);
-        return episodes.Skip(current_index).Take(LibraryGridColumnsMaximum).Select(episode => Candidate(episode.Path, null)).ToArray();
+        return episodes.Skip(current_index).Take(10).Select(episode => Candidate(episode.Path, null)).ToArray();
         MobileOfflineCandidate Candidate(string candidatePath, string? versionId)
         {
             // The preview is the resume preview the phone shows; the revision is the progress

@@ -163,9 +163,9 @@ namespace FusePlayer
                     // New audio delay relative to the subtitle delay. For example, subtitle delay
                     // 200 and midpoint 220 give -20.
                     long updatedDelay = (long)Math.Round(referenceDelay - midReferenceOffset);
-                    // A delay whose magnitude is above ChapterSkipReturnWindowMs is rejected, and
+                    // A delay whose magnitude is above 5 s is rejected, and
                     // nothing has been applied yet.
-                    if (Math.Abs(updatedDelay) > ChapterSkipReturnWindowMs)
+                    if (Math.Abs(updatedDelay) > 5000)
                     {
                         message = LocalizationService.GetKey("Playback.AudioAlignment.OutOfRange");
                         return;
@@ -347,7 +347,7 @@ namespace FusePlayer
                 // && binds tighter than ||. The three skip cases are: output is healthy and was
                 // checked recently; six attempts were reached and less than 60 s passed; or fewer
                 // attempts were made and the backoff time has not arrived.
-                if (_mediaPlayer.HasActiveAudioOutput && _audioWindowsOutputReady && elapsed < ChapterSkipReturnWindowMs
+                if (_mediaPlayer.HasActiveAudioOutput && _audioWindowsOutputReady && elapsed < 5000
                     || _audioRecoveryAttempts >= 6 && elapsed < 60000
                     || _audioRecoveryAttempts < 6 && Environment.TickCount64 < _audioRecoveryNextAttemptTick)
                     return;

@@ -300,7 +300,7 @@ namespace FusePlayer
             _resumeCheckpointTimer.Tick += (_, _) => PersistResumeCheckpoint();
             _libraryCatalogPollTimer = new DispatcherTimer(DispatcherPriority.Background)
             {
-                Interval = TimeSpan.FromSeconds(BottomBarTitleResizeCurve)
+                Interval = TimeSpan.FromSeconds(0.5)
             };
             _libraryCatalogPollTimer.Tick += async (_, _) => await PollPersistentLibraryCatalogAsync();
             _playlistAutoScrollTimer = new DispatcherTimer(DispatcherPriority.Input)

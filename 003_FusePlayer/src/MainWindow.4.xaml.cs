@@ -129,7 +129,7 @@ public partial class MainWindow
         // with 6 columns gives 200 minus the gap. The width never drops below 24.
         var safeColumns = Math.Clamp(columns, 4, LibraryGridColumnsMaximum);
         var width = Math.Max(24, (viewportWidth / safeColumns) - LibraryPosterHorizontalGap);
-        var height = Math.Round(width * BottomBarTitleResizeCurve);
+        var height = Math.Round(width * 0.5);
         return (width, height);
     }
 

@@ -346,7 +346,7 @@ public partial class MainWindow : Window
 
         if (LibrarySidebarContentGrid is not null)
             LibrarySidebarContentGrid.Margin = collapsed
-                ? new Thickness(MiniPlayerSeekThumbSize, 24, MiniPlayerSeekThumbSize, 24)
+                ? new Thickness(12, 24, 12, 24)
                 : new Thickness(LibraryPosterHorizontalGap, 24, LibraryPosterHorizontalGap, 24);
         UpdateLibrarySidebarScrollbarVisibility();
         UpdateLibrarySidebarNavigationVisibility();
@@ -367,7 +367,7 @@ public partial class MainWindow : Window
             LibrarySidebarToggleButton.FontSize = collapsed ? 18 : 20;
             LibrarySidebarToggleButton.HorizontalAlignment = HorizontalAlignment.Left;
             LibrarySidebarToggleButton.Margin = collapsed
-                ? new Thickness(MiniPlayerSeekThumbSize, 0, 0, 0)
+                ? new Thickness(12, 0, 0, 0)
                 : new Thickness(LibraryPosterHorizontalGap, 0, 0, 0);
             LibrarySidebarToggleButton.ToolTip = LocalizationService.Get(collapsed ? "Déployer la bibliothèque" : "Réduire la bibliothèque");
         }

@@ -217,7 +217,7 @@ public partial class MainWindow
             {
                 Text = LocalizationService.Get("Aucune playlist pour le moment."),
                 Foreground = ThemeService.Brush("TextSecondaryShade029"),
-                FontSize = MiniPlayerSeekThumbSize,
+                FontSize = 12,
                 Margin = new Thickness(0, 8, 0, 0)
             };
             if (showList)

@@ -581,7 +581,7 @@ public partial class MainWindow
                     season.SeasonNumber,
                     true),
                 Foreground = ThemeService.Brush("TextPrimaryShade023"),
-                FontSize = MiniPlayerSeekThumbSize,
+                FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
                 TextAlignment = TextAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis,

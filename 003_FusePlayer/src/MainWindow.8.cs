@@ -338,7 +338,7 @@ namespace FusePlayer
                 characterName = new TextBlock
                 {
                     Text = member.Character.Trim(),
-                    FontSize = MiniPlayerSeekThumbSize,
+                    FontSize = 12,
                     FontWeight = FontWeights.Normal,
                     Foreground = ThemeService.Brush("TextSecondaryShade037"),
                     TextAlignment = TextAlignment.Center,

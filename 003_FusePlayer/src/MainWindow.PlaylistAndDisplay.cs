@@ -333,7 +333,7 @@ public partial class MainWindow
                         ? "Cette playlist est vide."
                         : "Aucun média ne correspond aux filtres sélectionnés"),
                 Foreground = ThemeService.Brush("TextSecondaryShade029"),
-                FontSize = MiniPlayerSeekThumbSize,
+                FontSize = 12,
                 Margin = new Thickness(0, 8, 0, 0)
             });
             UpdateLibrarySelectionPresentation();

@@ -347,7 +347,7 @@ public partial class MainWindow : Window
         if (LibrarySidebarContentGrid is not null)
             LibrarySidebarContentGrid.Margin = collapsed
                 ? new Thickness(12, 24, 12, 24)
-                : new Thickness(LibraryPosterHorizontalGap, 24, LibraryPosterHorizontalGap, 24);
+                : new Thickness(16, 24, 16, 24);
         UpdateLibrarySidebarScrollbarVisibility();
         UpdateLibrarySidebarNavigationVisibility();
 
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
             LibrarySidebarToggleButton.HorizontalAlignment = HorizontalAlignment.Left;
             LibrarySidebarToggleButton.Margin = collapsed
                 ? new Thickness(12, 0, 0, 0)
-                : new Thickness(LibraryPosterHorizontalGap, 0, 0, 0);
+                : new Thickness(16, 0, 0, 0);
             LibrarySidebarToggleButton.ToolTip = LocalizationService.Get(collapsed ? "Déployer la bibliothèque" : "Réduire la bibliothèque");
         }
 

@@ -99,7 +99,7 @@ namespace FusePlayer
                 Text = string.IsNullOrWhiteSpace(card.Title) ? LocalizationService.Get("Titre indisponible") : card.Title,
                 Width = 180,
                 Foreground = ThemeService.Brush("TextPrimaryShade023"),
-                FontSize = LibraryPosterHorizontalGap,
+                FontSize = 16,
                 FontWeight = FontWeights.SemiBold,
                 TextAlignment = TextAlignment.Center,
                 TextWrapping = System.Windows.TextWrapping.Wrap,

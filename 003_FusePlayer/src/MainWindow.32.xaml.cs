@@ -706,7 +706,7 @@ public partial class MainWindow
     /// <summary>
     /// The fallback text is added before the image load is queued, so it shows until an image
     /// arrives. Font size is at least 0.23 of the shorter side; at 148 by 222 that is 34.04, unless
-    /// LibraryPosterYearHeight is larger.
+    /// 18 is larger.
     /// </summary>
     private FrameworkElement CreateSeriesImage(
         string path,
@@ -729,7 +729,7 @@ public partial class MainWindow
             Text = fallbackText,
             Foreground = ThemeService.Brush("IconAccentBrush"),
             FontFamily = new FontFamily("Segoe UI Symbol"),
-            FontSize = Math.Max(LibraryPosterYearHeight, Math.Min(width, height) * 0.23),
+            FontSize = Math.Max(18, Math.Min(width, height) * 0.23),
             FontWeight = FontWeights.SemiBold,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,

@@ -46,7 +46,7 @@ public partial class MainWindow
             Background = ThemeService.Brush("BackgroundSecondaryShade007"),
             Foreground = ThemeService.Brush("TextPrimaryShade005")
         };
-        var panel = new StackPanel { Margin = new Thickness(LibraryPosterYearHeight) };
+        var panel = new StackPanel { Margin = new Thickness(18) };
         var label = new TextBlock { Text = edition ? LocalizationService.GetKey("MediaDetail.MovieVersions.EditionLabel") : LocalizationService.GetKey("MediaDetail.MovieVersions.DisplayLabel"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 9) };
         panel.Children.Add(label);
         var input = new TextBox { Text = edition ? version.Edition : version.Label, Height = 30 };

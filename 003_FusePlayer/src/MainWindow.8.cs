@@ -344,8 +344,8 @@ namespace FusePlayer
                     TextAlignment = TextAlignment.Center,
                     TextWrapping = System.Windows.TextWrapping.Wrap,
                     TextTrimming = System.Windows.TextTrimming.CharacterEllipsis,
-                    LineHeight = LibraryPosterYearHeight,
-                    MaxHeight = LibraryPosterYearHeight * 2,
+                    LineHeight = 18,
+                    MaxHeight = 36,
                     Width = 194,
                     Margin = new Thickness(0, 2, 0, 0)
                 };

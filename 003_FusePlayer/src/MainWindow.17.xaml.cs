@@ -468,7 +468,7 @@ public partial class MainWindow
         ThemeService.SetIsCard(card, true);
         card.Click += CustomPlaylistCard_OnClick;
         var playButton = CreateLibraryOverlayButton("▶", playlist,
-            CustomPlaylistPlayButton_OnClick, LibraryPosterTitleHeight);
+            CustomPlaylistPlayButton_OnClick, 36);
         var selectButton = CreateLibraryOverlayButton(
             GetCustomPlaylistSelectionButtonContent(playlist),
             playlist,

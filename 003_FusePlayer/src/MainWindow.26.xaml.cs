@@ -56,7 +56,7 @@ public partial class MainWindow : Window
         // library.
         var seenOverlay = CreateLibraryOverlayButton(GetLibrarySelectionButtonContent(path, displayLibrary ?? _selectedMediaLibrary), actionTag, LibrarySeenOverlayButton_OnClick, 28, 5, 5, HorizontalAlignment.Left, VerticalAlignment.Top);
         ConfigureLibrarySelectionButton(seenOverlay);
-        var playOverlay = CreateLibraryOverlayButton("▶", actionTag, LibraryPlayOverlayButton_OnClick, LibraryPosterTitleHeight, 0, 0, HorizontalAlignment.Center, VerticalAlignment.Center);
+        var playOverlay = CreateLibraryOverlayButton("▶", actionTag, LibraryPlayOverlayButton_OnClick, 36, 0, 0, HorizontalAlignment.Center, VerticalAlignment.Center);
         var optionsOverlay = CreateLibraryOverlayButton("⋮", GetMediaOptionsTag(path, displayLibrary ?? _selectedMediaLibrary, metadata, actionTag), LibraryMediaOptionsButton_OnClick, 30, 0, 0, HorizontalAlignment.Right, VerticalAlignment.Top);
         optionsOverlay.Margin = new Thickness(0, 5, 5, 0);
         // Grid children added later draw on top, so the overlays must follow the poster.
@@ -188,7 +188,7 @@ public partial class MainWindow : Window
         RegisterSeasonMetadataPoster(poster, metadata, _selectedMediaLibrary, width, height);
         var seenOverlay = CreateLibraryOverlayButton(GetLibrarySelectionButtonContent(path, _selectedMediaLibrary), path, LibrarySeenOverlayButton_OnClick, 28, 5, 5, HorizontalAlignment.Left, VerticalAlignment.Top);
         ConfigureLibrarySelectionButton(seenOverlay);
-        var playOverlay = CreateLibraryOverlayButton("▶", path, LibraryPlayOverlayButton_OnClick, LibraryPosterTitleHeight, 0, 0, HorizontalAlignment.Center, VerticalAlignment.Center);
+        var playOverlay = CreateLibraryOverlayButton("▶", path, LibraryPlayOverlayButton_OnClick, 36, 0, 0, HorizontalAlignment.Center, VerticalAlignment.Center);
         var optionsOverlay = CreateLibraryOverlayButton("⋮", path, LibraryMediaOptionsButton_OnClick, 30, 0, 0, HorizontalAlignment.Right, VerticalAlignment.Top);
         optionsOverlay.Margin = new Thickness(0, 5, 5, 0);
         posterLayer.Children.Add(seenOverlay);

@@ -233,7 +233,7 @@ public partial class MainWindow
                     cancellation.ThrowIfCancellationRequested();
                     var item=new MenuItem();
                     ContextMenuIconService.Apply(item,cardIcon,false);
-                    ((FuseActionIcon)item.Icon).Measure(new Size(LibraryProgressOverlayHeight,LibraryProgressOverlayHeight));
+                    ((FuseActionIcon)item.Icon).Measure(new Size(28,28));
                     // Yielding at Background priority between icons keeps the dispatcher
                     // responsive during preparation.
                     await Dispatcher.Yield(DispatcherPriority.Background);

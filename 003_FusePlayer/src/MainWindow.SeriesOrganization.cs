@@ -117,7 +117,7 @@ public partial class MainWindow
                         false,
                         true);
                     confirmation.SetStructuredDetails(SeriesOrganizationConfirmationDetails.Create(plan),
-                        BottomBarResponsiveMinimumWidth, 620d);
+                        640d, 620d);
                     if (ShowModalDialog(() => SecondaryWindowService.ShowDialog(confirmation, this) == true) != true)
                         return;
                 }
@@ -224,7 +224,7 @@ public partial class MainWindow
             false,
             true);
         confirmation.SetStructuredDetails(SeriesOrganizationConfirmationDetails.Create(plan),
-            BottomBarResponsiveMinimumWidth, 620d);
+            640d, 620d);
         if (ShowModalDialog(() => SecondaryWindowService.ShowDialog(confirmation, this) == true) != true) return;
         SeriesOrganizationOptions options = await TrackApprovedOrganizationAsync(plan, sources, library);
         if (_isClosing) return;

@@ -287,7 +287,7 @@ public partial class MainWindow
         // The flag keeps repeated requests from stacking timers. The conditions are checked again
         // on the tick because state or mobile access can change during the delay.
         _mobileCloseQueued = true;
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SeekTargetToleranceMs) };
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         timer.Tick += (_, _) =>
         {
             timer.Stop();

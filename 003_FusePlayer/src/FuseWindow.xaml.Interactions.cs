@@ -824,7 +824,7 @@ public partial class MainWindow
         if (chapterCount <= 0)
         {
             // Au-delà de quelques tentatives, le média n'a simplement pas de marqueurs.
-            if (_chapterMarkerLoadAttempts >= SkipperSearchMinutes)
+            if (_chapterMarkerLoadAttempts >= 10)
             {
                 _chapterMarkersReady = true;
                 ChapterMarkersCanvas.Children.Clear();

@@ -611,9 +611,9 @@ public partial class MainWindow
             }
 
             BitmapImage? image = null;
-            // Attempts are capped by StartupBarrierLayer. After the first attempt, each one waits
+            // Attempts are capped at 10. After the first attempt, each one waits
             // 25 ms.
-            for (var attempt = 0; attempt < StartupBarrierLayer && image is null; attempt++)
+            for (var attempt = 0; attempt < 10 && image is null; attempt++)
             {
                 if (attempt > 0)
                 {

@@ -215,14 +215,14 @@ namespace FusePlayer
 
             if (_videoOverlayHandle != IntPtr.Zero)
             {
-                uint flags = SetWindowPosNoActivate |
-                    SetWindowPosNoOwnerZOrder;
+                uint flags = SwpNoActivate |
+                    SwpNoOwnerZOrder;
                 // Leave the Z-order untouched while the player is inactive or
                 // while a menu, version picker or secondary window is open.
                 if (!IsActive || HasOpenMenuOrVersionPicker ||
                     SecondaryWindowService.HasOpenWindows)
                 {
-                    flags |= SetWindowPosNoZOrder;
+                    flags |= SwpNoZOrder;
                 }
 
                 // An unchanged geometry request can still make the video child
@@ -583,9 +583,9 @@ namespace FusePlayer
                 return;
 
             const uint activeTopmostFlags =
-                SetWindowPosNoMove |
-                SetWindowPosNoSize |
-                SetWindowPosNoActivate |
+                SwpNoMove |
+                SwpNoSize |
+                SwpNoActivate |
                 0x0008u; // SWP_NOREDRAW
 
             DemoteDiscordOverlayWindows(activeTopmostFlags);
@@ -627,10 +627,10 @@ namespace FusePlayer
             }
 
             const uint targetWindowReleaseFlags =
-                SetWindowPosNoMove |
-                SetWindowPosNoSize |
-                SetWindowPosNoActivate |
-                SetWindowPosNoOwnerZOrder |
+                SwpNoMove |
+                SwpNoSize |
+                SwpNoActivate |
+                SwpNoOwnerZOrder |
                 0x0008u; // SWP_NOREDRAW
 
             // Secondary dialogs release themselves before the main window yields
@@ -939,7 +939,7 @@ namespace FusePlayer
                     index == 0 ? topForTitleRow : 0,
                     width,
                     height,
-                    SetWindowPosNoZOrder | SetWindowPosNoActivate | SetWindowPosNoOwnerZOrder | 0x0400u);
+                    SwpNoZOrder | SwpNoActivate | SwpNoOwnerZOrder | 0x0400u);
             }
         }
 
@@ -1044,7 +1044,7 @@ namespace FusePlayer
                 top,
                 finalWidth,
                 finalHeight,
-                SetWindowPosNoZOrder | SetWindowPosNoActivate | SetWindowPosNoOwnerZOrder);
+                SwpNoZOrder | SwpNoActivate | SwpNoOwnerZOrder);
         }
 
         private void GetVideoWindowInsets(out double horizontalInsets, out double verticalInsets)

@@ -115,11 +115,6 @@ public partial class MainWindow
     private const int SwMinimize = 6;
     private const int SwShowMaximized = 3;
     private const int ScSize = 0xF000;
-    private const uint SetWindowPosNoSize = 0x0001;
-    private const uint SetWindowPosNoMove = 0x0002;
-    private const uint SetWindowPosNoZOrder = 0x0004;
-    private const uint SetWindowPosNoActivate = 0x0010;
-    private const uint SetWindowPosNoOwnerZOrder = 0x0200;
     private const uint SwpNoSize = 0x0001;
     private const uint SwpNoMove = 0x0002;
     private const uint SwpNoZOrder = 0x0004;

@@ -991,7 +991,7 @@ namespace FusePlayer
             width = videoWidth + horizontalInsets;
             double height = videoWidth / VideoAspectRatio + verticalInsets;
 
-            IntPtr monitor = MonitorFromWindow(_windowHandle, MonitorDefaulttonearest);
+            IntPtr monitor = MonitorFromWindow(_windowHandle, MonitorDefaultToNearest);
             var monitorInfo = new MonitorInfo { Size = (uint)Marshal.SizeOf<MonitorInfo>() };
             if (monitor != IntPtr.Zero && GetMonitorInfo(monitor, ref monitorInfo))
             {

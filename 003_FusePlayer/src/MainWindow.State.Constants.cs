@@ -107,7 +107,6 @@ public partial class MainWindow
     private const int LlSysKeyDown = 0x0104;
     private const int LlSysKeyUp = 0x0105;
     private const uint MonitorDefaultToNearest = 2;
-    private const uint MonitorDefaulttonearest = 2;
     private const uint MonitorInfoPrimary = 1;
     private const int SW_RESTORE = 9;
     private const int SW_SHOWMAXIMIZED = 3;

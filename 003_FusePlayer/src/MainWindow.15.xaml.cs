@@ -310,7 +310,7 @@ public partial class MainWindow
 
             if (_windowHandle != IntPtr.Zero)
             {
-                _ = ShowWindow(_windowHandle, _isFullscreen ? SwShowMaximized : SW_RESTORE);
+                _ = ShowWindow(_windowHandle, _isFullscreen ? SwShowMaximized : SwRestore);
             }
         }
 

@@ -108,7 +108,7 @@ public partial class MainWindow
     private const int LlSysKeyUp = 0x0105;
     private const uint MonitorDefaultToNearest = 2;
     private const uint MonitorInfoPrimary = 1;
-    private const int SW_RESTORE = 9;
+    private const int SwRestore = 9;
     private const int SwHide = 0;
     private const int SwMinimize = 6;
     private const int SwShowMaximized = 3;

@@ -272,7 +272,7 @@ public partial class MainWindow
         // A zoomed window would apply the move to its restore bounds only.
         if (IsZoomed(_windowHandle))
         {
-            ShowWindow(_windowHandle, SW_RESTORE);
+            ShowWindow(_windowHandle, SwRestore);
         }
 
         uint flags = SwpNoActivate | SwpNoOwnerZOrder;

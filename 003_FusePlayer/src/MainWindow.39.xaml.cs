@@ -262,8 +262,6 @@ namespace FusePlayer
         {
             const int hitBottomLeft = 16;   // HTBOTTOMLEFT
             const int hitBottomRight = 17;  // HTBOTTOMRIGHT
-            const int sizeBottomLeft = 7;   // WMSZ_BOTTOMLEFT
-            const int sizeBottomRight = 8;  // WMSZ_BOTTOMRIGHT
 
             // The key is not marked handled, so it still reaches the rest of the chain.
             if ((message == WmKeyDown || message == WmSysKeyDown) &&
@@ -336,8 +334,8 @@ namespace FusePlayer
                 // matching corner. The main window resizes instead of the overlay.
                 ReleaseCapture();
                 int edge = wParam.ToInt32() == hitBottomLeft
-                    ? sizeBottomLeft
-                    : sizeBottomRight;
+                    ? WmsizingBottomleft
+                    : WmsizingBottomright;
                 SendMessage(_windowHandle, WmSysCommand,
                     new IntPtr(ScSize | edge), IntPtr.Zero);
                 handled = true;

@@ -157,8 +157,8 @@ public partial class MainWindow
         var current = episodes.FirstOrDefault(episode => MediaLocationsMatch(episode.Path, path));
         // If the requested path is not among the kept episodes, the list starts at the first
         // episode instead.
-        var current_index = current is null ? 0 : Array.IndexOf(episodes, current);
-        return episodes.Skip(current_index).Take(10).Select(episode => Candidate(episode.Path, null)).ToArray();
+        var currentIndex = current is null ? 0 : Array.IndexOf(episodes, current);
+        return episodes.Skip(currentIndex).Take(10).Select(episode => Candidate(episode.Path, null)).ToArray();
         MobileOfflineCandidate Candidate(string candidatePath, string? versionId)
         {
             // The preview is the resume preview the phone shows; the revision is the progress

@@ -130,7 +130,7 @@ internal FusePlayer.Models.SourceDataEvidence CreateEvidence(FusePlayer.Models.S
             : error is JsonException ? SourceFailureKind.InvalidResponse
             : TmdbHttpTransport.Failure(error, previous).FailureKind
     };
-}private sealed partial class but
+}private sealed partial class MovieAssociationSearch
 {
 public MovieAssociationMatchingService.Input input;
 public System.Threading.CancellationToken token;

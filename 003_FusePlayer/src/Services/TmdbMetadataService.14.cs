@@ -11,7 +11,7 @@ namespace FusePlayer.Services;
 
 public sealed partial class TmdbMetadataService
 {
-    private sealed partial class but
+    private sealed partial class MovieAssociationSearch
     {
         internal async Task LoadCandidateDetailAsync(MovieCandidate candidate)
         {

@@ -375,7 +375,7 @@ public sealed partial class TmdbMetadataService
         }
     }
 
-    private sealed partial class bvy
+    private sealed partial class SeasonOverviewFallback
     {
         public int seasonNumber;
         public SeriesOverviewFallback series = null!;

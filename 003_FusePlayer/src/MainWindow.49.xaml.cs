@@ -33,7 +33,7 @@ namespace FusePlayer;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class afg
+    private sealed partial class CollectionFilterState
     {
         internal async void ApplyCollectionFilter()
         {
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
                     {
                         // Each group waits for the playback budget, so a large library never
                         // starves active playback of disk time.
-                        await mpd._backgroundTaskScheduler.WaitForPlaybackBudgetAsync(scheduledToken).ConfigureAwait(false);
+                        await owner._backgroundTaskScheduler.WaitForPlaybackBudgetAsync(scheduledToken).ConfigureAwait(false);
                         scheduledToken.ThrowIfCancellationRequested();
                         MainWindow.CollectionLocalFile[] groupFiles = group.ToArray();
                         MainWindow.CollectionGroupCache cached;
@@ -121,7 +121,7 @@ public partial class MainWindow : Window
                             // relied on them.
                             if (facts?.DefinitionsComplete != true)
                             {
-                                Volatile.Write(ref mpd._collectionUsesKnownDefinitions, 1);
+                                Volatile.Write(ref owner._collectionUsesKnownDefinitions, 1);
                                 knownDefinitions ??= SeriesCollectionStore.ReadKnownDefinitions();
                                 facts = SeriesCollectionStore.WithKnownDefinitions(seriesIds[0], facts, knownDefinitions.GetValueOrDefault(seriesIds[0]));
                             }
@@ -135,12 +135,12 @@ public partial class MainWindow : Window
                     }
                     return (result, knownDefinitions);
                 };
-                (Dictionary<string, MainWindow.CollectionGroupCache> groups, Dictionary<int, CollectionSeasonDefinition[]> definitions) = await mpd._backgroundTaskScheduler.ScheduleAsync<(Dictionary<string, MainWindow.CollectionGroupCache>, Dictionary<int, CollectionSeasonDefinition[]>)>(
+                (Dictionary<string, MainWindow.CollectionGroupCache> groups, Dictionary<int, CollectionSeasonDefinition[]> definitions) = await owner._backgroundTaskScheduler.ScheduleAsync<(Dictionary<string, MainWindow.CollectionGroupCache>, Dictionary<int, CollectionSeasonDefinition[]>)>(
                     "collection.filter", BackgroundWorkPriority.Normal, BackgroundResource.Disk, work, null, token, false, null);
                 // Any change to generation, library type, revision, file input or metadata input
                 // since scheduling means a newer run owns the result, so this one is dropped
                 // without touching shared state.
-                if (mpd._isClosing || token.IsCancellationRequested || generation != mpd._collectionGeneration || !string.Equals(library.Type, libraryType, StringComparison.Ordinal) || revision != mpd._collectionRevision || filesInput != mpd._collectionFilesInput || !ReferenceEquals(metadataInput, mpd._collectionMetadataInput))
+                if (owner._isClosing || token.IsCancellationRequested || generation != owner._collectionGeneration || !string.Equals(library.Type, libraryType, StringComparison.Ordinal) || revision != owner._collectionRevision || filesInput != owner._collectionFilesInput || !ReferenceEquals(metadataInput, owner._collectionMetadataInput))
                 {
                     return;
                 }
@@ -148,19 +148,19 @@ public partial class MainWindow : Window
                 // kept.
                 if (definitions != null)
                 {
-                    mpd._knownCollectionFingerprints = definitions.ToDictionary((KeyValuePair<int, CollectionSeasonDefinition[]> pair) => pair.Key, (KeyValuePair<int, CollectionSeasonDefinition[]> pair) => SeriesCollectionStore.DefinitionFingerprint(pair.Value));
+                    owner._knownCollectionFingerprints = definitions.ToDictionary((KeyValuePair<int, CollectionSeasonDefinition[]> pair) => pair.Key, (KeyValuePair<int, CollectionSeasonDefinition[]> pair) => SeriesCollectionStore.DefinitionFingerprint(pair.Value));
                 }
-                mpd._collectionGroups[library] = groups;
-                mpd._incompleteCollectionGroups = groups.Where((KeyValuePair<string, MainWindow.CollectionGroupCache> pair) => pair.Value.Result.State == SeriesCollectionState.Incomplete).Select((KeyValuePair<string, MainWindow.CollectionGroupCache> pair) => pair.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                owner._collectionGroups[library] = groups;
+                owner._incompleteCollectionGroups = groups.Where((KeyValuePair<string, MainWindow.CollectionGroupCache> pair) => pair.Value.Result.State == SeriesCollectionState.Incomplete).Select((KeyValuePair<string, MainWindow.CollectionGroupCache> pair) => pair.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 // Rendering during video playback is postponed and marked for a later render
                 // instead of being dropped.
-                if (mpd.HasActiveVideoPlayback)
+                if (owner.HasActiveVideoPlayback)
                 {
-                    mpd._collectionRenderDeferredForPlayback = true;
+                    owner._collectionRenderDeferredForPlayback = true;
                 }
-                else if (ReferenceEquals(library, mpd._selectedMediaLibrary) && mpd._isLibraryHomeVisible && mpd.CurrentLibraryStatusFilterKey() == IncompleteCollectionFilter)
+                else if (ReferenceEquals(library, owner._selectedMediaLibrary) && owner._isLibraryHomeVisible && owner.CurrentLibraryStatusFilterKey() == IncompleteCollectionFilter)
                 {
-                    mpd.RenderFilteredLibraryItems(null, true);
+                    owner.RenderFilteredLibraryItems(null, true);
                 }
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)

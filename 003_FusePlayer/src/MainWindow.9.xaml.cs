@@ -74,7 +74,7 @@ public partial class MainWindow : Window
         _incompleteCollectionGroups = preserveDisplayed
             ? _incompleteCollectionGroups.Where(activeGroups.Contains).ToHashSet(StringComparer.OrdinalIgnoreCase)
             : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        new afg { mpd = this, token = token, generation = generation, revision = revision, library = library, libraryType = libraryType, day = day,
+        new CollectionFilterState { owner = this, token = token, generation = generation, revision = revision, library = library, libraryType = libraryType, day = day,
             filesInput = filesInput, metadataInput = metadataInput, files = files, localLibrary = localLibrary, reusable = reusable }.ApplyCollectionFilter();
         // The render is queued at Background priority, and the caller gets the current set right
         // away.

@@ -9,10 +9,10 @@ public partial class MainWindow
     /// ApplyCollectionFilter): the pass compares them with the window's current inputs before
     /// publishing, so a newer pass wins.
     /// </summary>
-    private sealed partial class afg
+    private sealed partial class CollectionFilterState
     {
         // state
-        internal MainWindow mpd = null!;
+        internal MainWindow owner = null!;
         internal CancellationToken token;
         internal int generation;
         internal int revision;

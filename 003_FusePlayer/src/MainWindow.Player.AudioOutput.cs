@@ -17,15 +17,15 @@ public partial class MainWindow
     private sealed class AudioOutputCheckScope
     {
         // state
-        internal MainWindow mbn = null!;
+        internal MainWindow owner = null!;
         internal string location = string.Empty;
         internal long generation;
     }
 
-    private sealed partial class aaf
+    private sealed partial class AudioOutputCheck
     {
         // state
-        internal AudioOutputCheckScope mbp = null!;
+        internal AudioOutputCheckScope scope = null!;
         internal CancellationToken token;
         internal long choice;
         internal AudioOutputHealth health = null!;

@@ -11,7 +11,7 @@ namespace FusePlayer;
 
 public partial class MainWindow
 {
-    private sealed partial class aaf
+    private sealed partial class AudioOutputCheck
     {
         /// <summary>
         /// Polls at most five times, 400 ms apart. A null expectFallback accepts either device;
@@ -24,20 +24,20 @@ public partial class MainWindow
                 await Task.Delay(400, token).ConfigureAwait(false);
                 // A different file, audio generation or audio choice, or media without audio,
                 // would make the result stale, so the check gives up.
-                if (!MediaLocationsMatch(mbp.location, mbp.mbn._mediaPlayer.LoadedLocation)
-                    || mbp.generation != mbp.mbn._mediaPlayer.AudioPlaybackGeneration
-                    || choice != mbp.mbn._mediaPlayer.AudioChoiceRevision
-                    || !mbp.mbn._mediaPlayer.AudioExpectedForCurrentMedia)
+                if (!MediaLocationsMatch(scope.location, scope.owner._mediaPlayer.LoadedLocation)
+                    || scope.generation != scope.owner._mediaPlayer.AudioPlaybackGeneration
+                    || choice != scope.owner._mediaPlayer.AudioChoiceRevision
+                    || !scope.owner._mediaPlayer.AudioExpectedForCurrentMedia)
                 {
                     return false;
                 }
 
-                health = mbp.mbn._mediaPlayer.ReadAudioOutputHealth();
+                health = scope.owner._mediaPlayer.ReadAudioOutputHealth();
                 if (health.Ready
                     && (!expectFallback.HasValue || health.UsingDefaultFallback == expectFallback.Value))
                 {
-                    windows = mbp.mbn._audioEndpointMonitor.Capture(true);
-                    if (mbp.mbn.AudioOutputIsReady(health, windows, out reason))
+                    windows = scope.owner._audioEndpointMonitor.Capture(true);
+                    if (scope.owner.AudioOutputIsReady(health, windows, out reason))
                     {
                         return true;
                     }

@@ -5,10 +5,10 @@ namespace FusePlayer;
 
 public partial class MainWindow
 {
-    private sealed partial class aep
+    private sealed partial class FolderContentScope
     {
         public string folder;
-        public MainWindow mni;
+        public MainWindow owner;
         public MediaLibraryData library;
 
         internal bool IsBelowFolder(string path)

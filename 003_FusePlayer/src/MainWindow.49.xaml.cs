@@ -332,10 +332,10 @@ public partial class MainWindow : Window
             return seriesOrganizationSource;
         }
     }
-    private sealed partial class agn
+    private sealed partial class OrganizationDetailsScope
     {
         public OrganizationDetailsJob producer;
-        public MainWindow mrw;
+        public MainWindow owner;
         public string key;
     }
 }

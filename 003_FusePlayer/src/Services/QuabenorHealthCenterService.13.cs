@@ -23,7 +23,7 @@ internal sealed partial class QuabenorHealthCenterService
             // entries matching its id or path, with the path compared case-insensitively. A season
             // target keeps that season plus media with no season. Anything else keeps all of the
             // unit's media. Duplicates are removed by MediaId, or by Path when the id is empty.
-            LocalDataMedia[] array = group.SelectMany(((LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause) pair) =>
+            LocalDataMedia[] media = group.SelectMany(((LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause) pair) =>
             {
                 LocalAvailabilityTarget mediaTarget = pair.Cause.Target;
                 if (mediaTarget != null && mediaTarget.PersonId == 0 && !mediaTarget.SeasonNumber.HasValue)
@@ -39,21 +39,21 @@ internal sealed partial class QuabenorHealthCenterService
             // Prefers the media at the target's path and falls back to the first one. The result
             // is null when nothing matched, so the fields below fall back to "" or the library
             // name.
-            LocalDataMedia localDataMedia = array.FirstOrDefault((LocalDataMedia member) => member.Path.Equals(target?.MediaPath, StringComparison.OrdinalIgnoreCase)) ?? array.FirstOrDefault();
+            LocalDataMedia localDataMedia = media.FirstOrDefault((LocalDataMedia member) => member.Path.Equals(target?.MediaPath, StringComparison.OrdinalIgnoreCase)) ?? media.FirstOrDefault();
             // Empty media ids are left out, so this list can be shorter than the media array.
-            string[] array2 = (from id in (from member in array
+            string[] mediaIds = (from id in (from member in media
                                            select member.MediaId).Distinct()
                                where id.Length > 0
                                select id).ToArray();
             LocalDataProblem localDataProblem = LocalDataProblemClassifier.Classify(tuple.Cause);
-            string[] array3 = (from pair in @group
+            string[] causeLines = (from pair in @group
                                select pair.Cause.Name + " : " + pair.Cause.StatusLabel + " — " + LocalDataProblemClassifier.Classify(pair.Cause).Cause).Distinct().ToArray();
-            bool flag = group.Any<(LocalDataIncompleteUnit, LocalAvailabilityItem)>(((LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause) pair) => pair.Unit.State == LocalDataCompletenessState.TemporaryError);
-            bool flag2 = group.Any<(LocalDataIncompleteUnit, LocalAvailabilityItem)>(((LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause) pair) => pair.Unit.State == LocalDataCompletenessState.NeedsRecheck);
+            bool hasTemporaryError = group.Any<(LocalDataIncompleteUnit, LocalAvailabilityItem)>(((LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause) pair) => pair.Unit.State == LocalDataCompletenessState.TemporaryError);
+            bool needsRecheck = group.Any<(LocalDataIncompleteUnit, LocalAvailabilityItem)>(((LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause) pair) => pair.Unit.State == LocalDataCompletenessState.NeedsRecheck);
             // The Id must stay the same from scan to scan for resolution tracking.
             // IsMissingProjection hashes the same prefix, so a change to this format must be made
             // there too.
-            string id2 = LocalDataValidationStore.Hash("local-data-completeness|" + view.LibraryKey + "|" + view.Language + "|" + group.Key);
+            string issueId = LocalDataValidationStore.Hash("local-data-completeness|" + view.LibraryKey + "|" + view.Language + "|" + group.Key);
             string rule = CompletenessRule;
             QuabenorHealthCategory category = localDataProblem.Category;
             // The smallest QuabenorHealthSeverity value across all causes is reported, so the enum's
@@ -64,7 +64,7 @@ internal sealed partial class QuabenorHealthCenterService
                 return LocalDataProblemClassifier.Classify(item).Severity;
             });
             string resource = tuple.Cause.Name;
-            string technicalDetails = string.Join("\n", array3);
+            string technicalDetails = string.Join("\n", causeLines);
             string localDataMediaId;
             if (!(target?.PersonId > 0))
             {
@@ -86,7 +86,7 @@ internal sealed partial class QuabenorHealthCenterService
             string localDataActionKey = mediaId2;
             string localDataAction = localDataProblem.Source;
             string localDataProblem2 = localDataProblem.Action;
-            string value = string.Join("\n", array.Select((LocalDataMedia member) => member.Title + " — " + member.Path));
+            string value = string.Join("\n", media.Select((LocalDataMedia member) => member.Title + " — " + member.Path));
             int? localDataSeason;
             if (!(target?.PersonId > 0))
             {
@@ -102,17 +102,17 @@ internal sealed partial class QuabenorHealthCenterService
             // Precedence: unavailable at source, then a temporary error, then needs recheck, then
             // plain incomplete. The flags cover the whole group, but the label and the unavailable
             // check come from the first cause only.
-            string localDataResolution = tuple.Cause.IsUnavailableAtSource ? "UnavailableAtSource — obligatoire" : (flag ? tuple.Cause.StatusLabel : (flag2 ? "À revérifier" : "Incomplet — action requise"));
+            string localDataResolution = tuple.Cause.IsUnavailableAtSource ? "UnavailableAtSource — obligatoire" : (hasTemporaryError ? tuple.Cause.StatusLabel : (needsRecheck ? "À revérifier" : "Incomplet — action requise"));
             string[] localDataMediaNames = (from pair in @group
                                             select pair.Cause.Name).Distinct().ToArray();
             string localDataLanguage = view.Language;
             // Uses the latest check time in the group.
             DateTime localDataCheckedUtc = group.Max(((LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause) pair) => pair.Unit.CheckedUtc);
-            IReadOnlyList<string> localDataMediaPaths = array2;
+            IReadOnlyList<string> localDataMediaPaths = mediaIds;
             bool localDataSourceVerifiedAvailable = tuple.Cause.SourceVerifiedAvailable;
             // OfType drops null targets, and targets are deduplicated by Key.
             LocalAvailabilityTarget[] availabilityTargets = group.Select(((LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause) pair) => pair.Cause.Target).OfType<LocalAvailabilityTarget>().DistinctBy((LocalAvailabilityTarget t) => t.Key).ToArray();
-            return new QuabenorHealthIssue(id2, rule, category, severity, resource, technicalDetails, localDataMediaId, mediaPath2, localDataSource, localDataStreamUrl, localDataTokenIdentity, title, localDataProblemType, localDataActionKey, "Library ID : " + view.LibraryKey + "\nLangue : " + view.Language + "\nMedia IDs : " + string.Join(", ", array2) + "\nTypes : " + string.Join(", ", (from m in array
+            return new QuabenorHealthIssue(issueId, rule, category, severity, resource, technicalDetails, localDataMediaId, mediaPath2, localDataSource, localDataStreamUrl, localDataTokenIdentity, title, localDataProblemType, localDataActionKey, "Library ID : " + view.LibraryKey + "\nLangue : " + view.Language + "\nMedia IDs : " + string.Join(", ", mediaIds) + "\nTypes : " + string.Join(", ", (from m in media
                                                                    select m.MediaType).Distinct()) + "\nUnités : " + string.Join(", ", (from pair in @group
                                                                                                                                        select pair.Unit.Key).Distinct()) + "\nChamp : " + (target?.Field ?? tuple.Cause.Name) + "\nCatégorie : " + QuabenorHealthIssue.LabelForCategory(localDataProblem.Category) + "\nSous-type : " + localDataProblem.Type + "\nSource : " + localDataProblem.Source + "\nAction : " + localDataProblem.Action + "\nÉtat : " + tuple.Cause.SynchronizationState + "\nCause technique : " + localDataProblem.Cause + "\nFichier : " + tuple.Cause.ResourcePath + "\nValidation fichier : " + tuple.Cause.FileState + "\nRequis à la source : " + tuple.Cause.RequiredAtSource + "\nVérification : " + view.CheckedUtc.ToString("O"), paths, value, localDataSeason, "", localDataResolution, localDataMediaNames, localDataLanguage, null, localDataCheckedUtc, localDataAction, localDataProblem2, localDataMediaPaths, localDataSourceVerifiedAvailable, availabilityTargets, view.LibraryKey);
         }

@@ -63,58 +63,53 @@ internal sealed partial class QuabenorHealthCenterService
                 LocalAvailabilityItem item = pair.Cause;
                 return LocalDataProblemClassifier.Classify(item).Severity;
             });
-            string resource = tuple.Cause.Name;
-            string technicalDetails = string.Join("\n", causeLines);
-            string localDataMediaId;
+            string title = tuple.Cause.Name;
+            string details = string.Join("\n", causeLines);
+            string entityId;
             if (!(target?.PersonId > 0))
             {
-                string mediaId = localDataMedia?.MediaId;
-                localDataMediaId = mediaId ?? "";
+                entityId = localDataMedia?.MediaId ?? "";
             }
             else
             {
-                localDataMediaId = target.PersonId.ToString();
+                entityId = target.PersonId.ToString();
             }
-            string mediaPath = localDataMedia?.Path;
-            string mediaPath2 = mediaPath ?? "";
-            string localDataSource = "";
-            string localDataStreamUrl = "";
-            string title = localDataMedia?.Title ?? libraryName;
-            string mediaId2 = localDataMedia?.MediaId ?? "";
-            IReadOnlyList<string> paths = [libraryName];
-            string localDataProblemType = localDataProblem.Type;
-            string localDataActionKey = mediaId2;
-            string localDataAction = localDataProblem.Source;
-            string localDataProblem2 = localDataProblem.Action;
-            string value = string.Join("\n", media.Select((LocalDataMedia member) => member.Title + " — " + member.Path));
-            int? localDataSeason;
+            string path = localDataMedia?.Path ?? "";
+            string playlistId = "";
+            string proposedPath = "";
+            string entityLabel = localDataMedia?.Title ?? libraryName;
+            string referenceMediaId = localDataMedia?.MediaId ?? "";
+            IReadOnlyList<string> libraryNames = [libraryName];
+            string problemType = localDataProblem.Type;
+            string checkStage = localDataProblem.Source;
+            string checkUnit = localDataProblem.Action;
+            string association = string.Join("\n", media.Select((LocalDataMedia member) => member.Title + " — " + member.Path));
+            int? personId;
             if (!(target?.PersonId > 0))
             {
-                int? num;
-                num = null;
-                localDataSeason = num;
+                personId = null;
             }
             else
             {
-                localDataSeason = target.PersonId;
+                personId = target.PersonId;
             }
-            string localDataTokenIdentity = "";
+            string repairKind = "";
             // Precedence: unavailable at source, then a temporary error, then needs recheck, then
             // plain incomplete. The flags cover the whole group, but the label and the unavailable
             // check come from the first cause only.
-            string localDataResolution = tuple.Cause.IsUnavailableAtSource ? "UnavailableAtSource — obligatoire" : (hasTemporaryError ? tuple.Cause.StatusLabel : (needsRecheck ? "À revérifier" : "Incomplet — action requise"));
-            string[] localDataMediaNames = (from pair in @group
+            string cacheState = tuple.Cause.IsUnavailableAtSource ? "UnavailableAtSource — obligatoire" : (hasTemporaryError ? tuple.Cause.StatusLabel : (needsRecheck ? "À revérifier" : "Incomplet — action requise"));
+            string[] missingData = (from pair in @group
                                             select pair.Cause.Name).Distinct().ToArray();
-            string localDataLanguage = view.Language;
+            string personLanguage = view.Language;
             // Uses the latest check time in the group.
-            DateTime localDataCheckedUtc = group.Max(((LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause) pair) => pair.Unit.CheckedUtc);
-            IReadOnlyList<string> localDataMediaPaths = mediaIds;
-            bool localDataSourceVerifiedAvailable = tuple.Cause.SourceVerifiedAvailable;
+            DateTime verifiedUtc = group.Max(((LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause) pair) => pair.Unit.CheckedUtc);
+            IReadOnlyList<string> relatedMediaIds = mediaIds;
+            bool sourceVerifiedAvailable = tuple.Cause.SourceVerifiedAvailable;
             // OfType drops null targets, and targets are deduplicated by Key.
             LocalAvailabilityTarget[] availabilityTargets = group.Select(((LocalDataIncompleteUnit Unit, LocalAvailabilityItem Cause) pair) => pair.Cause.Target).OfType<LocalAvailabilityTarget>().DistinctBy((LocalAvailabilityTarget t) => t.Key).ToArray();
-            return new QuabenorHealthIssue(issueId, rule, category, severity, resource, technicalDetails, localDataMediaId, mediaPath2, localDataSource, localDataStreamUrl, localDataTokenIdentity, title, localDataProblemType, localDataActionKey, "Library ID : " + view.LibraryKey + "\nLangue : " + view.Language + "\nMedia IDs : " + string.Join(", ", mediaIds) + "\nTypes : " + string.Join(", ", (from m in media
+            return new QuabenorHealthIssue(issueId, rule, category, severity, title, details, entityId, path, playlistId, proposedPath, repairKind, entityLabel, problemType, referenceMediaId, "Library ID : " + view.LibraryKey + "\nLangue : " + view.Language + "\nMedia IDs : " + string.Join(", ", mediaIds) + "\nTypes : " + string.Join(", ", (from m in media
                                                                    select m.MediaType).Distinct()) + "\nUnités : " + string.Join(", ", (from pair in @group
-                                                                                                                                       select pair.Unit.Key).Distinct()) + "\nChamp : " + (target?.Field ?? tuple.Cause.Name) + "\nCatégorie : " + QuabenorHealthIssue.LabelForCategory(localDataProblem.Category) + "\nSous-type : " + localDataProblem.Type + "\nSource : " + localDataProblem.Source + "\nAction : " + localDataProblem.Action + "\nÉtat : " + tuple.Cause.SynchronizationState + "\nCause technique : " + localDataProblem.Cause + "\nFichier : " + tuple.Cause.ResourcePath + "\nValidation fichier : " + tuple.Cause.FileState + "\nRequis à la source : " + tuple.Cause.RequiredAtSource + "\nVérification : " + view.CheckedUtc.ToString("O"), paths, value, localDataSeason, "", localDataResolution, localDataMediaNames, localDataLanguage, null, localDataCheckedUtc, localDataAction, localDataProblem2, localDataMediaPaths, localDataSourceVerifiedAvailable, availabilityTargets, view.LibraryKey);
+                                                                                                                                       select pair.Unit.Key).Distinct()) + "\nChamp : " + (target?.Field ?? tuple.Cause.Name) + "\nCatégorie : " + QuabenorHealthIssue.LabelForCategory(localDataProblem.Category) + "\nSous-type : " + localDataProblem.Type + "\nSource : " + localDataProblem.Source + "\nAction : " + localDataProblem.Action + "\nÉtat : " + tuple.Cause.SynchronizationState + "\nCause technique : " + localDataProblem.Cause + "\nFichier : " + tuple.Cause.ResourcePath + "\nValidation fichier : " + tuple.Cause.FileState + "\nRequis à la source : " + tuple.Cause.RequiredAtSource + "\nVérification : " + view.CheckedUtc.ToString("O"), libraryNames, association, personId, "", cacheState, missingData, personLanguage, null, verifiedUtc, checkStage, checkUnit, relatedMediaIds, sourceVerifiedAvailable, availabilityTargets, view.LibraryKey);
         }
         internal bool IsMissingProjection(LocalDataIncompleteUnit unit)
         {

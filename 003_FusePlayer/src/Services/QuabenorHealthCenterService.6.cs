@@ -182,18 +182,18 @@ internal sealed partial class QuabenorHealthCenterService
         {
             // Up to 64 of the oldest Are or Relationship issues are also queued. TryAdd keeps any
             // stamp already set above.
-            foreach (QuabenorHealthIssue issue2 in (from i in known.Issues
+            foreach (QuabenorHealthIssue issue in (from i in known.Issues
                 where i.Rule == "actor-local-state" || IsActorIntegrityRule(i.Rule)
                 orderby i.VerifiedUtc
                 select i).Take(64))
             {
-                if (issue2.PersonId.HasValue && issue2.PersonId.GetValueOrDefault() > 0)
+                if (issue.PersonId.HasValue && issue.PersonId.GetValueOrDefault() > 0)
                 {
-                    _pendingPeople.TryAdd(issue2.PersonId.Value, NextInvalidation());
+                    _pendingPeople.TryAdd(issue.PersonId.Value, NextInvalidation());
                 }
-                else if (issue2.ReferenceMediaId.Length > 0)
+                else if (issue.ReferenceMediaId.Length > 0)
                 {
-                    _pendingMedia.TryAdd(issue2.ReferenceMediaId, NextInvalidation());
+                    _pendingMedia.TryAdd(issue.ReferenceMediaId, NextInvalidation());
                 }
             }
         }

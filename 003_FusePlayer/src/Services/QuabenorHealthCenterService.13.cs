@@ -358,11 +358,11 @@ internal sealed partial class QuabenorHealthCenterService
             }
             HashSet<string> currentIds = result!.Issues.Select((QuabenorHealthIssue issue) => issue.Id).ToHashSet<string>(StringComparer.Ordinal);
             // Logging is capped at 100 events per store.
-            foreach (QuabenorHealthIssue item3 in (from issue in previous.Issues
+            foreach (QuabenorHealthIssue resolved in (from issue in previous.Issues
                                                where !currentIds.Contains(issue.Id) && issue.Category is QuabenorHealthCategory.Cache or QuabenorHealthCategory.Playlist or QuabenorHealthCategory.File or QuabenorHealthCategory.Integrity or QuabenorHealthCategory.Actor
                                                select issue).Take(100))
             {
-                UiPerformanceTrace.Event("HEALTH_ISSUE_RESOLVED", "id=" + item3.Id + " rule=" + item3.Rule);
+                UiPerformanceTrace.Event("HEALTH_ISSUE_RESOLVED", "id=" + resolved.Id + " rule=" + resolved.Rule);
             }
         }
         internal bool IsNewActorCorrection(KeyValuePair<int, (long Generation, QuabenorHealthIssue[] Issues)> pair)

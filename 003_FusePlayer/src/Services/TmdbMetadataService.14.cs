@@ -16,7 +16,7 @@ public sealed partial class TmdbMetadataService
         internal async Task LoadCandidateDetailAsync(MovieCandidate candidate)
         {
             var candidateId = candidate.Result.Id;
-            string endpoint = $"movie/{candidateId}?language={AssociationMovieRuntimeLanguage}";
+            string endpoint = $"movie/{candidateId}?language={EnglishLanguage}";
             try
             {
                 using var detailCancellation = CancellationTokenSource.CreateLinkedTokenSource(token);

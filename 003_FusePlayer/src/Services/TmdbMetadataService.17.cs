@@ -146,8 +146,8 @@ public sealed partial class TmdbMetadataService : IDisposable
                     if (string.IsNullOrWhiteSpace(overview))
                     {
                         // An empty synopsis is retried once in fr-FR. If fr-FR was already
-                        // requested, the retry uses AssociationMovieRuntimeLanguage.
-                        var fallback = SameLanguage(language, "fr-FR") ? AssociationMovieRuntimeLanguage : "fr-FR";
+                        // requested, the retry uses EnglishLanguage.
+                        var fallback = SameLanguage(language, "fr-FR") ? EnglishLanguage : "fr-FR";
                         if (episodeField)
                             overview = (await GetAsync<TmdbEpisodeDetail>($"tv/{metadata.SeriesTmdbId ?? metadata.TmdbId}/season/{metadata.SeasonNumber}/episode/{metadata.EpisodeNumber}?language={fallback}", dataToken, ct).ConfigureAwait(false)).Overview;
                         else overview = metadata.MediaType == "movie"

@@ -163,7 +163,7 @@ public sealed partial class TmdbMetadataService
                 year,
                 normalizedType,
                 endpoints,
-                AssociationMovieRuntimeLanguage,
+                EnglishLanguage,
                 token,
                 null,
                 results,

@@ -212,7 +212,7 @@ public sealed partial class TmdbMetadataService
         string primary = ResolveLanguage(primaryLanguage);
         // Tries the original language first, then the runtime default. Any candidate sharing a
         // base language with the primary is skipped, since that text was already found empty.
-        IEnumerable<string> candidates = new[] { originalLanguage, AssociationMovieRuntimeLanguage }
+        IEnumerable<string> candidates = new[] { originalLanguage, EnglishLanguage }
             .Where(language => !string.IsNullOrWhiteSpace(language))
             .Select(language => language!.Trim())
             .Where(language => !SameLanguage(language, primary))
@@ -252,7 +252,7 @@ public sealed partial class TmdbMetadataService
             // else the runtime default.
             return System.Globalization.CultureInfo.CurrentUICulture.Name.StartsWith("fr", StringComparison.OrdinalIgnoreCase)
                 ? "fr-FR"
-                : AssociationMovieRuntimeLanguage;
+                : EnglishLanguage;
         }
 
         return libraryLanguage;

@@ -449,9 +449,9 @@ namespace FusePlayer.Services
                         streamCached.Detail.RawRuntime,
                         TmdbMovieRuntimeSource.VerifiedCache));
             }
-            // The language is fixed to AssociationMovieRuntimeLanguage, so one cached detail per
+            // The language is fixed to EnglishLanguage, so one cached detail per
             // movie id serves every caller language.
-            var detailPath = $"movie/{movieId}?language={AssociationMovieRuntimeLanguage}&append_to_response=alternative_titles,translations";
+            var detailPath = $"movie/{movieId}?language={EnglishLanguage}&append_to_response=alternative_titles,translations";
             var detail = await GetAsync<TmdbMovieDetail>(
                 detailPath,
                 credentials, token,

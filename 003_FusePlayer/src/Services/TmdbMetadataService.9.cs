@@ -183,11 +183,11 @@ public sealed partial class TmdbMetadataService
 
             if (!language.StartsWith("en", StringComparison.OrdinalIgnoreCase))
             {
-                await SearchAsync(variants[0], AssociationMovieRuntimeLanguage,
+                await SearchAsync(variants[0], EnglishLanguage,
                     input.Year, false).ConfigureAwait(false);
                 if (input.BaseTitle is not null && !HasStrongImplicitRequestTitle(Snapshot()))
                 {
-                    await SearchAsync(input.BaseTitle, AssociationMovieRuntimeLanguage,
+                    await SearchAsync(input.BaseTitle, EnglishLanguage,
                         input.Year, false).ConfigureAwait(false);
                 }
             }

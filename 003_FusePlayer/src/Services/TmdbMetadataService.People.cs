@@ -70,7 +70,7 @@ public sealed partial class TmdbMetadataService
             StageName = cached?.Person.StageName ?? string.Empty,
             AlsoKnownAs = [.. detail.AlsoKnownAs.Where(name => !string.IsNullOrWhiteSpace(name)).Select(name => name.Trim())],
             Biography = biography,
-            BiographyLanguage = string.IsNullOrWhiteSpace(detail.Biography) && biography.Length > 0 ? AssociationMovieRuntimeLanguage : resolved,
+            BiographyLanguage = string.IsNullOrWhiteSpace(detail.Biography) && biography.Length > 0 ? EnglishLanguage : resolved,
             KnownForDepartment = detail.KnownForDepartment ?? string.Empty,
             Gender = detail.Gender switch { 1 => "Female", 2 => "Male", 3 => "Non-binary", _ => string.Empty },
             Birthday = detail.Birthday ?? string.Empty,

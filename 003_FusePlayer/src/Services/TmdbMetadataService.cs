@@ -35,7 +35,7 @@ public sealed partial class TmdbMetadataService
     private readonly ConcurrentDictionary<int, Lazy<Task>> _seriesStructureRecovery = new();
     private readonly SemaphoreSlim _seriesStructureRecoverySlots = new(2);
     private static readonly SemaphoreSlim ArtworkChoiceDownloads = new(1);
-    internal const string AssociationMovieRuntimeLanguage = "en-US";
+    internal const string EnglishLanguage = "en-US";
     private const string ApiBaseUrl = "https://api.themoviedb.org/3/";
     private const string ImageBaseUrl = "https://image.tmdb.org/t/p/";
     private const int InteractiveFinalSQueryLimit = 2;

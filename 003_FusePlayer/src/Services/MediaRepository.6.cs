@@ -106,15 +106,15 @@ public sealed partial class MediaRepository
                     // display_title, 7 summary SecondaryText, 8 payload SecondaryText, 9 payload
                     // DisplayTitle, 10 canonical path, 11 and 12 canonical titles, 13 work_id.
                     string path = Text(reader, 0), type = Text(reader, 5);
-                    string movieTitle = Text(reader, 10);
+                    string canonicalPath = Text(reader, 10);
                     string titleSource;
                     // The movie branch runs when the file belongs to a work with a canonical file,
                     // or when its own type is movie.
-                    if (movieTitle.Length > 0 || string.Equals(type, "movie", StringComparison.OrdinalIgnoreCase)) {
+                    if (canonicalPath.Length > 0 || string.Equals(type, "movie", StringComparison.OrdinalIgnoreCase)) {
                         // The canonical title is used only when the canonical file is a different
                         // file. When this file is the canonical one, it falls back to its own
                         // titles.
-                        string title = movieTitle.Length > 0 && !string.Equals(path, movieTitle, StringComparison.OrdinalIgnoreCase)
+                        string title = canonicalPath.Length > 0 && !string.Equals(path, canonicalPath, StringComparison.OrdinalIgnoreCase)
                             ? FirstPlaybackTitle(Text(reader, 11), Text(reader, 12)) : string.Empty;
                         titleSource = "sql.movie.canonical_title";
                         if (title.Length == 0) {
@@ -125,7 +125,7 @@ public sealed partial class MediaRepository
                         }
                         contexts[path] = new PlaybackMediaContext(
                             Text(reader, 1), null, string.Empty, null, null, string.Empty, title, path, titleSource) {
-                                MovieMetadataPath = movieTitle.Length > 0 ? movieTitle : path,
+                                MovieMetadataPath = canonicalPath.Length > 0 ? canonicalPath : path,
                                 MovieWorkId = Text(reader, 13)
                             };
                         continue;

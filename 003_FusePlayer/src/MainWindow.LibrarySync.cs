@@ -399,12 +399,11 @@ public partial class MainWindow
         var hasSecondaryText = !string.IsNullOrWhiteSpace(secondaryText);
         var hasDescription = !string.IsNullOrWhiteSpace(overview);
         var height = GetLibraryListItemHeight(dimensions, hasSecondaryText, hasDescription);
-        const double progressOverlayHeight = LibraryProgressOverlayHeight;
         // The poster sits 10 pixels inside the column and row but never shrinks below the progress
         // overlay height. A 60-pixel column gives a 50-pixel-wide poster when the overlay is
         // smaller.
-        var posterWidth = Math.Max(progressOverlayHeight, dimensions.IconColumnWidth - 10);
-        var posterHeight = Math.Max(progressOverlayHeight, height - 10);
+        var posterWidth = Math.Max(LibraryProgressOverlayHeight, dimensions.IconColumnWidth - 10);
+        var posterHeight = Math.Max(LibraryProgressOverlayHeight, height - 10);
         var content = new Grid
         {
             ClipToBounds = false,

@@ -170,9 +170,8 @@ public partial class MainWindow
             LibrarySyncStatusText.Text = LocalizationService.Get(
                 "Chargement des détails et des affiches…");
             LibrarySyncStatusText.Visibility = Visibility.Visible;
-            const string associationRequestTrace = "ASSOCIATION_METADATA_REQUESTED";
             BackgroundSchedulerTrace.Event(
-                associationRequestTrace,
+                "ASSOCIATION_METADATA_REQUESTED",
                 $"path={path} tmdb_id={dialog.SelectedResult?.TmdbId} " +
                 $"type={dialog.SelectedResult?.MediaType}");
             var createdMetadata = await _backgroundTaskScheduler

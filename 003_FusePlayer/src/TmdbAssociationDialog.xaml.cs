@@ -1305,9 +1305,8 @@ public partial class TmdbAssociationDialog : Window
         int? rawMinutes = runtime.Source == TmdbMovieRuntimeSource.Unavailable
             ? null
             : runtime.RawMinutes;
-        const string eventName = "TMDB_ASSOCIATION_CANDIDATE_RUNTIME";
         UiPerformanceTrace.Event(
-            eventName,
+            "TMDB_ASSOCIATION_CANDIDATE_RUNTIME",
             $"request={_searchGeneration} title={row.Title} year={row.Year} tmdb_id={runtime.MovieId} " +
             $"tmdb_runtime_raw={rawMinutes} local_minutes={storedMinutes:F2} stored_minutes={_initialDurationMinutes} " +
             $"custom_minutes={customMinutes} candidate_display_minutes={runtime.Minutes} " +

@@ -26,8 +26,7 @@ internal string VerifyRepair(string outcome)
     // Unless the source reports the resource unavailable, any portrait field that is still not
     // ready fails the repair, not just the repaired field.
     if (outcome != "Non disponible à la source" && availability2.Items.Any(item => !item.Ready && (item.Target?.Field.StartsWith("Portrait", StringComparison.Ordinal) == true))) throw new IOException("Une ressource du portrait exigée par le profil reste indisponible après réparation.");
-    const string TRACE_NAME = "PERSON_PORTRAIT_REPAIR_COMPLETED";
-    BackgroundSchedulerTrace.Event(TRACE_NAME, $"person={personId} language={language} field={target.Field} action={outcome} thumbnailsRegenerated={thumbnails} after={item?.StatusLabel ?? "Référence réconciliée"} path={image}");
+    BackgroundSchedulerTrace.Event("PERSON_PORTRAIT_REPAIR_COMPLETED", $"person={personId} language={language} field={target.Field} action={outcome} thumbnailsRegenerated={thumbnails} after={item?.StatusLabel ?? "Référence réconciliée"} path={image}");
     // The thumbnail note is appended only when thumbnails were regenerated and the outcome is
     // Téléchargé or Réconcilié.
     return outcome + (thumbnails && (outcome == "Téléchargé" || outcome == "Réconcilié") ? " · Miniatures régénérées" : "");
@@ -254,8 +253,7 @@ internal bool IsPartialFailure(Exception error) => !token.IsCancellationRequeste
 internal void MarkPartial(string route, Exception error) {
     // Clearing complete marks the whole association pass as source-incomplete.
     complete = false;
-    const string TRACE_NAME = "MOVIE_ASSOCIATION_PARTIAL";
-    BackgroundSchedulerTrace.Event(TRACE_NAME, "file=" + System.IO.Path.GetFileName(path) + " route=" + route + " cause=" + error.GetType().Name + " http=" + (error as HttpRequestException)?.StatusCode);
+    BackgroundSchedulerTrace.Event("MOVIE_ASSOCIATION_PARTIAL", "file=" + System.IO.Path.GetFileName(path) + " route=" + route + " cause=" + error.GetType().Name + " http=" + (error as HttpRequestException)?.StatusCode);
 }
 internal async Task<T> FetchOptionalAsync<T>(string route) where T : class
 {

@@ -79,7 +79,7 @@ public partial class MainWindow : Window
                             // then the file name. With no stored season, folder season 2 and name
                             // S03E05, season is 2 and the file stays unverified because the name
                             // disagrees.
-                            int? season = file.Season ?? (hasSeasonFolder ? folderSeason : (hasNumbers ? nameSeason : (int?)null));
+                            int? season = file.Season ?? (hasSeasonFolder ? folderSeason : (hasNumbers ? nameSeason : null));
                             int? episode = file.Episode;
                             // A null season passes this test, so unnumbered files are kept and
                             // reported through hasUnnumbered.

@@ -300,9 +300,9 @@ public partial class MainWindow
             item.Title,
             item.Year,
             item.PosterLocalPath,
-            (string?)null,
-            (TmdbMediaMetadata?)null,
-            (MediaLibraryData?)null);
+            null,
+            null,
+            null);
         // Fixed size keeps display-only cards aligned with the owned-media cards in the same row.
         return new Border
         {

@@ -232,7 +232,7 @@ public partial class TmdbAssociationDialog : Window
                     evidence.ScoreForRuntime(row.TmdbCandidateRuntime?.Minutes),
                 ResultSort.AssociatedTitle => MovieAssociationMatchingService.TitleProximity(
                     _associatedSortTitle, row.Title, row.OriginalTitle),
-                _ => (int?)null
+                _ => null
             } is { } value ? (double?)value : null
         )).OrderBy(item => item.Value is null).ThenBy(item => descending && item.Value is { } value ? -value : item.Value)
           .Select(item => item.row).ToArray();

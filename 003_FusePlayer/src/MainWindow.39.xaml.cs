@@ -156,7 +156,7 @@ namespace FusePlayer
                         // Queued at Background priority so the closing dialog finishes its own
                         // input and render work before topmost is reapplied.
                         Dispatcher.BeginInvoke(
-                            (Action)UpdateActiveTopmostProtection,
+                            UpdateActiveTopmostProtection,
                             DispatcherPriority.Background);
                         ResumeDisplayGeometryTransitionAfterDialog();
                         // A modal dialog can interrupt the restart callback or

@@ -423,7 +423,7 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
         {
             return;
         }
-        _ = Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
+        _ = Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
         {
             // The flag is cleared before draining. Ids added during the drain queue another pass
             // instead of being lost.
@@ -463,7 +463,7 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
             {
                 RenderFilteredLibraryItems(preserveScrollPosition: true);
             }
-        }));
+        });
     }
 
     private void InvalidateSeriesCollectionPaths(IReadOnlyCollection<string> paths)

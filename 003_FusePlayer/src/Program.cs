@@ -388,7 +388,7 @@ public partial class MainWindow
             RunJournaledWatchChange(targetPaths, watched,
                 () => SetLibraryMediaWatchedState(path, watched, sourceButton, libraryOverride,
                     refreshPresentation: false, journalOperation: false),
-                refreshOverride ?? (Action)(() =>
+                refreshOverride ?? (() =>
                 {
                     if (libraryOverride is null
                         || ReferenceEquals(libraryOverride, _selectedMediaLibrary))

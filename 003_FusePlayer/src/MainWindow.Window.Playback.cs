@@ -163,7 +163,7 @@ public partial class MainWindow
         var innerWidth = Math.Max(0, surfaceWidth - 16);
         for (int index = 0; index < markers.Length; index++)
         {
-            var left = 8 + innerWidth * markers[index].TimeOffset / (double)mediaLength - 1;
+            var left = 8 + innerWidth * markers[index].TimeOffset / mediaLength - 1;
             Canvas.SetLeft(children[index], Math.Round(left));
             Canvas.SetTop(children[index], Math.Max(0, (ChapterMarkersCanvas.ActualHeight - 6) / 2));
         }

@@ -208,7 +208,7 @@ public partial class MainWindow
             .Where(pair => LibraryMediaTypePolicy.Resolve(library.Type, pair.Value).Mismatch)
             .Where(pair => _loggedMediaTypeMismatches.TryAdd(
                 string.Join('|', library.NavigationId, library.Type, pair.Key,
-                    pair.Value.MediaType, pair.Value.SeriesTmdbId), (byte)0))
+                    pair.Value.MediaType, pair.Value.SeriesTmdbId), 0))
             .ToArray();
         if (conflicts.Length == 0) return;
         // If the id lookup fails, one summary event is written in place of the per-item lines.

@@ -317,7 +317,7 @@ public sealed class LibraryDriveKeepAwakeService : IDisposable
         var offset = maxOffset == 0 ? 0 : pulseIndex % (maxOffset / ReadSize + 1) * ReadSize;
         if (!SetFilePointerEx(handle, offset, out _, 0)) return;
         // VirtualAlloc returns page-aligned memory, which unbuffered reads need.
-        var buffer = VirtualAlloc(IntPtr.Zero, (UIntPtr)ReadSize, MemCommit | MemReserve, PageReadWrite);
+        var buffer = VirtualAlloc(IntPtr.Zero, ReadSize, MemCommit | MemReserve, PageReadWrite);
         if (buffer == IntPtr.Zero) return;
         // The read result is ignored because only the disk access matters.
         try { ReadFile(handle, buffer, ReadSize, out _, IntPtr.Zero); }

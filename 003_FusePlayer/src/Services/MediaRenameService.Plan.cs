@@ -122,7 +122,7 @@ internal static partial class MediaRenameService
                 : name.Replace(options.Find, options.Replacement, StringComparison.Ordinal);
         if (options.Numbering)
         {
-            var number = ((long)options.Start + (long)options.Increment * position)
+            var number = (options.Start + (long)options.Increment * position)
                 .ToString("D" + Math.Clamp(options.Digits, 1, 12), CultureInfo.InvariantCulture);
             var label = !string.IsNullOrWhiteSpace(options.NumberNameOverride) ? options.NumberNameOverride
                 : !string.IsNullOrWhiteSpace(source.Series) ? source.Series

@@ -294,7 +294,7 @@ internal sealed class QuabenorMobileRelay : IAsyncDisposable
             if (key.Length != 32) return [];
             using var aes = new AesGcm(key, 16);
             aes.Decrypt(envelope.AsSpan(256, 12), envelope.AsSpan(268, clear.Length),
-                envelope.AsSpan(268 + clear.Length, 16), clear, [(byte)0]);
+                envelope.AsSpan(268 + clear.Length, 16), clear, [0]);
             using var parsed = JsonDocument.Parse(clear);
             var item = parsed.RootElement;
             if (item.ValueKind != JsonValueKind.Object || !item.TryGetProperty("t", out var time) ||
@@ -382,7 +382,7 @@ internal sealed class QuabenorMobileRelay : IAsyncDisposable
                 // The session key is reused for the reply, so it takes a fresh random nonce.
                 RandomNumberGenerator.Fill(reply.AsSpan(0, 12));
                 aes.Encrypt(reply.AsSpan(0, 12), result2, reply.AsSpan(12, result2.Length),
-                    reply.AsSpan(12 + result2.Length, 16), [(byte)1]);
+                    reply.AsSpan(12 + result2.Length, 16), [1]);
                 CryptographicOperations.ZeroMemory(result2);
                 return reply;
             }

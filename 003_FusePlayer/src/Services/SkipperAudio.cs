@@ -405,7 +405,7 @@ internal static partial class SkipperAudio
             var frame = frames[offset + index * EdgeFrames]; if (frame == 0) return 0;
             // Bits 20 to 30 and bits 0 to 4 make 16 bits per frame, so four frames fill the key.
             // Bit 31 is left out.
-            var high = (uint)(((frame >> 20) & 0x7ff) | ((frame & 31) << 11));
+            var high = ((frame >> 20) & 0x7ff) | ((frame & 31) << 11);
             key |= (ulong)high << (index * EdgeFrames);
         }
         return key;

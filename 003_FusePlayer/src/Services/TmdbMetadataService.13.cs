@@ -166,7 +166,7 @@ internal async Task<double?> ReadLocalMinutesAsync()
 internal global::FusePlayer.Services.TmdbMetadataService.RankedMovie[] RankCandidates()
     => candidates.Values.Select(candidate => new TmdbMetadataService.RankedMovie(candidate,
             MovieAssociationMatchingService.Rank(input, candidate.Titles,
-                TmdbMetadataService.GetYear(TmdbMetadataService.FirstNonEmpty(candidate.Detail?.ReleaseDate, candidate.Result.ReleaseDate)), actualMinutes ?? (double?)durationHint,
+                TmdbMetadataService.GetYear(TmdbMetadataService.FirstNonEmpty(candidate.Detail?.ReleaseDate, candidate.Result.ReleaseDate)), actualMinutes ?? durationHint,
                 actualMinutes.HasValue && actualMinutes.Value > 0, candidate.TmdbRuntime?.Minutes, candidate.Collection, candidate.ReleasePosition,
                 candidate.CollectionFamily, interactive))).OrderByDescending(movie => movie.Evidence.Score).ThenByDescending(movie => movie.Candidate.Result.Popularity).ThenBy(movie => movie.Candidate.Result.Id).ToArray();
 internal async Task SearchAsync(string query, string locale, int? year, bool finalSVariant=false) {

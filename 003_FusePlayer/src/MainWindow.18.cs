@@ -443,7 +443,7 @@ public partial class MainWindow
                         library.SynchronizedElementCount = _libraryElementCounts[library];
                         PersistSession(true);
                         if (_libraryElementCountLabels.TryGetValue(library, out var label))
-                            label.Text = LocalizationService.Format("{0} éléments", (object)_libraryElementCounts[library]);
+                            label.Text = LocalizationService.Format("{0} éléments", _libraryElementCounts[library]);
                         ShowToast(LocalizationService.Format("{0} : {1} correspondance(s) TMDB.", library.Name, report.Matched));
                         RefreshLibraryFolders();
                     }

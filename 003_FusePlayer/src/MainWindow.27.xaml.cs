@@ -345,7 +345,7 @@ public partial class MainWindow
             return;
         _libraryMetadataByFile.TryGetValue(path, out var metadata);
         // The duplicates filter builds items in duplicate view.
-        bool duplicateView = string.Equals(ResolveLibraryFilterKey((LibraryStatusFilterCombo as ComboBox)?.SelectedItem as string, LibraryStatusFilterKeys), "Doublons", StringComparison.OrdinalIgnoreCase);
+        bool duplicateView = string.Equals(ResolveLibraryFilterKey(LibraryStatusFilterCombo?.SelectedItem as string, LibraryStatusFilterKeys), "Doublons", StringComparison.OrdinalIgnoreCase);
         var actual = CreateLibraryMediaItem(path, metadata, duplicateView);
         shell.Content = actual.Content;
         shell.Style = actual.Style;

@@ -375,7 +375,7 @@ public partial class MainWindow
         // watched.
         var targetPaths = work is not null
             ? watched
-                ? (IReadOnlyList<string>)new[] { selectedVersionPath ?? work.Preferred?.Path ?? path }
+                ? new[] { selectedVersionPath ?? work.Preferred?.Path ?? path }
                 : work.Versions.Where(version => IsLibraryMediaWatched(version.Path)).Select(version => version.Path).ToArray()
             : ResolveLibraryWatchedTargetPaths(path, libraryOverride);
         if (targetPaths.Count == 0)

@@ -237,7 +237,7 @@ internal sealed partial class RenameManagerDialog
   // Shows the existing override, or else the source value as a starting point.
   var text=new TextBox{Text=custom??current,IsEnabled=editable&&custom!=null,MaxLength=220};text.SetResourceReference(StyleProperty,"SecondaryDialogTextBox");
   AutomationProperties.SetName(text,L("Texte personnalisé"));stack.Children.Add(text);
-  Hint(stack,(string)LocalizationService.GetKey("Library.Rename.FormatValueHelp"));
+  Hint(stack,LocalizationService.GetKey("Library.Rename.FormatValueHelp"));
   var error=Label("",12);error.SetResourceReference(TextBlock.ForegroundProperty,"Warning");stack.Children.Add(error);
   root.Children.Add(new ScrollViewer{Content=stack,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,
    HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled});

@@ -213,7 +213,7 @@ internal static partial class LocalAccounts
             // Cancelling aborts the running command, so a long ExecuteReader does not hold the
             // caller. The per-row check stops between rows.
             using var registration = cancellation.Register(
-                () => ((SqliteCommand)entries).Cancel());
+                () => entries.Cancel());
             using var reader = entries.ExecuteReader();
             while (reader.Read())
             {

@@ -34,7 +34,7 @@ internal sealed partial class QuabenorHealthCenterService
                 {
                     return pair.Unit.Media.Where((LocalDataMedia member) => member.SeasonNumber == seasonNumber || !member.SeasonNumber.HasValue);
                 }
-                return (IEnumerable<LocalDataMedia>)pair.Unit.Media;
+                return pair.Unit.Media;
             }).DistinctBy((LocalDataMedia member) => (member.MediaId.Length > 0) ? member.MediaId : member.Path).ToArray();
             // Prefers the media at the target's path and falls back to the first one. The result
             // is null when nothing matched, so the fields below fall back to "" or the library

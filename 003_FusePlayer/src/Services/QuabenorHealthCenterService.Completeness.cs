@@ -63,8 +63,8 @@ sealed partial class QuabenorHealthCenterService
             foreach (var id in modified)
             {
                 if (!value.Units.TryGetValue(id, out var u)) continue;
-                ((SqliteParameter)upsert.Parameters["$id"]).Value = id;
-                ((SqliteParameter)upsert.Parameters["$payload"]).Value =
+                upsert.Parameters["$id"].Value = id;
+                upsert.Parameters["$payload"].Value =
                     JsonSerializer.Serialize(u);
                 upsert.ExecuteNonQuery();
             }
@@ -92,7 +92,7 @@ sealed partial class QuabenorHealthCenterService
             remove.Parameters.AddWithValue("$id", "");
             foreach (var id in stale)
             {
-                ((SqliteParameter)remove.Parameters["$id"]).Value = id;
+                remove.Parameters["$id"].Value = id;
                 remove.ExecuteNonQuery();
             }
         }

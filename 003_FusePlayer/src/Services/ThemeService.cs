@@ -65,7 +65,7 @@ public static class ThemeService
     {
         foreach(var token in ThemeResourceCatalog.Colors)if(!BrushesByKey.ContainsKey(token.Key))Register(token.Key,token.PaletteKey,(Color)DefaultResources[token.Key+"Color"]);
         foreach(var brush in BrushesByKey.Values)brush.Source.Color=Resolve(brush.Role,brush.Original,appearance);
-        foreach(var token in ThemeResourceCatalog.Colors)app.Resources[token.Key+"Color"]=(Color)BrushesByKey[token.Key].Source.Color;
+        foreach(var token in ThemeResourceCatalog.Colors)app.Resources[token.Key+"Color"]=BrushesByKey[token.Key].Source.Color;
         // Scaling always starts from the default radius, so repeated Apply calls never compound.
         // TryAdd keeps the first key when two keys share a radius.
         foreach(string key in ThemeResourceCatalog.Corners){CornerRadius radius=(CornerRadius)DefaultResources[key];CornerKeys.TryAdd(radius,key);app.Resources[key]=Radius(radius,appearance);}

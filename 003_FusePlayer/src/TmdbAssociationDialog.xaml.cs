@@ -232,7 +232,7 @@ public partial class TmdbAssociationDialog : Window
                     evidence.ScoreForRuntime(row.TmdbCandidateRuntime?.Minutes),
                 ResultSort.AssociatedTitle => MovieAssociationMatchingService.TitleProximity(
                     _associatedSortTitle, row.Title, row.OriginalTitle),
-                _ => (int?)null
+                _ => null
             } is { } value ? (double?)value : null
         )).OrderBy(item => item.Value is null).ThenBy(item => descending && item.Value is { } value ? -value : item.Value)
           .Select(item => item.row).ToArray();
@@ -1305,9 +1305,8 @@ public partial class TmdbAssociationDialog : Window
         int? rawMinutes = runtime.Source == TmdbMovieRuntimeSource.Unavailable
             ? null
             : runtime.RawMinutes;
-        const string eventName = "TMDB_ASSOCIATION_CANDIDATE_RUNTIME";
         UiPerformanceTrace.Event(
-            eventName,
+            "TMDB_ASSOCIATION_CANDIDATE_RUNTIME",
             $"request={_searchGeneration} title={row.Title} year={row.Year} tmdb_id={runtime.MovieId} " +
             $"tmdb_runtime_raw={rawMinutes} local_minutes={storedMinutes:F2} stored_minutes={_initialDurationMinutes} " +
             $"custom_minutes={customMinutes} candidate_display_minutes={runtime.Minutes} " +

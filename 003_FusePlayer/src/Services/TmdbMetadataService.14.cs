@@ -11,12 +11,12 @@ namespace FusePlayer.Services;
 
 public sealed partial class TmdbMetadataService
 {
-    private sealed partial class but
+    private sealed partial class MovieAssociationSearch
     {
         internal async Task LoadCandidateDetailAsync(MovieCandidate candidate)
         {
             var candidateId = candidate.Result.Id;
-            string endpoint = $"movie/{candidateId}?language={AssociationMovieRuntimeLanguage}";
+            string endpoint = $"movie/{candidateId}?language={EnglishLanguage}";
             try
             {
                 using var detailCancellation = CancellationTokenSource.CreateLinkedTokenSource(token);
@@ -375,7 +375,7 @@ public sealed partial class TmdbMetadataService
         }
     }
 
-    private sealed partial class bvy
+    private sealed partial class SeasonOverviewFallback
     {
         public int seasonNumber;
         public SeriesOverviewFallback series = null!;

@@ -26,7 +26,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using FuseDiagnostics = FusePlayer.Services.UiPerformanceTrace;
 using FusePlayer.Controls;
 using FusePlayer.Models;
 using FusePlayer.Playback;
@@ -389,7 +388,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     return null;
                 var match = new SkipperMatch(reference.Id, stamp, range, minutes);
                 _skipperCatalog.SaveMatch(file, match);
-                FuseDiagnostics.Event("SKIPPER_AUDIO_MATCH",
+                UiPerformanceTrace.Event("SKIPPER_AUDIO_MATCH",
                     $"method={(reference.Chromaprint ? "chromaprint" : "spectral")} found={range is not null} start_ms={range?.Start} end_ms={range?.End}");
                 // Returns what the catalog holds after saving, not the match built above.
                 return _skipperCatalog.Read(file, stamp).Match;
@@ -570,7 +569,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 {
                     discovery = SkipperAudio.DiscoverChromaprint(music, firstMusic, secondMusic,
                         window, binding.Length, token);
-                    FuseDiagnostics.Event("SKIPPER_AUDIO_LEARN",
+                    UiPerformanceTrace.Event("SKIPPER_AUDIO_LEARN",
                         $"method=chromaprint found={discovery is not null} start_ms={discovery?.Range.Start} end_ms={discovery?.Range.End}");
                 }
                 else
@@ -582,7 +581,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     var secondAudio = await SkipperAudio.DecodeAsync(second.Path, 0, decodeLength, token)
                         .ConfigureAwait(false);
                     discovery = SkipperAudio.Discover(audio, firstAudio, secondAudio, window, binding.Length, token);
-                    FuseDiagnostics.Event("SKIPPER_AUDIO_LEARN",
+                    UiPerformanceTrace.Event("SKIPPER_AUDIO_LEARN",
                         $"method=spectral found={discovery is not null} start_ms={discovery?.Range.Start} end_ms={discovery?.Range.End}");
                 }
                 // The discovery is dropped if any of the three files changed while it was being

@@ -11,7 +11,6 @@ using System.Linq;
 using Microsoft.Data.Sqlite;
 using File = System.IO.File;
 using Directory = System.IO.Directory;
-using QuabenorLibraryIndexStore = FusePlayer.Services.LibraryIndexStore;
 using FusePlayer.Models;
 
 namespace FusePlayer.Services;
@@ -415,7 +414,7 @@ public sealed partial class MediaRepository {
     internal string[] ReadNavigationLibraryFiles(MediaLibraryData library) {
         using SqliteConnection connection = QuabenorCatalogDatabase.OpenConnection();
         using SqliteTransaction transaction = connection.BeginTransaction(true);
-        string key = QuabenorLibraryIndexStore.GetLibraryKey(library);
+        string key = LibraryIndexStore.GetLibraryKey(library);
         using var files = connection.CreateCommand();
         files.Transaction = transaction;
         files.CommandText = "SELECT file_path FROM library_files " +

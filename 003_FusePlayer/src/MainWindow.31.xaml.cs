@@ -21,7 +21,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Runtime.CompilerServices;
-using IoPath = System.IO.Path;
+using IOPath = System.IO.Path;
 
 namespace FusePlayer;
 
@@ -442,7 +442,7 @@ public partial class MainWindow
             _deferredCastCardRefresh = false;
             TraceLibraryDetailOpen(
                 "media",
-                IoPath.GetFileName(path),
+                IOPath.GetFileName(path),
                 () => LibraryMediaDetailsPanel.Visibility == Visibility.Visible
                     && !_librarySeriesEpisodesPageVisible
                     && string.Equals(_libraryDetailMediaPath, path, StringComparison.OrdinalIgnoreCase),

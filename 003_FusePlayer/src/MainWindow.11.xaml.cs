@@ -30,7 +30,6 @@ using FusePlayer.Controls;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
-using ThemeColor = System.Windows.Media.Color;
 
 namespace FusePlayer;
 

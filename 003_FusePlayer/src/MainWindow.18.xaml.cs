@@ -28,7 +28,6 @@ using FusePlayer.Services;
 using Microsoft.Win32;
 using File = System.IO.File;
 using MessageBox = System.Windows.MessageBox;
-using IOPath = System.IO.Path;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using Application = System.Windows.Application;
 using CheckBox = System.Windows.Controls.CheckBox;
@@ -45,14 +44,9 @@ using Orientation = System.Windows.Controls.Orientation;
 using UserControl = System.Windows.Controls.UserControl;
 using Size = System.Windows.Size;
 using Visibility = System.Windows.Visibility;
-using SDPath = System.IO.Path;
 using TextDataFormat = System.Windows.TextDataFormat;
-using SystemBrushes = System.Windows.Media.Brushes;
-using SystemColor = System.Drawing.Color;
-using SystemPoint = System.Drawing.Point;
 using RadioButton = System.Windows.Controls.RadioButton;
 
-using SysPath = System.IO.Path;
 
 namespace FusePlayer
 {

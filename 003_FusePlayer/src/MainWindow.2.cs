@@ -28,7 +28,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using MediaColor = System.Windows.Media.Color;
 
 namespace FusePlayer
 {

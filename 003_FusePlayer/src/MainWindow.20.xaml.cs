@@ -22,13 +22,6 @@ using System.Windows.Threading;
 using FusePlayer.Models;
 using FusePlayer.Services;
 using Microsoft.Win32;
-using WpfApplication = System.Windows.Application;
-using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using WpfKeyEventHandler = System.Windows.Input.KeyEventHandler;
-using WpfDragEventArgs = System.Windows.DragEventArgs;
-using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
-using WpfStretch = System.Windows.Media.Stretch;
 
 namespace FusePlayer;
 

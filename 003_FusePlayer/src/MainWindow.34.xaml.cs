@@ -27,15 +27,6 @@ using Microsoft.Data.Sqlite;
 using System.Threading.Tasks;
 using FusePlayer.Models;
 using FusePlayer.Services;
-using SWinputMethod = System.Windows.Input.InputMethod;
-using SWbrush = System.Windows.Media.Brush;
-using SWSetter = System.Windows.Setter;
-using SWpoint = System.Windows.Point;
-using SWPropertyChangedEventHandler = System.ComponentModel.PropertyChangedEventHandler;
-using SWThickness = System.Windows.Thickness;
-using SWline = System.Windows.Shapes.Line;
-using SWkey = System.Windows.Input.Key;
-using SWclipboard = System.Windows.Clipboard;
 
 using Drawing = System.Drawing;
 using Effects = System.Windows.Media.Effects;

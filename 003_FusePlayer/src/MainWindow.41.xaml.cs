@@ -29,10 +29,6 @@ using FusePlayer.Playback;
 using FusePlayer.Services;
 using static FusePlayer.Services.LocalAccounts;
 using Image = System.Windows.Controls.Image;
-using MediaColor = System.Windows.Media.Color;
-using MediaBrush = System.Windows.Media.Brush;
-using MediaPen = System.Windows.Media.Pen;
-using MediaPoint = System.Windows.Point;
 using JsonException = System.Text.Json.JsonException;
 
 namespace FusePlayer;

@@ -12,7 +12,6 @@ using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;
 using static FusePlayer.Services.LocalAccounts;
-using WindowInput = System.Windows.Input;
 using QRCoder;
 
 namespace FusePlayer;

@@ -24,7 +24,6 @@ using System.Windows.Interop;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
-using FuseShapes = System.Windows.Shapes;
 using FusePlayer.Models;
 using FusePlayer.Playback;
 using FusePlayer.Services;

@@ -31,7 +31,6 @@ using MessageBoxImage = System.Windows.MessageBoxImage;
 using MessageBoxResult = System.Windows.MessageBoxResult;
 using ToolTip = System.Windows.Controls.ToolTip;
 using UserControl = System.Windows.Controls.UserControl;
-using WpfPoint = System.Windows.Point;
 
 namespace FusePlayer;
 

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using WpfBrush = System.Windows.Media.Brush;
 
 namespace FusePlayer;
 

@@ -15,14 +15,8 @@ using System.Windows.Threading;
 using FusePlayer.Services;
 using FusePlayer.Models;
 using Microsoft.Win32;
-using WpfApplication = System.Windows.Application;
 using WpfButton = System.Windows.Controls.Button;
 using WpfComboBox = System.Windows.Controls.ComboBox;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfGroupBox = System.Windows.Controls.GroupBox;
-using WpfImage = System.Windows.Controls.Image;
-using WpfPoint = System.Windows.Point;
-using WpfSlider = System.Windows.Controls.Slider;
 
 namespace FusePlayer;
 

@@ -1,10 +1,6 @@
 using FusePlayer.Controls;
 using FusePlayer.Models;
 using FusePlayer.Services;
-using FuseBrushColor = System.Windows.Media.Colors;
-using FuseDirectory = System.IO.Directory;
-using FuseFile = System.IO.File;
-using FusePath = System.IO.Path;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;

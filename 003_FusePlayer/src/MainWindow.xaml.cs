@@ -35,11 +35,6 @@ using FusePlayer.Playback;
 using FusePlayer.Services;
 using FlowDirection = System.Windows.FlowDirection;
 using IOPath = System.IO.Path;
-using WinColor = System.Windows.Media.Color;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfMessageBoxButton = System.Windows.MessageBoxButton;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfSlider = System.Windows.Controls.Slider;
 
 namespace FusePlayer
 {

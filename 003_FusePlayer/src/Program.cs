@@ -21,21 +21,6 @@ using FusePlayer.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using WpfButton = System.Windows.Controls.Button;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfColor = System.Windows.Media.Color;
-using WpfComboBox = System.Windows.Controls.ComboBox;
-using WpfDataObject = System.Windows.DataObject;
-using WpfDragDrop = System.Windows.DragDrop;
-using WpfGrid = System.Windows.Controls.Grid;
-using WpfMouse = System.Windows.Input.Mouse;
-using WpfKeyboard = System.Windows.Input.Keyboard;
-using WpfOpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using WpfSaveFileDialog = Microsoft.Win32.SaveFileDialog;
-using WpfMessageBox = FusePlayer.QuabenorMessageBox;
-using WpfRectangle = System.Windows.Shapes.Rectangle;
-using WpfUserControl = System.Windows.Controls.UserControl;
-using WpfWindow = System.Windows.Window;
 
 namespace FusePlayer;
 

@@ -8,14 +8,7 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using WpfApplication = System.Windows.Application;
-using WpfButton = System.Windows.Controls.Button;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfCursors = System.Windows.Input.Cursors;
-using WpfControl = System.Windows.Controls.Control;
-using WpfOrientation = System.Windows.Controls.Orientation;
 using WpfStackPanel = System.Windows.Controls.StackPanel;
-using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfTextWrapping = System.Windows.TextWrapping;
 
 namespace FusePlayer.Dialogs;

@@ -1,7 +1,6 @@
 using FusePlayer.Services;
 using System.Windows;
 using System.Windows.Controls;
-using WpfGrid = System.Windows.Controls.Grid;
 using MessageBox = System.Windows.MessageBox;
 
 namespace FusePlayer.Dialogs;

@@ -9,7 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using FusePlayer.Controls;
 using FusePlayer.Services;
-using IOPath = System.IO.Path;
  
 namespace FusePlayer.Dialogs;
  

@@ -7,17 +7,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using FusePlayer.Services;
 using Microsoft.Data.Sqlite;
-using WpfApp = System.Windows.Application;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfButton = System.Windows.Controls.Button;
-using WpfColor = System.Windows.Media.Color;
-using WpfComboBox = System.Windows.Controls.ComboBox;
-using WpfDataGrid = System.Windows.Controls.DataGrid;
 using WpfGrid = System.Windows.Controls.Grid;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfToolTip = System.Windows.Controls.ToolTip;
-using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfStar = System.Windows.GridUnitType;
 using WpfThickness = System.Windows.Thickness;
 
 namespace FusePlayer.Dialogs;

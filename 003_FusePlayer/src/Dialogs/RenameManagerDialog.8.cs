@@ -4,15 +4,6 @@ using System.IO;
 using System.Windows;
 using FusePlayer.Services;
 using Microsoft.Win32;
-using WpfButton = System.Windows.Controls.Button;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfClipboard = System.Windows.Clipboard;
-using WpfCombo = System.Windows.Controls.ComboBox;
-using WpfCursors = System.Windows.Input.Cursors;
-using WpfGrid = System.Windows.Controls.Grid;
-using WpfOpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using WpfPanel = System.Windows.Controls.StackPanel;
-using WpfText = System.Windows.Controls.TextBlock;
 
 namespace FusePlayer.Dialogs;
 

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using FusePlayer.Models;
-using WpfCulture = System.Globalization.CultureInfo;
 
 namespace FusePlayer.Services;
 

@@ -18,7 +18,7 @@ public sealed record PlaybackMediaContext(
 {
     public bool IsEpisode => EpisodeNumber is >= 0;
 
-    /// <summary>Chemin .fuzaro canonique quand la ligne vient de la table <c>movie</c>.</summary>
+    /// <summary>Chemin du fichier video canonique de l'oeuvre quand la ligne est un film (a defaut, le chemin du fichier lui-meme).</summary>
     public string? MovieMetadataPath { get; init; }
 
     public string? MovieWorkId { get; init; }

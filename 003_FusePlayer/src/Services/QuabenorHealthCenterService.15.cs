@@ -47,7 +47,7 @@ internal sealed partial class QuabenorHealthCenterService
                 // ActionableDiagnosticsVersion and the whole row, so changing the version constant
                 // or any column forces a new check. The issue list is handed to the unit so
                 // results from unchanged rows can be reused.
-                using (var unit = journal.Unit("metadata:" + metadata.Path, new { ActionableDiagnosticsVersion = 5, metadata }, issues, data.Metadata.Count * 2))
+                using (var unit = journal.Unit("metadata:" + metadata.Path, new { ActionableDiagnosticsVersion, metadata }, issues, data.Metadata.Count * 2))
                 {
                     if (unit.IsCached)
                     {
@@ -272,7 +272,7 @@ internal sealed partial class QuabenorHealthCenterService
                     // file invalidates the reused result even when the database row is the same.
                     using (var unit = journal.Unit("image:" + row.Path, new
                     {
-                        ActionableDiagnosticsVersion = 5,
+                        ActionableDiagnosticsVersion,
                         row,
                         Poster = AssetStamp(payload.PosterLocalPath, "poster"),
                         Backdrop = AssetStamp(payload.BackdropLocalPath, "backdrop"),

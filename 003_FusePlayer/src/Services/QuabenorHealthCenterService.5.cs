@@ -61,14 +61,14 @@ internal sealed partial class QuabenorHealthCenterService
             ["Périmètre des médiathèques"] = S(new { identities = library, metadata, data?.Progress, data?.PlaylistMedia }),
             ["Sources des médiathèques"] = S(new { data?.ConfirmedDeletedPaths, sourceAvailability = pathRoots }),
             ["Maintenance SQL"] = SourceHash(SqlMaintenanceService.LoadSnapshot().Issues),
-            ["Identités et fichiers"] = S(new { ActionableDiagnosticsVersion = 5, identities = library, metadata, data?.Progress, sourceAvailability = pathRoots }),
+            ["Identités et fichiers"] = S(new { ActionableDiagnosticsVersion, identities = library, metadata, data?.Progress, sourceAvailability = pathRoots }),
             ["Progression et données orphelines"] = S(new { identities = library, data?.Progress }),
-            ["Associations TMDB et épisodes"] = S(new { ActionableDiagnosticsVersion = 5, identities = library, metadata, Assets = Volatile.Read(ref _assetRevision) }),
+            ["Associations TMDB et épisodes"] = S(new { ActionableDiagnosticsVersion, identities = library, metadata, Assets = Volatile.Read(ref _assetRevision) }),
             ["Playlists et relations"] = S(new { identities = library, metadata, data?.Playlists, data?.PlaylistMedia, playlistsHidden }),
-            ["Acteurs et relations"] = S(new { ActionableDiagnosticsVersion = 5, metadata, people = cast, Assets = Volatile.Read(ref _assetRevision) }),
-            ["Images et métadonnées détaillées"] = S(new { ActionableDiagnosticsVersion = 5, identities = library, metadata, people = cast, Assets = Volatile.Read(ref _assetRevision) }),
-            ["Doublons de photos d’acteurs"] = S(new { ActionableDiagnosticsVersion = 5, people = cast, Assets = Volatile.Read(ref _assetRevision) }),
-            ["Doublons et éditions"] = S(new { ActionableDiagnosticsVersion = 5, identities = library, metadata, decisions })
+            ["Acteurs et relations"] = S(new { ActionableDiagnosticsVersion, metadata, people = cast, Assets = Volatile.Read(ref _assetRevision) }),
+            ["Images et métadonnées détaillées"] = S(new { ActionableDiagnosticsVersion, identities = library, metadata, people = cast, Assets = Volatile.Read(ref _assetRevision) }),
+            ["Doublons de photos d’acteurs"] = S(new { ActionableDiagnosticsVersion, people = cast, Assets = Volatile.Read(ref _assetRevision) }),
+            ["Doublons et éditions"] = S(new { ActionableDiagnosticsVersion, identities = library, metadata, decisions })
         };
     }
 
@@ -170,7 +170,7 @@ internal sealed partial class QuabenorHealthCenterService
     {
         return SourceHash(new
         {
-            ActionableDiagnosticsVersion = 5,
+            ActionableDiagnosticsVersion,
             playlistsHidden,
             Policy = CacheProfileService.Current,
             SqlIssues = SqlMaintenanceService.LoadSnapshot().Issues,
@@ -205,7 +205,7 @@ internal sealed partial class QuabenorHealthCenterService
         return scoped.Entities.DistinctBy(FileUnitKey).ToDictionary(FileUnitKey, e =>
         {
             _scheduler.YieldToPlayback(token);
-            return SourceHash(new { ActionableDiagnosticsVersion = 5, e, Metadata = metadata.GetValueOrDefault(e.Path), Baselines = baselines[e.Path].ToArray(), roots, unavailable });
+            return SourceHash(new { ActionableDiagnosticsVersion, e, Metadata = metadata.GetValueOrDefault(e.Path), Baselines = baselines[e.Path].ToArray(), roots, unavailable });
         });
     }
 

@@ -253,7 +253,7 @@ internal sealed partial class QuabenorHealthCenterService
                 "person:" + personId.ToString(),
                 new
                 {
-                    ActionableDiagnosticsVersion = 5,
+                    ActionableDiagnosticsVersion,
                     Credits = credits,
                     People = context.People.GetValueOrDefault(personId),
                     SourceEvidence = context.SourceEvidenceRows(personId),

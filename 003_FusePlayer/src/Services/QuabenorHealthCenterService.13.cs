@@ -251,8 +251,8 @@ internal sealed partial class QuabenorHealthCenterService
             // Libraries, decisions and SQL issues are sorted so their input order does not matter.
             var fingerprint = new
             {
-                RuleVersion = 1,
-                PresentationVersion = 7,
+                RuleVersion,
+                PresentationVersion,
                 Relocations = relocations,
                 Data = (snapshot != null) ? (snapshot with
                 {

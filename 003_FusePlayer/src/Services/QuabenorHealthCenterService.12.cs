@@ -486,7 +486,7 @@ internal sealed partial class QuabenorHealthCenterService
                     return;
                 // When no result has been stored yet, an empty result stamped with the current
                 // time is written instead.
-                stored ??= new QuabenorHealthScanResult(1, DateTime.UtcNow,
+                stored ??= new QuabenorHealthScanResult(RuleVersion, DateTime.UtcNow,
                     false, 0, Array.Empty<QuabenorHealthIssue>(), PresentationVersion);
                 service.StoreResultLocked(service.WithSeriesCountCorrections(stored), true);
             }

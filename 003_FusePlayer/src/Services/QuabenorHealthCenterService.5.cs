@@ -19,7 +19,7 @@ internal sealed partial class QuabenorHealthCenterService
             var current = LoadLastScanLocked();
             // A checkpoint that was never updated uses its creation time. MigrateScan fills in
             // stage and verification time for issues that lack them.
-            var checkpointResult = MigrateScan(new QuabenorHealthScanResult(1, checkpoint.UpdatedUtc == default ? checkpoint.CreatedUtc : checkpoint.UpdatedUtc, checkpoint.Deep, current?.MediaCount ?? 0, checkpoint.Issues, PresentationVersion));
+            var checkpointResult = MigrateScan(new QuabenorHealthScanResult(RuleVersion, checkpoint.UpdatedUtc == default ? checkpoint.CreatedUtc : checkpoint.UpdatedUtc, checkpoint.Deep, current?.MediaCount ?? 0, checkpoint.Issues, PresentationVersion));
             if (current == null)
             {
                 stored = StoreResultLocked(checkpointResult, true);
@@ -85,7 +85,7 @@ internal sealed partial class QuabenorHealthCenterService
         QuabenorHealthScanResult stored;
         lock (_resultGate)
         {
-            var current = LoadLastScanLocked() ?? new(1, DateTime.UtcNow, job.Checkpoint.Deep, 0, [], PresentationVersion);
+            var current = LoadLastScanLocked() ?? new(RuleVersion, DateTime.UtcNow, job.Checkpoint.Deep, 0, [], PresentationVersion);
             // Issues without a stage are matched by file unit key, rebuilt from the issue's entity
             // and path. Staged issues are replaced only for this stage's covered units; a finished
             // stage passes no unit set and replaces all of its issues.

@@ -93,7 +93,7 @@ internal static partial class SkipperAudio
         => intro.Chromaprint ? CanUseChroma(intro.Fingerprint) : CanUseReference(intro.Fingerprint);
     private static bool CanUseChroma(uint[] audio)
     {
-        var minimum = ChromaFrame(26000);
+        var minimum = ChromaFrame(MinLearnedMs);
         // Accepts 210 to 1465 items (26 s to 180 s plus 12 edge items) with at least 32 distinct
         // values, which rejects silence and constant input.
         return audio.Length >= minimum && audio.Length <= ChromaFrame(MaximumLearnedIntroMs) + ChromaEdgeFrames &&
@@ -109,7 +109,7 @@ internal static partial class SkipperAudio
         AlignedRun? run = null;
         void FinishRun()
         {
-            if (run is not null && ChromaTime(run.LastAnchor + ChromaProbeFrames - run.Start) >= 26000)
+            if (run is not null && ChromaTime(run.LastAnchor + ChromaProbeFrames - run.Start) >= MinLearnedMs)
                 candidates.Add(run);
             run = null;
         }
@@ -162,7 +162,7 @@ internal static partial class SkipperAudio
         var learnedLength = endTime - startTime;
         // Must start within the opening limit, last 26 s to 180 s, and end at least 90 s before
         // the episode ends. Its start in each peer must also fall within the opening limit.
-        if (startTime > openingLimit || learnedLength is < 26000 or > MaximumLearnedIntroMs ||
+        if (startTime > openingLimit || learnedLength is < MinLearnedMs or > MaximumLearnedIntroMs ||
             endTime > length - 1000 * 90 ||
             ChromaTime(start + selected.FirstDelta) + ChromaStartMarginMs > openingLimit ||
             ChromaTime(start + selected.SecondDelta) + ChromaStartMarginMs > openingLimit) return null;

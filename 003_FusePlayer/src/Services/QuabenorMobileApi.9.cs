@@ -16,7 +16,7 @@ internal static partial class QuabenorMobileApi
             values.Count is not 1 ||
             !long.TryParse(values[0], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var offset) ||
             offset < 0 ||
-            offset % 1048576 is not 0)
+            offset % MobileVideoBlockSize is not 0)
             return Results.BadRequest();
         MobileVideoTicket? ticket;
         lock (MobileVideoGate)
@@ -57,7 +57,7 @@ internal static partial class QuabenorMobileApi
                 stream.Position = offset;
                 // The last block may be short: length 2,500,000 at offset 2,097,152 gives 402,848
                 // bytes. It is never over 1 MiB, so the int cast fits.
-                var buffer = new byte[(int)Math.Min(1024 * 1024, ticket.Length - offset)];
+                var buffer = new byte[(int)Math.Min(MobileVideoBlockSize, ticket.Length - offset)];
                 await stream.ReadExactlyAsync(buffer, context.RequestAborted).ConfigureAwait(false);
                 // Sharing or the feature switch may change during the read, so both are checked
                 // again before any bytes leave.

@@ -97,7 +97,7 @@ internal sealed class QuabenorMobileRelay : IAsyncDisposable
             UseCookies = false,
             ServerCertificateCustomValidationCallback = (_, remote, _, _) =>
                 remote is not null && CryptographicOperations.FixedTimeEquals(pin, SHA256.HashData(remote.RawData))
-        }) { Timeout = TimeSpan.FromSeconds(5), BaseAddress = new Uri($"https://127.0.0.1:{47731}/") };
+        }) { Timeout = TimeSpan.FromSeconds(5), BaseAddress = new Uri($"https://127.0.0.1:{QuabenorMobileApi.Port}/") };
     }
 
     internal static QuabenorMobileRelay? TryCreate(X509Certificate2 certificate)

@@ -364,7 +364,7 @@ internal sealed class QuabenorMobileRelay : IAsyncDisposable
                         // A mismatch becomes 502, and an unreachable local server becomes 503.
                         if (result.Content.Headers.ContentType?.MediaType != (block ? "application/octet-stream" :
                             artwork ? "image/jpeg" : "application/json")) status = 502;
-                        else if (await ReadBounded(result.Content, block ? 1024 * 1024 :
+                        else if (await ReadBounded(result.Content, block ? QuabenorMobileApi.MobileVideoBlockSize :
                             artwork ? 1_500_000 : 256 * 1024, cancellation).ConfigureAwait(false)
                             is { } local) payload = local; else status = 502;
                     }

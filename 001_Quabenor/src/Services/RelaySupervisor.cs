@@ -9,6 +9,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Quabenor.Relay;
 
 namespace Quabenor.Services;
 
@@ -118,7 +119,7 @@ internal static class RelaySupervisor
                         relay = null;
                         // If something still listens on 47732, a second relay is not started. The
                         // exception leads to a backoff retry.
-                        if (PortInUse(47732))
+                        if (PortInUse(RelayServer.DefaultPort))
                         {
                             throw new IOException("Port du relais occupé par un processus non géré.");
                         }
@@ -165,7 +166,7 @@ internal static class RelaySupervisor
                         foreach (string argument in new[]
                         {
                             "tunnel", "--config", config, "--no-autoupdate", "--protocol", "http2",
-                            "--url", "http://127.0.0.1:47732",
+                            "--url", $"http://127.0.0.1:{RelayServer.DefaultPort}",
                             "--metrics", "127.0.0.1:47733"
                         })
                         {
@@ -204,7 +205,7 @@ internal static class RelaySupervisor
                     }
 
                     using HttpResponseMessage probe = await http.GetAsync(
-                        "http://127.0.0.1:47732/healthz");
+                        $"http://127.0.0.1:{RelayServer.DefaultPort}/healthz");
                     // Only 204 counts as healthy. Any other status is handled like an unreachable
                     // relay.
                     if (probe.StatusCode != HttpStatusCode.NoContent)

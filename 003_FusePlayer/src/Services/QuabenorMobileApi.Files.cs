@@ -1,6 +1,6 @@
 namespace FusePlayer.Services;
 
-// Moved here from QuabenorMobileApi.4.cs and .5.cs so that the skipper, which finds ffmpeg the same way, builds without the rest of the phone API.
+// Kept apart from the rest of QuabenorMobileApi so that the skipper, which finds ffmpeg the same way, builds without the rest of the phone API.
 internal static partial class QuabenorMobileApi
 {
     internal static string? FindPhoneVideoFfmpeg(bool includeBundled = true)

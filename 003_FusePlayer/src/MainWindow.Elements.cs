@@ -8,11 +8,11 @@ using Path = System.Windows.Shapes.Path;
 
 namespace FusePlayer;
 
-// The named elements of MainWindow. The window has no XAML: BuildLayout (MainWindow.40.xaml.cs)
+// The named elements of MainWindow. The window has no XAML: BuildLayout (MainWindow.Layout.cs)
 // creates each of these with the type declared here, and InitializeComponent places them.
 public partial class MainWindow
 {
-    // Made by the constructor (MainWindow.3.cs) before the application view exists.
+    // Made by the constructor (MainWindow.Constructor.cs) before the application view exists.
     internal WindowTopBar TitleBar = null!;
     internal RowDefinition TitleRow = null!;
     internal Grid StartupRoot = null!;

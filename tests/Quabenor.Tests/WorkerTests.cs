@@ -291,7 +291,7 @@ public sealed class WorkerTests : IClassFixture<TmdbStandIn>, IDisposable
 
     /// <summary>
     /// The app's start: LibraryHostStartupClient starts the host, then runs the catalogue
-    /// preparation and yields its lines (MainWindow.5.cs). It runs in this process, on the tests'
+    /// preparation and yields its lines (MainWindow.Library.StartupPreload.cs). It runs in this process, on the tests'
     /// data root, with the worker the build copies beside the tests.
     /// </summary>
     [Fact]

@@ -13,7 +13,7 @@ namespace FusePlayer.Dialogs;
 // Another design of the rename manager's template editors: its own model guide, a family editor
 // listing each family's variables, and the default custom choices. No caller uses them and what
 // they call (SecondaryDialogWindow, FamiliesForCategory, DialogPanel, Bottom) stands nowhere; the
-// built dialog opens OpenTemplateGuide (RenameManagerDialog.9.cs). Left out of the build by name
+// built dialog opens OpenTemplateGuide (RenameManagerDialog.TemplateGuide.cs). Left out of the build by name
 // (Quabenor.csproj).
 internal sealed partial class RenameManagerDialog : Window
 {

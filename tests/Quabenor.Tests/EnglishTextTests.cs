@@ -20,7 +20,7 @@ public sealed class EnglishTextTests
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "Quabenor.slnx"))) root = Path.GetDirectoryName(root)!;
         var keys = JsonSerializer.Deserialize<Dictionary<string, string>>(
-            File.ReadAllText(Path.Combine(root, "003_FusePlayer", "src", "Localization", "keys.fr.json")))!;
+            File.ReadAllText(Path.Combine(root, "Quabenor", "src", "Localization", "keys.fr.json")))!;
         var english = LocalizationService.LoadTranslations("en");
         var placeholders = (string text) => string.Join(" ", Regex.Matches(text, @"\{[^}]*\}").Select(match => match.Value).Order());
 

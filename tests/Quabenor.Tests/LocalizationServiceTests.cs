@@ -70,7 +70,7 @@ public sealed class LocalizationServiceTests
         while (!File.Exists(Path.Combine(root, "Quabenor.slnx"))) root = Path.GetDirectoryName(root)!;
         // A key given whole to GetKey or FormatKey, or kept in a table or a switch for them.
         var named = new Regex(@"LocalizationService\.(?:GetKey|FormatKey)\(\s*""([^""]+)""\s*[,)]|""((?:About|Common|Library|MediaDetail|Playback|Settings)(?:\.[A-Z][A-Za-z0-9]*)+)""");
-        var keys = Directory.EnumerateFiles(Path.Combine(root, "003_FusePlayer", "src"), "*.cs", SearchOption.AllDirectories)
+        var keys = Directory.EnumerateFiles(Path.Combine(root, "Quabenor", "src"), "*.cs", SearchOption.AllDirectories)
             .SelectMany(file => named.Matches(File.ReadAllText(file)))
             .Select(match => match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value)
             // The relay status names its key after the relay's phase.

@@ -24,7 +24,7 @@ public sealed class RelayProcess : IAsyncLifetime
         // with the same configuration and framework holds the relay.
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var root = output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-        var relay = Path.Combine(root, "003_FusePlayer", "bin", output.Parent!.Name, output.Name,
+        var relay = Path.Combine(root, "Quabenor", "bin", output.Parent!.Name, output.Name,
             "Runtime", "QuabenorRelay", "QuabenorRelay.dll");
         int port;
         using (var probe = new TcpListener(IPAddress.Loopback, 0))

@@ -67,7 +67,7 @@ public sealed class WorkerTests : IClassFixture<TmdbStandIn>, IDisposable
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var root = output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
         return folder == "QuabenorLibrary"
-            ? Path.Combine(root, "003_FusePlayer", "bin", output.Parent!.Name, output.Name, "Runtime", folder, dll)
+            ? Path.Combine(root, "Quabenor", "bin", output.Parent!.Name, output.Name, "Runtime", folder, dll)
             : Path.Combine(root, "stubs", folder, "bin", output.Parent!.Name, "net10.0", dll);
     }
 

@@ -16,30 +16,30 @@ namespace FusePlayer
 {
     public partial class LibrarySettingsDialog : Window
     {
-        private sealed partial class jt
+        private sealed partial class DisplayRefreshEditorScope
         {
             /// <summary>
             /// Recomputed on every edit of the custom delay text.
             /// </summary>
-            internal void hig(
+            internal void CustomDelay_OnTextChanged(
               object _,
               System.Windows.Controls.TextChangedEventArgs ignored) =>
-              this.hid._lastValidRefreshCustomDelay = this.hid.ReadCustomDisplayRefreshDelay();
+              this.owner._lastValidRefreshCustomDelay = this.owner.ReadCustomDisplayRefreshDelay();
 
             /// <summary>
-            /// True when the selected mode is any value other than the zero-valued member. hii and
-            /// hij build on this check.
+            /// True when the selected mode is any value other than the zero-valued member. TargetsSpecificScreen and
+            /// IsCustomDelaySelected build on this check.
             /// </summary>
-            internal bool hih() =>
-              this.hid._refreshMode.SelectedItem is ComboBoxItem
+            internal bool IsRefreshActive() =>
+              this.owner._refreshMode.SelectedItem is ComboBoxItem
               {
                   Tag: DisplayRefreshMode refreshMode
               }
               && refreshMode != 0;
 
-            internal bool hii() =>
-              hih()
-              && this.hid._refreshTarget.SelectedItem is ComboBoxItem
+            internal bool TargetsSpecificScreen() =>
+              IsRefreshActive()
+              && this.owner._refreshTarget.SelectedItem is ComboBoxItem
               {
                   Tag: DisplayRefreshTarget.SpecificScreen
               };
@@ -47,20 +47,20 @@ namespace FusePlayer
             /// <summary>
             /// True only when refresh is active and the selected delay item carries a string tag.
             /// </summary>
-            internal bool hij() =>
-              hih()
-              && this.hid._refreshDelay.SelectedItem is ComboBoxItem
+            internal bool IsCustomDelaySelected() =>
+              IsRefreshActive()
+              && this.owner._refreshDelay.SelectedItem is ComboBoxItem
               {
                   Tag: string
               };
 
-            internal bool hik() =>
-              this.hid._refreshMode.SelectedItem is ComboBoxItem
+            internal bool IsDuringPlayback() =>
+              this.owner._refreshMode.SelectedItem is ComboBoxItem
               {
                   Tag: DisplayRefreshMode.DuringPlayback
               };
 
-            internal void hil()
+            internal void ShowRecoveryNotice()
             {
                 recoveryStatus.Text = LocalizationService.Get(DisplayRefreshService.Shared.RecoveryNotice ?? string.Empty);
                 // The notice and its retry button share one visibility, hidden whenever the
@@ -69,7 +69,7 @@ namespace FusePlayer
                     string.IsNullOrWhiteSpace(recoveryStatus.Text) ? Visibility.Collapsed : Visibility.Visible;
             }
 
-            internal async void him(
+            internal async void RetryRecovery_OnClick(
               object _,
               RoutedEventArgs args)
             {
@@ -78,25 +78,25 @@ namespace FusePlayer
                 await DisplayRefreshService.Shared.RetryRecoveryAsync();
                 this.retryRecovery.IsEnabled = true;
                 // Reread the notice, since the retry may have changed or cleared it.
-                this.hil();
+                this.ShowRecoveryNotice();
             }
 
-            internal async void hin(
+            internal async void LoadMonitors_OnLoaded(
               object _,
               RoutedEventArgs args)
             {
-                this.hil();
+                this.ShowRecoveryNotice();
                 try
                 {
                     WindowsDisplayRefresh.Display[] displays =
                       await Task.Run(() => WindowsDisplayRefresh.Read().Displays);
                     // Enumeration runs off the UI thread. If the window has closed meanwhile, its
                     // list must not be touched.
-                    if (!this.hid.IsLoaded)
+                    if (!this.owner.IsLoaded)
                         return;
-                    this.hid._refreshMonitor.Items.Clear();
+                    this.owner._refreshMonitor.Items.Clear();
                     foreach (WindowsDisplayRefresh.Display display in displays)
-                        this.hid._refreshMonitor.Items.Add(
+                        this.owner._refreshMonitor.Items.Add(
                           new ComboBoxItem
                           {
                               Tag = display.Id,
@@ -104,12 +104,12 @@ namespace FusePlayer
                                     $"{display.Name} — {display.GdiName} ({display.Source.Width} × {display.Source.Height})"
                           });
                     LibrarySettingsDialog.SelectTaggedItem(
-                      this.hid._refreshMonitor,
+                      this.owner._refreshMonitor,
                       this.settings.DisplayId);
                     // The saved monitor is not currently listed. A placeholder keeps its id and
                     // name so the saved choice stays selected instead of being replaced. Otherwise
                     // the first monitor is selected when any exist.
-                    if (this.hid._refreshMonitor.SelectedItem == null && !string.IsNullOrWhiteSpace(
+                    if (this.owner._refreshMonitor.SelectedItem == null && !string.IsNullOrWhiteSpace(
                       this.settings.DisplayId))
                     {
                         ComboBoxItem item = new()
@@ -118,12 +118,12 @@ namespace FusePlayer
                             DataContext = this.settings.DisplayName,
                             Tag = this.settings.DisplayId
                         };
-                        this.hid._refreshMonitor.Items.Add(item);
-                        this.hid._refreshMonitor.SelectedItem = item;
+                        this.owner._refreshMonitor.Items.Add(item);
+                        this.owner._refreshMonitor.SelectedItem = item;
                     }
-                    else if (this.hid._refreshMonitor.SelectedItem == null
-                      && this.hid._refreshMonitor.Items.Count > 0)
-                        this.hid._refreshMonitor.SelectedIndex = 0;
+                    else if (this.owner._refreshMonitor.SelectedItem == null
+                      && this.owner._refreshMonitor.Items.Count > 0)
+                        this.owner._refreshMonitor.SelectedIndex = 0;
                 }
                 catch (Exception exception)
                 {
@@ -143,11 +143,11 @@ namespace FusePlayer
             }
         }
 
-        private sealed class jx
+        private sealed class CategorySelectionScope
         {
             public string category;
-            public LibrarySettingsDialog his;
-            internal bool hiu(
+            public LibrarySettingsDialog owner;
+            internal bool IsCategoryItem(
               object item) =>
               item is ListBoxItem listItem
               && string.Equals(listItem.Tag as string, this.category, StringComparison.Ordinal);
@@ -156,30 +156,30 @@ namespace FusePlayer
             /// Loaded priority defers BringIntoView until pending layout has run, so the combo box
             /// has a position to scroll to.
             /// </summary>
-            internal void hiv() =>
-              this.his.Dispatcher.BeginInvoke(new Action(this.hiw),
+            internal void BringBackupFrequencyIntoViewAfterLayout() =>
+              this.owner.Dispatcher.BeginInvoke(new Action(this.BringBackupFrequencyIntoView),
               System.Windows.Threading.DispatcherPriority.Loaded);
 
-            internal void hiw() =>
-              this.his.BackupFrequencyComboBox.BringIntoView();
+            internal void BringBackupFrequencyIntoView() =>
+              this.owner.BackupFrequencyComboBox.BringIntoView();
 
-            internal void hix(
+            internal void BringBackupFrequencyIntoView_OnLoaded(
               object _,
               RoutedEventArgs e) =>
-              this.hiv();
+              this.BringBackupFrequencyIntoViewAfterLayout();
         }
 
-        private sealed class kn
+        private sealed class PerformanceSectionScope
         {
-            public LibrarySettingsDialog hkv;
+            public LibrarySettingsDialog owner;
             public StackPanel content;
             public string savedPeriod;
-            internal ComboBox hkw(
+            internal ComboBox AddCombo(
               string title,
               string description,
               params (string Label, string Value)[] choices)
             {
-                Style box = (Style)this.hkv.FindResource("SettingsComboBox");
+                Style box = (Style)this.owner.FindResource("SettingsComboBox");
                 ComboBox combo = new()
                 {
                     Style = box,
@@ -209,63 +209,63 @@ namespace FusePlayer
             /// Ordinal comparison. A null saved period matches only an item whose tag is not a
             /// string.
             /// </summary>
-            internal bool hkx(
+            internal bool IsSavedPeriod(
               ComboBoxItem item) =>
               string.Equals(item.Tag as string, this.savedPeriod, StringComparison.Ordinal);
 
-            internal void hky(
+            internal void PerformanceRefresh_OnTick(
               object _,
               EventArgs e) =>
-              this.hkv.RequestPerformanceRefresh(false);
+              this.owner.RequestPerformanceRefresh(false);
 
-            internal void hkz(
+            internal void PerformanceVisibility_OnRoutedEvent(
               object _,
               RoutedEventArgs e) =>
-              this.hkv.UpdatePerformanceSectionVisibility();
+              this.owner.UpdatePerformanceSectionVisibility();
 
-            internal void hla(
+            internal void PerformanceVisibility_OnPropertyChanged(
               object _,
               DependencyPropertyChangedEventArgs e) =>
-              this.hkv.UpdatePerformanceSectionVisibility();
+              this.owner.UpdatePerformanceSectionVisibility();
 
-            internal void hlb(
+            internal void PerformanceVisibility_OnEvent(
               object _,
               EventArgs e) =>
-              this.hkv.UpdatePerformanceSectionVisibility();
+              this.owner.UpdatePerformanceSectionVisibility();
 
             /// <summary>
             /// Resets all performance state so the section initializes again when next needed. `?.`
             /// covers the case where no read was ever started.
             /// </summary>
-            internal void hlc(
+            internal void PerformanceReset_OnClosed(
               object _,
               EventArgs e)
             {
-                this.hkv._performanceInitialized = false;
-                this.hkv._performanceVisible = false;
-                this.hkv._performanceRefreshPending = false;
-                this.hkv._performanceTimer.Stop();
-                this.hkv._performanceRead?.Cancel();
+                this.owner._performanceInitialized = false;
+                this.owner._performanceVisible = false;
+                this.owner._performanceRefreshPending = false;
+                this.owner._performanceTimer.Stop();
+                this.owner._performanceRead?.Cancel();
             }
         }
 
-        private sealed class kr
+        private sealed class ContextMenuEditorScope
         {
             public ContextMenuContext context;
-            public LibrarySettingsDialog hlg;
-            internal bool hlh(
+            public LibrarySettingsDialog owner;
+            internal bool MatchesContext(
               ContextMenuProfile profile) =>
               profile.Context == this.context;
 
-            internal void hli()
+            internal void CaptureDraftAndNotifyOrderChanged()
             {
                 // The draft is captured before notifying, so listeners see the current order.
-                this.hlg.CaptureContextMenuDraft();
-                this.hlg.NotifyInterfaceOrderChanged();
+                this.owner.CaptureContextMenuDraft();
+                this.owner.NotifyInterfaceOrderChanged();
             }
         }
 
-        private static class ja
+        private static class CachedPredicates
         {
             public static Func<char, bool> hcb;
             public static Func<TextBlock, bool> hcc;

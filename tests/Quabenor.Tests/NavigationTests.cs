@@ -124,6 +124,9 @@ public sealed class NavigationTests : IDisposable
         var restored = next.BeginRestoreRecent(next.Recent[1].Identity)!;
         Assert.True(next.CommitRestore(restored.State));
         Assert.Equal("films", next.Current!.State.LibraryKey);
+        // Flushed as the app does at close, so the save the restore queued lands before the data
+        // root is removed.
+        await next.FlushRecentAsync();
     }
 
     [Fact]

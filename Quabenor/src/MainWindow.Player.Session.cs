@@ -36,6 +36,7 @@ public partial class MainWindow
             PlaybackState state = _mediaPlayer.State;
             if (_currentMedia is null || state is PlaybackState.Stopped or PlaybackState.Ended)
             {
+                ResumeDeferredCollectionFilter();
                 if (_schedulerMediaSessionActive)
                 {
                     EndSchedulerMediaSession();

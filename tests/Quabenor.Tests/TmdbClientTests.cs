@@ -92,6 +92,26 @@ public sealed class TmdbClientTests : IDisposable
     }
 
     [Fact]
+    public async Task TheFilmWhoseRuntimeIsTheMeasuredLengthOfTheFileIsOfferedFirst()
+    {
+        using TmdbMetadataService service = Service();
+        var (_, files) = Library("movie", "Harbour Lights.mp4");
+        // An MP4 whose movie header gives 6,060,000 units at 1,000 per second: 101 minutes, the
+        // runtime of film 1004 (1998). Film 1005 (2016), of the same title, runs 124 minutes.
+        var mvhd = new byte[108];
+        "mvhd"u8.CopyTo(mvhd.AsSpan(4));
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd, 108);
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd.AsSpan(20), 1000);
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd.AsSpan(24), 6_060_000);
+        File.WriteAllBytes(files[0], [0, 0, 0, 116, .. "moov"u8, .. mvhd]);
+
+        var (results, _) = await service.SearchMovieAssociationAsync(files[0], "Harbour Lights", null, null, "en-US",
+            _ => { }, (_, _) => { }, CancellationToken.None);
+
+        Assert.Equal(1004, results[0].TmdbId);
+    }
+
+    [Fact]
     public async Task ATitleTmdbDoesNotKnowIsReportedWithoutAMatch()
     {
         using TmdbMetadataService service = Service();

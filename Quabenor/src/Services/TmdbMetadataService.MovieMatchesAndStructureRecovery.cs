@@ -134,15 +134,15 @@ public sealed partial class TmdbMetadataService
 
         RankedMovie[] Snapshot()
         {
-            // Re-scores every candidate so enrichment and collections count. On a tied score,
-            // results with a search position come before those without.
+            // Re-scores every candidate so enrichment, collections and the measured minutes (or
+            // the duration hint) count. On a tied score, results with a search position come
+            // before those without.
             return candidates.Values.Select(candidate => new RankedMovie(
-                candidate, MovieAssociationMatchingService.Evaluate(input,
-                    candidate.Result.Title, candidate.Result.OriginalTitle
-                    ?? candidate.Result.Title, candidate.Result.Position,
-                    candidate.Detail is null
-                        ? candidate.Identity.DurationHint : candidate.Detail.Runtime,
-                    candidate.Collection, candidate.Result.ReleaseDate)))
+                candidate, MovieAssociationMatchingService.Rank(input,
+                    new[] { candidate.Result.Title, candidate.Result.OriginalTitle }!,
+                    GetYear(candidate.Result.ReleaseDate), actualMinutes ?? durationHint,
+                    actualMinutes > 0, candidate.TmdbRuntime?.Minutes, candidate.Collection,
+                    candidate.Result.Position, candidate.Collection is not null, interactive)))
                 .OrderByDescending(item => item.Evidence.Score)
                 .ThenBy(item => item.Candidate.Result.Position is null ? 1 : 0)
                 .ToArray();

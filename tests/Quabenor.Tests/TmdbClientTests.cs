@@ -112,6 +112,25 @@ public sealed class TmdbClientTests : IDisposable
     }
 
     [Fact]
+    public async Task ASequelNumberedByItsReleaseOrderInItsCollectionIsMatchedAutomatically()
+    {
+        using TmdbMetadataService service = Service();
+        var (library, files) = Library("movie", "The Lighthouse Keeper Returns 2 (2014).mp4");
+        // 118 minutes, the runtime of film 1002: the second film of collection 5001 by release
+        // date, though the first result of its search.
+        var mvhd = new byte[108];
+        "mvhd"u8.CopyTo(mvhd.AsSpan(4));
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd, 108);
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd.AsSpan(20), 1000);
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd.AsSpan(24), 7_080_000);
+        File.WriteAllBytes(files[0], [0, 0, 0, 116, .. "moov"u8, .. mvhd]);
+
+        TmdbSynchronizationReport report = await service.SynchronizeLibraryAsync(library, files, synchronizationKey: "test-sequel");
+
+        Assert.Equal((1, 1002), (report.Matched, service.LoadCachedMetadataForFiles(files).GetValueOrDefault(files[0])?.TmdbId));
+    }
+
+    [Fact]
     public async Task ATitleTmdbDoesNotKnowIsReportedWithoutAMatch()
     {
         using TmdbMetadataService service = Service();

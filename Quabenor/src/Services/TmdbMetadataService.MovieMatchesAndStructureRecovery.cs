@@ -142,7 +142,7 @@ public sealed partial class TmdbMetadataService
                     new[] { candidate.Result.Title, candidate.Result.OriginalTitle }!,
                     GetYear(candidate.Result.ReleaseDate), actualMinutes ?? durationHint,
                     actualMinutes > 0, candidate.TmdbRuntime?.Minutes, candidate.Collection,
-                    candidate.Result.Position, candidate.Collection is not null, interactive)))
+                    candidate.ReleasePosition, candidate.Collection is not null, interactive)))
                 .OrderByDescending(item => item.Evidence.Score)
                 .ThenBy(item => item.Candidate.Result.Position is null ? 1 : 0)
                 .ToArray();

@@ -96,14 +96,9 @@ public sealed class TmdbClientTests : IDisposable
     {
         using TmdbMetadataService service = Service();
         var (_, files) = Library("movie", "Harbour Lights.mp4");
-        // An MP4 whose movie header gives 6,060,000 units at 1,000 per second: 101 minutes, the
-        // runtime of film 1004 (1998). Film 1005 (2016), of the same title, runs 124 minutes.
-        var mvhd = new byte[108];
-        "mvhd"u8.CopyTo(mvhd.AsSpan(4));
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd, 108);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd.AsSpan(20), 1000);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd.AsSpan(24), 6_060_000);
-        File.WriteAllBytes(files[0], [0, 0, 0, 116, .. "moov"u8, .. mvhd]);
+        // 101 minutes, the runtime of film 1004 (1998). Film 1005 (2016), of the same title, runs
+        // 124 minutes.
+        WriteMp4(files[0], 6_060_000);
 
         var (results, _) = await service.SearchMovieAssociationAsync(files[0], "Harbour Lights", null, null, "en-US",
             _ => { }, (_, _) => { }, CancellationToken.None);
@@ -118,16 +113,22 @@ public sealed class TmdbClientTests : IDisposable
         var (library, files) = Library("movie", "The Lighthouse Keeper Returns 2 (2014).mp4");
         // 118 minutes, the runtime of film 1002: the second film of collection 5001 by release
         // date, though the first result of its search.
-        var mvhd = new byte[108];
-        "mvhd"u8.CopyTo(mvhd.AsSpan(4));
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd, 108);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd.AsSpan(20), 1000);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd.AsSpan(24), 7_080_000);
-        File.WriteAllBytes(files[0], [0, 0, 0, 116, .. "moov"u8, .. mvhd]);
+        WriteMp4(files[0], 7_080_000);
 
         TmdbSynchronizationReport report = await service.SynchronizeLibraryAsync(library, files, synchronizationKey: "test-sequel");
 
         Assert.Equal((1, 1002), (report.Matched, service.LoadCachedMetadataForFiles(files).GetValueOrDefault(files[0])?.TmdbId));
+    }
+
+    /// <summary>An MP4 whose movie header gives the length in milliseconds (1,000 units a second).</summary>
+    private static void WriteMp4(string path, uint milliseconds)
+    {
+        var mvhd = new byte[108];
+        "mvhd"u8.CopyTo(mvhd.AsSpan(4));
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd, 108);
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd.AsSpan(20), 1000);
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(mvhd.AsSpan(24), milliseconds);
+        File.WriteAllBytes(path, [0, 0, 0, 116, .. "moov"u8, .. mvhd]);
     }
 
     [Fact]
